@@ -1,0 +1,4 @@
+namespace Garrarix.Pdf.Markdown;
+
+/// <summary>A raw HTML block.</summary>
+internal sealed record HtmlBlock(string Text, bool Preformatted) : Block;

@@ -1,0 +1,4 @@
+namespace Garrarix.Pdf.Markdown;
+
+/// <summary>A horizontal rule.</summary>
+internal sealed record ThematicBreakBlock : Block;

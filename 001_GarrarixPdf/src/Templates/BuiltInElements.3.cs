@@ -1,0 +1,5 @@
+namespace Garrarix.Pdf.Templates;
+
+internal static partial class BuiltInElements
+{
+}

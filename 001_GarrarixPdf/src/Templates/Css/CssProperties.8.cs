@@ -1,0 +1,5 @@
+namespace Garrarix.Pdf.Templates.Css;
+
+internal static partial class CssProperties
+{
+}

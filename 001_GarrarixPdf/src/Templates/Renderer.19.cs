@@ -1,0 +1,5 @@
+namespace Garrarix.Pdf.Templates;
+
+internal sealed partial class Renderer
+{
+}

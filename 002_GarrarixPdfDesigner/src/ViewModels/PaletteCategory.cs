@@ -1,0 +1,13 @@
+namespace Garrarix.Pdf.Designer.ViewModels {
+    /// <summary>
+    /// Command is zero, so an unset category reads as Command.
+    /// </summary>
+    public enum PaletteCategory {
+        Command,
+        Setting,
+        Element,
+        BuildingBlock,
+        Sample,
+        RecentFile,
+    }
+}

@@ -1,0 +1,58 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using AvaloniaEdit;
+using AvaloniaEdit.Document;
+using Garrarix.Pdf.Designer.ViewModels;
+using static Garrarix.Pdf.Designer.ViewModels.LocalizationViewModel;
+
+namespace Garrarix.Pdf.Designer.Views;
+
+public sealed partial class MainView : UserControl
+{
+    #region AvaloniaXaml
+
+    public MainView()
+    {
+        global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+    }
+
+    #endregion
+
+    /// <summary>
+    /// The item argument is unused; the bindings resolve against each checkbox's data context.
+    /// </summary>
+    private static readonly FuncDataTemplate<object> StyleFlagItemTemplate = new((_, _) => CreateStyleFlagCheckBox());
+
+    private static readonly FuncTemplate<Panel?> StyleFlagItemsPanel = new(CreateStyleFlagPanel);
+
+    private static CheckBox CreateStyleFlagCheckBox()
+    {
+        var checkBox = new CheckBox();
+        checkBox.Classes.Add("styleFlag");
+        // The inherited class follows IsInherited, added while true and removed when false, for
+        // styles to target.
+        checkBox.BindClass("inherited", new Binding("IsInherited"), null);
+        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked"));
+        checkBox.Bind(ContentControl.ContentProperty, new Binding("Label"));
+        checkBox.Bind(ToolTip.TipProperty, new Binding("Description"));
+        checkBox.Bind(AutomationProperties.NameProperty, new Binding("Label"));
+        checkBox.Bind(AutomationProperties.HelpTextProperty, new Binding("Description"));
+        return checkBox;
+    }
+
+    private static Panel? CreateStyleFlagPanel()
+    {
+        var panel = new StackPanel();
+        // Set at template priority rather than as a local value, so a Spacing assigned locally
+        // later still wins.
+        panel.SetValue(StackPanel.SpacingProperty, 4d, BindingPriority.Template);
+        return panel;
+    }
+}
