@@ -21,6 +21,21 @@ public enum PdfFieldConflict
     /// The existing field is kept and the incoming one is not imported.
     /// </summary>
     Skip,
+
+    /// <summary>
+    /// A named root field joins the existing field of the same name.
+    /// </summary>
+    Merge,
+
+    /// <summary>
+    /// Incoming form fields and their widgets are not imported.
+    /// </summary>
+    Drop,
+
+    /// <summary>
+    /// A name collision fails the import.
+    /// </summary>
+    Fail,
 }
 
 /// <summary>
@@ -37,6 +52,11 @@ public enum PdfLinkPolicy
     /// Links that leave the imported set are removed.
     /// </summary>
     RemoveExternal,
+
+    /// <summary>
+    /// Links that go to a page are removed.
+    /// </summary>
+    DropPageLinks,
 }
 
 /// <summary>
@@ -59,6 +79,11 @@ public enum PdfLayerPolicy
     /// Content that depends on a colliding layer is removed with it.
     /// </summary>
     SkipDependentContent,
+
+    /// <summary>
+    /// An incoming layer joins the existing layer of the same name.
+    /// </summary>
+    MergeByName,
 }
 
 /// <summary>
@@ -80,6 +105,26 @@ public enum PdfAttachmentMergePolicy
     /// Attachments are not brought in at all.
     /// </summary>
     Skip,
+
+    /// <summary>
+    /// A name collision is renamed.
+    /// </summary>
+    RenameDuplicates,
+
+    /// <summary>
+    /// On a name collision the existing attachment is kept.
+    /// </summary>
+    KeepExisting,
+
+    /// <summary>
+    /// On a name collision the incoming attachment replaces the existing one.
+    /// </summary>
+    ReplaceExisting,
+
+    /// <summary>
+    /// Attachments are not copied.
+    /// </summary>
+    Drop,
 }
 
 /// <summary>
@@ -101,6 +146,11 @@ public enum PdfStructurePolicy
     /// The structure is not brought in.
     /// </summary>
     Drop,
+
+    /// <summary>
+    /// The structure is copied so the reading order of the imported pages is kept.
+    /// </summary>
+    PreserveReadingOrder,
 }
 
 /// <summary>

@@ -10,6 +10,7 @@ using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.FileStructure;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Objects;
+using Cos = Garrarix.Pdf.Document.Cos;
 using Garrarix.Pdf.Parsing;
 using Garrarix.Pdf.Security;
 using Garrarix.Pdf.Writing;

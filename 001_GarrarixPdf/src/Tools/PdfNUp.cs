@@ -17,6 +17,11 @@ public enum PdfNUpOrder
     /// Column by column: page 1 top left, page 2 below it, then the top of
     /// the next column (as newspaper columns).</summary>
     Vertical,
+
+    /// <summary>
+    /// Row by row from the right: page 1 top right, page 2 to its left, and
+    /// so on.</summary>
+    HorizontalRightToLeft,
 }
 
 /// <summary>

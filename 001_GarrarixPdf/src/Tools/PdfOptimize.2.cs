@@ -4,6 +4,7 @@ using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Imaging;
 using Garrarix.Pdf.Objects;
+using Cos = Garrarix.Pdf.Conformance.Cos;
 using Garrarix.Pdf.Parsing;
 using Garrarix.Pdf.Writing;
 

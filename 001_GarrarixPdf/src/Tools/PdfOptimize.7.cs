@@ -3,6 +3,7 @@ using Garrarix.Pdf.Conformance;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Extract.ContentStreams;
 using Garrarix.Pdf.Objects;
+using Cos = Garrarix.Pdf.Conformance.Cos;
 using Garrarix.Pdf.Parsing;
 
 namespace Garrarix.Pdf.Tools;

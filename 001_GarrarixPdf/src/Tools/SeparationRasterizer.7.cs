@@ -18,13 +18,13 @@ internal sealed partial class SeparationRasterizer
         public InkValue Of(ReadOnlySpan<double> colour)
         {
             if (colour.Length > 4)
-                return klt.ToInk(colour, klu._raster);   // More than four inks cannot be keyed.
+                return space.ToInk(colour, owner._raster);   // More than four inks cannot be keyed.
             var key = (Key(colour, 0), Key(colour, 1), Key(colour, 2), Key(colour, 3));
             if (_inks.TryGetValue(key, out var ink)) return ink;
             // Clearing drops every cached ink at once, which caps memory at MaxEntries keys at the
             // cost of recomputing afterwards.
             if (_inks.Count >= MaxEntries) _inks.Clear();    // The cache starts over once it is full.
-            ink = klt.ToInk(colour, klu._raster);
+            ink = space.ToInk(colour, owner._raster);
             _inks[key] = ink;
             return ink;
         }
