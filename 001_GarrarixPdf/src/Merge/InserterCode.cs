@@ -165,7 +165,7 @@ public sealed record InserterCode : ISheetCode
     private Templates.InserterSymbol Symbol => new(
         Edge, Inset, Top, ModuleSize, Shape, JobId, SetDigits, SheetDigits, Duplex, Visibility);
 
-    (double X, double Y, double Width, double Height) ISheetCode.Area()
+    (double Left, double Top, double Width, double Height) ISheetCode.Area()
         => ((ISheetCode)Symbol).Area();
 
     /// <summary>

@@ -142,7 +142,7 @@ internal sealed record InserterSymbol(
         return JobId + Digits(setDigits, SetDigits) + Digits(sheet, SheetDigits) + Digits(sheets, SheetDigits);
     }
 
-    (double Left, double Bottom, double Width, double Height) ISheetCode.Area()
+    (double Left, double Top, double Width, double Height) ISheetCode.Area()
     {
         // Any count encodes at the same size as any other, so the area never changes with the letter.
         var data = DataMatrix.Encode(TextFor(1, 1, 1), new DataMatrixOptions { Shape = Shape });
