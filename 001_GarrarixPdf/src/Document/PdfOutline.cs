@@ -1,6 +1,5 @@
 namespace Garrarix.Pdf.Document
 {
-    using Garrarix.Pdf.Interactive;
     using Garrarix.Pdf.Objects;
 
     /// <summary>

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Garrarix.Pdf.File.Save;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Objects;
-using Garrarix.Pdf.Reading;
 
 namespace Garrarix.Pdf.Document;
 

@@ -1,7 +1,5 @@
 using System.Text;
-using Garrarix.Pdf.File.Save;
 using Garrarix.Pdf.Objects;
-using Garrarix.Pdf.Reading;
 
 namespace Garrarix.Pdf.Document;
 

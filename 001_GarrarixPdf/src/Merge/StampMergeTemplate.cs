@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Fonts;
-using Garrarix.Pdf.Fonts.Encodings;
 
 namespace Garrarix.Pdf.Merge;
 

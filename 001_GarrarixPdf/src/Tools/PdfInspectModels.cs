@@ -1,7 +1,5 @@
 using Garrarix.Pdf.Content;
-using Garrarix.Pdf.Interactive;
 using Garrarix.Pdf.Objects;
-using Garrarix.Pdf.Widgets;
 
 namespace Garrarix.Pdf.Tools;
 

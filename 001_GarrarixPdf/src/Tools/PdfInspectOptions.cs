@@ -1,4 +1,3 @@
-using Garrarix.Pdf.Compliance;
 
 namespace Garrarix.Pdf.Tools;
 

@@ -321,7 +321,4 @@ public static partial class PdfOptimize
             return [scale, 0, 0, scale, 0, 0];
         }
     }
-
-    private readonly partial record struct CodeEntry(
-        int Glyph, long Hash, int Advance, long AdvanceKey, VerticalMetrics Metrics, string? Name, GlyphShape Shape);
 }

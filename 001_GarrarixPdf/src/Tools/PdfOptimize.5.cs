@@ -3,7 +3,6 @@ using Garrarix.Pdf.Extract.FontDecoding;
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Fonts.Subsetting;
 using Garrarix.Pdf.Fonts.TrueType;
-using Garrarix.Pdf.Filters;
 using Garrarix.Pdf.Objects;
 
 namespace Garrarix.Pdf.Tools;

@@ -12,7 +12,6 @@ using Garrarix.Pdf.Fonts.Subsetting;
 using Garrarix.Pdf.Fonts.Type1;
 using Garrarix.Pdf.Objects;
 using Cos = Garrarix.Pdf.Conformance.Cos;
-using Garrarix.Pdf.Syntax;
 
 namespace Garrarix.Pdf.Tools;
 

@@ -1,4 +1,3 @@
-using Garrarix.Pdf.Filters;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Objects;
 

@@ -3,7 +3,6 @@ using Garrarix.Pdf.Conformance;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Graphics;
-using Garrarix.Pdf.Images;
 using Garrarix.Pdf.Objects;
 
 namespace Garrarix.Pdf.Tools;

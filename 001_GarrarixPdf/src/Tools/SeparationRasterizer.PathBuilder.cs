@@ -1,7 +1,6 @@
 namespace Garrarix.Pdf.Tools;
 
 using System.Buffers;
-using Garrarix.Pdf.Contents;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Graphics;
