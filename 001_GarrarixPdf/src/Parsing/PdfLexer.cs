@@ -1,5 +1,6 @@
 using System.Buffers;
 using System.Globalization;
+using Garrarix.Pdf.Objects;
 
 namespace Garrarix.Pdf.Parsing;
 
@@ -69,6 +70,17 @@ public ref struct PdfLexer
     /// <summary>Gets a value indicating whether the current string was terminated.</summary>
     /// <remarks>False when a string runs to the end of the input without its closing delimiter, which is a repairable condition.</remarks>
     public bool IsTerminated { readonly get; private set; }
+
+    /// <summary>Gets the current <see cref="PdfTokenKind.Name"/> token as a name, its <c>#xx</c> escapes expanded.</summary>
+    public readonly PdfName NameValue
+    {
+        get
+        {
+            var raw = TokenBytes[1..];
+            Span<byte> decoded = raw.Length <= 256 ? stackalloc byte[raw.Length] : new byte[raw.Length];
+            return PdfName.Of(decoded[..DecodeName(raw, decoded)]);
+        }
+    }
 
     /// <summary>
     /// Gets a value indicating whether the current name token spells a name containing a <c>#00</c> escape.

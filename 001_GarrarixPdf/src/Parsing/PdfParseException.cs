@@ -32,7 +32,7 @@ public class PdfParseException : FormatException
     /// <param name="code">The machine-readable error code.</param>
     /// <param name="offset">The byte offset at which parsing failed.</param>
     /// <param name="innerException">The error that caused this error.</param>
-    public PdfParseException(string message, PdfErrorCode code, long offset, Exception? innerException = null)
+    public PdfParseException(string message, PdfErrorCode code, long offset = -1, Exception? innerException = null)
         : base(offset >= 0 ? $"{message} (at byte {offset})" : message, innerException)
     {
         // Code and Offset are stored as given, and only the message text depends on the offset. A
