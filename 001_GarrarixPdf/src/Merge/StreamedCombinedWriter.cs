@@ -172,7 +172,7 @@ internal sealed partial class StreamedCombinedWriter
         // object 2. An encryption dictionary takes 3.
         _catalog = New();
         _pagesRoot = New();
-        if (options.Encryption is { } encryption && encryption.Kind != PdfEncryptionKind.None)
+        if (options.Encryption is { } encryption && encryption.Kind != PdfSecurityHandlerKind.None)
         {
             _crypt = PdfSecurityHandler.Create(encryption);
             _encrypt = New();

@@ -41,7 +41,7 @@ internal static class PdfDocEncoding
     }
 
     /// <summary>Encodes <paramref name="text"/>; false when a character has no PDFDocEncoding byte.</summary>
-    public static bool TryEncode(string text, out byte[] bytes)
+    public static bool TryEncode(ReadOnlySpan<char> text, out byte[] bytes)
     {
         bytes = new byte[text.Length];
         for (var i = 0; i < text.Length; i++)

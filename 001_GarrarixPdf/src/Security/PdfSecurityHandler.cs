@@ -305,10 +305,10 @@ internal sealed class PdfSecurityHandler
     {
         if (!PdfEncryptionFeature.IsSupported) throw PdfEncryptionFeature.Unavailable();
 
-        var stdCf = PdfName.Of(encryption.Kind == PdfEncryptionKind.Password ? "StdCF" : "DefaultCryptFilter");
+        var stdCf = PdfName.Of(encryption.Kind == PdfSecurityHandlerKind.Standard ? "StdCF" : "DefaultCryptFilter");
         var filters = new Dictionary<PdfName, CryptMethod> { [Identity] = CryptMethod.None, [stdCf] = CryptMethod.AesV3 };
 
-        if (encryption.Kind == PdfEncryptionKind.Password)
+        if (encryption.Kind == PdfSecurityHandlerKind.Standard)
         {
             var (dict, fileKey) = StandardSecurity.CreateRevision6(encryption);
             var method = encryption.AttachmentsOnly ? CryptMethod.None : CryptMethod.AesV3;

@@ -5,6 +5,8 @@ public enum PdfSecurityHandlerKind
 {
     None,
     Standard,
+    PublicKey,
+    Unknown,
 }
 
 /// <summary>The symmetric cipher protecting a document.</summary>
@@ -14,6 +16,7 @@ public enum PdfEncryptionAlgorithm
     Rc4,
     Aes128,
     Aes256,
+    Unknown,
 }
 
 /// <summary>
