@@ -605,7 +605,7 @@ public sealed partial class PdfCanvas
             case PdfImageBrush image:
                 ClipPath(path, rule);
                 ApplyOpacity(brush.Opacity, true);
-                if (image.Mode == PdfBrushMode.Stretch)
+                if (image.Mode == PdfImageBrushMode.Stretch)
                 {
                     var imageBox = Widen(geometry, 1);
                     // An image XObject fills the unit square, so this cm maps it onto the widened
@@ -661,7 +661,7 @@ public sealed partial class PdfCanvas
     private PdfTilingPattern ImagePattern(PdfImageBrush brush, PdfRectangle geometry)
     {
         var box = Widen(geometry, 1);
-        var (width, height) = brush.Mode == PdfBrushMode.Stretch ? (box.Width, box.Height) : (brush.TileWidth, brush.TileHeight);
+        var (width, height) = brush.Mode == PdfImageBrushMode.Stretch ? (box.Width, box.Height) : (brush.TileWidth, brush.TileHeight);
         // A pattern's matrix maps into the default space of the page or form, not the current one,
         // so the current CTM is folded in. The step equals the cell size, so tiles abut, starting
         // at the box's lower-left corner.

@@ -36,7 +36,7 @@ internal sealed partial class SvgPath
 
     public void MoveTo(double x, double y)
     {
-        _segments.Add(new(PathOp.MoveTo, 0, 0, 0, 0, x, y));
+        _segments.Add(new(PdfPathVerb.MoveTo, 0, 0, 0, 0, x, y));
         // The subpath start is kept so Close can return the current point to it.
         CurrentX = _startX = x;
         CurrentY = _startY = y;
@@ -44,13 +44,13 @@ internal sealed partial class SvgPath
 
     public void LineTo(double x, double y)
     {
-        _segments.Add(new(PathOp.LineTo, 0, 0, 0, 0, x, y));
+        _segments.Add(new(PdfPathVerb.LineTo, 0, 0, 0, 0, x, y));
         CurrentX = x; CurrentY = y;
     }
 
     public void CubicTo(double x1, double y1, double x2, double y2, double x, double y)
     {
-        _segments.Add(new(PathOp.CubicTo, x1, y1, x2, y2, x, y));
+        _segments.Add(new(PdfPathVerb.CubicTo, x1, y1, x2, y2, x, y));
         CurrentX = x; CurrentY = y;
     }
 
@@ -69,8 +69,8 @@ internal sealed partial class SvgPath
     {
         // No Close is added to an empty path or after another Close, but the current point still
         // resets.
-        if (_segments.Count > 0 && _segments[^1].Op != PathOp.Close)
-            _segments.Add(new(PathOp.Close, 0, 0, 0, 0, _startX, _startY));
+        if (_segments.Count > 0 && _segments[^1].Op != PdfPathVerb.Close)
+            _segments.Add(new(PdfPathVerb.Close, 0, 0, 0, 0, _startX, _startY));
         CurrentX = _startX;
         CurrentY = _startY;
     }
@@ -161,7 +161,7 @@ internal sealed partial class SvgPath
         foreach (var segment in _segments)
         {
             Include(segment.X, segment.Y);
-            if (segment.Op == PathOp.CubicTo)
+            if (segment.Op == PdfPathVerb.CubicTo)
             {
                 Include(segment.X1, segment.Y1);
                 Include(segment.X2, segment.Y2);

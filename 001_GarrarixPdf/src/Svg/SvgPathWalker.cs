@@ -1,3 +1,4 @@
+using Garrarix.Pdf.Graphics;
 namespace Garrarix.Pdf.Svg;
 
 /// <summary>
@@ -138,19 +139,19 @@ internal sealed class SvgPathWalker
         {
             switch (s.Op)
             {
-                case PathOp.MoveTo:
+                case PdfPathVerb.MoveTo:
                     cx = s.X;
                     cy = s.Y;
                     sx = s.X;
                     sy = s.Y;
                     yield return (s.X, s.Y, true);
                     break;
-                case PathOp.LineTo:
+                case PdfPathVerb.LineTo:
                     cx = s.X;
                     cy = s.Y;
                     yield return (s.X, s.Y, false);
                     break;
-                case PathOp.CubicTo:
+                case PdfPathVerb.CubicTo:
                     // k starts at 1 because the curve's start is the pen point already emitted.
                     for (int k = 1; k <= CurveSteps; k++)
                     {

@@ -1379,14 +1379,14 @@ internal sealed class SvgRenderer
     {
       switch (segment.Op)
       {
-        case PathOp.MoveTo:
+        case PdfPathVerb.MoveTo:
           points.Add((segment.X, segment.Y, null, null));
           x = startX = segment.X;
           y = startY = segment.Y;
           last = points.Count - 1;
           break;
 
-        case PathOp.LineTo:
+        case PdfPathVerb.LineTo:
         {
           var angle = Direction(x, y, segment.X, segment.Y);
 
@@ -1397,7 +1397,7 @@ internal sealed class SvgRenderer
           break;
         }
 
-        case PathOp.CubicTo:
+        case PdfPathVerb.CubicTo:
         {
           // A control point lying on the start gives no heading, so the next point along the curve
           // stands in, then the end.
@@ -1837,15 +1837,15 @@ internal sealed class SvgRenderer
 
       switch (segment.Op)
       {
-        case PathOp.MoveTo:
+        case PdfPathVerb.MoveTo:
           result.MoveTo(x, y);
           break;
 
-        case PathOp.LineTo:
+        case PdfPathVerb.LineTo:
           result.LineTo(x, y);
           break;
 
-        case PathOp.CubicTo:
+        case PdfPathVerb.CubicTo:
           var (x1, y1) = m.Transform(segment.X1, segment.Y1);
           var (x2, y2) = m.Transform(segment.X2, segment.Y2);
 
@@ -1887,15 +1887,15 @@ internal sealed class SvgRenderer
     {
       switch (segment.Op)
       {
-        case PathOp.MoveTo:
+        case PdfPathVerb.MoveTo:
           _canvas.MoveTo(C(segment.X), C(segment.Y));
           break;
 
-        case PathOp.LineTo:
+        case PdfPathVerb.LineTo:
           _canvas.LineTo(C(segment.X), C(segment.Y));
           break;
 
-        case PathOp.CubicTo:
+        case PdfPathVerb.CubicTo:
           _canvas.CurveTo(C(segment.X1), C(segment.Y1), C(segment.X2), C(segment.Y2), C(segment.X),
             C(segment.Y));
           break;

@@ -78,19 +78,19 @@ internal static class SvgStroker
         {
             switch (s.Op)
             {
-                case PathOp.MoveTo:
+                case PdfPathVerb.MoveTo:
                     start = Start(s.X, s.Y);
                     loopX = s.X;
                     loopY = s.Y;
                     break;
-                case PathOp.LineTo:
+                case PdfPathVerb.LineTo:
                     // A drawing command with no open subpath starts one at the cursor, which after
                     // a close is the loop start.
                     start ??= Start(cursorX, cursorY);
                     start.Points.Add(new(s.X, s.Y));
                     start.Smooth.Add(false);
                     break;
-                case PathOp.CubicTo:
+                case PdfPathVerb.CubicTo:
                     start ??= Start(cursorX, cursorY);
                     if (!Cubic(start, cursorX, cursorY, s, tolerance, sink))
                         return null;
