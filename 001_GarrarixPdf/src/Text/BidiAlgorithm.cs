@@ -1,5 +1,4 @@
 using System.Text;
-using Garrarix.Pdf.Importing;
 
 namespace Garrarix.Pdf.Text;
 

@@ -119,6 +119,48 @@ public sealed class DictionaryWordBreaker : IWordBreaker
         return new DictionaryWordBreaker(chars, starts);
     }
 
+    /// <summary>
+    /// Cuts the run into the pieces of least cost: the fewest pieces that are not in the list
+    /// first, then the fewest words. A stretch of characters found in no word is one piece.
+    /// </summary>
+    /// <param name="text">The run, in a single script.</param>
+    /// <param name="breaks">Receives the boundaries inside the run, in ascending order.</param>
+    /// <returns>The number of boundaries written.</returns>
+    public int FindWordBreaks (ReadOnlySpan<char> text, Span<int> breaks)
+    {
+        var n = text.Length;
+        if (n < 2) return 0;
+        var size = n + 1;
+        Span<int> unknown = size <= MaxStackRun ? stackalloc int[size] : new int[size];
+        Span<int> words = size <= MaxStackRun ? stackalloc int[size] : new int[size];
+        Span<int> from = size <= MaxStackRun ? stackalloc int[size] : new int[size];
+        Span<int> known = size <= MaxStackRun ? stackalloc int[size] : new int[size];
+        unknown.Fill(int.MaxValue);
+        words.Fill(int.MaxValue);
+        unknown[0] = 0;
+        words[0] = 0;
+        known[0] = 1;
+        for (var i = 0; i < n; i++)
+        {
+            if (unknown[i] == int.MaxValue) continue; // no path reaches here
+            AddWords(text, i, unknown, words, from, known);
+            // The unknown edge runs to the next place a cut may fall. A piece that goes on an
+            // unknown piece before it lengthens that piece rather than adding another.
+            var j = i + 1;
+            while (j < n && !IsBoundary(text, j)) j++;
+            if (i > 0 && known[i] == 0)
+                Relax(j, unknown[i], words[i], start: from[i], isKnown: false, unknown, words, from, known);
+            else
+                Relax(j, unknown[i] + 1, words[i] + 1, start: i, isKnown: false, unknown, words, from, known);
+        }
+        // The path is walked back from the end; its positions, less the two ends, are the breaks.
+        var count = 0;
+        for (var at = from[n]; at > 0; at = from[at]) count++;
+        var k = count;
+        for (var at = from[n]; at > 0; at = from[at]) breaks[--k] = at;
+        return count;
+    }
+
     // relaxes the edges from position i along every word of the list that the text continues
     // with: the words are sorted, so those that share a prefix are one range, narrowed one
     // character at a time

@@ -43,6 +43,39 @@ public static partial class LineBreaker
         return results;
     }
 
+    /// <summary>Finds the break opportunities of <paramref name="text"/>.</summary>
+    /// <param name="text">The text to break.</param>
+    /// <param name="results">
+    /// Receives one entry per code unit: the opportunity after that unit. The last unit of the
+    /// text gets a mandatory break (LB3), and the first unit of a surrogate pair never breaks.
+    /// </param>
+    public static void FindBreaks(ReadOnlySpan<char> text, Span<BreakOpportunity> results)
+    {
+        if (results.Length < text.Length)
+        {
+            throw new ArgumentException("The results need one entry per code unit of the text.", nameof(results));
+        }
+        results[..text.Length].Clear();
+        if (text.IsEmpty)
+        {
+            return;
+        }
+        var length = text.Length;
+        var pooled = length > MaxStackLength;
+        Span<int> props = pooled ? new int[length] : stackalloc int[length];
+        Span<int> ends = pooled ? new int[length] : stackalloc int[length];
+        Span<byte> original = pooled ? new byte[length] : stackalloc byte[length];
+        Span<byte> effective = pooled ? new byte[length] : stackalloc byte[length];
+        var n = Classify(text, props, ends, original);
+        var context = new Context(props[..n], original[..n], effective[..n]);
+        for (var i = 1; i < n; i++)
+        {
+            results[ends[i - 1]] = context.Decide(i);
+        }
+        // LB3: always break at the end of the text.
+        results[ends[n - 1]] = BreakOpportunity.Mandatory;
+    }
+
     /// <summary>
     /// Decodes <paramref name="text"/> rune by rune and reads the class and property flags of
     /// each rune, adding the dotted circle and hyphen flags.

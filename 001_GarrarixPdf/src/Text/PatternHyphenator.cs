@@ -80,6 +80,48 @@ public sealed class PatternHyphenator : IHyphenator
         return bundled is null ? null : Bundled.GetOrAdd(bundled, Load);
     }
 
+    /// <summary>
+    /// Finds the hyphenation points of a word: an exception where the word is one, else the
+    /// points whose highest weight among the matching patterns is odd, at least
+    /// <see cref="LeftMin"/> letters from the start and <see cref="RightMin"/> from the end.
+    /// </summary>
+    /// <param name="word">The word.</param>
+    /// <param name="points">Receives the points, each the count of letters before it.</param>
+    /// <returns>The number of points written.</returns>
+    public int Hyphenate(ReadOnlySpan<char> word, Span<int> points)
+    {
+        var n = word.Length;
+        if (n < LeftMin + RightMin) return 0;
+        Span<char> lower = n <= 128 ? stackalloc char[n + 2] : new char[n + 2];
+        // The word is matched between dots, which the patterns use for its edges.
+        lower[0] = '.';
+        word.ToLowerInvariant(lower[1..(n + 1)]);
+        lower[n + 1] = '.';
+        var count = 0;
+        if (_exceptions.GetAlternateLookup<ReadOnlySpan<char>>().TryGetValue(lower[1..(n + 1)], out var listed))
+        {
+            foreach (var point in listed)
+                if (point >= LeftMin && n - point >= RightMin) points[count++] = point;
+            return count;
+        }
+        // weights[k] is the weight of the point before character k of the dotted word.
+        Span<byte> weights = n <= 128 ? stackalloc byte[n + 3] : new byte[n + 3];
+        weights.Clear();
+        for (var start = 0; start < n + 2; start++)
+        {
+            for (var length = 1; length <= _maxPatternLength && start + length <= n + 2; length++)
+            {
+                if (!_lookup.TryGetValue(lower.Slice(start, length), out var pattern)) continue;
+                for (var k = 0; k < pattern.Length; k++)
+                    if (pattern[k] > weights[start + k]) weights[start + k] = pattern[k];
+            }
+        }
+        // The point after letter p of the word is before character p + 1 of the dotted word.
+        for (var p = LeftMin; p <= n - RightMin; p++)
+            if ((weights[p + 1] & 1) == 1) points[count++] = p;
+        return count;
+    }
+
     private void AddPattern(string pattern)
     {
         var letters = new System.Text.StringBuilder(pattern.Length);
