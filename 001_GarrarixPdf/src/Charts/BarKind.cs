@@ -42,7 +42,7 @@ internal sealed class BarKind : IChartKind
 
     public int DrawOrder => 1;
 
-    public (double Low, double High) ValueRange(Chart chart) => stack == StackMode.None
+    public (double Min, double Max) ValueRange(Chart chart) => stack == StackMode.None
         ? ChartKind.DataRange(chart, true)
         : ChartKind.StackedRange(chart, stack == StackMode.Percent);
 

@@ -38,7 +38,7 @@ public interface IChartKind
     /// <summary>
     /// The pair the kind's <em>value</em> scale is fitted between.
     /// </summary>
-    (double Minimum, double Maximum) ValueRange(Chart chart);
+    (double Min, double Max) ValueRange(Chart chart);
 
     /// <summary>
     /// The pair the kind's <em>horizontal</em> scale is fitted between for a

@@ -28,7 +28,7 @@ internal static partial class CssProperties
         }
         if (parts.Count is >= 1 and <= 2 && parts.All(p => IsSizeLength(p) || (p.Is(CssTokenKind.Ident) && p.Token.Value.Equals("auto", StringComparison.OrdinalIgnoreCase))))
         {
-            return (Fit.Explicit, Dimension(parts[0], context), parts.Count == 2 ? Dimension(parts[1], context) : null);
+            return (Fit.Explicit, OptionalLength(parts[0], context), parts.Count == 2 ? OptionalLength(parts[1], context) : null);
         }
         throw new FormatException($"'{CssComponent.ToCss(parts)}' is not a background size; write cover, contain, auto, or one or two lengths or percentages, such as 20mm auto.");
     }
@@ -99,39 +99,39 @@ internal static partial class CssProperties
             _ => new PicturePosition(false, new Length(50, LengthUnit.Percent)),
         };
 
-        if (parts.Count is < 1 or > 4 || parts.Any(p => Keyword(p) is null && !IsSizeLength(p))) throw Invalid(context);
+        if (parts.Count is < 1 or > 4 || parts.Any(p => Keyword(p) is null && !IsSizeLength(p))) throw PositionError(parts);
         // In the one- or two-part form the order is fixed: x first, y second. So top first, or
         // left or right second, is rejected.
         if (parts.Count <= 2)
         {
             var first = Keyword(parts[0]) is { } keyword
-                ? keyword is "top" or "bottom" ? throw Invalid(context) : Edge(keyword)
-                : new PicturePosition(false, Dimension(parts[0], context));
+                ? keyword is "top" or "bottom" ? throw PositionError(parts) : Edge(keyword)
+                : new PicturePosition(false, RequiredLength(parts[0], context));
             // A single value leaves y centred.
             var second = parts.Count == 1 ? Edge("center")
                 : Keyword(parts[1]) is { } keyword2
-                    ? keyword2 is "left" or "right" ? throw Invalid(context) : Edge(keyword2)
-                    : new PicturePosition(false, Dimension(parts[1], context));
+                    ? keyword2 is "left" or "right" ? throw PositionError(parts) : Edge(keyword2)
+                    : new PicturePosition(false, RequiredLength(parts[1], context));
             return (first, second);
         }
         PicturePosition? horizontal = default, vertical = default;
         for (var index = 0; index < parts.Count; index++)
         {
             // In the three- or four-part form every length must follow a keyword.
-            var word = Keyword(parts[index]) ?? throw Invalid(context);
+            var word = Keyword(parts[index]) ?? throw PositionError(parts);
             // A length right after a keyword is that keyword's offset; index is advanced past it
             // so the loop does not read it again.
-            var length = index + 1 < parts.Count && Keyword(parts[index + 1]) is null ? Dimension(parts[index += 1], context) : (Length?)null;
-            if (word == "center" && length is not null) throw Invalid(context);
+            var length = index + 1 < parts.Count && Keyword(parts[index + 1]) is null ? RequiredLength(parts[index += 1], context) : (Length?)null;
+            if (word == "center" && length is not null) throw PositionError(parts);
             var position = length is { } length2 ? new PicturePosition(word is "right" or "bottom", length2) : Edge(word);
             switch (word)
             {
                 case "left" or "right":
                     if (horizontal is null) { horizontal = position; break; }
-                    throw Invalid(context);
+                    throw PositionError(parts);
                 case "top" or "bottom":
                     if (vertical is null) { vertical = position; break; }
-                    throw Invalid(context);
+                    throw PositionError(parts);
                 // A centre goes to x only when y is already taken or the next keyword is top or
                 // bottom; otherwise it takes y. For example, center top 10mm centres x, and left
                 // 10mm center centres y.
@@ -142,7 +142,7 @@ internal static partial class CssProperties
                     vertical = position;
                     break;
                 default:
-                    throw Invalid(context);
+                    throw PositionError(parts);
             }
         }
         // An axis named by no keyword is centred.

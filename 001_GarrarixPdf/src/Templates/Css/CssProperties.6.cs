@@ -204,7 +204,7 @@ internal static partial class CssProperties
     /// <summary>
     /// A non-negative length or a percentage of the parent, or null for a keyword.
     /// </summary>
-    private static Length? OptionalLength(CssComponent part, ref tz a)
+    private static Length? OptionalLength(CssComponent part, CssMapContext context)
     {
         // Any ident returns null, not only auto, so in "50% auto" the 50% gives a length and auto
         // gives null. The caller has to tell keywords such as auto, cover or contain apart itself.
@@ -223,7 +223,7 @@ internal static partial class CssProperties
         // is not turned into points.
         Length value = p is { Unit: LengthUnit.Percent }
             ? p.Value
-            : Length.FromPoints(CssValues.Length(part, a.context.Lengths with { Percent = null }));
+            : Length.FromPoints(CssValues.Length(part, context.Lengths with { Percent = null }));
         // Both the percentage and the point length go through NonNegative. The part is passed
         // along with the value, so the one check covers both branches.
         return NonNegative(value, [part]);
@@ -241,8 +241,8 @@ internal static partial class CssProperties
         };
 
     /// <summary>The error for a background position of parts the property does not understand.</summary>
-    private static FormatException PositionError(ref ua a) =>
-        new("'" + CssComponent.ToCss(a.parts) +
+    private static FormatException PositionError(IReadOnlyList<CssComponent> parts) =>
+        new("'" + CssComponent.ToCss(parts) +
             "' is not a background position; write for example center, right top, 10% 20%, 4mm 2mm or right 4mm top 2mm.");
 
     /// <summary>The lower-cased ident of a value, or null for another kind.</summary>
@@ -250,7 +250,7 @@ internal static partial class CssProperties
         part.Is(CssTokenKind.Ident) ? part.Token.Value.ToLowerInvariant() : null;
 
     /// <summary>A length, or a percentage of the parent.</summary>
-    private static Length RequiredLength(CssComponent part, ref ua a)
+    private static Length RequiredLength(CssComponent part, CssMapContext context)
     {
         // Unlike OptionalLength, this has no ident check and no NonNegative call. An ident goes
         // straight to CssValues.Length, and a negative length comes back as it is. Keep the two
@@ -264,7 +264,7 @@ internal static partial class CssProperties
         }
         // The Percent of a copy of the length context is cleared, as in OptionalLength. The
         // context passed in is left unchanged.
-        return Length.FromPoints(CssValues.Length(part, a.context.Lengths with { Percent = null }));
+        return Length.FromPoints(CssValues.Length(part, context.Lengths with { Percent = null }));
     }
 
     /// <summary>The border widths and colours per side, and one width for all sides.</summary>

@@ -359,7 +359,7 @@ public sealed class AxtElement : AxtContainer
     public static AxtElement Parse(string markup, TemplateLimits? limits)
     {
         ArgumentNullException.ThrowIfNull(markup);
-        var root = AxtParser.Parse(markup, stripFormatting: true, limits, requireSingleRoot: true).Root;
+        var root = AxtParser.Parse(markup, requireRoot: true, limits, fragment: true).Root;
         root.Remove(true);
         return root;
     }

@@ -102,7 +102,7 @@ internal sealed class AxtParser {
 		if (target.Equals("xml", StringComparison.OrdinalIgnoreCase) && (start != 0 || target != "xml")) throw Error("The XML declaration must be the very first text of the source, as '<?xml …?>'.", start);
 		// The XML declaration is checked: version, then the optional encoding and standalone.
 		if (target == "xml") Declaration(data, _i);
-		Add(new AxtProcessingInstruction(target, data, syntax: true), start);
+		Add(new AxtProcessingInstruction(target, data, parsed: true), start);
 		_i = end + 2;
 	}
 
@@ -151,7 +151,7 @@ internal sealed class AxtParser {
 		// When only the trailing '-' fails, `dashes` is -1 and the error points at the start of
 		// the comment text.
 		if (dashes >= 0 || text.EndsWith('-')) throw Error("A comment cannot contain '--' or end with '-'.", start + 4 + Math.Max(dashes, 0));
-		Add(new AxtComment(text, syntax: true), start);
+		Add(new AxtComment(text, parsed: true), start);
 		_i = end + 3;
 	}
 
@@ -159,7 +159,7 @@ internal sealed class AxtParser {
 		int start = _i;
 		if (_open.Peek() is AxtDocument) throw Error("A CDATA section is not allowed outside the root element.", start);
 		int end = Find("]]>", _i + 9, "CDATA section");
-		Add(new AxtCData(_s[(start + 9)..end], syntax: true), start);
+		Add(new AxtCData(_s[(start + 9)..end], parsed: true), start);
 		_i = end + 3;
 	}
 
