@@ -1,3 +1,5 @@
+using Garrarix.Pdf.Barcodes;
+
 namespace Garrarix.Pdf;
 
 /// <summary>One format of an ISO/IEC 15434 message: a two-digit header and its body.</summary>

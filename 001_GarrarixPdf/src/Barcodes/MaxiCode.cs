@@ -625,7 +625,7 @@ internal sealed class MaxiCode
 }
 
 /// <summary>The mode a symbol without a carrier message is coded in.</summary>
-internal enum MaxiCodeMode
+public enum MaxiCodeMode
 {
     /// <summary>Mode 4: the standard error correction.</summary>
     Standard = 4,

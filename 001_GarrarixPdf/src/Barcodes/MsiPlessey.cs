@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 namespace Garrarix.Pdf.Barcodes;
 
 /// <summary>Check digits MSI Plessey adds, and in what order.</summary>
-internal enum MsiCheck
+public enum MsiCheck
 {
     None,
     Mod10,

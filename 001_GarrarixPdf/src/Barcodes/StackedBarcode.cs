@@ -9,7 +9,7 @@ using System.Linq;
 /// modules, each of whose rows may be of a different height in modules. Used internally by
 /// the symbol encoders; the public surface is <see cref="Barcode"/>.
 /// </summary>
-internal sealed class StackedBarcode
+public sealed class StackedBarcode
 {
     /// <summary>
     /// The raster is built on the first read of Modules and then reused.
