@@ -1,5 +1,4 @@
 using System.Globalization;
-using Garrarix.Pdf.Release;
 
 namespace Garrarix.Pdf.Licensing;
 
@@ -57,12 +56,12 @@ public sealed class LicenseCoverage
 
         if (ReleaseDelivery.ParseVersion(version.Trim()) is not { } numbers)
             throw new ArgumentException($"'{version}' is not a version such as 2.1.0.", nameof(version));
-        var line = $"{numbers.Pdf}.{numbers.Library}";
+        var line = $"{numbers.Major}.{numbers.Minor}";
 
         var release = new ReleaseInfo(version.Trim(), lineDate, false);
         // Invalid licences stop here, except those with NotCovered, NoDelivery or Delivery
         // problems, which go on to be judged against this version.
-        if (!info.IsValid && info.ProblemKind is not (LicenseProblem.NotCovered or LicenseProblem.NoDelivery or LicenseProblem.Delivery))
+        if (!info.IsValid && info.ProblemKind is not (LicenseProblem.NotCovered or LicenseProblem.NotDelivered))
             return new LicenseCoverage(release.Version, line, lineDate, LicenseCoverageStatus.NotCovered,
                 $"No valid licence covers Garrarix.PDF {line}. {info.Problem}");
 
@@ -80,18 +79,18 @@ public sealed class LicenseCoverage
         // A commercial licence names the day its updates end.
         if (info.UpdatesUntil is not { } until)
             return new LicenseCoverage(release.Version, line, lineDate, LicenseCoverageStatus.Unknown,
-                $"Your licence {info.ShortId} ({info.Holder}) names no end of its updates, so this release cannot " +
+                $"Your licence {info.ShortId} ({info.Licensee}) names no end of its updates, so this release cannot " +
                 $"tell whether it covers Garrarix.PDF {line}.");
 
         // A licence that names the releases it delivers decides by them.
-        if (info.Deliveries is { } deliveries && !ReleaseDelivery.Holds(deliveries, numbers.Pdf, numbers.Library, numbers.Build))
+        if (info.Deliveries is { } deliveries && !ReleaseDelivery.Holds(deliveries, numbers.Major, numbers.Minor, numbers.Patch))
             return new LicenseCoverage(release.Version, line, lineDate, LicenseCoverageStatus.NotCovered,
                 string.Join(' ', LicenseMessages.NotDelivered(info, release.Version)));
 
         // A build version that does not parse leaves built null, which turns off both build-based
         // shortcuts below.
         var built = ReleaseDelivery.ParseVersion(build.Version);
-        var sameLine = built is { } buildNumbers && buildNumbers.Pdf == numbers.Pdf && buildNumbers.Library == numbers.Library;
+        var sameLine = built is { } buildNumbers && buildNumbers.Major == numbers.Major && buildNumbers.Minor == numbers.Minor;
         // This is used only when the caller gives no line date. If the build's own line date is
         // unknown too, a version in the build's line is reported covered.
         if (lineDate is null && sameLine)
@@ -102,26 +101,26 @@ public sealed class LicenseCoverage
             release = new ReleaseInfo(release.Version, lineDate, false);
             if (lineDate is null)
                 return new LicenseCoverage(release.Version, line, null, LicenseCoverageStatus.Covered,
-                    $"Your licence {info.ShortId} ({info.Holder}) covers this build of Garrarix.PDF {line}.");
+                    $"Your licence {info.ShortId} ({info.Licensee}) covers this build of Garrarix.PDF {line}.");
         }
 
         // A line older than the build's started no later than it, so if the build's line started
         // before updates end, this one did too. Pairs compare major first, so both 1.9 and 2.0
         // count as older than 2.3.
-        if (lineDate is null && built is not null && (numbers.Pdf, numbers.Library) is var (pdf, library) && (pdf < built.Value.Pdf || pdf == built.Value.Pdf && library < built.Value.Library)
+        if (lineDate is null && built is not null && (numbers.Major, numbers.Minor) is var (pdf, library) && (pdf < built.Value.Major || pdf == built.Value.Major && library < built.Value.Minor)
             && build.LineDate is { } earlierLine && earlierLine < until)
             return new LicenseCoverage(release.Version, line, lineDate, LicenseCoverageStatus.Covered,
-                $"Your licence {info.ShortId} ({info.Holder}) covers Garrarix.PDF {line}: it includes updates until {Date(until)}, and the {line} release line started before the {build.Line} line, which it covers.");
+                $"Your licence {info.ShortId} ({info.Licensee}) covers Garrarix.PDF {line}: it includes updates until {Date(until)}, and the {line} release line started before the {build.Line} line, which it covers.");
 
         if (lineDate is null)
             return new LicenseCoverage(release.Version, line, lineDate, LicenseCoverageStatus.Unknown,
-                $"This release does not know when the {line} release line started. Your licence {info.ShortId} ({info.Holder}) " +
+                $"This release does not know when the {line} release line started. Your licence {info.ShortId} ({info.Licensee}) " +
                 $"covers every release line that started before {Date(until)}. Give the day the {line}.0 release came out to check it.");
 
         // The comparison is strict, so a line that started on the day updates end is not covered.
         if (lineDate is { } started && started < until)
             return new LicenseCoverage(release.Version, line, lineDate, LicenseCoverageStatus.Covered,
-                $"Your licence {info.ShortId} ({info.Holder}) covers Garrarix.PDF {line}: it includes updates until {Date(until)}, and the {line} release line started on {Date(lineDate.Value)}.");
+                $"Your licence {info.ShortId} ({info.Licensee}) covers Garrarix.PDF {line}: it includes updates until {Date(until)}, and the {line} release line started on {Date(lineDate.Value)}.");
 
         return new LicenseCoverage(release.Version, line, lineDate, LicenseCoverageStatus.NotCovered,
             string.Join(' ', new[] { $"Your licence does not cover Garrarix.PDF {line}." }.Concat(LicenseMessages.NotCovered(info, release))));
@@ -146,7 +145,7 @@ public sealed class LicenseCoverage
 
             if (!ReleaseInfo.HasPrereleaseLabel(version))
                 return new LicenseCoverage(version, line, lineDate, LicenseCoverageStatus.NotCovered,
-                    $"Your licence {info.ShortId} ({info.Holder}) is a prerelease licence for {description}. " +
+                    $"Your licence {info.ShortId} ({info.Licensee}) is a prerelease licence for {description}. " +
                     $"Stable releases such as Garrarix.PDF {version} do not accept it.");
 
             if (sameVersion)
@@ -162,18 +161,18 @@ public sealed class LicenseCoverage
                         string.Join(' ', info.ProblemLines));
 
                 return new LicenseCoverage(version, line, lineDate, LicenseCoverageStatus.Covered,
-                    $"Your prerelease licence {info.ShortId} ({info.Holder}) covers this build of Garrarix.PDF {version}, " +
+                    $"Your prerelease licence {info.ShortId} ({info.Licensee}) covers this build of Garrarix.PDF {version}, " +
                     $"which has {build.PreviewDescription}.");
             }
 
             // A labelled version that is not a prerelease here is a development version.
             if (!isPrerelease)
                 return new LicenseCoverage(version, line, lineDate, LicenseCoverageStatus.NotCovered,
-                    $"Your licence {info.ShortId} ({info.Holder}) is a prerelease licence for {description}. " +
+                    $"Your licence {info.ShortId} ({info.Licensee}) is a prerelease licence for {description}. " +
                     $"Garrarix.PDF {version} is a development build of develop, which carries no preview entitlement and does not accept it.");
 
             return new LicenseCoverage(version, line, lineDate, LicenseCoverageStatus.Unknown,
-                $"Your licence {info.ShortId} ({info.Holder}) is a prerelease licence for {description}. This " +
+                $"Your licence {info.ShortId} ({info.Licensee}) is a prerelease licence for {description}. This " +
                 $"release cannot tell which preview entitlement Garrarix.PDF {version} has. Check it with that build.");
         }
 
@@ -182,7 +181,7 @@ public sealed class LicenseCoverage
 
         if (!sameVersion)
             return new LicenseCoverage(version, line, lineDate, LicenseCoverageStatus.NotCovered,
-                $"Your licence {info.ShortId} ({info.Holder}) is not a prerelease licence. Garrarix.PDF {version} is a " +
+                $"Your licence {info.ShortId} ({info.Licensee}) is not a prerelease licence. Garrarix.PDF {version} is a " +
                 $"prerelease, and a prerelease accepts only a prerelease licence that names its preview entitlement. " +
                 $"Use a stable release, or ask for a prerelease licence for that build.");
 

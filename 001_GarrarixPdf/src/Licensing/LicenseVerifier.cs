@@ -27,8 +27,9 @@ internal static class LicenseVerifier
     /// <remarks>
     /// <paramref name="path"/> is where the bytes came from, for the messages.
     /// </remarks>
-    public static LicenseState Verify(ReadOnlySpan<byte> input, LicenseSource source, string? path, LicenseEnvironment environment)
+    public static LicenseState Verify(ReadOnlySpan<byte> input, LicenseSource source, string? path = null, LicenseEnvironment? environment = null)
     {
+        environment ??= License.Environment;
         // The size check runs before any parsing, so an oversized input is refused as damaged
         // without being read. A file of exactly 65,536 bytes still goes on.
         if (input.Length > MaxInputLength) return Damaged(source, path, "The input is too large to be a licence file.");

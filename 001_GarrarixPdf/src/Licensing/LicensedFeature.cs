@@ -3,6 +3,34 @@ using System.Globalization;
 namespace Garrarix.Pdf.Licensing;
 
 /// <summary>
+/// A feature that runs only under a licence that includes it. Each value is the number of the bit
+/// that a licence sets to unlock it, so every value lies between 0 and 63.
+/// </summary>
+public enum LicensedFeature
+{
+    /// <summary>Signature workflows: certifying, timestamped and long-term signatures, and signature fields.</summary>
+    SignatureWorkflows = 0,
+
+    /// <summary>PDF/A validation and conversion.</summary>
+    PdfA = 1,
+
+    /// <summary>E-invoicing: ZUGFeRD, Factur-X, XRechnung and their validation.</summary>
+    EInvoicing = 2,
+
+    /// <summary>Redaction.</summary>
+    Redaction = 3,
+
+    /// <summary>Signing adapters for keys held outside the process.</summary>
+    SigningAdapters = 4,
+
+    /// <summary>The industrial add-ons.</summary>
+    Industrial = 5,
+
+    /// <summary>The premium barcodes of the sibling barcode product.</summary>
+    BarcodesPremium = 6
+}
+
+/// <summary>
 /// The mark a type or member puts on itself to say which licensed feature it belongs to.
 /// </summary>
 [AttributeUsage(
