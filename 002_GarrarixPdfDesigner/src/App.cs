@@ -79,9 +79,9 @@ public sealed class App : Application
                 topLevel.TopLevel = window;
                 desktop.MainWindow = window;
                 desktopModel.ShowAboutWindow = about => ShowAboutWindow(window, about);
-                // The restore waits until the window is open. Its task is discarded, so its
-                // failures are not observed here.
-                window.Opened += (_, _) => _ = desktopModel.RestoreSessionAsync();
+                // The restore waits until the window is open, then the document named at launch
+                // opens. Its task is discarded, so its failures are not observed here.
+                window.Opened += (_, _) => _ = StartAsync(desktopModel);
                 break;
 
             case ISingleViewApplicationLifetime single:
@@ -100,7 +100,7 @@ public sealed class App : Application
                         if (!started)
                         {
                             started = true;
-                            _ = StartBrowserAsync(browserModel);
+                            _ = StartAsync(browserModel);
                             ReportShown(root);
                         }
                     };
@@ -119,7 +119,7 @@ public sealed class App : Application
     }
 
     /// <summary>Restores the session, then starts the designer with the platform's startup settings.</summary>
-    private async System.Threading.Tasks.Task StartBrowserAsync(MainViewModel model)
+    private async System.Threading.Tasks.Task StartAsync(MainViewModel model)
     {
         // StartAsync runs only after the restore has finished. The continuation stays on the UI
         // thread.
@@ -153,6 +153,7 @@ public sealed class App : Application
                 Assets = platform.Assets,
                 InstalledFonts = platform.Fonts,
                 RevealFile = platform.RevealFile,
+                UrlLoader = new HttpTemplateLoader(),
             };
         // The hook runs after every init property is set, so the host sees a fully wired model.
         platform.MainViewModelCreated?.Invoke(model);
