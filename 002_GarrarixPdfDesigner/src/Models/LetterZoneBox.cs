@@ -1,4 +1,4 @@
-namespace Garrarix.Pdf.Designer.Models;
+namespace Garrarix.Pdf.Designer.Editing;
 
 using Garrarix.Pdf.Designer.Services;
 
