@@ -56,7 +56,7 @@ internal sealed class FolderIndex
                 attachment.Locations = PdfAttachmentLocations.EmbeddedFiles;
                 // Names that SplitKey cannot read, or that carry no folder, are grouped under -1,
                 // the same key the root folder looks up below.
-                var parent = PdfPortfolio.SplitKey(name)?.Id ?? -1;
+                var parent = PdfPortfolio.SplitKey(name)?.FolderId ?? -1;
 
                 if (!this._files.TryGetValue(parent, out List<PdfAttachment> members))
                     this._files[parent] = members = [];

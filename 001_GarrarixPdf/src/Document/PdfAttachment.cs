@@ -49,7 +49,7 @@ public sealed class PdfAttachment
     public string Name =>
         Cos.Text(Specification.Get(AttachmentNames.UF))
         ?? Cos.Text(Specification.Get(AttachmentNames.F))
-        ?? (Key is { } key ? PdfPortfolio.SplitKey(key)?.Key ?? key : string.Empty);
+        ?? (Key is { } key ? PdfPortfolio.SplitKey(key)?.Name ?? key : string.Empty);
 
     /// <summary>The description (<c>/Desc</c>).</summary>
     public string? Description => Cos.Text(Specification.Get(AttachmentNames.Desc));
@@ -67,7 +67,7 @@ public sealed class PdfAttachment
     /// portfolio.</summary>
     public PdfPortfolioFolder? Folder =>
         Key is { } key && PdfPortfolio.SplitKey(key) is { } split
-            ? (Folders ?? new FolderIndex(Document.Portfolio)).Find(split.Folder)
+            ? (Folders ?? new FolderIndex(Document.Portfolio)).Find(split.FolderId)
             : null;
 
     /// <summary>The reference of the embedded file stream (<c>/EF</c>, <c>/UF</c> before <c>/F</c>).</summary>

@@ -651,7 +651,7 @@ public sealed class PdfPortfolio
 
 	/// <summary>Splits a key of the form <c>&lt;id&gt;key</c> into the folder id and the key; null when the key
 	/// has no such prefix.</summary>
-	internal static (int Folder, string Key)? SplitKey(string key)
+	internal static (int FolderId, string Name)? SplitKey(string key)
 	{
 		// The shortest key with a prefix is `<n>`. `<12>Report.pdf` gives (12, "Report.pdf") and
 		// `<3>` gives (3, "").

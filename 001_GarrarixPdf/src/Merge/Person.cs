@@ -176,7 +176,7 @@ public sealed record Person
     /// <param name="male">Word for a man.</param>
     /// <param name="neutral">Word for neither gender.</param>
     public string Pick(string female, string male, string neutral) =>
-        PickWord(Gender is not PersonGender.Unspecified ? Gender : (PersonGender)StatedGender.ParsePronouns(Pronouns), female, male, neutral);
+        PickWord(Gender is not PersonGender.Unspecified ? Gender : (PersonGender)StatedGender.ParsePronouns(Pronouns, null), female, male, neutral);
 
     /// <summary>As <see cref="Pick(string,string,string)"/>, but with the stated pronouns read in
     /// <paramref name="language"/>. Pronouns not recognised there give the neutral word.</summary>
