@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
-using Garrarix.Pdf.Layout.Semantics;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

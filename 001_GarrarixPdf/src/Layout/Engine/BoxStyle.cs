@@ -1,7 +1,5 @@
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Graphics;
-using Garrarix.Pdf.Images;
-using Garrarix.Pdf.Profiles;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

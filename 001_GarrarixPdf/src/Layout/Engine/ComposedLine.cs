@@ -1,4 +1,3 @@
-using Garrarix.Pdf.Layout.Inline;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

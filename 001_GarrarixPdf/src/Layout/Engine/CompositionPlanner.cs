@@ -1,5 +1,4 @@
 namespace Garrarix.Pdf.Layout.Engine;
-using Garrarix.Pdf.Elements;
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Graphics;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Garrarix.Pdf.Document;
-using Garrarix.Pdf.Layout.Documents;
 
 /// <summary>
 /// Complete instructions of a logical document, given to <see cref="DocumentRunner"/> to render: the master regions, the content parts laid into them,

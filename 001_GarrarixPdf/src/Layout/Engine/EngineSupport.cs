@@ -1,9 +1,6 @@
 using System.Buffers;
-using Garrarix.Pdf.Compiler;
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Graphics;
-using Garrarix.Pdf.Pdf;
-using Garrarix.Pdf.Styling;
 
 namespace Garrarix.Pdf.Layout.Engine;
 
@@ -270,7 +267,7 @@ internal sealed class FieldSnapshot
                 // position is measured through the accumulated transform.
                 if (body
                     && Entries.TryAdd(entry.Entry, (index, at.Map(entry.X, entry.Y).Y))
-                    && entry.Entry.Kind == StructureEntryKind.Heading)
+                    && entry.Entry.Kind == EntryKind.Heading)
                 {
                     // Added only when TryAdd succeeded, so a heading is listed once, at its first
                     // place.

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Garrarix.Pdf.Model;
 
 namespace Garrarix.Pdf.Layout.Engine;
 
@@ -356,12 +355,12 @@ internal static class Footnotes
         foreach (int index in System.Linq.Enumerable.Order(run.Unroomed.Keys))
         {
             var notes = run.Unroomed[index].Count;
-            result.Add(new LayoutDiagnostic(Garrarix.Pdf.Model.LayoutDiagnosticKind.PageOverflow, element,
+            result.Add(new LayoutDiagnostic(LayoutDiagnosticKind.PageOverflow, element,
                 $"The notes of {notes} footnote(s) on page {index + 1} reach into the content above them: their references stand in content placed at a fixed position, relative to an element or on a fixed page, and the page has no room for the notes below its content. Shorten the content of the page or the notes, or move the reference into the flow."));
         }
         foreach (int index in run.Covered)
         {
-            result.Add(new LayoutDiagnostic(Garrarix.Pdf.Model.LayoutDiagnosticKind.PageOverflow, element,
+            result.Add(new LayoutDiagnostic(LayoutDiagnosticKind.PageOverflow, element,
                 $"Content placed on page {index + 1} refers to footnotes, and their notes at the bottom of the page cover it. Place the content higher on the page, or make the notes shorter."));
         }
         return result;

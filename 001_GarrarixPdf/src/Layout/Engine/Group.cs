@@ -1,6 +1,5 @@
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Graphics;
-using Garrarix.Pdf.Profiles;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

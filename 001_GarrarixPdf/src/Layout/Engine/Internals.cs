@@ -1,7 +1,5 @@
 using Garrarix.Pdf.Barcodes;
 using Garrarix.Pdf.Fonts;
-using Garrarix.Pdf.Layout.Toc;
-using Garrarix.Pdf.Options;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

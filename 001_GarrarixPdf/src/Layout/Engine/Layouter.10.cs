@@ -2,14 +2,8 @@ using System.Runtime.CompilerServices;
 using global::Garrarix.Pdf.Document;
 using global::Garrarix.Pdf.Fonts;
 using global::Garrarix.Pdf.Forms;
-using global::Garrarix.Pdf.Geometry;
 using global::Garrarix.Pdf.Graphics;
 using global::Garrarix.Pdf.Imaging;
-using global::Garrarix.Pdf.Layout.Codes;
-using global::Garrarix.Pdf.Layout.Media;
-using global::Garrarix.Pdf.Layout.Text;
-using global::Garrarix.Pdf.Layout.Write;
-using global::Garrarix.Pdf.Stamping;
 using global::Garrarix.Pdf.Text;
 using Matrix = global::Garrarix.Pdf.Geometry.Matrix;
 using Node = global::Garrarix.Pdf.Layout.Write.Node;
@@ -27,30 +21,30 @@ namespace Garrarix.Pdf.Layout.Engine
             {
                 while (pages.Count <= k)
                 {
-                    rol.FilledToBottom();
-                    rol.Step();
-                    rol.NextRegion(null, null);
+                    _owner.FilledToBottom();
+                    _owner.Step();
+                    _owner.NextRegion(null, null);
                     // Rows placed before this turn mark where the new page's rows begin.
                     _pageStartRows = _placedRows;
-                    var (top, left, width) = SliceStart(rol._y);
+                    var (top, left, width) = SliceStart(_owner._y);
                     Block? head = null;
                     Block? brought = null;
                     if (!double.IsNaN(top))
                     {
                         (head, brought, var below) = SliceLead(width, top);
                         // A slice pushed down past exclusions that leaves no room under its lead starts at the top instead.
-                        if (top > rol._y && below + Epsilon >= rol._region.Bottom - FitCarriedAtBottom(left, Resolve(width)).Item1)
+                        if (top > _owner._y && below + Epsilon >= _owner._region.Bottom - FitCarriedAtBottom(left, Resolve(width)).Item1)
                         {
                             top = double.NaN;
                         }
                     }
                     if (double.IsNaN(top))
                     {
-                        top = rol._y;
+                        top = _owner._y;
                         // The fallback ignores exclusions. The left edge is clamped short of the
                         // right inset, and the width never goes below zero.
-                        left = Math.Min(rol._region.Left + rol._indent, rol._region.Right - rol._rightInset);
-                        width = Math.Max(0, rol._region.Width - rol._indent - rol._rightInset);
+                        left = Math.Min(_owner._region.Left + _owner._indent, _owner._region.Right - _owner._rightInset);
+                        width = Math.Max(0, _owner._region.Width - _owner._indent - _owner._rightInset);
                         (head, brought, _) = SliceLead(width, top);
                     }
                     // Read only after the last SliceLead call, which calls Columns with this
@@ -62,18 +56,18 @@ namespace Garrarix.Pdf.Layout.Engine
                     {
                         if (block is not null)
                         {
-                            DrawBlock(block, rol._region, left, y);
+                            DrawBlock(block, _owner._region, left, y);
                             // The same height plus gap per block that SliceLead adds, so y here
                             // equals the Below that it returned.
-                            y += block.Height + rom.GapY;
+                            y += block.Height + _spec.GapY;
                         }
                     }
                     // The cursor goes back to the slice top. Where the rows begin, below the lead,
                     // is kept in the slice page, not in the cursor.
-                    rol._y = top;
+                    _owner._y = top;
                     var (reserve, carriedHeight, carried) = FitCarriedAtBottom(left, cols);
                     // One page per loop turn, so slice k sits at index k.
-                    pages.Add(new SlicePage(rol._region, y, left, cols, reserve, carriedHeight, carried));
+                    pages.Add(new SlicePage(_owner._region, y, left, cols, reserve, carriedHeight, carried));
                 }
             }
 
@@ -81,15 +75,15 @@ namespace Garrarix.Pdf.Layout.Engine
             private (double Top, double Left, double Width) SliceStart(double y)
             {
                 var least = MinimumWidth();
-                var bottom = rol._region.Bottom;
+                var bottom = _owner._region.Bottom;
                 while (true)
                 {
-                    var (left, width) = rol.FreeInterval(y, bottom);
+                    var (left, width) = _owner.FreeInterval(y, bottom);
                     if (width + Epsilon >= least)
                     {
                         return (y, left, width);
                     }
-                    var below = rol.BelowExclusions(y, bottom);
+                    var below = _owner.BelowExclusions(y, bottom);
                     // Stops when the exclusions no longer push y down or reach the bottom, so the
                     // loop cannot spin. With a least width of 200, a free width of 150 at y 100
                     // and exclusions ending at 180, the search tries again at 180.
@@ -106,11 +100,11 @@ namespace Garrarix.Pdf.Layout.Engine
             private (Block? Head, Block? Brought, double Below) SliceLead(double width, double top)
             {
                 Columns(width);
-                var head = ron.Head.RowCount > 0 && rom.RepeatHead ? Head() : null;
+                var head = _table.Head.RowCount > 0 && _spec.RepeatHead ? Head() : null;
                 // Brought rows repeat only once a row has been placed, so a slice opening the
                 // table carries none.
-                var brought = ron.Brought.RowCount > 0 && _placedRows > 0
-                    ? Measure(PartKind.Brought, ron.Brought, 0, ron.Brought.RowCount - 1)
+                var brought = _table.Brought.RowCount > 0 && _placedRows > 0
+                    ? Measure(PartKind.Brought, _table.Brought, 0, _table.Brought.RowCount - 1)
                     : null;
                 // Below is the top plus each block's height and gap. With a top of 100, a head of
                 // 20, brought rows of 30 and a gap of 4, it is 158.
@@ -120,7 +114,7 @@ namespace Garrarix.Pdf.Layout.Engine
                 {
                     if (block is not null)
                     {
-                        below += block.Height + rom.GapY;
+                        below += block.Height + _spec.GapY;
                     }
                 }
                 return (head, brought, below);

@@ -1,6 +1,4 @@
 using System.Globalization;
-using Garrarix.Pdf.Layout.Primitives;
-using Garrarix.Pdf.Layout.Text;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

@@ -1,5 +1,4 @@
 using Garrarix.Pdf.Content;
-using Garrarix.Pdf.Context;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Graphics;
 

@@ -1,5 +1,3 @@
-using Garrarix.Pdf.Layout.Styles;
-using Garrarix.Pdf.Layout.Text;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

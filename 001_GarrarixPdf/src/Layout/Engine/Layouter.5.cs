@@ -1,9 +1,5 @@
 using Garrarix.Pdf.Layout;
-using Garrarix.Pdf.Layout.Content;
-using Garrarix.Pdf.Tagging;
 using Garrarix.Pdf.Text;
-using Garrarix.Pdf.Text.Fonts;
-using Garrarix.Pdf.Text.Shaping;
 using System.Linq;
 
 namespace Garrarix.Pdf.Layout.Engine;

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Garrarix.Pdf.Font;
 using Garrarix.Pdf.Graphics;
 
 namespace Garrarix.Pdf.Layout.Engine;

@@ -1,18 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Xml.Linq;
-using Garrarix.Pdf.Layout.Anchoring;
-using Garrarix.Pdf.Layout.Engine.Placement;
-using Garrarix.Pdf.Layout.Pagination;
-using Garrarix.Pdf.Metadata;
-using Garrarix.Pdf.Rendering;
-using Garrarix.Pdf.Rendering.Paint;
-using Garrarix.Pdf.Resources.Fonts;
-using Garrarix.Pdf.Resources.Fonts.OpenType;
-using Garrarix.Pdf.Structure;
 using Garrarix.Pdf.Text;
-using Garrarix.Pdf.Text.Bidi;
-using Garrarix.Pdf.Text.Shaping;
-using Garrarix.Pdf.Text.Shaping.Features;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

@@ -1,8 +1,6 @@
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Layout;
-using Garrarix.Pdf.Layout.Break;
-using Garrarix.Pdf.Layout.Tables;
 
 namespace Garrarix.Pdf.Layout.Engine;
 
@@ -34,7 +32,7 @@ internal sealed partial class Layouter
             }
             // With X at 100 and GapX at 6, the rule sits at 97. In a mirrored table it sits at
             // Right + 3.
-            double middle = _mirrored ? cell.Right + rom.GapX / 2 : cell.X - rom.GapX / 2;
+            double middle = _mirrored ? cell.Right + _spec.GapX / 2 : cell.X - _spec.GapX / 2;
             Rule(segment, middle, cell.Y, middle, cell.Bottom);
         }
 
@@ -59,11 +57,11 @@ internal sealed partial class Layouter
             }
             // Edges reach half a gap into gutters but stop at the table's outer edges. With X at
             // 100 and GapX at 6, an inner cell starts at 97.
-            double SW = bounds.X - (firstCol ? 0 : rom.GapX / 2);
-            double EW = bounds.Right + (lastCol ? 0 : rom.GapX / 2);
+            double SW = bounds.X - (firstCol ? 0 : _spec.GapX / 2);
+            double EW = bounds.Right + (lastCol ? 0 : _spec.GapX / 2);
             // The vertical reach into the gap applies only where rows lie above or below.
-            double NO = bounds.Y - (aboveRows ? rom.GapY / 2 : 0);
-            double SO = bounds.Bottom + (belowRows ? rom.GapY / 2 : 0);
+            double NO = bounds.Y - (aboveRows ? _spec.GapY / 2 : 0);
+            double SO = bounds.Bottom + (belowRows ? _spec.GapY / 2 : 0);
             if (top && borders.HasFlag(Borders.Top))
             {
                 Rule(segment, SW, NO, EW, NO);
@@ -107,9 +105,9 @@ internal sealed partial class Layouter
         private void Rule(Segment segment, double x1, double y1, double x2, double y2)
         {
             // A line width of 0 or less adds no rules.
-            if (rom.LineWidth > 0)
+            if (_spec.LineWidth > 0)
             {
-                segment.Rules.Add(new RulePaint(x1, y1, x2, y2, rom.LineColor, rom.LineWidth));
+                segment.Rules.Add(new RulePaint(x1, y1, x2, y2, _spec.LineColor, _spec.LineWidth));
             }
         }
 
@@ -148,7 +146,7 @@ internal sealed partial class Layouter
             segment.Added = true;
             segment.Region.Items.AddRange(segment.Rules);
 
-            if (rom.LineWidth > 0)
+            if (_spec.LineWidth > 0)
             {
                 foreach (FrameRun run in segment.Frames)
                 {
@@ -157,7 +155,7 @@ internal sealed partial class Layouter
                     {
                         segment.Region.Items.Add(new BoxPaint(
                             new Rect(run.X, run.Top, run.Right - run.X, run.Bottom - run.Top),
-                            new BoxStyle(default, null, rom.LineColor, rom.LineWidth, 0)));
+                            new BoxStyle(default, null, _spec.LineColor, _spec.LineWidth, 0)));
                     }
                 }
             }
@@ -173,17 +171,17 @@ internal sealed partial class Layouter
         /// <summary>Draws the lead blocks, then lays the body row at <paramref name="row"/> across as many pages as its cells need, each cell's content cut into one slice per page.</summary>
         private void Split(TablePart part, int row, double x, double width, List<Block> lead)
         {
-            double top = rol._y;
+            double top = _owner._y;
             foreach (Block block in lead)
             {
-                DrawBlock(block, rol._region, x, top);
-                top += block.Height + rom.GapY;
+                DrawBlock(block, _owner._region, x, top);
+                top += block.Height + _spec.GapY;
             }
             _broughtPending = false;
 
             Cols cols = Resolve(width);
             (double reserve, double notesX, Block? notes) = FitCarriedAtBottom(x, cols);
-            List<SlicePage> pages = new() { new SlicePage(rol._region, top, x, cols, reserve, notesX, notes) };
+            List<SlicePage> pages = new() { new SlicePage(_owner._region, top, x, cols, reserve, notesX, notes) };
             List<(PlacedCell Placed, Insets Pad, Garrarix.Pdf.Graphics.PdfColor? Fill, List<Region> Slices, double Needed, TextStyle Style, int Slot, double Fallback)> cells = new();
             _sliceNotes.Clear();
             int count;
@@ -260,7 +258,7 @@ internal sealed partial class Layouter
                             cell.Placed.Cell.Content, cellWidth, double.PositiveInfinity, last.Page, CellPath(PartKind.Body, cell.Placed), style: cell.Style), cell.Pad);
                     }
                 }
-                if (!rol.LooksForNotes || pass >= 3 || !ReReserve())
+                if (!_owner.LooksForNotes || pass >= 3 || !ReReserve())
                 {
                     break;
                 }
@@ -359,7 +357,7 @@ internal sealed partial class Layouter
                 if (last)
                 {
                     // Only the last slice moves the cursor and records the rows placed so far.
-                    rol._y = pageY + avail;
+                    _owner._y = pageY + avail;
                     _placedRows = part.RowOffset + row + 1;
                     _cols = pageCols;
                     _head = null;
@@ -369,12 +367,12 @@ internal sealed partial class Layouter
                 {
                     // Carried-forward rows go into the reserve at the page foot, one row gap below
                     // its top.
-                    DrawBlock(pageNotes, pageRegion, pageNotesX, pageRegion.Bottom - pageReserve + rom.GapY);
+                    DrawBlock(pageNotes, pageRegion, pageNotesX, pageRegion.Bottom - pageReserve + _spec.GapY);
                 }
             }
             {
                 List<FieldSpec>? deferredByPage = null;
-                for (int i = 0; i < count && rol.LooksForNotes; i++)
+                for (int i = 0; i < count && _owner.LooksForNotes; i++)
                 {
                     (Region pageRegion, _, _, _, _, _, _) = pages[i];
                     LaidOutPage page = pageRegion.Page!.Page;
@@ -426,8 +424,8 @@ internal sealed partial class Layouter
                 }
             }
             // Keeps the widest width seen.
-            rol.UsedWidth = Math.Max(rol.UsedWidth, ContentWidth(width));
-            rol.Placed();
+            _owner.UsedWidth = Math.Max(_owner.UsedWidth, ContentWidth(width));
+            _owner.Placed();
         }
 
         private double SliceNoteRoom(int k)
@@ -465,7 +463,7 @@ internal sealed partial class Layouter
             {
                 // On later pages a head is above only if head rows exist and repeat. A negative k
                 // never has one.
-                return k > 0 && ron.Head.RowCount > 0 && rom.RepeatHead;
+                return k > 0 && _table.Head.RowCount > 0 && _spec.RepeatHead;
             }
             return headOnFirstPage;
         }

@@ -1,5 +1,3 @@
-using Garrarix.Pdf.Layout.Text;
-using Garrarix.Pdf.Layout.Styles;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

@@ -1,4 +1,3 @@
-using Garrarix.Pdf.Layout.Styles;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

@@ -1,8 +1,6 @@
 using System.Collections.Immutable;
-using Garrarix.Pdf.Diagnostics;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Content;
-using Garrarix.Pdf.Layout.Accessibility;
 
 namespace Garrarix.Pdf.Layout.Engine;
 
@@ -14,42 +12,42 @@ internal sealed partial class Layouter
         {
             // Segments of one table on one page share a width, and then share the layout.
             if (width == _cols.Width) return _cols;
-            var count = ron.Columns;
+            var count = _table.Columns;
             var natural = new double[count];
             double[]? minimum = null;
-            if (ron.HasAuto)
+            if (_table.HasAuto)
             {
                 NaturalWidths(width, natural);
                 // Only needed when the naturals do not fit, where it is what each auto track can shrink to; a table
                 // that fits pays nothing for it.
-                if (Tracks.AutoOverflows(ron.Tracks, width, rom.GapX, natural))
+                if (Tracks.AutoOverflows(_table.Tracks, width, _spec.GapX, natural))
                 {
                     minimum = new double[count];
                     MinimumWidths(minimum);
                 }
             }
             var widths = new double[count];
-            var unmet = Tracks.Resolve(ron.Tracks, width, rom.GapX, natural, minimum, widths);
+            var unmet = Tracks.Resolve(_table.Tracks, width, _spec.GapX, natural, minimum, widths);
             if (unmet > 0)
                 throw new LayoutOverflowException(
                     $"The fixed columns of this table need {unmet:0.##} pt, but the column it runs in is {width:0.##} pt wide. "
                     + "Use fr or % tracks, narrower columns, or a master with more room.",
-                    rol.Path);
+                    _owner.Path);
             // Gaps fall only between columns. Three columns with a 6 pt gap add 12, and an empty
             // table adds none.
-            var total = rom.GapX * Math.Max(0, count - 1);
+            var total = _spec.GapX * Math.Max(0, count - 1);
             foreach (var resolved in widths) total += resolved;
             // What is left over when the table is justified rather than only stretched. A table made of fractional tracks
             // has nothing left over, which is why this branch does nothing for it.
             double left, between;
-            if (rom.Justify != Justify.Left && !ron.HasFraction)
-                (left, between) = Tracks.Distribute(rom.Justify, width - total, count);
+            if (_spec.Justify != Justify.Left && !_table.HasFraction)
+                (left, between) = Tracks.Distribute(_spec.Justify, width - total, count);
             else
                 left = between = 0;
             var xs = new double[count];
             var x = left;
             // Example: widths 100 and 50, a 4 pt gap, left 10 and between 2 give xs of 10 and 116.
-            for (var i = 0; i < count; i++) { xs[i] = x; x += widths[i] + rom.GapX + between; }
+            for (var i = 0; i < count; i++) { xs[i] = x; x += widths[i] + _spec.GapX + between; }
             return new Cols(width, widths, xs);
         }
 
@@ -116,7 +114,7 @@ internal sealed partial class Layouter
             var placed = part.Cells[i];
             var (style, pad, _, _) = CellStyle(kind, placed);
             var content = Math.Max(0, width - pad.Horizontal);
-            var page = rol._region.Page;
+            var page = _owner._region.Page;
             // What this cell at this width would measure to, if a table with the same content had already measured it. Only
             // taken up to the width it was measured at: the needed width is not monotonic in the available one, and a wider
             // width than the one measured against may wrap where the smaller did not, so a larger measure has no guarantee
@@ -125,11 +123,11 @@ internal sealed partial class Layouter
             if (shared && page.NaturalWidths.TryGetValue(key, out var hit) && content <= hit.At + Epsilon)
                 return Math.Min(hit.Used, content) + pad.Horizontal;
             if (mode == NaturalMode.Fields && _fieldAutoDepth >= MaxFieldAutoNesting)
-                throw new LayoutOverflowException($"Tables and grids with auto tracks nest more than {MaxFieldAutoNesting} levels deep around content with fields, such as page numbers, references or running values. Each of these levels doubles the layout work. Use fr tracks or fixed widths for the inner levels, or move the fields out of the nested cells.", rol.Path);
+                throw new LayoutOverflowException($"Tables and grids with auto tracks nest more than {MaxFieldAutoNesting} levels deep around content with fields, such as page numbers, references or running values. Each of these levels doubles the layout work. Use fr tracks or fixed widths for the inner levels, or move the fields out of the nested cells.", _owner.Path);
             using var tags = EnterCell(part, i);
             // Running rows are artifacts wherever they are laid out, including here.
             using var artifact = kind is PartKind.Carried or PartKind.Brought ? TagScope.EnterArtifact() : default;
-            using var running = TableRunning.Enter(_running, ron.BodyRows);
+            using var running = TableRunning.Enter(_running, _table.BodyRows);
             Measured cell;
             if (mode != NaturalMode.Fields)
             {
@@ -156,23 +154,23 @@ internal sealed partial class Layouter
             // Running rows and artifact children are as marked here as they are at a real measure.
             using var tags = EnterCell(part, i);
             using var artifact = kind is PartKind.Carried or PartKind.Brought ? TagScope.EnterArtifact() : default;
-            using var running = TableRunning.Enter(_running, ron.BodyRows);
+            using var running = TableRunning.Enter(_running, _table.BodyRows);
             using var token = Typesetter.KeepWords();
             // The cell is measured at zero width with words kept whole, so its used width is its
             // longest unbreakable run. An overflow counts as an infinite minimum instead of
             // propagating.
-            try { return Layouter.Measure(placed.Cell.Content, 0, double.PositiveInfinity, rol._region.Page, CellPath(kind, placed), null, style, 0, true).UsedWidth + pad.Horizontal; }
+            try { return Layouter.Measure(placed.Cell.Content, 0, double.PositiveInfinity, _owner._region.Page, CellPath(kind, placed), null, style, 0, true).UsedWidth + pad.Horizontal; }
             catch (LayoutOverflowException) { return double.PositiveInfinity; }
         }
 
         /// <summary>The natural-width pool: the head, the body, the foot, and the carried and brought rows.</summary>
         private IEnumerable<(PartKind Kind, TablePart Part)> Parts()
         {
-            yield return (PartKind.Head, ron.Head);
-            yield return (PartKind.Body, ron.Body);
-            yield return (PartKind.Foot, ron.Foot);
-            yield return (PartKind.Carried, ron.Carried);
-            yield return (PartKind.Brought, ron.Brought);
+            yield return (PartKind.Head, _table.Head);
+            yield return (PartKind.Body, _table.Body);
+            yield return (PartKind.Foot, _table.Foot);
+            yield return (PartKind.Carried, _table.Carried);
+            yield return (PartKind.Brought, _table.Brought);
         }
 
         private NaturalPart NaturalCache(PartKind kind, TablePart part)
@@ -188,11 +186,11 @@ internal sealed partial class Layouter
                 {
                     var placed = part.Cells[i];
                     // A single track that hugs its content.
-                    if (placed.Span != 1 || ron.Tracks[placed.Column].Kind != TrackKind.Auto) continue;
+                    if (placed.Span != 1 || _table.Tracks[placed.Column].Kind != TrackKind.Auto) continue;
                     if (IsStatic(placed.Cell.Content)) statics.Add(i);
                     else { dynamics.Add(i); shared.Add(IsStatic(placed.Cell.Content, tables: true)); }
                 }
-                entry = new NaturalPart(part, [.. statics], [.. dynamics], [.. shared], new double[ron.Columns]);
+                entry = new NaturalPart(part, [.. statics], [.. dynamics], [.. shared], new double[_table.Columns]);
             }
             return entry;
         }
@@ -245,20 +243,20 @@ internal sealed partial class Layouter
         {
             // Body cells take the built-in td style and the other parts take th. Grids take no
             // built-in style.
-            var builtIn = rom.IsGrid ? null : kind == PartKind.Body ? "td" : "th";
+            var builtIn = _spec.IsGrid ? null : kind == PartKind.Body ? "td" : "th";
             var request = placed.Cell.Style with { BuiltIn = builtIn };
-            var props = rol._region.Page.Text.Styles.Resolve(request, rol.Path);
+            var props = _owner._region.Page.Text.Styles.Resolve(request, _owner.Path);
             // The column's alignment fills in for a cell that does not say its own, so every cell in it takes it without
             // each one naming it.
-            var columnAligned = ron.ColumnAlign[placed.Column];
+            var columnAligned = _table.ColumnAlign[placed.Column];
             // The column's alignment is applied first, so an alignment the cell sets itself
             // replaces it.
-            var style = rol._style.Apply(columnAligned is null ? props : new StyleProps { Align = columnAligned }.Then(props));
+            var style = _owner._style.Apply(columnAligned is null ? props : new StyleProps { Align = columnAligned }.Then(props));
             // Relative padding resolves against the width the table runs in, not against the
             // cell's own column.
-            var cellWidth = Math.Max(0, rol._region.Width - rol._indent - rol._rightInset);
+            var cellWidth = Math.Max(0, _owner._region.Width - _owner._indent - _owner._rightInset);
             props = props.Resolve(style.Size, cellWidth);
-            var pad = props.PaddingSides(cellWidth, style.Size, new Insets(rom.PaddingY, rom.PaddingX, rom.PaddingY, rom.PaddingX));
+            var pad = props.PaddingSides(cellWidth, style.Size, new Insets(_spec.PaddingY, _spec.PaddingX, _spec.PaddingY, _spec.PaddingX));
             var minHeight = MinHeights.Points(placed.Cell.MinHeight ?? props.MinHeight, style.Size);
             return (style, pad, placed.Cell.Fill ?? props.Fill, minHeight);
         }
@@ -269,11 +267,11 @@ internal sealed partial class Layouter
         {
             // Example: an empty 10 pt cell with a line height of 1.2 needs 12 pt plus its vertical
             // padding.
-            if (content <= Epsilon && rom.EmptyCellLine) content = style.Size * style.LineHeight;
+            if (content <= Epsilon && _spec.EmptyCellLine) content = style.Size * style.LineHeight;
             return Math.Max(content + pad.Vertical, minHeight);
         }
 
-        private double RowMinHeight(TablePart part, int row) => MinHeights.Points(part.Rows[row]?.MinHeight, rol._style.Size);
+        private double RowMinHeight(TablePart part, int row) => MinHeights.Points(part.Rows[row]?.MinHeight, _owner._style.Size);
 
         /// <summary>The width of a cell in columns, its gaps included. One number rather than one computed at each place a
         /// cell is drawn, because a cell that measures to one width and is painted to another does not only mis-place its
@@ -293,8 +291,8 @@ internal sealed partial class Layouter
         /// </summary>
         private int RunningRows(PartKind kind, PlacedCell placed) => kind switch
         {
-            PartKind.Body => ron.Body.RowOffset + placed.Row + 1,
-            PartKind.Foot => ron.BodyRows,
+            PartKind.Body => _table.Body.RowOffset + placed.Row + 1,
+            PartKind.Foot => _table.BodyRows,
             PartKind.Carried => _placedRows,
             _ => _pageStartRows,
         };
@@ -318,7 +316,7 @@ internal sealed partial class Layouter
                 // A cell with no content is not measured. CellNeeds then gives it an empty-line
                 // height or its minimum.
                 var content = placed.Cell.Content.Count == 0 ? null
-                    : Layouter.Measure(placed.Cell.Content, Math.Max(0, width - pad.Horizontal), double.PositiveInfinity, rol._region.Page,
+                    : Layouter.Measure(placed.Cell.Content, Math.Max(0, width - pad.Horizontal), double.PositiveInfinity, _owner._region.Page,
                         CellPath(kind, placed), null, style, 0, true);
                 var needed = CellNeeds(content?.Height ?? 0, style, pad, minHeight);
                 cells.Add(new MeasuredCell(placed, CellX(cols, cols.Xs[placed.Column], width), width, pad, fill, style, content, needed));
@@ -337,7 +335,7 @@ internal sealed partial class Layouter
                 // A span is clipped to this block's last row. Any rows of the span beyond the
                 // block add nothing to the block.
                 var to = Math.Min(last, placed.Row + placed.RowSpan - 1) - first;
-                var available = rom.GapY * (to - from);
+                var available = _spec.GapY * (to - from);
                 for (var r = from; r <= to; r++) available += heights[r];
                 var needed = measured.Needed;
                 // Example: two spanned rows of 20 and 20 with a 4 pt gap give 44. A cell needing
@@ -349,7 +347,7 @@ internal sealed partial class Layouter
             var total = 0d;
             // Gaps fall only between rows. Heights 20 and 30 with a 4 pt gap give tops 0 and 24
             // and a total of 54.
-            for (var i = 0; i < count; i++) { tops[i] = total; total += heights[i] + (i < count - 1 ? rom.GapY : 0); }
+            for (var i = 0; i < count; i++) { tops[i] = total; total += heights[i] + (i < count - 1 ? _spec.GapY : 0); }
             return new(kind, part, first, last, tops, heights, total, cells, cols);
         }
 
@@ -358,7 +356,7 @@ internal sealed partial class Layouter
             if (part.Rows[row] is { Fill: { } fill }) return fill;
             // RowOffset makes the stripes follow the row's index in the whole body, so they stay
             // in step across blocks and pages.
-            return kind == PartKind.Body && rom.Zebra is { } zebra && (part.RowOffset + row) % 2 == 1 ? zebra : null;
+            return kind == PartKind.Body && _spec.Zebra is { } zebra && (part.RowOffset + row) % 2 == 1 ? zebra : null;
         }
 
         /// <summary>The segment of the current region a block paints into, started where it first lands there.</summary>
@@ -443,7 +441,7 @@ internal sealed partial class Layouter
                     blockRows?[r - block.First]);
             if (Has(block.Kind, TableLines.Rows))
                 for (var r = block.First + 1; r <= block.Last; r++)
-                    RowRule(segment, block, r, x, y + block.RowTop[r - block.First] - rom.GapY / 2);
+                    RowRule(segment, block, r, x, y + block.RowTop[r - block.First] - _spec.GapY / 2);
             Frame(segment, block.Kind, x, x + width, y, y + block.Height);
             if (Named) region.Items.Add(new BoundsMark(new(x, y, width, block.Height)));
             // This segment state must be written after drawing, because BoundaryAbove for the next
@@ -520,9 +518,9 @@ internal sealed partial class Layouter
 
         /// <summary>Which rules a block draws: the table's, or its part's own where it declares some.</summary>
         private TableLines LinesOf(PartKind kind) =>
-            (kind is PartKind.Head or PartKind.Brought ? rom.HeadLines ?? rom.Lines
-                : kind == PartKind.Body ? rom.BodyLines ?? rom.Lines
-                : rom.FootLines ?? rom.Lines);
+            (kind is PartKind.Head or PartKind.Brought ? _spec.HeadLines ?? _spec.Lines
+                : kind == PartKind.Body ? _spec.BodyLines ?? _spec.Lines
+                : _spec.FootLines ?? _spec.Lines);
 
         private bool Has(PartKind kind, TableLines lines) => (LinesOf(kind) & lines) != 0;
 
@@ -537,7 +535,7 @@ internal sealed partial class Layouter
             var firstRule = SamePart(next, above) ? Has(next, TableLines.Rows)
                 : Has(next, TableLines.Head) || Has(above, TableLines.Head) || (Has(next, TableLines.Rows) && Has(above, TableLines.Rows));
             if (!firstRule) return;
-            var skip = new bool[ron.Columns];
+            var skip = new bool[_table.Columns];
             // Columns closed by a bordered cell at the previous block's bottom, or by a bordered
             // cell in this block's first row, draw their own edge. The shared rule skips them.
             if (segment.LastExplicit is { } last) for (var c = 0; c < skip.Length && c < last.Length; c++) skip[c] = last[c];
@@ -545,7 +543,7 @@ internal sealed partial class Layouter
                 if (measured.Placed.Row == block.First && measured.Placed.Cell.Border is not null)
                     skip.AsSpan(measured.Placed.Column, measured.Placed.Span).Fill(true);
             // The seam rule sits in the middle of the row gap, as row rules do.
-            RuleAcross(segment, skip, block.Cols, x, y - rom.GapY / 2);
+            RuleAcross(segment, skip, block.Cols, x, y - _spec.GapY / 2);
         }
 
         private static bool SamePart(PartKind a, PartKind b) => a == b;
@@ -562,7 +560,7 @@ internal sealed partial class Layouter
                 if (placed.Cell.Border is not { } border) continue;
                 var bottom = Math.Min(block.Last, placed.Row + placed.RowSpan - 1);
                 if (bottom != block.Last) continue;
-                skip ??= new bool[ron.Columns];
+                skip ??= new bool[_table.Columns];
                 skip.AsSpan(placed.Column, placed.Span).Fill(true);
             }
             return skip;
@@ -570,7 +568,7 @@ internal sealed partial class Layouter
 
         private void RowRule(Segment segment, Block block, int row, double x, double y)
         {
-            var skip = new bool[ron.Columns];
+            var skip = new bool[_table.Columns];
             foreach (var measured in block.Cells)
             {
                 var placed = measured.Placed;
@@ -594,8 +592,8 @@ internal sealed partial class Layouter
                 while (start < skip.Length && !skip[start]) start++;
                 // Runs end flush at the table's outer edges. Inside, they reach half a gap into
                 // the neighbouring gap, so with a 4 pt gap a run ends 2 pt past its last column.
-                var left = cols.Xs[first] - (first == 0 ? 0 : rom.GapX / 2);
-                var right = cols.Xs[start - 1] + cols.Widths[start - 1] + (start == skip.Length ? 0 : rom.GapX / 2);
+                var left = cols.Xs[first] - (first == 0 ? 0 : _spec.GapX / 2);
+                var right = cols.Xs[start - 1] + cols.Widths[start - 1] + (start == skip.Length ? 0 : _spec.GapX / 2);
                 if (_mirrored)
                 {
                     // In mirrored layout a run is reflected within the table's width.

@@ -1,4 +1,3 @@
-using Garrarix.Pdf.Layout.Composition;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

@@ -1,7 +1,6 @@
 using System.Collections.Frozen;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
-using Garrarix.Pdf.Layout.Columns;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

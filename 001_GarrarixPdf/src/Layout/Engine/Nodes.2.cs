@@ -1,6 +1,5 @@
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Graphics;
-using Garrarix.Pdf.Profiles;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

@@ -1,4 +1,3 @@
-using Garrarix.Pdf.Layout.Elements;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

@@ -1,7 +1,4 @@
-using Garrarix.Pdf.Styling.Engine;
 using Garrarix.Pdf.Layout.Engine;
-using Garrarix.Pdf.Model;
-using Garrarix.Pdf.Options;
 
 namespace Garrarix.Pdf.Layout.Engine;
 

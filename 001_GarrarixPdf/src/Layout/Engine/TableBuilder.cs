@@ -1,5 +1,4 @@
 using Garrarix.Pdf.Graphics;
-using Garrarix.Pdf.Layout.Elements;
 
 namespace Garrarix.Pdf.Layout.Engine;
 
@@ -17,7 +16,7 @@ sealed class TableBuilder : ITable
     }
 
     /// <summary>Sets the alignment of a column by its number.</summary>
-    public ITable Align(int column, Elements.Align align)
+    public ITable Align(int column, Align align)
     {
         // Columns are counted from 1. The upper bound can be checked only once the table knows its
         // column count, in PreparedTable.Aligns.

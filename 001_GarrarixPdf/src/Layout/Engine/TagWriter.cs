@@ -3,7 +3,6 @@ using System.Buffers.Text;
 using System.Collections.Immutable;
 using System.Text.RegularExpressions;
 using Garrarix.Pdf.Graphics;
-using Garrarix.Pdf.Internal;
 using Garrarix.Pdf.Objects;
 using Garrarix.Pdf.Parsing;
 using Garrarix.Pdf.Writing;

@@ -2,7 +2,6 @@ namespace Garrarix.Pdf.Layout.Engine;
 
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Fonts.Shaping;
-using Garrarix.Pdf.Generation.Tagging;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Objects;
 

@@ -89,7 +89,7 @@ internal sealed class EmbeddedMemo(
 /// The language tag for <paramref name="Hyphenate"/>; <see langword="null"/> when none is set.
 /// </param>
 /// <param name="Direction">
-/// The base direction of the paragraph — <see cref="Direction.Ltr"/> or <see cref="Direction.Rtl"/>.
+/// The base direction of the paragraph — <see cref="Direction.LeftToRight"/> or <see cref="Direction.RightToLeft"/>.
 /// </param>
 internal sealed record TextStyle(
     FontFamily Family,

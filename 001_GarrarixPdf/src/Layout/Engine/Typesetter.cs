@@ -60,7 +60,7 @@ internal static class Typesetter
             {
                 // A baseline object is used as placed; any other alignment is resolved against the
                 // span's font metrics.
-                InlineObject o = placed.Align == InlineAlignment.Baseline ? placed
+                InlineObject o = placed.Align == InlineAlign.Baseline ? placed
                     : placed.Aligned(style.Size, Ascent(style), Descent(style), XHeight(style));
                 style = style with
                 {

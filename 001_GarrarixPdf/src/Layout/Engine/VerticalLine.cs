@@ -1,7 +1,6 @@
 namespace Garrarix.Pdf.Layout.Engine;
 
 using Garrarix.Pdf.Fonts;
-using Garrarix.Pdf.Fonts.Open;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Objects;
 using Garrarix.Pdf.Text;
