@@ -491,7 +491,7 @@ internal sealed class ContentBuilder : IPageBuilder, IContent
         return this;
     }
 
-    private ContentBuilder AddPlace(Placement placement, Action<IContent> content)
+    internal ContentBuilder AddPlace(Placement placement, Action<IContent> content)
     {
         _nodes.Add(new PlaceNode(placement, Build(content), "Place")
         {
@@ -1428,10 +1428,10 @@ internal sealed class ContentBuilder : IPageBuilder, IContent
     IContent IContent.LinkArea(double x, double y, double width, double height, Uri uri, string? description) =>
         AddLinkArea(x, y, width, height, LinkSpec.ToUri((uri ?? throw new ArgumentNullException(nameof(uri))).OriginalString, description));
 
-    IContent IContent.Link(string uri, RichText? description) =>
+    IContent IContent.Link(string uri, RichText description) =>
         AddLink(LinkSpec.ToUri(uri, description));
 
-    IContent IContent.LinkTo(ElementRef target, RichText? description) =>
+    IContent IContent.LinkTo(ElementRef target, RichText description) =>
         AddLink(LinkSpec.ToElement(target, description));
 
     IContent IContent.Artifact() => AddArtifact();
@@ -1513,7 +1513,7 @@ internal sealed class ContentBuilder : IPageBuilder, IContent
 
     IContent IContent.Shape(
         ShapeKind kind, double width, double height, Action<IContent> content, PdfColor? fill, PdfColor? stroke,
-        double strokeWidth, Length? padding, IReadOnlyList<(double X, double Y)>? outline, (double Side, double Along)? tail) =>
+        double strokeWidth, Length? padding, IReadOnlyList<(double X, double Y)>? outline, (double X, double Y)? tail) =>
         AddShape(kind, width, height, content, fill, stroke, strokeWidth, padding, outline, tail);
 
     IContent IContent.Shape(
@@ -1685,10 +1685,10 @@ internal sealed class ContentBuilder : IPageBuilder, IContent
     IPageBuilder IPageBuilder.LinkArea(double x, double y, double width, double height, Uri uri, string? description) =>
         AddLinkArea(x, y, width, height, LinkSpec.ToUri((uri ?? throw new ArgumentNullException(nameof(uri))).OriginalString, description));
 
-    IPageBuilder IPageBuilder.Link(string uri, RichText? description) =>
+    IPageBuilder IPageBuilder.Link(string uri, RichText description) =>
         AddLink(LinkSpec.ToUri(uri, description));
 
-    IPageBuilder IPageBuilder.LinkTo(ElementRef target, RichText? description) =>
+    IPageBuilder IPageBuilder.LinkTo(ElementRef target, RichText description) =>
         AddLink(LinkSpec.ToElement(target, description));
 
     IPageBuilder IPageBuilder.Artifact() => AddArtifact();
@@ -1739,7 +1739,7 @@ internal sealed class ContentBuilder : IPageBuilder, IContent
 
     IPageBuilder IPageBuilder.Shape(
         ShapeKind kind, double width, double height, Action<IContent> content, PdfColor? fill, PdfColor? stroke,
-        double strokeWidth, Length? padding, IReadOnlyList<(double X, double Y)>? outline, (double Side, double Along)? tail) =>
+        double strokeWidth, Length? padding, IReadOnlyList<(double X, double Y)>? outline, (double X, double Y)? tail) =>
         AddShape(kind, width, height, content, fill, stroke, strokeWidth, padding, outline, tail);
 
     IPageBuilder IPageBuilder.Shape(

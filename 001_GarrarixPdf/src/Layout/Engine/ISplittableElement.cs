@@ -4,5 +4,5 @@ namespace Garrarix.Pdf.Layout.Engine;
 internal interface ISplittableElement : IElement
 {
     /// <summary>The piece that fits <paramref name="available"/> and the rest, or null where it can't split.</summary>
-    (IElement First, IElement? Rest)? Split(Size available);
+    ElementPieces? Split(Size available);
 }

@@ -5,8 +5,6 @@ using global::Garrarix.Pdf.Forms;
 using global::Garrarix.Pdf.Graphics;
 using global::Garrarix.Pdf.Imaging;
 using global::Garrarix.Pdf.Text;
-using Matrix = global::Garrarix.Pdf.Geometry.Matrix;
-using Node = global::Garrarix.Pdf.Layout.Write.Node;
 
 namespace Garrarix.Pdf.Layout.Engine
 {

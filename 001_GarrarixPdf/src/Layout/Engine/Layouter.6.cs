@@ -6,7 +6,7 @@ namespace Garrarix.Pdf.Layout.Engine;
 internal sealed partial class Layouter
 {
     /// <summary>Content placed above what its keep side promises to later pages.</summary>
-    private sealed record LeadBlock(Node Node, double After);
+    private sealed partial record LeadBlock(Node Node, double After);
 
     private readonly record struct NotePlan(
         double Room,

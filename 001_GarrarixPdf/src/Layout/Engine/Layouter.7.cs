@@ -244,6 +244,5 @@ internal sealed partial class Layouter
     /// A part to run in one column: where its region starts, where writing starts within it, how far
     /// the rules and cells go over, and what is carried in from above.
     /// </summary>
-    sealed partial record SlicePage(
-        Region Region, double Top, double X, Cols Cols, double Reserve, double CarriedX, Block Carried);
+    sealed partial record SlicePage;
 }

@@ -200,6 +200,19 @@ internal sealed record PageNumberingSpec(NumberStyle Style, int Start, string? P
 /// <summary>An authored fixed page: its size, layers, frames and the content flowed into them.</summary>
 internal sealed class FixedPageSpec : PartSpec
 {
+    public FixedPageSpec(IReadOnlyList<LayerItem> layers, string master, PageSize? size, Margins? margins,
+        PdfColor? background, IReadOnlyList<Node> content, Overflow overflow)
+    {
+        Layers = layers;
+        Master = master;
+        Size = size;
+        Margins = margins;
+        Background = background;
+        Content = content;
+        Overflow = overflow;
+        Frames = [];
+    }
+
     /// <summary>The items drawn behind the art on the page, in order from the bottom.</summary>
     public IReadOnlyList<LayerItem> Layers { get; }
 
