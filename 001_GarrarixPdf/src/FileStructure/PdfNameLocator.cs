@@ -186,7 +186,7 @@ internal static class PdfNameLocator
         var reaches = room ? Extent.Overlaps : Extent.Incomplete;
 
         for (var i = 0; i < 3; i++)
-            if (lexer.Next() == PdfTokenKind.EndOfBuffer) return reaches;
+            if (lexer.Next() == PdfTokenKind.EndOfInput) return reaches;
 
         // Only the first value after the header is followed, so stream data after a dictionary is
         // never measured.
@@ -194,7 +194,7 @@ internal static class PdfNameLocator
         do
         {
             var token = lexer.Next();
-            if (token == PdfTokenKind.EndOfBuffer || !lexer.IsTerminated) return reaches;
+            if (token == PdfTokenKind.EndOfInput || !lexer.IsTerminated) return reaches;
 
             depth += token switch
             {

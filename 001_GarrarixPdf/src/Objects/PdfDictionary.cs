@@ -122,6 +122,9 @@ public sealed class PdfDictionary : PdfObject, IEnumerable<KeyValuePair<PdfName,
         return false;
     }
 
+    /// <summary>A new dictionary with the same entries; the values themselves are shared, not copied.</summary>
+    public PdfDictionary Clone() => new(_entries);
+
     /// <summary>Enumerates the entries as stored, in order.</summary>
     public IEnumerator<KeyValuePair<PdfName, PdfObject>> GetEnumerator() => _entries.GetEnumerator();
 

@@ -326,7 +326,7 @@ internal sealed class ContentRewriter
         var lexer = new PdfLexer(content, 0);
         var operands = new List<PdfObject>();
         int operatorStart = -1;
-        while (_halt is null && lexer.Next() != PdfTokenKind.End)
+        while (_halt is null && lexer.Next() != PdfTokenKind.EndOfInput)
         {
             // An operator's source starts at its first operand, so copying the operator copies its
             // operands too.
@@ -616,7 +616,7 @@ internal sealed class ContentRewriter
             case PdfTokenKind.ArrayStart:
             {
                 var array = new PdfArray();
-                while (lexer.Next() is not (PdfTokenKind.End or PdfTokenKind.ArrayEnd))
+                while (lexer.Next() is not (PdfTokenKind.EndOfInput or PdfTokenKind.ArrayEnd))
                 {
                     // Past MaxNesting a nested container is skipped whole. Its tokens are
                     // consumed, so the outer container still ends in the right place.
@@ -629,7 +629,7 @@ internal sealed class ContentRewriter
             {
                 var dictionary = new PdfDictionary();
                 PdfName? key = null;
-                while (lexer.Next() is not (PdfTokenKind.End or PdfTokenKind.DictionaryEnd))
+                while (lexer.Next() is not (PdfTokenKind.EndOfInput or PdfTokenKind.DictionaryEnd))
                 {
                     // A token in key position that is not a name leaves the key unset. If that
                     // token opens a container, the whole container is skipped.
@@ -650,7 +650,7 @@ internal sealed class ContentRewriter
     {
         if (lexer.Kind is not (PdfTokenKind.ArrayStart or PdfTokenKind.DictionaryStart)) return;
         var depth = 1;
-        while (depth > 0 && lexer.Next() != PdfTokenKind.End)
+        while (depth > 0 && lexer.Next() != PdfTokenKind.EndOfInput)
             depth += lexer.Kind is PdfTokenKind.ArrayStart or PdfTokenKind.DictionaryStart ? 1 : lexer.Kind is PdfTokenKind.ArrayEnd or PdfTokenKind.DictionaryEnd ? -1 : 0;
     }
 
@@ -1287,7 +1287,7 @@ internal sealed class ContentRewriter
         PdfName? key = null;
         while (true)
         {
-            if (lexer.Next() == PdfTokenKind.End)
+            if (lexer.Next() == PdfTokenKind.EndOfInput)
             {
                 // When no ID comes before the end, the rest of the content is treated as the
                 // image.
@@ -2848,7 +2848,7 @@ internal sealed class ContentRewriter
             // Only the start of the procedure is searched, since d1 must come first.
             var lexer = new PdfLexer(data.AsSpan(0, Math.Min(data.Length, MaxGlyphHeader)), 0);
             var numbers = new List<double>(6);
-            while (lexer.Next() != PdfTokenKind.End)
+            while (lexer.Next() != PdfTokenKind.EndOfInput)
             {
                 switch (lexer.Kind)
                 {

@@ -753,7 +753,7 @@ internal sealed class PdfReportBuilder
         int tokens = 0;
         // Scanning stops after five million tokens, or at the first invalid token. The last name
         // seen stays pending as the operand for cs or CS.
-        while (lexer.Next() != PdfTokenKind.End && tokens++ < 5_000_000)
+        while (lexer.Next() != PdfTokenKind.EndOfInput && tokens++ < 5_000_000)
         {
             if (lexer.Kind == PdfTokenKind.Name)
             {

@@ -611,7 +611,7 @@ internal sealed partial class SeparationRasterizer
         while (true)
         {
             PdfTokenKind kind = lexer.Next();
-            if (kind == PdfTokenKind.EndOfFile || _raster.Exhausted)
+            if (kind == PdfTokenKind.EndOfInput || _raster.Exhausted)
             {
                 return;
             }

@@ -160,7 +160,7 @@ internal static class ContentOverlay
     private static void Scan(ReadOnlySpan<byte> data, ref Balance balance)
     {
         var lexer = new PdfLexer(data, 0);
-        while (lexer.Next() != PdfTokenKind.EndOfFile)
+        while (lexer.Next() != PdfTokenKind.EndOfInput)
         {
             if (lexer.Kind != PdfTokenKind.Keyword)
             {

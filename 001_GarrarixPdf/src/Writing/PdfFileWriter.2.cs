@@ -1,7 +1,6 @@
 using System.Buffers;
 using System.Runtime.CompilerServices;
 using Garrarix.Pdf.FileStructure;
-using Garrarix.Pdf.FileStructure.Encoding;
 using Garrarix.Pdf.Objects;
 using Garrarix.Pdf.Parsing;
 using Garrarix.Pdf.Security;
@@ -507,18 +506,18 @@ internal sealed partial class PdfFileWriter
     ///          dictionary itself, its /Recipients and those of each crypt filter in /CF.</summary>
     private static void CollectEncryptionParts(PdfObject? encrypt, HashSet<int> numbers)
     {
-        if (Resolve(encrypt, numbers) is not PdfDictionary dictionary) return;
+        if (ResolveRecording(encrypt, numbers) is not PdfDictionary dictionary) return;
         void CollectRecipients(PdfDictionary dictionary)
         {
-            if (Resolve(dictionary[PdfName.Of("Recipients")], numbers) is PdfArray recipients)
-                foreach (var recipient in recipients) Resolve(recipient, numbers);
+            if (ResolveRecording(dictionary[PdfName.Of("Recipients")], numbers) is PdfArray recipients)
+                foreach (var recipient in recipients) ResolveRecording(recipient, numbers);
         }
 
         CollectRecipients(dictionary);
-        if (Resolve(dictionary[PdfName.Of("CF")], numbers) is not PdfDictionary filters) return;
+        if (ResolveRecording(dictionary[PdfName.Of("CF")], numbers) is not PdfDictionary filters) return;
         // Each crypt filter in /CF may list its own recipients, which are collected too.
         foreach (var (_, filter) in filters)
-            if (Resolve(filter, numbers) is PdfDictionary cryptFilter) CollectRecipients(cryptFilter);
+            if (ResolveRecording(filter, numbers) is PdfDictionary cryptFilter) CollectRecipients(cryptFilter);
     }
 
     private PdfObject ValueFor(PlannedObject planned)

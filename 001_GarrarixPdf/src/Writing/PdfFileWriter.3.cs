@@ -384,9 +384,7 @@ internal sealed partial class PdfFileWriter
             // The last free number points back to 0. For example, free objects 0, 5 and 9 link as
             // 0→5, 5→9, 9→0.
             var next = i + 1 < free.Count ? free[i + 1] : 0;
-            var entry = _entries[free[i]];
-            entry.Offset = next;
-            _entries[free[i]] = entry;
+            _entries[free[i]] = _entries[free[i]] with { Offset = next };
         }
     }
 

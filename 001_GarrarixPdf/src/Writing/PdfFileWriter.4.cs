@@ -115,6 +115,12 @@ internal sealed partial class PdfFileWriter {
             numbers[id] = next++;
         List<(PdfObjectId Member, int Index)> sharedMemberList = NumberMembers([.. layout.Part4, .. layout.Part6], packing, numbers, ref next);
         int sharedCount = next;
+        // Every object is written under its new number, its references remapped the same way; a
+        // unit that packs an object stream is written as that stream.
+        PdfObject Remap(PdfObject value) => RemapReferences(value, numbers, 0);
+        byte[] ObjectBytes(PdfObjectId id) => packing.Streams.TryGetValue(id, out List<PdfObjectId>? members)
+            ? SerializeObjectStream(numbers[id], members, graph, numbers, Remap)
+            : SerializeLinearized(id, graph.Objects[id], numbers[id], Remap);
         foreach (KeyValuePair<PdfObjectId, PdfObject> pair in graph.Objects)
             CollectEmbeddedFiles(pair.Value);
         List<byte[]> ordered = [.. layout.Part4.Select(ObjectBytes)];

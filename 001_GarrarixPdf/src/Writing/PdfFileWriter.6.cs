@@ -163,8 +163,8 @@ internal sealed partial class PdfFileWriter
                 {
                     // Both halves of the new identifier hold the same 16 random bytes.
                     var seed = Crypto.Random(16);
-                    Trailer[PdfName.ID] = new PdfArray([PdfString.Wrap(seed, literal: true),
-                        PdfString.Wrap(seed.ToArray(), literal: true)]);
+                    Trailer[PdfName.ID] = new PdfArray([PdfString.Wrap(seed, hex: false),
+                        PdfString.Wrap(seed.ToArray(), hex: false)]);
                 }
             }
             else if (_writer._keep

@@ -3,7 +3,6 @@ using System.Buffers;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
-using Garrarix.Pdf.Filters;
 using Garrarix.Pdf.Objects;
 using Garrarix.Pdf.Security;
 using Garrarix.Pdf.FileStructure;
@@ -84,7 +83,6 @@ internal sealed partial class PdfFileWriter
     /// <summary>The bytes an abandoned cold body still needs, counted again when the pass that would have moved it never runs.</summary>
     private long _coldDeferredBytes;
 
-    private List<ReadOnlyMemory<byte>>? _linearized;
 
     /// <summary>
     /// Counts every on-disk body that this plan still has to read.

@@ -387,7 +387,7 @@ internal sealed class ContentInterpreter
     {
         var lexer = new PdfLexer(content, 0);
         _operands.Clear();
-        while (!_halted && lexer.Next() != PdfTokenKind.EndOfFile)
+        while (!_halted && lexer.Next() != PdfTokenKind.EndOfInput)
         {
             switch (lexer.Kind)
             {
@@ -470,7 +470,7 @@ internal sealed class ContentInterpreter
     private static PdfArray ReadArray(ref PdfLexer lexer, int nesting)
     {
         var array = new PdfArray();
-        while (lexer.Next() is not (PdfTokenKind.EndOfFile or PdfTokenKind.ArrayEnd))
+        while (lexer.Next() is not (PdfTokenKind.EndOfInput or PdfTokenKind.ArrayEnd))
         {
             if (ReadValue(ref lexer, nesting) is { } value) array.Add(value);
         }
@@ -481,7 +481,7 @@ internal sealed class ContentInterpreter
     {
         var dictionary = new PdfDictionary();
         PdfName? pending = null;
-        while (lexer.Next() is not (PdfTokenKind.EndOfFile or PdfTokenKind.DictionaryEnd))
+        while (lexer.Next() is not (PdfTokenKind.EndOfInput or PdfTokenKind.DictionaryEnd))
         {
             if (pending is null)
             {
@@ -527,7 +527,7 @@ internal sealed class ContentInterpreter
     /// <summary>Skips a container nested too deep, up to its end.</summary>
     private static PdfNull SkipTo(ref PdfLexer lexer, PdfTokenKind end)
     {
-        while (lexer.Next() != PdfTokenKind.EndOfFile && lexer.Kind != end)
+        while (lexer.Next() != PdfTokenKind.EndOfInput && lexer.Kind != end)
         {
         }
         return PdfNull.Instance;
@@ -2501,7 +2501,7 @@ internal sealed class ContentInterpreter
         PdfName? pending = null;
         while (true)
         {
-            if (lexer.Next() == PdfTokenKind.EndOfFile)
+            if (lexer.Next() == PdfTokenKind.EndOfInput)
             {
                 // A stream that ends before ID has no image.
                 return;
@@ -3096,7 +3096,7 @@ internal sealed class ContentInterpreter
         // MaxSoftMaskSaveDepth levels, so a deeper q gives up.
         ulong savedFills = 0, savedStrokes = 0;
         var depth = 0;
-        while (lexer.Next() != PdfTokenKind.EndOfFile)
+        while (lexer.Next() != PdfTokenKind.EndOfInput)
         {
             switch (lexer.Kind)
             {

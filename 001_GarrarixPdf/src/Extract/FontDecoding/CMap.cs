@@ -151,7 +151,7 @@ internal sealed class CMap
         // The predefined CMap named by <c>usecmap</c>, applied after the parse: its codespaces are merged
         // in and it becomes the parent consulted for CIDs (ISO 32000-2 9.7.5.3).
         (PredefinedCMaps? Set, string Name)? usedPredefined = null;
-        while (lexer.Next() != PdfTokenKind.EndOfContent)
+        while (lexer.Next() != PdfTokenKind.EndOfInput)
         {
             if (lexer.Kind != PdfTokenKind.Keyword)
             {
@@ -397,7 +397,7 @@ internal sealed class CMap
         section.Clear();
         // Stops at the first keyword of any kind, normally the section's end keyword, and leaves
         // it current. The main loop then sees that keyword and clears the lookback.
-        while (lexer.Next() != PdfTokenKind.EndOfContent && lexer.Kind != PdfTokenKind.Keyword)
+        while (lexer.Next() != PdfTokenKind.EndOfInput && lexer.Kind != PdfTokenKind.Keyword)
         {
             section.Add(ReadToken(ref lexer));
         }

@@ -84,7 +84,7 @@ internal sealed class DisplayInterpreter
 
         // Token kinds not listed below (a stray array or dictionary end, for example) are dropped
         // without becoming operands.
-        while (lexer.Next() != PdfTokenKind.None)
+        while (lexer.Next() != PdfTokenKind.EndOfInput)
         {
             switch (lexer.Kind)
             {
@@ -720,7 +720,7 @@ internal sealed class DisplayInterpreter
         List<Operand> items = [];
         // Keyword tokens inside an array are ignored, and an unterminated array ends at the end of
         // the data.
-        while (lexer.Next() is not PdfTokenKind.None and not PdfTokenKind.ArrayEnd)
+        while (lexer.Next() is not PdfTokenKind.EndOfInput and not PdfTokenKind.ArrayEnd)
         {
             switch (lexer.Kind)
             {
@@ -759,7 +759,7 @@ internal sealed class DisplayInterpreter
         {
             PdfTokenKind kind = lexer.Next();
             // Unbalanced input stops at the end of the data instead of looping.
-            if (kind == PdfTokenKind.None) break;
+            if (kind == PdfTokenKind.EndOfInput) break;
             if (kind == PdfTokenKind.ArrayStart) depth++;
             else if (kind == PdfTokenKind.ArrayEnd) depth--;
         }
@@ -771,7 +771,7 @@ internal sealed class DisplayInterpreter
         while (depth > 0)
         {
             PdfTokenKind kind = lexer.Next();
-            if (kind == PdfTokenKind.None) break;
+            if (kind == PdfTokenKind.EndOfInput) break;
             if (kind == PdfTokenKind.DictionaryStart) depth++;
             else if (kind == PdfTokenKind.DictionaryEnd) depth--;
         }
@@ -786,7 +786,7 @@ internal sealed class DisplayInterpreter
         // find ID
         PdfTokenKind kind;
         do { kind = lexer.Next(); }
-        while (kind != PdfTokenKind.None && (kind != PdfTokenKind.Keyword || !lexer.TokenBytes.SequenceEqual("ID"u8)));
+        while (kind != PdfTokenKind.EndOfInput && (kind != PdfTokenKind.Keyword || !lexer.TokenBytes.SequenceEqual("ID"u8)));
 
         ReadOnlySpan<byte> data = lexer.Data;
         // the image data begins after exactly one whitespace byte following ID

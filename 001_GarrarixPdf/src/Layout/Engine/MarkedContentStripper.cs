@@ -30,7 +30,7 @@ internal static class MarkedContentStripper
         while (true)
         {
             var kind = lexer.Next();
-            if (kind == PdfTokenKind.End) break;
+            if (kind == PdfTokenKind.EndOfInput) break;
             // A keyword never starts an operand run, so an operator with no operands leaves
             // opStart at −1. The first token after the reset at the end of the last operator marks
             // where this operator's text begins.
@@ -123,7 +123,7 @@ internal static class MarkedContentStripper
         while (true)
         {
             var kind = lexer.Next();
-            if (kind == PdfTokenKind.End) break;
+            if (kind == PdfTokenKind.EndOfInput) break;
             if (opStart < 0 && kind != PdfTokenKind.Keyword) opStart = lexer.TokenStart; // the first operand starts the operator's operands
             switch (kind)
             {
@@ -202,7 +202,7 @@ internal static class MarkedContentStripper
         {
             var lexer = new PdfLexer(content.Slice(dictStart, dictEnd - dictStart));
             var depth = 0;
-            while (lexer.Next() is { } token && token != PdfTokenKind.End)
+            while (lexer.Next() is { } token && token != PdfTokenKind.EndOfInput)
             {
                 switch (token)
                 {
@@ -234,7 +234,7 @@ internal static class MarkedContentStripper
     {
         // Discards the image dictionary's tokens up to and including ID, or stops at the end of
         // the stream.
-        while (lexer.Next() is var kind && kind != PdfTokenKind.End
+        while (lexer.Next() is var kind && kind != PdfTokenKind.EndOfInput
             && (kind != PdfTokenKind.Keyword || !lexer.TokenBytes.SequenceEqual("ID"u8))) { }
         var data = lexer.Data;
         // Scanning starts one byte past ID. Together with "i > scan" below, this keeps EI from
