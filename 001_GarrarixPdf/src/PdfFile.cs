@@ -312,6 +312,9 @@ public sealed partial class PdfFile : IPdfObjectResolver, IPdfWindowReader, IDis
         }
     }
 
+    /// <summary>Reads object <paramref name="id"/> without keeping it.</summary>
+    internal PdfObject Peek(PdfObjectId id) => PeekNumber(id.Number, out _);
+
     /// <summary>Where the stored bytes of a loaded object are, or null for an object not read from the file.</summary>
     internal ObjectSource? SourceOf(int number)
     {

@@ -24,7 +24,7 @@ public sealed record PdfOpenOptions
     public Func<IReadOnlyList<byte[]>, byte[]?>? ExternalRecipients { get; init; }
 
     /// <summary>Whether files encrypted with RC4 or 40-bit keys may be opened.</summary>
-    public bool AllowLegacyEncryption { get; init; } = true;
+    public bool AllowLegacyEncryption { get; init; }
 
     /// <summary>Whether damage is repaired (the default) or refused.</summary>
     public ParseMode Mode { get; init; } = ParseMode.Lenient;

@@ -23,8 +23,8 @@ internal sealed class PdfStreamDecoder {
     public static PdfStreamDecoder Default { get; } = new(PdfLimits.Default, [], false);
 
     /// <summary>Creates a decoder that accounts decoded bytes to the file it is attached to.</summary>
-    public PdfStreamDecoder(PdfLimits limits, IReadOnlyList<IPdfStreamFilter> filters)
-        : this(limits, filters, perFileBudget: true) { }
+    public PdfStreamDecoder(PdfLimits limits, IReadOnlyList<IPdfStreamFilter>? filters = null)
+        : this(limits, filters ?? [], perFileBudget: true) { }
 
     private PdfStreamDecoder(PdfLimits limits, IReadOnlyList<IPdfStreamFilter> filters, bool perFileBudget) {
         Limits = limits;

@@ -192,7 +192,7 @@ internal static class PdfNameTree
         List<(PdfString Key, PdfObject Value)> sorted = [.. entries.Select(static e => (new PdfString(e.Name), e.Value))];
         // Name trees order keys by their encoded bytes, not by text, so "B" (0x42) sorts before
         // "a" (0x61).
-        sorted.Sort(static (a, b) => a.Key.Bytes.AsSpan().SequenceCompareTo(b.Key.Bytes));
+        sorted.Sort(static (a, b) => a.Key.Bytes.SequenceCompareTo(b.Key.Bytes));
         var names = catalog.GetDictionary(DocumentNames.Names);
         if (sorted.Count == 0)
         {
@@ -229,7 +229,7 @@ internal static class PdfNameTree
     {
         // The keys are kept byte for byte; only their order changes.
         List<(PdfString Key, PdfObject Value)> sorted = [.. entries];
-        sorted.Sort(static (a, b) => a.Key.Bytes.AsSpan().SequenceCompareTo(b.Key.Bytes));
+        sorted.Sort(static (a, b) => a.Key.Bytes.SequenceCompareTo(b.Key.Bytes));
         WriteSorted(root, sorted);
     }
 

@@ -6,7 +6,10 @@ namespace GarrarixPdf.Tests.Core;
 internal static class SamplePdf
 {
     /// <summary>A file of the given objects (object 1 is the catalog), numbered from 1.</summary>
-    public static byte[] Build(params string[] objects)
+    public static byte[] Build(params string[] objects) => BuildWithTrailer("", objects);
+
+    /// <summary>A file of the given objects whose trailer also holds <paramref name="trailer"/>.</summary>
+    public static byte[] BuildWithTrailer(string trailer, params string[] objects)
     {
         var text = new StringBuilder("%PDF-1.7\n%\u00e2\u00e3\u00cf\u00d3\n");
         var offsets = new List<int>();
@@ -19,7 +22,7 @@ internal static class SamplePdf
         text.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
         foreach (var offset in offsets)
             text.Append($"{offset:D10} 00000 n \n");
-        text.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        text.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R {trailer}>>\nstartxref\n{xref}\n%%EOF\n");
         return Encoding.Latin1.GetBytes(text.ToString());
     }
 

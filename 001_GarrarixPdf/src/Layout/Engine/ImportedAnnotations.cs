@@ -285,7 +285,7 @@ internal sealed class ImportedAnnotations
             if (!visited.Add(node)) continue;
             if (node.GetArray(Names) is { } names)
                 for (var i = 0; i + 1 < names.Count; i += 2)
-                    if (names.Get(i) is PdfString name && name.Bytes.AsSpan().SequenceEqual(key))
+                    if (names.Get(i) is PdfString name && name.Bytes.SequenceEqual(key))
                         return names[i + 1];
             // Kids are not followed past MaxNameTreeDepth, and the visited set guards against
             // cycles.
