@@ -173,6 +173,15 @@ public sealed partial class PdfFile : IPdfObjectResolver, IPdfWindowReader, IDis
     /// <summary>The most recent filter-damage report.</summary>
     internal PdfDiagnostic? LastFilterDamage => _context.LastFilterDamage;
 
+    /// <summary>The bytes of the file as it was read.</summary>
+    public ReadOnlyMemory<byte> Data => _data;
+
+    /// <summary>The decoder the file's streams decode through.</summary>
+    internal PdfStreamDecoder Decoder => _context.Decoder;
+
+    /// <summary>Adds <paramref name="value"/> as a new indirect object; the same as <see cref="PdfIndirectObjects.Add"/>.</summary>
+    public PdfReference AddObject(PdfObject value) => Objects.Add(value);
+
     /// <summary>The number of bytes in the file.</summary>
     public long Length => _data.Length;
 
