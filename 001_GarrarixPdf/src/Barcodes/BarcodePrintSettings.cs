@@ -37,7 +37,7 @@ public sealed record BarcodePrintSettings
     /// <summary>The settings for a printer with the given resolution.</summary>
     public static BarcodePrintSettings ForPrinter(int dotsPerInch,
         double barWidthReduction = 0, BarcodeSizeCheck sizeCheck = BarcodeSizeCheck.Warn)
-        => new()
+        => new BarcodePrintSettings()
         {
             Resolution = dotsPerInch,
             BarWidthReduction = barWidthReduction,

@@ -23,7 +23,7 @@ static class CdarStatusXml
         // FormatException here.
         var number = int.Parse(code, NumberStyles.None, CultureInfo.InvariantCulture);
         // Only these two statuses carry their effective date into the amount characteristics.
-        var payment = m.Status is InvoiceStatus.AcceptedWithReservation or InvoiceStatus.CashedButUnverified
+        var payment = m.Status is InvoiceStatus.PaymentSent or InvoiceStatus.Collected
             ? m.EffectiveDate
             : null;
         // With no amounts but a payment date, a single characteristic carries just the date, with

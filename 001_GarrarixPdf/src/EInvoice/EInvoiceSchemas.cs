@@ -307,7 +307,7 @@ public static class EInvoiceSchemas
         // back to D22B.
         if (resolved.Profile is { } profile && resolved.Warning == null)
             foreach (var syntax in profile.Syntaxes)
-                if (syntax.Syntax == EInvoiceSyntax.CrossIndustryInvoice)
+                if (syntax.Syntax == EInvoiceSyntax.Cii)
                     return string.Equals(syntax.Version.Trim(), CiiD16B, StringComparison.OrdinalIgnoreCase)
                         ? CiiD16B : CiiD22B;
         return CiiD22B;

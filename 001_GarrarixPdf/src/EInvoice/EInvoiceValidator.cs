@@ -986,7 +986,7 @@ public static class EInvoiceValidator
                 fail("BR-FXEXT-11", $"The parent line identifier (BT-X-304) shall refer to an invoice line identifier (BT-126); '{parent}' is none ({where}).");
             }
             // Regular and group sub-lines add up to the net amount of their parent.
-            if (line.Subtype is InvoiceLineSubtype.Regular or InvoiceLineSubtype.Group)
+            if (line.Subtype is InvoiceLineSubtype.Detail or InvoiceLineSubtype.Group)
             {
                 // A group sub-line without a net amount of its own is left out of the sum and its
                 // parent is marked (BR-FXEXT-08 / BR-FXEXT-12).

@@ -944,7 +944,7 @@ internal static class EInvoiceXmlReader
 
         var status = LineSubtypes.FromCii(Text(lineDoc, "LineStatusReasonCode"));
         var manufacturer = Child(product, "ManufacturerTradeParty");
-        var woutRefsAllowed = status is InvoiceLineSubtype.ConsolidatedInvoice or InvoiceLineSubtype.InformativeTransaction;
+        var woutRefsAllowed = status is InvoiceLineSubtype.Group or InvoiceLineSubtype.Information;
         var WithoutAmounts = woutRefsAllowed && net is null && priceElement is null && quantity is null && tax is null && Child(totals, "LineTotalAmount") is null;
         var line = new InvoiceLine
         {

@@ -43,11 +43,11 @@ internal static class EbInterfaceWriter
         return code switch
         {
             InvoiceTypeCode.DebitNote => "SubsequentDebit",
-            InvoiceTypeCode.PrepaymentInvoice => "InvoiceForAdvancePayment",
-            InvoiceTypeCode.PartialInvoice or InvoiceTypeCode.PartialConstructionInvoice
+            InvoiceTypeCode.Prepayment => "InvoiceForAdvancePayment",
+            InvoiceTypeCode.Partial or InvoiceTypeCode.PartialConstructionInvoice
                 or InvoiceTypeCode.PartialFinalConstructionInvoice
                 => "InvoiceForPartialDelivery",
-            InvoiceTypeCode.SelfBilledInvoice => "SelfBilling",
+            InvoiceTypeCode.SelfBilled => "SelfBilling",
             InvoiceTypeCode.FinalInvoice => "FinalSettlement",
             _ => "Invoice"
         };

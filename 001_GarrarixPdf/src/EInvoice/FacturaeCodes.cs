@@ -150,7 +150,7 @@ internal static class FacturaeCodes
     {
         PaymentMeansCode.Cash => "01",
         PaymentMeansCode.DirectDebit or PaymentMeansCode.SepaDirectDebit => "02",
-        PaymentMeansCode.CreditTransfer or PaymentMeansCode.BankAccount or PaymentMeansCode.SepaCreditTransfer => "04",
+        PaymentMeansCode.CreditTransfer or PaymentMeansCode.PaymentToBankAccount or PaymentMeansCode.SepaCreditTransfer => "04",
         PaymentMeansCode.Cheque => "11",
         PaymentMeansCode.BankCard => "19",
         _ => "13"

@@ -99,7 +99,7 @@ internal static class FacturaeReader
         }).ToList();
         // The general discounts and charges apply to all the lines, so their
         // single VAT class is taken from the first tax.
-        var documentVat = taxes.Count > 0 ? Category(taxes[0], literals) : new VatCategory(VatCategoryCode.Standard);
+        var documentVat = taxes.Count > 0 ? Category(taxes[0], literals) : new VatCategory(VatCategoryCode.StandardRate);
         var allowances = Adjustments(totals.Element("GeneralDiscounts"), "Discount", sign)
             .Select(a => new AllowanceCharge(false, a.Amount, documentVat) { Reason = a.Reason, Percentage = a.Rate })
             .Concat(Adjustments(totals.Element("GeneralSurcharges"), "Charge", sign)
@@ -147,7 +147,7 @@ internal static class FacturaeReader
             VatTotalInTaxCurrency = multiCurrency && perTaxEuros.Count > 0 && perTaxEuros.All(static e => e.HasValue)
                 ? sign * perTaxEuros.Sum(static e => e!.Value) : null,
             TaxCurrencyExchangeRate = multiCurrency ? exchangeRate : null,
-            Edition = multiCurrency && exchangeRate is not null ? En16931Edition.Euro2013 : En16931Edition.Euro2010,
+            Edition = multiCurrency && exchangeRate is not null ? En16931Edition.V2026 : En16931Edition.V2017,
             TaxPointDate = Date(issueData.Element("OperationDate")),
             Period = Period(issueData.Element("InvoicingPeriod")),
             BuyerReference = Text(issueData.Element("FileReference")),
@@ -197,7 +197,7 @@ internal static class FacturaeReader
                     .Select(a => new LineAllowanceCharge(true, a.Amount) { Reason = a.Reason, Percentage = a.Rate }),
             ],
             StatedNetAmount = s * (Amount(line.Element("GrossAmount")) ?? throw Missing($"line {index} GrossAmount")),
-            Vat = tax is null ? new VatCategory(VatCategoryCode.Standard) : Category(tax, literals),
+            Vat = tax is null ? new VatCategory(VatCategoryCode.StandardRate) : Category(tax, literals),
             Period = Period(line.Element("LineItemPeriod")),
             Note = Text(line.Element("AdditionalLineItemInformation")),
             SellerItemId = Text(line.Element("ArticleCode")),
@@ -218,7 +218,7 @@ internal static class FacturaeReader
             "01" => new VatCategory(VatCategoryCode.Exempt, 0) { ExemptionReason = literals.Count > 0 ? literals[0] : null },
             "03" => new VatCategory(VatCategoryCode.CanaryIslands, rate),
             "02" => new VatCategory(VatCategoryCode.CeutaMelilla, rate),
-            _ => new VatCategory(VatCategoryCode.Standard),
+            _ => new VatCategory(VatCategoryCode.StandardRate),
         };
     }
 

@@ -160,7 +160,7 @@ internal static class FatturaPAMapping
     {
         // Standard-rated and split-payment categories are checked first, so they never carry a
         // nature, even when their exemption reason looks like one.
-        if (vat.Code is VatCategoryCode.Standard or VatCategoryCode.SplitPayment) return null;
+        if (vat.Code is VatCategoryCode.StandardRate or VatCategoryCode.SplitPayment) return null;
         // An exemption reason that already has the form of a nature wins over the fixed table.
         // This keeps sub-natures through a round trip: FromNature("N3.5") gives (ZeroRated,
         // "N3.5"), and this line writes "N3.5" back instead of the table's "N3.6".
@@ -280,7 +280,7 @@ internal static class FatturaPAMapping
         ("MP01", PaymentMeansCode.Cash, []),
         ("MP02", PaymentMeansCode.Cheque, []),
         ("MP05", PaymentMeansCode.SepaCreditTransfer, [PaymentMeansCode.CreditTransfer,
-            PaymentMeansCode.BankAccount, PaymentMeansCode.PaymentToBankAccount]),
+            PaymentMeansCode.PaymentToBankAccount]),
         ("MP08", PaymentMeansCode.BankCard, [PaymentMeansCode.CreditCard, PaymentMeansCode.DebitCard]),
         ("MP19", PaymentMeansCode.SepaDirectDebit, []),
         ("MP09", PaymentMeansCode.DirectDebit, []),

@@ -1230,7 +1230,7 @@ internal static partial class FatturaPAReader
                     string? nature = FatturaPAReader.T(s, "Natura");
                     (VatCategoryCode semantic, string? reason) = nature is not null
                         ? FatturaPAMapping.FromNature(nature)
-                        : (FatturaPAReader.T(s, "EsigibilitaIVA") == "S" ? VatCategoryCode.SplitPayment : VatCategoryCode.Standard, null);
+                        : (FatturaPAReader.T(s, "EsigibilitaIVA") == "S" ? VatCategoryCode.SplitPayment : VatCategoryCode.StandardRate, null);
                     return new VatBreakdown(
                         semantic,
                         semantic == VatCategoryCode.OutsideScope ? null : nature is null ? rate : 0m,

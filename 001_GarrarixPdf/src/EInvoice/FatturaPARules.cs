@@ -82,15 +82,15 @@ internal static partial class FatturaPARules
         {
             switch (category.Code)
             {
-                case VatCategoryCode.NotTaxable or VatCategoryCode.NotTaxableArticle9:
+                case VatCategoryCode.CanaryIslands or VatCategoryCode.CeutaMelilla:
                     Fatal("GARRARIX-FATTURAPA-VAT", $"FatturaPA has no nature for the VAT category " +
                         $"{category.Letter} of the {position} (BT-151).");
                     break;
                 // Standard and SplitPayment (S, B) need a rate above zero, so a null rate fails
-                // there. Every other category passes with a null rate or 0. NotTaxable and
-                // NotTaxableArticle9 are caught by the case above first and never reach this rate
+                // there. Every other category passes with a null rate or 0. CanaryIslands and
+                // CeutaMelilla are caught by the case above first and never reach this rate
                 // check.
-                case var other when other is VatCategoryCode.Standard or VatCategoryCode.SplitPayment
+                case var other when other is VatCategoryCode.StandardRate or VatCategoryCode.SplitPayment
                         ? category.Rate is not > 0
                         : category.Rate is not null and not 0:
                     Fatal("GARRARIX-FATTURAPA-VAT", $"The VAT rate of the {position} (BT-152) does not fit its " +

@@ -331,7 +331,7 @@ internal static class FranceRules
         foreach (var (code, rate, term) in categories)
         {
             // Only these two categories are rejected by name. Other categories pass this check.
-            if (code is VatCategoryCode.CanaryIslands or VatCategoryCode.CeutaAndMelilla)
+            if (code is VatCategoryCode.CanaryIslands or VatCategoryCode.CeutaMelilla)
                 fail("BR-FR-15", $"The VAT category of the {term} shall be one of S, E, AE, K, G, O and Z; {VatCategories.ToLetter(code)} is not used in France.");
             if (rate is { } value)
             {

@@ -45,7 +45,7 @@ internal static class FranceXmlRules
 
         // The CII root must sit in the CII namespace, while the UBL root is matched by local name
         // only. Any other root, or a syntax that does not match the root, yields an empty list.
-        if (syntax == EInvoiceSyntax.CrossIndustryInvoice && root.Name == Rsm + "CrossIndustryInvoice")
+        if (syntax == EInvoiceSyntax.Cii && root.Name == Rsm + "CrossIndustryInvoice")
         {
             Cii(root, Fail);
         }

@@ -446,7 +446,7 @@ public static class GermanyInvoices
             // Nr. 8: every category other than standard-rated and zero-rated
             // needs an exemption reason; a reverse charge and an intra-Community
             // supply need it as text, the others may give the code instead.
-            if (code is VatCategoryCode.Standard or VatCategoryCode.ZeroRated)
+            if (code is VatCategoryCode.StandardRate or VatCategoryCode.ZeroRated)
             {
                 continue;
             }

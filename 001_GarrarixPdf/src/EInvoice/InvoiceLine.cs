@@ -77,7 +77,7 @@ public sealed record InvoiceLine
     /// <c>true</c> when the line subtype is absent or zero, meaning the
     /// line is included in the invoice total.
     /// </summary>
-    public bool IsCounted => Subtype is null or InvoiceLineSubtype.None;
+    public bool IsCounted => Subtype is null or InvoiceLineSubtype.Detail;
 
     /// <summary>
     /// Marks the line as carrying no amounts.

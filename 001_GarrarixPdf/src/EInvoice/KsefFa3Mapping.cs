@@ -252,7 +252,7 @@ internal static class KsefFa3Mapping
 
     /// <summary>Whether a line is exempt under one of the margin schemes' exemption codes on an invoice that declares a margin scheme.</summary>
     public static bool IsMarginLine(VatCategory vat, PolandInvoiceData? poland)
-        => poland is { MarginScheme: not PolandMarginScheme.Standard } && vat.Code == VatCategoryCode.Exempt
+        => poland is { MarginScheme: not PolandMarginScheme.None } && vat.Code == VatCategoryCode.Exempt
            && vat.ExemptionReasonCode is "VATEX-EU-D" or "VATEX-EU-F" or "VATEX-EU-I" or "VATEX-EU-J";
 
     /// <summary>The ids of the lines declared under the OSS scheme - empty when there is no Polish section.</summary>

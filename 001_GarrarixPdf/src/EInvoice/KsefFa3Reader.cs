@@ -83,7 +83,7 @@ internal static partial class KsefFa3Reader
             // A correction whose total is 0 or above stays a correction, with sign 1.
             bool creditNote = correction && total < 0;
             var typeCode = correction
-                ? (creditNote ? InvoiceTypeCode.CreditNote : InvoiceTypeCode.Correction)
+                ? (creditNote ? InvoiceTypeCode.CreditNote : InvoiceTypeCode.Corrected)
                 : rodzaj == "ZAL" ? InvoiceTypeCode.Prepayment
                 : selfBilled ? InvoiceTypeCode.SelfBilled
                 : InvoiceTypeCode.Commercial;
@@ -126,8 +126,8 @@ internal static partial class KsefFa3Reader
                 Number = Text(_fa, "P_2") ?? string.Empty,
                 IssueDate = Date(_fa, "P_1") ?? default,
                 TypeCode = typeCode,
-                // An exchange rate stated on the lines makes it the MF edition.
-                Edition = VatRate == null ? En16931Edition.StandarderInvoice : En16931Edition.MfInvoice,
+                // An exchange rate stated on the lines needs the 2026 edition.
+                Edition = VatRate == null ? En16931Edition.V2017 : En16931Edition.V2026,
                 Currency = Text(_fa, "KodWaluty") ?? "PLN",
                 TaxCurrency = taxCurrency,
                 VatTotalInTaxCurrency = taxInPln,
@@ -211,10 +211,10 @@ internal static partial class KsefFa3Reader
             // it. The kinds are tried in the order shown.
             if (margin is not null && margin.Element(Ns + "P_PMarzyN") is null)
             {
-                scheme = margin.Element(Ns + "P_PMarzy_2") is not null ? PolandMarginScheme.Travel
+                scheme = margin.Element(Ns + "P_PMarzy_2") is not null ? PolandMarginScheme.TravelAgency
                     : margin.Element(Ns + "P_PMarzy_3_1") is not null ? PolandMarginScheme.UsedGoods
                     : margin.Element(Ns + "P_PMarzy_3_2") is not null ? PolandMarginScheme.WorksOfArt
-                    : margin.Element(Ns + "P_PMarzy_3_3") is not null ? PolandMarginScheme.CollectorsItems
+                    : margin.Element(Ns + "P_PMarzy_3_3") is not null ? PolandMarginScheme.Antiques
                     : PolandMarginScheme.None;
                 if (scheme == PolandMarginScheme.None)
                 {

@@ -874,9 +874,9 @@ internal static class KsefFa3Writer
             string? means = instructions.MeansCode switch
             {
                 PaymentMeansCode.Cash => "1",
-                PaymentMeansCode.BankCard or PaymentMeansCode.DebitCard or PaymentMeansCode.ChargeCard => "2",
+                PaymentMeansCode.BankCard or PaymentMeansCode.DebitCard or PaymentMeansCode.CreditCard => "2",
                 PaymentMeansCode.Cheque => "4",
-                PaymentMeansCode.CreditTransfer or PaymentMeansCode.BankGiro or PaymentMeansCode.BankAccount
+                PaymentMeansCode.CreditTransfer or PaymentMeansCode.BankGiro or PaymentMeansCode.PaymentToBankAccount
                     or PaymentMeansCode.SepaCreditTransfer => "6",
                 PaymentMeansCode.NotDefined when instructions.MeansText == "Bon" => "3",
                 PaymentMeansCode.NotDefined when instructions.MeansText == "Kredyt" => "5",

@@ -376,7 +376,7 @@ public sealed record PaymentInstructions
     public DirectDebit? DirectDebit { get; init; }
 
     /// <summary>
-    /// The payment card, for code <see cref="PaymentMeansCode.PaymentCard"/>.
+    /// The payment card, for code <see cref="PaymentMeansCode.BankCard"/>.
     /// </summary>
     public PaymentCard? Card { get; init; }
 

@@ -182,7 +182,7 @@ internal static class KsefRules
                         + $"{allowance.Vat.ExemptionReasonCode}: FA(3) has no document-level allowances and charges, and a margin amount "
                         + "(P_13_11) belongs to a line. Give the margin line its allowance or charge instead."));
                 }
-                else if (allowance.Vat.Code == VatCategoryCode.StandardRated && ossRates.Contains(allowance.Vat.Rate))
+                else if (allowance.Vat.Code == VatCategoryCode.StandardRate && ossRates.Contains(allowance.Vat.Rate))
                 {
                     violations.Add(new EInvoiceRuleViolation(
                         "GARRARIX-KSEF-OSS", EInvoiceSeverity.Fatal,
@@ -203,7 +203,7 @@ internal static class KsefRules
             // A null or zero rate fails just as any other category does, so an OSS line at 0 is
             // reported.
             foreach (var line in callLines.Where(l =>
-                l.Vat is not { Code: VatCategoryCode.StandardRated, Rate: > 0m }))
+                l.Vat is not { Code: VatCategoryCode.StandardRate, Rate: > 0m }))
             {
                 violations.Add(new EInvoiceRuleViolation(
                     "GARRARIX-KSEF-OSS", EInvoiceSeverity.Fatal,

@@ -396,7 +396,7 @@ internal static class PeppolRules
         var payment = invoice.Payment;
         // A missing Payment passes. A direct debit without DirectDebit details counts as lacking
         // the mandate reference.
-        if (payment is { MeansCode: PaymentMeansCode.SepaDirectDebit or PaymentMeansCode.OtherDirectDebit } && string.IsNullOrWhiteSpace(payment.DirectDebit?.MandateReference))
+        if (payment is { MeansCode: PaymentMeansCode.SepaDirectDebit or PaymentMeansCode.DirectDebit } && string.IsNullOrWhiteSpace(payment.DirectDebit?.MandateReference))
         {
             fail("PEPPOL-EN16931-R061", "A direct debit (BT-81 code 49 or 59) shall have the mandate reference identifier (BT-89).");
         }

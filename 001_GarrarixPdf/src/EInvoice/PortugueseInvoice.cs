@@ -154,7 +154,7 @@ public static class PortugalInvoices
 
         if (qr.NotSubjectToVat is { } notSubject)
         {
-            result.Add(new VatBreakdown(VatCategoryCode.NotSubject, null, notSubject, 0m, null, null));
+            result.Add(new VatBreakdown(VatCategoryCode.OutsideScope, null, notSubject, 0m, null, null));
         }
 
         return result;

@@ -173,7 +173,7 @@ internal static class RequiredTerms
             // Only an extended invoice consults the subtype. On any other invoice every line is
             // held to the terms below.
             bool requiresQuantity = !extended || UblSubtype(line, number)
-                is not (InvoiceLineSubtype.Base or InvoiceLineSubtype.Full);
+                is not (InvoiceLineSubtype.Group or InvoiceLineSubtype.Information);
 
             if (requiresQuantity)
             {
@@ -249,7 +249,7 @@ internal static class RequiredTerms
         if (Child(settlement, "SpecifiedTradeSettlementHeaderMonetarySummation") is { } total)
         {
             // The Basic WL profile carries no lines, so it has no line total.
-            if (profile != EInvoiceProfile.BasicWl)
+            if (profile != EInvoiceProfile.BasicWL)
             {
                 found.Missing(total, "LineTotalAmount", "BR-12", "the sum of invoice line net amounts (BT-106)");
             }
@@ -264,8 +264,8 @@ internal static class RequiredTerms
             var settle = Child(line, "SpecifiedLineTradeSettlement");
             var subtype = LineSubtypes.FromCii(Text(Child(line, "AssociatedDocumentLineDocument"), "LineStatusReasonCode"));
 
-            // A base or full subtype line is not held to the line terms below.
-            if (subtype is not (InvoiceLineSubtype.Base or InvoiceLineSubtype.Full))
+            // A group or information line is not held to the line terms below.
+            if (subtype is not (InvoiceLineSubtype.Group or InvoiceLineSubtype.Information))
             {
                 // Passing true reports a missing container, such as the delivery, summation or net
                 // price element, as the missing term.

@@ -91,7 +91,7 @@ internal static partial class UblWriter
             // the Peppol billing process. Any other profile omits ProfileID when both are null.
             Optional("ProfileID", invoice.BusinessProcess ?? businessProcess
                 ?? (profile is Garrarix.Pdf.Document.EInvoiceProfile.Peppol or
-                    Garrarix.Pdf.Document.EInvoiceProfile.Xrechnung
+                    Garrarix.Pdf.Document.EInvoiceProfile.XRechnung
                     ? "urn:fdc:peppol.eu:2017:poacc:billing:01:1.0" : null));
             Text("ID", invoice.Number);
             Text("IssueDate", XmlText.IsoDate(invoice.IssueDate));
@@ -895,7 +895,7 @@ internal static partial class UblWriter
                 ids[i] = (lines[i].Id ?? (i + 1).ToString(CultureInfo.InvariantCulture)).Trim();
                 // Only Regular and Group lines with a non-blank trimmed parent id count as
                 // children. Other subtypes, and lines without a parent, never add to any sum.
-                if (lines[i].Subtype is InvoiceLineSubtype.Regular or InvoiceLineSubtype.Group
+                if (lines[i].Subtype is InvoiceLineSubtype.Detail or InvoiceLineSubtype.Group
                     && (lines[i].ParentLineId?.Trim()) is { Length: > 0 } parent)
                 {
                     if (!children.TryGetValue(parent, out var under))
