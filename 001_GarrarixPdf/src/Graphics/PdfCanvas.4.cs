@@ -387,7 +387,7 @@ public sealed partial class PdfCanvas
             {
                 var mode = TextParams.RenderingMode;
                 var stroke = mode is PdfTextRenderingMode.Stroke or PdfTextRenderingMode.FillStroke
-                    or PdfTextRenderingMode.ClipStroke or PdfTextRenderingMode.ClipFillStroke;
+                    or PdfTextRenderingMode.StrokeClip or PdfTextRenderingMode.FillStrokeClip;
 
                 // Stroking modes widen the margin by the pen; fill-only modes skip it.
                 var det = Math.Sqrt(Math.Abs(matrix.Determinant));

@@ -883,7 +883,7 @@ internal sealed class ContentRewriter
         if (target >= 0) Track(_rules.Targets[target], sequence, font, width, trm, text);
     }
 
-    private static bool IsInvisible(PdfTextRenderingMode mode) => mode is PdfTextRenderingMode.Invisible or PdfTextRenderingMode.InvisibleClip;
+    private static bool IsInvisible(PdfTextRenderingMode mode) => mode is PdfTextRenderingMode.Invisible or PdfTextRenderingMode.Clip;
 
     /// <summary>
     /// Whether a glyph inside a target's box belongs to the target: it must run in the

@@ -73,10 +73,10 @@ public sealed record PdfSearchOptions
 	/// </summary>
 	public static PdfSearchOptions Default { get; } = new();
 
-	internal FoldFlags Flags => (IgnoreCase ? FoldFlags.CaseInsensitive : 0)
-		| (IgnoreDiacritics ? FoldFlags.IgnoreDiacritics : 0)
-		| (ExpandUmlauts ? FoldFlags.ExpandUmlauts : 0)
-		| (IgnoreNumberFormat ? FoldFlags.IgnoreNumberFormat : 0);
+	internal FoldFlags Flags => (IgnoreCase ? FoldFlags.Case : 0)
+		| (IgnoreDiacritics ? FoldFlags.Diacritics : 0)
+		| (ExpandUmlauts ? FoldFlags.Umlauts : 0)
+		| (IgnoreNumberFormat ? FoldFlags.Numbers : 0);
 
 	/// <summary>
 	/// A 5-character query allows 1 edit and a 6-character one allows 2. An explicit MaxEdits of 0

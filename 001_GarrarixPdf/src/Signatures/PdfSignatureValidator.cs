@@ -417,7 +417,7 @@ public static partial class PdfSignatureValidator
                 ? PdfSignatureIntegrity.CertificateMismatch
                 : signer.VerifySignature(certificate)
                     ? PdfSignatureIntegrity.Valid
-                    : PdfSignatureIntegrity.Invalid;
+                    : PdfSignatureIntegrity.InvalidSignature;
 
         // Weak algorithms anywhere the file asserts a signature: signer
         // and chain material, and a time token's own imprint, signature,
@@ -668,7 +668,7 @@ public static partial class PdfSignatureValidator
             : token.SignedData.Signer.HasUnsupportedPss
                 ? PdfSignatureIntegrity.Unsupported
                 : tsaCertificate is null
-                    ? PdfSignatureIntegrity.Invalid
+                    ? PdfSignatureIntegrity.InvalidSignature
                     : PdfSignatureIntegrity.Valid;
         // TimestampValid starts false and becomes true only at the end, once integrity, trust and
         // revocation all pass.
