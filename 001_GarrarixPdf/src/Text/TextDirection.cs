@@ -1,16 +1,20 @@
 namespace Garrarix.Pdf.Text;
 
-/// <summary>
-/// The direction a paragraph of text runs in, or that it takes from its first strong character.
-/// </summary>
+/// <summary>The base direction of a paragraph of text (UAX #9).</summary>
 public enum TextDirection
 {
-    /// <summary>The first strong character decides, as the Unicode Bidirectional Algorithm rule P2 says.</summary>
-    Auto = 0,
+    /// <summary>Taken from the first strong character of the paragraph.</summary>
+    Auto,
 
     /// <summary>Left to right.</summary>
-    LeftToRight = 1,
+    LeftToRight,
 
     /// <summary>Right to left.</summary>
-    RightToLeft = 2
+    RightToLeft,
+
+    /// <summary>The same as <see cref="LeftToRight"/>.</summary>
+    Ltr = LeftToRight,
+
+    /// <summary>The same as <see cref="RightToLeft"/>.</summary>
+    Rtl = RightToLeft,
 }
