@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text;
 using Garrarix.Pdf.Graphics;
-using Garrarix.Pdf.Structure;
 
 namespace Garrarix.Pdf.Charts;
 

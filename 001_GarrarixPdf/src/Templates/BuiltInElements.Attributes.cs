@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Garrarix.Pdf.Layout;
-using Garrarix.Pdf.Pdf;
 
 namespace Garrarix.Pdf.Templates;
 

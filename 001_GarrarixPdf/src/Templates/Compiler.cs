@@ -12,7 +12,6 @@ using Garrarix.Pdf.Imaging;
 using Garrarix.Pdf.Layout;
 using Garrarix.Pdf.Layout.Engine;
 using Garrarix.Pdf.Svg;
-using Garrarix.Pdf.Templates.Print;
 
 namespace Garrarix.Pdf.Templates;
 
@@ -204,18 +203,18 @@ internal sealed class Compiler
 		var template = new CompiledTemplate(
 				tree, styles, model, _classes, css)
 			{
-				Components = [.. _components.Values.Select(c => c.Definition)]
+				Components = [.. _components.Values.Select(c => c.Definition)],
+				Conformance = outputs.Level,
+				Accessibility = outputs.Part,
+				Print = outputs.Print,
+				VariableData = outputs.VariableData,
+				EInvoice = outputs.Profile,
+				EInvoiceDefinition = outputs.Definition,
+				EInvoiceFromData = outputs.FromData,
+				HasBoundPictures = _boundPictures,
+				ChartTheme = _documentChartTheme,
+				ChartThemes = _chartThemes,
 			};
-		template.Conformance = outputs.Level;
-		template.Accessibility = outputs.Part;
-		template.Print = outputs.Print;
-		template.VariableData = outputs.VariableData;
-		template.EInvoice = outputs.Profile;
-		template.EInvoiceDefinition = outputs.Definition;
-		template.EInvoiceFromData = outputs.FromData;
-		template.HasBoundPictures = _boundPictures;
-		template.ChartTheme = _documentChartTheme;
-		template.ChartThemes = _chartThemes;
 		return template;
 	}
 

@@ -2,7 +2,6 @@ using System.Text;
 using System.Buffers;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using Garrarix.Pdf.Drawing;
 using Garrarix.Pdf.EInvoice;
 
 namespace Garrarix.Pdf.Templates;

@@ -1,4 +1,3 @@
-using Garrarix.Pdf.Drawing;
 using Garrarix.Pdf.EInvoice;
 using Garrarix.Pdf.Layout;
 using Garrarix.Pdf.Licensing;

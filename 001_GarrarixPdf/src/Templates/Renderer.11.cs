@@ -490,12 +490,13 @@ namespace Garrarix.Pdf.Templates
             var state = _css;
             if (state is null) return null;
             // The new frame's parent is the current top of the stack.
-            var frame = new CssFrame(element, state.Top, index, count, name => AttributeText(element, name, scope));
-
             // The element's class names, not its stylesheet rules: the same names are what a
             // selector matched, and what COUNTS one of its descendants.
             var raw = Value(element, "class", scope) as string;
-            frame.Classes = raw is { Length: > 0 } ? raw.Split(' ', StringSplitOptions.RemoveEmptyEntries) : [];
+            var frame = new CssFrame(element, state.Top, index, count, name => AttributeText(element, name, scope))
+            {
+                Classes = raw is { Length: > 0 } ? raw.Split(' ', StringSplitOptions.RemoveEmptyEntries) : [],
+            };
             state.Resolve(frame, StylableKinds.Contains(element.Kind));
             state.Top = frame;
             // With counting false the frame is resolved and pushed, but not counted among its

@@ -1,23 +1,18 @@
 using System.Globalization;
-using Garrarix.Pdf.Barcode;
-using Garrarix.Pdf.BarcodeGenerators;
-using Garrarix.Pdf.BarcodeGenerators.Linear;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Layout;
 using Garrarix.Pdf.Layout.Engine;
-using Garrarix.Pdf.Layout.Text;
-using Garrarix.Pdf.Qr;
 using Garrarix.Pdf.Templates.Css;
 
 namespace Garrarix.Pdf.Templates;
 
 internal sealed partial class Renderer
 {
-    private static string? MemberText(string name, ref Renderer.le scope)
+    private static string? MemberText(string name, object? target)
     {
         bool found;
         object? value;
-        value = TemplateValues.Member(scope.value, name, out found);
+        value = TemplateValues.Member(target, name, out found);
         // The non-short-circuit '&' evaluates both sides, but the result matches '&&'. A member
         // that exists but holds null is treated like a missing one, and both return null.
         if (!(value != null & found)) return null;

@@ -2,16 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Garrarix.Pdf.Charts;
-using Garrarix.Pdf.Dom;
 using Garrarix.Pdf.Document;
-using Garrarix.Pdf.Elements.Cells;
-using Garrarix.Pdf.Elements.Lists;
-using Garrarix.Pdf.Elements.Tables;
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Layout;
-using Garrarix.Pdf.Media;
-using Garrarix.Pdf.Schemas;
 using Garrarix.Pdf.Text;
 using Garrarix.Pdf.Templates.Css;
 
@@ -183,7 +177,7 @@ internal sealed partial class Renderer
         /// reads as absent.
         /// </summary>
         public string Attribute(string name) => name == "class"
-            ? (Classes.Length > 0 ? string.Join(' ', Classes) : null) : lpu(name);
+            ? (Classes.Length > 0 ? string.Join(' ', Classes) : null) : attribute(name);
 
         /// <summary>Its cascade box sits at an anchor rather than in the flow.</summary>
         public bool IsAnchored => PositionAnchor != null || Insets is { Count: > 0 } || PositionArea != null;

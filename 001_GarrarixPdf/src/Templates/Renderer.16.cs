@@ -21,7 +21,7 @@ internal sealed partial class Renderer
         {
             // Without rules that need matching, only a stylable element carrying two or more
             // of the sheet's classes is looked at.
-            if (!lpv.NeedsMatching && !(stylable && CountSheetClasses(frame) >= 2))
+            if (!_css.NeedsMatching && !(stylable && CountSheetClasses(frame) >= 2))
                 return;
 
             // The index narrows the sheet to candidate rules; `Matches` decides which apply.
@@ -35,9 +35,9 @@ internal sealed partial class Renderer
             // why the later check still needs the inherited declarations to be absent.
             bool sheetOwnsClasses = true;
 
-            foreach (int index in lpv.Index.Candidates(frame.Name, frame.Id, frame.Classes))
+            foreach (int index in _css.Index.Candidates(frame.Name, frame.Id, frame.Classes))
             {
-                CssStyleRule rule = lpv.Rules[index];
+                CssStyleRule rule = _css.Rules[index];
                 if (!rule.Selector.Matches(frame))
                     continue;
                 matched.Add((rule.Declarations, rule.Selector.Specificity, rule.Order));
@@ -236,7 +236,7 @@ internal sealed partial class Renderer
                 }
             }
             // `Before` and `After` are left untouched when the sheet has no pseudo-element rules.
-            if (lpv.PseudoRules.Count > 0)
+            if (_css.PseudoRules.Count > 0)
             {
                 frame.Before = Pseudo(frame, CssPseudoElement.Before);
                 frame.After = Pseudo(frame, CssPseudoElement.After);
@@ -318,7 +318,7 @@ internal sealed partial class Renderer
             int n = 0;
             // A class listed twice on the element counts twice.
             foreach (var c in frame.Classes)
-                if (lpv!.ClassNames.Contains(c))
+                if (_css!.ClassNames.Contains(c))
                     n++;
             return n;
         }

@@ -100,41 +100,6 @@ internal sealed partial class Renderer
         }
     }
 
-    void PageRegions(CElement regions, Scope scope, ElementKind kind, Func<HeaderPages, Action<IContent>, IMasterBuilder> emit)
-    {
-        var children = regions.Children.OfType<CElement>().Where(e => e.Kind == kind).ToList();
-        for (int i = 0; i < children.Count; i++)
-        {
-            var region = children[i]; int index = i;
-            Action<IContent> content = c => InCss(region, scope, index, children.Count, () => Blocks(c, region.Children, scope, null));
-            if (region["first"] != null) emit(HeaderPages.First, content);
-            else if (region["even"] != null) emit(HeaderPages.Even, content);
-            else if (region["odd"] != null) emit(HeaderPages.Odd, content);
-            else emit(HeaderPages.All, content);
-        }
-    }
-
-    void Regions(CElement regions, Scope scope, ElementKind kind,
-                 Action<Action<IContent>?, Action<IContent>?, Action<IContent>?, Action<IContent>?> emit)
-    {
-        var children = regions.Children.OfType<CElement>().Where(e => e.Kind == kind).ToList();
-        Action<IContent>? first = null, odd = null, even = null, all = null;
-        for (int i = 0; i < children.Count; i++)
-        {
-            var region = children[i]; int index = i;
-            Action<IContent> content = c => InCss(region, scope, index, children.Count, () => Blocks(c, region.Children, scope, null));
-            // A later region for the same slot replaces an earlier one. When attributes are
-            // combined, "first" wins over "even", and "even" wins over "odd".
-            if (region["first"] != null) first = content;
-            else if (region["even"] != null) even = content;
-            else if (region["odd"] != null) odd = content;
-            else all = content;
-        }
-        // If there are no regions of this kind, nothing is emitted and the master's header or
-        // footer is not touched.
-        if (children.Count > 0) emit(first, odd, even, all);
-    }
-
     void Page(CElement element, IPageBuilder p, Scope scope)
     {
         // An explicit size is applied only to pages that name a master or are spreads.
@@ -158,45 +123,5 @@ internal sealed partial class Renderer
         try { Blocks(p, element.Children.Where(n => n is not CElement c || c.Kind != ElementKind.Background), scope,
                      Length(element, "spacing", scope));
         } finally { _fixedPage = previous; }
-    }
-
-    void Blocks(IContent target, IEnumerable<CNode> nodes, Scope scope, double? spacing)
-    {
-        bool any = false, glueNext = false; List<Action<IContent>>? glued = null;
-        // Spacing goes only between emitted blocks, never before the first one. Null, zero or
-        // negative spacing adds nothing.
-        void gap(IContent target) { if (any && spacing is > 0) target.Space(spacing.Value); any = true; }
-        void glueFlush()    // a glued group is painted as one atomic block
-        {
-            if (glued == null) return;
-            // The state is reset before painting, so the same group is never painted twice.
-            var group = glued; glued = null; glueNext = false;
-            // A one-item group is painted directly, without a KeepTogether wrapper.
-            if (group.Count == 1) group[0](target);
-            else target.KeepTogether(inner => group.ForEach(render => render(inner)));
-        }
-        List<(CNode n, Scope s)> run = [];
-        void flush()    // adjacent inline content merges into one text run
-        {
-            if (run.Count == 0) return;
-            var pieces = new List<Piece>(); Inline(pieces, run);
-            run.Clear();
-            // Pieces that normalize to nothing emit no text and do not count as a block for
-            // spacing.
-            if (!Normalize(pieces)) return;
-            glueFlush(); gap(target); target.Text(Build(pieces));
-        }
-        List<(CElement box, Scope scope, int index)> boxes = [];
-        int count = 0;
-        void boxflush()
-        {
-            if (boxes.Count == 0) return;
-            // The row is copied before clearing because the Grid callback reads it and the shared
-            // list is reused. Three boxes give the column template "auto auto auto".
-            var row = boxes.ToList(); boxes.Clear();
-            glueFlush(); gap(target);
-            target.Grid(string.Join(' ', Enumerable.Repeat("auto", row.Count)), g =>
-            { foreach (var (box, boxScope, index) in row) InCss(box, boxScope, index, count, () => g.Cell(inner => Guard(box, () => Block(inner, box, boxScope)))); });
-        }
     }
 }

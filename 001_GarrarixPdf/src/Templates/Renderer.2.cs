@@ -1,19 +1,11 @@
-using Garrarix.Pdf.Bidi;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Files;
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Fonts.Shaping;
 using Garrarix.Pdf.Imaging;
-using Garrarix.Pdf.Imaging.Png;
 using Garrarix.Pdf.Layout;
-using Garrarix.Pdf.Layout.Anchors;
 using Garrarix.Pdf.Layout.Engine;
-using Garrarix.Pdf.Layout.Graphics;
-using Garrarix.Pdf.Layout.Labels;
 using Garrarix.Pdf.Layout.Letters;
-using Garrarix.Pdf.Layout.Paragraphs;
-using Garrarix.Pdf.Layout.Tables;
-using Garrarix.Pdf.Mathematics;
 using Garrarix.Pdf.Templates.Css;
 using Garrarix.Pdf.Text;
 using System;
@@ -28,7 +20,7 @@ internal sealed partial class Renderer
     void Document(IDocumentBuilder d, CElement root, Scope scope, string? lang)
     {
         StartCss();
-        CssFrame css = EnterCss(root, scope, 0, 1, siblingStylesOnly: true);
+        CssFrame css = EnterCss(root, scope, 0, 1);
         string? author = Str(root, "author", scope);
         string? subject = Str(root, "subject", scope);
         string? keywords = Str(root, "keywords", scope);
@@ -310,8 +302,8 @@ internal sealed partial class Renderer
     {
         string? name = Str(element, "name", scope);
         // An empty name is treated as no name.
-        if (name is { Length: > 0 }) d.Master(name, m => Header(m, element, scope, HeaderPages.All));
-        else d.Master(m => Header(m, element, scope, HeaderPages.All));
+        if (name is { Length: > 0 }) d.Master(name, m => Master(element, m, scope));
+        else d.Master(m => Master(element, m, scope));
         // Attachments inside a master go onto the document itself, not onto the master's pages.
         foreach (CElement attachment in element.Children.OfType<CElement>().Where(e => e.Kind == ElementKind.Attachment))
             Guard(attachment, () => Attach(d, attachment, scope));

@@ -164,6 +164,60 @@ internal sealed partial class Renderer
         var boxes = new List<(CElement Element, Scope Scope, int SiblingPosition)>();
         var nodeList = Expand(nodes, scope).ToList();
         var (siblingPositions, siblingCount) = Siblings(nodeList);
+
+        // Spacing goes only between emitted blocks, never before the first one. Null, zero or
+        // negative spacing adds nothing.
+        void Gap()
+        {
+            if (any && spacing is > 0) c.Space(spacing.Value);
+            any = true;
+        }
+
+        // A glued group is painted as one atomic block.
+        void FlushGlue()
+        {
+            if (glued == null) return;
+            // The state is reset before painting, so the same group is never painted twice.
+            var group = glued;
+            glued = null;
+            glueNext = false;
+            Gap();
+            // A one-item group is painted directly, without a KeepTogether wrapper.
+            if (group.Count == 1) group[0](c);
+            else c.KeepTogether(inner => group.ForEach(render => render(inner)));
+        }
+
+        // Adjacent inline content merges into one text run.
+        void FlushRun()
+        {
+            if (run.Count == 0) return;
+            var pieces = new List<Piece>();
+            Inline(pieces, run, null, null);
+            run.Clear();
+            // Pieces that normalize to nothing emit no text and do not count as a block for
+            // spacing.
+            if (!Normalize(pieces)) return;
+            FlushGlue();
+            Gap();
+            c.Text(Build(pieces));
+        }
+
+        void FlushBoxRun()
+        {
+            if (boxes.Count == 0) return;
+            // The row is copied before clearing because the Grid callback reads it and the shared
+            // list is reused. Three boxes give the column template "auto auto auto".
+            var row = boxes.ToList();
+            boxes.Clear();
+            FlushGlue();
+            Gap();
+            c.Grid(string.Join(' ', Enumerable.Repeat("auto", row.Count)), g =>
+            {
+                foreach (var (box, boxScope, index) in row)
+                    InCss(box, boxScope, index, siblingCount, () => g.Cell(inner => Guard(box, () => Block(inner, box, boxScope))));
+            });
+        }
+
         for (var nodeIndex = 0; nodeIndex < nodeList.Count; nodeIndex++)
         {
             var (n, s) = nodeList[nodeIndex];
@@ -195,17 +249,20 @@ internal sealed partial class Renderer
                 continue;
             }
             FlushBoxRun();
+            // The element is painted in its own CSS element, at its place among its siblings.
+            var position = siblingPositions[nodeIndex];
+            Action<IContent> paint = inner => InCss(el, s, position, siblingCount, () => Guard(el, () => Block(inner, el, s)));
             // Join the pending keep-together group when the previous block asked to avoid a break
             // after it, or this one asks to avoid a break before it. A forced break-before, or a
             // place, page break, blank page, connect or panel, always starts a new group.
             if (glued is { } && (glueNext || frame?.AvoidBreakBefore == true)
                 && frame?.BreakBefore != true
                 && el.Kind is not (ElementKind.Place or ElementKind.PageBreak or ElementKind.BlankPage or ElementKind.Connect or ElementKind.Panel))
-                glued.Add(inner => Blocks(inner, el.Children, s));
+                glued.Add(paint);
             else
             {
                 FlushGlue();
-                glued = [inner => Blocks(inner, el.Children, s)];
+                glued = [paint];
             }
             // Carried to the next sibling; a break-after on this block cancels its avoid-after.
             glueNext = frame is { AvoidBreakAfter: true, BreakAfter: false };
@@ -213,6 +270,17 @@ internal sealed partial class Renderer
         FlushRun();
         FlushBoxRun();
         FlushGlue();
+    }
+
+    /// <summary>
+    /// One element as a block, with the page breaks its CSS forces before and after it.
+    /// </summary>
+    private void Block(IContent c, CElement e, Scope s)
+    {
+        var frame = FrameOf(e);
+        if (frame is { BreakBefore: true }) c.PageBreak(frame.BreakBeforeTo);
+        BlockCore(c, e, s);
+        if (frame is { BreakAfter: true }) c.PageBreak(frame.BreakAfterTo);
     }
 
     // heading<N> -> N; heading uses its level attribute.

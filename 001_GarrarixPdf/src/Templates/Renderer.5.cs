@@ -1,27 +1,10 @@
-using Garrarix.Graphics.Colors;
 using Garrarix.Pdf.Barcodes;
 using Garrarix.Pdf.Content;
-using Garrarix.Pdf.Content.Pages;
-using Garrarix.Pdf.Documents.Destinations;
-using Garrarix.Pdf.Font;
 using Garrarix.Pdf.Graphics;
-using Garrarix.Pdf.Images;
 using Garrarix.Pdf.Layout;
 using Garrarix.Pdf.Layout.Engine;
-using Garrarix.Pdf.Layout.Grid;
-using Garrarix.Pdf.Layout.Inheritance;
 using Garrarix.Pdf.Layout.Letters;
-using Garrarix.Pdf.Layout.Shape;
-using Garrarix.Pdf.Layout.Sticking;
-using Garrarix.Pdf.Layout.Tagging;
-using Garrarix.Pdf.Math;
-using Garrarix.Pdf.Templates.Converter;
 using Garrarix.Pdf.Templates.Css;
-using Garrarix.Pdf.Templates.Language;
-using Garrarix.Pdf.Templates.Localization;
-using Garrarix.Pdf.Templates.Loader;
-using Garrarix.Pdf.Templates.Structure;
-using Garrarix.Pdf.Templates.Text;
 namespace Garrarix.Pdf.Templates;
 
 /// <summary>Turns finished content into fragments and builds the document.</summary>
@@ -257,7 +240,7 @@ internal sealed partial class Renderer
     /// <summary>
     /// A connector's decoded attributes. An absent anchor leaves the point to the engine.
     /// </summary>
-    private (ElementRef From, ElementRef To, AnchorPoint? FromAnchor, AnchorPoint? ToAnchor, PdfPen Pen, ConnectorArrow Arrow, ConnectorRouting Routing, (AnchorBox Box, ZOrder Paint, TargetFragment Fragment) Rest) Connector(CElement e, Scope s)
+    private (ElementRef From, ElementRef To, AnchorPoint? FromAnchor, AnchorPoint? ToAnchor, PdfPen Style, ConnectorArrow Arrow, ConnectorRouting Path, AnchorBox FromBox, ZOrder ZOrder, TargetFragment TargetFragment) Connector(CElement e, Scope s)
     {
         // The default is a black 0.75 solid line.
         PdfPen pen = new(Color(e, "stroke", s) ?? DeviceGray.Black, Length(e, "stroke-width", s) ?? 0.75)
@@ -274,7 +257,7 @@ internal sealed partial class Renderer
         AnchorBox box = Value(e, "box", s) is AnchorBox b ? b : AnchorBox.Content;
         ZOrder plane = Value(e, "z-order", s) is ZOrder plan ? plan : ZOrder.InFront;
         TargetFragment fragment = Value(e, "fragment", s) is TargetFragment fr ? fr : TargetFragment.First;
-        return (from, to, fromAnchor, toAnchor, pen, arrow, routing, (box, plane, fragment));
+        return (from, to, fromAnchor, toAnchor, pen, arrow, routing, box, plane, fragment);
     }
 
     /// <summary>Refuses 'rotate' on a place positioned in a way a rotation does not apply to.</summary>

@@ -1,9 +1,7 @@
 using Garrarix.Pdf.Content;
 using Garrarix.Pdf.Graphics;
-using Garrarix.Pdf.I18n;
 using Garrarix.Pdf.Layout;
 using Garrarix.Pdf.Layout.Engine;
-using Garrarix.Pdf.Resources;
 using Garrarix.Pdf.Text;
 
 

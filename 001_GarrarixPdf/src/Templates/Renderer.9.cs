@@ -3,7 +3,6 @@ using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Imaging;
 using Garrarix.Pdf.Layout;
 using Garrarix.Pdf.Layout.Engine;
-using Garrarix.Pdf.Resources;
 using Garrarix.Pdf.Templates.Css;
 
 namespace Garrarix.Pdf.Templates;
@@ -60,7 +59,7 @@ internal sealed partial class Renderer
             {
                 // EnterCss runs before the hidden check. The continue below still passes through
                 // finally, so LeaveCss runs for a hidden item too.
-                var css = EnterCss(item, s, column, columns, allowTable: true);
+                var css = EnterCss(item, s, column, columns);
                 try
                 {
                     if (css?.Hidden == true)
@@ -279,7 +278,7 @@ internal sealed partial class Renderer
                 case CElement el:
                     // The break below still runs finally, so LeaveCss is always paired with
                     // EnterCss. A hidden element contributes no pieces, not even an area.
-                    var frame = EnterCss(el, s, o[i], columns, allowTable: true);
+                    var frame = EnterCss(el, s, o[i], columns);
                     try
                     {
                         if (frame?.Hidden == true)

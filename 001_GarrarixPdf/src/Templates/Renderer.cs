@@ -37,7 +37,7 @@ sealed partial class Renderer
     string? _baseFont;
     IPageBuilder? _fixedPage;
 
-    MapDepth? _mapDepth;
+    MapDepth _mapDepth;
 
     Dictionary<string, TemplateFilter>? _filters;
 

@@ -123,7 +123,7 @@ public sealed class Template
     var requests = new HashSet<string>(StringComparer.Ordinal);
     // A full render run only to collect the requested addresses. Its document is discarded, so a
     // record with bound pictures is rendered twice in all.
-    Renderer.Render(_compiled, _options, data, culture, null, true, collectBoundResources: requests);
+    Renderer.Render(_compiled, _options, data, culture, null, true, wanted: requests);
     // A caller's cache is filled in place and returned as is, so the result may also hold
     // resources that other records asked for.
     cache ??= new Dictionary<string, FetchedResource>(StringComparer.Ordinal);
@@ -153,7 +153,7 @@ public sealed class Template
   internal ComposedDocument RenderViewCopy(object data, CultureInfo? culture)
   {
     if (HasErrors) throw new TemplateException(Diagnostics);
-    return Renderer.Render(_compiled!, _options, data, culture, convertViewFonts: true);
+    return Renderer.Render(_compiled!, _options, data, culture, viewCopy: true);
   }
 
   /// <summary>Renders one record's worth of data, optionally with resources fetched up front.</summary>
@@ -168,7 +168,7 @@ public sealed class Template
   internal ComposedDocument RenderFetched(object data, CultureInfo? culture, IReadOnlyDictionary<string, FetchedResource> fetched)
   {
     if (HasErrors) throw new TemplateException(Diagnostics);
-    return Renderer.Render(_compiled!, _options, data, culture, fetchedPictures: fetched);
+    return Renderer.Render(_compiled!, _options, data, culture, fetched: fetched);
   }
 
   /// <summary>The PDF/X conversion options, or the defaults when none are set.</summary>

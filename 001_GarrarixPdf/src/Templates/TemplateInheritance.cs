@@ -1,5 +1,4 @@
 using Garrarix.Pdf.Conformance;
-using Garrarix.Pdf.Document.Accessibility;
 
 namespace Garrarix.Pdf.Templates;
 

@@ -6,6 +6,8 @@ using System.Xml.Linq;
 
 namespace Garrarix.Pdf.Templates.Conversion;
 
+using XElement = System.Xml.Linq.XElement;
+
 /// <summary>The conversion of one SSRS report <b>definition</b> (RDL) into a template and its sample data. Expressions
 /// become template expressions where they can; a subreport is fetched through
 /// <see cref="RdlConversionOptions.Subreports"/>, converted into a fragment of its own and <c>&lt;include&gt;</c>d.

@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json;
 using Garrarix.Pdf;
-using Garrarix.Pdf.Templates.Json;
 
 namespace Garrarix.Pdf.Templates.Conversion;
 

@@ -64,7 +64,7 @@ internal sealed class RdlGroupLevel(string name)
 /// running values.
 /// </summary>
 internal sealed record RdlScope(string Variable, RdlCollection Collection, RdlGroupLevel Group,
-    bool Details, RdlScope? Parent, Dictionary<string, string> Running)
+    bool Details, RdlScope? Parent = null, Dictionary<string, string>? Running = null)
 {
     public string? ItemsPath { get; init; }
 

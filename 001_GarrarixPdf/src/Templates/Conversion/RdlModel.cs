@@ -2,9 +2,10 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Xml.Linq;
 using Garrarix.Pdf;
-using Garrarix.Pdf.Templates.Json;
 
 namespace Garrarix.Pdf.Templates.Conversion;
+
+using XElement = System.Xml.Linq.XElement;
 
 /// <summary>
 /// A chart over one data set: the category field, each series name paired with the field it plots,
