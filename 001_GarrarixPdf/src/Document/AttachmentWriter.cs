@@ -288,7 +288,7 @@ internal static class AttachmentWriter
             if (_size > _max)
             {
                 _zlib.Dispose();
-                throw new PdfLimitExceededException($"The attachment is larger than {_max} bytes.", "MaxAttachmentBytes", _max);
+                throw new PdfLimitExceededException($"The attachment is larger than {_max} bytes.", "MaxAttachmentBytes", _max, -1);
             }
             _md5.Append(chunk);
             _zlib.Write(chunk);
@@ -319,7 +319,7 @@ internal static class AttachmentWriter
                 return new PdfStream(dictionary, buffer.GetBuffer().AsMemory(0, (int)buffer.Length));
             // Too large to keep in memory: the content is compressed again when the file is
             // written, against the compressed length, the size and the checksum measured here.
-            return new PdfStream(dictionary, new ReadAgainData(_content, _limits, _output.Length, _size, sum));
+            return new PdfStream(dictionary, new ReadAgainData(_content, _limits, _output.Length, _size, sum), null);
         }
 
         public void Dispose()

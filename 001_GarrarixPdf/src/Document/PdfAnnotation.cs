@@ -196,6 +196,38 @@ public sealed partial class PdfAnnotation
         return string.Create(CultureInfo.InvariantCulture, $"{Subtype} on page {Page.Index + 1}");
     }
 
+    /// <summary>
+    /// The colour a C array holds: one component is DeviceGray, three DeviceRGB, four DeviceCMYK. An empty
+    /// array (transparent), any other length or a component that is not a number reads as
+    /// <see langword="null"/>.
+    /// </summary>
+    internal static PdfColor? ReadColor(PdfObject? value)
+    {
+        if (value?.Resolve() is not PdfArray { Count: 1 or 3 or 4 } array)
+        {
+            return null;
+        }
+
+        Span<double> components = stackalloc double[array.Count];
+        for (var i = 0; i < array.Count; i++)
+        {
+            if (!Cos.TryNumber(array.Get(i), out components[i]) || !double.IsFinite(components[i]))
+            {
+                return null;
+            }
+
+            components[i] = Math.Clamp(components[i], 0, 1);
+        }
+
+        var space = array.Count switch
+        {
+            1 => DeviceColorSpace.Gray,
+            3 => DeviceColorSpace.Rgb,
+            _ => DeviceColorSpace.Cmyk,
+        };
+        return space.Color(components);
+    }
+
     internal static PdfArray ColorArray(PdfColor color, string parameter)
     {
         // Only device colour spaces with 1, 3 or 4 components are accepted. A two-component

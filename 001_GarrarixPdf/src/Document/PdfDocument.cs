@@ -26,7 +26,7 @@ namespace Garrarix.Pdf.Document;
 /// </remarks>
 public sealed class PdfDocument : IDisposable, IAsyncDisposable
 {
-	private readonly int _editsAtOpen;
+	private readonly long _editsAtOpen;
 	private PdfResourceWriter? _resourceWriter;
 	private Action? _commitHooks;
 	private PdfStreamPool? _streamPool;
@@ -399,7 +399,7 @@ public sealed class PdfDocument : IDisposable, IAsyncDisposable
 	public void Save(IBufferWriter<byte> writer, PdfDocumentSaveOptions? options = null)
 	{
 		ArgumentNullException.ThrowIfNull(writer);
-		File.Save(writer, Prepare(options));
+		writer.Write(File.ToArray(Prepare(options)));
 	}
 
 	/// <summary>Saves the document, reusing its original content when it has not been edited.</summary>

@@ -1874,7 +1874,7 @@ sealed class PdfImporter
 		{
 			foreach (var group in _besideSource.GroupBy(entry => entry.Parent, ReferenceEqualityComparer.Instance))
 			{
-				var parent = group.Key;
+				var parent = (PdfDictionary)group.Key;
 				PdfArray kids;
 				var existing = parent[K];
 				if (existing is PdfReference reference && reference.Resolve() is PdfArray referenced)

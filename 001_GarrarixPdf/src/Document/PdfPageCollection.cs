@@ -26,8 +26,8 @@ public sealed class PdfPageCollection : IReadOnlyList<PdfPage>
         this.document = document;
         var listing = PdfPageTree.Load(document);
         pages = listing.Pages;
-        obsoleteNodes = listing.Obsolete;
-        dirty = !listing.Flat;
+        obsoleteNodes = listing.InteriorNumbers;
+        dirty = !listing.Canonical;
     }
 
     public int Count => pages.Count;

@@ -393,7 +393,7 @@ internal static class PdfPageRemoval
             // A bookmark whose Count is not zero stays, without a target.
             if (item.Count == 0)
             {
-                (item.Parent ?? document.Outline).Remove(item);
+                ((PdfOutlineNode?)item.Parent ?? document.Outline).Remove(item);
             }
         }
     }

@@ -95,7 +95,7 @@ public sealed class PdfPortfolio
 			{
 				// The schema's `/Type` entry and any entry that is not a dictionary are not
 				// columns.
-				if (key.Equals(PdfName.Type) || value.Resolve() is not PdfDictionary field)
+				if (key.Equals(PdfName.Type) || value.Resolve() is not PdfDictionary @field)
 				{
 					continue;
 				}
@@ -105,11 +105,11 @@ public sealed class PdfPortfolio
 				// visible unless `/V` is false, and editable only when `/E` is true.
 				fields.Add(new PdfPortfolioField(
 					Key: code,
-					Name: Cos.Text(field.Get(AttachmentNames.N)) ?? key.ToString(),
-					Type: ParseType(field.GetName(PdfName.Subtype)),
-					Order: field.GetInt(AttachmentNames.O, fields.Count),
-					Visible: field.Get(AttachmentNames.V) is not PdfBoolean { Value: false },
-					Editable: field.Get(AttachmentNames.E) is PdfBoolean { Value: true }));
+					Name: Cos.Text(@field.Get(AttachmentNames.N)) ?? key.ToString(),
+					Type: ParseType(@field.GetName(PdfName.Subtype)),
+					Order: @field.GetInt(AttachmentNames.O, fields.Count),
+					Visible: @field.Get(AttachmentNames.V) is not PdfBoolean { Value: false },
+					Editable: @field.Get(AttachmentNames.E) is PdfBoolean { Value: true }));
 			}
 
 			// `OrderBy` is stable, so columns with equal `/O` keep their schema order.
@@ -132,7 +132,7 @@ public sealed class PdfPortfolio
 
 			var fields = sort.Get(DocumentNames.S) switch
 			{
-				PdfName field => new List<PdfName> { field },
+				PdfName @field => new List<PdfName> { @field },
 				PdfArray array => array.Select(o => o.Resolve()).OfType<PdfName>().ToList(),
 				_ => new List<PdfName>(),
 			};

@@ -228,7 +228,7 @@ internal sealed class CombinedOutput : MergeOutput
 
     private PdfDocumentSaveOptions SaveOptions(MergeRun run)
     {
-        var file = run.SaveOptions();
+        var file = run.SaveOptions(null);
         // PDF/VT keeps the run's save options unchanged; the PDF/A and PDF/UA adjustments below
         // apply only without it.
         if (run.PdfVt is not null) return file;

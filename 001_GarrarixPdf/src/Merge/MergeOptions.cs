@@ -55,7 +55,7 @@ public sealed record MergeOptions
     public OmrMarks? Omr { get; init; }
 
     /// <summary>Which machine-readable code the inserter reads.</summary>
-    public InserterCode InserterCode { get; init; } = InserterCode.Panini;
+    public InserterCode? InserterCode { get; init; }
 
     /// <summary>
     /// The record order. See <see cref="MergeOrder.Postal"/> and

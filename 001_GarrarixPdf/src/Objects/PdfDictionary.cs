@@ -130,7 +130,7 @@ public sealed class PdfDictionary : PdfObject, IEnumerable<KeyValuePair<PdfName,
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-    private void Touch() => Stamp = PdfEditStamp.Next();
+    internal void Touch() => Stamp = PdfEditStamp.Next();
 
     /// <inheritdoc />
     public override string ToString() => "<<" + string.Join(" ", _entries.Select(entry => "/" + entry.Key + " " + entry.Value)) + ">>";

@@ -40,6 +40,34 @@ public sealed record PdfLimits
     /// <summary>The most bytes one attached file may have.</summary>
     public long MaxAttachmentBytes { get; init; } = 1L << 30;
 
+    /// <summary>The most bytes a written file may have for it to be read back and checked.</summary>
+    public long MaxFileBytes { get; init; } = 1L << 31;
+
+    /// <summary>The limits that allow what each of <paramref name="limits"/> allows: every bound at its widest.</summary>
+    public static PdfLimits Widest(IEnumerable<PdfLimits> limits)
+    {
+        ArgumentNullException.ThrowIfNull(limits);
+        PdfLimits? widest = null;
+        foreach (var l in limits)
+        {
+            widest = widest is null ? l : new PdfLimits
+            {
+                MaxNestingDepth = Math.Max(widest.MaxNestingDepth, l.MaxNestingDepth),
+                MaxStreamBytes = Math.Max(widest.MaxStreamBytes, l.MaxStreamBytes),
+                MaxDecodedBytesPerFile = Math.Max(widest.MaxDecodedBytesPerFile, l.MaxDecodedBytesPerFile),
+                MaxDecompressionRatio = Math.Max(widest.MaxDecompressionRatio, l.MaxDecompressionRatio),
+                MaxFilterChainLength = Math.Max(widest.MaxFilterChainLength, l.MaxFilterChainLength),
+                MaxObjects = Math.Max(widest.MaxObjects, l.MaxObjects),
+                MaxRepairObjects = Math.Max(widest.MaxRepairObjects, l.MaxRepairObjects),
+                MaxXrefSections = Math.Max(widest.MaxXrefSections, l.MaxXrefSections),
+                MaxAttachments = Math.Max(widest.MaxAttachments, l.MaxAttachments),
+                MaxAttachmentBytes = Math.Max(widest.MaxAttachmentBytes, l.MaxAttachmentBytes),
+                MaxFileBytes = Math.Max(widest.MaxFileBytes, l.MaxFileBytes),
+            };
+        }
+        return widest ?? Default;
+    }
+
     /// <summary>
     /// Whether <paramref name="decoded"/> bytes from <paramref name="encoded"/> go past
     /// <see cref="MaxDecompressionRatio"/>; output up to one mebibyte never does.

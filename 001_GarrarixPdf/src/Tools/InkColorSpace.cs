@@ -263,17 +263,17 @@ internal sealed class InkColorSpace
         }
         return Kind switch
         {
-            InkSpaceKind.Gray => InkValue.Process(0, 0, 0, 1 - Component(components, 0), Exact: false),
+            InkSpaceKind.Gray => InkValue.Process(0, 0, 0, 1 - Component(components, 0), isDeviceCmyk: false),
             InkSpaceKind.Rgb => raster.Color is { } managed
                 ? managed.FromSrgb(Component(components, 0), Component(components, 1), Component(components, 2), raster.Intent)
                 : FromRgb(Component(components, 0), Component(components, 1), Component(components, 2)),
             // DeviceCMYK components are taken as the ink amounts themselves.
             InkSpaceKind.Cmyk => InkValue.Process(
-                Component(components, 0), Component(components, 1), Component(components, 2), Component(components, 3), Exact: true),
+                Component(components, 0), Component(components, 1), Component(components, 2), Component(components, 3), isDeviceCmyk: true),
             InkSpaceKind.Lab => LabInk(components, raster),
             InkSpaceKind.Indexed => IndexedInk(components.Length > 0 ? components[0] : 0, raster),
             InkSpaceKind.DeviceN => ColorantInk(components, raster),
-            _ => InkValue.Process(0, 0, 0, 0.5, Exact: false)
+            _ => InkValue.Process(0, 0, 0, 0.5, isDeviceCmyk: false)
         };
 
         static InkValue LabInk(ReadOnlySpan<double> components, InkRaster raster)
@@ -293,8 +293,8 @@ internal sealed class InkColorSpace
         // example, (1, 0.5, 0) gives C 0, M 0.5, Y 1, K 0.
         var k = 1 - Math.Max(r, Math.Max(g, b));
         return k >= 1
-            ? InkValue.Process(0, 0, 0, 1, Exact: false)
-            : InkValue.Process((1 - r - k) / (1 - k), (1 - g - k) / (1 - k), (1 - b - k) / (1 - k), k, Exact: false);
+            ? InkValue.Process(0, 0, 0, 1, isDeviceCmyk: false)
+            : InkValue.Process((1 - r - k) / (1 - k), (1 - g - k) / (1 - k), (1 - b - k) / (1 - k), k, isDeviceCmyk: false);
     }
 
     private static double Component(ReadOnlySpan<double> components, int index)

@@ -285,15 +285,15 @@ internal sealed class PdfReportBuilder
         };
         // Languages with no characters are dropped; the rest are sorted by size, and ties are
         // broken by name.
-        result.Languages = languages
+        result = result with { Languages = languages
             .Where(l => l.Value.Characters > 0)
             .Select(l => new PdfLanguageStatistics(l.Key, l.Value.Characters, l.Value.Words, l.Value.Sentences))
-            .OrderByDescending(l => l.Characters).ThenBy(l => l.Language, StringComparer.Ordinal).ToArray();
-        result.Sections = sections.Select((section, s) => new PdfSectionStatistics(
+            .OrderByDescending(l => l.Characters).ThenBy(l => l.Language, StringComparer.Ordinal).ToArray() };
+        result = result with { Sections = sections.Select((section, s) => new PdfSectionStatistics(
             section.Title, section.First + 1, section.Last + 1, sectionCounters[s].Characters,
             sectionCounters[s].Words, sectionCounters[s].Sentences,
             Math.Round(sectionCounters[s].Words / _options.WordsPerMinute, 2))
-        { Level = section.Level }).ToArray();
+        { Level = section.Level }).ToArray() };
         return result;
     }
 

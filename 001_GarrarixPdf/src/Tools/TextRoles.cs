@@ -11,7 +11,7 @@ namespace Garrarix.Pdf.Tools;
 /// Geometric role classification of extracted text lines: running headers and
 /// footers, headings and footnotes.
 /// </summary>
-internal static class TextRoles
+internal static partial class TextRoles
 {
 	private const double PaginationBand = 0.08; // convention over an unknown rendered height
 

@@ -63,6 +63,44 @@ static class InkBlending
   static double Screen(double cb, double cs) => cb + cs - cb * cs;
 
   /// <summary>
+  /// Blends a non-separable mode (Hue, Saturation, Color, Luminosity) on the process inks: the backdrop
+  /// <paramref name="c"/>, <paramref name="m"/>, <paramref name="y"/>, <paramref name="k"/> and the source
+  /// in <paramref name="source"/>, which takes the result. Cyan, magenta and yellow blend as their RGB
+  /// complements; black is the source's for Luminosity and the backdrop's otherwise.
+  /// </summary>
+  public static void NonSeparable(InkBlendMode mode, double c, double m, double y, double k, Span<double> source)
+  {
+    Span<double> cb = stackalloc double[3] { 1 - c, 1 - m, 1 - y };
+    Span<double> cs = stackalloc double[3] { 1 - source[0], 1 - source[1], 1 - source[2] };
+    Span<double> step = stackalloc double[3];
+    Span<double> result = stackalloc double[3];
+    switch (mode)
+    {
+      case InkBlendMode.Hue:
+        SetSat(cs, Sat(cb), step);
+        SetLum(step, Lum(cb), result);
+        break;
+      case InkBlendMode.Saturation:
+        SetSat(cb, Sat(cs), step);
+        SetLum(step, Lum(cb), result);
+        break;
+      case InkBlendMode.Color:
+        SetLum(cs, Lum(cb), result);
+        break;
+      case InkBlendMode.Luminosity:
+        SetLum(cb, Lum(cs), result);
+        break;
+      default:
+        cs.CopyTo(result);
+        break;
+    }
+    for (var i = 0; i < 3; i++)
+      source[i] = 1 - result[i];
+    if (mode != InkBlendMode.Luminosity)
+      source[3] = k;
+  }
+
+  /// <summary>
   /// The weights sum to 1, so a gray of value v has luminosity v.
   /// </summary>
   static double Lum(ReadOnlySpan<double> c)
