@@ -376,7 +376,7 @@ internal sealed class DocumentBuilder : IDocumentBuilder
             Frames = builder.PageFrames,
             Marks = builder.PageMarks,
             Fold = builder.PageFold,
-            Panels = builder.PagePanels.Count == 0 ? null : builder.PagePanels,
+            Panels = builder.PagePanels,
         };
     }
 
