@@ -20,31 +20,17 @@ internal partial class ObjectTable
 
         for (; write.Next < _count; write.Next++)
         {
-            ref var entry = ref At(write.Next);
             var number = write.Next + 1;
             // Without object streams every object is written in place; with them, only the streams
-            // are, and the others wait to be packed.
-            if (write.ObjectStreams && entry.Value is not PdfStream)
+            // and the numbers never set are, and the others wait to be packed.
+            if (write.ObjectStreams && At(write.Next).Value is not (PdfStream or null))
             {
                 write.Packed.Add(number);
                 continue;
             }
 
             entries[number] = new XrefEntry(false, output.WrittenCount, 0);
-            WriteObjectHeader(output, number);
-            if (entry.Value is null)
-            {
-                // A number reserved and never set stands for the null object.
-                output.Write("null"u8);
-            }
-            else
-            {
-                WriteValue(output, entry);
-            }
-
-            output.Write("\nendobj\n"u8);
-            entry = new Entry(Released, null);
-            _passed = number;
+            WriteInPlace(output, number);
             yield return number;
         }
 
@@ -82,6 +68,26 @@ internal partial class ObjectTable
         // WriteReady are listed in streams.
         trailer[PdfName.ID] = Identifier(write);
         WriteXrefStream(output, entries, streams, next + 1, trailer, buffers);
+    }
+
+    /// <summary>Writes object <paramref name="number"/> where the output stands, and lets it go.</summary>
+    private void WriteInPlace(SegmentedBufferWriter output, int number)
+    {
+        ref var entry = ref At(number - 1);
+        WriteObjectHeader(output, number);
+        if (entry.Value is null)
+        {
+            // A number reserved and never set stands for the null object.
+            output.Write("null"u8);
+        }
+        else
+        {
+            WriteValue(output, entry);
+        }
+
+        output.Write("\nendobj\n"u8);
+        entry = new Entry(Released, null);
+        _passed = number;
     }
 
     /// <summary>The file identifier, twice: the one given, or one hashed from the bytes written up to here.</summary>
