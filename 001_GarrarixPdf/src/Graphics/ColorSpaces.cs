@@ -26,7 +26,7 @@ public sealed class LabColorSpace : PdfColorSpace
     public (double Min, double Max) BRange { get; }
     public override int ComponentCount => 3;
     public override Objects.PdfName Family => GraphicsNames.Lab;
-    public override (double Low, double High) GetRange(int component) => component switch
+    public override (double Minimum, double Maximum) GetRange(int component) => component switch
     {
         0 => (0, 100), 1 => ARange, 2 => BRange, _ => throw new ArgumentOutOfRangeException(nameof(component), component, "Lab has three components.")
     };

@@ -79,7 +79,7 @@ public sealed class IccBasedColorSpace : PdfColorSpace
     internal override bool IsSubtractive => ComponentCount == 4;
 
     /// <summary>The CIE range for Lab, and 0–1 for everything else.</summary>
-    public override (double Low, double High) GetRange(int component)
+    public override (double Minimum, double Maximum) GetRange(int component)
     {
         ArgumentOutOfRangeException.ThrowIfNegative(component);
         ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(component, ComponentCount);

@@ -6,6 +6,8 @@ using Garrarix.Pdf.Objects;
 using Garrarix.Pdf.Parsing;
 using Garrarix.Pdf.Writing;
 
+using Garrarix.Pdf.Content;
+
 namespace Garrarix.Pdf.Graphics;
 
 /// <summary>

@@ -1,5 +1,7 @@
 using System.Buffers;
 
+using Garrarix.Pdf.Content;
+
 namespace Garrarix.Pdf.Graphics;
 
 public sealed partial class PdfCanvas

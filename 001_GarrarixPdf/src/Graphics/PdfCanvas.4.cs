@@ -12,10 +12,10 @@ public sealed partial class PdfCanvas
 {
     private readonly record struct OpenMark(byte[] Opening, PdfName Tag, int Mcid, Func<int> Next);
 
-    private readonly partial record struct State(PdfFont Font, PdfColorSpace FillSpace,
+    private partial record struct State(PdfFont Font, PdfColorSpace FillSpace,
         PdfColorSpace StrokeSpace, double FontSize = 0)
     {
-        public PdfMatrix Ctm { get; init; }
+        public PdfMatrix Ctm { get; set; }
     }
 
     // Initial state values.

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using Garrarix.Pdf.Objects;
 
+using Garrarix.Pdf.Content;
+
 namespace Garrarix.Pdf.Graphics;
 
 public sealed partial class PdfCanvas
@@ -81,7 +83,7 @@ public sealed partial class PdfCanvas
 
         throw new InvalidOperationException(
             $"Drawing {what} in perspective needs to know its extent: clip it to a path first, or pass " +
-            $"{nameof(PdfProjectionOptions)}.{nameof(PdfProjectionOptions.Bounds)} to {nameof(PdfGraphicsExtensions.Transform3D)}.");
+            $"{nameof(PdfProjectionOptions)}.{nameof(PdfProjectionOptions.Bounds)} to {nameof(Transform3D)}.");
     }
 
     private static PdfRectangle Bounds(PdfMatrix matrix, PdfRectangle box)

@@ -1,9 +1,10 @@
 using System.Buffers;
 using Garrarix.Pdf.Fonts;
-using Garrarix.Pdf.Images;
 using Garrarix.Pdf.Objects;
 using Garrarix.Pdf.Parsing;
 using Garrarix.Pdf.Security;
+
+using Garrarix.Pdf.Content;
 
 namespace Garrarix.Pdf.Graphics;
 

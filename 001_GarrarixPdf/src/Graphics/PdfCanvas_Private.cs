@@ -107,6 +107,8 @@ public sealed partial class PdfCanvas
 
     private enum Mode : byte
     {
+        /// <summary>No path or text object is open: the same as <see cref="Page"/>.</summary>
+        None = 0,
         Page = 0,
         Path = 1,
         Clip = 2,

@@ -1,6 +1,8 @@
 using System.Text;
 using Garrarix.Pdf.Objects;
 
+using Garrarix.Pdf.Content;
+
 namespace Garrarix.Pdf.Graphics;
 
 /// <summary>
@@ -218,6 +220,56 @@ public sealed class PdfPostScriptFunction : PdfFunction
         };
         // IsBalancedProgram admits only ASCII characters, so this conversion loses nothing.
         return writer.CreateStream(dict, Encoding.ASCII.GetBytes(Code));
+    }
+
+    /// <summary>
+    /// The tint transform of a DeviceN space whose colorants overprint: each colorant at full
+    /// tint is one of <paramref name="fullTints"/>, and tints combine as inks do, multiplying
+    /// what each lets through: in a subtractive space its coverage, in an additive one its light.
+    /// </summary>
+    internal static PdfPostScriptFunction Overprint(PdfColorSpace alternate, IReadOnlyList<PdfColor> fullTints)
+    {
+        var inputs = fullTints.Count;
+        var outputs = alternate.ComponentCount;
+        var code = new StringBuilder("{ ");
+        var full = new double[outputs];
+        var range = new double[outputs * 2];
+        for (var j = 0; j < outputs; j++)
+        {
+            (range[2 * j], range[2 * j + 1]) = alternate.GetRange(j);
+        }
+        for (var j = 0; j < outputs; j++)
+        {
+            code.Append("1 ");
+            for (var i = 0; i < inputs; i++)
+            {
+                fullTints[i].CopyTo(full);
+                var (low, high) = (range[2 * j], range[2 * j + 1]);
+                // The ink's share of the component: its coverage in a subtractive space, the
+                // light it takes away in an additive one, on a 0 to 1 scale.
+                var share = (full[j] - low) / (high - low);
+                if (!alternate.IsSubtractive) share = 1 - share;
+                // Input i lies below the inputs after it, the outputs pushed so far and the
+                // running product.
+                var depth = inputs - 1 - i + j + 1;
+                code.Append(depth).Append(" index ").Append(Format(share)).Append(" mul 1 exch sub mul ");
+            }
+            // Subtractive: 1 − Π(1 − t·share); additive: Π(1 − t·share); then back to the range.
+            if (alternate.IsSubtractive) code.Append("1 exch sub ");
+            else code.Append("");
+            var span = range[2 * j + 1] - range[2 * j];
+            if (span != 1 || range[2 * j] != 0)
+            {
+                code.Append(Format(span)).Append(" mul ").Append(Format(range[2 * j])).Append(" add ");
+            }
+        }
+        // The outputs are rolled under the inputs, which are then dropped.
+        code.Append(inputs + outputs).Append(' ').Append(outputs).Append(" roll ");
+        for (var i = 0; i < inputs; i++) code.Append("pop ");
+        code.Append('}');
+        var domain = new double[inputs * 2];
+        for (var i = 0; i < inputs; i++) domain[2 * i + 1] = 1;
+        return new PdfPostScriptFunction(domain, range, code.ToString());
     }
 
     private static string Format(double value)

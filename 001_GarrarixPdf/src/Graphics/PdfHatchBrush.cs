@@ -105,6 +105,32 @@ public sealed class PdfHatchBrush : PdfBrush
     public static PdfHatchBrush Vertical(PdfColor color, double spacing, double lineWidth) =>
         new(color, spacing, lineWidth, 90);
 
+    /// <summary>
+    /// The pattern that rules the lines in the page space under <paramref name="ctm"/>, made
+    /// once for each matrix and kept for reuse; with <paramref name="withBackground"/> the cell
+    /// paints the background too, as a stroke needs.
+    /// </summary>
+    internal PdfTilingPattern PatternFor(PdfMatrix ctm, bool withBackground)
+    {
+        // A pattern lies in the page's default space, so the CTM is folded into its matrix.
+        var matrix = PdfMatrix.Rotation(Angle) * PdfMatrix.Translation(Origin.X, Origin.Y) * ctm;
+        lock (_lock)
+        {
+            if (_patterns.TryGetValue((matrix, withBackground), out var pattern))
+            {
+                return pattern;
+            }
+            // The cache only bounds memory: when full it starts again.
+            if (_patterns.Count >= MaxCachedPatterns)
+            {
+                _patterns.Clear();
+            }
+            pattern = CreatePattern(matrix, withBackground);
+            _patterns.Add((matrix, withBackground), pattern);
+            return pattern;
+        }
+    }
+
     private PdfTilingPattern CreatePattern(PdfMatrix matrix, bool withBackground)
     {
         // Centred on the origin, so a cell's lines run through it.

@@ -203,6 +203,53 @@ public sealed class PdfImageXObject : PdfXObject
     /// Tightly packed rows, most significant bit first, each row padded to a whole byte. Each pixel
     /// carries <see cref="PdfColorSpace.ComponentCount"/> components; for an Indexed space one.
     /// </param>
+    /// <summary>
+    /// Writes the image dictionary and its samples; from then on the image is frozen, since a
+    /// writer reuses the first version it wrote.
+    /// </summary>
+    protected internal override PdfObject CreateObject(PdfResourceWriter writer)
+    {
+        IsFrozen = true;
+        var dictionary = new PdfDictionary
+        {
+            { PdfName.Type, PdfName.XObject },
+            { PdfName.Subtype, GraphicsNames.Image },
+            { GraphicsNames.Width, PdfInteger.Of(Width) },
+            { GraphicsNames.Height, PdfInteger.Of(Height) },
+        };
+        if (IsStencilMask)
+        {
+            dictionary.Add(GraphicsNames.ImageMask, PdfBoolean.Of(true));
+        }
+        else
+        {
+            dictionary.Add(GraphicsNames.ColorSpace, writer.WriteColorSpace(ColorSpace!));
+            dictionary.Add(PdfName.BitsPerComponent, PdfInteger.Of(BitsPerComponent));
+        }
+        if (Decode is { } decode)
+        {
+            dictionary.Add(GraphicsNames.Decode, PdfValues.Numbers([.. decode]));
+        }
+        if (Interpolate)
+        {
+            dictionary.Add(GraphicsNames.Interpolate, PdfBoolean.Of(true));
+        }
+        if (SoftMask is { } mask)
+        {
+            dictionary.Add(GraphicsNames.SMask, writer.Write(mask));
+        }
+        if (_filter is { } filter)
+        {
+            // Encoded data is stored as given, under the filter that decodes it.
+            dictionary.Add(PdfName.Filter, filter);
+            if (_decodeParms is { } parameters)
+            {
+                dictionary.Add(PdfName.DecodeParms, parameters);
+            }
+        }
+        return writer.CreateStream(dictionary, _data.Span);
+    }
+
     public static PdfImageXObject FromSamples(int width, int height, PdfColorSpace colorSpace,
         int bitsPerComponent, ReadOnlyMemory<byte> samples)
     {

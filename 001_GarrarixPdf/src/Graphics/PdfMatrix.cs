@@ -1,3 +1,5 @@
+using Garrarix.Pdf.Objects;
+
 namespace Garrarix.Pdf.Graphics;
 
 /// <summary>
@@ -122,6 +124,10 @@ public readonly record struct PdfMatrix(double A, double B, double C, double D, 
             (C * F - D * E) / det, (B * E - A * F) / det);
         return true;
     }
+
+    /// <summary>Converts this value to the six-number array PDF writes a matrix as.</summary>
+    /// <returns>The returned <see cref="PdfArray" />.</returns>
+    public PdfArray ToPdfArray() => PdfValues.Numbers([A, B, C, D, E, F]);
 
     /// <summary>Composes two matrices: <paramref name="first"/> is applied, then <paramref name="second"/>.</summary>
     /// <param name="first">The matrix applied first.</param>

@@ -1,6 +1,8 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text;
 
+using Garrarix.Pdf.Content;
+
 namespace Garrarix.Pdf.Graphics;
 
 /// <summary>An immutable path: a series of <see cref="PdfPathVerb"/> verbs and the points they consume.</summary>
@@ -31,6 +33,70 @@ public sealed partial class PdfPath
          // Bounds are computed on first use and then cached.
          var r = _bounds ??= ComputeBounds(); return r;
       }
+   }
+
+   /// <summary>
+   /// The tight bounds of the path: its points, and for each curve the extremes it reaches
+   /// between its ends rather than its control points.
+   /// </summary>
+   private PdfRectangle ComputeBounds()
+   {
+      if (_points.Length == 0) return default;
+      double left = double.PositiveInfinity, bottom = double.PositiveInfinity;
+      double right = double.NegativeInfinity, top = double.NegativeInfinity;
+      void Include(PdfPoint p)
+      {
+         left = Math.Min(left, p.X); bottom = Math.Min(bottom, p.Y);
+         right = Math.Max(right, p.X); top = Math.Max(top, p.Y);
+      }
+      // The extremes of one coordinate of a cubic are where its derivative, a quadratic, is zero.
+      static void Roots(double p0, double p1, double p2, double p3, Span<double> found, ref int count)
+      {
+         double a = -p0 + 3 * p1 - 3 * p2 + p3, b = 2 * (p0 - 2 * p1 + p2), c = p1 - p0;
+         if (Math.Abs(a) < 1e-12)
+         {
+            if (Math.Abs(b) > 1e-12) found[count++] = -c / b;
+            return;
+         }
+         double d = b * b - 4 * a * c;
+         if (d < 0) return;
+         double r = Math.Sqrt(d);
+         found[count++] = (-b + r) / (2 * a);
+         found[count++] = (-b - r) / (2 * a);
+      }
+      var p = 0;
+      var current = PdfPoint.Origin;
+      Span<double> roots = stackalloc double[4];
+      foreach (var verb in _verbs)
+      {
+         switch (verb)
+         {
+            case PdfPathVerb.MoveTo:
+            case PdfPathVerb.LineTo:
+               current = _points[p++];
+               Include(current);
+               break;
+            case PdfPathVerb.CubicTo:
+               PdfPoint c1 = _points[p], c2 = _points[p + 1], end = _points[p + 2];
+               p += 3;
+               Include(end);
+               var count = 0;
+               Roots(current.X, c1.X, c2.X, end.X, roots, ref count);
+               Roots(current.Y, c1.Y, c2.Y, end.Y, roots, ref count);
+               for (var i = 0; i < count; i++)
+               {
+                  var t = roots[i];
+                  if (!(t > 0 && t < 1)) continue;
+                  var u = 1 - t;
+                  Include(new PdfPoint(
+                     u * u * u * current.X + 3 * u * u * t * c1.X + 3 * u * t * t * c2.X + t * t * t * end.X,
+                     u * u * u * current.Y + 3 * u * u * t * c1.Y + 3 * u * t * t * c2.Y + t * t * t * end.Y));
+               }
+               current = end;
+               break;
+         }
+      }
+      return double.IsFinite(left) ? new PdfRectangle(left, bottom, right, top) : default;
    }
 
    /// <summary>The first point on the path, or <see cref="PdfPoint.Origin"/> when empty.</summary>

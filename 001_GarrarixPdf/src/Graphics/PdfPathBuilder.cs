@@ -1,3 +1,5 @@
+using Garrarix.Pdf.Content;
+
 namespace Garrarix.Pdf.Graphics;
 
 /// <summary>

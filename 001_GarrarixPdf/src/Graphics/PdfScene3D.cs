@@ -1,7 +1,6 @@
 using Garrarix.Pdf.Content;
 using Garrarix.Pdf.Layout;
 using Garrarix.Pdf.Objects;
-using Garrarix.Pdf.Standard;
 
 namespace Garrarix.Pdf.Graphics;
 

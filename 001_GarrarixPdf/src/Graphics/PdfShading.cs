@@ -1,5 +1,4 @@
 using Garrarix.Pdf.Objects;
-using Garrarix.Pdf.Standard;
 
 namespace Garrarix.Pdf.Graphics;
 

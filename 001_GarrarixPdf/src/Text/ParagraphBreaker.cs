@@ -49,6 +49,157 @@ public static class ParagraphBreaker
     private const double RigidBadness = 1e15;
 
     /// <summary>
+    /// Breaks a paragraph into lines by the total-fit method of Knuth and Plass: of every way
+    /// to break it whose lines stretch or shrink within the tolerance, the one with the least
+    /// demerits in total.
+    /// </summary>
+    /// <param name="items">The paragraph as boxes, glue and penalties; it should end with <see cref="ParagraphItem.End"/>.</param>
+    /// <param name="widths">The measure of each line from the first; the last one serves every line after it.</param>
+    /// <param name="options">The penalties in use; <see cref="ParagraphBreakOptions.Default"/> when null.</param>
+    /// <returns>The lines, each from the item it starts at to the break that ends it.</returns>
+    public static ParagraphLine[] Break(ReadOnlySpan<ParagraphItem> items, ReadOnlySpan<double> widths, ParagraphBreakOptions? options = null)
+    {
+        if (widths.IsEmpty)
+        {
+            throw new ArgumentException("At least one line width is needed.", nameof(widths));
+        }
+        options ??= ParagraphBreakOptions.Default;
+        if (items.IsEmpty)
+        {
+            return [];
+        }
+        var sums = new Sums(items);
+        var active = new List<Node> { new(-1, 0, 0, 1, 0, 0, null) };
+        var best = new Node?[4];
+        Node? rescue = null;
+        for (var i = 0; i < items.Length; i++)
+        {
+            var item = items[i];
+            // A break is legal at glue right after a box, and at a penalty that is not forbidden.
+            var legal = item.Kind switch
+            {
+                ParagraphItemKind.Glue => i > 0 && items[i - 1].Kind == ParagraphItemKind.Box,
+                ParagraphItemKind.Penalty => item.Cost < ParagraphItem.Forbidden,
+                _ => false,
+            };
+            if (!legal)
+            {
+                continue;
+            }
+            var forced = item.Kind == ParagraphItemKind.Penalty && item.Cost <= ParagraphItem.Forced;
+            Array.Clear(best);
+            for (var a = 0; a < active.Count; a++)
+            {
+                var from = active[a];
+                var measure = widths[Math.Min(from.Line, widths.Length - 1)];
+                var ratio = Ratio(sums, items, from.Start, i, measure);
+                if (ratio < -1 || forced)
+                {
+                    // The line is already too full, or the break is forced: nothing can follow
+                    // this node past here. It is kept aside in case no line fits at all.
+                    active.RemoveAt(a--);
+                    if (ratio < -1 && (rescue is null || from.Demerits < rescue.Demerits || from.Position > rescue.Position))
+                    {
+                        rescue = from;
+                    }
+                    if (!forced || ratio < -1)
+                    {
+                        continue;
+                    }
+                }
+                if (ratio > options.Tolerance && !forced)
+                {
+                    continue;
+                }
+                var fitness = Fitness(ratio);
+                var demerits = from.Demerits + Demerits(item, items, from, ratio, options, capped: true)
+                    + (Math.Abs(fitness - from.Fitness) > 1 ? options.FitnessDemerits : 0);
+                if (best[fitness] is not { } known || demerits < known.Demerits)
+                {
+                    best[fitness] = new Node(i, NextStart(items, i), from.Line + 1, fitness, demerits, ratio, from);
+                }
+            }
+            var added = false;
+            foreach (var node in best)
+            {
+                if (node is not null)
+                {
+                    active.Add(node);
+                    added = true;
+                }
+            }
+            if (!added && active.Count == 0 && rescue is not null)
+            {
+                // No way of breaking fits: the overfull line from the last node left is taken,
+                // and breaking goes on after it.
+                var ratio = Ratio(sums, items, rescue.Start, i, widths[Math.Min(rescue.Line, widths.Length - 1)]);
+                active.Add(new Node(i, NextStart(items, i), rescue.Line + 1, Fitness(ratio),
+                    rescue.Demerits + Demerits(item, items, rescue, Math.Max(ratio, -1), options, capped: false), ratio, rescue));
+                rescue = null;
+            }
+        }
+        // The chosen breaking ends at the last break taken with the least demerits.
+        Node? last = null;
+        foreach (var node in active)
+        {
+            if (node.Position >= 0 && (last is null || node.Position > last.Position
+                || (node.Position == last.Position && node.Demerits < last.Demerits)))
+            {
+                last = node;
+            }
+        }
+        var lines = new List<ParagraphLine>();
+        for (var node = last; node is { Previous: { } previous }; node = previous)
+        {
+            lines.Add(new ParagraphLine(previous.Start, node.Position, node.Ratio));
+        }
+        lines.Reverse();
+        return [.. lines];
+    }
+
+    /// <summary>
+    /// The adjustment ratio of the line from <paramref name="start"/> to the break at
+    /// <paramref name="end"/>: how much of its stretch (positive) or shrink (negative) it uses
+    /// to fill <paramref name="measure"/>.
+    /// </summary>
+    private static double Ratio(Sums sums, ReadOnlySpan<ParagraphItem> items, int start, int end, double measure)
+    {
+        var width = sums.Width[end] - sums.Width[start];
+        // A penalty break adds its own width, such as a hyphen, to the line it ends.
+        if (items[end].Kind == ParagraphItemKind.Penalty)
+        {
+            width += items[end].Width;
+        }
+        if (width < measure)
+        {
+            if (sums.Fills[end] - sums.Fills[start] > 0)
+            {
+                return 0;
+            }
+            var stretch = sums.Stretch[end] - sums.Stretch[start];
+            return stretch > 0 ? (measure - width) / stretch : double.PositiveInfinity;
+        }
+        if (width > measure)
+        {
+            var shrink = sums.Shrink[end] - sums.Shrink[start];
+            return shrink > 0 ? (measure - width) / shrink : double.NegativeInfinity;
+        }
+        return 0;
+    }
+
+    /// <summary>Where the line after a break begins: glue and penalties after it are dropped, up to the next box.</summary>
+    private static int NextStart(ReadOnlySpan<ParagraphItem> items, int position)
+    {
+        var k = position + 1;
+        while (k < items.Length && items[k].Kind != ParagraphItemKind.Box
+               && !(items[k].Kind == ParagraphItemKind.Penalty && items[k].Cost <= ParagraphItem.Forced))
+        {
+            k++;
+        }
+        return k;
+    }
+
+    /// <summary>
     /// The demerits of the line that ends at <paramref name="item"/>.
     /// </summary>
     /// <param name="item">The break point being charged, not the previous one.</param>
