@@ -42,18 +42,18 @@ public class TextTests
     [Fact]
     public void ParagraphBreakerFindsTheTotalFit()
     {
-        // Six words of width 10 with spaces of 4 (stretch 2, shrink 1), on lines 30 wide.
+        // Six words of width 10 with spaces of 4 (stretch 6, shrink 1), on lines 30 wide.
         var items = new List<ParagraphItem>();
         for (var i = 0; i < 6; i++)
         {
-            if (i > 0) items.Add(ParagraphItem.Glue(4, 2, 1));
+            if (i > 0) items.Add(ParagraphItem.Glue(4, 6, 1));
             items.Add(ParagraphItem.Box(10));
         }
         items.AddRange(ParagraphItem.End);
 
         var lines = ParagraphBreaker.Break(items.ToArray(), [30.0]);
 
-        // Two words and a space fill 24 of 30: three lines of two words each.
+        // Two words and a space fill 24 of 30 with the whole stretch; three would overfill: three lines of two.
         Assert.Equal(3, lines.Length);
         Assert.Equal(0, lines[0].Start);
         Assert.Equal(3, lines[0].End);
