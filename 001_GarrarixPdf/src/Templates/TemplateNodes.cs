@@ -1,7 +1,7 @@
 namespace Garrarix.Pdf.Templates;
 
 /// <summary>A position in a template source: the line and column a diagnostic points at, and the template it is in.</summary>
-internal readonly record struct SourcePos(int Line, int Column, string Template)
+internal readonly record struct SourcePos(int Line, int Column, string Template = null)
 {
     /// <summary>The position reached by walking <paramref name="text"/> from its start up to <paramref name="offset"/>.</summary>
     public SourcePos Advance(string text, int offset) => Advance(text, 0, offset);

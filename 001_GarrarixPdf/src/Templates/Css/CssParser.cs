@@ -33,7 +33,7 @@ internal sealed class CssParser
   }
 
   /// <summary>Tokenizes and parses a style sheet's text into its rules.</summary>
-  public static List<CssRule> ParseStyleSheet ( string text , SourcePos start , List<TemplateDiagnostic>? diagnostics ,
+  public static List<CssRule> ParseStyleSheet ( string text , SourcePos start , List<TemplateDiagnostic>? diagnostics = null ,
     int maxDepth = 64 )
   {
     CssParser parser = new ( CssTokenizer.Tokenize ( text , start , diagnostics ) , diagnostics , maxDepth );
@@ -45,7 +45,7 @@ internal sealed class CssParser
   ///   Tokenizes and parses a declaration list (css-syntax-3), such as a style
   ///   attribute's value.
   /// </summary>
-  public static List<CssDeclaration> ParseDeclarations ( string text , SourcePos start , List<TemplateDiagnostic>? diagnostics ,
+  public static List<CssDeclaration> ParseDeclarations ( string text , SourcePos start , List<TemplateDiagnostic>? diagnostics = null ,
     int maxDepth = 64 )
   {
     CssParser parser = new ( CssTokenizer.Tokenize ( text , start , diagnostics ) , diagnostics , maxDepth );
