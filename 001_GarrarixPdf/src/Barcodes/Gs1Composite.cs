@@ -243,7 +243,7 @@ internal static class Gs1Composite
         // numeric.
         bool titleIsAlpha = letters > numbers && letters + numbers == title.Length;
         Gs1DataBarExpanded.Mode titleStart = letters == 0 && numbers == title.Length
-            ? Gs1DataBarExpanded.Mode.Numeric : Gs1DataBarExpanded.Mode.Text;
+            ? Gs1DataBarExpanded.Mode.Numeric : Gs1DataBarExpanded.Mode.Alphanumeric;
 
         // The indicators for the AI 90 part, and the indicator for the element string that follows.
         bits.Append("11").Append(titleIsAlpha ? "11" : titleStart == Gs1DataBarExpanded.Mode.Numeric ? "10" : "0");

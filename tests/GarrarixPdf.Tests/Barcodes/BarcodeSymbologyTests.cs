@@ -1,0 +1,175 @@
+using Garrarix.Pdf;
+using Garrarix.Pdf.Barcodes;
+using Garrarix.Pdf.Licensing;
+using GarrarixPdf.Tests.Licensing;
+
+namespace GarrarixPdf.Tests.Barcodes;
+
+public sealed class BarcodeSymbologyTests
+{
+    [Fact]
+    public void QrCode_ReadsBack_EvenWithDamagedModules()
+    {
+        Barcode code = Barcode.QrCode("HELLO WORLD 2026: ÄÖÜ and https://example.com/t/12345", QrErrorCorrection.Quartile);
+
+        ModuleMatrix matrix = code.Matrix;
+        // A few modules away from the finders flipped: the check codewords restore them.
+        matrix[matrix.Width - 3, matrix.Height - 3] ^= true;
+        matrix[matrix.Width - 4, matrix.Height - 9] ^= true;
+        matrix[matrix.Width / 2, matrix.Height - 2] ^= true;
+
+        QrDecoded? decoded = QrDecoder.Decode(matrix);
+        Assert.NotNull(decoded);
+        Assert.Equal("HELLO WORLD 2026: ÄÖÜ and https://example.com/t/12345", decoded.Text);
+        Assert.Equal(QrErrorCorrection.Quartile, decoded.ErrorCorrection);
+    }
+
+    [Fact]
+    public void QrReedSolomon_GivesTheStandardsCheckCodewords()
+    {
+        // HELLO WORLD at version 1-Q: the data codewords and their check codewords as the standard's worked example gives them.
+        byte[] data = [0x20, 0x5B, 0x0B, 0x78, 0xD1, 0x72, 0xDC, 0x4D, 0x43, 0x40, 0xEC, 0x11, 0xEC];
+        var ecc = new byte[13];
+        ReedSolomon.Qr.Encode(data, ecc);
+        Assert.Equal(new byte[] { 168, 72, 22, 82, 217, 54, 156, 0, 46, 15, 180, 122, 16 }, ecc);
+
+        // More errors than half the check codewords cannot be corrected and are reported, not miscorrected.
+        byte[] block = [.. data, .. ecc];
+        for (int i = 0; i < 7; i++) block[i * 3] ^= 0x5A;
+        Assert.False(ReedSolomon.Qr.Correct(block, 13));
+    }
+
+    [Fact]
+    public void QrCodeSequence_SplitsTheTextOverSymbolsThatReadBackInOrder()
+    {
+        string text = string.Concat(Enumerable.Repeat("Structured append carries one text over several symbols. ", 6));
+        IReadOnlyList<Barcode> symbols = Barcode.QrCodeSequence(text, QrErrorCorrection.Medium, maxVersion: 5);
+
+        Assert.True(symbols.Count >= 2);
+        Assert.All(symbols, (s, i) => Assert.Equal((i, symbols.Count), (s.SequenceIndex, s.SequenceCount)));
+        Assert.Equal(text, string.Concat(symbols.Select(s => QrDecoder.Decode(s.Matrix)!.Text)));
+    }
+
+    [Fact]
+    public void Gs1QrCode_CarriesTheElementStringBehindFnc1()
+    {
+        Gs1ElementString data = Gs1ElementString.Parse("(01)09506000134352(10)AB%12(21)7");
+        Barcode code = Barcode.Gs1QrCode(data);
+
+        // The reader turns FNC1 back into the group separator and keeps the literal percent sign.
+        Assert.Equal("010950600013435210AB%12\u001D217", QrDecoder.Decode(code.Matrix)!.Text);
+    }
+
+    [Fact]
+    public void MicroQrCode_TakesTheSmallestVersionWithTheModesItNeeds()
+    {
+        // Five digits fit M1; letters need M2, which has an alphanumeric mode; lower case needs byte mode, from M3.
+        Assert.Equal(11, Barcode.MicroQrCode("12345").Width);
+        Assert.Equal(13, Barcode.MicroQrCode("AB12").Width);
+        Assert.Equal(15, Barcode.MicroQrCode("abc").Width);
+        Assert.Throws<ArgumentException>(() => Barcode.MicroQrCode("12345", QrErrorCorrection.High));
+    }
+
+    [Fact]
+    public void DataMatrix_ReadsBackInEveryEncodation()
+    {
+        // Upper case runs go in C40, lower case in Text, X12 and EDIFACT for their sets, bytes past 127 in Base256.
+        foreach (string text in new[] { "GARRARIX PDF BARCODES", "invoice number twelve", "ABC*123>XYZ*456>", "@[\\]^_@[\\]^_=?;", "123456789012" })
+            Assert.Equal(text, DataMatrixDecoder.Decode(Barcode.DataMatrix(text).Matrix));
+
+        byte[] bytes = [.. Enumerable.Range(0, 300).Select(i => (byte)(i * 7 + 128))];
+        Assert.Equal(System.Text.Encoding.Latin1.GetString(bytes), DataMatrixDecoder.Decode(Barcode.DataMatrixBytes(bytes).Matrix));
+    }
+
+    [Fact]
+    public void DataMatrix_CarriesGs1AndIso15434Data()
+    {
+        Barcode gs1 = Barcode.Gs1DataMatrix(Gs1ElementString.Parse("(01)09506000134352(17)261231(10)LOT7"));
+        // FNC1 in the first position marks GS1 data and reads as nothing.
+        Assert.Equal("01095060001343521726123110LOT7", DataMatrixDecoder.Decode(gs1.Matrix));
+
+        Iso15434Message message = Iso15434Message.Of(new Iso15434Format("06", "1PABC\u001DS123"));
+        Assert.Equal(message.ToString(), DataMatrixDecoder.Decode(Barcode.DataMatrix(message).Matrix));
+    }
+
+    [Fact]
+    public void Pdf417_ChecksItsCodewordsAsTheStandardsExample()
+    {
+        // "PDF417" at error correction level 1: the length descriptor and data codewords, then four check codewords.
+        int[] all = [5, 453, 178, 121, 239, 0, 0, 0, 0];
+        Pdf417.AddErrorCorrection(all, 5, 4);
+        Assert.Equal(new[] { 452, 327, 657, 619 }, all[5..]);
+
+        Barcode symbol = Barcode.Pdf417("PDF417 with its start and stop patterns");
+        ModuleMatrix modules = symbol.Matrix;
+        string firstRow = string.Concat(Enumerable.Range(0, modules.Width).Select(x => modules[x, 0] ? '1' : '0'));
+        Assert.StartsWith("11111111010101000", firstRow);
+        Assert.EndsWith("111111101000101001", firstRow);
+    }
+
+    [Fact]
+    public void Aztec_LaysTheBullsEyeAndGrowsWithTheData()
+    {
+        Barcode small = Barcode.Aztec("Code 2D!");
+        Assert.Equal(15, small.Width);
+        ModuleMatrix m = small.Matrix;
+        // The compact bull's-eye: dark centre, alternating rings out to the fifth.
+        for (int ring = 0; ring <= 4; ring++)
+            Assert.Equal(ring % 2 == 0, m[7 + ring, 7]);
+
+        Barcode large = Barcode.Aztec(new string('x', 400));
+        Assert.True(large.Width > 27);
+    }
+
+    [Fact]
+    public void LinearSymbologies_FollowTheirStandardsTables()
+    {
+        // Code 128: "Wikipedia" in code set B, then digits in code set C.
+        Assert.Equal(new[] { 104, 55, 73, 75, 73, 80, 69, 68, 73, 65 }, Code128.Values("Wikipedia", false));
+        Assert.Equal(new[] { 105, 12, 34, 56 }, Code128.Values("123456", false));
+        Assert.Equal(11 * 12 + 2, Barcode.Code128("Wikipedia").Width);
+
+        // EAN-13 4006381333931: first digit 4 sets the left half to L G L L G G; the first 0 is L 0001101.
+        Barcode ean = Barcode.Ean13("400638133393", "12");
+        Assert.Equal("4006381333931 12", ean.Text);
+        bool[] bars = ean.Linear!.Modules;
+        Assert.Equal("1010001101", string.Concat(bars[..10].Select(b => b ? '1' : '0')));
+        Assert.Equal(95 + 9 + 20, ean.Width);
+        Assert.Throws<ArgumentException>(() => Barcode.Ean13("4006381333932"));
+
+        Assert.Equal("96385074", Barcode.Ean8("9638507").Text);
+        Assert.Equal(67, Barcode.Ean8("9638507").Width);
+        Assert.Equal("036000291452", Barcode.UpcA("03600029145").Text);
+
+        // Code 93: start, the characters, C and K, stop and the termination bar, nine modules each.
+        Assert.Equal(9 * (4 + 4) + 1, Barcode.Code93("TEST").Width);
+        Assert.Equal("PZN - 01234562", Barcode.Pzn("0123456").Text);
+        Assert.Equal(BearerBars.Frame, Barcode.Itf14("1540014128876").Linear!.Bearers);
+    }
+}
+
+[Collection(nameof(LicenceCollection))]
+public sealed class PremiumBarcodeTests
+{
+    [Fact]
+    public void PremiumSymbologies_RefuseWithoutALicence()
+    {
+        Assert.Throws<LicenseRequiredException>(() => Barcode.Gs1DataBar("09506000134352"));
+    }
+
+    [Fact]
+    public void PremiumEncoders_BuildTheirSymbols()
+    {
+        // Pharmacode 1234: read from the right, wide bars count double.
+        LinearBarcode pharma = Pharmacode.OneTrack(1234);
+        Assert.Equal("10010011100111001001110010010011100111", string.Concat(pharma.Modules.Select(b => b ? '1' : '0')));
+
+        // Australia Post: a standard customer barcode is 37 bars, framed by the start and stop bars.
+        FourStateBarcode post = AustraliaPost.Build("39987520", null, AustraliaPostService.Customer);
+        Assert.Equal(37, post.Bars.Count);
+        Assert.Equal([FourStateBar.Ascender, FourStateBar.Tracker], post.Bars.Take(2));
+
+        // Intelligent Mail: 65 bars.
+        Assert.Equal(65, IntelligentMail.Build("01234567094987654321", "01234567891").Bars.Count);
+    }
+}
