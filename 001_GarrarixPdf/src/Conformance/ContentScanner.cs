@@ -1,7 +1,6 @@
 using System.Buffers;
 using System.Text;
 using Garrarix.Pdf.Extract;
-using Garrarix.Pdf.Filters;
 using Garrarix.Pdf.Objects;
 using Garrarix.Pdf.Parsing;
 

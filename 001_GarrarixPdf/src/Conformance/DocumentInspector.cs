@@ -1,6 +1,5 @@
 using Garrarix.Pdf.Objects;
 using Garrarix.Pdf.Parsing;
-using Garrarix.Pdf.Structure;
 
 namespace Garrarix.Pdf.Conformance;
 

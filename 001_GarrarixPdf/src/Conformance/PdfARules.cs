@@ -2,13 +2,9 @@ namespace Garrarix.Pdf.Conformance;
 
 using System.Globalization;
 using System.Runtime.CompilerServices;
-using Garrarix.Pdf.Actions;
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Forms;
-using Garrarix.Pdf.Geometry;
-using Garrarix.Pdf.Metadata;
 using Garrarix.Pdf.Objects;
-using Garrarix.Pdf.Rendering;
 using Garrarix.Pdf.Signatures;
 
 /// <summary>

@@ -181,7 +181,7 @@ public static class PdfFonts
         var subtype = Cos.Text(font.Get(PdfName.Subtype)) ?? "Type1";
         var baseName = Cos.Text(font.Get(Cos.BaseFont)) ?? (subtype == "Type3" ? "Type3" : string.Empty);
         var descriptor = EmbeddedFontProgram.Descriptor(font);
-        var format = subtype == "Type3" ? PdfFontProgramFormat.Type3 : PdfFontProgramFormat.Unembedded;
+        var format = subtype == "Type3" ? PdfFontProgramFormat.Type3 : PdfFontProgramFormat.NotEmbedded;
         // The first program key found decides the format. A FontFile3 stream is OpenType only when
         // its own Subtype says so; any other subtype counts as CFF.
         if (descriptor?.ContainsKey(Cos.FontFile) == true)

@@ -1,4 +1,3 @@
-using Garrarix.Pdf.Conformance.Formats;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Licensing;
 

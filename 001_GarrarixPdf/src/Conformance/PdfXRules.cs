@@ -392,8 +392,8 @@ internal static class PdfXRules
         {
             string what = paint switch
             {
-                OverprintPaint.Text => "White text",
-                OverprintPaint.Fill => "A white fill",
+                OverprintPaint.WhiteText => "White text",
+                OverprintPaint.WhiteFill => "A white fill",
                 _ => "A white stroke"
             };
             fail("overprint-white", $"{what} is set to overprint (/op or /OP true), so it disappears on press; turn overprint off for white paint (PdfXConversionOptions.TurnOffWhiteOverprint).", page: page);

@@ -3,7 +3,6 @@ namespace Garrarix.Pdf.Extract;
 
 using System.Buffers;
 using System.Runtime.CompilerServices;
-using Garrarix.Pdf.Filters;
 using Garrarix.Pdf.Objects;
 
 /// <summary>Bounds and behavior shared by one text extraction run.</summary>

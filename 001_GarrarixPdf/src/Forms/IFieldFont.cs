@@ -1,4 +1,3 @@
-using Garrarix.Pdf.Actions;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Objects;
 using System.Buffers.Text;

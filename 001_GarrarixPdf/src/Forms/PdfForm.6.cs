@@ -1,5 +1,4 @@
 using System.Globalization;
-using Garrarix.Pdf.Cos;
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Security;

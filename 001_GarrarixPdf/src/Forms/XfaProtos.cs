@@ -6,12 +6,6 @@ namespace Garrarix.Pdf.Forms;
 
 public sealed partial class PdfForm
 {
-    /// <summary>A bind declaration of a template object.</summary>
-    /// <param name="Match">The template-net binding rule, if the reference had one.</param>
-    /// <param name="Ref">The reference's data-model binding, if it had one.</param>
-    /// <param name="Use">The reference's own reference (SOM, <c>#id</c> or <c>file:</c>), for <c>oneOfChild</c>.</param>
-    private sealed record XfaBind(string? Match, string? Ref, string? Use);
-
     /// <summary>The prototype objects of one template file, keyed by id,
     /// and the resolution of <c>use</c> and <c>usehref</c> references
     /// against them and against the other template files.</summary>

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Objects;
 using Garrarix.Pdf.Parsing;
-using Garrarix.Pdf.Streams;
 
 namespace Garrarix.Pdf.Redaction;
 

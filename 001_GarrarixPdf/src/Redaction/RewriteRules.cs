@@ -1,8 +1,6 @@
 using Garrarix.Pdf.Conformance;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Graphics;
-using Garrarix.Pdf.Graphics.ColorSpaces;
-using Garrarix.Pdf.Images;
 using Garrarix.Pdf.Objects;
 
 namespace Garrarix.Pdf.Redaction;

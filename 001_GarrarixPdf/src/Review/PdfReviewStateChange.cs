@@ -1,5 +1,4 @@
 using Garrarix.Pdf.Objects;
-using Garrarix.Pdf.Serialization;
 namespace Garrarix.Pdf.Review;
 
 /// <summary>The <c>/State</c>, <c>/StateModel</c> and the change metadata of an annotation.</summary>

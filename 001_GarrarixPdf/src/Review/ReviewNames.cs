@@ -1,5 +1,4 @@
 using Garrarix.Pdf.Objects;
-using Garrarix.Pdf.Serialization;
 namespace Garrarix.Pdf.Review;
 
 /// <summary>

@@ -276,8 +276,8 @@ public abstract class PdfTextRangeSet<T, TSelf> : IReadOnlyList<T>
             return new PdfRedactionResult
             {
                 Verification = options.Verify
-                    ? PdfRedactionVerification.Pass
-                    : PdfRedactionVerification.Skipped,
+                    ? PdfRedactionVerification.NoTextRemains
+                    : PdfRedactionVerification.NotVerified,
             };
         }
         // The single-document check above means there is at most one group here.

@@ -10,7 +10,7 @@ public sealed record CadesSignatureRequest
     /// Level: B/T/LT/LTA. T and above need <see cref="Timestamp"/>;
     /// LT and LTA also need <see cref="Revocation"/>.
     /// </summary>
-    public AdesLevel Level { get; init; } = AdesLevel.AdES_B;
+    public AdesLevel Level { get; init; } = AdesLevel.BB;
 
     /// <summary>
     /// Time-stamping authority, required for T, LT and LTA.
@@ -47,11 +47,11 @@ public sealed record CadesSignatureRequest
         }
         // Relies on AdesLevel values rising from B to LTA; without a timestamp, LT and LTA fail
         // here before the revocation check.
-        if (Level >= AdesLevel.AdES_T && Timestamp == null)
+        if (Level >= AdesLevel.BT && Timestamp == null)
         {
             throw new ArgumentException($"{Level} needs a time-stamping authority (Timestamp).", nameof(Timestamp));
         }
-        if (Level >= AdesLevel.AdES_LT && Revocation == null)
+        if (Level >= AdesLevel.BLT && Revocation == null)
         {
             throw new ArgumentException($"{Level} needs a revocation source (Revocation).", nameof(Revocation));
         }

@@ -298,7 +298,7 @@ public static class CadesValidator
         // The level counts only what was checked: B, B-T with a valid time-stamp, B-LT with revocation
         // data for the certificate paths, B-LTA with a valid archive time-stamp as well.
         AdesLevel? level = integrity == PdfSignatureIntegrity.Valid && certificateRejected
-            ? timestampTime is null ? AdesLevel.B : AdesLevel.BT
+            ? timestampTime is null ? AdesLevel.BB : AdesLevel.BT
             : null;
 
         // Only a B-T signature can go further. An Unknown or Revoked status, or no revocation data

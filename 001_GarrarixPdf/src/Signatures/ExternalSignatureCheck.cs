@@ -355,8 +355,8 @@ internal static class ExternalSignatureCheck
                     context.DssOffsets.Any(o => o >= revision) &&
                     after is { } timestampedAt && HasFreshRevocation(certificate, chain, timestampedAt, context))
                 {
-                    levelBT = PadesLevel.BLt;
-                    if (context.Timestamps.Any(t => t.CoversDssWrittenAfter(revision))) levelBT = PadesLevel.BLta;
+                    levelBT = PadesLevel.BLT;
+                    if (context.Timestamps.Any(t => t.CoversDssWrittenAfter(revision))) levelBT = PadesLevel.BLTA;
                 }
             }
         }

@@ -596,14 +596,14 @@ public static partial class PdfSignatureValidator
                         stamptime,
                         context))
                 {
-                    level = PadesLevel.BLt;
+                    level = PadesLevel.BLT;
 
                     // B-LTA: a document timestamp covers a DSS written
                     // after this revision.
                     if (context.Timestamps.Any(
                         t => t.CoversDssWrittenAfter(revision)))
                     {
-                        level = PadesLevel.BLta;
+                        level = PadesLevel.BLTA;
                     }
                 }
             }

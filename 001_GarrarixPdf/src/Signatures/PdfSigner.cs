@@ -59,7 +59,7 @@ public static class PdfSigner
         // A plain signature made with a CertificateSigner at a level below B-LT and without
         // certification needs no license check here. Every other combination does. SignBatchAsync
         // checks the license unconditionally.
-        if (request.Level >= PadesLevel.BLt || request.Permissions != null || request.Signer is not CertificateSigner)
+        if (request.Level >= PadesLevel.BLT || request.Permissions != null || request.Signer is not CertificateSigner)
         {
             License.Require(LicensedFeature.SignatureWorkflows);
         }
@@ -169,7 +169,7 @@ public static class PdfSigner
         {
             PdfSigner.RequireUnlocked(document.File);
             // A new signature field, or the document time-stamp field of level B-LTA, needs the permission to add one.
-            if (request.Level == PadesLevel.BLta || document.Form.Find(request.Field) == null)
+            if (request.Level == PadesLevel.BLTA || document.Form.Find(request.Field) == null)
             {
                 // For B-LTA the document time-stamp field is added later in CompleteAsync, so the
                 // Annotate permission is checked now, before anything is signed.
@@ -224,14 +224,14 @@ public static class PdfSigner
         SignatureCos.WriteContents(prepared, pending.Placeholder, cms);
 
         byte[] result = prepared;
-        if (request.Level >= PadesLevel.BLt)
+        if (request.Level >= PadesLevel.BLT)
         {
             // The DSS is added as a separate incremental revision after the CMS is in place, so it
             // leaves the signed ranges untouched.
             result = await DssWriter.AddAsync(result, request.Revocation!, signer.Chain, request.OpenOptions, cancellationToken).ConfigureAwait(false);
         }
 
-        if (request.Level == PadesLevel.BLta)
+        if (request.Level == PadesLevel.BLTA)
         {
             // Seal the document with a time-stamp, then add the validation data of that time-stamp.
             result = await DocumentTimestampAsync(result, request.Timestamp!, null, null, request.OpenOptions, cancellationToken).ConfigureAwait(false);

@@ -242,10 +242,10 @@ internal static partial class SeedValueCos
 
         // This check does not depend on the seed's Ff flags. TimestampRequired comes from the
         // TimeStamp dictionary's own Ff.
-        if (seed.TimestampRequired && (request.Timestamp is null || request.Level < PadesLevel.B_T))
+        if (seed.TimestampRequired && (request.Timestamp is null || request.Level < PadesLevel.BT))
             failures.Add("the field requires a time-stamp: sign at PAdES B-T or higher with a time-stamping authority");
         if (required.HasFlag(PdfSeedValueRequirements.AddRevocationInfo) && seed.AddRevocationInfo == true
-            && request.Level < PadesLevel.B_LT)
+            && request.Level < PadesLevel.BLT)
             failures.Add("the field requires embedded revocation data: sign at PAdES B-LT or higher");
 
         // Only versions above the supported one fail. Lower or equal versions pass.

@@ -5,7 +5,6 @@ using System.Numerics;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Garrarix.Pdf.Encryption;
 using Garrarix.Pdf.FileStructure;
 using Garrarix.Pdf.Objects;
 

@@ -3,6 +3,8 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 
+using Garrarix.Pdf.Trust;
+
 namespace Garrarix.Pdf.Signatures;
 
 /// <summary>

@@ -5,6 +5,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using System.Text;
 
+using Garrarix.Pdf.Trust;
+
 namespace Garrarix.Pdf.Signatures;
 
 /// <summary>

@@ -38,7 +38,7 @@ public sealed record XadesSignatureRequest
     /// Level: B/T/LT/LTA. T and above need <see cref="Timestamp"/>;
     /// LT and LTA also need <see cref="Revocation"/>.
     /// </summary>
-    public AdesLevel Level { get; init; } = AdesLevel.AdES_B;
+    public AdesLevel Level { get; init; } = AdesLevel.BB;
 
     /// <summary>Time-stamping authority, required for T, LT and LTA.</summary>
     public ITimestampClient? Timestamp { get; init; }
@@ -84,11 +84,11 @@ public sealed record XadesSignatureRequest
         }
         // The >= comparisons treat levels as ordered by numeric value, so LT and LTA also need a
         // timestamp; reordering AdesLevel changes which levels are checked.
-        if (Level >= AdesLevel.AdES_T && Timestamp == null)
+        if (Level >= AdesLevel.BT && Timestamp == null)
         {
             throw new ArgumentException($"{Level} needs a time-stamping authority (Timestamp).", nameof(Timestamp));
         }
-        if (Level >= AdesLevel.AdES_LT && Revocation == null)
+        if (Level >= AdesLevel.BLT && Revocation == null)
         {
             throw new ArgumentException($"{Level} needs a revocation source (Revocation).", nameof(Revocation));
         }

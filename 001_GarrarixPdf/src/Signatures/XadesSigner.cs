@@ -168,9 +168,9 @@ public static class XadesSigner
             AddXades(stamp, "EncapsulatedTimeStamp").InnerText = Convert.ToBase64String(stampToken);
             // Validation data follows the signature timestamp so that the timestamp signer's chain
             // and revocation data can be gathered from its token.
-            if (request.Level >= AdesLevel.BLt)
+            if (request.Level >= AdesLevel.BLT)
                 await AddValidationDataAsync(unsigned, keyInfo, signer, [stampToken], request.Revocation, request.RequireCompleteRevocation, cancellationToken).ConfigureAwait(false);
-            if (request.Level == AdesLevel.BLta)
+            if (request.Level == AdesLevel.BLTA)
             {
                 // The archive timestamp covers the references, the signature's own elements and the unsigned properties ahead of it, the validation data included.
                 var archive = document.CreateElement("xadesv141", "ArchiveTimeStamp", "http://uri.etsi.org/01903/v1.4.1#");
@@ -193,7 +193,7 @@ public static class XadesSigner
     internal static void RequireWorkflows(AdesLevel level, ISigner signer)
     {
         // A signer other than CertificateSigner needs this license even at B-B.
-        if (level >= AdesLevel.BLt || signer is not CertificateSigner)
+        if (level >= AdesLevel.BLT || signer is not CertificateSigner)
             Licensing.License.Require(Licensing.LicensedFeature.SignatureWorkflows);
     }
     /// <summary>The XAdES archive timestamp's octet stream — every reference's octets, the SignedInfo, the SignatureValue, the KeyInfo, the unsigned properties ahead of the stamp, then the Objects other than the one holding the qualifying properties, canonicalized.</summary>

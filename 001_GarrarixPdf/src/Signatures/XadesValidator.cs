@@ -497,10 +497,10 @@ public static class XadesValidator
                 if (checks.HasRevocationData && !(revocation is PdfRevocationStatus.Good or PdfRevocationStatus.Revoked)
                     && Note(checks.HasRevocationForPaths(signer, validationTime, out var missing), missing, problems))
                 {
-                    level = AdesLevel.BLt;
+                    level = AdesLevel.BLT;
                     if (archiveValid == true)
                     {
-                        level = AdesLevel.BLta;
+                        level = AdesLevel.BLTA;
                     }
                 }
             }

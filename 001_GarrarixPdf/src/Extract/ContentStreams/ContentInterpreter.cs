@@ -6,7 +6,6 @@ using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Extract.FontDecoding;
 using Garrarix.Pdf.Objects;
 using Garrarix.Pdf.Parsing;
-using Garrarix.Pdf.Structure;
 using Garrarix.Pdf.Text;
 
 namespace Garrarix.Pdf.Extract.ContentStreams;
