@@ -1,5 +1,4 @@
 using Garrarix.Pdf.Designer.Services;
-using Garrarix.Pdf.Value;
 
 namespace Garrarix.Pdf.Designer.Editing;
 

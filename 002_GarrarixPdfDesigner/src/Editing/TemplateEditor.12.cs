@@ -1,10 +1,6 @@
 using System.Text.Json;
-using Garrarix.Pdf.Designer.Assets;
-using Garrarix.Pdf.Hyphenation;
 using Garrarix.Pdf.Layout;
 using Garrarix.Pdf.Templates;
-using Garrarix.Pdf.Templates.Persistence;
-using Garrarix.Pdf.Templates.Schema;
 using Garrarix.Pdf.Templates.Syntax;
 
 namespace Garrarix.Pdf.Designer.Editing;

@@ -13,16 +13,6 @@ namespace Garrarix.Pdf.Designer.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-    /// <summary>The option forms, in the order the menu shows them.</summary>
-    public static IReadOnlyList<LicensedOption> LicensedOptions { get; } =
-    [
-        LicensedOption.SingleSidePrint,
-        LicensedOption.ReelMedia,
-        LicensedOption.LinksAcrossPages,
-        LicensedOption.StripePrint,
-        LicensedOption.CutMarks,
-        LicensedOption.Escaping,
-    ];
 
     /// <summary>The license state written out for the status bar.</summary>
     public string LicenseTip => License.Summary;

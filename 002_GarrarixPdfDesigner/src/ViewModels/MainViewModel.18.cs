@@ -217,13 +217,8 @@ public sealed partial class MainViewModel : ObservableObject
     private static string Count(int count, string noun)
         => count.ToString(CultureInfo.InvariantCulture) + " " + noun + (count == 1 ? string.Empty : "s");
 
-    public static Uri DocumentationUri { get; }
-
-    public static IReadOnlyList<MarginChoice> MarginChoices { get; }
 
     public static IReadOnlyList<string> PageSizes => TemplateEditor.PageSizes;
-
-    public static IReadOnlyList<(string, string, string)> TextAlignments { get; }
 
     [ObservableProperty][NotifyPropertyChangedFor(nameof(CanSetupPage), nameof(PageSizeText), nameof(IsLandscape), nameof(PageSetupText))]
     public partial PageSetup? PageSetup { get; private set; }

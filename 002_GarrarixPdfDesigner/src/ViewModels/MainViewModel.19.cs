@@ -1,10 +1,8 @@
-using Garrarix.Pdf.Analysis;
 using Garrarix.Pdf.Designer.Editing;
 using Garrarix.Pdf.Designer.Rendering;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Layout;
 using Garrarix.Pdf.Templates;
-using Garrarix.Pdf.Templates.Rendering;
 using Garrarix.Pdf.Templates.Syntax;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

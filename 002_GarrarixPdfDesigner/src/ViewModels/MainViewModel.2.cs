@@ -213,20 +213,6 @@ public sealed partial class MainViewModel : ObservableObject
     private void CancelContentsDialog() => ContentsDialog.Close();
 
     [RelayCommand]
-    private void ToggleChapters()
-    {
-        // A second press while the chapter list is showing hides the side panel. Any other state
-        // shows it with chapters.
-        if (ShowOutline && ShowChapters)
-        {
-            ShowOutline = false;
-            return;
-        }
-        ShowChapters = true;
-        ShowOutline = true;
-    }
-
-    [RelayCommand]
     private void ShowElementOutline()
     {
         ShowChapters = false;

@@ -1,7 +1,5 @@
 using Garrarix.Pdf.Designer.Editing;
 using Garrarix.Pdf.Designer.Services;
-using Garrarix.Pdf.Templates.Describing;
-using Garrarix.Pdf.Templates.Layout;
 using Garrarix.Pdf.Templates.Syntax;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

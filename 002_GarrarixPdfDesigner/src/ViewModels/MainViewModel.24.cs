@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using Garrarix.Pdf.Designer.Editing;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Templates.Syntax;
-using Garrarix.Pdf.Templates.Types;
 
 namespace Garrarix.Pdf.Designer.ViewModels;
 
@@ -391,15 +390,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    public static string CloseTabKey { get; }
 
-    public static string NextTabKey { get; }
-
-    public static string PreviousTabKey { get; }
-
-    public static string CloseTabTip { get; }
-
-    public static string CloseTemplateTip { get; }
 
     /// <summary>The open templates, one tab each.</summary>
     public ObservableCollection<DocumentTab> Tabs { get; }

@@ -222,50 +222,6 @@ public sealed partial class MainViewModel : ObservableObject
         return true;
     }
 
-    /// <summary>
-    /// Reopens the previous session's documents. Each comes back from disk when it had been
-    /// saved, and rebuilds the edited copy when it had been changed and left unsaved. The
-    /// active one is chosen last, so rendering it last leaves the page in plain view.
-    /// </summary>
-    public async Task RestoreSessionAsync(CancellationToken cancellationToken = default)
-    {
-        var session = await files.LoadSessionAsync(cancellationToken).ConfigureAwait(true);
-        // While this flag is set, every SaveSession call from the tabs being reopened returns at
-        // once. Otherwise each would overwrite the settings with a partial list.
-        restoringSession = true;
-        var opened = new List<(DocumentTab Tab, string ViewMode, bool Vertical)>();
-        try
-        {
-            foreach (var entry in session.Documents)
-            {
-                if (await RestoreTabAsync(entry, cancellationToken).ConfigureAwait(true) && ActiveTab is { } tab)
-                {
-                    opened.Add((tab, entry.ViewMode, entry.SplitVertical));
-                }
-            }
-            var at = session.Documents.FindIndex(d => d.IsActive);
-            // The active entry's index is looked up among the tabs that did reopen. When no entry
-            // was active, or the index lies past them, the last reopened tab is shown. With
-            // nothing reopened, the default tuple has a null tab and nothing is shown.
-            var showing = at >= 0 && at < opened.Count ? opened[at] : opened.Count > 0 ? opened[^1] : default;
-            if (showing.Tab is not null)
-            {
-                await ActivateTabAsync(showing.Tab).ConfigureAwait(true);
-                ShowSource = showing.ViewMode == DocumentViewMode.Source.ToString();
-                IsSplitVertical = showing.Vertical;
-                // A stored mode that no longer parses falls back to the page view.
-                SetViewMode(Enum.TryParse<DocumentViewMode>(showing.ViewMode, out var mode) ? mode : DocumentViewMode.Design);
-            }
-        }
-        finally
-        {
-            restoringSession = false;
-            // In finally, so the flag drops and the full session is written even when a tab throws
-            // or the token is cancelled.
-            SaveSession();
-        }
-    }
-
     /// <summary>Records the tabs and what they were showing, so the next start can open
     /// where the last one ended. A document that has no file yet is written into the
     /// session in full - a closed app's last state is the only copy it has. Content over

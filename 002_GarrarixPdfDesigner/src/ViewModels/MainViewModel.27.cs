@@ -437,17 +437,4 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    [RelayCommand, System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    private async Task ConfirmContentsDialog()
-    {
-        // When BucketPath is null or no file is found at it, nothing is saved.
-        IStorageFile? file = BucketPath is { } path ? await storageProvider!.TryGetFileFromPathAsync(path) : null;
-        if (file is not null)
-        {
-            await SaveContentsAsync(file);
-        }
-    }
-
-    [RelayCommand, System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    private void CancelContentsDialog() => ContentsDialogFormat = null;
 }

@@ -12,26 +12,6 @@ namespace Garrarix.Pdf.Designer.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-    /// <summary>The page-break kinds the Insert tab offers: value, label, description.</summary>
-    public static readonly IReadOnlyList<(string Kind, string Label, string Description)> PageBreakKinds =
-    [
-        ("next", "Next page", "The content after the break starts on the next page."),
-        ("blank", "Blank page", "Adds an empty page, also at the top of a page that is still empty."),
-        ("right", "Next right-hand page", "The content continues on the next right-hand (odd) page. A blank page goes in when needed."),
-        ("left", "Next left-hand page", "The content continues on the next left-hand (even) page. A blank page goes in when needed.")
-    ];
-
-    /// <summary>The paragraph styles a template may name, one for each of the nine heading levels.</summary>
-    public static readonly IReadOnlyList<string> ParagraphStyles =
-    [
-        .. Enumerable.Range(0, 9).Select(TemplateEditor.ParagraphStyleName)
-    ];
-
-    /// <summary>The address of the documentation.</summary>
-    public static readonly Uri DocsUri = new(DocsUrl);
-
-    /// <summary>The version of the library that makes the PDF.</summary>
-    public static readonly string LibraryVersion = ReadVersion(typeof(Attachment).Assembly);
 
     /// <summary>The version of this application.</summary>
     public static readonly string DesignerVersion = ReadVersion(typeof(MainViewModel).Assembly);
@@ -39,42 +19,15 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>The build of this application.</summary>
     public static readonly string DesignerBuild = ReadBuild(typeof(MainViewModel).Assembly);
 
+    /// <summary>The address the Help tab links to for the full guide.</summary>
+    public static readonly Uri DocumentationUri = new(DocumentationUrl);
+
+    /// <summary>How long two set-gap commands may follow one another and still count as one step in the undo history.</summary>
+    private static readonly TimeSpan NudgeMergeWindow = TimeSpan.FromSeconds(1);
+
     /// <summary>The choices the Theme menu offers, System first.</summary>
     public static readonly IReadOnlyList<ThemeChoice> ThemeChoices =
         [ThemeChoice.System, ThemeChoice.Light, ThemeChoice.Dark];
-
-    /// <summary>
-    /// Matched with ordinal comparison, so case counts and "Head" is not in the set.
-    /// </summary>
-    private static readonly HashSet<string> SingleParts = new(StringComparer.Ordinal) { "styles", "head", "foot" };
-
-    /// <summary>The fields a page part can show, as Insert items.</summary>
-    public static readonly IReadOnlyList<PageField> PageFields =
-    [
-        new("page-number", "Page number", "{page.number}", "The number of the page."),
-        new("page-count", "Number of pages", "{page.count}", "The number of pages of the document."),
-        new("page-of", "Page x of y", "Page {page.number} of {page.count}", "The page number and the number of pages."),
-        new("doc-date", "Date of the document", "{doc.date}", "The date the PDF is made. Add a format such as {doc.date:d}."),
-        new("doc-title", "Title of the document", "{doc.title}", "The title in the document properties. It follows a change of the title."),
-        new("running-heading", "Current chapter", "{running-heading(1)}", "The last level 1 heading on or before the page, for headers.")
-    ];
-
-    /// <summary>The fonts the templates engine knows, by their core name.</summary>
-    public static readonly IReadOnlyList<string> FontFamilies = ["Helvetica", "Times", "Courier"];
-
-    /// <summary>The font sizes the Home tab offers, in points.</summary>
-    public static readonly IReadOnlyList<string> FontSizes =
-        ["8", "9", "10", "10.5", "11", "12", "14", "16", "18", "20", "24", "28", "32", "36", "48", "72"];
-
-    /// <summary>The line spacings the Home tab offers, as multiples of a single line.</summary>
-    public static readonly IReadOnlyList<string> LineSpacings = ["1", "1.15", "1.25", "1.35", "1.5", "2", "2.5", "3"];
-
-    /// <summary>The choices the font size box offers: automatic, or a size.</summary>
-    public static readonly IReadOnlyList<string> FontSizeChoices =
-        [AutomaticChoice, .. FontSizes];
-
-    /// <summary>The choices the line spacing box offers: automatic, or a spacing.</summary>
-    public static readonly IReadOnlyList<string> LineSpacingChoices = [AutomaticChoice, .. LineSpacings];
 
     /// <summary>The text colours the Home tab offers: automatic, then the swatches.</summary>
     public static readonly IReadOnlyList<ColorChoice> TextColors =
@@ -149,12 +102,6 @@ public sealed partial class MainViewModel : ObservableObject
             "The block is fixed on the page and lies over the text.", "IconWrapInFront")
     ];
 
-    /// <summary>The address the Help tab links to for the full guide.</summary>
-    public static readonly Uri DocumentationUri = new(DocumentationUrl);
-
-    /// <summary>The feature tabs of the ribbon, in order.</summary>
-    public static readonly IReadOnlyList<string> RibbonTabs = ["Home", "Insert", "Layout", "Data", "View", "Table"];
-
     /// <summary>The page margins the Layout tab offers, as CSS shorthand values for the root section's padding.</summary>
     public static readonly IReadOnlyList<MarginChoice> MarginChoices =
         [
@@ -173,18 +120,6 @@ public sealed partial class MainViewModel : ObservableObject
             ("Justify", "Ctrl+J", "justify")
         ];
 
-    /// <summary>The formats the field editor offers; the empty one leaves the value as it is.</summary>
-    public static readonly IReadOnlyList<(string Format, string Label)> FieldFormats =
-    [
-        (string.Empty, "As it is"),
-        ("number", "Number"),
-        ("currency", "Currency"),
-        ("percent", "Percent"),
-        ("date", "Date"),
-        ("upper", "Upper case"),
-        ("lower", "Lower case")
-    ];
-
     /// <summary>The align commands the Layout tab offers: label, key hint, icon, edge.</summary>
     public static readonly IReadOnlyList<(string Label, string Key, string Icon, AlignEdge Edge)> AlignCommands =
     [
@@ -195,12 +130,6 @@ public sealed partial class MainViewModel : ObservableObject
         ("Align middle", "Alt+V", "IconAlignMiddle", AlignEdge.Middle),
         ("Align bottom", "Alt+S", "IconAlignBottom", AlignEdge.Bottom)
     ];
-
-    /// <summary>How long two set-gap commands may follow one another and still count as one step in the undo history.</summary>
-    private static readonly TimeSpan NudgeMergeWindow = TimeSpan.FromSeconds(1);
-
-    /// <summary>The alignments a style may take, automatic first.</summary>
-    private static readonly IReadOnlyList<string> StyleAlignChoices = [AutomaticChoice, "left", "center", "right", "justify"];
 
     /// <summary>The lines presets the Table tab offers, as section settings.</summary>
     public static readonly IReadOnlyList<TableLinesChoice> TableLinesChoices =
@@ -257,9 +186,6 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>The tip of the close box above the ribbon, which closes the template.</summary>
     public static readonly string CloseTemplateTip = $"Close the template ({CloseTabKey})";
-
-    /// <summary>The further colours the colour picker offers: the shades of the palette.</summary>
-    public static readonly IReadOnlyList<ColorChoice> MoreTextColors = Shades();
 
     /// <summary>Whether two field trees show the same nodes, down to every child.</summary>
     internal static bool SameFieldTree(IReadOnlyList<FieldTreeNode> a, IReadOnlyList<FieldTreeNode> b)

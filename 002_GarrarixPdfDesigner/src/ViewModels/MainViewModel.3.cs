@@ -257,12 +257,6 @@ public sealed partial class MainViewModel : ObservableObject
 			? $"Library {version.Major}.{version.Minor}"
 			: "Library 1.x";
 
-	/// <summary>The Designer's build version.</summary>
-	public static string DesignerVersion { get; } = AppInfo.DesignerVersion;
-
-	/// <summary>How the Designer was built: the source it was made from, if known.</summary>
-	public static string DesignerBuild { get; } = AppInfo.DesignerBuild;
-
 	/// <summary>Starting points that are blank pages.</summary>
 	public static IReadOnlyList<TemplateChoice> Blanks => TemplateLibrary.Blanks;
 
@@ -271,9 +265,6 @@ public sealed partial class MainViewModel : ObservableObject
 
 	/// <summary>Complete letters and forms.</summary>
 	public static IReadOnlyList<TemplateChoice> Samples => TemplateLibrary.Samples;
-
-	/// <summary>Every colour theme there is.</summary>
-	public static IReadOnlyList<ThemeChoice> ThemeChoices { get; } = DesignerTheme.All;
 
 	public ObservableCollection<RecentFileItem> RecentFiles { get; } = [];
 	public bool HasRecentFiles => RecentFiles.Count > 0;

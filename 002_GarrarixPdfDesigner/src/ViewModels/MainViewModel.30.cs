@@ -57,7 +57,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>Where a quick insertion goes: the edit, its position in the
     /// source and the text as it was.</summary>
-    private sealed record QuickInsertTarget(InlineTextEdit Edit, SourcePosition Position, RichText Original);
+    private sealed record QuickInsertTarget(InlineTextEdit Edit, SourcePosition Position, Editing.RichText Original);
 
     /// <summary>Everything that makes a tab what it was: the template, the data
     /// and the file they came from, the editor over them, together with the

@@ -1,5 +1,4 @@
 using Garrarix.Pdf.Designer.Editing;
-using Garrarix.Pdf.Designer.Helper;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Templates;
 using Garrarix.Pdf.Templates.Syntax;

@@ -13,7 +13,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Garrarix.Pdf.Designer.Editing;
 using Garrarix.Pdf.Designer.Services;
-using Garrarix.Pdf.Model;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -325,8 +324,6 @@ public sealed partial class MainViewModel : ObservableObject
 
     public static IReadOnlyList<string?> LineSpacingChoices { get; } =
         [AutomaticChoice, .. LineSpacings];
-
-    public static IReadOnlyList<ColorChoice> TextColors { get; }
 
     [ObservableProperty]
     public partial bool CanFormatText { get; private set; }

@@ -152,15 +152,6 @@ public sealed partial class MainViewModel
         WriteStyleSetting(item, flag.Property, value);
     }
 
-    /// <summary>The table-lines choices the bar offers.</summary>
-    public static IReadOnlyList<TableLinesChoice> TableLinesChoices { get; }
-
-    /// <summary>The parts of a table's <c>lines</c>, labelled as the bar puts them.</summary>
-    public static IReadOnlyList<(string Part, string Label)> TableLineParts { get; } =
-    [
-        ("outline", "Outline"), ("row", "Rows"), ("column", "Columns"),
-    ];
-
     /// <summary>The parts a display form of <c>lines=</c> shows, unordered.</summary>
     public static IReadOnlySet<string> LineParts(string? value)
     {
@@ -210,12 +201,6 @@ public sealed partial class MainViewModel
             [new KeyValuePair<string, string>("lines", LinesValue(parts))]) is { } result
             ? result with { Selection = position } : null);
     }
-
-    /// <summary>Widths commonly wanted, labelled, for filling out a table's tracks.</summary>
-    public static IReadOnlyList<(string Preset, string Label)> ColumnWidthPresets { get; } =
-    [
-        ("even", "Equal columns"), ("first-wide", "First column wider"), ("content", "Fit the text"),
-    ];
 
     [RelayCommand(CanExecute = nameof(IsInTable))]
     private Task SetColumnWidthPresetAsync(string? preset)

@@ -15,15 +15,6 @@ public sealed partial class MainViewModel
     /// <summary>The ribbon tab holding the table commands.</summary>
     public static int TableRibbonTab => 5;
 
-    /// <summary>The gallery's shading swatches, in reading order.</summary>
-    public static IReadOnlyList<ShadingChoice> ShadingChoices { get; } =
-    [
-        ChoiceOf("paper", "#ffffff"), ChoiceOf("ivory", "#FFFFF0"),
-        ChoiceOf("silver", "#C0C0C0"), ChoiceOf("cloud", "#D2DCE6"),
-        ChoiceOf("sand", "#F5F5DC"), ChoiceOf("blush", "#FFDFDF"),
-        ChoiceOf("mint", "#DFF7EB"), ChoiceOf("lilac", "#EFDFFB"),
-    ];
-
     /// <summary>The rows and columns the insert-table grid offers.</summary>
     public static int TableGridSize => 8;
 

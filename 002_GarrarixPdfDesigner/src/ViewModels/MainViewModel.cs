@@ -55,6 +55,7 @@ public sealed partial class MainViewModel : ObservableObject
     private string dataSourceLine = "No records";
     private string dataSearch = "";
     private string recordSearch = "";
+    [ObservableProperty]
     private int selectedRecordIndex;
     private string sampleData = "";
     /// <summary>
@@ -160,13 +161,10 @@ public sealed partial class MainViewModel : ObservableObject
     private const string NeedsSelection = "Select an element on the page or in the outline first.";
     private const string NeedsEditableTemplate = "Open a template that is well-formed XML first.";
     private const string PagesTip = "Open a template with pages of its own first. A template that extends another one takes its pages.";
-    internal static readonly IReadOnlyList<(string, string)> QuickInsertElements;
     private QuickInsertTarget? quickInsertTarget;
     public const string ChoosePictureKey = "Ctrl+Alt+P";
     private const double ZoneTolerance = 1d;
     public const double ZoneMagnet = 11.338582677165356d;
-    internal static readonly IReadOnlyList<(PositionMode, string, string, string)> PositionChoices;
-    internal static readonly IReadOnlyList<(TextWrapMode, string, string, string)> TextWrapChoices;
     public const string CannotPlaceText = "Cannot fix this element on the page: only a block of the flow, such as a paragraph, an image or a table, can be placed.";
     private ToastItem? keepStandardToast;
     internal const int MaxBadgesPerElement = 24;
@@ -187,8 +185,6 @@ public sealed partial class MainViewModel : ObservableObject
     private const string LockedTag = "locked";
     private const string HiddenTag = "hidden";
     private const string NeedsPlacedContent = "Select placed content (<place>) whose x and y are lengths, and that is not locked.";
-    internal static readonly IReadOnlyList<(string, string, string, AlignEdge)> AlignCommands;
-    internal static readonly TimeSpan NudgeMergeWindow;
     private const string NudgeLabel = "Nudge";
     private readonly List<SourcePosition> otherSelected = new();
     private bool keepOtherSelection;
@@ -266,10 +262,13 @@ public sealed partial class MainViewModel : ObservableObject
     private bool isDraftOffered;
     private OpenedFile? openedFile;
     private bool isDirty;
+    [ObservableProperty]
     private string? statusText;
     private int zoom;
+    [ObservableProperty]
     private OutlineNode? selectedOutlineNode;
     private DesignerLicenseStatus? licenseStatus;
+    [ObservableProperty]
     private ThemeChoice theme;
     private bool isSourceVisible;
     private bool isOutlineVisible;
@@ -305,4 +304,32 @@ public sealed partial class MainViewModel : ObservableObject
     private DocumentTab? activeTab;
     private bool isSavePromptOpen;
     private bool isSplitVertical;
+
+    /// <summary>Whether the outline panel is shown.</summary>
+    [ObservableProperty]
+    public partial bool ShowOutline { get; set; } = true;
+
+    /// <summary>Whether the source editor is shown.</summary>
+    [ObservableProperty]
+    public partial bool ShowSource { get; set; }
+
+    /// <summary>Whether the sample data is kept inside the template.</summary>
+    [ObservableProperty]
+    public partial bool KeepDataInTemplate { get; set; }
+
+    /// <summary>Whether the toolbox is shown.</summary>
+    [ObservableProperty]
+    public partial bool ShowToolbox { get; set; } = true;
+
+    /// <summary>Whether the properties panel is shown.</summary>
+    [ObservableProperty]
+    public partial bool ShowProperties { get; set; } = true;
+
+    /// <summary>Whether animations are cut short.</summary>
+    [ObservableProperty]
+    public partial bool ReduceMotion { get; set; }
+
+    /// <summary>The licence in force, as the status card shows it.</summary>
+    [ObservableProperty]
+    public partial DesignerLicenseStatus License { get; private set; } = DesignerLicenseStatus.None;
 }

@@ -4,7 +4,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Garrarix.Pdf.Designer.Canvas;
 using Garrarix.Pdf.Designer.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 

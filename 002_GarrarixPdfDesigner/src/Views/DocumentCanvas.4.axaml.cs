@@ -27,15 +27,6 @@ public sealed partial class DocumentCanvas : UserControl
             CacheLength = 1,
         });
 
-    private enum RulerDragKind
-    {
-        Move,
-        New,
-        IndentFirst,
-        IndentLeft,
-        IndentRight,
-    }
-
     /// <summary>
     /// State of one ruler drag. Kind is fixed when it is created, and the init-only members are set
     /// only then.

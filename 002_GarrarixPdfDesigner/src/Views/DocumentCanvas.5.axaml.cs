@@ -13,7 +13,6 @@ using Avalonia.Threading;
 using Garrarix.Pdf.Designer.Rendering;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
-using Garrarix.Pdf.Rendering;
 
 namespace Garrarix.Pdf.Designer.Views;
 

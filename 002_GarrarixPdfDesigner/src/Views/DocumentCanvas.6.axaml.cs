@@ -8,7 +8,6 @@ using Avalonia.Media.TextFormatting;
 using Avalonia.Input;
 using AvaloniaEdit;
 using Garrarix.Pdf.Designer.ViewModels;
-using Garrarix.Pdf.Geometry;
 using Garrarix.Pdf.Layout;
 
 namespace Garrarix.Pdf.Designer.Views;

@@ -6,7 +6,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Garrarix.Pdf.Designer.Controls;
 
 namespace Garrarix.Pdf.Designer.Views;
 

@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Garrarix.Pdf.Designer.Services;
-using Garrarix.Pdf.Designer.Toolbox;
 using Garrarix.Pdf.Designer.ViewModels;
 namespace Garrarix.Pdf.Designer.Views;
 

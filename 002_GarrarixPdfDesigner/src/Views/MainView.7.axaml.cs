@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Garrarix.Pdf.Designer.Editing;
-using Garrarix.Pdf.Designer.Interop;
 using Garrarix.Pdf.Designer.Rendering;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;

@@ -39,9 +39,7 @@ public sealed partial class MainView : UserControl
     private double sourceWidth;
     private double propertiesWidth;
     private bool propertiesYieldedToData;
-    private double shownPropertiesWidth;
     private bool fitPending;
-    private double shownOutlineWidth;
     private double shownSourceWidth;
     private IInputElement focusBeforeError;
     public const double DragThreshold = 5d;
@@ -141,7 +139,6 @@ public sealed partial class MainView : UserControl
     private DateTime hoveredTabSince;
     private IInputElement focusBeforePrompt;
     private string arrangedShape;
-    private double fittedSourceWidth;
     private readonly MotionSlot toolboxMotion;
     private (Point, double, double)? toolboxResize;
     /// <summary>
