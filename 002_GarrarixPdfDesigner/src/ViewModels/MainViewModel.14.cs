@@ -18,7 +18,7 @@ public sealed partial class MainViewModel : ObservableObject
         // changes while the list is built.
         bool open = HasDocument;
 
-        entries.Add(Command("Open a template", "Ctrl+O", OpenTemplateCommand, null, "", "file load", null, null));
+        entries.Add(Command("Open a template", "Ctrl+O", OpenCommand, null, "", "file load", null, null));
         foreach (TemplateChoice choice in Blanks.Concat(Starters))
         {
             entries.Add(Command("New: " + choice.Title, null, NewTemplateCommand, choice, choice.Description, "new create template", null, null));

@@ -365,7 +365,7 @@ public sealed partial class MainViewModel : ObservableObject
         MoveSelectionUpCommand.NotifyCanExecuteChanged();
         MoveSelectionDownCommand.NotifyCanExecuteChanged();
         SelectParentCommand.NotifyCanExecuteChanged();
-        CopySelectionCommand.NotifyCanExecuteChanged();
+        CopyElementCommand.NotifyCanExecuteChanged();
         CutSelectionCommand.NotifyCanExecuteChanged();
         SaveSelectionAsBlockCommand.NotifyCanExecuteChanged();
         EditTextCommand.NotifyCanExecuteChanged();

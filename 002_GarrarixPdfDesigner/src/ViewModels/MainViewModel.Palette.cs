@@ -22,7 +22,7 @@ public sealed partial class MainViewModel
         // The id "quick insert" gives the entry a key apart from its long title.
         list.Add(Command("Quick insert (type / in an empty text box)", null, QuickInsertCommand, null, "Puts a heading, a list, a table or a building block in the place of the selected paragraph.", "slash insert replace heading list table image page break", OneElementReason("Select a paragraph, a heading or a cell first."), id: "quick insert"));
         list.Add(Command("Cut", "Ctrl+X", CutSelectionCommand, null, "", "clipboard", NeedsSelection));
-        list.Add(Command("Copy", "Ctrl+C", CopySelectionCommand, null, "", "clipboard", NeedsSelection));
+        list.Add(Command("Copy", "Ctrl+C", CopyElementCommand, null, "", "clipboard", NeedsSelection));
         list.Add(Command("Paste", "Ctrl+V", PasteCommand, null, "", "clipboard picture image screenshot", NeedsEditableTemplate));
         list.Add(Command("Insert a picture from a file", null, InsertPictureCommand, null, "", "image photo logo png jpeg svg file", NeedsEditableTemplate));
         // The parameter is the turn in degrees as a string: "90" turns clockwise, "-90"

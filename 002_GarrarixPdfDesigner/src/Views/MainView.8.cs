@@ -78,7 +78,7 @@ public sealed partial class MainView
         // a separator.
         items.Insert(MainViewModel.Blanks.Count, new Separator());
         items.Add(new Separator());
-        items.Add(new MenuItem { Header = "_Open…", Command = m.OpenTemplateCommand, InputGesture = PlatformGesture("Ctrl+O") });
+        items.Add(new MenuItem { Header = "_Open…", Command = m.OpenCommand, InputGesture = PlatformGesture("Ctrl+O") });
         new ContextMenu { ItemsSource = items, Placement = PlacementMode.BottomEdgeAlignedRight }.Open(NewTabButton);
     }
 

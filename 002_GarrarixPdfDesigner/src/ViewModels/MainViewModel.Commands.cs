@@ -1,0 +1,429 @@
+using System.Globalization;
+using System.Text;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Garrarix.Pdf.Designer.Editing;
+using Garrarix.Pdf.Designer.Services;
+
+namespace Garrarix.Pdf.Designer.ViewModels;
+
+/// <summary>
+/// The designer's start and the commands of the file menu, the start page and the data panel,
+/// over the services the designer has: the file service, the recent files, the preview, the licence
+/// and the settings.
+/// </summary>
+public sealed partial class MainViewModel : ObservableObject
+{
+    /// <summary>Builds the designer over its services. The shorter constructors end here.</summary>
+    public MainViewModel(IFileService files, IRecentFiles recentFiles, string platformName,
+        ITemplatePreview preview, IDesignerLicense license, DesignerSettings settings)
+    {
+        ArgumentNullException.ThrowIfNull(files);
+        ArgumentNullException.ThrowIfNull(recentFiles);
+        ArgumentNullException.ThrowIfNull(platformName);
+        ArgumentNullException.ThrowIfNull(preview);
+        ArgumentNullException.ThrowIfNull(license);
+        ArgumentNullException.ThrowIfNull(settings);
+        this.files = files;
+        this.recentFiles = recentFiles;
+        this.preview = preview;
+        this.license = license;
+        this.settings = settings;
+        PlatformName = platformName;
+        drafts = new DraftStore(settings.Store);
+
+        Canvas = new CanvasViewModel { Unit = settings.MeasureUnit, ShowRulers = settings.ShowRulers, ShowGuides = settings.ShowGuides, SnapToGuides = settings.SnapToGuides };
+        Toolbox = new ToolboxViewModel(settings.Store, new ToolboxPreviews(preview));
+        Tabs = [];
+        ProblemItems = [];
+        StyleItems = [];
+        LinkedSheets = [];
+        FontFamilyChoices = [];
+        FontCatalog = new FontCatalog();
+        PageSetupDialog = new PageSetupDialogViewModel();
+        ContentsDialog = new ContentsDialogViewModel();
+        Palette = new CommandPaletteViewModel(PaletteEntries);
+        Paragraph = new ParagraphViewModel(SetParagraphAsync);
+        Placement = new PlacementViewModel(SetPlacedBoxAsync, SetAnchorAsync, SetPositionAsync);
+        Columns = new TableColumnsViewModel(SetColumnAsync, AddColumnAsync, RemoveColumnAsync);
+        Properties = new PropertiesViewModel(SetSelectedAttribute, SetSelectedText);
+        About = new AboutViewModel(platformName, () => Clipboard);
+
+        // The licence is read now and followed afterwards, so a licence loaded later reaches the view.
+        License = license.Status;
+        license.StatusChanged += (_, _) => License = license.Status;
+        Theme = settings.Theme;
+        ReduceMotion = settings.ReduceMotion;
+        if (settings.Layout is { } layout)
+        {
+            ShowOutline = layout.ShowOutline;
+            ShowSource = layout.ShowSource;
+            ShowToolbox = layout.ShowToolbox;
+            ShowProperties = layout.ShowProperties;
+        }
+        Toolbox.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(ToolboxViewModel.DockMode))
+            {
+                NotifyToolboxPlace();
+            }
+        };
+        RefreshRecentFiles();
+        PendingDraft = drafts.Load();
+    }
+
+    /// <summary>The toolbox: the elements, blocks and fields that can be inserted.</summary>
+    public ToolboxViewModel Toolbox { get; }
+
+    /// <summary>The properties of the selection.</summary>
+    public PropertiesViewModel Properties { get; }
+
+    /// <summary>Whether the open template can be edited: it is open, and its source reads as a tree.</summary>
+    public bool CanEdit => editor is not null;
+
+    /// <summary>Whether an element is selected.</summary>
+    public bool HasSelection => SelectedOutlineNode is not null;
+
+    /// <summary>Whether the style chosen in the list can be given to the selection.</summary>
+    public bool CanApplySelectedStyle => CanEdit && HasSelection && SelectedStyleItem is not null;
+
+    /// <summary>The word count the status bar shows: of the selection when there is one, else of the template.</summary>
+    public string WordCountText => SelectionWordCount is { } selected
+        ? string.Create(CultureInfo.CurrentCulture, $"{selected:N0} of {WordCount:N0} words")
+        : WordCount == 1 ? "1 word" : string.Create(CultureInfo.CurrentCulture, $"{WordCount:N0} words");
+
+    /// <summary>Whether the toolbox stands docked in the left panel.</summary>
+    public bool IsToolboxDocked => ShowToolbox && !IsFocusMode && Toolbox.DockMode == ToolboxDockMode.Docked;
+
+    /// <summary>Whether the toolbox floats over the canvas.</summary>
+    public bool IsToolboxFloating => ShowToolbox && !IsFocusMode && Toolbox.DockMode == ToolboxDockMode.Floating;
+
+    /// <summary>Whether the toolbox is collapsed to a strip of icons.</summary>
+    public bool IsToolboxRail => ShowToolbox && !IsFocusMode && Toolbox.DockMode == ToolboxDockMode.Collapsed;
+
+    /// <summary>Whether the toolbox shows as a panel, docked or floating.</summary>
+    public bool IsToolboxPanelShown => IsToolboxDocked || IsToolboxFloating;
+
+    /// <summary>Tells the views where the toolbox stands now.</summary>
+    private void NotifyToolboxPlace()
+    {
+        OnPropertyChanged(nameof(IsToolboxDocked));
+        OnPropertyChanged(nameof(IsToolboxFloating));
+        OnPropertyChanged(nameof(IsToolboxRail));
+        OnPropertyChanged(nameof(IsToolboxPanelShown));
+    }
+
+    /// <summary>Sets an attribute of the selected element, from the properties panel.</summary>
+    private void SetSelectedAttribute(string name, string value)
+    {
+        if (editor is null || SelectedOutlineNode is not { } selected)
+        {
+            StatusText = CannotEditText();
+            return;
+        }
+        _ = EditAsync(() => editor.SetAttributes(selected.Position, "Set " + name, [new KeyValuePair<string, string>(name, value)]));
+    }
+
+    /// <summary>Sets the text of the selected element, from the properties panel.</summary>
+    private void SetSelectedText(string text)
+    {
+        if (editor is null || SelectedOutlineNode is not { } selected)
+        {
+            StatusText = CannotEditText();
+            return;
+        }
+        _ = EditAsync(() => editor.SetText(selected.Position, text));
+    }
+
+    /// <summary>Opens the document named at launch: a library template, or a file at an address.
+    /// A template that is open already is only shown.</summary>
+    public async Task StartAsync(DesignerStartup startup, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(startup);
+        if (TabOpenedFrom(startup) is { } open)
+        {
+            await ActivateTabAsync(open).ConfigureAwait(true);
+            return;
+        }
+        if (startup.TemplateId is { } id && TemplateLibrary.Find(id) is { } choice)
+        {
+            await NewTemplateAsync(choice, cancellationToken).ConfigureAwait(true);
+        }
+        else if (startup.TemplateUrl is { IsFile: true } path)
+        {
+            OpenedFile file;
+            try
+            {
+                file = new OpenedFile(Path.GetFileName(path.LocalPath), await File.ReadAllBytesAsync(path.LocalPath, cancellationToken).ConfigureAwait(true))
+                {
+                    Folder = Path.GetDirectoryName(path.LocalPath),
+                    Modified = File.GetLastWriteTimeUtc(path.LocalPath),
+                };
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                StatusText = "Cannot open " + path.LocalPath + ": " + ex.Message;
+                return;
+            }
+            await OpenTemplateAsync(file, null, cancellationToken).ConfigureAwait(true);
+        }
+        else if (startup.TemplateUrl is { } address)
+        {
+            await OpenUrlAsync(address, cancellationToken).ConfigureAwait(true);
+        }
+    }
+
+    /// <summary>Opens a file chosen in the platform's picker, already read, as a template.</summary>
+    private Task OpenFileAsync(OpenedFile file, CancellationToken cancellationToken = default, string? sourceUrl = null)
+        => OpenTemplateAsync(file, sourceUrl, cancellationToken);
+
+    /// <summary>Starts a new template from a blank page, a starter or a sample.</summary>
+    [RelayCommand]
+    private async Task NewTemplateAsync(TemplateChoice? choice, CancellationToken cancellationToken)
+    {
+        choice ??= TemplateLibrary.Blanks[0];
+        NewTemplate kit = TemplateLibrary.Create(choice);
+        BeginTab(kit.FileName);
+        CancelPendingEdit();
+        document = new TemplateDocument(kit.FileName, kit.Source)
+        {
+            IsUntitled = true,
+            IsSample = choice.Kind == TemplateChoiceKind.Sample,
+            TemplateId = choice.Id,
+            Companions = kit.Companions,
+        };
+        data = kit.Data is { } sample ? new DataFile(DataSet.Parse(sample.Name, sample.Content), null, null) : null;
+        CurrentFile = new OpenedFile(kit.FileName, kit.Source);
+        ShowSourceText();
+        savedSource = kit.Source;
+        IsModified = false;
+        ShowRecords(data is null ? -1 : 0);
+        StatusText = "New template: " + choice.Title + ". Laying out the pages...";
+        var rendered = await RenderAsync(cancellationToken, false).ConfigureAwait(true);
+        StatusText = "New template: " + choice.Title + rendered;
+        SaveSession();
+    }
+
+    /// <summary>Asks for a template file and opens it.</summary>
+    [RelayCommand]
+    private async Task OpenAsync(CancellationToken cancellationToken)
+    {
+        OpenedFile? file;
+        try
+        {
+            file = await files.OpenAsync(DesignerFileType.AxtTemplate, cancellationToken).ConfigureAwait(true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StatusText = "Cannot open the file: " + ex.Message;
+            return;
+        }
+        if (file is not null)
+        {
+            await OpenTemplateAsync(file, null, cancellationToken).ConfigureAwait(true);
+        }
+    }
+
+    /// <summary>Opens a file of the recent list again; one that is gone leaves the list.</summary>
+    [RelayCommand]
+    private async Task OpenRecentAsync(RecentFileItem? item, CancellationToken cancellationToken)
+    {
+        if (item?.Entry is not { } entry)
+        {
+            return;
+        }
+        if (entry.Bookmark is not { Length: > 0 } bookmark)
+        {
+            Forget(entry);
+            StatusText = entry.Name + " can no longer be found: it left the recent files.";
+            return;
+        }
+        OpenedFile? file;
+        try
+        {
+            file = await files.OpenBookmarkAsync(bookmark, cancellationToken).ConfigureAwait(true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            file = null;
+            StatusText = "Cannot open " + entry.Name + ": " + ex.Message;
+        }
+        if (file is null)
+        {
+            Forget(entry);
+            return;
+        }
+        await OpenTemplateAsync(file, null, cancellationToken).ConfigureAwait(true);
+    }
+
+    /// <summary>Empties the recent files list.</summary>
+    [RelayCommand]
+    private void ClearRecentFiles()
+    {
+        foreach (var entry in recentFiles.Items.ToList())
+        {
+            Forget(entry);
+        }
+        StatusText = "Cleared the recent files.";
+    }
+
+    private bool CanSave() => HasDocument && document is not null;
+
+    /// <summary>Saves the template where it came from; an untitled one asks where to.</summary>
+    [RelayCommand(CanExecute = nameof(CanSave))]
+    private Task SaveAsync(CancellationToken cancellationToken)
+        => document is { IsUntitled: false, Bookmark: { Length: > 0 } } ? WriteTemplateAsync(false, cancellationToken) : WriteTemplateAsync(true, cancellationToken);
+
+    /// <summary>Saves the template under a name and in a place the user chooses.</summary>
+    [RelayCommand(CanExecute = nameof(CanSave))]
+    private Task SaveAsAsync(CancellationToken cancellationToken) => WriteTemplateAsync(true, cancellationToken);
+
+    /// <summary>Writes the template's source, to its own file or through the save dialog.</summary>
+    private async Task WriteTemplateAsync(bool choose, CancellationToken cancellationToken)
+    {
+        CommitWriting();
+        if (document is not { } doc)
+        {
+            return;
+        }
+        byte[] content = editor?.Source ?? doc.Source;
+        SavedFile? saved;
+        try
+        {
+            saved = choose || doc.Bookmark is null
+                ? await files.SaveAsync(DesignerFileType.AxtTemplate, doc.Name, content, cancellationToken).ConfigureAwait(true)
+                : await files.SaveToBookmarkAsync(doc.Bookmark, content, cancellationToken).ConfigureAwait(true)
+                    ? new SavedFile(doc.Name, CurrentFile?.Folder, doc.Bookmark)
+                    : null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StatusText = "Cannot save " + doc.Name + ": " + ex.Message;
+            return;
+        }
+        if (saved is null)
+        {
+            return;
+        }
+        document = doc with { Name = saved.Name, Source = content, Bookmark = saved.Bookmark, IsUntitled = false, IsSample = false };
+        savedSource = content;
+        IsModified = false;
+        CurrentFile = new OpenedFile(saved.Name, content) { Folder = saved.Folder, Bookmark = saved.Bookmark };
+        drafts.Clear();
+        PendingDraft = null;
+        var remembered = Remember(new RecentFile(saved.Name) { Folder = saved.Folder, Bookmark = saved.Bookmark, OpenedAt = DateTimeOffset.Now });
+        StatusText = "Saved " + saved.Name + remembered;
+        SaveSession();
+    }
+
+    /// <summary>Closes the template of the tab that is showing, asking first when it has unsaved changes.</summary>
+    [RelayCommand(CanExecute = nameof(HasDocument))]
+    private Task CloseTemplateAsync() => CloseTabAsync(ActiveTab);
+
+    /// <summary>Lays the template out again.</summary>
+    [RelayCommand(CanExecute = nameof(HasDocument))]
+    private async Task ReloadAsync(CancellationToken cancellationToken)
+    {
+        StatusText = "Laying out the pages...";
+        StatusText = "Laid out again" + await RenderAsync(cancellationToken, false).ConfigureAwait(true);
+    }
+
+    /// <summary>Shows or hides the source editor.</summary>
+    [RelayCommand]
+    private void ToggleSource() => ShowSource = !ShowSource;
+
+    /// <summary>Shows the list of problems, with the first one picked.</summary>
+    [RelayCommand]
+    private void ShowProblemsList()
+    {
+        ShowOutline = true;
+        if (ProblemItems.Count > 0)
+        {
+            GoToProblemItem(ProblemItems[0]);
+        }
+        else
+        {
+            StatusText = "The template has no problems.";
+        }
+    }
+
+    /// <summary>Asks for a data file (JSON or CSV) and lays the template out with it.</summary>
+    [RelayCommand(CanExecute = nameof(HasDocument))]
+    private async Task OpenDataAsync(CancellationToken cancellationToken)
+    {
+        OpenedFile? file;
+        try
+        {
+            file = await files.OpenAsync(DesignerFileType.Data, cancellationToken).ConfigureAwait(true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StatusText = "Cannot open the data: " + ex.Message;
+            return;
+        }
+        if (file is not null)
+        {
+            await OpenDataAsync(file, cancellationToken).ConfigureAwait(true);
+        }
+    }
+
+    /// <summary>Brings the sample data in step with the fields the template uses.</summary>
+    [RelayCommand(CanExecute = nameof(HasDocument))]
+    private Task SyncDataAsync() => MirrorSampleDataAsync();
+
+    /// <summary>Saves the sample data to a file of its own.</summary>
+    [RelayCommand(CanExecute = nameof(HasDocument))]
+    private async Task SaveDataAsync(CancellationToken cancellationToken)
+    {
+        if (SampleDataText.Length == 0)
+        {
+            StatusText = "There is no sample data to save.";
+            return;
+        }
+        var name = Path.ChangeExtension(document?.Name ?? "data", ".json");
+        try
+        {
+            var saved = await files.SaveAsync(DesignerFileType.Data, name, Encoding.UTF8.GetBytes(SampleDataText), cancellationToken).ConfigureAwait(true);
+            if (saved is not null)
+            {
+                StatusText = "Saved the sample data to " + saved.Name;
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StatusText = "Cannot save the sample data: " + ex.Message;
+        }
+    }
+
+    /// <summary>Asks for a licence file and registers it; the licence decides what it unlocks.</summary>
+    [RelayCommand]
+    private async Task LoadLicenseAsync(CancellationToken cancellationToken)
+    {
+        OpenedFile? file;
+        try
+        {
+            file = await files.OpenAsync(DesignerFileType.License, cancellationToken).ConfigureAwait(true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StatusText = "Cannot read the licence file: " + ex.Message;
+            return;
+        }
+        if (file is null)
+        {
+            return;
+        }
+        DesignerLicenseStatus status = license.Load(file.Content);
+        License = status;
+        StatusText = status.IsUsable
+            ? "Loaded the licence" + (status.Licensee is { } who ? " of " + who : string.Empty) + "."
+            : "The licence was not loaded: " + (status.Problem ?? "it is not valid") + ".";
+    }
+
+    /// <summary>Inserts a toolbox item at the selection, or at the end of the flow when nothing is selected.</summary>
+    [RelayCommand(CanExecute = nameof(CanEdit))]
+    private Task InsertItemAsync(ToolboxItem? item) => InsertAtSelectionAsync(item,
+        SelectedOutlineNode is { } selected && editor?.ElementAt(selected.Position) is { } here && ElementCatalog.AcceptsBlocks(here.LocalName)
+            ? DropPlacement.Inside
+            : DropPlacement.After);
+}
