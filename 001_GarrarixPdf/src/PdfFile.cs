@@ -545,6 +545,8 @@ public sealed partial class PdfFile : IPdfObjectResolver, IPdfWindowReader, IDis
     private void Rebuild(string reason)
     {
         _context.Report(PdfErrorCode.InvalidXref, "The cross-reference data is rebuilt: " + reason, -1);
+        // Set first, so an object the scan cannot find either is not a reason to scan again.
+        WasRepaired = true;
         var repaired = XrefRepair.Rebuild(_data, _options.Limits, _context.Decoder, this, out var scan);
         _table = repaired.Table;
         XrefRepair.IndexObjectStreams(_table, scan, number => ResolveNumber(number) as PdfStream, this);
@@ -553,10 +555,8 @@ public sealed partial class PdfFile : IPdfObjectResolver, IPdfWindowReader, IDis
             if (key != PdfName.Root || Trailer?.Get(PdfName.Root) is not PdfDictionary)
                 (Trailer ??= new PdfDictionary())[key] = value;
         Trailer ??= repaired.Trailer;
+        // Objects already read were found under their own headers, so they stay as they are.
         XrefSections = [];
-        WasRepaired = true;
-        _loaded.Clear();
-        _objectStreams.Clear();
     }
 
     // -- IPdfWindowReader ---------------------------------------------------------------------
