@@ -158,12 +158,14 @@ internal sealed partial class TiffCodec : IImageCodec
                 if (frame.Passthrough is null)
                     break;
                 var passed = new ImageFrame(frame.Width, frame.Height, frame.Format, 8,
-                                            frame.Passthrough, () => frame.Samples);
-                // The page's own ICC profile wins over one embedded in the JPEG stream.
-                passed.IccProfile = page.IccProfile.IsEmpty ? frame.IccProfile : page.IccProfile;
-                passed.HorizontalResolution = horizontalResolution;
-                passed.VerticalResolution = verticalResolution;
-                passed.Orientation = page.Orientation;
+                                            frame.Passthrough, () => frame.Samples)
+                {
+                    // The page's own ICC profile wins over one embedded in the JPEG stream.
+                    IccProfile = page.IccProfile.IsEmpty ? frame.IccProfile : page.IccProfile,
+                    HorizontalResolution = horizontalResolution,
+                    VerticalResolution = verticalResolution,
+                    Orientation = page.Orientation,
+                };
                 return passed;
             }
 
