@@ -149,7 +149,7 @@ public sealed class LetterStandard : ILetterStandard
 
             // Both Right and the page width are in points.
             if (zone.Right > PageSize.Width + MmTolerance)
-                throw new InvalidOperationException(FormattableString.Invariant(
+                throw new InvalidOperationException(string.Create(CultureInfo.InvariantCulture,
                     $"The zone '{zone.Name}' of {Name} reaches past the right sheet edge ({zone.Right:0.##} pt of"
                     + $" {PageSize.Width:0.##} pt)."));
         }
@@ -264,7 +264,7 @@ public sealed class LetterStandard : ILetterStandard
             // tolerance is in points and is passed to Contains unchanged; FromFile passes 0.5 mm
             // converted to points.
             if (!window.Contains(recipient, tolerance))
-                errors.Add(Inv(
+                errors.Add(string.Create(CultureInfo.InvariantCulture,
                     $"zones.recipient-zone: does not show completely through the window of envelope {envelope.Name};"
                     + $" the window shows {window.LeftMm:0.##} to {LetterZone.ToMm(window.Right):0.##} mm from the left"
                     + $" and {window.TopMm:0.##} to {LetterZone.ToMm(window.Bottom):0.##} mm from the top of the folded sheet,"
