@@ -1,9 +1,6 @@
-using System;
-using System.Collections.Generic;
-
 namespace Garrarix.Pdf.Graphics;
 
-/// <summary>Draws a colour spread along a line, from its start point to its end point.</summary>
+/// <summary>Draws a colour spread along a line, constant across it.</summary>
 public sealed class PdfLinearGradientBrush : PdfGradientBrush
 {
     /// <summary>Creates a brush from the start and end of its line and its colour stops.</summary>
@@ -14,73 +11,54 @@ public sealed class PdfLinearGradientBrush : PdfGradientBrush
         Y0 = PdfValues.Finite(y0, nameof(y0));
         X1 = PdfValues.Finite(x1, nameof(x1));
         Y1 = PdfValues.Finite(y1, nameof(y1));
-        // A line of no length gives the gradient no direction.
         if (X0 == X1 && Y0 == Y1)
-            throw new ArgumentException("The start and end points of a linear gradient must differ.", nameof(x1));
+        {
+            throw new ArgumentException("The start and end of a linear gradient must differ.");
+        }
     }
 
-    /// <summary>Horizontal start.</summary>
+    /// <summary>Horizontal start of the line.</summary>
     public double X0 { get; }
 
-    /// <summary>Vertical start.</summary>
+    /// <summary>Vertical start of the line.</summary>
     public double Y0 { get; }
 
-    /// <summary>Horizontal end.</summary>
+    /// <summary>Horizontal end of the line.</summary>
     public double X1 { get; }
 
-    /// <summary>Vertical end.</summary>
+    /// <summary>Vertical end of the line.</summary>
     public double Y1 { get; }
 
     /// <summary>
-    /// A gradient across the shape in bounding-box units, at <paramref name="degrees"/> counter-clockwise from east,
-    /// through the centre of the box and just long enough that its ends touch the box's farthest corners.
+    /// A gradient across the bounding box at <paramref name="degrees"/> anticlockwise from the x
+    /// axis, through the box's centre and long enough that its ends touch the far corners.
     /// </summary>
     public static PdfLinearGradientBrush AtAngle(double degrees, params PdfColorStop[] stops)
     {
-        var (sine, cosine) = Math.SinCos(PdfValues.Finite(degrees, nameof(degrees)) * Math.PI / 180);
-        // The line through the centre reaches the corners when it is |cos| + |sin| long, the diagonal at 45 degrees.
-        var half = (Math.Abs(cosine) + Math.Abs(sine)) / 2;
-        return new PdfLinearGradientBrush(0.5 - cosine * half, 0.5 - sine * half, 0.5 + cosine * half, 0.5 + sine * half, stops)
+        var (sin, cos) = PdfMatrix.SinCos(PdfValues.Finite(degrees, nameof(degrees)));
+        var half = (Math.Abs(cos) + Math.Abs(sin)) / 2;
+        return new PdfLinearGradientBrush(0.5 - cos * half, 0.5 - sin * half, 0.5 + cos * half, 0.5 + sin * half, stops)
         {
             Units = PdfGradientUnits.BoundingBox,
         };
     }
 
-    /// <summary>
-    /// Both ends are extended so the area before the start and beyond the end keeps the end colours.
-    /// </summary>
     private protected override PdfShading CreateShading(PdfColorSpace space, PdfFunction function, bool opacity)
-        => new PdfAxialShading(space, X0, Y0, X1, Y1, function)
-        {
-            ExtendStart = true,
-            ExtendEnd = true,
-        };
+        => new PdfAxialShading(space, X0, Y0, X1, Y1, function) { ExtendStart = true, ExtendEnd = true };
 
     private protected override bool TryParameterRange(ReadOnlySpan<PdfPoint> corners, out double start, out double end)
     {
         var dx = X1 - X0;
         var dy = Y1 - Y0;
-        var length = (dx * dx) + (dy * dy);
-        start = 0;
-        end = 1;
-        if (!(length > 0))
-        {
-            return false;
-        }
-
-        // Each corner projects onto the line; the range runs from the lowest projection to the highest, rounded out to
-        // whole repetitions so the cycles line up with the stops.
+        var length = dx * dx + dy * dy;
         start = double.PositiveInfinity;
         end = double.NegativeInfinity;
         foreach (var point in corners)
         {
-            var t = (((point.X - X0) * dx) + ((point.Y - Y0) * dy)) / length;
+            var t = ((point.X - X0) * dx + (point.Y - Y0) * dy) / length;
             start = Math.Min(start, t);
             end = Math.Max(end, t);
         }
-
-        start = Math.Floor(start);
-        end = Math.Max(Math.Ceiling(end), start + 1);
         return double.IsFinite(start) && double.IsFinite(end);
     }
 
@@ -88,7 +66,7 @@ public sealed class PdfLinearGradientBrush : PdfGradientBrush
     {
         var dx = X1 - X0;
         var dy = Y1 - Y0;
-        return new PdfAxialShading(space, X0 + (start * dx), Y0 + (start * dy), X0 + (end * dx), Y0 + (end * dy), function)
+        return new PdfAxialShading(space, X0 + start * dx, Y0 + start * dy, X0 + end * dx, Y0 + end * dy, function)
         {
             ExtendStart = AtRepetitionLimit(start, end),
             ExtendEnd = AtRepetitionLimit(start, end),
