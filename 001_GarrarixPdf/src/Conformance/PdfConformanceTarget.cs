@@ -81,8 +81,8 @@ public static class PdfConformanceTarget
             // all failures and names all declared standards.
             if (run.Failures.Count > 0)
                 throw new PdfConformanceException(new ValidationReport(
-                    new ValueList<string>(Standards.Select(s => s.Name).ToList()),
-                    new ValueArray<ValidationFailure>(run.Failures.ToArray()),
+                    Standards.Select(s => s.Name).ToList(),
+                    run.Failures.ToArray(),
                     run.Truncated, run.TruncatedRequirements));
         }
     }

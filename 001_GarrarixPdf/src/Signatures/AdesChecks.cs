@@ -117,7 +117,7 @@ internal sealed class AdesChecks
 
     /// <summary>Validates a time-stamp token over the signature, returning its time on success.</summary>
     public DateTimeOffset? CheckTimestamp(byte[] encoded, ReadOnlySpan<byte> covered,
-        DateTimeOffset? time, List<string> weak, List<string> problems, bool archive = false)
+        DateTimeOffset? time, List<string> weak, List<string> problems, bool onArchive = false)
     {
         // Only cryptographic and ASN.1 errors become a problem here; other exceptions propagate.
         try
@@ -146,7 +146,7 @@ internal sealed class AdesChecks
             {
                 // Archive tokens are all kept with their times, duplicates included, so that the
                 // latest can be told apart. Signature authorities are kept once each.
-                if (archive) _archiveAuthorities.Add((authority, token.Time));
+                if (onArchive) _archiveAuthorities.Add((authority, token.Time));
                 else if (!_timestampAuthorities.Contains(authority)) _timestampAuthorities.Add(authority);
                 return token.Time;
             }
@@ -577,4 +577,20 @@ internal sealed class AdesChecks
         }
     }
 
+
+    /// <summary>
+    /// What the options ask of the signer's certificate policies that it does not give: one of the
+    /// required policies, valid for the whole chain when the chain was checked, and a qualified
+    /// certificate when one is required.
+    /// </summary>
+    public List<string> PolicyProblems(PdfCertificatePolicyInfo policy, X509Certificate2 certificate)
+    {
+        var problems = new List<string>();
+        if (_options.RequiredCertificatePolicies is { Count: > 0 } required
+            && !(_options.CheckChain ? _policyTreeMet.Contains(certificate.Thumbprint) : policy.Policies.Any(required.Contains)))
+            problems.Add($"NotValidForPolicy: The certificate is not valid for any of the required certificate policies ({string.Join(", ", required)}).");
+        if (_options.RequireQualifiedCertificate && !policy.IsQualified)
+            problems.Add("PolicyMismatch: The signing certificate is not a qualified certificate (no QcCompliance statement).");
+        return problems;
+    }
 }

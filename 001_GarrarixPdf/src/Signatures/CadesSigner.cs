@@ -44,7 +44,7 @@ public static class CadesSigner
             .ConfigureAwait(false);
 
         byte[] token = [];
-        if (request.Level >= Level.T)
+        if (request.Level >= AdesLevel.BT)
         {
             ITimestampClient client = request.Timestamp!;
             // The timestamp imprint covers the signature value and uses the timestamp client's
@@ -60,7 +60,7 @@ public static class CadesSigner
         // collected set.
         List<X509Certificate2> certificates = [signer.Certificate, .. signer.Chain];
         List<byte[]> material = [];
-        if (request.Level >= Level.Lt)
+        if (request.Level >= AdesLevel.BLT)
         {
             (certificates, material) = await ValidationDataAsync(
                     signer, token, request.Revocation,
@@ -78,7 +78,7 @@ public static class CadesSigner
             token,
             request.Detached ? null : content.ToArray(),
             material);
-        if (request.Level < Level.Lta)
+        if (request.Level < AdesLevel.BLTA)
         {
             return signed;
         }
@@ -106,7 +106,7 @@ public static class CadesSigner
         // because the index was computed over them as they stand.
         return CadesArchive.WithUnsignedAttributes(signed, 0,
         [
-            ..signerParts.UnsignedAttributes.Select(a => a.Bytes.ToArray()),
+            ..signerParts.UnsignedAttributes.Select(a => a.Encoding.ToArray()),
             CadesArchive.Attribute("0.4.0.1733.2.4", archived),
         ]);
     }

@@ -22,5 +22,5 @@ internal sealed record SignerInfoParts(
     ReadOnlyMemory<byte> SignedAttributes,
     ReadOnlyMemory<byte> SignatureAlgorithm,
     ReadOnlyMemory<byte> Signature,
-    IReadOnlyList<(string Oid, ReadOnlyMemory<byte> Bytes, List<ReadOnlyMemory<byte>> Values)>
+    IReadOnlyList<(string Type, ReadOnlyMemory<byte> Encoding, List<ReadOnlyMemory<byte>> Values)>
         UnsignedAttributes);

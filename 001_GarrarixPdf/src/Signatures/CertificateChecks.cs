@@ -29,10 +29,10 @@ static class CertificateChecks
     }
 
     // Whether the certificate's extended key usage holds the purpose OID, and holds nothing else when
-    // only is set, in which case the extension must also be critical. An extension that cannot be
+    // critical is set, in which case the extension must also be critical. An extension that cannot be
     // decoded counts as not holding it.
     [System.Runtime.Versioning.UnsupportedOSPlatform("browser")]
-    public static bool HasExtendedKeyUsage(X509Certificate2 certificate, string purpose, bool only)
+    public static bool HasExtendedKeyUsage(X509Certificate2 certificate, string purpose, bool critical)
     {
         foreach (var extension in certificate.Extensions)
         {
@@ -46,12 +46,12 @@ static class CertificateChecks
                 foreach (var usage in found)
                 {
                     if (usage.Value == purpose) allowed = true;
-                    else if (only) return false;
+                    else if (critical) return false;
                 }
-                // With only set, a critical {time-stamping} passes. {time-stamping, server auth}
+                // With critical set, a critical {time-stamping} passes. {time-stamping, server auth}
                 // fails, and so does a non-critical {time-stamping}. A certificate without the
                 // extension fails too.
-                return allowed && (!only || extension.Critical);
+                return allowed && (!critical || extension.Critical);
             }
             catch (CryptographicException) { return false; }
         }

@@ -380,10 +380,10 @@ internal sealed class CertificateFacts
 
     /// <summary>
     /// Whether the certificate's extended key usage names the given purpose; with
-    /// <paramref name="only" />, also that the extension is critical and names no
+    /// <paramref name="critical" />, also that the extension is critical and names no
     /// other purpose.
     /// </summary>
-    public bool HasExtendedKeyUsage(string purpose, bool only)
+    public bool HasExtendedKeyUsage(string purpose, bool critical)
     {
         foreach (var extension in this.Extensions)
         {
@@ -398,15 +398,15 @@ internal sealed class CertificateFacts
             }
             catch (AsnContentException)
             {
-                // An unreadable extension counts as not naming the purpose, whatever only is. Only
+                // An unreadable extension counts as not naming the purpose, whatever critical is. Only
                 // the first extended key usage extension is consulted.
                 return false;
             }
 
-            // && binds tighter than ||. With only set, the extension must be critical and every
+            // && binds tighter than ||. With critical set, the extension must be critical and every
             // listed purpose must equal the one asked for.
             return purposes.Contains(purpose) &&
-                (!only || extension.Critical && purposes.All(p => p == purpose));
+                (!critical || extension.Critical && purposes.All(p => p == purpose));
         }
 
         return false;

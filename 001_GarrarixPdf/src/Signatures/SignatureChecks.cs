@@ -62,8 +62,7 @@ internal static class SignatureChecks
         }).ToList())
         {
             // The caller's hint is appended to the fixed message.
-            Diagnostics = new DiagnosticList<string>(
-                "Encrypted: The file is encrypted and was not opened; " + hint),
+            Diagnostics = ["Encrypted: The file is encrypted and was not opened; " + hint],
         };
 
     /// <summary>The layout both revision walks need: the end of the certification's revision with its

@@ -478,7 +478,7 @@ public sealed record TrustedList
         AdesSignatureInfo info = XadesValidator.ValidateOne(signature, options);
         // Integrity and coverage are checked before the signer, so a signature over part of the
         // document fails even when made with a pinned certificate.
-        if (info.Integrity != AdesIntegrity.Valid || !info.CoversWholeDocument)
+        if (info.Integrity != PdfSignatureIntegrity.Valid || !info.CoversWholeDocument)
         {
             throw new CryptographicException($"The signature of the trusted list does not hold ({info.Integrity}).");
         }

@@ -24,7 +24,7 @@ public sealed record TrustedListSet(TrustedList Lotl, IReadOnlyList<TrustedList>
 				anchors.AddRange(list.Anchors);
 			// A new list is built on each call, in the order of Lists, and duplicate anchors
 			// across countries are kept.
-			return new ReadOnlyList<SignatureTrustAnchor>(anchors);
+			return anchors.AsReadOnly();
 		}
 	}
 

@@ -472,7 +472,7 @@ internal static class XmlDsig
 /// </summary>
 /// <param name="message">What was wrong with the reference.</param>
 /// <param name="unsupported">The reference is well formed, but nothing here resolves its scheme.</param>
-internal sealed class XmlReferenceException(string message, bool unsupported) : Exception(message)
+internal sealed class XmlReferenceException(string message, bool unsupported = false) : Exception(message)
 {
     /// <summary>
     /// <c>true</c> when the reference is well formed but nothing here
