@@ -68,6 +68,25 @@ public sealed partial class MainViewModel : ObservableObject
                 NotifyToolboxPlace();
             }
         };
+        // What the user does on the pages reaches the selection, the text and the tables.
+        Canvas.PointSelected += (_, e) => SelectAt(e.PageNumber, e.X, e.Y);
+        Canvas.PointToggled += (_, e) => ToggleSelectionAt(e.PageNumber, e.X, e.Y);
+        Canvas.PointClicked += (_, e) => WriteAtClick(e.PageNumber, e.X, e.Y);
+        Canvas.PointDoubleClicked += (_, e) => EditTextAt(e.PageNumber, e.X, e.Y);
+        Canvas.TableAddButtonPressed += (_, button) => _ = PressTableAddButtonAsync(button);
+        Canvas.ProblemBadgeSelected += (_, badge) => GoToProblemItem(ProblemItems.FirstOrDefault(p => p.Element == badge.Element));
+        Canvas.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(CanvasViewModel.VisiblePage))
+            {
+                OnVisiblePageChanged();
+            }
+        };
+        InitializeRulers();
+        InitializeParagraph();
+        InitializeQuickInsert();
+        InitializeFields();
+        InitializeStatusInfo();
         RefreshRecentFiles();
         PendingDraft = drafts.Load();
     }
