@@ -58,6 +58,18 @@ public class PdfFileSaveTests
     }
 
     [Fact]
+    public void ALinearizedSaveReadsBackAndCannotBeIncremental()
+    {
+        var file = PdfFile.Open(SamplePdf.OnePage());
+
+        var reread = PdfFile.Open(file.ToArray(new PdfSaveOptions { Linearize = true, ObjectStreams = PdfObjectStreamMode.Generate }));
+
+        Assert.False(reread.WasRepaired);
+        Assert.Equal("BT /F1 12 Tf 72 720 Td (Hello) Tj ET"u8.ToArray(), FirstPage(reread).GetStream(PdfName.Contents)!.ReadDecoded());
+        Assert.Throws<NotSupportedException>(() => file.ToArray(new PdfSaveOptions { Linearize = true, Incremental = true }));
+    }
+
+    [Fact]
     public void ATableCannotDescribeObjectStreams()
     {
         var file = PdfFile.Open(SamplePdf.OnePage());
