@@ -58,8 +58,6 @@ public sealed partial class PdfFile : IPdfObjectResolver, IPdfWindowReader, IDis
             _table = xref.Table;
             Trailer = xref.Trailer;
             XrefSections = xref.Sections;
-            if (_context.IsLenient && Trailer.Get(PdfName.Root) is not PdfDictionary)
-                Rebuild("The trailer names no catalog that can be read.");
         }
         catch (PdfParseException error) when (error is not PdfLimitExceededException && _context.IsLenient)
         {
@@ -74,6 +72,10 @@ public sealed partial class PdfFile : IPdfObjectResolver, IPdfWindowReader, IDis
                 nameof(PdfLimits.MaxObjects), _options.Limits.MaxObjects, -1);
 
         OpenSecurity();
+        // The catalog is looked for once the key is known: in an encrypted file it may sit in an
+        // object stream that only reads once deciphered.
+        if (_context.IsLenient && !WasRepaired && !IsLocked && !HasCatalog())
+            Rebuild("The trailer names no catalog that can be read.");
         _trailerStamp = PdfEditStamp.Current;
     }
 
@@ -235,6 +237,18 @@ public sealed partial class PdfFile : IPdfObjectResolver, IPdfWindowReader, IDis
                     numbers.Add(id.Number);
             }
             return numbers;
+        }
+    }
+
+    private bool HasCatalog()
+    {
+        try
+        {
+            return Trailer.Get(PdfName.Root) is PdfDictionary;
+        }
+        catch (PdfParseException error) when (error is not PdfLimitExceededException)
+        {
+            return false;
         }
     }
 

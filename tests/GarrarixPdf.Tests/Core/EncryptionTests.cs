@@ -18,7 +18,12 @@ public class EncryptionTests
     [Fact]
     public void SavesWithAnAes256PasswordAndOpensOnlyWithIt()
     {
-        var saved = PdfFile.Open(SamplePdf.OnePage(Content)).ToArray(new PdfSaveOptions { Encryption = PdfEncryption.Aes256("user", "owner") });
+        // The catalog goes into an object stream, which reads only once the key is known.
+        var saved = PdfFile.Open(SamplePdf.OnePage(Content)).ToArray(new PdfSaveOptions
+        {
+            Encryption = PdfEncryption.Aes256("user", "owner"),
+            ObjectStreams = PdfObjectStreamMode.Generate,
+        });
 
         Assert.DoesNotContain("Secret", Encoding.Latin1.GetString(saved));
         var locked = PdfFile.Open(saved);
@@ -26,6 +31,7 @@ public class EncryptionTests
         foreach (var password in new[] { "user", "owner" })
         {
             var opened = PdfFile.Open(saved, new PdfOpenOptions { Password = password });
+            Assert.False(opened.WasRepaired);
             Assert.Equal(Encoding.ASCII.GetBytes(Content), ContentOf(opened));
             Assert.Equal(PdfEncryptionAlgorithm.Aes256, opened.Security!.Algorithm);
             Assert.Equal(password == "owner", opened.Security.HasOwnerAccess);
