@@ -1,87 +1,71 @@
 namespace Garrarix.Pdf.Files;
 
-using System;
-using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
-
 /// <summary>
-/// A provider that reads files from a folder of the local file system. A relative path is read under the
-/// folder and may not leave it; a <c>file:</c> URI or an absolute path is read as it is named.
+/// Reads files from the local file system: relative paths below a root folder, absolute paths
+/// and <c>file:</c> URIs as they are.
 /// </summary>
 public sealed class PhysicalPdfFileProvider : IPdfFileProvider
 {
-    /// <summary>
-    /// Reads files under <paramref name="root"/>.
-    /// </summary>
-    /// <exception cref="ArgumentException"><paramref name="root"/> is <see langword="null"/> or empty.</exception>
+    /// <summary>Reads files below <paramref name="root"/>.</summary>
     public PhysicalPdfFileProvider(string root)
     {
-        ArgumentException.ThrowIfNullOrEmpty(root);
+        ArgumentNullException.ThrowIfNull(root);
         Root = Path.GetFullPath(root);
     }
 
-    /// <summary>
-    /// The folder relative paths are read under.
-    /// </summary>
+    /// <summary>The folder relative paths are read from.</summary>
     public string Root { get; }
-
-    /// <summary>
-    /// The largest file read, in bytes. 256 megabytes by default.
-    /// </summary>
-    public long MaxBytes { get; init; } = 256L * 1024 * 1024;
 
     /// <inheritdoc />
     public async ValueTask<PdfFileData?> ReadAsync(string reference, CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(reference);
-        cancellationToken.ThrowIfCancellationRequested();
-        if (PathOf(reference) is not { } path || !File.Exists(path))
+        if (PathOf(reference) is not { } path)
             return null;
-        Check(reference, path);
-        var data = await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false);
-        return new PdfFileData(reference, data, PdfMediaTypes.FromExtension(path));
+        try
+        {
+            var data = await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false);
+            return new PdfFileData(reference, data, PdfMediaTypes.FromExtension(path));
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            throw Unreadable(reference, error);
+        }
     }
 
     /// <inheritdoc />
     public PdfFileData? Read(string reference)
     {
-        ArgumentNullException.ThrowIfNull(reference);
-        if (PathOf(reference) is not { } path || !File.Exists(path))
+        if (PathOf(reference) is not { } path)
             return null;
-        Check(reference, path);
-        return new PdfFileData(reference, File.ReadAllBytes(path), PdfMediaTypes.FromExtension(path));
-    }
-
-    /// <summary>
-    /// The full path a reference names, or <see langword="null"/> for a reference this provider does not
-    /// read (a URL, a data URI, another scheme).
-    /// </summary>
-    /// <exception cref="PdfFileAccessException">A relative path leads outside <see cref="Root"/>.</exception>
-    private string? PathOf(string reference)
-    {
-        switch (PdfFileReference.KindOf(reference))
+        try
         {
-            case PdfFileReferenceKind.FileUri:
-                return Uri.TryCreate(reference, UriKind.Absolute, out var uri) && uri.IsFile ? uri.LocalPath : null;
-            case PdfFileReferenceKind.Path:
-                if (reference.Length == 0)
-                    return null;
-                if (Path.IsPathRooted(reference))
-                    return Path.GetFullPath(reference);
-                var prefix = Path.EndsInDirectorySeparator(Root) ? Root : Root + Path.DirectorySeparatorChar;
-                var full = Path.GetFullPath(Path.Combine(Root, reference.Replace('\\', '/')));
-                if (!full.StartsWith(prefix, StringComparison.Ordinal))
-                    throw new PdfFileAccessException(reference, "'" + reference + "' leads outside the folder '" + Root + "'.");
-                return full;
-            default:
-                return null;
+            return new PdfFileData(reference, File.ReadAllBytes(path), PdfMediaTypes.FromExtension(path));
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            throw Unreadable(reference, error);
         }
     }
 
-    private void Check(string reference, string path)
+    /// <summary>The file a reference names, or null when it names none that exists.</summary>
+    private string? PathOf(string reference)
     {
-        if (new FileInfo(path).Length > MaxBytes)
-            throw new PdfFileAccessException(reference, "'" + reference + "' is larger than " + MaxBytes + " bytes.");
+        ArgumentNullException.ThrowIfNull(reference);
+        string path;
+        switch (PdfFileReference.KindOf(reference))
+        {
+            case PdfFileReferenceKind.Path:
+                path = Path.GetFullPath(reference, Root);
+                break;
+            case PdfFileReferenceKind.FileUri when Uri.TryCreate(reference, UriKind.Absolute, out var uri):
+                path = uri.LocalPath;
+                break;
+            default:
+                return null;
+        }
+        return File.Exists(path) ? path : null;
     }
+
+    private static PdfFileAccessException Unreadable(string reference, Exception error) =>
+        new(reference, $"'{reference}' cannot be read: {error.Message}", error);
 }
