@@ -210,7 +210,7 @@ internal sealed partial class SeparationRasterizer
                 // clipped path does: the accumulated glyph outlines become the clip.
                 if (text.ClipGlyphs is { } clipGlyphs)
                 {
-                    _raster.FillPolygons(clipGlyphs);
+                    _raster.FillPolygons(clipGlyphs, false);
                     ClipToShape();
                     text.ClipGlyphs = null;
                     text.ClipPoints = 0;
@@ -572,7 +572,7 @@ internal sealed partial class SeparationRasterizer
                 toDevice.Transform(new PdfPoint(box.Right, box.Bottom)),
                 toDevice.Transform(new PdfPoint(box.Right, box.Top)),
                 toDevice.Transform(new PdfPoint(box.Left, box.Top))
-            ]]);
+            ]], false);
         }
         else
         {

@@ -27,7 +27,7 @@ internal sealed partial class SeparationRasterizer {
                 present[plates[i]] = true;
             }
 
-            return new InkValue(total, present);
+            return new InkValue(total, present, false);
         }
     }
 }
