@@ -241,8 +241,7 @@ public static partial class PdfOptimize
             long added = 0;
             PdfReference Write(PdfDictionary dictionary, byte[] data)
             {
-                var reference = objects.Add(dictionary);
-                reference.Content = new Flate(reference.Transformed, data);
+                var reference = objects.Add(FlateStream(dictionary, data));
                 added += data.LongLength;
                 return reference;
             }
@@ -270,7 +269,7 @@ public static partial class PdfOptimize
             // The merged bounding box encloses every font's own.
             var boxes = Fonts.Select(f => f.Descriptor.GetArray(Cos.FontBBox)).ToList();
             double Corner(int index, Func<double, double, double> pick)
-                => boxes.Select(b => b!.GetDouble(index)!.Value).Aggregate(pick);
+                => boxes.Select(b => Cos.Number(b!.Get(index))!.Value).Aggregate(pick);
             // Boxes of [-50 -200 900 800] and [-100 -150 1000 750] merge to [-100 -200 1000 800].
             // When any box is missing or does not hold four numbers, the copied first box stays.
             if (boxes.All(b => b is { Count: 4 }))
