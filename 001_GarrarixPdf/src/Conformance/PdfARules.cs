@@ -124,10 +124,10 @@ internal static partial class PdfARules
     private const int MaxAttachmentXmpPackets = 16;
     private const string SignedDataOid = "1.2.840.113549.1.7.2";
 
-    private static readonly PdfName ByteRangeKey = new("ByteRange");
-    private static readonly PdfName ContentsKey = new("Contents");
-    private static readonly PdfName SubFilterKey = new("SubFilter");
-    private static readonly PdfName ReferenceKey = new("Reference");
+    private static readonly PdfName ByteRangeKey = PdfName.Of("ByteRange");
+    private static readonly PdfName ContentsKey = PdfName.Of("Contents");
+    private static readonly PdfName SubFilterKey = PdfName.Of("SubFilter");
+    private static readonly PdfName ReferenceKey = PdfName.Of("Reference");
 
     /// <summary>The most tagged elements one document may declare (§6.8.2 and §6.3.6).</summary>
     private const int MaxStructureElements = 1_000_000;

@@ -40,6 +40,32 @@ public sealed record PdfLimits
     /// <summary>The most bytes one attached file may have.</summary>
     public long MaxAttachmentBytes { get; init; } = 1L << 30;
 
+    /// <summary>The widest of <paramref name="limits"/>: each limit the largest any of them allows.</summary>
+    public static PdfLimits Widest(IEnumerable<PdfLimits> limits)
+    {
+        ArgumentNullException.ThrowIfNull(limits);
+        var widest = Default;
+        var first = true;
+        foreach (var item in limits)
+        {
+            widest = first ? item : new PdfLimits
+            {
+                MaxNestingDepth = Math.Max(widest.MaxNestingDepth, item.MaxNestingDepth),
+                MaxStreamBytes = Math.Max(widest.MaxStreamBytes, item.MaxStreamBytes),
+                MaxDecodedBytesPerFile = Math.Max(widest.MaxDecodedBytesPerFile, item.MaxDecodedBytesPerFile),
+                MaxDecompressionRatio = Math.Max(widest.MaxDecompressionRatio, item.MaxDecompressionRatio),
+                MaxFilterChainLength = Math.Max(widest.MaxFilterChainLength, item.MaxFilterChainLength),
+                MaxObjects = Math.Max(widest.MaxObjects, item.MaxObjects),
+                MaxRepairObjects = Math.Max(widest.MaxRepairObjects, item.MaxRepairObjects),
+                MaxXrefSections = Math.Max(widest.MaxXrefSections, item.MaxXrefSections),
+                MaxAttachments = Math.Max(widest.MaxAttachments, item.MaxAttachments),
+                MaxAttachmentBytes = Math.Max(widest.MaxAttachmentBytes, item.MaxAttachmentBytes),
+            };
+            first = false;
+        }
+        return widest;
+    }
+
     /// <summary>
     /// Whether <paramref name="decoded"/> bytes from <paramref name="encoded"/> go past
     /// <see cref="MaxDecompressionRatio"/>; output up to one mebibyte never does.

@@ -31,7 +31,7 @@ internal static class SignatureCos
     /// The blank hex string that stands where the signature will go. Blank rather than filled so
     /// that the whole of the document, apart from the value itself, can be hashed afterwards.
     /// </summary>
-    public static PdfString PlaceholderContents(int size) => new(new byte[size], asHex: true);
+    public static PdfString PlaceholderContents(int size) => new(new byte[size], hex: true);
 
     public static SignaturePlaceholder Locate(byte[] data, int from, int reserved)
     {
