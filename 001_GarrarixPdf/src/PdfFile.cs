@@ -546,7 +546,6 @@ public sealed partial class PdfFile : IPdfObjectResolver, IPdfWindowReader, IDis
             return null;
         try
         {
-            var before = _context.ReportCount;
             var indirect = _parser.ParseIndirect((int)offset);
             return indirect.Id.Number == number ? indirect : null;
         }
