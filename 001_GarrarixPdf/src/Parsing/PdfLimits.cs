@@ -40,30 +40,32 @@ public sealed record PdfLimits
     /// <summary>The most bytes one attached file may have.</summary>
     public long MaxAttachmentBytes { get; init; } = 1L << 30;
 
-    /// <summary>The widest of <paramref name="limits"/>: each limit the largest any of them allows.</summary>
+    /// <summary>The most bytes a written file may have for it to be read back and checked.</summary>
+    public long MaxFileBytes { get; init; } = 1L << 31;
+
+    /// <summary>The limits that allow what each of <paramref name="limits"/> allows: every bound at its widest.</summary>
     public static PdfLimits Widest(IEnumerable<PdfLimits> limits)
     {
         ArgumentNullException.ThrowIfNull(limits);
-        var widest = Default;
-        var first = true;
-        foreach (var item in limits)
+        PdfLimits? widest = null;
+        foreach (var l in limits)
         {
-            widest = first ? item : new PdfLimits
+            widest = widest is null ? l : new PdfLimits
             {
-                MaxNestingDepth = Math.Max(widest.MaxNestingDepth, item.MaxNestingDepth),
-                MaxStreamBytes = Math.Max(widest.MaxStreamBytes, item.MaxStreamBytes),
-                MaxDecodedBytesPerFile = Math.Max(widest.MaxDecodedBytesPerFile, item.MaxDecodedBytesPerFile),
-                MaxDecompressionRatio = Math.Max(widest.MaxDecompressionRatio, item.MaxDecompressionRatio),
-                MaxFilterChainLength = Math.Max(widest.MaxFilterChainLength, item.MaxFilterChainLength),
-                MaxObjects = Math.Max(widest.MaxObjects, item.MaxObjects),
-                MaxRepairObjects = Math.Max(widest.MaxRepairObjects, item.MaxRepairObjects),
-                MaxXrefSections = Math.Max(widest.MaxXrefSections, item.MaxXrefSections),
-                MaxAttachments = Math.Max(widest.MaxAttachments, item.MaxAttachments),
-                MaxAttachmentBytes = Math.Max(widest.MaxAttachmentBytes, item.MaxAttachmentBytes),
+                MaxNestingDepth = Math.Max(widest.MaxNestingDepth, l.MaxNestingDepth),
+                MaxStreamBytes = Math.Max(widest.MaxStreamBytes, l.MaxStreamBytes),
+                MaxDecodedBytesPerFile = Math.Max(widest.MaxDecodedBytesPerFile, l.MaxDecodedBytesPerFile),
+                MaxDecompressionRatio = Math.Max(widest.MaxDecompressionRatio, l.MaxDecompressionRatio),
+                MaxFilterChainLength = Math.Max(widest.MaxFilterChainLength, l.MaxFilterChainLength),
+                MaxObjects = Math.Max(widest.MaxObjects, l.MaxObjects),
+                MaxRepairObjects = Math.Max(widest.MaxRepairObjects, l.MaxRepairObjects),
+                MaxXrefSections = Math.Max(widest.MaxXrefSections, l.MaxXrefSections),
+                MaxAttachments = Math.Max(widest.MaxAttachments, l.MaxAttachments),
+                MaxAttachmentBytes = Math.Max(widest.MaxAttachmentBytes, l.MaxAttachmentBytes),
+                MaxFileBytes = Math.Max(widest.MaxFileBytes, l.MaxFileBytes),
             };
-            first = false;
         }
-        return widest;
+        return widest ?? Default;
     }
 
     /// <summary>
