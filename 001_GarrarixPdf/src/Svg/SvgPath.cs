@@ -149,7 +149,7 @@ internal sealed partial class SvgPath
         => Math.Atan2(ux * vy - uy * vx, ux * vx + uy * vy);
 
     // The bounding rectangle of the end and control points.
-    public (double X, double Y, double Width, double Height) Bounds()
+    public (double Left, double Bottom, double Width, double Height) Bounds()
     {
         double minX = double.PositiveInfinity, minY = minX, maxX = double.NegativeInfinity, maxY = maxX;
         void Include(double x, double y)

@@ -1,7 +1,6 @@
 namespace Garrarix.Pdf.Svg;
 
 using Garrarix.Pdf.Graphics;
-using Garrarix.Pdf.Graphics.Images;
 using Garrarix.Pdf.Text;
 using System.Text;
 

@@ -21,12 +21,12 @@ internal sealed record SvgStyle
     public bool InGlyph { get; init; }
 
     /// <summary>The paint filling an element, or <see langword="null"/> for none.</summary>
-    public SvgPaint? Fill { get; init; } = SvgPaint.Black;
+    public SvgPaint Fill { get; init; } = SvgPaint.Black;
     public double FillOpacity { get; init; } = 1;
     public bool EvenOdd { get; init; }
 
     /// <summary>The paint outlining an element, or <see langword="null"/> for none.</summary>
-    public SvgPaint? Stroke { get; init; } = SvgPaint.None;
+    public SvgPaint Stroke { get; init; } = SvgPaint.None;
     public double StrokeOpacity { get; init; } = 1;
     public double StrokeWidth { get; init; } = 1;
     public PdfLineCap LineCap { get; init; } = PdfLineCap.Butt;
