@@ -28,7 +28,7 @@ internal sealed class EmbeddedFace
         // For example, 2048 units per em gives a scale of 0.48828125, so an advance of 1024 units
         // becomes 500.
         _scale = 1000.0 / font.UnitsPerEm;
-        IsColor = font.ColorFormats != ColorFontFormats.None;
+        IsColor = font.ColorFormats != FontColorFormats.None;
         // A colour face always takes the OpenType shaper, whatever shaper is passed in.
         Shaper = IsColor ? OpenTypeShaper.Instance : shaper ?? OpenTypeShaper.Instance;
         Ascent = font.Ascender * _scale;
