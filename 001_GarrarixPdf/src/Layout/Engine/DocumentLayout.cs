@@ -96,7 +96,7 @@ internal static class DocumentLayout
             // Sorted so that SameAreas can compare item by item. This list becomes run.Avoid of
             // the next round, which is what it is compared against. The first round has an empty
             // run.Avoid, so any avoid mark forces a second round.
-            var areas = run.Avoided.OrderBy(a => a.Page).ThenBy(a => a.Area.Y).ThenBy(a => a.Area.X).ThenBy(a => a.Area.Width).ToList();
+            var areas = run.Avoided.OrderBy(a => a.PageIndex).ThenBy(a => a.Area.Y).ThenBy(a => a.Area.X).ThenBy(a => a.Area.Width).ToList();
             var same = SameAreas(areas, run.Avoid);
             var moreNoteRoom = MoreNoteRoom(run, noteRoom, misplaced);
             if (same && !moreNoteRoom) break;
@@ -158,7 +158,7 @@ internal static class DocumentLayout
                 reliance = PageCountWatch.Read ? "content that reads the page count (PageInfo.Count or IsLast, such as a when: condition or Dynamic content)" : null;
             }
 
-            var settling = run.Fields.Shown.Select(s => s.Spec).FirstOrDefault(LayoutStreaming.NeedsPages);
+            var settling = run.Fields.Shown.Select(s => s.Field).FirstOrDefault(LayoutStreaming.NeedsPages);
             // Reasons are tried in order: a page-count read, then a field that needs pages, then
             // footnotes. Only the first one found is reported.
             streaming.Reason = reliance ?? (settling != null ? LayoutStreaming.Describe(settling) : spec.Structure.HasFootnotes ? "a footnote" : null);
@@ -183,7 +183,7 @@ internal static class DocumentLayout
             foreach (var page in run.Pages)
             {
                 var info = page.Info;
-                info.Count = run.Pages.Count;
+                info = info with { Count = run.Pages.Count };
                 page.Info = info;
             }
 
@@ -257,7 +257,7 @@ internal static class DocumentLayout
                 reliance = PageCountWatch.Read ? "content that reads the page count (PageInfo.Count or IsLast, such as a when: condition or Dynamic content)" : null;
             }
 
-            var settling = run.Fields.Shown.Select(s => s.Spec).FirstOrDefault(LayoutStreaming.NeedsPages);
+            var settling = run.Fields.Shown.Select(s => s.Field).FirstOrDefault(LayoutStreaming.NeedsPages);
             streaming.Reason = reliance ?? (settling != null ? LayoutStreaming.Describe(settling) : spec.Structure.HasFootnotes ? "a footnote" : null);
             var unsettled = run.Fields.Unsettled(snapshot);
             if (streaming.Reason == null && unsettled is { Count: >= 1 }) streaming.Reason = $"a field that settles only in a later pass ({unsettled[0]})";
@@ -274,7 +274,7 @@ internal static class DocumentLayout
             foreach (var page in run.Pages)
             {
                 var info = page.Info;
-                info.Count = run.Pages.Count;
+                info = info with { Count = run.Pages.Count };
                 page.Info = info;
             }
 
@@ -395,7 +395,7 @@ internal static class DocumentLayout
             yield return (new Rect(area.X - gap, area.Y - gap, area.Width + 2 * gap, area.Height + 2 * gap), false);
             yield break;
         }
-        foreach (var band in Layouter.ShapeBands(area, wrap.Shape, wrap.Outline, gap))
+        foreach (var band in Layouter.ShapeBands(area, wrap.Shape, wrap.Outline, gap, true))
         {
             yield return wrap.Wrap switch
             {
@@ -748,7 +748,7 @@ internal static class DocumentLayout
             if (placed is { } bounds)
             {
                 // Layers other than placed ones wrap as their rectangle.
-                var wrap = item is PlaceLayerItem place ? new FlowWrap(place.Wrap, place.Shape, place.Outline, 4) : new(TextWrap.Largest, FloatShape.Rectangle, null, 4);
+                var wrap = item is PlaceLayerItem place ? new FlowWrap(place.Wrap ?? TextWrap.Largest, place.Shape ?? FloatShape.Rectangle, place.Outline, 4) : new(TextWrap.Largest, FloatShape.Rectangle, null, 4);
                 foreach (var (Area, Split) in Exclusions(bounds, wrap, context.Info.Size))
                 {
                     avoid.Add(Area);
@@ -913,7 +913,7 @@ internal static class DocumentLayout
     /// <summary>One normal-size page of a spread, showing a band of the wide page.</summary>
     private static void Cut(DocumentSpec spec, LayoutRun run, LaidOutPage wide, PageSize size, MasterSpec? master, double dx, PrintMarksSpec? marks, GutterEdge gutter, Margins margins, string name)
     {
-        var page = new LaidOutPage(size, master?.Name) { Background = Spreads.Shift(wide.Background, dx), Marks = marks is null ? null : marks.Value with { Gutter = gutter }, Slug = wide.Slug, Fold = wide.Fold, ShownGrid = wide.ShownGrid, GridStep = wide.GridStep };
+        var page = new LaidOutPage(size, master?.Name) { Background = Spreads.Shift(wide.Background, dx), Marks = marks is null ? null : marks with { Gutter = gutter }, Slug = wide.Slug, Fold = wide.Fold, ShownGrid = wide.ShownGrid, GridStep = wide.GridStep };
         run.Pages.Add(page);
         var info = new PageInfo(run.Pages.Count, run.CountEstimate, size, master?.Name);
         page.Info = info;

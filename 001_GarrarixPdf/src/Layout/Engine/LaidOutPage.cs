@@ -24,9 +24,9 @@ internal sealed class LaidOutPage
     /// this page is where its numbering section begins: that is the page a word-named reference points at
     public bool FirstOfSection { get; set; }
     /// <summary>
-    /// May stay null; FieldPage passes it through as it stands.
+    /// Set once the page is numbered; FieldPage passes it through as it stands.
     /// </summary>
-    public PageInfo? Info { get; set; }
+    public PageInfo Info { get; set; }
     /// which layout this page belongs to: a return to an earlier column group is a second part, and a page
     /// reads as that part's part.page forever after — writing deals in bare logical pages, so until this
     /// was carried here the part names died where layout knew them

@@ -1,3 +1,4 @@
+using System.Buffers;
 using Garrarix.Pdf.Objects;
 
 namespace Garrarix.Pdf.Layout.Engine;

@@ -266,7 +266,7 @@ internal sealed class Renderer
             // begin, for UntagForms.
             var tagged = copier.Tagged.Count;
             var objects = _table.Count;
-            reference = _table.Add(ImportedPageForm.Create(pages[page - 1], copier, _writer, tagged: _tags is not null));
+            reference = _table.Add(ImportedPageForm.Create(pages[page - 1], copier, _writer, untag: _tags is not null));
             if (_tags is not null)
             {
                 var resources = PdfImport.Inherited(pages[page - 1], PdfName.Resources)?.Resolve() as PdfDictionary;
@@ -309,7 +309,7 @@ internal sealed class Renderer
         // A copier of its own, built on the file's shared copier, so this placement's tagged forms
         // are copied afresh rather than reused.
         var own = new ObjectCopier(file, _table, copier, ObjectCopier.TaggedFormPaths(pages[page - 1]));
-        var normal = ImportedPageForm.Create(pages[page - 1], own, _writer, tagged: false);
+        var normal = ImportedPageForm.Create(pages[page - 1], own, _writer, untag: false);
         var reference = _table.Add(normal);
         var resources = PdfImport.Inherited(pages[page - 1], PdfName.Resources)?.Resolve() as PdfDictionary;
         ImportedStructure.UntagForms(_table, _writer, copier, tagged, [], objects);
@@ -541,8 +541,7 @@ internal sealed class Renderer
             if (laidOut.Imported is { } imported)
             {
                 var file = _run.Open(FindSource(laidOut));
-                var tagged = _tags is not null && laidOut.ImportTagging == ImportTagging.Artifact;
-                pageObject = PdfImport.CopyPage(imported, Copier(file), copyStructure: !tagged);
+                pageObject = PdfImport.CopyPage(imported, Copier(file));
                 importedPages.Add((file, imported, kids.Count, laidOut.ImportOptions));
                 _importedPage?.Invoke(laidOut, file, imported);
                 // Its overlay goes over it alone, in its own form, added once every page is placed.
@@ -554,9 +553,9 @@ internal sealed class Renderer
                 {
                     var part = laidOut.ImportTagging != ImportTagging.Artifact
                         && file.Catalog.ContainsKey(PdfName.Of("StructTreeRoot"))
-                            ? _tags.BeginImport(file)
+                            ? _tags.BeginImport(file, file.Catalog.GetString(PdfName.Of("Lang"))?.ToText())
                             : null;
-                    structuredParts.Add(file, new(file, Copier(file), laidOut.ImportTagging, part));
+                    structuredParts.Add(file, new(file, Copier(file), laidOut.ImportTagging ?? ImportTagging.Structure, part));
                 }
             }
             else
@@ -1160,7 +1159,7 @@ internal sealed class Renderer
         {
             // Only block elements with an id count. An id is claimed by its first such element,
             // even when that one has no destination.
-            if (target.Id is not { } id || target.Kind is not LayoutElementKind.Block || !declared.Add(id) || Destination(target, kids) is not { } destination)
+            if (target.Id is not { } id || target.Kind is not ElementRefKind.Id || !declared.Add(id) || Destination(target, kids) is not { } destination)
             {
                 continue;
             }
@@ -1332,12 +1331,12 @@ internal sealed class Renderer
         }
         // Copied before the document's layers are added, so the automatic view and print switching
         // covers only the print and screen groups.
-        var usage = new PdfArray(all);
+        var usage = new PdfArray(all.AsEnumerable());
 
         PdfDictionary Usage(string evt, string category) => new()
         {
             [PdfName.Of("Event")] = PdfName.Of(evt),
-            [PdfName.Of("OCGs")] = new PdfArray(usage),
+            [PdfName.Of("OCGs")] = new PdfArray(usage.AsEnumerable()),
             [PdfName.Of("Category")] = new PdfArray([PdfName.Of(category)]),
         };
         // The document's own layers, after the print and screen groups.
