@@ -84,7 +84,7 @@ public sealed partial class PdfCanvas
     public bool HasOpenPath => _mode is Mode.Path or Mode.Clip;
 
     /// <summary>The images painted on this canvas, with the matrix each was painted under, when a caller keeps them.</summary>
-    internal List<PaintedImage>? PaintedImages { get; init; }
+    internal List<PaintedImage>? PaintedImages { get; set; }
 
     /// <summary>Resolves a layer name to the property list that marks its content, when a caller provides one.</summary>
     internal Func<string, PdfPropertyList>? LayerResolver { get; set; }
