@@ -352,7 +352,7 @@ internal sealed partial class Layouter
             return new LeadBlock(lines.Count(i => i is TextLine) < orphans + widows ? possible : Trim(text, orphans), after);
         }
         if (node is ElementNode) return new LeadBlock(node, 0);
-        if (node is BoxNode box) return box.Split == LayoutSplit.Auto ? new LeadBlock(node, 0) : new LeadBlock(null, 0);
+        if (node is BoxNode box) return box.Split != BoxSplit.Never ? new LeadBlock(node, 0) : new LeadBlock(null, 0);
         if (node is LeaderNode leader) return new LeadBlock(node, _region.Page.Text.Styles.Resolve(leader.Style, Path).SpaceAfter ?? 0);
         if (node is TableNode or IndentNode or ContainerNode) return new LeadBlock(null, 0);
         return null;
@@ -363,7 +363,7 @@ internal sealed partial class Layouter
     /// <summary>
     /// Only the listed properties carry over. The line count is capped by any existing MaxLines.
     /// </summary>
-    static TextNode Trim(TextNode text, int lines) => new(text.Spans, text.Style, Type: "Text")
+    static TextNode Trim(TextNode text, int lines) => new(text.Spans, text.Style, name: "Text")
     {
         HeadingLevel = text.HeadingLevel,
         Numbered = text.Numbered,

@@ -18,7 +18,7 @@ internal sealed partial class Layouter
          if (!string.Equals(group, previousGroup, StringComparison.Ordinal))
          {
             previousGroup = group;
-            nodes.Add(new TextNode(new TextSpan(group), new StyleRequest("index-letter"), "Text")
+            nodes.Add(new TextNode([new TextSpan(group)], new StyleRequest("index-letter"), "Text")
             {
                Structure = new StructureHint(new StructureStep("LI", ("index-group", group)),
                   new StructureStep("Lbl", ("index-letter", group)))
@@ -28,7 +28,7 @@ internal sealed partial class Layouter
          // A sub-entry whose term was not just printed first gets a line for the term itself.
          // Consecutive sub-entries share that line.
          if (key.Sub is not null && !string.Equals(previousTerm, key.Term, StringComparison.Ordinal))
-            nodes.Add(new TextNode(new TextSpan(key.Term), new StyleRequest("index-entry"), "Text")
+            nodes.Add(new TextNode([new TextSpan(key.Term)], new StyleRequest("index-entry"), "Text")
             {
                Structure = IndexEntry(group, (key.Term, (string)null, "term"))
             });
@@ -40,7 +40,7 @@ internal sealed partial class Layouter
          {
             Term = key
          });
-         nodes.Add(new LeaderNode(string.Empty, new TextSpan(key.Sub ?? key.Term), pageField, new StyleRequest("index-entry"),
+         nodes.Add(new LeaderNode(string.Empty, [new TextSpan(key.Sub ?? key.Term)], pageField, new StyleRequest("index-entry"),
             key.Sub is null ? 0 : LevelIndent, 0, spec.Leaders) { Structure = IndexEntry(group, key) });
       }
    }
@@ -66,7 +66,7 @@ internal sealed partial class Layouter
       StyleProps props = textContext.Styles.Resolve(node.Style, this.Path);
       TextStyle baseStyle = _style.Apply(props);
       props = Relative(props, baseStyle.Size);
-      List<StyledRun> pageRuns = Typesetter.Runs(new TextSpan(node.Page), baseStyle, textContext, _region.Page, this.Path);
+      List<StyledRun> pageRuns = Typesetter.Runs([node.Page], baseStyle, textContext, _region.Page, this.Path);
       string pageText = string.Concat(pageRuns.Select(r => r.Text));
       TextStyle pageStyle = pageRuns.Count > 0 ? pageRuns[0].Style : baseStyle;
       double pageWidth = Typesetter.Line(pageText, pageStyle).Width;
@@ -171,7 +171,7 @@ internal sealed partial class Layouter
       // Breaks only if the whole minimum height fits on a fresh region and this page already has
       // content, so an oversized grid cannot break forever.
       if (_y + minHeight > _region.Bottom + Epsilon && _host.CanBreak
-         && !IsEmptyPage && minHeight <= _region.Bottom - _region.Top + Epsilon) NextRegion();
+         && !IsEmptyPage && minHeight <= _region.Bottom - _region.Top + Epsilon) NextRegion(null);
 
       int tracks = table.Body.RowCount;
       (double before, double each) = Tracks.Distribute(spec.Align, additional, tracks);
@@ -338,7 +338,7 @@ internal sealed partial class Layouter
          }
          Region fittedRegion = _region;
          double oldY = _y;
-         (double columnOrigin, double regionIndent) = FindSlot(height);
+         (double columnOrigin, double regionIndent) = FindSlot(height, MinimumWidth());
          // FindSlot moved to another region or down the page, so the columns were sized for the
          // wrong space and must be prepared again.
          if (!ReferenceEquals(fittedRegion, _region) || Math.Abs(oldY - _y) > Epsilon) continue;

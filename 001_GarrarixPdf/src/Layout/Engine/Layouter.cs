@@ -40,9 +40,9 @@ internal sealed partial class Layouter
     // The lowest a float in this region reaches, which can lie below where the running text has
     // got to. ContentBottom takes the larger of the two.
     private double _floatBottom;
-    private List<(int, FieldSpec)>? _markers;
+    private List<(int Index, FieldSpec Spec)>? _markers;
     private int _nextMarker;
-    private List<(ElementRef, int)>? _openAreas;
+    private List<(ElementRef Target, int From)>? _openAreas;
     private int _steps;
     private int _absoluteAtStart;
     private int _overlaysAtStart;
@@ -64,7 +64,7 @@ internal sealed partial class Layouter
     private const int LongGroup = 8;
     private GroupRun _groupRun;
     private KeptGroup _keptGroup;
-    private Dictionary<TextNode, (double, double)>? _linesHeights;
+    private Dictionary<TextNode, (double Width, double Height)>? _linesHeights;
     private string? _headingTitle;
     private int _paragraphLines;
     private int? _maxLines;

@@ -6,6 +6,9 @@ internal sealed record StructureHint(IReadOnlyList<StructureStep> Path)
 {
     /// <summary>A hint made of a single step with the given role and key.</summary>
     public static StructureHint Of(string role, object? key) => new([new StructureStep(role, key)]);
+
+    /// <summary>A hint made of the given steps, from the root down.</summary>
+    public StructureHint(params StructureStep[] path) : this((IReadOnlyList<StructureStep>)path) { }
 }
 
 /// <summary>One element of the structure: the role it writes, and the key that identifies it to its parent.</summary>

@@ -41,7 +41,7 @@ namespace Garrarix.Pdf.Layout.Engine
     internal sealed class LeaderNode : Node
     {
         public LeaderNode(string number, IReadOnlyList<TextSpan> title, TextSpan page,
-                          StyleRequest style, double indent, double hang, bool leaders, StructureEntry link)
+                          StyleRequest style, double indent, double hang, bool leaders, StructureEntry link = null)
         {
             Number = number; Title = title; Page = page;
             Style = style; Indent = indent; Hang = hang; Leaders = leaders; Link = link;

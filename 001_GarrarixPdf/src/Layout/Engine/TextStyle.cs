@@ -326,4 +326,7 @@ internal sealed record StyleRequest(string? BuiltIn, string? Classes, StyleProps
 {
     /// <summary>Plain run with no transform name and no direct props.</summary>
     public static StyleRequest None { get; } = new(null, null, StyleProps.None);
+
+    /// <summary>A request for a built-in style alone, with no classes and no direct props.</summary>
+    public StyleRequest(string builtIn) : this(builtIn, null, StyleProps.None) { }
 }
