@@ -5,7 +5,7 @@ namespace Garrarix.Pdf.Layout.Engine;
 
 /// <summary>Resolved backdrop paint & reserved room — a filled, stroked, rounded box behind (stroked, at least).</summary>
 internal sealed record BoxStyle(
-    Insets Padding, PdfColor? Fill, PdfColor? Stroke, double StrokeWidth, double Radius)
+    Insets Padding, PdfColor? Fill, PdfColor? Stroke = null, double StrokeWidth = 0, double Radius = 0)
 {
     /// <summary>The all-default style: no paint, no sides, no corners.</summary>
     public static BoxStyle None { get; } = new(default, null, null, 0, 0);
@@ -106,13 +106,13 @@ internal sealed record BoxStyle(
         var top = props.StrokeTop ?? uniform;
         // The style always comes from SideStyles, overwriting any style an explicitly set side
         // carried.
-        top.Style = styles.Top;
+        top = top with { Style = styles.Top };
         var right = props.StrokeRight ?? uniform;
-        right.Style = styles.Right;
+        right = right with { Style = styles.Right };
         var bottom = props.StrokeBottom ?? uniform;
-        bottom.Style = styles.Bottom;
+        bottom = bottom with { Style = styles.Bottom };
         var left = props.StrokeLeft ?? uniform;
-        left.Style = styles.Left;
+        left = left with { Style = styles.Left };
         return (top, right, bottom, left);
     }
 }

@@ -295,7 +295,7 @@ internal sealed partial class Layouter
         if (plans is null)
         {
             var empty = Typesetter.EmptyLine(paragraph);
-            yield return (empty.Height, empty.Baseline, true);
+            yield return (empty.Height, empty.Ascent, true);
         }
         else
         {
@@ -312,7 +312,7 @@ internal sealed partial class Layouter
             if (next.Fragments.Count == 0)
             {
                 var empty = Typesetter.EmptyLine(paragraph);
-                yield return (empty.Height, empty.Baseline, true);
+                yield return (empty.Height, empty.Ascent, true);
                 continue;
             }
             // Later hard lines are broken at the rest-of-paragraph width.
@@ -595,7 +595,7 @@ internal sealed partial class Layouter
                 // bottom edge, so nothing goes missing underneath it.
                 double bottom = box.Children is [TableNode { Spec.FillsBox: true }] ? Math.Max(0, box.MinHeight - inset.Vertical) : 0;
                 var measured = Measure(box.Children, width - inset.Horizontal, double.PositiveInfinity,
-                    _region.Page, _path, null, inner, bottom, freshPage: true);
+                    _region.Page, _path, null, inner, bottom, atTop: true);
                 return (Math.Max(measured.Height + inset.Vertical, box.MinHeight), measured.UsedWidth + inset.Horizontal, measured);
             }, (rect, measured) =>
             {
@@ -628,7 +628,7 @@ internal sealed partial class Layouter
         // decide between holding it together and cutting it between paragraphs.
         double width = FindSlot(0, MinimumWidth()).Width;
         double height = Math.Max(Measure(box.Children, width - inset.Horizontal, double.PositiveInfinity,
-            _region.Page, _path, null, inner, 0, freshPage: true).Height + inset.Vertical, box.MinHeight);
+            _region.Page, _path, null, inner, 0, atTop: true).Height + inset.Vertical, box.MinHeight);
         // A kept-together box is cut only when taller than a whole region; any other box is cut
         // when it does not fit below the current top.
         return box.IsKeepTogether ? height > _region.Bottom - _region.Top + Epsilon : _y + height > _region.Bottom + Epsilon;
@@ -678,13 +678,13 @@ internal sealed partial class Layouter
         var next = node?.Children is [var inside, ..] ? inside : run[index + 1];
         double width = Math.Max(0, _region.Width - _indent - _rightInset);
         double? baseline = DrawnBounds.Baselines(Measure([next], width, double.PositiveInfinity, _region.Page,
-            _path, null, _style, 0, freshPage: _atTop).Items).Baseline;
+            _path, null, _style, 0, atTop: _atTop).Items).Baseline;
         // Content with no baseline keeps the estimate the marker was given.
         baseline ??= marker.Baseline;
         double keep = marker.Keep;
         if (next is BoxNode panel)
         {
-            keep = Measure([panel], width, double.PositiveInfinity, _region.Page, _path, null, _style, 0, freshPage: true).Height;
+            keep = Measure([panel], width, double.PositiveInfinity, _region.Page, _path, null, _style, 0, atTop: true).Height;
         }
         else if (next is TableNode table)
         {

@@ -246,7 +246,7 @@ internal sealed partial class Layouter
                     (Region last, _, _, Cols lastCols, _, _, _) = pages[count - 1];
                     foreach ((PlacedCell Placed, Insets Pad, Garrarix.Pdf.Graphics.PdfColor? Fill, List<Region> Slices, double Needed, TextStyle Style, int Slot, double Fallback) cell in cells)
                     {
-                        if (cell.Placed.Cell.Vertical == Align.Start || cell.Slices.Count != 1 || cell.Placed.Cell.Content.Count == 0)
+                        if (cell.Placed.Cell.Vertical == VerticalAlign.Top || cell.Slices.Count != 1 || cell.Placed.Cell.Content.Count == 0)
                         {
                             continue;
                         }

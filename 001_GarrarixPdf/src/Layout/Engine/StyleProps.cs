@@ -180,10 +180,23 @@ internal sealed record StyleProps
     public bool HasNonZeroMargins
         => MarginLeft is { Value: not 0 } || MarginRight is { Value: not 0 };
 
+    /// <summary>Whether a side margin is set, zero included.</summary>
+    public bool HasMargins => MarginLeft is not null || MarginRight is not null;
+
+    /// <summary>Whether a width, a least width or a greatest width is set.</summary>
+    public bool HasWidths => Width is not null || MinWidth is not null || MaxWidth is not null;
+
+    /// <summary>Whether a padding is set, by the shorthand or on any side.</summary>
+    public bool HasPadding => Padding is not null || RelativePadding is not null
+        || PaddingTop is not null || PaddingRight is not null || PaddingBottom is not null || PaddingLeft is not null;
+
+    /// <summary>Whether any side has a border of its own.</summary>
+    public bool HasStrokeSides => StrokeTop is not null || StrokeRight is not null || StrokeBottom is not null || StrokeLeft is not null;
+
     /// <summary>Resolved padding in points per side, against a reference
     /// length in points that relative units resolve against, falling back to
     /// <paramref name="fallback"/>.</summary>
-    public Insets PaddingSides(double width, double fontSize, Insets fallback)
+    public Insets PaddingSides(double width, double fontSize, Insets fallback = default)
     {
         // With no side set, the shorthand applies to all four sides. RelativePadding is not read
         // here, so it only counts after Resolve has folded it into Padding.
