@@ -290,7 +290,7 @@ public readonly record struct LayoutBox(double X, double Y, double Width, double
 /// without any cause — and only when the layout was composed with trace paths enabled; otherwise every
 /// page answers <see cref="Unknown"/>.
 /// </remarks>
-public sealed record InspectedPageStart(PageStartReason Reason, string? Path)
+public sealed record InspectedPageStart(PageStartReason Reason, string? Path = null)
 {
  /// <summary>A page the layout did not open, so there is nothing to report.</summary>
  public static InspectedPageStart Unknown { get; } = new(PageStartReason.Unknown, null);

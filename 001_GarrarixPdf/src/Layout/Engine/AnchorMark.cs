@@ -51,8 +51,8 @@ internal sealed class AnchorMark : Drawn
         // into y gives one consistent value.
         var center = Content.X + Content.Width / 2;
         // A missing baseline stays null rather than being mapped.
-        var first = FirstBaseline is { } fb ? at.Map(center, fb).y : (double?)null;
-        var last = LastBaseline is { } lb ? at.Map(center, lb).y : (double?)null;
+        var first = FirstBaseline is { } fb ? at.Map(center, fb).Y : (double?)null;
+        var last = LastBaseline is { } lb ? at.Map(center, lb).Y : (double?)null;
         return new LayoutFragment(element, pageNumber, size,
             at.Bounds(Border), at.Bounds(Content), first, last)
         {

@@ -140,7 +140,7 @@ internal sealed class ContentBuilder : IPageBuilder, IContent
             RelativeSpaceBefore = Relative(spaceBefore, "spaceBefore"),
             RelativeSpaceAfter = Relative(spaceAfter, "spaceAfter")
         };
-        _nodes.Add(new TextNode(spans, new StyleRequest(null, StyleSheet.CheckClasses(cls, nameof(cls)), text))
+        _nodes.Add(new TextNode(spans, new StyleRequest(null, StyleSheet.CheckClasses(cls, nameof(cls)), text), "Text")
         {
             MaxLines = CheckMaxLines(maxLines),
             Shrink = shrink
@@ -1237,7 +1237,7 @@ internal sealed class ContentBuilder : IPageBuilder, IContent
         // The point offsets stay 0 and the width is 0 when one was given or null when not; the
         // real values are in Lengths. The anchor is the default value, the top-left corner as in
         // PositionAt.
-        return new Placement(default, 0, 0, inBody: true, width is null ? null : 0)
+        return new Placement(default, 0, 0, IsPosition: true, width is null ? null : 0)
         {
             Lengths = (x, y, width)
         };
@@ -1252,7 +1252,7 @@ internal sealed class ContentBuilder : IPageBuilder, IContent
         Anchor resolved = Defined(anchor, nameof(anchor));
         // The offsets stay 0 and the width is a 0 or null marker, while Lengths holds the lengths
         // to resolve at layout.
-        return new Placement(resolved, 0, 0, inBody: false, width is null ? null : 0)
+        return new Placement(resolved, 0, 0, IsPosition: false, width is null ? null : 0)
         {
             Lengths = (x, y, width)
         };
@@ -1470,7 +1470,7 @@ internal sealed class ContentBuilder : IPageBuilder, IContent
     IContent IContent.Place(
         ElementRef relativeTo, AnchorPoint anchor, Action<IContent> content,
         Length? width, AnchorBox box, TargetFragment fragment, bool clampToPage, ZOrder zOrder, bool avoid) =>
-        AddRelative(RelativePlace(relativeTo, anchor, (Length.Pts(0), Length.Pts(0)), anchor,
+        AddRelative(RelativePlace(relativeTo, anchor, ((Length) 0, (Length) 0), anchor,
             content, width, box, fragment, clampToPage, zOrder, avoid));
 
     IContent IContent.Place(

@@ -652,7 +652,7 @@ internal sealed class DocumentStructure
                 }
 
                 foreach (CaptionKind kind in _numbering?.Captions
-                             .Where(c => c.Value.Chapter).Select(c => c.Key) ?? [])
+                             .Where(c => c.Value.PerChapter).Select(c => c.Key) ?? [])
                     _captionCounters[kind] = 0;
             }
 

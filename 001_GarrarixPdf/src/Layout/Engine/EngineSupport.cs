@@ -77,7 +77,7 @@ internal sealed class FieldSnapshot
     /// copied.
     /// </summary>
     public LayoutResult Result => _result ??= new LayoutResult(
-        [.. Pages.Select((p, i) => new PageInfo(i + 1, Pages.Count, p.Size))],
+        [.. Pages.Select((p, i) => new PageInfo(i + 1, Pages.Count, p.Size, p.Master))],
         Fragments.ToDictionary(p => p.Key, p => (IReadOnlyList<LayoutFragment>)p.Value),
         Elements,
         []);

@@ -300,7 +300,7 @@ internal sealed class FieldEvaluator
                     ? Label(data, anchor.Item1)
                     : Unknown(field, "0");
             case FieldKind.IndexPages:
-                return data is not null && data.IndexPages.TryGetValue(field.Term!, out var pages)
+                return data is not null && data.IndexPages.TryGetValue(field.Term!.Value, out var pages)
                     ? Ranges(data, pages)
                     : Unknown(field, "0");
             case FieldKind.NumberOf:
@@ -349,7 +349,7 @@ internal sealed class FieldEvaluator
                     var info = page.Info;
                     // The computed field sees the same page count as the other fields of this
                     // evaluation.
-                    info.Count = count;
+                    info = info with { Count = count };
                     var context = new FieldContext(info, data?.Result, culture, structure.Totals.Words);
                     return field.Compute!(context)
                         ?? string.Empty;

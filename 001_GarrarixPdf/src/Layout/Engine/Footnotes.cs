@@ -351,7 +351,7 @@ internal static class Footnotes
     public static System.Collections.Generic.List<LayoutDiagnostic> Diagnostics(LayoutRun run)
     {
         var result = new System.Collections.Generic.List<LayoutDiagnostic>();
-        var element = Garrarix.Pdf.Model.ElementRef.Anonymous("Footnote");
+        var element = ElementRef.Anonymous("Footnote");
         foreach (int index in System.Linq.Enumerable.Order(run.Unroomed.Keys))
         {
             var notes = run.Unroomed[index].Count;

@@ -68,7 +68,7 @@ internal sealed class LayerBuilder : ILayer
         bool avoid = false, Visibility visibility = Visibility.Always,
         double opacity = 1, PdfBlendMode? blend = null, double rotate = 0,
         LayerArtifact? artifact = null, string? layer = null) =>
-        AddPlace(ContentBuilder.PositionAt(at.X, at.Y) with
+        AddPlace(ContentBuilder.PositionAt(at.X, at.Y, null) with
         { Rotate = ContentBuilder.Finite(rotate, nameof(rotate)) }, content, when, avoid, visibility, opacity, blend)
             .Mark(artifact, layer, placed: true);
 

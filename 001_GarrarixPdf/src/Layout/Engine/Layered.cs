@@ -46,7 +46,7 @@ internal sealed record Placement(Anchor Anchor, double OffsetX, double OffsetY, 
         {
             OffsetX = l.Value.X.ToPoints(box.Width, fontSize),
             OffsetY = l.Value.Y.ToPoints(box.Height, fontSize),
-            Width = (l.Value.Width ?? Model.Lengths.Zero) is var w && w != Model.Lengths.Zero
+            Width = (l.Value.Width ?? default(Length)) is var w && w != default(Length)
                 ? Math.Max(0.000001, w.ToPoints(box.Width, fontSize)) : null,
             Lengths = null,
         };

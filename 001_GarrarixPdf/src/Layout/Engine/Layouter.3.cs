@@ -678,7 +678,7 @@ internal sealed partial class Layouter
         var next = node?.Children is [var inside, ..] ? inside : run[index + 1];
         double width = Math.Max(0, _region.Width - _indent - _rightInset);
         double? baseline = DrawnBounds.Baselines(Measure([next], width, double.PositiveInfinity, _region.Page,
-            _path, null, _style, 0, atTop: _atTop).Items).Baseline;
+            _path, null, _style, 0, atTop: _atTop).Items).First;
         // Content with no baseline keeps the estimate the marker was given.
         baseline ??= marker.Baseline;
         double keep = marker.Keep;

@@ -47,7 +47,7 @@ internal sealed partial class Layouter
         if (placement.MaxHeight is not { } maxHeight || inner.Height <= maxHeight + Epsilon)
             return new Group(inner.Items, x, y);
         // Clip and ShrinkToFit both report bounds capped at maxHeight.
-        bounds.Height = maxHeight;
+        bounds = bounds with { Height = maxHeight };
         switch (placement.Overflow)
         {
             case Overflow.Clip:
@@ -79,9 +79,11 @@ internal sealed partial class Layouter
     {
         // The copy shares Items with inner; only Absolute and Overlays are replaced. Empty lists
         // stay empty rather than becoming an empty wrapper group.
-        var y = inner with { };
-        y.Absolute = inner.Absolute.Count == 0 ? inner.Absolute : [wrap(inner.Absolute)];
-        y.Overlays = inner.Overlays.Count == 0 ? inner.Overlays : [wrap(inner.Overlays)];
+        var y = inner with
+        {
+            Absolute = inner.Absolute.Count == 0 ? inner.Absolute : [wrap(inner.Absolute)],
+            Overlays = inner.Overlays.Count == 0 ? inner.Overlays : [wrap(inner.Overlays)],
+        };
         return y;
     }
 

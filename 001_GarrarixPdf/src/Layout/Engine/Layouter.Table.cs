@@ -40,7 +40,7 @@ internal sealed partial class Layouter
             // What is left over when the table is justified rather than only stretched. A table made of fractional tracks
             // has nothing left over, which is why this branch does nothing for it.
             double left, between;
-            if (_spec.Justify != Justify.Left && !_table.HasFraction)
+            if (_spec.Justify != GridDistribution.Start && !_table.HasFraction)
                 (left, between) = Tracks.Distribute(_spec.Justify, width - total, count);
             else
                 left = between = 0;
