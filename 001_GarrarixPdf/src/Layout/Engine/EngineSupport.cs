@@ -5,7 +5,7 @@ using Garrarix.Pdf.Graphics;
 namespace Garrarix.Pdf.Layout.Engine;
 
 /// <summary>What one page looked like, for header and footer fields.</summary>
-internal readonly record struct SnapshotPage(string Label, int Part, PageSize Size);
+internal readonly record struct SnapshotPage(string Label, int Part, PageSize Size, string Master);
 
 /// <summary>What is known about a part's last page, growing estimate aside.</summary>
 internal readonly record struct LastPageGuess(int? Hint, int? Ceiling)
@@ -108,7 +108,7 @@ internal sealed class FieldSnapshot
     public void AddPage(LaidOutPage page, int i)
     {
         _pageCount = Math.Max(_pageCount, i + 1);
-        Pages.Add(new SnapshotPage(page.Label, page.Part, page.Size));
+        Pages.Add(new SnapshotPage(page.Label, page.Part, page.Size, page.Master));
         PartPageCounts[page.Part] = PartPageCounts.GetValueOrDefault(page.Part) + 1;
         foreach (var list in new[] { page.Under, page.Decoration, page.Body, page.Absolute, page.Over })
         {

@@ -170,7 +170,7 @@ internal sealed partial class Layouter
         _containers.Add(state);
         _indent += node.Padding.Left;
         _rightInset += node.Padding.Right;
-        var edgeLeft = _edgeLeft, edgeRight = _edgeRight;
+        var (edgeLeft, edgeRight) = (_edgeLeft, _edgeRight);
         (_edgeLeft, _edgeRight) = (_indent, _rightInset);
         BeginFragment(state);
         // Insets, edges and the container stack are restored even if a child throws.

@@ -512,7 +512,7 @@ internal sealed partial class Layouter
                         if (drawn != null) _region.Overlays.Add(drawn);
                         // The area an item claims is kept clear of text, with the usual standoff.
                         if (area is { } a) _region.Overlays.Add(new AvoidAreaMark(a, item is PlaceLayerItem p
-                            ? new(p.Wrap, p.Shape, p.Outline, AvoidStandoff)
+                            ? new(p.Wrap ?? TextWrap.Largest, p.Shape ?? FloatShape.Rectangle, p.Outline, AvoidStandoff)
                             : new(TextWrap.Largest, FloatShape.Rectangle, null, AvoidStandoff)));
                     }
                     if (unit.Refs is { Count: > 0 } spoken)

@@ -473,7 +473,7 @@ internal sealed class DropCapNode(
 
     /// <summary>The remainder of the opening paragraph, indent-wrapped around the cap.</summary>
     public TextNode Paragraph { get; } =
-        new(rest, style with { Direct = style.Direct with { SpaceBefore = 0 } });
+        new(rest, style with { Direct = style.Direct with { SpaceBefore = 0 } }, "Text");
 
     /// <summary>
     /// The number of lines the cap drops through.

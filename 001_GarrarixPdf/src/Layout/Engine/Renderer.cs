@@ -1468,13 +1468,13 @@ internal sealed class Renderer
         foreach (var (page, rect, target, quad, tag) in _links)
         {
             // A target not in the snapshot, or on a page not written, gives no link.
-            if (!snapshot.Entries.TryGetValue(target, out var located) || located.PageIndex >= kids.Count)
+            if (!snapshot.Entries.TryGetValue(target, out var located) || located.Page >= kids.Count)
             {
                 continue;
             }
 
             // The target's own page height flips its y.
-            var height = _run.Pages[located.PageIndex].Size.Height;
+            var height = _run.Pages[located.Page].Size.Height;
 
             // A link with quads gets the box around them.
             PdfPoint[]? points = null;
@@ -1492,7 +1492,7 @@ internal sealed class Renderer
                 [PdfName.Of("Rect")] = outline.ToPdfArray(),
                 [PdfName.Of("Border")] = new PdfArray { PdfInteger.Of(0), PdfInteger.Of(0), PdfInteger.Of(0) },
                 [PdfName.Of("F")] = PdfInteger.Of(4), // Print
-                [PdfName.Of("Dest")] = new PdfArray { kids[located.PageIndex], PdfName.Of("XYZ"), PdfNull.Instance,
+                [PdfName.Of("Dest")] = new PdfArray { kids[located.Page], PdfName.Of("XYZ"), PdfNull.Instance,
                                                        new PdfReal(Math.Round(height - located.Y, 2)), PdfNull.Instance },
             };
             if (points is not null)

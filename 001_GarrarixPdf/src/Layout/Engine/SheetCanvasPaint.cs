@@ -24,7 +24,7 @@ internal sealed class SheetCanvasPaint(Action<PdfCanvas, Size> draw, Size size) 
             if (context.Part == PartPosition.Unknown)
                 throw new InvalidOperationException(
                     "An inserter code or OMR marks draw with the number of pages of their part, which a strict streamed layout does not know when it writes the page. Stream without StrictStreaming to keep the pages until the end.");
-            part(canvas, size, context.Part);
+            part(canvas, size, context.Part!.Value);
         }
         else
             draw(canvas, size);

@@ -11,7 +11,7 @@ sealed class TableBuilder : ITable
     /// <summary>Sets the tracks of the columns, in the grammar of <see cref="Layout.Tracks"/>.</summary>
     public ITable Columns(string tracks)
     {
-        Spec.Tracks = Layout.Tracks.Parse(tracks, "tracks");
+        Spec.Tracks = Tracks.Parse(tracks, "tracks");
         return this;
     }
 

@@ -20,14 +20,14 @@ internal static class WidgetQuads
         // and the mapping is affine.
         if (Math.Abs(dx3) < 1e-9 && Math.Abs(dy3) < 1e-9 || Math.Abs(den) < 1e-12)
         {
-            p1.X -= p0.X; p3.X -= p0.X; p1.Y -= p0.Y; p3.Y -= p0.Y;
+            p1 = new PdfPoint(p1.X - p0.X, p1.Y - p0.Y); p3 = new PdfPoint(p3.X - p0.X, p3.Y - p0.Y);
         }
         else
         {
             a13 = (dx3 * e2y - e2x * dy3) / den;
             a23 = (e1x * dy3 - dx3 * e1y) / den;
-            p1.X += a13 * p1.X - p0.X; p1.Y += a13 * p1.Y - p0.Y;
-            p3.X += a23 * p3.X - p0.X; p3.Y += a23 * p3.Y - p0.Y;
+            p1 = new PdfPoint(p1.X + a13 * p1.X - p0.X, p1.Y + a13 * p1.Y - p0.Y);
+            p3 = new PdfPoint(p3.X + a23 * p3.X - p0.X, p3.Y + a23 * p3.Y - p0.Y);
         }
 
         // Dividing by width and height maps appearance (0,0), (width,0) and (0,height) onto
