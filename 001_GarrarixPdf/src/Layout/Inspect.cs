@@ -383,7 +383,7 @@ public sealed class LayoutResult
 /// <summary>Where one fragment of an element landed.</summary>
 public sealed class LayoutFragment
 {
- internal LayoutFragment(ElementRef element, int pageNumber, PageSize pageSize, LayoutBox bounds, LayoutBox contentBounds, double? firstBaseline, double? lastBaseline)
+ internal LayoutFragment(ElementRef element, int pageNumber, PageSize pageSize, LayoutBox bounds, LayoutBox contentBounds, double? firstBaseline = null, double? lastBaseline = null)
  { Element = element; PageNumber = pageNumber; PageSize = pageSize; Bounds = bounds; ContentBounds = contentBounds; FirstBaseline = firstBaseline; LastBaseline = lastBaseline; }
 
  /// <summary>The placed element.</summary>

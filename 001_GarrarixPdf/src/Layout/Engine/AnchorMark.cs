@@ -9,8 +9,8 @@ namespace Garrarix.Pdf.Layout.Engine;
 /// </summary>
 internal sealed class AnchorMark : Drawn
 {
-    public AnchorMark(IReadOnlyList<ElementRef> refs, Rect border, Rect content, double? firstBaseline,
-        double? lastBaseline, object? source = null)
+    public AnchorMark(IReadOnlyList<ElementRef> refs, Rect border, Rect content, double? firstBaseline = null,
+        double? lastBaseline = null, object? source = null)
     {
         Refs = refs;
         Source = source;

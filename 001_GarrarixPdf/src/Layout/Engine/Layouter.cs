@@ -516,9 +516,9 @@ internal sealed partial class Layouter
                             : new(TextWrap.Largest, FloatShape.Rectangle, null, AvoidStandoff)));
                     }
                     if (unit.Refs is { Count: > 0 } spoken)
-                        _region.Overlays.Add(DrawnBounds.Mark(spoken, _region.Overlays, deposited,
-                            bounds: new Rect(_region.Left + _indent, _y, Math.Max(0, _region.Width - _indent - _rightInset), 0),
-                            origin: unit, records: true));
+                        _region.Overlays.Add(DrawnBounds.Mark(spoken, _region.Overlays, deposited, ContentKind.Graphics,
+                            new Rect(_region.Left + _indent, _y, Math.Max(0, _region.Width - _indent - _rightInset), 0),
+                            source: unit, holdsChildren: true));
                     break;
                 default:
                     throw new InvalidOperationException($"Unknown layout node {node.GetType().Name}.");
