@@ -106,7 +106,7 @@ internal static partial class CssProperties
                 shorthand.SideWidths = FourValues(widths, value, "border-width");
                 break;
             case "border-style":
-                var styles = CssValues.Parts(value).Select(p => CssValues.Keyword(p)).ToList();
+                var styles = CssValues.Parts(value).Select(p => LowerIdent(p)).ToList();
                 // A part that is no keyword yields null, which matches none of the names and is
                 // rejected. That check is what makes the s! below hold.
                 if (styles.Count is < 1 or > 4 || styles.Any(s => s?.ToLowerInvariant() is not ("none" or "hidden" or "dashed" or "dotted"

@@ -99,17 +99,17 @@ internal static partial class CssProperties
             _ => new PicturePosition(false, new Length(50, LengthUnit.Percent)),
         };
 
-        if (parts.Count is < 1 or > 4 || parts.Any(p => Keyword(p) is null && !IsSizeLength(p))) throw PositionError(parts);
+        if (parts.Count is < 1 or > 4 || parts.Any(p => LowerIdent(p) is null && !IsSizeLength(p))) throw PositionError(parts);
         // In the one- or two-part form the order is fixed: x first, y second. So top first, or
         // left or right second, is rejected.
         if (parts.Count <= 2)
         {
-            var first = Keyword(parts[0]) is { } keyword
+            var first = LowerIdent(parts[0]) is { } keyword
                 ? keyword is "top" or "bottom" ? throw PositionError(parts) : Edge(keyword)
                 : new PicturePosition(false, RequiredLength(parts[0], context));
             // A single value leaves y centred.
             var second = parts.Count == 1 ? Edge("center")
-                : Keyword(parts[1]) is { } keyword2
+                : LowerIdent(parts[1]) is { } keyword2
                     ? keyword2 is "left" or "right" ? throw PositionError(parts) : Edge(keyword2)
                     : new PicturePosition(false, RequiredLength(parts[1], context));
             return (first, second);
@@ -118,10 +118,10 @@ internal static partial class CssProperties
         for (var index = 0; index < parts.Count; index++)
         {
             // In the three- or four-part form every length must follow a keyword.
-            var word = Keyword(parts[index]) ?? throw PositionError(parts);
+            var word = LowerIdent(parts[index]) ?? throw PositionError(parts);
             // A length right after a keyword is that keyword's offset; index is advanced past it
             // so the loop does not read it again.
-            var length = index + 1 < parts.Count && Keyword(parts[index + 1]) is null ? RequiredLength(parts[index += 1], context) : (Length?)null;
+            var length = index + 1 < parts.Count && LowerIdent(parts[index + 1]) is null ? RequiredLength(parts[index += 1], context) : (Length?)null;
             if (word == "center" && length is not null) throw PositionError(parts);
             var position = length is { } length2 ? new PicturePosition(word is "right" or "bottom", length2) : Edge(word);
             switch (word)
@@ -135,7 +135,7 @@ internal static partial class CssProperties
                 // A centre goes to x only when y is already taken or the next keyword is top or
                 // bottom; otherwise it takes y. For example, center top 10mm centres x, and left
                 // 10mm center centres y.
-                case "center" when horizontal is null && (vertical is not null || (index + 1 < parts.Count && Keyword(parts[index + 1]) is "top" or "bottom")):
+                case "center" when horizontal is null && (vertical is not null || (index + 1 < parts.Count && LowerIdent(parts[index + 1]) is "top" or "bottom")):
                     horizontal = position;
                     break;
                 case "center" when vertical is null:
