@@ -47,6 +47,9 @@ public sealed record EInvoiceProfileDefinition
 	/// </summary>
 	public string? Country { get; init; }
 
+	/// <summary>Whether the profile has a PDF form: a file name and a relationship for the XML it embeds.</summary>
+	public bool HasPdfForm => FileName is not null && Relationship is not null;
+
 	public bool Supports(EInvoiceSyntax syntax)
 	{
 		foreach (EInvoiceSyntaxVersion candidate in Syntaxes)

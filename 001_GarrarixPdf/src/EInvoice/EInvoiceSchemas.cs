@@ -314,6 +314,21 @@ public static class EInvoiceSchemas
     }
 
     /// <summary>
+    /// The key of the embedded schema set a CrossIndustryInvoice with the guideline ID is checked against: the
+    /// Factur-X set its profile names, "cii" for the D16B release, or null for the D22B release.
+    /// </summary>
+    internal static string? CiiSetOf(string? guidelineId, EInvoiceProfileRegistry? profiles)
+    {
+        var resolved = (profiles ?? EInvoiceProfileRegistry.Default).Resolve(guidelineId?.Trim() ?? string.Empty);
+        // Only a profile resolved without a warning decides the set, as it decides the release.
+        if (resolved.Profile is { } profile && resolved.Warning == null)
+            foreach (var set in profile.SchemaSets)
+                if (set.StartsWith("fx-", StringComparison.Ordinal))
+                    return set;
+        return CiiVersionOf(guidelineId, profiles) == CiiD16B ? "cii" : null;
+    }
+
+    /// <summary>
     /// The key of ebInterface's embedded schema set for a document in the namespace, or null when
     /// it is not one of them.
     /// </summary>

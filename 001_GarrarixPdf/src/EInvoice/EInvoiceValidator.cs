@@ -1306,10 +1306,10 @@ public static class EInvoiceValidator
     {
         var perInvoice = level >= 4;
         var decimals = invoice.AmountDecimals;
-        // At level 4 and above, the breakdown is recalculated rounding per line instead of using
+        // At level 4 and above, the breakdown is recalculated by exemption reason instead of using
         // the cached calculation.
         var calculated = perInvoice
-            ? InvoiceCalculator.Breakdown(invoice, roundPerLine: true)
+            ? InvoiceCalculator.Breakdown(invoice, byExemptionReason: true)
             : amounts.Breakdown;
         // When the invoice states no breakdown, the calculated one is checked against itself.
         var stated = invoice.StatedVatBreakdown ?? calculated;

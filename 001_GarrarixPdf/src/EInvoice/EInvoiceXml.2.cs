@@ -124,7 +124,7 @@ public sealed record EInvoiceXmlDocument(
         findings.AddRange(result.Violations.Where(v => !UncheckedRules.Contains(v.Rule) && !XmlRules.Contains(v.Rule)));
         return new EInvoiceValidationResult(
             profile,
-            new ReadOnlyConcatenation<EInvoiceRuleViolation>(findings),
+            new ArrayEquatableList<EInvoiceRuleViolation>(findings),
             result.RulePacks, result.UncoveredRulePacks, result.RulePackNotice);
     }
 }

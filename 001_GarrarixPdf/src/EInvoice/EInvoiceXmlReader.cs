@@ -59,12 +59,14 @@ internal static class EInvoiceXmlReader
         if (EbInterfaceReader.IsEbInterface(root))
         {
             var ebParsed = EbInterfaceReader.Read(root);
-            var ebResult = ebParsed with { SchemaViolations = EInvoiceSchemas.Validate(document, options?.Profiles) };
-            ebResult.ProfileDefinition = ebParsed.Profile is { } ebProfile
-                && (options?.Profiles ?? EInvoiceProfileRegistry.Default).TryGet(EInvoiceProfileRegistry.IdOf(ebProfile), out var ebDefinition)
-                    ? ebDefinition
-                    : null;
-            return ebResult;
+            return ebParsed with
+            {
+                SchemaViolations = EInvoiceSchemas.Validate(document, options?.Profiles),
+                ProfileDefinition = ebParsed.Profile is { } ebProfile
+                    && (options?.Profiles ?? EInvoiceProfileRegistry.Default).TryGet(EInvoiceProfileRegistry.IdOf(ebProfile), out var ebDefinition)
+                        ? ebDefinition
+                        : null,
+            };
         }
 
         var unconsumed = new List<EInvoiceTermLoss>();
@@ -171,19 +173,19 @@ internal static class EInvoiceXmlReader
             peppolNotices = [.. peppolNotices, .. RomaniaRules.CheckXml(root)];
         }
 
-        var result = parsed with { };
-        result.ProfileDefinition = profileDefinition;
-        result.ProfileWarning = match.Warning;
-        result.Warnings = warnings;
-        result.UncheckedRules = uncheckedRules;
-        result.UnreadTerms = unread;
-        result.XmlRules = applicableNames;
-        result.SchemaViolations = EInvoiceSchemas.Validate(document, profiles);
-        result.XmlChecks = requiredTerms;
-
-        IReadOnlyList<EInvoiceRuleViolation> violations = !french ? peppolNotices : [.. peppolNotices, .. franceXmlCheck.Value];
-        result.XmlViolations = violations;
-        result.FranceXmlCheck = franceXmlCheck;
+        var result = parsed with
+        {
+            ProfileDefinition = profileDefinition,
+            ProfileWarning = match.Warning,
+            Warnings = warnings,
+            UncheckedRules = uncheckedRules,
+            UnreadTerms = unread,
+            XmlRules = applicableNames,
+            SchemaViolations = EInvoiceSchemas.Validate(document, profiles),
+            XmlChecks = requiredTerms,
+            XmlViolations = !french ? peppolNotices : [.. peppolNotices, .. franceXmlCheck.Value],
+            FranceXmlCheck = franceXmlCheck,
+        };
         return result;
     }
 

@@ -54,12 +54,12 @@ public static class EbInterface
 
     /// <summary>An ebInterface 6.1 invoice as UTF-8 XML without a byte order mark.</summary>
     public static byte[] Write(Invoice invoice) =>
-        EInvoiceXml.Write(invoice, EInvoiceProfile.EN16931, EInvoiceSyntax.EbInterface, embedPdf: true);
+        EInvoiceXml.Write(invoice, EInvoiceProfile.EN16931, EInvoiceSyntax.EbInterface, validate: true);
 
     /// <summary>Writes an ebInterface 6.1 invoice as UTF-8 XML without a byte order mark.</summary>
     public static Task WriteAsync(
         Invoice invoice, Stream output, CancellationToken cancellationToken = default) =>
-        EInvoiceXml.WriteAsync(invoice, EInvoiceProfile.EN16931, output, EInvoiceSyntax.EbInterface, embedPdf: true, cancellationToken);
+        EInvoiceXml.WriteAsync(invoice, EInvoiceProfile.EN16931, output, EInvoiceSyntax.EbInterface, validate: true, cancellationToken);
 
     /// <summary>
     /// Checks an <see cref="Invoice"/> against the profile and against the ebInterface syntax,

@@ -39,7 +39,7 @@ internal static class EbInterfaceWriter
     {
         // Credit notes are tested first, so every credit note code becomes CreditMemo whatever the
         // switch below would map it to.
-        if (EInvoiceCodeLists.IsCreditNote(code)) return "CreditMemo";
+        if (EInvoiceCodeLists.IsCreditNote((int)code)) return "CreditMemo";
         return code switch
         {
             InvoiceTypeCode.DebitNote => "SubsequentDebit",

@@ -49,7 +49,7 @@ internal static class FacturaeReader
 
         // A signature is recognised only as a direct child of the root in the XML-DSig namespace.
         return new FacturaeDocument(schemaVersion, invoices, centres,
-            hasEnvelopedSignature: root.Elements(XName.Get("Signature", SignatureNamespace)).Any());
+            IsSigned: root.Elements(XName.Get("Signature", SignatureNamespace)).Any());
     }
 
     private static FacturaeInvoice ReadInvoice(XElement element, Party seller, Party buyer, string? batchCurrency)
@@ -99,7 +99,7 @@ internal static class FacturaeReader
         }).ToList();
         // The general discounts and charges apply to all the lines, so their
         // single VAT class is taken from the first tax.
-        var documentVat = taxes.Count > 0 ? Category(taxes[0], literals) : new VatCategory(VatCategoryCode.StandardRate);
+        var documentVat = taxes.Count > 0 ? Category(taxes[0], literals) : new VatCategory(VatCategoryCode.StandardRate, null);
         var allowances = Adjustments(totals.Element("GeneralDiscounts"), "Discount", sign)
             .Select(a => new AllowanceCharge(false, a.Amount, documentVat) { Reason = a.Reason, Percentage = a.Rate })
             .Concat(Adjustments(totals.Element("GeneralSurcharges"), "Charge", sign)
@@ -108,15 +108,15 @@ internal static class FacturaeReader
         // Prepayments are signed like every other total.
         var prepaid = sign * (Amount(totals.Element("TotalPaymentsOnAccount")) ?? 0);
         var statedTotals = new InvoiceTotals(
-            taxExclusive: sign * (Amount(totals.Element("TotalGrossAmount")) ?? 0),
-            allowanceTotal: sign * (Amount(totals.Element("TotalGeneralDiscounts")) ?? 0),
-            chargeTotal: sign * (Amount(totals.Element("TotalGeneralSurcharges")) ?? 0),
-            taxExclusiveAfterAllowanceCharge: sign * (Amount(totals.Element("TotalGrossAmountBeforeTaxes")) ?? 0),
-            taxTotal: sign * (Amount(totals.Element("TotalTaxOutputs")) ?? 0),
-            taxInclusive: sign * printedTotal,
-            prepaidAmount: prepaid,
-            roundingAmount: 0,
-            payableAmount: sign * (Amount(totals.Element("TotalOutstandingAmount")) ?? 0));
+            LineNetTotal: sign * (Amount(totals.Element("TotalGrossAmount")) ?? 0),
+            AllowanceTotal: sign * (Amount(totals.Element("TotalGeneralDiscounts")) ?? 0),
+            ChargeTotal: sign * (Amount(totals.Element("TotalGeneralSurcharges")) ?? 0),
+            TaxExclusive: sign * (Amount(totals.Element("TotalGrossAmountBeforeTaxes")) ?? 0),
+            VatTotal: sign * (Amount(totals.Element("TotalTaxOutputs")) ?? 0),
+            TaxInclusive: sign * printedTotal,
+            Prepaid: prepaid,
+            Rounding: 0,
+            Payable: sign * (Amount(totals.Element("TotalOutstandingAmount")) ?? 0));
 
         var lines = (element.Element("Items")?.Elements("InvoiceLine")
             ?? throw Missing("Items"))
@@ -197,7 +197,7 @@ internal static class FacturaeReader
                     .Select(a => new LineAllowanceCharge(true, a.Amount) { Reason = a.Reason, Percentage = a.Rate }),
             ],
             StatedNetAmount = s * (Amount(line.Element("GrossAmount")) ?? throw Missing($"line {index} GrossAmount")),
-            Vat = tax is null ? new VatCategory(VatCategoryCode.StandardRate) : Category(tax, literals),
+            Vat = tax is null ? new VatCategory(VatCategoryCode.StandardRate, null) : Category(tax, literals),
             Period = Period(line.Element("LineItemPeriod")),
             Note = Text(line.Element("AdditionalLineItemInformation")),
             SellerItemId = Text(line.Element("ArticleCode")),
@@ -218,7 +218,7 @@ internal static class FacturaeReader
             "01" => new VatCategory(VatCategoryCode.Exempt, 0) { ExemptionReason = literals.Count > 0 ? literals[0] : null },
             "03" => new VatCategory(VatCategoryCode.CanaryIslands, rate),
             "02" => new VatCategory(VatCategoryCode.CeutaMelilla, rate),
-            _ => new VatCategory(VatCategoryCode.StandardRate),
+            _ => new VatCategory(VatCategoryCode.StandardRate, null),
         };
     }
 

@@ -214,14 +214,14 @@ internal static class FacturaeRules
         var tax = FacturaeWriter.TaxIdentification(party);
         // An identifier shorter than three characters is reported as missing, not as too short.
         // The 30-character limit applies only once that test passes.
-        if (tax.Id is null or { Length: < 3 })
+        if (tax.Number is null or { Length: < 3 })
         {
             violations.Add(new EInvoiceRuleViolation("GARRARIX-FACTURAE-REQUIRED", EInvoiceSeverity.Fatal,
                 $"A party ({role}) needs a VAT identifier or a tax registration identifier of at least three characters: Facturae requires the tax identification of each party."));
         }
         else
         {
-            Length(violations, tax.Id, 30, $"The tax identification of a party ({role})");
+            Length(violations, tax.Number, 30, $"The tax identification of a party ({role})");
         }
 
         Length(violations, party.Name, 80, $"The name of a party ({role})");

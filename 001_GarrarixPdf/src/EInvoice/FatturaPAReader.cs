@@ -691,7 +691,7 @@ internal static partial class FatturaPAReader
         private TaxRepresentative? TaxRepresentative()
         {
             XElement? data = FatturaPAReader.E(FatturaPAReader.E(headerElement, "RappresentanteFiscale"), "DatiAnagrafici");
-            return data is null ? null : new TaxRepresentative(Name(data) ?? string.Empty, VatId(data) ?? string.Empty);
+            return data is null ? null : new TaxRepresentative(Name(data) ?? string.Empty, VatId(data) ?? string.Empty, null);
         }
 
         private DeliveryParty? DeliverTo(XElement? transport)

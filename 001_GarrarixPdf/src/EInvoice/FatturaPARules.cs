@@ -28,11 +28,11 @@ internal static partial class FatturaPARules
             Fatal("GARRARIX-FATTURAPA-SELLER", "FatturaPA needs the VAT identifier of the seller (BT-31), " +
                 "a country code followed by the number (IdFiscaleIVA).");
         }
-        else if (sellerVat.Value.Country == "IT" && !ItalianVat().IsMatch(sellerVat.Value.Number))
+        else if (sellerVat.Value.Code == "IT" && !ItalianVat().IsMatch(sellerVat.Value.Value))
         {
             // Only IT numbers are checked for eleven digits; other countries pass as they are.
             Fatal("GARRARIX-FATTURAPA-SELLER", $"The Italian VAT identifier of the seller (BT-31) has " +
-                $"eleven digits after IT, not '{sellerVat.Value.Number}'.");
+                $"eleven digits after IT, not '{sellerVat.Value.Value}'.");
         }
 
         var sellerAddress = seller.Address;
@@ -262,7 +262,7 @@ internal static partial class FatturaPARules
             }
         }
 
-        Check(FatturaPAWriter.TaxId(carrier.VatId)?.Number, "VAT number (IdCodice)", 28);
+        Check(FatturaPAWriter.TaxId(carrier.VatId)?.Value, "VAT number (IdCodice)", 28);
         if (carrier.TaxCode is { Length: > 0 } taxCode && !CarrierTaxCode().IsMatch(taxCode))
         {
             fatal($"The tax code (CodiceFiscale) of the carrier (Invoice.Italy.Transport.Carrier) is '{taxCode}'; " +

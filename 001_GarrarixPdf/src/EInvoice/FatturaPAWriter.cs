@@ -826,13 +826,13 @@ internal static partial class FatturaPAWriter
             if (line.SellerItemId is { } sellerItem)
                 if (sellerItem.Length <= 35)
                     yield return ItemCode("Codice Art. fornitore", sellerItem);
-                else add("BT-155", sellerItem);
+                else add("BT-155", sellerItem, null);
 
             // FatturaPA's name for the buyer's number is the same 35-character element.
             if (line.BuyerItemId is { } buyerItem)
                 if (buyerItem.Length <= 35)
                     yield return ItemCode("Codice Art. cliente", buyerItem);
-                else add("BT-156", buyerItem);
+                else add("BT-156", buyerItem, null);
 
             // The standard item id fits the same 35 characters; a longer one becomes a
             // keyed note.
@@ -842,7 +842,7 @@ internal static partial class FatturaPAWriter
                     var scheme = standard.Scheme;
                     yield return ItemCode(scheme != null && FatturaPAMapping.IsSchemeCode(scheme) ? scheme : "BT-157", standard.Value);
                 }
-                else add("BT-157", standard.Value);
+                else add("BT-157", standard.Value, null);
 
             // The classification code is the same 35-character element.
             foreach (var classification in line.Classifications)
@@ -852,7 +852,7 @@ internal static partial class FatturaPAWriter
                     && classification.ListId != "Codice Art. cliente"
                     && classification.ListId != "BT-157")
                     yield return ItemCode(classification.ListId, classification.Code);
-                else add("BT-158", classification.ListId + ":" + classification.Code);
+                else add("BT-158", classification.ListId + ":" + classification.Code, null);
         }
 
         /// <summary>

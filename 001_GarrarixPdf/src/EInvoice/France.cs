@@ -328,7 +328,7 @@ public static class France
         // appended.
         if (profile is Document.EInvoiceProfile.XRechnungBasic or Document.EInvoiceProfile.OrderX)
         {
-            throw new ArgumentException($"{profile.ConformanceLevel()} is not a profile of the French reform; check the invoice as EN 16931 (cius-fr) or EXTENDED (extended-ctc-fr).", nameof(profile));
+            throw new ArgumentException($"{EInvoiceProfiles.ConformanceLevel(profile)} is not a profile of the French reform; check the invoice as EN 16931 (cius-fr) or EXTENDED (extended-ctc-fr).", nameof(profile));
         }
 
         // EN 16931 and Extended are checked under their French definitions, with the French rule

@@ -207,7 +207,7 @@ public sealed record Invoice
         LateInterests.Count > 0 ||
         ThirdPartyCharges.Count > 0 ||
         PrecedingInvoices.Any(precedingInvoice => precedingInvoice.TypeCode is not null) ||
-        Lines.Any(line => line.AccountingCost is not null);
+        Lines.Any(line => line.DeliverTo is not null || line.DeliveryDate is not null);
 
     /// <summary>BT-22, BT-21, BT-104, BT-105 and BT-133.</summary>
     public IReadOnlyList<InvoiceNote> Notes
@@ -291,7 +291,7 @@ public sealed record Invoice
     public IReadOnlyList<InvoiceLine> Lines
     {
         get => field;
-        // Lines drive both the 2026 check, through AccountingCost, and
+        // Lines drive both the 2026 check, through their delivery, and
         // InvoiceCalculator.Breakdown. Totals and VatBreakdown follow them unless StatedTotals or
         // StatedVatBreakdown is set.
         init => field = value;

@@ -50,7 +50,11 @@ public sealed record InvoiceStatusReason(string? Code, string? Text = null, stri
 }
 
 /// <summary>The amount a status concerns.</summary>
-public sealed record InvoiceStatusAmount(decimal Amount, string Currency, decimal? VatRate = null);
+public sealed record InvoiceStatusAmount(decimal Amount, string Currency, decimal? VatRate = null)
+{
+    /// <summary>When the amount was settled, for a payment paid in parts.</summary>
+    public DateTimeOffset? SettledAt { get; init; }
+}
 
 /// <summary>
 /// A response, and the syntax in which it was found. 

@@ -298,6 +298,44 @@ public static partial class InvoiceStatusXml
         return new ReadOnlyCollection<string>(losses);
     }
 
+    /// <summary>
+    /// What the writer of <paramref name="syntax"/> loses of the message: the status itself where the syntax has
+    /// no code for it or cannot withdraw one, a code written in place of the incoming one, and the fields the
+    /// syntax has no room for.
+    /// </summary>
+    private static List<InvoiceStatusLoss> LossesOf(InvoiceStatusMessage message, InvoiceStatusSyntax syntax)
+    {
+        var losses = new List<InvoiceStatusLoss>();
+        void Drop(bool lost, InvoiceStatusField field)
+        {
+            if (lost) losses.Add(new InvoiceStatusLoss(InvoiceStatusLossKind.Dropped, null, null, field));
+        }
+
+        // The Message Level Response is only ever read; it has no code for any status.
+        if (syntax == InvoiceStatusSyntax.PeppolMessageLevelResponse)
+        {
+            losses.Add(new InvoiceStatusLoss(InvoiceStatusLossKind.ReadOnly));
+            return losses;
+        }
+        // As StatusCode refuses them: a withdrawal outside the Spanish syntax, and a status without a code.
+        if (syntax != InvoiceStatusSyntax.SpainUbl && InvoiceStatusCodes.IsWithdrawal(message))
+        {
+            losses.Add(new InvoiceStatusLoss(InvoiceStatusLossKind.Withdrawal, message.StatusCode!.Trim()));
+            return losses;
+        }
+        if (InvoiceStatusCodes.WrittenCode(message, syntax) is not { } written)
+        {
+            losses.Add(new InvoiceStatusLoss(InvoiceStatusLossKind.NoCode, message.Status.ToString()));
+            return losses;
+        }
+        if (message.StatusCode?.Trim() is { Length: > 0 } incoming && incoming != written)
+            losses.Add(new InvoiceStatusLoss(InvoiceStatusLossKind.CodeChanges, incoming, written));
+
+        if (syntax == InvoiceStatusSyntax.CroatiaEReporting)
+            CroatiaLosses(message, losses, Drop);
+        return losses;
+    }
+
     private static void CroatiaLosses(InvoiceStatusMessage message, List<InvoiceStatusLoss> losses, Action<bool, InvoiceStatusField> drop)
     {
         // the Croatian report holds no type code, transmission, file name, note or

@@ -1191,13 +1191,13 @@ internal static partial class KsefFa3Reader
             var file = new Dictionary<string, (decimal Net, decimal Vat)>(StringComparer.Ordinal);
             foreach (var group in KsefFa3Mapping.Groups)
             {
-                var net = Number(_fa, "P_13_" + group);
+                var groupNet = Number(_fa, "P_13_" + group);
                 var vat = Number(_fa, "P_14_" + group);
-                if (net != null || vat != null)
+                if (groupNet != null || vat != null)
                 {
                     // A group is kept when either of its sums is stated, and the missing one is
                     // read as 0. Both sums are signed.
-                    file[group] = (sign * (net ?? 0), sign * (vat ?? 0));
+                    file[group] = (sign * (groupNet ?? 0), sign * (vat ?? 0));
                 }
             }
 

@@ -16,9 +16,9 @@ public sealed record PeppolEnvelopedDocument(
     /// </summary>
     public PeppolEnvelopeContent? Content { get; init; }
 
-    /// <summary>Whether no <see cref="EInvoiceRuleSeverity.Error"/>
+    /// <summary>Whether no <see cref="EInvoiceSeverity.Error"/>
     /// violations are present.</summary>
-    public bool IsValid => Violations.All(v => v.Severity != EInvoiceRuleSeverity.Error);
+    public bool IsValid => Violations.All(v => v.Severity != EInvoiceSeverity.Error);
 
     /// <summary>Compares the envelope, the payload bytes, the violations
     /// in order and the content.</summary>

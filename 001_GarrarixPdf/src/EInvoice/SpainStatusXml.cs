@@ -107,7 +107,7 @@ internal static class SpainStatusXml
                     $"{Name} needs the effective date (EffectiveDate) for the code {code}: the date of the payment, rejection or collection, or the due date of a non-payment.");
             // A payment additionally needs a DueDate reason with ForDate set.
             if (m.Status == InvoiceStatus.PaymentSent
-                && !m.Reasons.Any(r => r.Field == "DueDate" && r.ForDate is not null))
+                && !m.Reasons.Any(r => r.Field == "DueDate" && r.Value is not null))
                 throw new ArgumentException(
                     $"{Name} needs the payment due date for the code {code}: a reason with the field DueDate and the date (InvoiceStatusReason.ForDate).",
                     nameof(m));
@@ -243,6 +243,9 @@ internal static class SpainStatusXml
         }
         xml.WriteEndElement();
     }
+
+    /// <summary>Whether a response code is one of the Spanish status codes, which the Peppol codes are not.</summary>
+    public static bool IsSpanishCode(string? code) => code is not null && InvoiceStatusCodes.FromSpain(code) is not null;
 
     /// <summary>Reads every status document of an ApplicationResponse.</summary>
     public static List<InvoiceStatusDocument> ReadAll(XElement root)

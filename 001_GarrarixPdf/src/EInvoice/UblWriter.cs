@@ -893,7 +893,7 @@ internal static partial class UblWriter
             for (var i = 0; i < lines.Count; i++)
             {
                 ids[i] = (lines[i].Id ?? (i + 1).ToString(CultureInfo.InvariantCulture)).Trim();
-                // Only Regular and Group lines with a non-blank trimmed parent id count as
+                // Only Detail and Group lines with a non-blank trimmed parent id count as
                 // children. Other subtypes, and lines without a parent, never add to any sum.
                 if (lines[i].Subtype is InvoiceLineSubtype.Detail or InvoiceLineSubtype.Group
                     && (lines[i].ParentLineId?.Trim()) is { Length: > 0 } parent)
