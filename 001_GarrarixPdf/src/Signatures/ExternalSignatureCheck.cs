@@ -83,18 +83,18 @@ internal static class ExternalSignatureCheck
             return (locked.Signatures.Select(s => new ExternalSignatureResult(s)).ToList(), locked.Diagnostics.ToList());
         }
         var dss = DssContent.Read(file);
-        var dssCertificates = CertificateFacts.ReadAll(dss.Certificates.Select(c => c.Certificate));
+        var dssCertificates = CertificateFacts.ReadAll(dss.Certificates.Select(c => c.Encoded));
         var ocspEntries = new List<OcspEntry>();
         for (int n = 0; n < dss.OcspResponses.Count; n++)
         {
-            var decoded = OcspInfo.TryDecode(dss.OcspResponses[n].Response);
+            var decoded = OcspInfo.TryDecode(dss.OcspResponses[n].Encoded);
             if (decoded is not null) ocspEntries.Add(new OcspEntry(n.ToString(CultureInfo.InvariantCulture), decoded,
                 CertificateFacts.ReadAll(decoded.Certificates)));
         }
         var crlEntries = new List<(string Index, CrlInfo Info)>();
         for (int n = 0; n < dss.Crls.Count; n++)
         {
-            var decoded = CrlInfo.TryDecode(dss.Crls[n].Crl);
+            var decoded = CrlInfo.TryDecode(dss.Crls[n].Encoded);
             if (decoded is not null) crlEntries.Add((n.ToString(CultureInfo.InvariantCulture), decoded));
         }
         var (certificationRef, revisions, documentLocks) = SignatureChecks.Layout(entries, certification, pdf.Length);
@@ -244,7 +244,7 @@ internal static class ExternalSignatureCheck
             FieldLock = fieldLock, DocumentLock = documentLock,
             ModificationsAfter = modification == PdfModificationClass.None ? PdfModificationReport.None : new PdfModificationReport(
                 modification, changed,
-                allowed: modification <= allowed && lockedChanged.Count == 0) { ChangedLockedFields = lockedChanged },
+                IsPermitted: modification <= allowed && lockedChanged.Count == 0) { ChangedLockedFields = lockedChanged },
         };
 
         if (info.Kind == PdfSignatureKind.DocumentTimestamp) return ValidateDocumentTimestamp(info, index, data, range, contents, context);

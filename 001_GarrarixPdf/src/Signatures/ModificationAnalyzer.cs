@@ -69,7 +69,7 @@ internal sealed class ModificationAnalyzer(
 		// An earlier revision that cannot be opened is classed as Other with no object numbers.
 		// The budget is charged for the prior objects plus every object written later.
 		var result = Prior(data, revisionLength) is not { } prior
-			? ((PdfModificationClass, List<int>)?)(PdfModificationClass.Other, [])
+			? ((PdfModificationClass Class, List<int> Changed)?)(PdfModificationClass.Other, [])
 			: _budget.AdmitObjects(
 				prior.CrossReference.ObjectNumbers.LongCount() +
 				Comparison.CountLater(_final, prior, revisionLength))
@@ -308,7 +308,7 @@ internal sealed class ModificationAnalyzer(
 
 					_annotations.Add(annotationReference.Id.Number);
 					var streams = IsWidget(dictionary) ? _widgetStreams : _annotationStreams;
-					foreach (var (_, state) in dictionary.GetDictionary(SignatureNames.AP) ?? []) {
+					foreach (var (_, state) in dictionary.GetDictionary(SignatureNames.AP) ?? new PdfDictionary()) {
 						CollectStreams(state, streams);
 					}
 				}

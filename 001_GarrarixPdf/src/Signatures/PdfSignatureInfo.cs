@@ -97,7 +97,7 @@ public sealed record PdfSignatureInfo
     public IReadOnlyList<long> ByteRange { get; init; } = Array.Empty<long>();
 
     /// <summary>End of the signed revision.</summary>
-    public long SignedRevisionLength { get; init; }
+    public long SignedRevisionLength { get; internal set; }
 
     /// <summary>
     /// True if this signature covers the entire file bytes, i.e. no incremental updates follow it.

@@ -53,7 +53,7 @@ internal static class Rfc3161
             writer.WriteInteger(1); // version
             using (writer.PushSequence())
             {
-                CmsWriter.WriteAlgorithm(writer, CmsAlgorithms.DigestOid(algorithm), hasParameters: false);
+                CmsWriter.WriteAlgorithm(writer, CmsAlgorithms.DigestOid(algorithm), nullParameters: false);
                 writer.WriteOctetString(hash);
             }
             if (policy != null)

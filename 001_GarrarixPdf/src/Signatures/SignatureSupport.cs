@@ -31,7 +31,7 @@ internal static class SignatureCos
     /// The blank hex string that stands where the signature will go. Blank rather than filled so
     /// that the whole of the document, apart from the value itself, can be hashed afterwards.
     /// </summary>
-    public static PdfString PlaceholderContents(int size) => new(new byte[size], asHex: true);
+    public static PdfString PlaceholderContents(int size) => new(new byte[size], hex: true);
 
     public static SignaturePlaceholder Locate(byte[] data, int from, int reserved)
     {
@@ -384,7 +384,7 @@ internal sealed class TimestampToken
     /// is one it trusts; nothing here says anything about time-stamping rights.
     /// </summary>
     [UnsupportedOSPlatform("browser")]
-    public X509Certificate2? Verify(IEnumerable<X509Certificate2> extra)
+    public X509Certificate2? Verify(IEnumerable<X509Certificate2>? extra = null)
     {
         var signer = SignedData.Signer;
 
@@ -394,7 +394,7 @@ internal sealed class TimestampToken
             signer.Hash is not { } hash || signer.MessageDigest is null) return null;
 
         // Embedded certificates are tried before the caller's extra ones.
-        var candidates = CertificateChecks.Load(SignedData.CertificateData).Concat(extra);
+        var candidates = CertificateChecks.Load(SignedData.CertificateData).Concat(extra ?? []);
         if (signer.FindCertificate(candidates) is not { } certificate) return null;
 
         // Over the TSTInfo as it was encoded rather than over one re-encoded from its fields, which

@@ -21,5 +21,5 @@ namespace Garrarix.Pdf.Signatures
         byte[] Data,
         byte[] Signature);
 
-    internal sealed record ExternalSignatureResult(PdfSignatureInfo Info, CertificateFacts Certificate);
+    internal sealed record ExternalSignatureResult(PdfSignatureInfo Info, CertificateFacts? Certificate = null);
 }

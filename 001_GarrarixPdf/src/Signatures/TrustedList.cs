@@ -515,7 +515,7 @@ public sealed record TrustedList
             {
                 // Every certificate Load returns is kept. Only a FormatException skips the entry;
                 // any other error stops the read.
-                certificates.AddRange(CertificateChecks.Load(XmlDsig.FromBase64(certificate.InnerText)));
+                certificates.AddRange(CertificateChecks.Load([XmlDsig.FromBase64(certificate.InnerText)]));
             }
             catch (FormatException)
             {
