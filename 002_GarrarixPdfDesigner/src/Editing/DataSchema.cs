@@ -19,6 +19,12 @@ public sealed class DataSchema
 
     private DataSchema(DataSchemaNode root) => Root = root;
 
+    /// <summary>An empty schema: a root with no fields, the schema of no template.</summary>
+    public DataSchema()
+        : this(new DataSchemaNode(string.Empty, string.Empty))
+    {
+    }
+
     /// <summary>The schema of a template inferred from its root text and the further texts compiled with it.</summary>
     /// <param name="templateSource">The root template's text.</param>
     /// <param name="companions">Further template texts by key, whose named templates the root may use.</param>

@@ -386,9 +386,110 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    /// <summary>Brings the sample data in step with the fields the template uses.</summary>
+    /// <summary>The schema of a template's data, kept while its source stays the same.</summary>
+    private DataSchema Schema(TemplateDocument template)
+    {
+        string source = TemplatePreview.Decode(template.Source);
+        if (!string.Equals(source, schemaSource, StringComparison.Ordinal))
+        {
+            schema = DataSchema.FromTemplate(source, template.Companions);
+            schemaSource = source;
+        }
+        return schema;
+    }
+
+    /// <summary>The schema of the open template's data; empty without a template.</summary>
+    private DataSchema TemplateSchema() => document is { } template ? Schema(template) : new DataSchema();
+
+    /// <summary>Opens the sample data editor.</summary>
     [RelayCommand(CanExecute = nameof(HasDocument))]
-    private Task SyncDataAsync() => MirrorSampleDataAsync();
+    private void EditSampleData()
+    {
+        ShowSource = true;
+        ShowDataEditor = true;
+    }
+
+    /// <summary>Lays the sample data out with indents, one value a line.</summary>
+    [RelayCommand(CanExecute = nameof(HasDocument))]
+    private async Task PrettyPrintDataAsync()
+    {
+        if (SampleDataText.Length == 0 || HasSampleDataProblem)
+        {
+            StatusText = HasSampleDataProblem ? "Fix the sample data first: " + SampleDataProblem : "There is no sample data to lay out.";
+            return;
+        }
+        try
+        {
+            using var parsed = System.Text.Json.JsonDocument.Parse(SampleDataText, new System.Text.Json.JsonDocumentOptions { CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true });
+            await ApplySampleData(System.Text.Json.JsonSerializer.Serialize(parsed.RootElement, new System.Text.Json.JsonSerializerOptions { WriteIndented = true })).ConfigureAwait(true);
+        }
+        catch (System.Text.Json.JsonException ex)
+        {
+            StatusText = "The sample data is not JSON: " + ex.Message;
+        }
+    }
+
+    /// <summary>Whether the source panel shows the sample data editor rather than the template's source.</summary>
+    [ObservableProperty]
+    public partial bool ShowDataEditor { get; set; }
+
+    /// <summary>Whether the changes a sync would make are shown for a decision.</summary>
+    [ObservableProperty]
+    public partial bool IsSyncPreviewOpen { get; private set; }
+
+    /// <summary>What the sync preview says it would do.</summary>
+    [ObservableProperty]
+    public partial string SyncPreviewTitle { get; private set; } = string.Empty;
+
+    /// <summary>The fields a sync would add to the sample data.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<string> SyncPreviewChanges { get; } = [];
+
+    /// <summary>Works out the fields the template uses that the sample data lacks, and shows them before adding them.</summary>
+    [RelayCommand(CanExecute = nameof(HasDocument))]
+    private void SyncData()
+    {
+        if (document is not { } doc || HasSampleDataProblem)
+        {
+            StatusText = HasSampleDataProblem ? "Fix the sample data first: " + SampleDataProblem : CannotEditText();
+            return;
+        }
+        string filled = Schema(doc).Sync(SampleDataText, out IReadOnlyList<string> added, DataSet.ModelRoot(SourceText, doc.Companions));
+        if (added.Count == 0)
+        {
+            StatusText = "The sample data has every field the template uses.";
+            return;
+        }
+        pendingSync = filled;
+        SyncPreviewChanges.Clear();
+        foreach (var path in added)
+        {
+            SyncPreviewChanges.Add(path);
+        }
+        SyncPreviewTitle = added.Count == 1 ? "Add 1 field to the sample data?" : string.Create(CultureInfo.CurrentCulture, $"Add {added.Count} fields to the sample data?");
+        IsSyncPreviewOpen = true;
+    }
+
+    /// <summary>Adds the fields the sync preview shows.</summary>
+    [RelayCommand]
+    private async Task ApplySyncAsync()
+    {
+        IsSyncPreviewOpen = false;
+        if (pendingSync is { } filled)
+        {
+            pendingSync = null;
+            await ApplySampleData(filled).ConfigureAwait(true);
+            StatusText = "Added the fields to the sample data.";
+        }
+    }
+
+    /// <summary>Leaves the sample data as it is.</summary>
+    [RelayCommand]
+    private void CancelSync()
+    {
+        pendingSync = null;
+        IsSyncPreviewOpen = false;
+        SyncPreviewChanges.Clear();
+    }
 
     /// <summary>Saves the sample data to a file of its own.</summary>
     [RelayCommand(CanExecute = nameof(HasDocument))]
