@@ -42,6 +42,9 @@ public sealed partial class ColorPickerPanel : StackPanel
     public TextBox HexBox { get; }
     public Border Preview { get; }
     public TextBlock Hint { get; }
+    /// <summary>The Automatic choice; null when the panel offers none.</summary>
+    public Button? AutomaticButton { get; }
+    public Button ApplyButton { get; }
 
     public ColorPickerPanel(string title, bool showAutomatic)
     {
