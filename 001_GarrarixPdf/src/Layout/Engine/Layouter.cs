@@ -40,9 +40,9 @@ internal sealed partial class Layouter
     // The lowest a float in this region reaches, which can lie below where the running text has
     // got to. ContentBottom takes the larger of the two.
     private double _floatBottom;
-    private List<(int, FieldSpec)>? _markers;
+    private List<(int Index, FieldSpec Spec)>? _markers;
     private int _nextMarker;
-    private List<(ElementRef, int)>? _openAreas;
+    private List<(ElementRef Target, int From)>? _openAreas;
     private int _steps;
     private int _absoluteAtStart;
     private int _overlaysAtStart;
@@ -64,7 +64,7 @@ internal sealed partial class Layouter
     private const int LongGroup = 8;
     private GroupRun _groupRun;
     private KeptGroup _keptGroup;
-    private Dictionary<TextNode, (double, double)>? _linesHeights;
+    private Dictionary<TextNode, (double Width, double Height)>? _linesHeights;
     private string? _headingTitle;
     private int _paragraphLines;
     private int? _maxLines;
@@ -512,13 +512,13 @@ internal sealed partial class Layouter
                         if (drawn != null) _region.Overlays.Add(drawn);
                         // The area an item claims is kept clear of text, with the usual standoff.
                         if (area is { } a) _region.Overlays.Add(new AvoidAreaMark(a, item is PlaceLayerItem p
-                            ? new(p.Wrap, p.Shape, p.Outline, AvoidStandoff)
+                            ? new(p.Wrap ?? TextWrap.Largest, p.Shape ?? FloatShape.Rectangle, p.Outline, AvoidStandoff)
                             : new(TextWrap.Largest, FloatShape.Rectangle, null, AvoidStandoff)));
                     }
                     if (unit.Refs is { Count: > 0 } spoken)
-                        _region.Overlays.Add(DrawnBounds.Mark(spoken, _region.Overlays, deposited,
-                            bounds: new Rect(_region.Left + _indent, _y, Math.Max(0, _region.Width - _indent - _rightInset), 0),
-                            origin: unit, records: true));
+                        _region.Overlays.Add(DrawnBounds.Mark(spoken, _region.Overlays, deposited, ContentKind.Graphics,
+                            new Rect(_region.Left + _indent, _y, Math.Max(0, _region.Width - _indent - _rightInset), 0),
+                            source: unit, holdsChildren: true));
                     break;
                 default:
                     throw new InvalidOperationException($"Unknown layout node {node.GetType().Name}.");
