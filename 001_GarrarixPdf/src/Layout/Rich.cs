@@ -69,27 +69,27 @@ public static class Rich
 
     /// <summary>A link to a web address.</summary>
     public static TextSpan Link(string uri, string text, string? description = null) =>
-        new(Check(text), "link", hyperlink: LinkSpec.ToUri(uri, description));
+        new(Check(text), "link", link: LinkSpec.ToUri(uri, description));
 
     /// <summary>A link to another element.</summary>
     public static TextSpan LinkTo(ElementRef target, string text, string? description = null) =>
-        new(Check(text), "link", hyperlink: LinkSpec.ToElement(target, description));
+        new(Check(text), "link", link: LinkSpec.ToElement(target, description));
 
     /// <summary>
     /// A link to an embedded attachment.
     /// </summary>
     public static TextSpan AttachmentLink(string name, string text, string? description = null) =>
-        new(Check(text), "link", hyperlink: LinkSpec.ToAttachment(name, description));
+        new(Check(text), "link", link: LinkSpec.ToAttachment(name, description));
 
     /// <summary>
     /// A link to a web address whose description is rich text.
     /// </summary>
     public static TextSpan Link(string uri, string text, RichText description) =>
-        new(Check(text), "link", hyperlink: LinkSpec.ToUri(uri, description));
+        new(Check(text), "link", link: LinkSpec.ToUri(uri, description));
 
     /// <summary>As <see cref="Link(string,string,RichText)"/>, to another element.</summary>
     public static TextSpan LinkTo(ElementRef target, string text, RichText description) =>
-        new(Check(text), "link", hyperlink: LinkSpec.ToElement(target, description));
+        new(Check(text), "link", link: LinkSpec.ToElement(target, description));
 
     /// <summary>A footnote reference carrying the note's text.</summary>
     public static TextSpan Footnote(string text) =>

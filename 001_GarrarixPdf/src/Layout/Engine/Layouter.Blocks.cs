@@ -733,7 +733,7 @@ internal sealed partial class Layouter
         foreach (var e in entries)
         {
             // The span carries no text; its field is a PageOfEntry bound to this entry.
-            var number = new TextSpan(string.Empty, Field: new FieldSpec(FieldKind.PageOfEntry, $"PageOf('{Node.Excerpt(e.TocTitle)}')") { Entry = e });
+            var number = new TextSpan(string.Empty, field: new FieldSpec(FieldKind.PageOfEntry, $"PageOf('{Node.Excerpt(e.TocTitle)}')") { Entry = e });
             // Captions are never indented.
             nodes.Add(new LeaderNode(e.ListNumber, new[] { new TextSpan(e.TocTitle) }, number, StyleOf(e), e.Kind == EntryKind.Caption ? 0 : offsets[e.Level], markers[e.Level], spec.Leaders, spec.Links ? e : null) { Entry = e });
         }

@@ -228,10 +228,10 @@ public static class LetterLayout
         foreach (var (mark, length) in DrawnMarks(standard, marks, style))
             // A mark crosses the code's band: within its height, and its own Inset run to its Length.
             if (mark.Top >= top && mark.Top <= top + height && style.Inset < left + width && style.Inset + length > left)
-                throw new InvalidOperationException(FormattableString.Invariant(
+                throw new InvalidOperationException(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"The {mark.Kind.ToString().ToLowerInvariant()} mark '{mark.Name}' at {mark.TopMm:0.##} mm runs into the inserter code " +
                     $"({LetterZone.ToMm(top):0.##} to {LetterZone.ToMm(top + height):0.##} mm from the top). Move the code with its Top or Inset, " +
-                    "or leave the mark out with LetterMasterOptions.Marks."));
+                    $"or leave the mark out with LetterMasterOptions.Marks."));
     }
 
     static List<(LetterMark Mark, double Length)> DrawnMarks(ILetterStandard standard, LetterMarks marks, LetterMarkStyle style)
@@ -265,10 +265,10 @@ public static class LetterLayout
         foreach (var (mark, length) in drawn)
             // A mark crosses the band: between its ends and with both Inset runs overlapping in x.
             if (mark.Top > top && mark.Top < bottom && style.Inset < omr.Inset + omr.Length && style.Inset + length > omr.Inset)
-                throw new InvalidOperationException(FormattableString.Invariant(
+                throw new InvalidOperationException(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"The {mark.Kind.ToString().ToLowerInvariant()} mark '{mark.Name}' at {mark.TopMm:0.##} mm lies among the OMR marks " +
                     $"({LetterZone.ToMm(top):0.##} to {LetterZone.ToMm(bottom):0.##} mm from the top). Move the OMR marks with OmrMarks.Top or Inset, " +
-                    "or leave the mark out with LetterMasterOptions.Marks."));
+                    $"or leave the mark out with LetterMasterOptions.Marks."));
     }
 
     /// <summary>
@@ -720,7 +720,7 @@ public static class LetterLayout
     {
         ArgumentNullException.ThrowIfNull(content);
         // This leaves two blank lines, 24 pt, after the subject.
-        return content.Text(subject, bold: true, after: 2 * BlankLine);
+        return content.Text(subject, bold: true, spaceAfter: 2 * BlankLine);
     }
 
     /// <summary>
@@ -729,7 +729,7 @@ public static class LetterLayout
     public static IContent Salutation(this IContent content, string salutation)
     {
         ArgumentNullException.ThrowIfNull(content);
-        return content.Text(salutation, after: BlankLine);
+        return content.Text(salutation, spaceAfter: BlankLine);
     }
 
     /// <summary>
@@ -748,7 +748,7 @@ public static class LetterLayout
         {
             k.Text(close);
             if (name != null)
-                k.Text(name, space: signatureLines * BlankLine);
+                k.Text(name, spaceBefore: signatureLines * BlankLine);
         });
     }
 
@@ -766,7 +766,7 @@ public static class LetterLayout
     {
         // Unchecked size arguments would make the count below wrap or spin forever.
         if (!double.IsFinite(size) || size <= 0 || size > MaxFontSize || !double.IsFinite(minimum) || minimum <= 0 || minimum > size)
-            throw new ArgumentOutOfRangeException(nameof(size), size, FormattableString.Invariant(
+            throw new ArgumentOutOfRangeException(nameof(size), size, string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"Type sizes must be positive and at most {MaxFontSize} pt, with the minimum no larger than the size."));
         if (!double.IsFinite(lineHeight) || lineHeight <= 0)
             throw new ArgumentOutOfRangeException(nameof(lineHeight), lineHeight,
@@ -789,7 +789,7 @@ public static class LetterLayout
             return minimum;
         // The widest line is measured at the minimum only for the message.
         double widest = lines.Max(l => font.Width(l, minimum));
-        throw new LayoutOverflowException(FormattableString.Invariant(
+        throw new LayoutOverflowException(string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"{what} does not fit the {zone.Name} of {standard.Name} ({zone.WidthMm:0.#} × {zone.HeightMm:0.#} mm), " +
             $"even at {minimum:0.#} pt: {lines.Count} lines need {lines.Count * minimum * lineHeight:0.#} pt " +
             $"of {zone.Height:0.#} pt, the widest is {widest:0.#} pt of {zone.Width:0.#} pt. Shorten it or " +
