@@ -174,13 +174,13 @@ internal sealed class PolarAreaKind : IChartKind
     {
         PdfCanvas canvas = context.Canvas;
         canvas.SetFillColor(context.Theme.ColorAt(i)).MoveTo(cx, cy);
-        PieKind.Arc(canvas, cx, cy, r, start, start - sweep, clockwise: false);
+        PieKind.Arc(canvas, cx, cy, r, start, start - sweep, move: false);
         canvas.ClosePath().Fill();
         // The outline in the background colour, or white if there is none, separates adjacent
         // sectors.
         canvas.SaveState().SetStrokeColor(context.Theme.Background ?? DeviceGray.White).SetLineWidth(0.75)
             .MoveTo(cx, cy);
-        PieKind.Arc(canvas, cx, cy, r, start, start - sweep, clockwise: false);
+        PieKind.Arc(canvas, cx, cy, r, start, start - sweep, move: false);
         canvas.ClosePath().Stroke().RestoreState();
     }, grid: true);
 
@@ -196,7 +196,7 @@ internal sealed class PolarAreaKind : IChartKind
             // Shifting down by 0.35 of the font size roughly centres the text vertically on the
             // point.
             context.Text(label, cx + r * 0.62 * Math.Cos(mid), cy + r * 0.62 * Math.Sin(mid) - context.Theme.DataLabelFontSize * 0.35,
-                ChartTextAnchor.Middle, textColor: ChartPalette.TextOn(context.Theme.ColorAt(i)));
+                ChartTextAnchor.Middle, color: ChartPalette.TextOn(context.Theme.ColorAt(i)));
         }
     }, grid: false);
 

@@ -344,7 +344,10 @@ public sealed class Chart
             // An empty plot draws nothing, but the state is still restored.
             if (plot.Width > 0 && plot.Height > 0)
             {
-                var context = new ChartContext(this, theme, canvas, plot);
+                var (low, high) = kind.ValueRange(this);
+                var context = new ChartContext(this, theme, canvas, plot,
+                    ChartScale.For(ValueAxis, low, high, plot.Bottom, plot.Top, ValueAxis.TickCount),
+                    new BandScale(Categories.Count, plot.Left, plot.Right));
                 kind.Draw(context);
                 if (DataLabels)
                 {

@@ -28,6 +28,12 @@ public abstract class ChartAnnotation
 /// <summary>A horizontal line at a value.</summary>
 public sealed class ReferenceLine : ChartAnnotation
 {
+    /// <summary>Creates a line at a value.</summary>
+    /// <param name="value">The value the line is drawn at.</param>
+    public ReferenceLine(double value) => Value = double.IsFinite(value)
+        ? value
+        : throw new ArgumentOutOfRangeException(nameof(value), value, "A reference line needs a finite value.");
+
     /// <summary>The value the line is drawn at.</summary>
     public double Value { get; }
 

@@ -44,32 +44,32 @@ public static class ChartKind
     /// <summary>
     /// Line chart.
     /// </summary>
-    public static IChartKind Line { get; } = new LineKind(LineShape.Straight, StackMode.None, fill: false);
+    public static IChartKind Line { get; } = new LineKind(LineShape.Straight, StackMode.None, area: false);
 
     /// <summary>
     /// Step-line chart.
     /// </summary>
-    public static IChartKind StepLine { get; } = new LineKind(LineShape.Step, StackMode.None, fill: false);
+    public static IChartKind StepLine { get; } = new LineKind(LineShape.Step, StackMode.None, area: false);
 
     /// <summary>
     /// Spline chart.
     /// </summary>
-    public static IChartKind Spline { get; } = new LineKind(LineShape.Spline, StackMode.None, fill: false);
+    public static IChartKind Spline { get; } = new LineKind(LineShape.Spline, StackMode.None, area: false);
 
     /// <summary>
     /// Area chart.
     /// </summary>
-    public static IChartKind Area { get; } = new LineKind(LineShape.Straight, StackMode.None, fill: true);
+    public static IChartKind Area { get; } = new LineKind(LineShape.Straight, StackMode.None, area: true);
 
     /// <summary>
     /// Stacked-area chart.
     /// </summary>
-    public static IChartKind StackedArea { get; } = new LineKind(LineShape.Straight, StackMode.Stacked, fill: true);
+    public static IChartKind StackedArea { get; } = new LineKind(LineShape.Straight, StackMode.Stacked, area: true);
 
     /// <summary>
     /// Percent-area chart.
     /// </summary>
-    public static IChartKind PercentArea { get; } = new LineKind(LineShape.Straight, StackMode.Percent, fill: true);
+    public static IChartKind PercentArea { get; } = new LineKind(LineShape.Straight, StackMode.Percent, area: true);
 
     /// <summary>
     /// Scatter chart.

@@ -375,7 +375,7 @@ public sealed partial record ChartTheme
     internal ChartTextFaces? TextFaces { get; init; }
 
     /// <summary>The face this theme writes its text in, bold or regular: the one a document hands its charts, or one of its own.</summary>
-    internal ChartFace TextFace(bool bold) => TextFaces?.Get(bold) ?? new StandardChartFace(Face(bold));
+    internal ChartFace TextFace(bool bold = false) => TextFaces?.Get(bold) ?? new StandardChartFace(Face(bold));
 
     /// <summary>
     /// Parses a theme from a JSON document.

@@ -12,7 +12,7 @@ internal sealed class FunnelKind : IChartKind
     public bool FillsPlot => true;
     public bool ShowsLegend => false;
 
-    public (double Min, double Max) ValueRange(Chart chart) => ChartKind.DataRange(chart, allowStacking: true);
+    public (double Min, double Max) ValueRange(Chart chart) => ChartKind.DataRange(chart, includeZero: true);
 
     public void Draw(ChartContext context)
     {

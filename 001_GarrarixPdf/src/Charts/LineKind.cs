@@ -152,7 +152,7 @@ internal sealed class LineKind : IChartKind
                 if (stack == StackMode.None && !area)
 
                     foreach (var (x, _) in ring)
-                        ErrorBars.Draw(context, index, CategoryAt(context, x), x, diameter: Math.Max(2, Math.Abs(context.Categories.BandWidth) / 8));
+                        ErrorBars.Draw(context, index, CategoryAt(context, x), x, cap: Math.Max(2, Math.Abs(context.Categories.BandWidth) / 8));
 
                 // Markers when the theme asks for them, and always for a lone point, which has no
                 // stroke of its own to show it.

@@ -1,3 +1,5 @@
+using Garrarix.Pdf.Graphics;
+
 namespace Garrarix.Pdf.Charts;
 
 /// <summary>
@@ -12,7 +14,7 @@ internal sealed class RadarKind : IChartKind
     public bool FillsPlot => true;
     public bool LegendAsLine => true;
 
-    public (double Min, double Max) ValueRange(Chart chart) => ChartKind.DataRange(chart, allowStacking: true);
+    public (double Min, double Max) ValueRange(Chart chart) => ChartKind.DataRange(chart, includeZero: true);
 
     public void Draw(ChartContext context)
     {

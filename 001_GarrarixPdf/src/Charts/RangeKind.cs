@@ -1,4 +1,5 @@
 using System.Text;
+using Garrarix.Pdf.Graphics;
 
 namespace Garrarix.Pdf.Charts;
 
@@ -13,7 +14,7 @@ internal sealed class RangeKind : IChartKind, IDescribedKind
     public string Name => "range";
     public int DrawOrder => 0;
 
-    public (double Min, double Max) ValueRange(Chart chart) => ChartKind.DataRange(chart, allowStacking: false);
+    public (double Min, double Max) ValueRange(Chart chart) => ChartKind.DataRange(chart, includeZero: false);
 
     public void Draw(ChartContext context)
     {

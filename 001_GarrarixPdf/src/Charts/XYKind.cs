@@ -86,7 +86,7 @@ internal sealed class XYKind(XYMode mode) : IChartKind
 
             foreach (var point in points)
 
-                ErrorBars.Draw(context, index, point.Index, point.X, diameter: 2.5);
+                ErrorBars.Draw(context, index, point.Index, point.X, cap: 2.5);
 
             // 3. Markers: per-point translucent circles ∝ √size for bubbles, constant-size dots of
             //    the series' symbol otherwise.

@@ -43,7 +43,7 @@ public static class MarkdownContent
 
         // Anchors are found over the whole document before anything is laid out.
         writer.FindAnchors(blocks);
-        writer.Write(content, blocks, null, preserveSoftBreaks: false);
+        writer.Write(content, blocks, null, tight: false);
 
         return content;
     }

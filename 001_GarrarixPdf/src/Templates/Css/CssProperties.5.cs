@@ -359,22 +359,22 @@ internal static partial class CssProperties
 
     // — The table ————————————————————————————————————————————————————————————————————————————————————————————————————
 
-    private static CssPropertyInfo T(string name, bool applied, string description, string example) => new(name, CssPropertyGroup.Text, applied, description, example);
+    private static CssPropertyInfo Text(string name, bool applied, string description, string example) => new(name, CssPropertyGroup.Text, applied, description, example);
 
-    private static CssPropertyInfo B(string name, bool applied, string description, string example) => new(name, CssPropertyGroup.Box, applied, description, example);
+    private static CssPropertyInfo Box(string name, bool applied, string description, string example) => new(name, CssPropertyGroup.Box, applied, description, example);
 
-    private static CssPropertyInfo L(string name, bool applied, string description, string example) => new(name, CssPropertyGroup.Layout, applied, description, example);
+    private static CssPropertyInfo Layout(string name, bool applied, string description, string example) => new(name, CssPropertyGroup.Layout, applied, description, example);
 
-    private static CssPropertyInfo P(string name, bool applied, string description, string example) => new(name, CssPropertyGroup.Paging, applied, description, example);
+    private static CssPropertyInfo PAGE(string name, bool applied, string description, string example) => new(name, CssPropertyGroup.Paging, applied, description, example);
 
     /// <summary>
-    /// X, A and G entries are always marked applied; only T, B, L and P take a flag.
+    /// Transform, Anchored and Generated entries are always marked applied; only Text, Box, Layout and PAGE take a flag.
     /// </summary>
-    private static CssPropertyInfo X(string name, string description, string example) => new(name, CssPropertyGroup.Transform, true, description, example);
+    private static CssPropertyInfo Transform(string name, string description, string example) => new(name, CssPropertyGroup.Transform, true, description, example);
 
-    private static CssPropertyInfo A(string name, string description, string example) => new(name, CssPropertyGroup.Anchor, true, description, example);
+    private static CssPropertyInfo Anchored(string name, string description, string example) => new(name, CssPropertyGroup.Anchor, true, description, example);
 
-    private static CssPropertyInfo G(string name, string description, string example) => new(name, CssPropertyGroup.Generated, true, description, example);
+    private static CssPropertyInfo Generated(string name, string description, string example) => new(name, CssPropertyGroup.Generated, true, description, example);
 
     private static string AnchorName(IReadOnlyList<CssComponent> value)
     {
