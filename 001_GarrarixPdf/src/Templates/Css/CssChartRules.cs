@@ -35,7 +35,7 @@ internal static class CssChartRules
     /// Whether the selector names a chart element, without a pseudo-element.
     /// </summary>
     public static bool IsChart(CssSelector selector) =>
-        selector.PseudoElement == PseudoElement.None &&
+        selector.PseudoElement == CssPseudoElement.None &&
         selector.Compounds[0].Parts.Any(p => p is CssTypeSelector { Name: "chart" });
 
     /// <summary>
@@ -43,7 +43,7 @@ internal static class CssChartRules
     /// inside a chart element.
     /// </summary>
     public static bool IsSeries(CssSelector selector) =>
-        selector.PseudoElement == PseudoElement.None && selector.Compounds.Count > 1 &&
+        selector.PseudoElement == CssPseudoElement.None && selector.Compounds.Count > 1 &&
         selector.Compounds[0].Parts.Any(p => p is CssClassSelector { Name: "series" } or CssTypeSelector { Name: "series" }) &&
         selector.Compounds.Skip(1).Any(c => c.Parts.Any(p => p is CssTypeSelector { Name: "chart" }));
 

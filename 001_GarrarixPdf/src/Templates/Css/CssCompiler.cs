@@ -928,7 +928,7 @@ internal sealed class CssCompiler
                 {
                     // Generated content is styled by the rules that name an
                     // actual pseudo-element, and by nothing else.
-                    if (selector.PseudoElement != CssPseudo.None)
+                    if (selector.PseudoElement != CssPseudoElement.None)
                         PseudoRule(selector, declarations, rule, pseudo);
                     else
                     {
@@ -958,7 +958,7 @@ internal sealed class CssCompiler
             PageVariants(p);
 
         CssNumbering numbering = CssNumbering.Build(style, pseudo, (pos, m) => Warning(pos, "AXT0244", m));
-        return new CompiledCss(style, CompiledCss.Cascade(root2), pages, custom, rootFontSize) { FontFaces = new(_fontFaces.ToArray()), ScreenRules = screen, PseudoRules = pseudo, Numbering = numbering, ChartRules = chartRules, SeriesRules = seriesRules };
+        return new CompiledCss(style, CompiledCss.Cascade(root2), pages, custom, rootFontSize) { FontFaces = [.. _fontFaces], ScreenRules = screen, PseudoRules = pseudo, Numbering = numbering, ChartRules = chartRules, SeriesRules = seriesRules };
     }
 
     /// <summary>

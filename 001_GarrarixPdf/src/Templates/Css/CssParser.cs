@@ -63,7 +63,7 @@ internal sealed class CssParser
   ///   Re-consumes a block's already parsed content as a rule list; not at the top
   ///   level, so CDO and CDC tokens are not dropped.
   /// </summary>
-  public static List<CssRule> RulesOf ( IReadOnlyList<CssComponent> block , List<TemplateDiagnostic>? diagnostics , int maxDepth = 64 )
+  public static List<CssRule> RulesOf ( IReadOnlyList<CssComponent> block , List<TemplateDiagnostic>? diagnostics = null , int maxDepth = 64 )
   {
     List<CssToken> tokens = new ();
     Flatten ( block , tokens );
@@ -80,7 +80,7 @@ internal sealed class CssParser
   ///   Re-consumes a component sequence as declarations. At-rules and other
   ///   constructs that are not declarations each warn where they sit.
   /// </summary>
-  public static List<CssDeclaration> DeclarationsOf ( IReadOnlyList<CssComponent> content , List<TemplateDiagnostic>? diagnostics )
+  public static List<CssDeclaration> DeclarationsOf ( IReadOnlyList<CssComponent> content , List<TemplateDiagnostic>? diagnostics = null )
   {
     List<CssDeclaration> declarations = new ();
     int index = 0;

@@ -192,17 +192,17 @@ internal static partial class CssProperties
     }
 
     /// <summary>The styles a border can take; none and hidden are no border.</summary>
-    private static Garrarix.Pdf.Layout.BorderStyle? SideStyle(string style, CssMapContext context) => style switch
+    private static Layout.BorderStyle? SideStyle(string style, CssMapContext context) => style switch
     {
         "none" or "hidden" => null,
-        "solid" => Garrarix.Pdf.Layout.BorderStyle.Solid,
-        "dashed" => Garrarix.Pdf.Layout.BorderStyle.Dashed,
-        "dotted" => Garrarix.Pdf.Layout.BorderStyle.Dotted,
-        "double" => Garrarix.Pdf.Layout.BorderStyle.DoubleLine,
-        "groove" => Garrarix.Pdf.Layout.BorderStyle.Groove,
-        "ridge" => Garrarix.Pdf.Layout.BorderStyle.Ridge,
-        "inset" => Garrarix.Pdf.Layout.BorderStyle.Inset,
-        "outset" => Garrarix.Pdf.Layout.BorderStyle.Outset,
+        "solid" => Layout.BorderStyle.Solid,
+        "dashed" => Layout.BorderStyle.Dashed,
+        "dotted" => Layout.BorderStyle.Dotted,
+        "double" => Layout.BorderStyle.DoubleLine,
+        "groove" => Layout.BorderStyle.Groove,
+        "ridge" => Layout.BorderStyle.Ridge,
+        "inset" => Layout.BorderStyle.Inset,
+        "outset" => Layout.BorderStyle.Outset,
         _ => throw new FormatException($"'{style}' is not a border style; use solid, dashed, dotted, double, groove, ridge, inset, outset or none.")
     };
 
@@ -337,7 +337,7 @@ internal static partial class CssProperties
             }
             else
             {
-                var boxSides = new[] { Garrarix.Pdf.Layout.BoxSide.Top, Garrarix.Pdf.Layout.BoxSide.Right, Garrarix.Pdf.Layout.BoxSide.Bottom, Garrarix.Pdf.Layout.BoxSide.Left };
+                var boxSides = new[] { Layout.BoxSide.Top, Layout.BoxSide.Right, Layout.BoxSide.Bottom, Layout.BoxSide.Left };
                 var names = new[] { "stroke-top", "stroke-right", "stroke-bottom", "stroke-left" };
                 for (var side = 0; side < 4; side++)
                 {

@@ -49,9 +49,9 @@ internal static partial class CssProperties
             // of the four single-axis modes.
             if (single == "repeat-x") return (PictureRepeat.Repeat, PictureRepeat.NoRepeat);
             if (single == "repeat-y") return (PictureRepeat.NoRepeat, PictureRepeat.Repeat);
-            if (Repetition(single) is { } taken) return (taken, taken);
+            if (RepeatKeyword(single) is { } taken) return (taken, taken);
         }
-        else if (words is [var x, var y] && Repetition(x) is { } first && Repetition(y) is { } second)
+        else if (words is [var x, var y] && RepeatKeyword(x) is { } first && RepeatKeyword(y) is { } second)
         {
             return (first, second);
         }
@@ -61,11 +61,13 @@ internal static partial class CssProperties
     private static BackgroundPictureProps Repeat((PictureRepeat, PictureRepeat) modes)
     {
         // Space and round also count as repeating here.
-        var properties = new BackgroundPictureProps { Repeat = modes.Item1 != PictureRepeat.NoRepeat || modes.Item2 != PictureRepeat.NoRepeat };
         // Modes are kept only when the two axes differ or use space or round; the Repeat flag
         // alone covers repeat on both axes and no-repeat on both.
-        properties.RepeatModes = modes is (PictureRepeat.Repeat, PictureRepeat.Repeat) or (PictureRepeat.NoRepeat, PictureRepeat.NoRepeat) ? null : modes;
-        return properties;
+        return new BackgroundPictureProps
+        {
+            Repeat = modes.Item1 != PictureRepeat.NoRepeat || modes.Item2 != PictureRepeat.NoRepeat,
+            RepeatModes = modes is (PictureRepeat.Repeat, PictureRepeat.Repeat) or (PictureRepeat.NoRepeat, PictureRepeat.NoRepeat) ? null : modes,
+        };
     }
 
     /// <summary>
@@ -239,7 +241,7 @@ internal static partial class CssProperties
     {
         var parts = CssValues.Parts(value);
         if (parts is not [_] and not [_, _] and not [_, _, _] and not [_, _, _, _]) throw new FormatException($"'{CssComponent.ToCss(value)}' is not a {name}; write one to four values.");
-        read ??= (p, l) => CssValues.Number(p, l);
+        read ??= (CssComponent p, CssLengthBase l) => CssValues.Number(p, l);
         // Distinct compares the read numbers exactly. For example, 2mm 2mm 2mm 2mm gives one
         // value, and 1 2 gives null.
         var sides = parts.Select(p => read(p, lengths)).Distinct().ToList();
