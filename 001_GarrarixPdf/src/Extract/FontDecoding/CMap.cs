@@ -18,9 +18,9 @@ internal sealed class CMap
 
     private readonly List<CodespaceRange> _codespaces = [];
     private readonly Dictionary<int, string> _unicodeChars = [];
-    private readonly RangeLookup<UnicodeRange> _unicodeRanges = [];
+    private readonly RangeLookup<UnicodeRange> _unicodeRanges = new();
     private readonly Dictionary<int, int> _cidChars = [];
-    private readonly RangeLookup<CidRange> _cidRanges = [];
+    private readonly RangeLookup<CidRange> _cidRanges = new();
     /// <summary>
     /// Starts at the 4-byte maximum and only shrinks as codespaces are added. It is used when no
     /// range matches a code.
