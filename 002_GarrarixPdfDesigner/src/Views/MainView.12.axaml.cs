@@ -10,7 +10,6 @@ using Avalonia.Threading;
 using AvaloniaEdit;
 using AvaloniaEdit.Document;
 using Garrarix.Pdf.Designer.ViewModels;
-using static Garrarix.Pdf.Designer.ViewModels.LocalizationViewModel;
 
 namespace Garrarix.Pdf.Designer.Views;
 
