@@ -132,7 +132,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
         // A draft of a built-in template keeps the starter data and companions it was
         // built on. A draft of an imported template has none.
-        NewTemplate? kit = found.TemplateId is null || TemplateLibrary.Find(found.TemplateId) is not { Kind: not TemplateKind.Import } choice ? null : TemplateLibrary.Create(choice);
+        NewTemplate? kit = found.TemplateId is null || TemplateLibrary.Find(found.TemplateId) is not { } choice ? null : TemplateLibrary.Create(choice);
         BeginTab(found.Name);
         // Stop a keystroke wait from the previous template, so it does not lay out and report
         // after the swap.
