@@ -67,8 +67,8 @@ internal static partial class PdfARules
         public ValidationRun Run { get; } = run;
         public PdfAConformance Standard { get; } = standard;
 
-        public void Fail(string rule, string clause, string message, int? page = null, PdfObjectId? objectRef = null)
-            => Run.Report(Standard.Name, clause, rule, message, page, objectRef, ValidationSeverity.Requirement);
+        public void Fail(string rule, string clause, string message, int? page = null, PdfObjectId? id = null)
+            => Run.Report(Standard.Name, clause, rule, message, page, id, ValidationSeverity.Requirement);
 
         /// <remarks>
         /// True when the structure element that owns the marked-content id on the page, or one of

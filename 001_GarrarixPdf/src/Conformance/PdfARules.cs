@@ -174,7 +174,7 @@ internal static partial class PdfARules
         {
             check.Fail("stream-unreadable", clause,
                 $"A stream cannot be decoded, so its content was not checked: {reason}",
-                objectId: run.IdOf(stream));
+                id: run.IdOf(stream));
         }
 
         foreach (var id in run.TooDeep)
@@ -182,7 +182,7 @@ internal static partial class PdfARules
             check.Fail("nesting-depth", check.Standard.Clause("6.1.12", "6.1.13", "6.1.13"),
                 string.Create(CultureInfo.InvariantCulture,
                     $"An object is nested more than {MaxWalkDepth} levels deep; what lies below was not checked."),
-                objectId: id);
+                id: id);
         }
 
         // A spent content budget is reported once for the whole document, with no object id.
@@ -297,7 +297,7 @@ internal static partial class PdfARules
             {
                 check.Fail("info-dictionary", "6.1.3",
                     "The document information dictionary of a PDF/A-4 file may contain only /ModDate.",
-                    objectId: Cos.IdOf(file.Trailer[Cos.Info]));
+                    id: Cos.IdOf(file.Trailer[Cos.Info]));
             }
 
             var catalogVersion = check.Run.Catalog.Get(PdfName.Version) as PdfName;
@@ -333,7 +333,7 @@ internal static partial class PdfARules
                 if (dictionary.ContainsKey(PdfName.F) || dictionary.ContainsKey(Cos.FFilter) || dictionary.ContainsKey(Cos.FDecodeParms))
                 {
                     check.Fail("stream-external", standard.Clause("6.1.7", "6.1.7.1", "6.1.6.1"),
-                        "A stream refers to external data (/F, /FFilter or /FDecodeParms).", objectId: id);
+                        "A stream refers to external data (/F, /FFilter or /FDecodeParms).", id: id);
                 }
 
                 foreach (var filter in Filters(dictionary))
@@ -343,17 +343,17 @@ internal static partial class PdfARules
                     if (filter is "LZWDecode" or "LZW")
                     {
                         check.Fail("filter-lzw", standard.Clause("6.1.10", "6.1.7.2", "6.1.6.2"),
-                            "A stream uses the LZWDecode filter.", objectId: id);
+                            "A stream uses the LZWDecode filter.", id: id);
                     }
                     else if (standard.Part > 1 && filter == "Crypt")
                     {
                         check.Fail("filter-crypt", standard.Clause("6.1.10", "6.1.7.2", "6.1.6.2"),
-                            "A stream uses the Crypt filter.", objectId: id);
+                            "A stream uses the Crypt filter.", id: id);
                     }
                     else if (standard.Part > 1 && !StandardFilters.Contains(filter))
                     {
                         check.Fail("filter-unknown", standard.Clause("6.1.10", "6.1.7.2", "6.1.6.2"),
-                            "A stream uses the non-standard filter " + filter + ".", objectId: id);
+                            "A stream uses the non-standard filter " + filter + ".", id: id);
                     }
                 }
             }
@@ -414,18 +414,18 @@ internal static partial class PdfARules
             // Integers must fit in 32 bits in every part checked here; for example 2147483648
             // fails.
             case PdfInteger integer when integer.Value is > int.MaxValue or < int.MinValue:
-                check.Fail("limits", limits, $"The integer {integer.Value} is outside the 32-bit range.", objectId: id);
+                check.Fail("limits", limits, $"The integer {integer.Value} is outside the 32-bit range.", id: id);
                 break;
             // Part 1 limits reals to a magnitude of 32767, so 32767.5 fails.
             case PdfReal real when standard.Part == 1 && Math.Abs(real.Value) > 32767:
                 check.Fail("limits", limits,
-                    "The real number " + real.Value.ToString(CultureInfo.InvariantCulture) + " exceeds 32767 in magnitude.", objectId: id);
+                    "The real number " + real.Value.ToString(CultureInfo.InvariantCulture) + " exceeds 32767 in magnitude.", id: id);
                 break;
             // && binds tighter than ||. A real fails if it is above the single-precision maximum,
             // or if it is non-zero and below the smallest normal single; 0 always passes.
             case PdfReal real when standard.Part > 1 && (Math.Abs(real.Value) > 3.403e38 || real.Value != 0 && Math.Abs(real.Value) < 1.175e-38):
                 check.Fail("limits", limits,
-                    "The real number " + real.Value.ToString(CultureInfo.InvariantCulture) + " is outside the single-precision range.", objectId: id);
+                    "The real number " + real.Value.ToString(CultureInfo.InvariantCulture) + " is outside the single-precision range.", id: id);
                 break;
             case PdfString value_:
             {
@@ -434,7 +434,7 @@ internal static partial class PdfARules
                 if (length > maxString)
                 {
                     check.Fail("limits", limits,
-                        $"A string is {length} bytes long; the limit is {maxString}.", objectId: id);
+                        $"A string is {length} bytes long; the limit is {maxString}.", id: id);
                 }
 
                 break;
@@ -443,7 +443,7 @@ internal static partial class PdfARules
             // The 127-byte name limit applies in every part checked here.
             case PdfName name when name.Bytes.Length > 127:
                 check.Fail("limits", limits,
-                    $"A name is {name.Bytes.Length} bytes long; the limit is 127.", objectId: id);
+                    $"A name is {name.Bytes.Length} bytes long; the limit is 127.", id: id);
                 break;
             case PdfArray array:
                 // The 8191-element array limit applies only to part 1. The elements are still
@@ -451,7 +451,7 @@ internal static partial class PdfARules
                 if (standard.Part == 1 && array.Count > 8191)
                 {
                     check.Fail("limits", limits,
-                        $"An array has {array.Count} elements; the limit is 8191.", objectId: id);
+                        $"An array has {array.Count} elements; the limit is 8191.", id: id);
                 }
 
                 foreach (var item in array)
@@ -465,7 +465,7 @@ internal static partial class PdfARules
                 if (standard.Part == 1 && dictionary.Count > 4095)
                 {
                     check.Fail("limits", limits,
-                        $"A dictionary has {dictionary.Count} entries; the limit is 4095.", objectId: id);
+                        $"A dictionary has {dictionary.Count} entries; the limit is 4095.", id: id);
                 }
 
                 foreach (var (key, item) in dictionary)
