@@ -65,7 +65,7 @@ public sealed class PdfStructureElement
             {
                 // Two threads may both read the parent. Both store an equivalent result, so the
                 // last write is harmless.
-                object resolved = ReadParent() ?? _tree;
+                object resolved = (object?)ReadParent() ?? _tree;
                 System.Threading.Volatile.Write(ref _parent, resolved);
                 cached = resolved;
             }

@@ -204,7 +204,7 @@ internal static class StructureOrder
         var last = piece.Parts[^1];
         var parts = piece.Parts.ToArray();
         // Only the last range is widened. Earlier ranges of a stitched piece keep their bounds.
-        parts[^1] = (last.S, end);
+        parts[^1] = (last.Start, end);
         return piece with { End = Math.Max(piece.End, end), Parts = parts };
     }
 
