@@ -581,7 +581,7 @@ internal static partial class PdfARules
             // A subtree that is too deep is noted and skipped, not walked.
             if (depth > MaxWalkDepth)
             {
-                run.NoteTooDeep();
+                run.NoteTooDeep((node as PdfReference)?.Id);
                 continue;
             }
 

@@ -365,9 +365,7 @@ static partial class WhiteOverprintFix
             if (respectedOp || drawnForm is not null)
             {
                 // A copy is made for the overprint the output actually draws with.
-                InkState respected = current;
-                respected.FillOverprint = drawing.fill;
-                respected.StrokeOverprint = drawing.stroke;
+                InkState respected = current with { FillOverprint = drawing.fill, StrokeOverprint = drawing.stroke };
 
                 if (respectedOp && selected.Declared is not null
                     && ValidationRun.SafeResolve(resources.GetDictionary(PdfName.Font)?[selected.Declared]) is PdfDictionary fontDictionary)
