@@ -70,9 +70,9 @@ public static class PdfAnalyzer
         // The translation moves the box's lower corner (the minimum of each pair) to the page
         // origin. For example, a box from (50, 20) to (250, 120) lands on a 200 × 100 page,
         // shifted by (-50, -20).
-        var canvas = new PdfCanvas(null).DrawForm(
-            form,
-            toSpace * PdfMatrix.Translation(-Math.Min(box.Left, box.Right), -Math.Min(box.Bottom, box.Top)));
+        var canvas = new PdfCanvas(null).SaveState()
+            .Transform(toSpace * PdfMatrix.Translation(-Math.Min(box.Left, box.Right), -Math.Min(box.Bottom, box.Top)))
+            .DrawXObject(form).RestoreState();
         return canvas.InkCoverage(width, height, options, cancellationToken);
     }
 

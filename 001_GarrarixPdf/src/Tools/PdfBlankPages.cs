@@ -186,7 +186,7 @@ public static class PdfBlankPages
         {
             var file = image.ToImageFile();
             // Only the first decoded frame is measured.
-            var frame = PdfImages.Decode(file, false)[0];
+            var frame = PdfImages.Decode(file, false, null)[0];
             // Integer division sets the sampling step. A 3000-pixel side gives a step of 5, and
             // any side below 1024 gives a step of 1.
             var step = Math.Max(1, Math.Max(frame.Width, frame.Height) / SampleGrid);
