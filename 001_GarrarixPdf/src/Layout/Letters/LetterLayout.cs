@@ -222,7 +222,7 @@ public static class LetterLayout
     static void CheckCodeClear(ILetterStandard standard, LetterMarks marks, LetterMarkStyle style, ISheetCode code)
     {
         // Only a code on the left edge shares the marks' edge.
-        if (code.SheetEdge != SheetEdge.Left)
+        if (code.SheetEdge != OmrEdge.Left)
             return;
         var (left, top, width, height) = code.Area();
         foreach (var (mark, length) in DrawnMarks(standard, marks, style))
@@ -368,7 +368,7 @@ public static class LetterLayout
         // The width is held to at least Tolerance, so a zero-width zone still yields a positive
         // block width.
         return layer.Place(new(zone.Left, zone.Top), Math.Max(zone.Width, Tolerance), place, when,
-            avoid, visibility, artifact: artifact, contentLayer: contentLayer);
+            avoid, visibility, artifact: artifact, layer: contentLayer);
     }
 
     /// <summary>

@@ -19,14 +19,14 @@ public sealed record LetterMasterOptions
     public Visibility MarksVisibility { get; init; } = Visibility.Always;
 
     /// <summary>Which value drives the OMR band's proof-centre mark (see <see cref="OmrBand"/>).
-    /// Default is <see cref="LetterMarkStyle.Plain"/>.</summary>
-    public LetterMarkStyle MarkStyle { get; init; } = LetterMarkStyle.Plain;
+    /// Null, the default, draws them in <see cref="LetterMarkStyle.Default"/>.</summary>
+    public LetterMarkStyle? MarkStyle { get; init; }
 
-    /// <summary>Cut-sheet counters. Default is <see cref="OmrMarks.Off"/>.</summary>
-    public OmrMarks Omr { get; init; } = OmrMarks.Off;
+    /// <summary>Cut-sheet counters. Null, the default, prints none.</summary>
+    public OmrMarks? Omr { get; init; }
 
-    /// <summary>The inserter (2 o'clock) checkpoint. Default is <see cref="LetterInserterMarks.None"/>.</summary>
-    public ISheetCode InserterCode { get; init; } = LetterInserterMarks.None;
+    /// <summary>The inserter (2 o'clock) checkpoint. Null, the default, prints none.</summary>
+    public ISheetCode? InserterCode { get; init; }
 
     /// <summary>Stamp the OCR line's pageable folio and the recipient-continuation OCR0 labels.
     /// Default is <c>true</c>.</summary>
