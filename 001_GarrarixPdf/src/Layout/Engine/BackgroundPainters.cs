@@ -41,7 +41,7 @@ internal static class BackgroundPainters
             {
                 PdfTilingPattern pattern = tiles.Get(canvas, rect, naturalHeight, matrix =>
                 {
-                    PdfTilingPattern created = new(new PdfRectangle(0, 0, naturalWidth, naturalHeight), naturalWidth, naturalHeight, tiled: true) { Matrix = matrix };
+                    PdfTilingPattern created = new(new PdfRectangle(0, 0, naturalWidth, naturalHeight), naturalWidth, naturalHeight, colored: true) { Matrix = matrix };
                     draw(created.Canvas, 0, 0, naturalWidth, naturalHeight);
                     return created;
                 });
@@ -104,7 +104,7 @@ internal static class BackgroundPainters
             {
                 PdfTilingPattern pattern = tiles.Get(canvas, rect, naturalHeight, matrix =>
                 {
-                    PdfTilingPattern created = new(new PdfRectangle(0, 0, naturalWidth, naturalHeight), naturalWidth, naturalHeight, tiled: true) { Matrix = matrix };
+                    PdfTilingPattern created = new(new PdfRectangle(0, 0, naturalWidth, naturalHeight), naturalWidth, naturalHeight, colored: true) { Matrix = matrix };
                     created.Canvas.DrawImageUpright(image, orientation.ToUnitMatrix(), 0, 0, naturalWidth, naturalHeight);
                     return created;
                 });
@@ -144,7 +144,7 @@ internal static class BackgroundPainters
 
     private static PdfTilingPattern CreatePattern(PatternKind kind, double size, PdfColor color, PdfColor? background, double lineWidth, PdfMatrix matrix)
     {
-        PdfTilingPattern pattern = new(new PdfRectangle(0, 0, size, size), size, size, tiled: true) { Matrix = matrix };
+        PdfTilingPattern pattern = new(new PdfRectangle(0, 0, size, size), size, size, colored: true) { Matrix = matrix };
         PdfCanvas cell = pattern.Canvas;
 
         // The background goes in first so the pattern is drawn over it.
