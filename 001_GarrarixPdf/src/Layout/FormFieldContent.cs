@@ -385,7 +385,7 @@ public static class FormFieldContent
                         1, 1, VerticalAlign.Middle)
                     .Cell(c => c.Text(option.Text), 1, 1, VerticalAlign.Middle);
             }
-        }, gap: 4, columnGap: 2);
+        }, rowGap: 4, columnGap: 2);
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ internal sealed class StepsBuilder : ISteps
             k.Grid(columns, g =>
             {
                 g.Cell(b => Hint(b.Add(new StepBadge(label, Badge)).Alt(label), "Lbl", label))
-                    .Cell(s => Hint(s.Box(content, bottomSpace: 0, cssClass: "step"), "LBody", body));
+                    .Cell(s => Hint(s.Box(content, spaceAfter: 0, cls: "step"), "LBody", body));
                 if (picture is not null)
                     g.Cell(p => Hint(p.Indent(0, picture), "LBody", body));
             }, columnGap: 6);

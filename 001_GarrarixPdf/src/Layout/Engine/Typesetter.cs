@@ -198,7 +198,7 @@ internal static class Typesetter
                 // Entries past the current run's length are stale and never read.
                 levelsBuf = levelsBuf is null || levelsBuf.Length < run.Text.Length
                     ? new TextStyle[run.Text.Length] : levelsBuf;
-                fonts.Assign(run.Text, run.Style, levelsBuf);
+                fonts.Assign(run.Text, run.Style, levelsBuf, 0);
             }
             else LayoutFonts.NoteUnencodable(run.Text, run.Style.Font);
             for (int k = 0; k < run.Text.Length; k++)
