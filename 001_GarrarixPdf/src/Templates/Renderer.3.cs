@@ -139,12 +139,12 @@ internal sealed partial class Renderer
         if (e.Kind == ElementKind.Spread)
         {
             var gutter = Length(e, "gutter", s) ?? 0;
-            if (master is not null) d.Spread(master, p => Page(p, e, s), gutter);
-            else d.Spread(p => Page(p, e, s), gutter);
+            if (master is not null) d.Spread(master, p => Page(e, p, s), gutter);
+            else d.Spread(p => Page(e, p, s), gutter);
         }
-        else if (master is not null) d.Page(master, p => Page(p, e, s));
-        else if (Value(e, "size", s) is PageSize size) d.Page(size, p => Page(p, e, s));
-        else d.Page(p => Page(p, e, s));
+        else if (master is not null) d.Page(master, p => Page(e, p, s));
+        else if (Value(e, "size", s) is PageSize size) d.Page(size, p => Page(e, p, s));
+        else d.Page(p => Page(e, p, s));
         _letter = null;
     }
 
