@@ -66,10 +66,10 @@ internal sealed partial class Renderer
     /// <summary>A leaf of renderable content.</summary>
     private readonly record struct Piece(
         string? Text,
-        string? Classes,
-        SegmentKind Kind,
-        bool Literal,
-        Renderer.SpanStyle? Style)
+        string? Classes = null,
+        SegmentKind Kind = SegmentKind.Literal,
+        bool Literal = false,
+        Renderer.SpanStyle? Style = null)
     {
         public string? Text { get; init; } = Text;
 
