@@ -58,8 +58,6 @@ public sealed partial class PdfFile : IPdfObjectResolver, IPdfWindowReader, IDis
             _table = xref.Table;
             Trailer = xref.Trailer;
             XrefSections = xref.Sections;
-            if (_context.IsLenient && Trailer.Get(PdfName.Root) is not PdfDictionary)
-                Rebuild("The trailer names no catalog that can be read.");
         }
         catch (PdfParseException error) when (error is not PdfLimitExceededException && _context.IsLenient)
         {
@@ -74,6 +72,10 @@ public sealed partial class PdfFile : IPdfObjectResolver, IPdfWindowReader, IDis
                 nameof(PdfLimits.MaxObjects), _options.Limits.MaxObjects, -1);
 
         OpenSecurity();
+        // The catalog is looked for once the key is known: in an encrypted file it may sit in an
+        // object stream that only reads once deciphered.
+        if (_context.IsLenient && !WasRepaired && !IsLocked && !HasCatalog())
+            Rebuild("The trailer names no catalog that can be read.");
         _trailerStamp = PdfEditStamp.Current;
     }
 
@@ -235,6 +237,18 @@ public sealed partial class PdfFile : IPdfObjectResolver, IPdfWindowReader, IDis
                     numbers.Add(id.Number);
             }
             return numbers;
+        }
+    }
+
+    private bool HasCatalog()
+    {
+        try
+        {
+            return Trailer.Get(PdfName.Root) is PdfDictionary;
+        }
+        catch (PdfParseException error) when (error is not PdfLimitExceededException)
+        {
+            return false;
         }
     }
 
@@ -545,6 +559,8 @@ public sealed partial class PdfFile : IPdfObjectResolver, IPdfWindowReader, IDis
     private void Rebuild(string reason)
     {
         _context.Report(PdfErrorCode.InvalidXref, "The cross-reference data is rebuilt: " + reason, -1);
+        // Set first, so an object the scan cannot find either is not a reason to scan again.
+        WasRepaired = true;
         var repaired = XrefRepair.Rebuild(_data, _options.Limits, _context.Decoder, this, out var scan);
         _table = repaired.Table;
         XrefRepair.IndexObjectStreams(_table, scan, number => ResolveNumber(number) as PdfStream, this);
@@ -553,10 +569,8 @@ public sealed partial class PdfFile : IPdfObjectResolver, IPdfWindowReader, IDis
             if (key != PdfName.Root || Trailer?.Get(PdfName.Root) is not PdfDictionary)
                 (Trailer ??= new PdfDictionary())[key] = value;
         Trailer ??= repaired.Trailer;
+        // Objects already read were found under their own headers, so they stay as they are.
         XrefSections = [];
-        WasRepaired = true;
-        _loaded.Clear();
-        _objectStreams.Clear();
     }
 
     // -- IPdfWindowReader ---------------------------------------------------------------------

@@ -14,4 +14,12 @@ public abstract class PdfObject
     /// object is its own value.
     /// </summary>
     public virtual PdfObject Resolve() => this;
+
+    /// <summary>The value as a number: an integer or real after resolving, 0 for anything else.</summary>
+    public double AsNumber() => Resolve() switch
+    {
+        PdfInteger integer => integer.Value,
+        PdfReal real => real.Value,
+        _ => 0,
+    };
 }

@@ -3,6 +3,8 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 
+using Garrarix.Pdf.Trust;
+
 namespace Garrarix.Pdf.Signatures;
 
 /// <summary>
@@ -476,7 +478,7 @@ public sealed record TrustedList
         AdesSignatureInfo info = XadesValidator.ValidateOne(signature, options);
         // Integrity and coverage are checked before the signer, so a signature over part of the
         // document fails even when made with a pinned certificate.
-        if (info.Integrity != AdesIntegrity.Valid || !info.CoversWholeDocument)
+        if (info.Integrity != PdfSignatureIntegrity.Valid || !info.CoversWholeDocument)
         {
             throw new CryptographicException($"The signature of the trusted list does not hold ({info.Integrity}).");
         }
