@@ -290,7 +290,7 @@ public readonly record struct LayoutBox(double X, double Y, double Width, double
 /// without any cause — and only when the layout was composed with trace paths enabled; otherwise every
 /// page answers <see cref="Unknown"/>.
 /// </remarks>
-public sealed record InspectedPageStart(PageStartReason Reason, string? Path)
+public sealed record InspectedPageStart(PageStartReason Reason, string? Path = null)
 {
  /// <summary>A page the layout did not open, so there is nothing to report.</summary>
  public static InspectedPageStart Unknown { get; } = new(PageStartReason.Unknown, null);
@@ -383,7 +383,7 @@ public sealed class LayoutResult
 /// <summary>Where one fragment of an element landed.</summary>
 public sealed class LayoutFragment
 {
- internal LayoutFragment(ElementRef element, int pageNumber, PageSize pageSize, LayoutBox bounds, LayoutBox contentBounds, double? firstBaseline, double? lastBaseline)
+ internal LayoutFragment(ElementRef element, int pageNumber, PageSize pageSize, LayoutBox bounds, LayoutBox contentBounds, double? firstBaseline = null, double? lastBaseline = null)
  { Element = element; PageNumber = pageNumber; PageSize = pageSize; Bounds = bounds; ContentBounds = contentBounds; FirstBaseline = firstBaseline; LastBaseline = lastBaseline; }
 
  /// <summary>The placed element.</summary>

@@ -49,9 +49,9 @@ internal static partial class CssProperties
             // of the four single-axis modes.
             if (single == "repeat-x") return (PictureRepeat.Repeat, PictureRepeat.NoRepeat);
             if (single == "repeat-y") return (PictureRepeat.NoRepeat, PictureRepeat.Repeat);
-            if (Repetition(single) is { } taken) return (taken, taken);
+            if (RepeatKeyword(single) is { } taken) return (taken, taken);
         }
-        else if (words is [var x, var y] && Repetition(x) is { } first && Repetition(y) is { } second)
+        else if (words is [var x, var y] && RepeatKeyword(x) is { } first && RepeatKeyword(y) is { } second)
         {
             return (first, second);
         }
@@ -61,11 +61,13 @@ internal static partial class CssProperties
     private static BackgroundPictureProps Repeat((PictureRepeat, PictureRepeat) modes)
     {
         // Space and round also count as repeating here.
-        var properties = new BackgroundPictureProps { Repeat = modes.Item1 != PictureRepeat.NoRepeat || modes.Item2 != PictureRepeat.NoRepeat };
         // Modes are kept only when the two axes differ or use space or round; the Repeat flag
         // alone covers repeat on both axes and no-repeat on both.
-        properties.RepeatModes = modes is (PictureRepeat.Repeat, PictureRepeat.Repeat) or (PictureRepeat.NoRepeat, PictureRepeat.NoRepeat) ? null : modes;
-        return properties;
+        return new BackgroundPictureProps
+        {
+            Repeat = modes.Item1 != PictureRepeat.NoRepeat || modes.Item2 != PictureRepeat.NoRepeat,
+            RepeatModes = modes is (PictureRepeat.Repeat, PictureRepeat.Repeat) or (PictureRepeat.NoRepeat, PictureRepeat.NoRepeat) ? null : modes,
+        };
     }
 
     /// <summary>
@@ -99,17 +101,17 @@ internal static partial class CssProperties
             _ => new PicturePosition(false, new Length(50, LengthUnit.Percent)),
         };
 
-        if (parts.Count is < 1 or > 4 || parts.Any(p => Keyword(p) is null && !IsSizeLength(p))) throw PositionError(parts);
+        if (parts.Count is < 1 or > 4 || parts.Any(p => LowerIdent(p) is null && !IsSizeLength(p))) throw PositionError(parts);
         // In the one- or two-part form the order is fixed: x first, y second. So top first, or
         // left or right second, is rejected.
         if (parts.Count <= 2)
         {
-            var first = Keyword(parts[0]) is { } keyword
+            var first = LowerIdent(parts[0]) is { } keyword
                 ? keyword is "top" or "bottom" ? throw PositionError(parts) : Edge(keyword)
                 : new PicturePosition(false, RequiredLength(parts[0], context));
             // A single value leaves y centred.
             var second = parts.Count == 1 ? Edge("center")
-                : Keyword(parts[1]) is { } keyword2
+                : LowerIdent(parts[1]) is { } keyword2
                     ? keyword2 is "left" or "right" ? throw PositionError(parts) : Edge(keyword2)
                     : new PicturePosition(false, RequiredLength(parts[1], context));
             return (first, second);
@@ -118,10 +120,10 @@ internal static partial class CssProperties
         for (var index = 0; index < parts.Count; index++)
         {
             // In the three- or four-part form every length must follow a keyword.
-            var word = Keyword(parts[index]) ?? throw PositionError(parts);
+            var word = LowerIdent(parts[index]) ?? throw PositionError(parts);
             // A length right after a keyword is that keyword's offset; index is advanced past it
             // so the loop does not read it again.
-            var length = index + 1 < parts.Count && Keyword(parts[index + 1]) is null ? RequiredLength(parts[index += 1], context) : (Length?)null;
+            var length = index + 1 < parts.Count && LowerIdent(parts[index + 1]) is null ? RequiredLength(parts[index += 1], context) : (Length?)null;
             if (word == "center" && length is not null) throw PositionError(parts);
             var position = length is { } length2 ? new PicturePosition(word is "right" or "bottom", length2) : Edge(word);
             switch (word)
@@ -135,7 +137,7 @@ internal static partial class CssProperties
                 // A centre goes to x only when y is already taken or the next keyword is top or
                 // bottom; otherwise it takes y. For example, center top 10mm centres x, and left
                 // 10mm center centres y.
-                case "center" when horizontal is null && (vertical is not null || (index + 1 < parts.Count && Keyword(parts[index + 1]) is "top" or "bottom")):
+                case "center" when horizontal is null && (vertical is not null || (index + 1 < parts.Count && LowerIdent(parts[index + 1]) is "top" or "bottom")):
                     horizontal = position;
                     break;
                 case "center" when vertical is null:
@@ -239,7 +241,7 @@ internal static partial class CssProperties
     {
         var parts = CssValues.Parts(value);
         if (parts is not [_] and not [_, _] and not [_, _, _] and not [_, _, _, _]) throw new FormatException($"'{CssComponent.ToCss(value)}' is not a {name}; write one to four values.");
-        read ??= (p, l) => CssValues.Number(p, l);
+        read ??= (CssComponent p, CssLengthBase l) => CssValues.Number(p, l);
         // Distinct compares the read numbers exactly. For example, 2mm 2mm 2mm 2mm gives one
         // value, and 1 2 gives null.
         var sides = parts.Select(p => read(p, lengths)).Distinct().ToList();
