@@ -1,331 +1,411 @@
-using static Garrarix.Pdf.Fonts.OpenType.BigEndian;
+using System.Text;
+using Garrarix.Pdf.Fonts.Variations;
 
 namespace Garrarix.Pdf.Fonts.Cff;
 
-/// <summary>
-/// A Compact Font Format program (Adobe Technical Note #5176), or a CFF2 table of an OpenType
-/// font: its charstrings and subroutines, its font and Private DICTs, and the maps between
-/// glyphs, string ids and CIDs.
-/// </summary>
-internal sealed class CffFont
-{
-    private readonly int[] _fdSelect;
-    private readonly int[] _charset;
-    private Dictionary<int, int>? _glyphsBySid;
+using static OpenType.BigEndian;
 
-    /// <summary>Reads a CFF program, or with <paramref name="variable"/> a CFF2 table.</summary>
-    /// <exception cref="InvalidDataException">The program is damaged.</exception>
+/// <summary>
+/// A parsed CFF or CFF2 font program (Adobe Technical Note #5176, and the OpenType CFF2
+/// table): the first font of its Name INDEX with its Top DICT, strings, global and local
+/// subroutines, charstrings, charset, encoding, and for a CID-keyed or CFF2 font its
+/// FDArray and FDSelect.
+/// </summary>
+/// <remarks>Keeps the bytes it was read from: the INDEXes are views onto them.</remarks>
+internal sealed partial class CffFont
+{
+    private const int CharsetOp = 15, EncodingOp = 16, CharStringsOp = 17, PrivateOp = 18, SubrsOp = 19,
+        DefaultWidthXOp = 20, NominalWidthXOp = 21, VStoreOp = 24,
+        FontMatrixOp = 1207, RosOp = 1230, FdArrayOp = 1236, FdSelectOp = 1237;
+
+    private readonly ReadOnlyMemory<byte> _data;
+    private readonly List<CffDictEntry> _topDict;
+    private readonly ItemVariationStore? _store;
+    private readonly int _encodingOffset;
+
+    /// <summary>The SID (or in a CID-keyed font the CID) of each glyph; null in CFF2, which has no charset.</summary>
+    private readonly int[]? _charset;
+
+    /// <summary>The font DICT of each glyph; null when there is a single one.</summary>
+    private readonly ushort[]? _fdSelect;
+
+    private Dictionary<int, int>? _glyphBySid;
+    private int[]? _glyphByCode;
+
+    /// <summary>Parses a CFF table (<paramref name="variable"/> false) or a CFF2 table (true).</summary>
     public CffFont(ReadOnlyMemory<byte> data, bool variable)
     {
-        Data = data;
+        _data = data;
         var span = data.Span;
-        if (span.Length < 4)
-        {
-            throw new InvalidDataException("The CFF program is truncated.");
-        }
-        IsCff2 = variable || span[0] == 2;
-        int headerSize = span[2];
-        List<CffDictEntry> top;
+        IsCff2 = variable;
+        var major = U8(span, 0);
+        if (major != (variable ? 2 : 1))
+            throw new InvalidDataException($"The font program is not {(variable ? "CFF2" : "CFF")}: its major version is {major}.");
+        int hdrSize = U8(span, 2);
+
         int next;
-        if (IsCff2)
+        if (variable)
         {
             int topLength = U16(span, 3);
-            if (headerSize + topLength > span.Length) throw new InvalidDataException("The CFF2 top DICT is truncated.");
-            top = CffDict.Parse(span.Slice(headerSize, topLength));
-            next = headerSize + topLength;
+            Check(span, hdrSize, topLength);
+            _topDict = CffDict.Parse(span.Slice(hdrSize, topLength));
             Strings = default;
+            next = hdrSize + topLength;
+            if (CffDict.Find(_topDict, VStoreOp) is { Operands.Length: > 0 } vstore)
+            {
+                // The store is preceded by its 16-bit length.
+                _store = new ItemVariationStore(data, (int)vstore.Operands[0] + 2);
+            }
         }
         else
         {
-            var names = CffIndex.Read(data, headerSize, false);
-            FontName = names.Count > 0 ? System.Text.Encoding.ASCII.GetString(names[0].Span) : null;
+            var names = CffIndex.Read(data, hdrSize, false);
             var tops = CffIndex.Read(data, names.End, false);
-            if (tops.Count == 0) throw new InvalidDataException("The CFF program has no top DICT.");
-            top = CffDict.Parse(tops[0].Span);
+            if (names.Count == 0 || tops.Count == 0)
+                throw new InvalidDataException("The CFF font program holds no font.");
+            FontName = Encoding.ASCII.GetString(names[0].Span);
+            _topDict = CffDict.Parse(tops[0].Span);
             Strings = CffIndex.Read(data, tops.End, false);
             next = Strings.End;
         }
-        TopDict = top;
-        GlobalSubrs = CffIndex.Read(data, next, IsCff2);
-        var charStrings = CffDict.GetInt(top, 17, 0, -1);
-        if (charStrings <= 0) throw new InvalidDataException("The CFF program has no charstrings.");
-        CharStrings = CffIndex.Read(data, charStrings, IsCff2);
-        GlyphCount = CharStrings.Count;
-        FontMatrix = CffDict.Find(top, 1207)?.Operands is { Length: 6 } matrix ? matrix : null;
-        IsCidKeyed = !IsCff2 && CffDict.Find(top, 1230) is not null;
 
-        // The font DICTs: those of the FDArray, or the top DICT alone.
-        var fdArray = CffDict.GetInt(top, 1236, 0, -1);
-        if (fdArray > 0)
+        GlobalSubrs = CffIndex.Read(data, next, variable);
+        if (CffDict.GetInt(_topDict, 1206, 0, 2) != 2)
+            throw new NotSupportedException("The CFF font program has Type 1 charstrings.");
+
+        var charStrings = CffDict.GetInt(_topDict, CharStringsOp, 0, 0);
+        if (charStrings <= 0)
+            throw new InvalidDataException("The CFF font program has no CharStrings.");
+        CharStrings = CffIndex.Read(data, charStrings, variable);
+        FontMatrix = CffDict.Find(_topDict, FontMatrixOp)?.Operands is { Length: 6 } matrix ? matrix : null;
+        IsCidKeyed = !variable && CffDict.Find(_topDict, RosOp) is not null;
+
+        var fdArray = CffDict.GetInt(_topDict, FdArrayOp, 0, 0);
+        if (IsCidKeyed || (variable && fdArray > 0))
         {
-            var index = CffIndex.Read(data, fdArray, IsCff2);
-            for (var i = 0; i < index.Count; i++) FontDicts.Add(CffDict.Parse(index[i].Span));
+            var fonts = CffIndex.Read(data, fdArray, variable);
+            var fontDicts = new List<List<CffDictEntry>>(fonts.Count);
+            var privates = new List<PrivateDict>(fonts.Count);
+            for (var i = 0; i < fonts.Count; i++)
+            {
+                var fontDict = CffDict.Parse(fonts[i].Span);
+                fontDicts.Add(fontDict);
+                privates.Add(ReadPrivate(fontDict));
+            }
+
+            if (fontDicts.Count == 0)
+                throw new InvalidDataException("The CFF font program has an empty FDArray.");
+            FontDicts = fontDicts;
+            Privates = privates;
+            var fdSelect = CffDict.GetInt(_topDict, FdSelectOp, 0, 0);
+            if (fdSelect > 0)
+                _fdSelect = ReadFdSelect(span, fdSelect, CharStrings.Count, fontDicts.Count);
+            else if (IsCidKeyed)
+                throw new InvalidDataException("The CID-keyed CFF font program has no FDSelect.");
         }
         else
         {
-            FontDicts.Add(top);
-        }
-        foreach (var dict in FontDicts)
-        {
-            Privates.Add(ReadPrivate(dict));
+            // A name-keyed font is its own single font DICT.
+            FontDicts = [_topDict];
+            Privates = [ReadPrivate(_topDict)];
         }
 
-        _fdSelect = new int[GlyphCount];
-        var fdSelect = CffDict.GetInt(top, 1237, 0, -1);
-        if (fdSelect > 0 && FontDicts.Count > 1)
+        if (!variable)
         {
-            ReadFdSelect(span, fdSelect);
+            _encodingOffset = CffDict.GetInt(_topDict, EncodingOp, 0, 0);
+            _charset = ReadCharset(span, CffDict.GetInt(_topDict, CharsetOp, 0, 0), CharStrings.Count);
         }
-        _charset = IsCff2 ? [] : ReadCharset(span, CffDict.GetInt(top, 15, 0, 0));
     }
 
-    /// <summary>The program's bytes.</summary>
-    public ReadOnlyMemory<byte> Data { get; }
-
-    /// <summary>Whether this is a CFF2 table.</summary>
+    /// <summary>True for a CFF2 table, whose charstrings carry no widths and may blend.</summary>
     public bool IsCff2 { get; }
 
-    /// <summary>Whether the font is CID-keyed (its top DICT has <c>ROS</c>).</summary>
+    /// <summary>True for a CID-keyed CFF: its Top DICT starts with ROS, and its charset holds CIDs.</summary>
     public bool IsCidKeyed { get; }
 
-    /// <summary>The font's name from the Name INDEX; none in CFF2.</summary>
+    /// <summary>The PostScript name from the Name INDEX; null in CFF2, which has none.</summary>
     public string? FontName { get; }
 
-    /// <summary>The top DICT.</summary>
-    public List<CffDictEntry> TopDict { get; }
-
-    /// <summary>The String INDEX of the strings after the 391 standard ones; empty in CFF2.</summary>
-    public CffIndex Strings { get; }
-
-    /// <summary>The global subroutines.</summary>
-    public CffIndex GlobalSubrs { get; }
-
-    /// <summary>The charstrings, one per glyph.</summary>
-    public CffIndex CharStrings { get; }
-
-    /// <summary>The number of glyphs.</summary>
-    public int GlyphCount { get; }
-
-    /// <summary>The top DICT's <c>FontMatrix</c>, or <see langword="null"/> for the default.</summary>
+    /// <summary>The Top DICT's FontMatrix, or null when it takes the default 1/1000 em.</summary>
     public double[]? FontMatrix { get; }
 
-    /// <summary>The font DICTs: the FDArray's, or the top DICT alone.</summary>
-    public List<List<CffDictEntry>> FontDicts { get; } = [];
+    /// <summary>The number of glyphs: the count of the CharStrings INDEX.</summary>
+    public int GlyphCount => CharStrings.Count;
 
-    /// <summary>The Private DICT of each font DICT.</summary>
-    public List<PrivateDict> Privates { get; } = [];
+    /// <summary>The charstring of each glyph.</summary>
+    public CffIndex CharStrings { get; }
 
-    /// <summary>The font DICT a glyph uses.</summary>
+    /// <summary>The global subroutines, shared by every glyph.</summary>
+    public CffIndex GlobalSubrs { get; }
+
+    /// <summary>The String INDEX: the strings of SID 391 onwards. Empty in CFF2.</summary>
+    public CffIndex Strings { get; }
+
+    /// <summary>The font DICTs: the FDArray, or for a name-keyed font the Top DICT alone.</summary>
+    public IReadOnlyList<List<CffDictEntry>> FontDicts { get; }
+
+    /// <summary>The Private DICT of each font DICT, at the default instance.</summary>
+    public IReadOnlyList<PrivateDict> Privates { get; }
+
+    /// <summary>The font DICT (and so the Private DICT) a glyph selects.</summary>
     public int GetFontDictIndex(int glyph) =>
-        (uint)glyph < (uint)_fdSelect.Length && _fdSelect[glyph] < Privates.Count ? _fdSelect[glyph] : 0;
-
-    /// <summary>The string id of a glyph's name, or its CID in a CID-keyed font.</summary>
-    public int GlyphSid(int glyph) => (uint)glyph < (uint)_charset.Length ? _charset[glyph] : 0;
-
-    /// <summary>The glyph whose name has the string id <paramref name="sid"/>, or -1.</summary>
-    public int GlyphForSid(int sid)
-    {
-        _glyphsBySid ??= BuildSidMap();
-        return _glyphsBySid.TryGetValue(sid, out var glyph) ? glyph : -1;
-    }
-
-    /// <summary>The glyph of a CID in a CID-keyed font, or 0, the .notdef glyph.</summary>
-    public int GlyphForCid(int cid)
-    {
-        if (!IsCidKeyed)
-        {
-            return (uint)cid < (uint)GlyphCount ? cid : 0;
-        }
-        var glyph = GlyphForSid(cid);
-        return glyph < 0 ? 0 : glyph;
-    }
-
-    /// <summary>The CID of each glyph of a CID-keyed font, in glyph order.</summary>
-    public int[] ReadCids() => [.. _charset];
+        _fdSelect is { } select && (uint)glyph < (uint)select.Length ? select[glyph] : 0;
 
     /// <summary>
-    /// The entries of a font DICT's Private DICT. In CFF2, blended operands take their default
-    /// values; the deltas of the variation store are not applied.
+    /// The entries of a Private DICT at a location of a variable font: the blends of a CFF2
+    /// Private DICT are resolved at <paramref name="coordinates"/>; otherwise the parsed entries.
     /// </summary>
-    public List<CffDictEntry> ResolvePrivate(int fd, IReadOnlyList<double>? coordinates)
+    public IReadOnlyList<CffDictEntry> ResolvePrivate(int fd, int[]? coordinates)
     {
-        var entries = Privates[Math.Clamp(fd, 0, Privates.Count - 1)].Entries;
-        var resolved = new List<CffDictEntry>(entries.Count);
-        foreach (var entry in entries)
-        {
-            // vsindex and blend have no meaning once the values are fixed.
-            if (entry.Operator is 22 or 23) continue;
-            resolved.Add(entry);
-        }
-        return resolved;
+        var priv = Privates[fd];
+        return IsCff2 && coordinates is { Length: > 0 }
+            ? CffDict.Parse(priv.Raw.Span, _store, coordinates)
+            : priv.Entries;
     }
 
     /// <summary>
-    /// The scalar of each region that the item variation data <paramref name="vsindex"/> of the
-    /// CFF2 variation store lists, at the normalized coordinates <paramref name="coordinates"/>
-    /// (F2Dot14, 16384 for 1); empty where the table has no store.
+    /// The weight each region of variation data <paramref name="vsindex"/> gives at
+    /// <paramref name="coordinates"/>: what a CFF2 blend multiplies its deltas by. All zero at
+    /// the default instance.
     /// </summary>
-    public double[] RegionScalars(int vsindex, IReadOnlyList<int> coordinates)
+    public double[] BlendScalars(int vsindex, int[] coordinates)
     {
-        var offset = CffDict.GetInt(TopDict, 24, 0, 0);
-        var span = Data.Span;
-        if (!IsCff2 || offset <= 0 || offset + 10 > span.Length)
-        {
-            return [];
-        }
-        // The store follows its own two-byte length; its offsets count from there.
-        var store = offset + 2;
-        var regionList = store + Offset32(span, store + 2);
-        int dataCount = U16(span, store + 6);
-        if ((uint)vsindex >= (uint)dataCount)
-        {
-            throw new InvalidDataException($"A CFF2 charstring selects the missing variation data {vsindex}.");
-        }
-        var data = store + Offset32(span, store + 8 + 4 * vsindex);
-        int axisCount = U16(span, regionList), regionCount = U16(span, regionList + 2);
-        int regionIndexCount = U16(span, data + 4);
-        var scalars = new double[regionIndexCount];
-        for (var r = 0; r < regionIndexCount; r++)
-        {
-            int region = U16(span, data + 6 + 2 * r);
-            if (region >= regionCount)
-            {
-                throw new InvalidDataException("A CFF2 variation store names a missing region.");
-            }
-            var scalar = 1d;
-            for (var axis = 0; axis < axisCount && scalar != 0; axis++)
-            {
-                var at = regionList + 4 + (region * axisCount + axis) * 6;
-                double start = I16(span, at), peak = I16(span, at + 2), end = I16(span, at + 4);
-                double coordinate = axis < coordinates.Count ? coordinates[axis] : 0;
-                if (peak == 0 || start > peak || peak > end || (start < 0 && end > 0))
-                {
-                    continue; // the axis does not limit this region
-                }
-                if (coordinate < start || coordinate > end)
-                {
-                    scalar = 0;
-                }
-                else if (coordinate < peak)
-                {
-                    scalar *= (coordinate - start) / (peak - start);
-                }
-                else if (coordinate > peak)
-                {
-                    scalar *= (end - coordinate) / (end - peak);
-                }
-            }
-            scalars[r] = scalar;
-        }
+        if (_store is null)
+            throw new InvalidDataException("A CFF2 charstring blends values without a variation store.");
+        var scalars = new double[_store.RegionCount(vsindex)];
+        if (scalars.Length > 0 && coordinates.Length > 0)
+            _store.GetRegionScalars(vsindex, coordinates, scalars);
         return scalars;
     }
 
-    /// <summary>The standard string id of each code of the Standard Encoding, 0 where it has none.</summary>
-    public static ReadOnlySpan<byte> StandardEncodingSids =>
-    [
-        0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0,
-        1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23, 24, 25, 26, 27, 28, 29, 30, 31, 32,
-        33, 34, 35, 36, 37, 38, 39, 40, 41, 42, 43, 44, 45, 46, 47, 48, 49, 50, 51, 52, 53, 54, 55, 56, 57, 58, 59, 60, 61, 62, 63, 64,
-        65, 66, 67, 68, 69, 70, 71, 72, 73, 74, 75, 76, 77, 78, 79, 80, 81, 82, 83, 84, 85, 86, 87, 88, 89, 90, 91, 92, 93, 94, 95, 0,
-        0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0,
-        0, 96, 97, 98, 99, 100, 101, 102, 103, 104, 105, 106, 107, 108, 109, 110, 0, 111, 112, 113, 114, 0, 115, 116, 117, 118, 119, 120, 121, 122, 0, 123,
-        0, 124, 125, 126, 127, 128, 129, 130, 131, 0, 132, 133, 0, 134, 135, 136, 137, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0,
-        0, 138, 0, 139, 0, 0, 0, 0, 140, 141, 142, 143, 0, 0, 0, 0, 0, 144, 0, 0, 0, 145, 0, 0, 146, 147, 148, 149, 0, 0, 0, 0,
-    ];
+    /// <summary>The charset's SID of a glyph (its CID in a CID-keyed font); 0 for .notdef or a glyph out of range.</summary>
+    public int GlyphSid(int glyph) =>
+        _charset is { } charset && (uint)glyph < (uint)charset.Length ? charset[glyph] : 0;
 
-    private Dictionary<int, int> BuildSidMap()
+    /// <summary>The first glyph whose charset SID is <paramref name="sid"/>, or -1 when none is.</summary>
+    public int GlyphForSid(int sid)
     {
-        var map = new Dictionary<int, int>(_charset.Length);
-        for (var glyph = 0; glyph < _charset.Length; glyph++)
-        {
-            map.TryAdd(_charset[glyph], glyph);
-        }
+        if (_charset is null)
+            return -1;
+        _glyphBySid ??= BySid(_charset);
+        return _glyphBySid.TryGetValue(sid, out var glyph) ? glyph : -1;
+    }
+
+    /// <summary>
+    /// The glyph a CID selects: through the charset in a CID-keyed font, else the CID is the
+    /// glyph index. 0 (.notdef) when no glyph has it.
+    /// </summary>
+    public int GlyphForCid(int cid)
+    {
+        if (IsCidKeyed)
+            return GlyphForSid(cid) is var glyph and > 0 ? glyph : 0;
+        return (uint)cid < (uint)GlyphCount ? cid : 0;
+    }
+
+    /// <summary>The CID of every glyph of a CID-keyed font, in glyph order.</summary>
+    public IEnumerable<int> ReadCids()
+    {
+        for (var glyph = 0; glyph < GlyphCount; glyph++)
+            yield return GlyphSid(glyph);
+    }
+
+    /// <summary>The glyph the font's own encoding gives a one-byte code; 0 (.notdef) when unmapped.</summary>
+    public int GlyphForCode(int code)
+    {
+        if ((uint)code >= 256 || IsCidKeyed || IsCff2)
+            return 0;
+        _glyphByCode ??= ReadEncoding();
+        return _glyphByCode[code];
+    }
+
+    private static Dictionary<int, int> BySid(int[] charset)
+    {
+        var map = new Dictionary<int, int>(charset.Length);
+        for (var glyph = 0; glyph < charset.Length; glyph++)
+            map.TryAdd(charset[glyph], glyph);
         return map;
     }
 
-    private PrivateDict ReadPrivate(List<CffDictEntry> dict)
+    /// <summary>Reads the Private DICT a font DICT points at, with its local subroutines.</summary>
+    private PrivateDict ReadPrivate(List<CffDictEntry> fontDict)
     {
-        if (CffDict.Find(dict, 18) is not { Operands: { Length: 2 } operands })
-        {
+        if (CffDict.Find(fontDict, PrivateOp)?.Operands is not { Length: >= 2 } range)
             return new PrivateDict([], ReadOnlyMemory<byte>.Empty, null, 0, 0);
-        }
-        int size = (int)operands[0], offset = (int)operands[1];
-        if (size < 0 || offset < 0 || (long)offset + size > Data.Length)
-        {
-            throw new InvalidDataException("A CFF Private DICT lies outside the program.");
-        }
-        var raw = Data.Slice(offset, size);
-        var entries = CffDict.Parse(raw.Span);
-        CffIndex? subrs = null;
-        var local = CffDict.GetInt(entries, 19, 0, 0);
-        if (local > 0)
-        {
-            subrs = CffIndex.Read(Data, offset + local, IsCff2);
-        }
+        int size = (int)range[0], offset = (int)range[1];
+        Check(_data.Span, offset, size);
+        var raw = _data.Slice(offset, size);
+        var entries = CffDict.Parse(raw.Span, _store);
+        // Subrs is an offset from the start of the Private DICT.
+        var subrsOffset = CffDict.GetInt(entries, SubrsOp, 0, 0);
+        CffIndex? subrs = subrsOffset > 0 ? CffIndex.Read(_data, offset + subrsOffset, IsCff2) : null;
         return new PrivateDict(entries, raw, subrs,
-            CffDict.Find(entries, 20)?.Operands is { Length: > 0 } d ? d[0] : 0,
-            CffDict.Find(entries, 21)?.Operands is { Length: > 0 } n ? n[0] : 0);
+            CffDict.GetNumber(entries, DefaultWidthXOp, 0, 0),
+            CffDict.GetNumber(entries, NominalWidthXOp, 0, 0));
     }
 
-    private void ReadFdSelect(ReadOnlySpan<byte> span, int offset)
+    /// <summary>Reads FDSelect format 0 or 3, or CFF2's format 4, into a font DICT per glyph.</summary>
+    private static ushort[] ReadFdSelect(ReadOnlySpan<byte> span, int offset, int glyphCount, int fdCount)
     {
-        int format = span[offset];
+        var select = new ushort[glyphCount];
+        var format = U8(span, offset);
         switch (format)
         {
             case 0:
-                for (var glyph = 0; glyph < GlyphCount; glyph++) _fdSelect[glyph] = span[offset + 1 + glyph];
+                Check(span, offset + 1, glyphCount);
+                for (var i = 0; i < glyphCount; i++)
+                    select[i] = span[offset + 1 + i];
                 break;
-            case 3 or 4:
+            case 3:
+            case 4:
             {
-                // Ranges: a first glyph and a font DICT each, then a sentinel glyph.
                 var wide = format == 4;
-                var ranges = wide ? (int)Offset32(span, offset + 1) : U16(span, offset + 1);
+                var count = wide ? Offset32(span, offset + 1) : U16(span, offset + 1);
                 var at = offset + (wide ? 5 : 3);
-                var step = wide ? 6 : 3;
-                for (var r = 0; r < ranges; r++)
+                var recordSize = wide ? 6 : 3;
+                CheckArray(span, at, count, recordSize);
+                for (var r = 0; r < count; r++)
                 {
-                    int first = wide ? (int)Offset32(span, at + r * step) : U16(span, at + r * step);
-                    int fd = wide ? U16(span, at + r * step + 4) : span[at + r * step + 2];
-                    int end = wide ? (int)Offset32(span, at + (r + 1) * step) : U16(span, at + (r + 1) * step);
-                    for (var glyph = first; glyph < end && glyph < GlyphCount; glyph++) _fdSelect[glyph] = fd;
+                    var record = at + r * recordSize;
+                    var first = wide ? Offset32(span, record) : U16(span, record);
+                    int fd = wide ? U16(span, record + 4) : U8(span, record + 2);
+                    // Each range runs to the next range's first glyph, the last to the sentinel.
+                    var end = wide ? Offset32(span, record + recordSize) : U16(span, record + recordSize);
+                    for (var g = first; g < end && g < glyphCount; g++)
+                        select[g] = (ushort)fd;
                 }
+
                 break;
             }
             default:
-                throw new InvalidDataException($"The CFF FDSelect format {format} is not known.");
+                throw new InvalidDataException($"A CFF FDSelect has the unknown format {format}.");
         }
+
+        foreach (var fd in select)
+        {
+            if (fd >= fdCount)
+                throw new InvalidDataException($"A CFF FDSelect refers to the missing font DICT {fd}.");
+        }
+
+        return select;
     }
 
-    private int[] ReadCharset(ReadOnlySpan<byte> span, int offset)
+    /// <summary>Reads the charset: a predefined one (0 ISOAdobe, 1 Expert, 2 ExpertSubset) or format 0, 1 or 2.</summary>
+    private static int[] ReadCharset(ReadOnlySpan<byte> span, int offset, int glyphCount)
     {
-        var charset = new int[GlyphCount];
-        if (offset <= 2)
+        var sids = new int[glyphCount];
+        switch (offset)
         {
-            // The predefined ISOAdobe charset names glyph i with string id i; the expert
-            // charsets are not used by fonts embedded in PDF and read the same way here.
-            for (var glyph = 0; glyph < GlyphCount; glyph++) charset[glyph] = glyph;
-            return charset;
+            case 0:
+                for (var i = 0; i < glyphCount && i <= 228; i++)
+                    sids[i] = i;
+                return sids;
+            case 1:
+            case 2:
+                var predefined = offset == 1 ? ExpertCharsetSids : ExpertSubsetCharsetSids;
+                for (var i = 0; i < glyphCount && i < predefined.Length; i++)
+                    sids[i] = predefined[i];
+                return sids;
         }
-        int format = span[offset];
+
+        var format = U8(span, offset);
         var at = offset + 1;
-        var g = 1;
+        var glyph = 1;
         switch (format)
         {
             case 0:
-                for (; g < GlyphCount; g++, at += 2) charset[g] = U16(span, at);
+                CheckArray(span, at, glyphCount - 1, 2);
+                for (; glyph < glyphCount; glyph++)
+                    sids[glyph] = U16(span, at + 2 * (glyph - 1));
                 break;
-            case 1 or 2:
-                while (g < GlyphCount)
+            case 1:
+            case 2:
+                while (glyph < glyphCount)
                 {
                     int first = U16(span, at);
-                    int left = format == 1 ? span[at + 2] : U16(span, at + 2);
+                    int left = format == 1 ? U8(span, at + 2) : U16(span, at + 2);
                     at += format == 1 ? 3 : 4;
-                    for (var k = 0; k <= left && g < GlyphCount; k++) charset[g++] = first + k;
+                    for (var i = 0; i <= left && glyph < glyphCount; i++)
+                        sids[glyph++] = first + i;
                 }
+
                 break;
             default:
-                throw new InvalidDataException($"The CFF charset format {format} is not known.");
+                throw new InvalidDataException($"A CFF charset has the unknown format {format}.");
         }
-        return charset;
+
+        return sids;
+    }
+
+    /// <summary>
+    /// Reads the encoding of a name-keyed font into a glyph per code: the predefined Standard (0)
+    /// or Expert (1) encoding through the charset, or format 0 or 1 with its supplements.
+    /// </summary>
+    private int[] ReadEncoding()
+    {
+        var glyphs = new int[256];
+        if (_encodingOffset is 0 or 1)
+        {
+            var sids = _encodingOffset == 0 ? StandardEncodingSids : ExpertEncodingSids;
+            for (var code = 0; code < 256; code++)
+                glyphs[code] = sids[code] == 0 ? 0 : Math.Max(0, GlyphForSid(sids[code]));
+            return glyphs;
+        }
+
+        var span = _data.Span;
+        int at = _encodingOffset;
+        var format = U8(span, at);
+        at++;
+        switch (format & 0x7F)
+        {
+            case 0:
+            {
+                int count = U8(span, at++);
+                Check(span, at, count);
+                for (var i = 0; i < count; i++)
+                {
+                    if (i + 1 < GlyphCount)
+                        glyphs[span[at + i]] = i + 1;
+                }
+
+                at += count;
+                break;
+            }
+            case 1:
+            {
+                int ranges = U8(span, at++);
+                Check(span, at, 2 * ranges);
+                var glyph = 1;
+                for (var r = 0; r < ranges; r++)
+                {
+                    int first = span[at + 2 * r], left = span[at + 2 * r + 1];
+                    for (var code = first; code <= first + left && code < 256; code++, glyph++)
+                    {
+                        if (glyph < GlyphCount)
+                            glyphs[code] = glyph;
+                    }
+                }
+
+                at += 2 * ranges;
+                break;
+            }
+            default:
+                throw new InvalidDataException($"A CFF encoding has the unknown format {format & 0x7F}.");
+        }
+
+        // The high bit adds supplements: further codes for glyphs named by SID.
+        if ((format & 0x80) != 0)
+        {
+            int count = U8(span, at++);
+            CheckArray(span, at, count, 3);
+            for (var i = 0; i < count; i++)
+            {
+                int code = span[at + 3 * i];
+                var glyph = GlyphForSid(U16(span, at + 3 * i + 1));
+                if (glyph > 0)
+                    glyphs[code] = glyph;
+            }
+        }
+
+        return glyphs;
     }
 }

@@ -2,43 +2,43 @@ namespace Garrarix.Pdf.Fonts.Cff;
 
 internal sealed partial class CharStringInterpreter
 {
-    /// <summary>The vsindex the cached region scalars were taken for.</summary>
-    private int _blendScalarsFor = -1;
+    /// <summary>The vsindex whose region scalars <c>_blendScalars</c> holds.</summary>
+    private int _blendVsindex;
 
     /// <summary>
-    /// The CFF2 <c>blend</c> operator: of the n values and their deltas for each region on the
-    /// stack, n blended values stay, each its default plus its deltas weighted by the region
-    /// scalars at the instance's coordinates.
+    /// CFF2's blend: n default values, n × k deltas and the count n on the stack become the n
+    /// values at the interpreter's location, each default plus its deltas weighted by the k
+    /// region scalars of the current vsindex.
     /// </summary>
     private void Blend()
     {
-        if (_sp < 1)
+        Need(1);
+        int n = (int)_stack[--_sp];
+        if (_blendScalars is null || _blendVsindex != _vsindex)
         {
-            throw new InvalidDataException("A CFF2 blend has no count.");
+            _blendScalars = _font.BlendScalars(_vsindex, _coords);
+            _blendVsindex = _vsindex;
         }
-        var n = (int)_stack[--_sp];
-        if (_blendScalars is null || _blendScalarsFor != _vsindex)
-        {
-            _blendScalars = _font.RegionScalars(_vsindex, _coords);
-            _blendScalarsFor = _vsindex;
-        }
-        var scalars = _blendScalars;
-        var k = scalars.Length;
-        var total = (long)n * (k + 1);
+
+        int k = _blendScalars.Length;
+        long total = (long)n * (k + 1);
         if (n < 0 || total > _sp)
         {
-            throw new InvalidDataException("A CFF2 blend has too few operands.");
+            throw new InvalidDataException("A charstring blend has too few operands.");
         }
-        var start = _sp - (int)total;
-        for (var i = 0; i < n; i++)
+
+        int first = _sp - (int)total;
+        for (int i = 0; i < n; i++)
         {
-            var value = _stack[start + i];
-            for (var j = 0; j < k; j++)
+            double value = _stack[first + i];
+            for (int j = 0; j < k; j++)
             {
-                value += _stack[start + n + (i * k) + j] * scalars[j];
+                value += _blendScalars[j] * _stack[first + n + i * k + j];
             }
-            _stack[start + i] = value;
+
+            _stack[first + i] = value;
         }
-        _sp = start + n;
+
+        _sp = first + n;
     }
 }
