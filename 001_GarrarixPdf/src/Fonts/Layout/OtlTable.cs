@@ -16,7 +16,7 @@ namespace Garrarix.Pdf.Fonts.Layout;
 /// <param name="AutoZwj">Whether its matches join the across-ZWJ and
 /// emoji passes.</param>
 internal readonly record struct LookupRef(
-    int Index, ulong Mask, int Value, bool AutoZwj);
+    int Index, ulong Mask, int Value = 1, bool AutoZwj = true);
 
 /// <summary>
 /// A feature the caller asks for, with the mask bit it maps to.

@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
 using System.Globalization;
 using Garrarix.Pdf.Fonts.Layout;
-using OpenTypeShaper;
+using static Garrarix.Pdf.Fonts.Shaping.OpenTypeShaper;
 
 namespace Garrarix.Pdf.Fonts.Shaping;
 
