@@ -3,7 +3,7 @@ namespace Garrarix.Pdf.Templates;
 /// <param name="Root">The identifier `{{#if name}}` tests: the first dot-separated component of the
 /// current text for an expression node, the variable name for an each-section's collection, and null
 /// for block sections.</param>
-internal readonly record struct Segment(SegmentKind Kind, string Text, Expr? Expr, Expr? Format = null,
+internal readonly record struct Segment(SegmentKind Kind, string Text, Expr? Expr = null, Expr? Format = null,
     string? Suffix = null, Expr? Fallback = null, string? Root = null, SourcePos? Pos = null)
 {
     /// <summary>True when a fallback expression is set and the binding's root name is bound in the scope.</summary>

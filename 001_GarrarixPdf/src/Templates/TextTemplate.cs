@@ -85,7 +85,7 @@ internal sealed partial class TextTemplate
                     segments.Add(new Segment(SegmentKind.PageCount, source)); break;
                 case "page.number" or "page.count":
                     // A format other than a plain number still fills in per page, so it is a field, not literal text.
-                    segments.Add(new Segment(SegmentKind.Field, name, Format: format)); break;
+                    segments.Add(new Segment(SegmentKind.Field, name, Suffix: format)); break;
                 case var _ when name is "page.label" or "page.section-number" or "page.section-count"
                     or "section.page" or "section.pages" or "section.first-page" or "section.last-page"
                     or "section.words" or "section.characters" or "section.reading-time"
@@ -99,13 +99,13 @@ internal sealed partial class TextTemplate
                     // from the data. Any Field without a fallback counts as a layout token and
                     // cannot be rendered outside layout. A date-filter form parses its whole
                     // source, so the |date filter applies to the data value too.
-                    segments.Add(new Segment(SegmentKind.Field, name, Format: format,
+                    segments.Add(new Segment(SegmentKind.Field, name, Suffix: format,
                         Fallback: about && !head.Contains('-', StringComparison.Ordinal) ? dated switch
                         {
                             null => ExprParser.Parse(head, cursor.At(i + 1 + formatIndex), filters, limits),
                             _ => ExprParser.Parse(source, pos2, filters, limits),
                         } : null,
-                        Alias: head == name ? null : head[..head.IndexOf('.', StringComparison.Ordinal)], Pos: pos1));
+                        Root: head == name ? null : head[..head.IndexOf('.', StringComparison.Ordinal)], Pos: pos1));
                     break;
                 case var _ when FieldCall(name) is { } call:
                 {
@@ -134,10 +134,10 @@ internal sealed partial class TextTemplate
                         segments.Add(new Segment(SegmentKind.Field, call,
                             ExprParser.Parse(arguments[..comma], cursor.At(argumentsAt), filters, limits),
                             ExprParser.Parse(shownFormat, cursor.At(argumentsAt + comma + 1), filters, limits),
-                            Format: format));
+                            Suffix: format));
                         break;
                     }
-                    segments.Add(new Segment(SegmentKind.Field, call, ExprParser.Parse(arguments, cursor.At(argumentsAt), filters, limits), Format: format));
+                    segments.Add(new Segment(SegmentKind.Field, call, ExprParser.Parse(arguments, cursor.At(argumentsAt), filters, limits), Suffix: format));
                     break;
                 }
                 default:
