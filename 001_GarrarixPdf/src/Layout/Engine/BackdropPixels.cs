@@ -76,6 +76,45 @@ internal sealed class BackdropPixels
         return new(image, space, samples, alpha);
     }
 
+    /// <summary>
+    /// The WCAG relative luminance the picture paints at pixel (<paramref name="x"/>, <paramref name="y"/>), rows
+    /// counted from the top; null where its soft mask leaves the pixel fully transparent.
+    /// </summary>
+    public double? Luminance(int x, int y)
+    {
+        if (!_alpha.IsEmpty && _alpha.Span[(y * Width) + x] == 0)
+        {
+            return null;
+        }
+        var max = (1 << _bits) - 1;
+        Span<double> components = stackalloc double[4];
+        if (_paletteComponents > 0)
+        {
+            // An indexed pixel's decode range maps the sample onto an index, 0 to 2^bits − 1 by default.
+            var index = _decode.Count >= 2 ? (int)Math.Round(_decode[0] + (Sample(x, y, 0) * (_decode[1] - _decode[0]) / max)) : Sample(x, y, 0);
+            var palette = _palette.Span;
+            var entries = palette.Length / _paletteComponents;
+            index = Math.Clamp(index, 0, Math.Max(0, entries - 1));
+            if (entries == 0)
+            {
+                return null;
+            }
+            for (var c = 0; c < _paletteComponents; c++)
+            {
+                components[c] = palette[(index * _paletteComponents) + c] / 255d;
+            }
+            return Backdrops.Luminance(components[.._paletteComponents]);
+        }
+        for (var c = 0; c < _components; c++)
+        {
+            // Without a decode array each component runs from 0 to 1.
+            var low = _decode.Count >= (2 * c) + 2 ? _decode[2 * c] : 0d;
+            var high = _decode.Count >= (2 * c) + 2 ? _decode[(2 * c) + 1] : 1d;
+            components[c] = Math.Clamp(low + (Sample(x, y, c) * (high - low) / max), 0d, 1d);
+        }
+        return Backdrops.Luminance(components[.._components]);
+    }
+
     /// <summary>True for the spaces <see cref="Read"/> can decode.</summary>
     private static bool Readable(PdfColorSpace space) => space is IndexedColorSpace indexed
         ? indexed.BaseSpace.ComponentCount is 1 or 3 or 4 && indexed.BaseSpace is not IndexedColorSpace

@@ -25,6 +25,36 @@ sealed class BodyStream(RowFeed feed, Track[] tracks, int columns, string path)
     public int MostRows { get; private set; }
 
     /// <summary>
+    /// Takes the next part of the body: up to <see cref="PartRows"/> rows from the feed, checked and put on the grid,
+    /// numbered after the rows of the parts before it. Null once the feed has no rows left.
+    /// </summary>
+    public TablePart? Next()
+    {
+        if (Finished)
+            return null;
+        // The first part starts the feed, which first reads the feeds laid out before it to their end.
+        if (!_started)
+        {
+            Feed.Begin(path);
+            _started = true;
+        }
+        var rows = new List<RowSpec>(PartRows);
+        while (rows.Count < PartRows && Feed.TryTakeRow(out var row))
+        {
+            Check(row, _offset + rows.Count + 1);
+            rows.Add(row);
+        }
+        if (rows.Count < PartRows)
+            Finished = true;
+        if (rows.Count == 0)
+            return null;
+        MostRows = Math.Max(MostRows, rows.Count);
+        var part = PreparedTable.Place(rows, columns, "body", path, _offset);
+        _offset += rows.Count;
+        return part;
+    }
+
+    /// <summary>
     /// Checks that no cell of a row holds content that needs the finished page list, or content that is numbered and
     /// listed before the layout from all the rows (notes, index terms, headings, captions and lists): a part only has
     /// its own rows.

@@ -385,6 +385,71 @@ internal sealed class DisplayInterpreter
         Dictionary<(PdfResourceKind, PdfName), PdfResource> resources, PdfResourceKind kind, Operand operand) =>
         operand.Value is PdfName name && resources.TryGetValue((kind, name), out PdfResource? resource) ? resource : null;
 
+    /// <summary>
+    /// The colour space a <c>CS</c> or <c>cs</c> operand names, with the initial colour that space starts with
+    /// (PDF 32000-1:2008, 8.6.8): black in DeviceCMYK, full tint in Separation and DeviceN, each component at 0
+    /// (moved into its range) elsewhere. A pattern space keeps the colour it had until <c>scn</c> names a pattern;
+    /// a name that is neither a device space nor in the resources gives DeviceGray black.
+    /// </summary>
+    private static (PdfColorSpace Space, PdfColor Color) Space(
+        Dictionary<(PdfResourceKind, PdfName), PdfResource> resources, Operand operand, PdfColor current)
+    {
+        var space = operand.Value is PdfName name
+            ? name == GraphicsNames.DeviceGray ? DeviceColorSpace.Gray
+            : name == GraphicsNames.DeviceRGB ? DeviceColorSpace.Rgb
+            : name == GraphicsNames.DeviceCMYK ? DeviceColorSpace.Cmyk
+            : name == GraphicsNames.Pattern ? PatternColorSpace.Colored
+            : Find(resources, PdfResourceKind.ColorSpace, operand) as PdfColorSpace
+            : null;
+        if (space is null)
+            return (DeviceColorSpace.Gray, DeviceGray.Black);
+        if (space is PatternColorSpace)
+            return (space, current);
+        Span<double> initial = stackalloc double[space.ComponentCount];
+        for (var i = 0; i < initial.Length; i++)
+        {
+            var (minimum, maximum) = space.GetRange(i);
+            initial[i] = space is SeparationColorSpace or DeviceNColorSpace ? Math.Min(1, maximum) : Math.Clamp(0, minimum, maximum);
+        }
+        if (space == DeviceColorSpace.Cmyk)
+            initial[3] = 1;
+        return (space, space.Color(initial));
+    }
+
+    /// <summary>
+    /// The colour an <c>SC</c>, <c>sc</c>, <c>SCN</c> or <c>scn</c> operator sets in <paramref name="space"/>: its
+    /// numbers, each moved into the component's range, or for a pattern space the pattern its last operand names,
+    /// with the numbers before it as the colour of an uncoloured tiling pattern. Operands that do not make a colour
+    /// leave <paramref name="current"/> in place.
+    /// </summary>
+    private static PdfColor Color(
+        Dictionary<(PdfResourceKind, PdfName), PdfResource> resources, PdfColorSpace space, Operand[] o, PdfColor current)
+    {
+        if (space is PatternColorSpace patterns)
+        {
+            if (o.Length == 0 || Find(resources, PdfResourceKind.Pattern, o[^1]) is not PdfPattern pattern)
+                return current;
+            if (pattern is not PdfTilingPattern { IsColored: false } tiling)
+                return PdfColor.FromPattern(pattern);
+            if (patterns.Underlying is not { } underlying || o.Length - 1 < underlying.ComponentCount)
+                return current;
+            return PdfColor.FromPattern(tiling, Components(underlying, o));
+        }
+        return o.Length < space.ComponentCount ? current : Components(space, o);
+    }
+
+    /// <summary>The first numbers of <paramref name="o"/> as a colour of <paramref name="space"/>, NaN taken as each range's minimum.</summary>
+    private static PdfColor Components(PdfColorSpace space, Operand[] o)
+    {
+        Span<double> components = stackalloc double[space.ComponentCount];
+        for (var i = 0; i < components.Length; i++)
+        {
+            var (minimum, maximum) = space.GetRange(i);
+            components[i] = double.IsNaN(o[i].Number) ? minimum : Math.Clamp(o[i].Number, minimum, maximum);
+        }
+        return space.Color(components);
+    }
+
     private static PdfMatrix Matrix(Operand[] o, int at) => new(
         o[at].Number, o[at + 1].Number, o[at + 2].Number, o[at + 3].Number, o[at + 4].Number, o[at + 5].Number);
 
