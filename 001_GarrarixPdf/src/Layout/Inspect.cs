@@ -181,7 +181,7 @@ public sealed class InspectedPage
    // the children entirely, the result has zero width or height rather than a negative one.
    if (group.Clip is { } clip) bounds = bounds.Intersect(at.Bounds(clip));
    items[index] = new InspectedItem(index, parent, InspectedItemKind.Group, layer, bounds, null,
-    group.Visibility == E.GroupVisibility.Always ? null : group.Visibility.ToString()) { Path = path };
+    group.Visibility == Visibility.Always ? null : group.Visibility.ToString()) { Path = path };
   }
 
   /// <summary>

@@ -36,9 +36,9 @@ internal static class EditorialBlocks
                             {
                                 AlertTriangle(canvas, size, panel, ink);
                             }).Artifact(), 1, 1, VerticalAlign.Middle)
-                            .Cell(s => s.Text(word, bold: true, color: ink, role: "notice-signal"), 1, 1, VerticalAlign.Middle));
+                            .Cell(s => s.Text(word, bold: true, color: ink, cls: "notice-signal"), 1, 1, VerticalAlign.Middle));
                     else
-                        p.Text(word, bold: true, uppercase: true, color: ink, role: "notice-signal");
+                        p.Text(word.ToUpperInvariant(), bold: true, color: ink, cls: "notice-signal");
                 }, padding: 3, fill: panel)
                 .Box(m =>
                 {
@@ -47,8 +47,8 @@ internal static class EditorialBlocks
                     if (symbol is null) content(m);
                     else
                         m.Grid("16mm 1fr", g => g.Cell(symbol).Cell(content), columnGap: 6);
-                }, padding: 6, cssClass: LevelClass(level));
-        }, accent: panel, stroke: 1.5, topSpace: 6, bottomSpace: 6, cssClass: "notice"));
+                }, padding: 6, cls: LevelClass(level));
+        }, stroke: panel, strokeWidth: 1.5, spaceBefore: 6, spaceAfter: 6, cls: "notice"));
     }
 
     /// <summary>The class added to a notice panel.</summary>

@@ -50,7 +50,7 @@ internal sealed class PageContext
         PlacementBox = placementBox;
         // Each page context starts with an empty map, so balanced-column measurements never carry
         // over from another page.
-        Balances = new Dictionary<BalanceKey, double>();
+        Balances = new Dictionary<Layouter.BalanceKey, double>();
     }
 
     public LaidOutPage Page { get; }
