@@ -31,7 +31,7 @@ internal static partial class GlyphOutlines
     {
         // The unsigned comparison also rejects negative ids, since -1 becomes 4294967295.
         if ((uint)glyph >= (uint)font.GlyphCount)
-            return new GlyphOutline([], ok: false, work: 0);
+            return new GlyphOutline([], IsRead: false, Work: 0);
 
         // When a font carries both glyf and CFF outlines, the glyf ones are read.
         if (font.Core.Glyf is { } trueType)
@@ -40,7 +40,7 @@ internal static partial class GlyphOutlines
         if (font.Core.Cff is { } cff)
             return Read(cff, glyph);
 
-        return new GlyphOutline([], ok: false, work: 0);
+        return new GlyphOutline([], IsRead: false, Work: 0);
     }
 
     /// <summary>The contours a TrueType glyph draws, one list per contour.</summary>
@@ -81,7 +81,7 @@ internal static partial class GlyphOutlines
     {
         var contours = new List<List<(double X, double Y)>>();
         if ((uint)glyph >= (uint)font.GlyphCount)
-            return new GlyphOutline(contours, ok: false, work: 0);
+            return new GlyphOutline(contours, IsRead: false, Work: 0);
 
         var interpreter = new CharStringInterpreter(font, null);
         List<double> path;
@@ -91,7 +91,7 @@ internal static partial class GlyphOutlines
         }
         catch (Exception exception) when (exception is InvalidDataException or InvalidOperationException or IndexOutOfRangeException or ArgumentException or OverflowException)
         {
-            return new GlyphOutline(contours, ok: false, work: interpreter.OperationCount);
+            return new GlyphOutline(contours, IsRead: false, Work: interpreter.OperationCount);
         }
         return FromRecords(path, interpreter.OperationCount);
     }
@@ -108,7 +108,7 @@ internal static partial class GlyphOutlines
             // The cap is checked before each record, so an oversized path is refused as a whole
             // instead of returned in part.
             if (points > MaxPoints)
-                return new GlyphOutline([], ok: false, work: work + points);
+                return new GlyphOutline([], IsRead: false, Work: work + points);
             // Each record is an opcode followed by its operands: 0 and 1 take two numbers (3
             // slots), and any other opcode takes six (7 slots).
             switch ((int)path[i])
@@ -145,7 +145,7 @@ internal static partial class GlyphOutlines
         }
         // A contour of fewer than 3 points encloses no area.
         contours.RemoveAll(c => c.Count < 3);
-        return new GlyphOutline(contours, ok: true, work: work + points);
+        return new GlyphOutline(contours, IsRead: true, Work: work + points);
     }
 
     /// <summary>
@@ -239,6 +239,54 @@ internal static partial class GlyphOutlines
             }
             start = end + 1;
         }
+    }
+
+    /// <summary>
+    /// Flattens one quadratic TrueType contour into points, sampling each curve; two off-curve
+    /// points in a row imply an on-curve point midway. Null when it would take more than
+    /// <paramref name="limit"/> points.
+    /// </summary>
+    static List<(double X, double Y)>? Contour(ReadOnlySpan<GlyphPoint> points, int limit)
+    {
+        int n = points.Length;
+        var result = new List<(double X, double Y)>();
+        if (n == 0) return result;
+        int first = -1;
+        for (int i = 0; i < n; i++) if (points[i].OnCurve) { first = i; break; }
+        (double X, double Y) start = first >= 0
+            ? (points[first].X, points[first].Y)
+            : ((points[n - 1].X + points[0].X) / 2, (points[n - 1].Y + points[0].Y) / 2);
+        int offset = first >= 0 ? first : n - 1;
+        result.Add(start);
+        var current = start;
+        (double X, double Y)? control = null;
+        for (int k = 1; k <= n; k++)
+        {
+            var p = points[(offset + k) % n];
+            (double X, double Y) q = (p.X, p.Y);
+            if (p.OnCurve)
+            {
+                if (control is { } c) Quadratic(result, current, c, q);
+                else result.Add(q);
+                current = q;
+                control = null;
+            }
+            else
+            {
+                if (control is { } c)
+                {
+                    (double X, double Y) mid = ((c.X + q.X) / 2, (c.Y + q.Y) / 2);
+                    Quadratic(result, current, c, mid);
+                    current = mid;
+                }
+                control = q;
+            }
+            if (result.Count > limit) return null;
+        }
+        if (control is { } last) Quadratic(result, current, last, start);
+        // The closing point repeats the start, which the contour already holds.
+        if (result.Count > 1 && result[^1] == start) result.RemoveAt(result.Count - 1);
+        return result.Count > limit ? null : result;
     }
 
     /// <summary>

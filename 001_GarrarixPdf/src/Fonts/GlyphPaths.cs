@@ -166,6 +166,55 @@ internal static partial class GlyphPaths
         }
     }
 
+    /// <summary>
+    /// Appends one quadratic TrueType contour as a closed path: two off-curve points in a row
+    /// imply an on-curve point midway, and each quadratic becomes the equivalent cubic.
+    /// </summary>
+    static void AppendContour(ReadOnlySpan<GlyphPoint> points, PdfMatrix matrix, PdfPathBuilder builder)
+    {
+        int n = points.Length;
+        if (n == 0) return;
+        // The contour starts at an on-curve point, or midway between two off-curve ones.
+        int first = -1;
+        for (int i = 0; i < n; i++) if (points[i].OnCurve) { first = i; break; }
+        PdfPoint start = first >= 0 ? Point(points[first]) : Mid(Point(points[n - 1]), Point(points[0]));
+        int offset = first >= 0 ? first : n - 1;
+        builder.MoveTo(matrix.Transform(start));
+        PdfPoint current = start;
+        PdfPoint? control = null;
+        for (int k = 1; k <= n; k++)
+        {
+            var p = points[(offset + k) % n];
+            var q = Point(p);
+            if (p.OnCurve)
+            {
+                if (control is { } c) Quad(current, c, q);
+                else builder.LineTo(matrix.Transform(q));
+                current = q;
+                control = null;
+            }
+            else
+            {
+                if (control is { } c)
+                {
+                    var mid = Mid(c, q);
+                    Quad(current, c, mid);
+                    current = mid;
+                }
+                control = q;
+            }
+        }
+        if (control is { } last) Quad(current, last, start);
+        builder.Close();
+
+        void Quad(PdfPoint a, PdfPoint c, PdfPoint b)
+        {
+            var c1 = new PdfPoint(a.X + 2.0 / 3 * (c.X - a.X), a.Y + 2.0 / 3 * (c.Y - a.Y));
+            var c2 = new PdfPoint(b.X + 2.0 / 3 * (c.X - b.X), b.Y + 2.0 / 3 * (c.Y - b.Y));
+            builder.CubicTo(matrix.Transform(c1), matrix.Transform(c2), matrix.Transform(b));
+        }
+    }
+
     static PdfPoint Point(GlyphPoint p) => new(p.X, p.Y);
     /// <summary>
     /// Midpoint of two points; (0, 0) and (10, 4) give (5, 2).

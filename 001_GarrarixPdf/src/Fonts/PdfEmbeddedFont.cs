@@ -88,6 +88,21 @@ public sealed partial class PdfEmbeddedFont : PdfFont
         _glyphCopies = AllowsGlyphCopies(permissions);
     }
 
+    /// <summary>
+    /// The source text of each glyph of <paramref name="shaped"/>: the first glyph of a cluster
+    /// gets the cluster's characters, the other glyphs of it an empty string.
+    /// </summary>
+    internal static string[] ClusterTexts(ShapedText shaped)
+    {
+        var texts = new string[shaped.Count];
+        for (int i = 0; i < texts.Length; i++)
+        {
+            texts[i] = shaped.GetClusterText(i);
+        }
+
+        return texts;
+    }
+
     /// <summary>Whether the licence allows copying a glyph's outlines into further glyphs of the embedded font.</summary>
     internal static bool AllowsGlyphCopies(FontEmbeddingPermissions permissions) =>
         !permissions.HasFlag(FontEmbeddingPermissions.NoSubsetting)

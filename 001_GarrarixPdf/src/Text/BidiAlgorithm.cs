@@ -150,6 +150,36 @@ public static class BidiAlgorithm
     }
 
     /// <summary>
+    /// The visual order of <paramref name="line"/> from its resolved <paramref name="levels"/>:
+    /// rule L1 is applied, then rule L2 reverses every run at or above each level, from the
+    /// highest level down to the lowest odd one. <paramref name="order"/> receives the logical
+    /// index shown at each visual position.
+    /// </summary>
+    internal static void GetVisualOrder(ReadOnlySpan<char> line, Span<byte> levels, int paragraphLevel, Span<int> order)
+    {
+        ApplyLineRules(line, levels, (byte)paragraphLevel);
+        byte highest = 0, lowestOdd = byte.MaxValue;
+        for (var i = 0; i < line.Length; i++)
+        {
+            order[i] = i;
+            highest = Math.Max(highest, levels[i]);
+            if ((levels[i] & 1) == 1) lowestOdd = Math.Min(lowestOdd, levels[i]);
+        }
+
+        for (int level = highest; level >= lowestOdd && level > 0; level--)
+        {
+            for (var i = 0; i < line.Length;)
+            {
+                if (levels[order[i]] < level) { i++; continue; }
+                var end = i;
+                while (end < line.Length && levels[order[end]] >= level) end++;
+                order[i..end].Reverse();
+                i = end;
+            }
+        }
+    }
+
+    /// <summary>
     /// The per-code-point form of <see cref="ResolveLevels(ReadOnlySpan{char}, Span{byte}, TextDirection)"/>:
     /// the code points are split after each paragraph separator and every
     /// paragraph is resolved on its own.
