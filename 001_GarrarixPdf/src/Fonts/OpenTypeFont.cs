@@ -659,7 +659,7 @@ public sealed class OpenTypeFont
         public Boolean XHeightFromTable { get; }
         public LayoutTables Layout => _layout ??= new(this);
 
-        public ReadOnlyMemory<Byte>? Table(String tag) => Container.TryGetTable(BigEndian.TagFromString(tag), out ReadOnlyMemory<Byte> data) ? data : null;
+        public ReadOnlyMemory<Byte>? Table(String tag) => Container.TryGetTable(BigEndian.TagFromString(tag), out ReadOnlyMemory<Byte> data) ? data : (ReadOnlyMemory<Byte>?)null;
 
         private ReadOnlyMemory<Byte> Required(String tag) => Table(tag) ?? throw new InvalidDataException("The font has no '" + tag.Trim() + "' table.");
 
