@@ -242,6 +242,54 @@ internal static partial class GlyphOutlines
     }
 
     /// <summary>
+    /// Flattens one quadratic TrueType contour into points, sampling each curve; two off-curve
+    /// points in a row imply an on-curve point midway. Null when it would take more than
+    /// <paramref name="limit"/> points.
+    /// </summary>
+    static List<(double X, double Y)>? Contour(ReadOnlySpan<GlyphPoint> points, int limit)
+    {
+        int n = points.Length;
+        var result = new List<(double X, double Y)>();
+        if (n == 0) return result;
+        int first = -1;
+        for (int i = 0; i < n; i++) if (points[i].OnCurve) { first = i; break; }
+        (double X, double Y) start = first >= 0
+            ? (points[first].X, points[first].Y)
+            : ((points[n - 1].X + points[0].X) / 2, (points[n - 1].Y + points[0].Y) / 2);
+        int offset = first >= 0 ? first : n - 1;
+        result.Add(start);
+        var current = start;
+        (double X, double Y)? control = null;
+        for (int k = 1; k <= n; k++)
+        {
+            var p = points[(offset + k) % n];
+            (double X, double Y) q = (p.X, p.Y);
+            if (p.OnCurve)
+            {
+                if (control is { } c) Quadratic(result, current, c, q);
+                else result.Add(q);
+                current = q;
+                control = null;
+            }
+            else
+            {
+                if (control is { } c)
+                {
+                    (double X, double Y) mid = ((c.X + q.X) / 2, (c.Y + q.Y) / 2);
+                    Quadratic(result, current, c, mid);
+                    current = mid;
+                }
+                control = q;
+            }
+            if (result.Count > limit) return null;
+        }
+        if (control is { } last) Quadratic(result, current, last, start);
+        // The closing point repeats the start, which the contour already holds.
+        if (result.Count > 1 && result[^1] == start) result.RemoveAt(result.Count - 1);
+        return result.Count > limit ? null : result;
+    }
+
+    /// <summary>
     /// Samples 8 points along the quadratic curve from a to b with control point c; a itself is
     /// left out because the contour already holds it.
     /// </summary>
