@@ -115,8 +115,9 @@ public sealed class OpenTypeShaper : ITextShaper
                 for (var j = target; j < i; j++) { x -= pos[j].XAdvance; y -= pos[j].YAdvance; }
             else
                 for (var j = i; j < target; j++) { x += pos[j].XAdvance; y += pos[j].YAdvance; }
-            pos[i].XOffset += vertical ? pos[target].XOffset - pos[target].XOffset : x + pos[target].XOffset;
-            pos[i].YOffset += vertical ? y : 0;
+            // The cross-axis offset of the target is already in the mark's anchor offset.
+            if (vertical) pos[i].YOffset += y + pos[target].YOffset;
+            else pos[i].XOffset += x + pos[target].XOffset;
         }
     }
 
