@@ -23,7 +23,7 @@ public static class Program
 
     /// <summary>The desktop platform: settings kept in a file between runs (the recent files and
     /// the open tabs come back from them), the computer's fonts, and the document named at launch.
-    /// The app adds the storage-provider file service and the designer licence over these settings.</summary>
+    /// Crash reports go into a folder beside the settings. The app adds the storage-provider file service and the designer licence over these settings.</summary>
     public static DesignerPlatform Desktop(DesignerStartup startup)
     {
         var settings = new FallbackSettingsStore(
@@ -32,6 +32,7 @@ public static class Program
         return new DesignerPlatform("Desktop", settings, new SystemFontProvider())
             {
                 Startup = startup,
+                CrashLog = new FileCrashLog(FileCrashLog.DefaultFolder),
             };
     }
 }

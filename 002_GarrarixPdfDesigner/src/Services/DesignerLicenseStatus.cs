@@ -66,7 +66,7 @@ public sealed record DesignerLicenseStatus(DesignerLicenseSource Source, bool Is
     public static string FeatureName(LicensedFeature feature) => feature switch
     {
         LicensedFeature.PdfA => "PDF/A validation",
-        LicensedFeature.SignatureFields => "signature workflows",
+        LicensedFeature.SignatureWorkflows => "signature workflows",
         LicensedFeature.Redaction => "redaction",
         LicensedFeature.EInvoicing => "e-invoicing",
         LicensedFeature.SigningAdapters => "signing adapters",

@@ -51,13 +51,13 @@ public sealed partial class MainViewModel : ObservableObject
         new(
             "Export e-invoice (ZUGFeRD, Factur-X, XRechnung)…",
             "Export e-_invoice (ZUGFeRD, Factur-X, XRechnung)…",
-            LicensedFeature.EInvoice,
+            LicensedFeature.EInvoicing,
             "einvoice zugferd facturx xrechnung peppol",
             "The Designer does not write e-invoices yet."),
         new(
             "Sign with a signature workflow…",
             "Si_gn with a signature workflow…",
-            LicensedFeature.Signing,
+            LicensedFeature.SignatureWorkflows,
             "signing signature certify sign",
             "The Designer does not run signature workflows yet.")
     ];

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Input;
 using System.Globalization;
 using Garrarix.Pdf.Designer.Editing;
 using Garrarix.Pdf.Designer.Services;
@@ -120,6 +121,7 @@ public sealed partial class MainViewModel : ObservableObject
 	/// Inserts a table of the picked size and, when it is selected afterwards, starts writing in its
 	/// first cell.
 	/// </summary>
+	[RelayCommand(CanExecute = nameof(CanEdit))]
 	private async Task InsertTableAsync(string size)
 	{
 		if (!TryParseTableSize(size, out var rows, out var columns))

@@ -110,12 +110,12 @@ public sealed partial class DocumentCanvas : UserControl
         };
         item.Children.Add(sectionNote);
         scope.Register("SectionNote", sectionNote);
-        sectionNote.Bind(Visual.IsVisibleProperty, new Binding("ShowSectionNote"));
+        sectionNote.Bind(Visual.IsVisibleProperty, new Binding("HasSectionNote"));
 
         var noteText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         sectionNote.Children.Add(noteText);
         // Falls back to an empty note when the page has no master overlay.
-        noteText.Bind(TextBlock.TextProperty, new Binding("MasterOverlay.Note") { FallbackValue = "" });
+        noteText.Bind(TextBlock.TextProperty, new Binding("MasterOverlay.SameAs") { FallbackValue = "" });
         noteText.Classes.Add("pageLabel");
 
         var ownMasterButton = new Button
@@ -126,10 +126,10 @@ public sealed partial class DocumentCanvas : UserControl
         sectionNote.Children.Add(ownMasterButton);
         scope.Register("OwnMasterButton", ownMasterButton);
         // With no master overlay the button gets no command, because the fallback clears it.
-        ownMasterButton.Bind(Button.CommandProperty, new Binding("MasterOverlay.OwnMasterCommand") { FallbackValue = null });
-        // The command receives this page's section, so only the section shown here gets its own
-        // copy of the master page.
-        ownMasterButton.Bind(Button.CommandParameterProperty, new Binding("Scene.Section"));
+        ownMasterButton.Bind(Button.CommandProperty, new Binding("MasterOverlay.OwnMaster") { FallbackValue = null });
+        // The command receives this page's number, so only the section of the page shown here gets
+        // its own copy of the master page.
+        ownMasterButton.Bind(Button.CommandParameterProperty, new Binding("Scene.Number"));
         ToolTip.SetTip(ownMasterButton, "Gives this section a copy of the master page, so a change to its header or footer leaves the other sections as they are");
         AutomationProperties.SetName(ownMasterButton, "Own header and footer for this section");
 

@@ -19,7 +19,9 @@ public sealed partial class MainView : UserControl
 
     public MainView()
     {
-        global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        // Loads MainView.axaml and takes its named controls into their fields.
+        InitializeComponent();
+        ToastList.ItemTemplate = new FuncDataTemplate<ToastItem>((_, _) => CreateToast());
     }
 
     #endregion

@@ -1,0 +1,124 @@
+using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Garrarix.Pdf.Designer.Editing;
+
+namespace Garrarix.Pdf.Designer.ViewModels;
+
+/// <summary>
+/// The toasts, and the commands the menus, the ribbon and the keys bind to that no other piece
+/// holds: headings and tables from the Insert menu, the link and colour editors, the panels and
+/// the toolbox's place.
+/// </summary>
+public sealed partial class MainViewModel : ObservableObject
+{
+    /// <summary>The toasts on screen, oldest first; at most <see cref="MaxToasts"/>.</summary>
+    public ObservableCollection<ToastItem> Toasts { get; } = [];
+
+    /// <summary>The link under the caret, or of the selected text; empty for none.</summary>
+    [ObservableProperty]
+    public partial string LinkAddress { get; set; } = string.Empty;
+
+    /// <summary>Raised for the view to open the link editor of the ribbon.</summary>
+    public event EventHandler? LinkEditorRequested;
+
+    /// <summary>Shows a toast, with a button when <paramref name="actionText"/> and
+    /// <paramref name="action"/> are given. The oldest toast gives way past <see cref="MaxToasts"/>.</summary>
+    public ToastItem Notify(ToastKind kind, string text, string? actionText = null, System.Windows.Input.ICommand? action = null)
+    {
+        ArgumentNullException.ThrowIfNull(text);
+        var toast = new ToastItem(kind, text) { ActionText = actionText, Action = action };
+        while (Toasts.Count >= MaxToasts)
+        {
+            Toasts.RemoveAt(0);
+        }
+
+        Toasts.Add(toast);
+        return toast;
+    }
+
+    /// <summary>Takes a toast off the screen; one already gone is left alone.</summary>
+    [RelayCommand]
+    private void DismissToast(ToastItem? toast)
+    {
+        if (toast is not null)
+        {
+            Toasts.Remove(toast);
+        }
+    }
+
+    /// <summary>Which status lines are shown as a toast as well: a refusal or a failure as an
+    /// error. Other lines stay in the status bar alone.</summary>
+    private static ToastKind? ToastFor(string status) =>
+        status.StartsWith("Cannot ", StringComparison.Ordinal)
+        || status.Contains(" could not ", StringComparison.Ordinal)
+        || status.Contains(" failed", StringComparison.Ordinal)
+            ? ToastKind.Error
+            : null;
+
+    /// <summary>Inserts a heading of a level from 1 to 6 at the selection.</summary>
+    [RelayCommand(CanExecute = nameof(CanEdit))]
+    private Task InsertHeadingAsync(int level)
+    {
+        var name = "h" + Math.Clamp(level, 1, 6).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        var element = ElementCatalog.Elements.First(candidate => candidate.Name == name);
+        return InsertItemAsync(new ToolboxItem(element.Title, element.Description, [element.Markup]));
+    }
+
+    /// <summary>Opens the link editor of the ribbon for the text being formatted.</summary>
+    [RelayCommand(CanExecute = nameof(CanFormatText))]
+    private void ShowLink() => LinkEditorRequested?.Invoke(this, EventArgs.Empty);
+
+    /// <summary>Opens the colour picker for any colour as #rrggbb.</summary>
+    [RelayCommand(CanExecute = nameof(CanFormatText))]
+    private void ShowMoreTextColors() => MoreTextColorsRequested?.Invoke(this, EventArgs.Empty);
+
+    /// <summary>Colours the text with a colour from the picker, given as #rrggbb.</summary>
+    [RelayCommand(CanExecute = nameof(CanSetCustomTextColor))]
+    private Task SetCustomTextColorAsync(string? hex) =>
+        ColorValues.ToHex(hex) is { } value
+            ? SetTextColorAsync(new ColorChoice(NameOfColor(value), value))
+            : Task.CompletedTask;
+
+    private bool CanSetCustomTextColor(string? hex) => CanFormatText && ColorValues.ToHex(hex) is not null;
+
+    /// <summary>Keeps a chosen colour as the one the colour button applies next; automatic is not kept.</summary>
+    private void RememberTextColor(ColorChoice color)
+    {
+        if (!color.IsAutomatic && ColorValues.ToHex(color.Value) is { } value)
+        {
+            LastTextColor = value;
+        }
+    }
+
+    /// <summary>Tells the colour commands that the text they format has changed.</summary>
+    private void NotifyTextColorCommands()
+    {
+        ApplyLastTextColorCommand.NotifyCanExecuteChanged();
+        ShowMoreTextColorsCommand.NotifyCanExecuteChanged();
+        SetCustomTextColorCommand.NotifyCanExecuteChanged();
+    }
+
+    [RelayCommand]
+    private void ToggleOutline() => ShowOutline = ToggledOutOfFocus(ShowOutline);
+
+    /// <summary>Shows the toolbox in a place: docked, floating or collapsed.</summary>
+    [RelayCommand]
+    private void PlaceToolbox(ToolboxDockMode mode)
+    {
+        ShowToolbox = true;
+        Toolbox.DockMode = mode;
+    }
+
+    /// <summary>Shows the toolbox in its next place: docked, then floating, then collapsed.</summary>
+    [RelayCommand]
+    private void CycleToolboxPlace()
+    {
+        ShowToolbox = true;
+        Toolbox.CyclePlaceCommand.Execute(null);
+    }
+
+    /// <summary>Switches the toolbox between icons with names and icons alone.</summary>
+    [RelayCommand]
+    private void ToggleToolboxViewSize() => Toolbox.ToggleViewSizeCommand.Execute(null);
+}
