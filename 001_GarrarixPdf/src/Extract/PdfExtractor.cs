@@ -66,7 +66,7 @@ public sealed class PdfExtractor
 
     /// <summary>Shares another extractor's caches, options and parsed page list.</summary>
     internal PdfExtractor(PdfFile file, System.Collections.Generic.List<ContentStreams.PageInfo> pages,
-        ExtractionOptions? options, PdfExtractor cachesFrom)
+        ExtractionOptions? options, PdfExtractor? cachesFrom = null)
     {
         File = file;
         _options = options ?? ExtractionOptions.Default;

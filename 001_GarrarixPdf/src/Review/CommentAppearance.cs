@@ -682,7 +682,7 @@ internal static class CommentAppearance
                     rect.Width - border, rect.Height - border).Stroke();
         }
 
-        const PdfStandardFont Font = PdfStandardFont.Helvetica;
+        PdfStandardFont Font = PdfStandardFont.Helvetica;
         var metrics = Font.GetMetrics();
         // Text keeps 2 points clear of the border on each side. If no width is left, only the fill
         // and border are drawn.
@@ -869,7 +869,7 @@ internal static class CommentAppearance
                 Math.Min(rect.Width, rect.Height) * 0.15)
             .Stroke();
 
-        const PdfStandardFont Font = PdfStandardFont.HelveticaBold;
+        PdfStandardFont Font = PdfStandardFont.HelveticaBold;
         var metrics = Font.GetMetrics();
         var pad = 3 * inset;
         // Measured at size 1, so the width at any size is width × size. An empty label draws only

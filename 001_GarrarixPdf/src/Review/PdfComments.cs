@@ -841,6 +841,51 @@ public sealed partial class PdfComments
         if ((string?)element.Attribute("flags") is { } flags) popup.Annotation.Flags = ParseFlags(flags);
     }
 
+    // A file attachment's <data>, the way WriteData writes it (hex, and inflated first when its
+    // filter says FlateDecode), embedded in the document and hung off the comment's directory.
+    private bool EmbedData(XElement element, PdfDictionary d, out string? why)
+    {
+        string? Attr(XElement e, string name) => (string?)e.Attribute(name);
+        XElement? data = element.Elements().FirstOrDefault(e => e.Name.LocalName == "data");
+        if (data is null)
+        {
+            why = "the file attachment carries no <data> element.";
+            return false;
+        }
+        if (Attr(data, "encoding") is { } encoding && !encoding.Equals("hex", StringComparison.OrdinalIgnoreCase))
+        {
+            why = $"the data encoding \"{encoding}\" is not read; only hex is.";
+            return false;
+        }
+
+        long limit = Document.File.Limits.MaxAttachmentBytes;
+        try
+        {
+            byte[] bytes = Convert.FromHexString(string.Concat(data.Value.Where(c => !char.IsWhiteSpace(c))));
+            if (Attr(data, "filter") is { } filter && filter.Equals("FlateDecode", StringComparison.OrdinalIgnoreCase))
+                bytes = Inflate(bytes, limit);
+            else if (bytes.Length > limit)
+                throw new FormatException("the file is larger than the attachment limit.");
+
+            var file = new Attachment
+            {
+                Name = Attr(element, "file") is { Length: > 0 } name ? name : "attachment",
+                Content = AttachmentContent.FromBytes(bytes),
+                MimeType = Attr(element, "mimetype") is { Length: > 0 } mime ? mime : null,
+            };
+            PdfReference specification = PdfPageComments.EmbedFile(Document, file);
+            PdfPageComments.AttachFile(Document, d, specification,
+                Attr(element, "icon") is { Length: > 0 } icon ? icon : nameof(PdfFileAttachmentIcon.PushPin));
+        }
+        catch (Exception failed) when (failed is FormatException or ArgumentException or InvalidDataException)
+        {
+            why = failed.Message;
+            return false;
+        }
+        why = null;
+        return true;
+    }
+
     // Inflates compressed data, refusing to go past the limit.
     private static byte[] Inflate(byte[] compressed, long limit)
     {

@@ -119,7 +119,7 @@ public static class PdfTextMarkupExtensions
     }
 
     // Each edge must have a length for the markup to have a direction along the line.
-    internal static bool IsUsable(PdfTextQuad q)
+    internal static bool IsUsable(this PdfTextQuad q)
     {
         // Each coordinate must be finite: a NaN would make the length test below compare false,
         // but an infinity would pass it.

@@ -315,7 +315,7 @@ public class PdfTextRange : IEquatable<PdfTextRange>
     }
 
     /// <summary>The title of the heading <see cref="Section"/> starts at, or null.</summary>
-    public string? SectionTitle => Index.SectionAround(Start).Above?.Title;
+    public string? SectionTitle => Index.SectionAround(Start).Current?.Title;
 
     /// <summary>
     /// The cell the range starts in: the tagged table cell when the page is tagged, the layout

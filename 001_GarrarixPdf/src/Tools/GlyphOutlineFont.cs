@@ -139,6 +139,75 @@ internal sealed class GlyphOutlineFont
         return any && scale is >= MinUnitScale and <= MaxUnitScale ? scale : DefaultUnitScale;
     }
 
+    /// <summary>
+    /// The outline mapper of a font dictionary: its embedded TrueType or OpenType (FontFile2, FontFile3
+    /// OpenType), bare CFF (Type1C, CIDFontType0C) or Type 1 (FontFile) program, or without one the program
+    /// <paramref name="resolver"/> gives for it. Null when there is no program or it cannot be read.
+    /// </summary>
+    /// <param name="decode">Decodes a font stream within the caller's limits; null when it cannot.</param>
+    public static GlyphOutlineFont? Load(PdfDictionary font, Func<PdfStream, byte[]?> decode,
+        Func<PdfFontRequest, OpenTypeFont?>? resolver)
+    {
+        var composite = PdfName.Of("Type0").Equals(font.GetName(PdfName.Subtype));
+        // A composite font's program hangs off its descendant CIDFont.
+        var owner = composite
+            ? font.GetArray(PdfName.Of("DescendantFonts")) is { Count: > 0 } descendants ? descendants[0].Resolve() as PdfDictionary : null
+            : font;
+        if (owner is null)
+            return null;
+        var descriptor = owner.GetDictionary(PdfName.Of("FontDescriptor"));
+        var symbolic = EmbeddedFontProgram.IsSymbolicFlag(descriptor);
+        var trueType = descriptor?.GetStream(PdfName.Of("FontFile2"));
+        var fontFile3 = descriptor?.GetStream(PdfName.Of("FontFile3"));
+        var type1 = descriptor?.GetStream(PdfName.Of("FontFile"));
+        if (trueType is null && fontFile3 is null && type1 is null)
+            return Resolve(font, composite, symbolic, resolver);
+        try
+        {
+            var decoder = PdfFontDecoder.Load(font);
+            if (trueType is not null || fontFile3 is not null
+                && fontFile3.Dictionary.GetName(PdfName.Subtype)?.ToString() == "OpenType")
+            {
+                if (decode(trueType ?? fontFile3!) is not { } data)
+                    return null;
+                var outlines = FromOpenType(decoder, OpenTypeFont.Load(data), symbolic, composite, owner, decode);
+                return outlines is null ? null : WithNames(outlines, font, composite);
+            }
+            if (fontFile3 is not null)
+            {
+                if (decode(fontFile3) is not { } data)
+                    return null;
+                var cff = new CffFont(data, false);
+                // A CID-keyed program's font DICT may scale the Top DICT's matrix further.
+                var fontDictMatrix = cff.IsCidKeyed && cff.FontDicts.Count > 0
+                    ? CffDict.Find(cff.FontDicts[0], 1207)?.Operands : null;
+                var outlines = new GlyphOutlineFont(decoder, null, cff, symbolic, composite, null, true,
+                    CffUnitScale(cff.FontMatrix, fontDictMatrix is { Length: 6 } ? fontDictMatrix : null));
+                return WithNames(outlines, font, composite);
+            }
+            // Type 1 programs are read for simple fonts only.
+            if (composite || decode(type1!) is not { } program
+                || Type1FontProgram.TryLoad(program, type1!.Dictionary.GetInt(PdfName.Of("Length1"))) is not { } loaded)
+                return null;
+            // Type 1 outlines come in thousandths of an em, already scaled by the program's FontMatrix.
+            var named = new GlyphOutlineFont(decoder, null, null, symbolic, false, null, true, DefaultUnitScale)
+            {
+                _type1 = loaded,
+                // A base encoding named by the font itself replaces the program's built-in one.
+                _namedEncoding = font.Get(PdfName.Of("Encoding"))?.Resolve() is PdfName
+                    || font.GetDictionary(PdfName.Of("Encoding"))?.Get(PdfName.Of("BaseEncoding")) is not null,
+            };
+            return WithNames(named, font, false);
+        }
+        catch (Exception ex) when (
+            ex is InvalidDataException or InvalidOperationException or
+            IndexOutOfRangeException or ArgumentException or NotSupportedException or
+            FormatException or IOException or OverflowException)
+        {
+            return null;
+        }
+    }
+
     private static GlyphOutlineFont WithNames(GlyphOutlineFont outlines,
         PdfDictionary font, bool composite)
     {

@@ -93,6 +93,30 @@ public static partial class PdfOptimize
             return new GlyphShape(kinds.ToArray(), values.ToArray());
         }
 
+        /// <summary>
+        /// A glyph outline as the same records: moves, lines and curves with their points, and a close as
+        /// kind 3 with no point.
+        /// </summary>
+        public static GlyphShape FromPath(PdfPath path)
+        {
+            List<byte> kinds = new(path.Verbs.Length);
+            List<double> values = new(path.Points.Length * 2);
+            ReadOnlySpan<PdfPoint> points = path.Points;
+            int next = 0;
+            foreach (PdfPathVerb verb in path.Verbs)
+            {
+                int count = verb switch { PdfPathVerb.MoveTo or PdfPathVerb.LineTo => 1, PdfPathVerb.CubicTo => 3, _ => 0 };
+                if (next + count > points.Length) throw new InvalidDataException("An outline record is cut short.");
+                kinds.Add(verb switch { PdfPathVerb.MoveTo => 0, PdfPathVerb.LineTo => 1, PdfPathVerb.CubicTo => 2, _ => 3 });
+                for (int j = 0; j < count; j++, next++)
+                {
+                    values.Add(points[next].X);
+                    values.Add(points[next].Y);
+                }
+            }
+            return new GlyphShape(kinds.ToArray(), values.ToArray());
+        }
+
         public bool SameAs(GlyphShape other)
         {
             return ReferenceEquals(this, other)

@@ -49,6 +49,42 @@ public static partial class PdfOptimize
             Codes = seen;
         }
 
+        /// <summary>
+        /// Reads a font that may be merged: a TrueType, Type 1 or Type 0 font whose base name carries a
+        /// subset tag, with an embedded program read either as named or CID-keyed outlines (Type 1, CFF)
+        /// or as TrueType glyphs. Null for any other. Fonts merge only within one key: subtype, base name,
+        /// program kind and, for a Type 0 font, its encoding's name.
+        /// </summary>
+        public static SubsetFont? TryRead(PdfDictionary font, int number, IEnumerable<int> codes)
+        {
+            PdfName? subtype = font.GetName(PdfName.Subtype);
+            if (!(Cos.TrueType.Equals(subtype) || Cos.Type0.Equals(subtype) || Cos.Type1.Equals(subtype)))
+                return null;
+            // A subset tag is six capital letters and a '+', as HasSubsetPairs reads it.
+            string? name = Cos.Text(font.Get(Cos.BaseFont));
+            if (name is null || name.Length <= 7 || name[6] != '+' || name.AsSpan(0, 6).ContainsAnyExceptInRange('A', 'Z'))
+                return null;
+            bool composite = Cos.Type0.Equals(subtype);
+            // An embedded CMap is not compared, so only a named encoding can be shared.
+            string? encoding = composite ? Cos.Text(font.Get(Cos.Encoding)) : string.Empty;
+            if (encoding is null)
+                return null;
+            try
+            {
+                OutlineGlyphs? glyphs = OutlineGlyphs.Load(font, composite);
+                // TrueType glyphs are merged by TrueTypeSubsetter, which takes glyf outlines only.
+                EmbeddedFontProgram? program = glyphs is null ? EmbeddedFontProgram.Load(font) : null;
+                if (glyphs is null && (program is null || program.Font.Core.Cff is not null))
+                    return null;
+                TextFont text = TextFont.Load(font, []);
+                string key = $"{subtype}|{name[7..]}|{(glyphs is null ? "glyf" : "outlines")}|{encoding}";
+                return new SubsetFont(font, number, composite, text.IsVertical, key, program!, glyphs!, text, codes);
+            }
+            catch (Exception e) when (e is InvalidDataException or InvalidOperationException or ArgumentException
+                or IndexOutOfRangeException or NotSupportedException or FormatException)
+            { return null; }
+        }
+
         public PdfDictionary Font { get; }
         public PdfDictionary Descriptor => EmbeddedFontProgram.Descriptor(Font);
         public int Number { get; }

@@ -9,7 +9,6 @@ using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Fonts.Cff;
 using Garrarix.Pdf.Fonts.OpenType;
 using Garrarix.Pdf.Fonts.Subsetting;
-using Garrarix.Pdf.Fonts.Type1;
 using Garrarix.Pdf.Objects;
 using Cos = Garrarix.Pdf.Conformance.Cos;
 

@@ -176,6 +176,62 @@ public static partial class PdfOptimize
         // An image reached through any unknown use is dropped, even when it was also found.
         images.ExceptWith(unknown);
         return images;
+
+        // Walks a resources dictionary (resources true) or an /XObject dictionary, and the
+        // resources of every form it holds. The counting pass counts each image reference once
+        // per indirect holder; the second sorts each image reached into images, when every
+        // reference the file holds to it was found, or unknown.
+        void Sweep(PdfObject? value, bool resources, int depth, bool counting)
+        {
+            // A tree deeper than this is left unwalked, so its images are never found and stay
+            // out of images.
+            if (depth > 64)
+            {
+                return;
+            }
+            if (value is PdfReference holder && !visited.Add((holder.Id.Number, counting)))
+            {
+                return;
+            }
+            if (value?.Resolve() is not PdfDictionary dictionary)
+            {
+                return;
+            }
+            if (resources)
+            {
+                Sweep(dictionary[PdfName.XObject], false, depth + 1, counting);
+                return;
+            }
+            foreach (var (_, entry) in dictionary)
+            {
+                // An XObject held by value has no number and no other user.
+                if (entry is not PdfReference reference || reference.Resolve() is not PdfStream stream)
+                {
+                    continue;
+                }
+                int number = reference.Id.Number;
+                PdfName? kind = stream.Dictionary.GetName(Subtype);
+                if (PdfName.Of("Image").Equals(kind))
+                {
+                    if (counting)
+                    {
+                        found[number] = found.GetValueOrDefault(number) + 1;
+                    }
+                    else if (found.GetValueOrDefault(number) == references.GetValueOrDefault(number))
+                    {
+                        images.Add(number);
+                    }
+                    else
+                    {
+                        unknown.Add(number);
+                    }
+                }
+                else if (Form.Equals(kind) && (!counting || walked.Add(number)) && visited.Add((number, counting)))
+                {
+                    Sweep(stream.Dictionary[PdfName.Resources], true, depth + 1, counting);
+                }
+            }
+        }
     }
 
     /// <summary>

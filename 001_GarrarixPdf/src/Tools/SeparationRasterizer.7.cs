@@ -1,5 +1,6 @@
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Objects;
+using Garrarix.Pdf.Parsing;
 
 namespace Garrarix.Pdf.Tools;
 
@@ -188,6 +189,67 @@ internal sealed partial class SeparationRasterizer
             // passed.
             var flat = function == null ? sum : InkFunctions.Evaluate(function, sum[0], owner.FunctionSamples);
             return flat == null ? null : space.ToInk(flat, owner._raster);
+        }
+
+        /// <summary>
+        /// Reads a type 4 to 7 mesh shading into device-space triangles: its paint, or null when its layout
+        /// (bits per coordinate, component and flag, the /Decode ranges, vertices per row) is unusable or its
+        /// data cannot be read. A mesh past the size cap counts with the average colour of the triangles read
+        /// until then.
+        /// </summary>
+        public static Func<int, int, InkValue>? Create(SeparationRasterizer owner, PdfStream mesh, PdfDictionary? resources, PdfMatrix toDevice)
+        {
+            var dictionary = mesh.Dictionary;
+            var type = dictionary.GetInt(PdfName.Of("ShadingType"), 0);
+            var space = InkColorSpace.Parse(dictionary.Get(PdfName.Of("ColorSpace")), resources);
+            var function = dictionary.Get(PdfName.Of("Function"));
+            // With a function each vertex carries the one parameter it is evaluated at.
+            var components = function == null ? Math.Max(1, space.Components) : 1;
+            var coordinateBits = dictionary.GetInt(PdfName.Of("BitsPerCoordinate"), 0);
+            var componentBits = dictionary.GetInt(PdfName.BitsPerComponent, 0);
+            // Lattice meshes carry no flags.
+            var flagBits = type == 5 ? 0 : dictionary.GetInt(PdfName.Of("BitsPerFlag"), 0);
+            var decode = InkFunctions.Numbers(dictionary.GetArray(PdfName.Of("Decode")), []);
+            if (type is < 4 or > 7 || coordinateBits is not (1 or 2 or 4 or 8 or 12 or 16 or 24 or 32)
+                || componentBits is not (1 or 2 or 4 or 8 or 12 or 16) || (type != 5 && flagBits is not (2 or 4 or 8))
+                || decode.Length < 4 + 2 * components || decode.Any(d => !double.IsFinite(d)))
+                return null;
+            if (!toDevice.TryInvert(out _)) return null;
+
+            byte[] data;
+            try
+            {
+                data = mesh.ReadDecoded();
+                owner._raster.Spend(data.Length);
+            }
+            catch (PdfLimitExceededException exception)
+            {
+                owner._warnings.Add("A mesh shading was skipped because a decode limit was reached: " + exception.Message);
+                return null;
+            }
+            catch (Exception exception) when (exception is InvalidDataException or NotSupportedException
+                                                      or IOException or FormatException)
+            {
+                owner._warnings.Add("A mesh shading could not be read; it was not measured.");
+                return Empty(owner, space, components).At;
+            }
+
+            var triangles = new MeshTriangles();
+            var reader = new MeshReader(data, coordinateBits, componentBits, flagBits, decode, components, toDevice, triangles);
+            var complete = type switch
+            {
+                4 => FreeForm(reader, triangles),
+                5 => Lattice(reader, dictionary.GetInt(PdfName.Of("VerticesPerRow"), 0), triangles),
+                _ => Patches(reader, type == 7, toDevice, owner._raster, triangles),
+            };
+            if (!complete)
+            {
+                owner._warnings.Add("A mesh shading needs more than 64 MB of triangles and vertex colours; it counts with "
+                                  + "the average colour of the triangles read until then.");
+                var average = AverageInk(owner, triangles, function, space, components);
+                return average == null ? null : (_, _) => average;
+            }
+            return new MeshShadingPaint(triangles, owner._raster.Width, owner._raster.Height, function, space, components, owner).At;
         }
 
         /// <summary>The bucket cell of a device coordinate, -1 before the first and <paramref name="count"/> past the last.</summary>

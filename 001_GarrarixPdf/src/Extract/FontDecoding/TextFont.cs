@@ -344,6 +344,35 @@ internal sealed partial class TextFont
         return cmapName.Contains("-UTF8-", System.StringComparison.Ordinal) ? UnicodeForm.Utf8 : UnicodeForm.None;
     }
 
+    /// <summary>
+    /// The text a code of <paramref name="length"/> bytes stands for under a Unicode CMap's own form: a two-byte
+    /// UTF-16 code is one unit and a four-byte one a surrogate pair, a UTF-32 code is one code point, and a UTF-8
+    /// code is its bytes decoded. Null when the code is no complete, valid character in that form.
+    /// </summary>
+    internal static string UnicodeText(int code, UnicodeForm form, int length)
+    {
+        switch (form)
+        {
+            case UnicodeForm.Utf16 when length == 2:
+                // A lone surrogate unit is no character.
+                return char.IsSurrogate((char)code) ? null : ((char)code).ToString();
+            case UnicodeForm.Utf16 when length == 4:
+                char high = (char)(code >>> 16), low = (char)code;
+                return char.IsSurrogatePair(high, low) ? new string([high, low]) : null;
+            case UnicodeForm.Utf32 when length == 4:
+                return System.Text.Rune.IsValid(code) ? char.ConvertFromUtf32(code) : null;
+            case UnicodeForm.Utf8 when length is >= 1 and <= 4:
+                System.Span<byte> bytes = stackalloc byte[length];
+                for (int i = 0; i < length; i++)
+                    bytes[i] = (byte)(code >>> (8 * (length - 1 - i)));
+                // Only a single, complete and valid sequence names a character.
+                return System.Text.Rune.DecodeFromUtf8(bytes, out System.Text.Rune rune, out int used)
+                    == System.Buffers.OperationStatus.Done && used == length ? rune.ToString() : null;
+            default:
+                return null;
+        }
+    }
+
     /// <summary>The CIDFont's declared character collection: the CJK ones have published Unicode correspondences (PDF 32000-1 §9.7.3.1).</summary>
     internal static string AdobeOrdering(PdfDictionary cidFont)
     {
