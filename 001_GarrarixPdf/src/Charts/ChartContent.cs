@@ -97,7 +97,7 @@ public static class ChartContent
             {
                 foreach (var cell in rows[0])
                 {
-                    row.Text(cell, bold: true, fontSize: theme.FontSize);
+                    row.Text(cell, bold: true, size: theme.FontSize);
                 }
             });
             // The header row is already in the head, so it is skipped here.
@@ -107,13 +107,13 @@ public static class ChartContent
                 {
                     foreach (var cell in data)
                     {
-                        row.Text(cell, fontSize: theme.FontSize);
+                        row.Text(cell, size: theme.FontSize);
                     }
                 });
             }
 
             t.Lines(TableLines.Head | TableLines.Rows, theme.GridColor, theme.GridWidth);
-        }, space: theme.Spacing);
+        }, spaceAfter: theme.Spacing);
     }
 
     /// <summary>

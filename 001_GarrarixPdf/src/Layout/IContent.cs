@@ -28,19 +28,20 @@ public interface IContent
     IContent Heading(int level, RichText text, Align? align = null, PdfColor? color = null, string? cls = null,
         bool numbered = true, bool toc = true, string? tocTitle = null);
     /// <summary>A figure or table caption: "Figure 1 - …" with its own counter, added to the matching list.</summary>
-    IContent Caption(CaptionKind kind, string text, Align? align = null, string? cls = null, bool list = true,
+    /// <param name="anchor">Whether the caption is an entry (an anchor) of the <see cref="ListOf"/> of its kind.</param>
+    IContent Caption(CaptionKind kind, string text, Align? align = null, string? cls = null, bool anchor = true,
         string? listTitle = null);
     /// <summary>Switch heading numbering to appendix style (A, A.1, A.1.1, …) from here on.</summary>
     IContent Appendix();
     /// <summary>A table of contents; <paramref name="scope"/> picks whole-document or per-chapter (a child document).</summary>
-    IContent TableOfContents(int depth = 3, string? title = null, bool leaders = true, bool links = true,
+    IContent TableOfContents(int depth = 3, string? title = null, bool leader = true, bool links = true,
         TocScope scope = TocScope.Document);
 
     /// <summary>A list of collected captions (kind figures/tables/listings), placed where it is called.</summary>
-    IContent ListOf(CaptionKind kind, string? title = null, bool leaders = true, bool links = true);
+    IContent ListOf(CaptionKind kind, string? title = null, bool leader = true, bool links = true);
 
     /// <summary>An alphabetical index of the lemmas inserted with the text, placed where it is called.</summary>
-    IContent Index(string? title = null, bool leaders = true);
+    IContent Index(string? title = null, bool leader = true);
 
     /// <summary>
     /// Height is a bare double, unlike the Length-typed spaceBefore and spaceAfter arguments
@@ -234,6 +235,18 @@ public interface IContent
     /// Content that spans every column of the surrounding Columns block.
     /// </summary>
     IContent SpanColumns(Action<IContent> content);
+    /// <summary>A grid of <paramref name="columns"/> tracks that draws no line for its empty cells, where the
+    /// content is a composed document's; any other content gets a plain <see cref="Grid"/>.</summary>
+    internal void ColumnsGrid(string columns, Action<IGrid> cells, Length columnGap = default, Length rowGap = default) =>
+        Garrarix.Pdf.Layout.Engine.ContentBuilder.ColumnsGrid(this, columns, cells, columnGap, rowGap);
+    /// <summary>A float the content after it wraps around, its outline given as corners (fractions of its box):
+    /// <see cref="Float(Side,double,IReadOnlyList{ValueTuple{double,double}},Action{IContent},Length?)"/>.</summary>
+    internal IContent FloatBefore(Side side, double width, double gap, IReadOnlyList<(double X, double Y)> outline,
+        Action<IContent> content) => Float(side, width, outline, content, gap);
+    /// <summary>A rectangular float the content after it wraps around:
+    /// <see cref="Float(Side,double,Action{IContent},Length?,FloatShape)"/>.</summary>
+    internal IContent FloatBefore(Side side, double width, double gap, Action<IContent> content) =>
+        Float(side, width, content, gap);
     IContent Float(Side side, double width, Action<IContent> content, Length? gap = null,
         FloatShape shape = FloatShape.Rectangle);
     /// <summary>

@@ -60,8 +60,8 @@ public interface IMasterBuilder
     /// <summary>
     /// Size and margins of the first page.
     /// </summary>
-    IMasterBuilder FirstPage(PageSize? size = null, double? top = null, double? right = null, double? bottom = null,
-                             double? left = null, double? x = null, double? y = null) {
+    IMasterBuilder FirstPage(PageSize? size = null, double? marginTop = null, double? marginRight = null, double? marginBottom = null,
+                             double? marginLeft = null, double? x = null, double? y = null) {
         // The default always throws. An override can use the same x/y shorthand as Margin, with
         // explicit sides taking precedence.
         throw new NotSupportedException($"{GetType().Name} does not support first-page settings.");

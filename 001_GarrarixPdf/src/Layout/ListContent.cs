@@ -39,25 +39,27 @@ public static class ListContent
 	}
 
 	/// <summary>Writes the marker and its body as one list item, tagged for the document structure</summary>
-	internal static IContent ListItem(IContent content, string marker, string numbering, Action<IContent> item,
-		double indent, double? size, double? lineHeight, PdfColor? color, bool newList,
-		Func<ListMarker, ListMarker>? shape = null, string? classes = null)
+	/// <param name="firstOnPage">Whether the item is the first of its list, which then starts a new list</param>
+	/// <param name="marker">Shapes the marker the item is given, or null to keep it as it is</param>
+	internal static IContent ListItem(this IContent content, string label, string numbering, Action<IContent> item,
+		double indent, double? size, double? lineHeight, PdfColor? color, bool firstOnPage,
+		Func<ListMarker, ListMarker>? marker = null, string? classes = null)
 	{
 		var builder = content as ContentBuilder;
 		// The item joins the previous list only when the last node is tagged as a list with the
 		// same numbering. Otherwise a fresh key starts a new list. Items are grouped into one list
 		// by sharing this key object.
-		var lister = !newList && PreviousList(content) is { } previous
+		var lister = !firstOnPage && PreviousList(content) is { } previous
 			&& previous.ListNumbering == numbering
 			? previous.Key : new object();
 		var written = content.Indent(indent, c =>
 		{
 			// Given records which of size, line height and color the caller passed, so theme rules
 			// only fill in the rest. It replaces the all-true default the constructor sets.
-			var mark = new ListMarker(marker, size ?? 10, lineHeight ?? 1.25,
+			var mark = new ListMarker(label, size ?? 10, lineHeight ?? 1.25,
 				color ?? DeviceGray.Black) { Room = indent, Classes = string.IsNullOrWhiteSpace(classes) ? null : classes,
 				Given = (size is not null, lineHeight is not null, color is not null) };
-			mark = shape is not null ? shape(mark) : mark;
+			mark = marker is not null ? marker(mark) : mark;
 			c.Add(mark);
 			if (c is ContentBuilder alt)
 			{

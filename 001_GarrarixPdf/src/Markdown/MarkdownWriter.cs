@@ -192,7 +192,7 @@ internal sealed class MarkdownWriter(
          switch (block)
          {
             case HeadingBlock heading:
-               content.Heading(heading.Level, Rich(heading.Text), color: color, keepWithNext: true);
+               content.Heading(heading.Level, Rich(heading.Text), color: color).KeepWithNext();
                // Only headings some link points at get an id.
                if (_anchors.TryGetValue(heading, out string? anchor))
                {
@@ -205,7 +205,7 @@ internal sealed class MarkdownWriter(
                   html.Preformatted ? options.FontSize * options.CodeScale : options.FontSize,
                   lineHeight: options.LineHeight,
                   color: color,
-                  space: gap);
+                  spaceAfter: gap);
                break;
             case ParagraphBlock paragraph:
                if (options.FileProvider is not null
@@ -225,7 +225,7 @@ internal sealed class MarkdownWriter(
                }
                else
                {
-                  content.Text(Rich(paragraph.Text), options.FontSize, lineHeight: options.LineHeight, color: color, space: gap);
+                  content.Text(Rich(paragraph.Text), options.FontSize, lineHeight: options.LineHeight, color: color, spaceAfter: gap);
                }
                break;
             case CodeBlock code:
@@ -439,7 +439,7 @@ internal sealed class MarkdownWriter(
                c => c.Text(runs, size, lineHeight: 1.3),
                padding: CodePadding,
                fill: options.CodeBackground,
-               space: last ? options.BlockSpacing : 0));
+               spaceAfter: last ? options.BlockSpacing : 0));
       }
    }
 
@@ -473,7 +473,7 @@ internal sealed class MarkdownWriter(
                t.Row(r => Cells(r, row, columns, size));
             }
          },
-         space: options.BlockSpacing);
+         spaceAfter: options.BlockSpacing);
    }
 
    private void Cells(IRow row, string[] cells, int columns, double size, bool? bold = null)
@@ -580,7 +580,7 @@ internal sealed class MarkdownWriter(
          // decoded.
          if (data is null
              || data.Data.Length > budget
-             || PdfImages.DetectFormat(data.Data.Span) == PdfImageFormat.Unknown)
+             || PdfImages.DetectFormat(data.Data.Span) == ImageFormat.Unknown)
          {
             return null;
          }
@@ -591,7 +591,7 @@ internal sealed class MarkdownWriter(
             MaxDecodedBytes = Math.Min(budget, PdfImageOptions.Default.MaxDecodedBytes),
          };
          // Only the first frame of a multi-frame image is used.
-         ImageFrame frame = PdfImages.Decode(data.Data, options: decode)[0];
+         ImageFrame frame = PdfImages.Decode(data.Data, all: false, options: decode)[0];
          // The larger of the encoded and decoded sizes is charged, and only on success, so a
          // rejected image costs nothing from the budget.
          long cost = Math.Max(data.Data.Length, DecodedSize(frame));

@@ -236,8 +236,7 @@ internal sealed partial class Renderer
             // passes no colour.
             target.Columns(count, frame.ColumnGap ?? 12, render,
                 balance: frame.ColumnBalance ?? true,
-                frame.ColumnRuleHidden ? null : frame.ColumnRule, frame.ColumnRuleWidth ?? 0.5,
-                rootFlow: false);
+                frame.ColumnRuleHidden ? null : frame.ColumnRule, frame.ColumnRuleWidth ?? 0.5);
             // Solid is left out here; only other rule styles are set, after the columns exist.
             if (frame.ColumnRuleStyle is { } style && style != BorderStyle.Solid)
                 target.ColumnRuleStyle(style);

@@ -1288,29 +1288,29 @@ internal sealed class ContentBuilder : IPageBuilder, IContent
         AddHeading(level, Plain(text), align, color, cls, numbered, toc, tocTitle);
     IContent IContent.Heading(int level, RichText text, Align? align, PdfColor? color, string? cls, bool numbered, bool toc, string? tocTitle) =>
         AddHeading(level, text.Spans, align, color, cls, numbered, toc, tocTitle);
-    IContent IContent.Caption(CaptionKind kind, string text, Align? align, string? cls, bool list, string? listTitle) =>
-        AddCaption(kind, text, align, cls, list, listTitle);
+    IContent IContent.Caption(CaptionKind kind, string text, Align? align, string? cls, bool anchor, string? listTitle) =>
+        AddCaption(kind, text, align, cls, anchor, listTitle);
     IContent IContent.Appendix()
     {
         _nodes.Add(new AppendixNode());
         return this;
     }
 
-    IContent IContent.TableOfContents(int depth, string title, bool leaders, bool links, TocScope scope)
+    IContent IContent.TableOfContents(int depth, string title, bool leader, bool links, TocScope scope)
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(depth, 1);
         ArgumentOutOfRangeException.ThrowIfGreaterThan(depth, 6);
         // The contents depth is 1 to 6.
         return AddToc(new TocSpec(TocKind.Contents, depth, Defined(scope, nameof(scope)),
-            CaptionKind.Figure, title, leaders, links));
+            CaptionKind.Figure, title, leader, links));
     }
 
-    IContent IContent.ListOf(CaptionKind kind, string? title, bool leaders, bool links) =>
+    IContent IContent.ListOf(CaptionKind kind, string? title, bool leader, bool links) =>
         AddToc(new TocSpec(TocKind.Captions, 0, TocScope.Document, Defined(kind, nameof(kind)),
-            title, leaders, links));
+            title, leader, links));
 
-    IContent IContent.Index(string title, bool leaders) =>
-        AddToc(new TocSpec(TocKind.Index, 0, TocScope.Document, CaptionKind.Figure, title, leaders, false));
+    IContent IContent.Index(string title, bool leader) =>
+        AddToc(new TocSpec(TocKind.Index, 0, TocScope.Document, CaptionKind.Figure, title, leader, false));
 
     IContent IContent.Space(double height) => AddSpace(height);
 

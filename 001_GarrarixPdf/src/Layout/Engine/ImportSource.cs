@@ -53,7 +53,7 @@ internal sealed class ImportSource
             file.Dispose();
             throw new PdfEncryptionException(
                 Name + " was opened with a password that does not allow copying its content; import it with the owner password.",
-                PdfEncryptionError.OwnerAccessRequired, null);
+                PdfEncryptionError.OwnerAccessRequired);
         }
         return file;
     }

@@ -77,7 +77,7 @@ internal static class ImportedStructure
         if (!mappedForm)
         {
             var resources = PdfImport.Inherited(source, PdfName.Resources)?.Resolve() as PdfDictionary;
-            var content = MarkedContentStripper.Strip(PdfImport.Content(source), resources, standard: true);
+            var content = MarkedContentStripper.Strip(PdfImport.Content(source), resources, wrap: true);
             table.Set(form, Untagged(writer, stream.Dictionary, content));
         }
 
@@ -88,7 +88,7 @@ internal static class ImportedStructure
         {
             if (copy.Source is PdfStream original && copy.Copy is PdfStream && !mapped.Contains(copy.Target))
             {
-                var content = MarkedContentStripper.Strip(original.ReadDecoded(), original.Dictionary.GetDictionary(PdfName.Resources), standard: true);
+                var content = MarkedContentStripper.Strip(original.ReadDecoded(), original.Dictionary.GetDictionary(PdfName.Resources), wrap: true);
                 table.Set(copy.Target, Untagged(writer, copy.CopyDictionary, content));
                 artifacts.Add(copy.Target);
             }
@@ -119,7 +119,7 @@ internal static class ImportedStructure
         {
             var resources = PdfImport.Inherited(page.Source, PdfName.Resources)?.Resolve() as PdfDictionary;
             standard.Add(resources);
-            var content = MarkedContentStripper.Strip(PdfImport.Content(page.Source), resources, standard: true);
+            var content = MarkedContentStripper.Strip(PdfImport.Content(page.Source), resources, wrap: true);
             ReplaceContents(table, writer, import, page, content);
         }
 
@@ -169,7 +169,7 @@ internal static class ImportedStructure
             if (page.Source.Get(StructParents) is PdfInteger && !page.Copy.ContainsKey(StructParents))
             {
                 var resources = PdfImport.Inherited(page.Source, PdfName.Resources)?.Resolve() as PdfDictionary;
-                var content = MarkedContentStripper.Strip(PdfImport.Content(page.Source), resources, standard: true);
+                var content = MarkedContentStripper.Strip(PdfImport.Content(page.Source), resources, wrap: true);
                 ReplaceContents(table, writer, import, page, content);
             }
         }
@@ -182,7 +182,7 @@ internal static class ImportedStructure
         {
             if (copy.Source is PdfStream source && copy.Copy is PdfStream && !mapped.Contains(copy.Target))
             {
-                var content = MarkedContentStripper.Strip(source.ReadDecoded(), source.Dictionary.GetDictionary(PdfName.Resources), standard: true);
+                var content = MarkedContentStripper.Strip(source.ReadDecoded(), source.Dictionary.GetDictionary(PdfName.Resources), wrap: true);
                 table.Set(copy.Target, Untagged(writer, copy.CopyDictionary, content));
                 artifacts.Add(copy.Target);
             }
@@ -264,7 +264,7 @@ internal static class ImportedStructure
             if (copy.Plural && copy.Source is PdfStream source && copy.Copy is PdfStream)
             {
                 var content = MarkedContentStripper.Strip(
-                    source.ReadDecoded(), source.Dictionary.GetDictionary(PdfName.Resources), standard: false);
+                    source.ReadDecoded(), source.Dictionary.GetDictionary(PdfName.Resources), wrap: false);
                 table.Set(copy.Target, Untagged(writer, copy.CopyDictionary, content));
             }
         }
@@ -326,7 +326,7 @@ internal static class ImportedStructure
                 }
 
                 var original = stream.ReadDecoded();
-                var content = MarkedContentStripper.Strip(original, stream.Dictionary.GetDictionary(PdfName.Resources), standard: false);
+                var content = MarkedContentStripper.Strip(original, stream.Dictionary.GetDictionary(PdfName.Resources), wrap: false);
                 // Content that stripping left unchanged keeps its copy and encoding.
                 if (!content.AsSpan().SequenceEqual(original))
                 {
@@ -908,7 +908,8 @@ internal static class ImportedStructure
 
             // A null page means the element's page is not imported, and CopyKid then drops its
             // bare MCIDs.
-            if (PageOf(element) is { } page)
+            var page = PageOf(element);
+            if (page is not null)
             {
                 copy[Pg] = page;
             }

@@ -518,7 +518,7 @@ internal sealed partial class Layouter
                 {
                     // On the final pass the two sets are merged, so the room only grows and the
                     // forecast settles instead of swinging back and forth.
-                    landed = [.. notes.Union(landed, ReferenceEqualityComparer.Instance)];
+                    landed = [.. notes.Union<FieldSpec>(landed, ReferenceEqualityComparer.Instance)];
                 }
 
                 notes = landed;

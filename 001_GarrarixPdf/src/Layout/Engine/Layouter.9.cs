@@ -258,7 +258,7 @@ internal sealed partial class Layouter
                             cell.Placed.Cell.Content, cellWidth, double.PositiveInfinity, last.Page, CellPath(PartKind.Body, cell.Placed), style: cell.Style), cell.Pad);
                     }
                 }
-                if (!_owner.LooksForNotes || pass >= 3 || !ReReserve())
+                if (!_owner.LooksForNotes || pass >= SliceNoteTrials || !ReReserve())
                 {
                     break;
                 }
@@ -426,6 +426,85 @@ internal sealed partial class Layouter
             // Keeps the widest width seen.
             _owner.UsedWidth = Math.Max(_owner.UsedWidth, ContentWidth(width));
             _owner.Placed();
+
+            // Measures the room the notes of each slice take and keeps it free in the cells of that
+            // slice; true when a room changed, so the cells are laid out again.
+            bool ReReserve()
+            {
+                bool changed = false;
+                for (int k = 0; k < count; k++)
+                {
+                    PageContext context = pages[k].Region.Page;
+                    double room = Footnotes.Room(ExplicitNotesOnSlice(k), context);
+                    // Notes that would take more than half the body reserve nothing here; they
+                    // wait for the pages after the table, like Footnotes.Foresee.
+                    if (room > context.Page.BodyArea.Height / 2)
+                    {
+                        room = 0;
+                    }
+                    while (_sliceNotes.Count <= k)
+                    {
+                        _sliceNotes.Add(0);
+                    }
+                    if (Math.Abs(_sliceNotes[k] - room) > Epsilon)
+                    {
+                        _sliceNotes[k] = room;
+                        changed = true;
+                    }
+                }
+                return changed;
+            }
+
+            // The notes the cells refer to in slice k that its page has not reserved yet, each once.
+            List<FieldSpec> ExplicitNotesOnSlice(int k)
+            {
+                List<FieldSpec> notes = new();
+                HashSet<FieldSpec> seen = new(ReferenceEqualityComparer.Instance);
+                foreach ((PlacedCell Placed, Insets Pad, Garrarix.Pdf.Graphics.PdfColor? Fill, List<Region> Slices, double Needed, TextStyle Style, int Slot, double Fallback) cell in cells)
+                {
+                    // A moved cell is drawn on the last slice only.
+                    IReadOnlyList<Drawn>? items = moved.TryGetValue(cell.Slot, out (Measured Measured, Insets Pad) movedCell)
+                        ? (k == count - 1 ? movedCell.Measured.Items : null)
+                        : k < cell.Slices.Count ? cell.Slices[k].Items : null;
+                    foreach (Drawn drawn in items ?? [])
+                    {
+                        Footnotes.Collect(drawn, notes, seen);
+                    }
+                }
+                notes.RemoveAll(pages[k].Region.Page.Page.ReservedNotes.Contains);
+                return notes;
+            }
+
+            // Whether slice k's notes wait for a later page instead of taking room on its own: behind
+            // notes already deferred, or where the cells kept no room for them.
+            bool ReservesExplicityFor(int k, bool deferred) =>
+                deferred || pages[k].Region.Page.Page.NotesDeferred is { Count: > 0 } || SliceNoteRoom(k) <= 0;
+
+            // The room slice k's notes take on its page, below what the page already hands over; the part of
+            // it the cells kept free; the split of the last note when the notes do not fit in half the body;
+            // and the width they were measured at (the body width unless given).
+            (double Reserved, double Covered, NoteSplit? Split, double Width) NoteBoxHeight(
+                int k, List<FieldSpec> notes, double? at, double handOver)
+            {
+                PageContext context = pages[k].Region.Page;
+                double noteWidth = at ?? context.Page.BodyArea.Width;
+                double gap = context.Page.ReservedNotes.Count == 0 && handOver <= 0 ? Footnotes.Separator : Footnotes.Between;
+                double height = Footnotes.Height(notes, context, noteWidth) + gap;
+                double most = Math.Max(0, context.Page.BodyArea.Height / 2 - handOver);
+                if (height > most + Epsilon && context.Page.NoteContinues == null)
+                {
+                    // Only the last note may split; the notes before it take their full height.
+                    double preceding = notes.Count > 1
+                        ? Footnotes.Height(notes.GetRange(0, notes.Count - 1), context, noteWidth) + Footnotes.Between
+                        : 0;
+                    double piece = most - gap - preceding;
+                    if (Footnotes.Splits(notes[^1], context, noteWidth, piece))
+                    {
+                        return (most, Math.Min(most, SliceNoteRoom(k)), new NoteSplit(notes[^1], noteWidth, [piece]), noteWidth);
+                    }
+                }
+                return (height, Math.Min(height, SliceNoteRoom(k)), null, noteWidth);
+            }
         }
 
         private double SliceNoteRoom(int k)

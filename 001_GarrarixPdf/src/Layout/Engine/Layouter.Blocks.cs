@@ -491,7 +491,7 @@ internal sealed partial class Layouter
         // pt.
         var size = ((node.Lines - 1) * natural + baseCap) / (Typesetter.CapHeight(cap) / 1000);
         var run = cap.Embedded is null
-            ? new TextRun(0, TextSetter.Showable(node.Cap,cap.Font), cap.Font, size, cap.Color, default, PdfStandardFontMetrics.For(cap.Font).MeasureText(TextSetter.Showable(node.Cap,cap.Font).AsSpan(), size))
+            ? new TextRun(0, TextSetter.Showable(node.Cap,cap.Font), cap.Font, size, cap.Color, default, PdfStandardFontMetrics.For(cap.Font).MeasureText(TextSetter.Showable(node.Cap,cap.Font).AsSpan(), size), false, false)
             : Typesetter.Run(node.Cap, cap with { Size = size, Underline = false, Strike = false, LetterSpacing = 0 }, 0);
         var capWidth = run.Width;
         AddSpace(def.SpaceBefore ?? 0);

@@ -35,15 +35,15 @@ internal sealed class MasterBuilder : IMasterBuilder
     }
 
     /// <inheritdoc/>
-    public IMasterBuilder FirstPage(PageSize? size = null, double? top = null, double? right = null, double? bottom = null, double? left = null, double? x = null, double? y = null)
+    public IMasterBuilder FirstPage(PageSize? size = null, double? marginTop = null, double? marginRight = null, double? marginBottom = null, double? marginLeft = null, double? x = null, double? y = null)
     {
         // The first page keeps what it does not change: start from what it had and lay the new sides over it.
         var over = spec.FirstPageMargins;
-        var t = top ?? y;   // y speaks for the vertical sides, x for the horizontal; each side overrides them.
-        var n = right ?? x;
-        var b = bottom ?? y;
-        var l = left ?? x;
-        // A side left null keeps its earlier first-page value. FirstPage(y: 20, top: 10) sets top
+        var t = marginTop ?? y;   // y speaks for the vertical sides, x for the horizontal; each side overrides them.
+        var n = marginRight ?? x;
+        var b = marginBottom ?? y;
+        var l = marginLeft ?? x;
+        // A side left null keeps its earlier first-page value. FirstPage(y: 20, marginTop: 10) sets top
         // to 10 and bottom to 20 and leaves left and right unchanged.
         spec.FirstPageMargins = (
             Side(t, "top") ?? over.Top,

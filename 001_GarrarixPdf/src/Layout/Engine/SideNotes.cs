@@ -83,7 +83,7 @@ internal static class SideNotes
             // decides where it can go.
             List<(double Y, Measured Note)> notes = marks.OrderBy(m => m.Y)
                 .Select(m => (m.Y, Layouter.Measure(
-                    [Note(m.Field, left)], width, double.PositiveInfinity, laid, ["SideNote"], absolute: true)))
+                    [Note(m.Field, left)], width, double.PositiveInfinity, laid, ["SideNote"], atTop: true)))
                 .ToList();
             // Each note as near its mark as the notes before it allow, then pushed up from the foot of the area.
             var tops = new double[notes.Count];

@@ -271,7 +271,7 @@ internal sealed class VerticalLine : Drawn
         if (face is { IsColor: false })
             return face.Measure(
                 Typesetter.Shown(text.AsSpan(), face),
-                bold: false,
+                rightToLeft: false,
                 style.Features,
                 Typesetter.ShapingLanguage(style)) * style.Size / 1000;
         var total = 0.0;
@@ -294,6 +294,6 @@ internal sealed class VerticalLine : Drawn
     {
         if (style.Embedded is not { } face) canvas.ShowText(VerticalTypesetter.StandardText(text, style.Font));
         else if (face.IsColor) canvas.ShowText(text);
-        else canvas.ShowShapedText(face.Shape(Typesetter.Shown(text.AsSpan(), face), bold: false, style.Features, Typesetter.ShapingLanguage(style)));
+        else canvas.ShowShapedText(face.Shape(Typesetter.Shown(text.AsSpan(), face), rightToLeft: false, style.Features, Typesetter.ShapingLanguage(style)));
     }
 }
