@@ -232,6 +232,29 @@ internal static class AxtValues
         throw new FormatException($"'{value}' is not a colour; write #rgb, #rrggbb, rgb(r, g, b), gray(0.9) or a name such as black, gray or surface-50.");
     }
 
+    /// <summary>Reads a page size: a name from A0–A6, B4, B5, Letter, Legal or Tabloid, optionally followed by
+    /// <c>landscape</c> or <c>portrait</c>, or a width and a height such as <c>210mm 297mm</c>.</summary>
+    public static PageSize PageSize(string value)
+    {
+        var words = value.Split([' '], StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length is 1 or 2 && LetterStandard.NamedPageSizes.FirstOrDefault(n => string.Equals(n.Name, words[0], StringComparison.OrdinalIgnoreCase)) is { Name: not null } named)
+        {
+            if (words.Length == 1) return named.Size;
+            return words[1].ToLowerInvariant() switch
+            {
+                "landscape" => named.Size.Landscape(),
+                "portrait" => named.Size.Portrait(),
+                _ => throw PageSizeError(value),
+            };
+        }
+        if (words.Length != 2) throw PageSizeError(value);
+        double width, height;
+        try { (width, height) = (Length(words[0]), Length(words[1])); }
+        catch (FormatException) { throw PageSizeError(value); }
+        // A page has an area, so neither side may be zero or less.
+        return width > 0 && height > 0 ? new PageSize(width, height) : throw PageSizeError(value);
+    }
+
     /// <summary>Reads one, two, three or four lengths as a margin or padding, applied like CSS: all; vertical and
     /// horizontal; top, horizontal and bottom; top, right, bottom, left.</summary>
     /// <returns>Top, right, bottom, left.</returns>

@@ -1007,7 +1007,7 @@ internal sealed class Compiler
 
 		var fit = TemplatePrinters.Fit(TemplatePrinters.RuleName(kind, range), dpi.Value,
 			range.MinimumModuleWidth, module, range.MaximumModuleWidth);
-		if (fit.Warning is { } warning)
+		if (fit.Note is { } warning)
 			Warning(element.Pos, "AXT0161", warning);
 	}
 
@@ -1824,7 +1824,7 @@ internal sealed class Compiler
 		{
 			var styles = root.Children.OfType<CElement>().FirstOrDefault(e => e.Kind == ElementKind.Styles);
 			if (styles?.Children.OfType<CElement>().Any(e => e.Kind == ElementKind.Numbering) == true)
-				Warning(declaration.Pos, "AXT0244",
+				Warning(declaration.Pos.GetValueOrDefault(), "AXT0244",
 					"The heading and caption counters of the style sheet are not applied: the <numbering> of the styles sets the numbering. Keep one of them.");
 		}
 

@@ -66,7 +66,7 @@ internal sealed partial class Renderer
                         $"{{{segment.Text}(…)}} needs the name of a <running> value of the table, but the value is {UnaryExpr.Describe(value)}.");
                 }
                 string? rFormat = segment.Format is { } rF ? TemplateValues.Text(rF.Eval(s), CultureInfo.InvariantCulture) : null;
-                RunningField rField = segment.Text == "running.sum" ? Rich.Running.Sum(rName.Trim()) : Rich.Running.Count(rName.Trim());
+                TextSpan rField = segment.Text == "running.sum" ? Rich.Running.Sum(rName.Trim()) : Rich.Running.Count(rName.Trim());
                 // An empty format becomes null, which leaves the running value in its default
                 // format.
                 return rField.Format(string.IsNullOrEmpty(rFormat) ? null : rFormat, s.State.Culture);

@@ -10,12 +10,12 @@ internal sealed partial class Renderer {
         kind switch {
             "ean13" => Ean13.Of(value),
             "ean8" => Ean8.Of(value),
-            "code39" => Code39.Of(value, Bool(e, "full-ascii", s) ?? false, check: check),
+            "code39" => Code39.Of(value, Bool(e, "full-ascii", s) ?? false, checkCharacter: check),
             "pzn" => Pzn.Of(value),
-            "itf" => Interleaved2Of5.Of(value, check: check, bearers: bearers.GetValueOrDefault()),
+            "itf" => Interleaved2Of5.Of(value, checkDigit: check, bearers: bearers.GetValueOrDefault()),
             "itf14" => Itf14.Of(value, bearers ?? BearerBars.Frame),
             "code93" => Code93.Of(value),
-            "codabar" => Codabar.Of(value, check: check),
+            "codabar" => Codabar.Of(value, checkCharacter: check),
             "msi" => MsiPlessey.Of(value, (Value(e, "check-digits", s) as MsiCheck?) ?? MsiCheck.Mod10),
             _ => Code128.Of(value),
         };
@@ -122,7 +122,7 @@ internal sealed partial class Renderer {
             }
             case "gs1-qr": {
                 Gs1ElementString data = Gs1Data(e, s);
-                QrSymbol(c, e, s, QrCode.EncodeGs1(data, QrLevel(e, s)),
+                QrSymbol(c, e, s, Barcodes.QrCode.EncodeGs1(data, QrLevel(e, s)),
                     show ? data.HumanReadable : null, align, color);
                 break;
             }
@@ -133,7 +133,7 @@ internal sealed partial class Renderer {
                 // A missing or empty domain falls back to the GS1 resolver.
                 string link = domain is { Length: > 0 } ? Gs1DigitalLink.ToUri(data, domain) : Gs1DigitalLink.ToUri(data, "https://id.gs1.org");
                 // The caption is the link itself.
-                QrSymbol(c, e, s, QrCode.Encode(link, QrLevel(e, s)),
+                QrSymbol(c, e, s, Barcodes.QrCode.Encode(link, QrLevel(e, s)),
                     show ? link : null, align, color);
                 break;
             }
@@ -173,7 +173,7 @@ internal sealed partial class Renderer {
                         BarcodeContent.Pdf417(c, Pdf417.EncodeIso15434(message, Pdf417Options(e, s)), Length(e, "module-width", s),
                             messageText, align, color, Pdf417Print(e, s), message.ToString());
                         break;
-                    case "qr": QrSymbol(c, e, s, QrCode.Encode(message.ToString(), QrLevel(e, s)),
+                    case "qr": QrSymbol(c, e, s, Barcodes.QrCode.Encode(message.ToString(), QrLevel(e, s)),
                         messageText, align, color); break;
                     case "datamatrix": DataMatrixSymbol(c, e, s, DataMatrix.EncodeIso15434(message, DataMatrixOptions(e, s)),
                         messageText, align, color, message.ToString()); break;
@@ -235,7 +235,7 @@ internal sealed partial class Renderer {
     private BarcodePrintSettings? Pdf417Print(CElement e, Scope s) =>
         (Int(e, "printer-resolution", s) ?? Printer(e, s)?.Resolution) is not int resolution ? null : new() { Resolution = resolution };
 
-    private void QrSymbol(IContent c, CElement e, Scope s, QrCode code, string? caption, Align? align, PdfColor? color) {
+    private void QrSymbol(IContent c, CElement e, Scope s, Barcodes.QrCode code, string? caption, Align? align, PdfColor? color) {
         // The quiet zone is four modules on each side.
         var print = MatrixPrint(e, s);
         BarcodeContent.QrCode(c, code, MatrixSize(Length(e, "size", s), Length(e, "module-width", s), code.Size + 8, print),
@@ -344,7 +344,7 @@ internal sealed partial class Renderer {
         string? caption = Bool(e, "show-text", s) == true ? value : null;
         switch (Value(e, "symbol", s) as string ?? "code128") {
             case "datamatrix": DataMatrixSymbol(c, e, s, DataMatrix.Encode(value, DataMatrixOptions(e, s)), caption, align, color, value); break;
-            case "qr": QrSymbol(c, e, s, QrCode.Encode(value, QrLevel(e, s)), caption, align, color); break;
+            case "qr": QrSymbol(c, e, s, Barcodes.QrCode.Encode(value, QrLevel(e, s)), caption, align, color); break;
             // Plain Code 39 is used here, with no full ASCII and no check character.
             case "code39": LinearBarcode(c, e, s, Code39.Of(value)); break;
             case "code128": LinearBarcode(c, e, s, Code128.Of(value)); break;

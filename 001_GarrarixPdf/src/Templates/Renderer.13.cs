@@ -73,7 +73,7 @@ internal sealed partial class Renderer
             };
             ProfileChecked(e, code.Validate());
             symbol = code.Agency == UdiIssuingAgency.Gs1 ? DataMatrix.EncodeGs1(code.ToGs1(), d) : DataMatrix.Encode(code.ToData(), d);
-            lines = code.HumanReadable();
+            lines = [code.HumanReadable()];
         }
         DataMatrixSymbol(c, e, s, symbol, null, align, color);
         // The symbol is drawn even when show-text is false; only the readable lines below it, at
@@ -245,20 +245,10 @@ internal sealed partial class Renderer
     private void ChartElement(IContent c, CElement e, Scope s)
     {
         IChartKind kind = ChartKind.FromName(Required(e, "kind", s, "a chart needs a kind"));
-        var hierarchy = Value(e, "nodes", s) is { } graph ? Items(graph, "nodes").Select(n => new ChartNode
-        {
-            Name = Field(n, "name") ?? throw new FormatException("a node needs a name."),
-            Parent = Field(n, "parent") is { Length: > 0 } parent ? parent : null,
-            Value = FieldNumber(n, "value"),
-            Culture = _state.Culture,
-        }).ToList() : [];
-        var links = Value(e, "links", s) is { } flow ? Items(flow, "links").Select(n => new ChartLink
-        {
-            Source = Field(n, "from") ?? throw new FormatException("a link needs from."),
-            Target = Field(n, "to") ?? throw new FormatException("a link needs to."),
-            Value = FieldNumber(n, "value"),
-            Culture = _state.Culture,
-        }).ToList() : [];
+        // Nodes nest by their children and links name the nodes they join, read as the element's
+        // documentation gives them.
+        var hierarchy = Value(e, "nodes", s) is { } graph ? Items(graph, "nodes").Select(n => ReadChartNode(n, 1)).ToList() : [];
+        var links = Value(e, "links", s) is { } flow ? Items(flow, "links").Select(ReadChartLink).ToList() : [];
         object? labels = Value(e, "labels", s);
         object? seriesContainer = Value(e, "series", s);
         // Without nodes or links, both labels and series must be given; one alone is rejected.
@@ -270,7 +260,7 @@ internal sealed partial class Renderer
         // the series note here which axes carry dates
         var dates = new HashSet<string>(StringComparer.Ordinal);
         List<ChartSeries> series = seriesContainer is not null
-            ? [.. Items(seriesContainer, "series").Select(item => ChartSeriesElement(item, dates))] : [];
+            ? [.. Items(seriesContainer, "series").Select(item => ReadChartSeries(item, dates))] : [];
 
         ChartAxis axis = Str(e, "format", s) is { } format
             ? new ChartAxis { Format = format, Culture = _state.Culture }
@@ -315,25 +305,6 @@ internal sealed partial class Renderer
         };
         // Without a height the chart is 120 high.
         ChartContent.Chart(c, chart, Length(e, "height", s) ?? 120);
-
-        string? Field(object? item, string member)
-        {
-            if (item is null) return null;
-            object? found = TemplateValues.Member(item, member, out bool has);
-            // A missing member and one whose text is empty both give null, so a node with an empty
-            // parent has none.
-            string text = has ? TemplateValues.Text(found, _state.Culture) : string.Empty;
-            return text.Length > 0 ? text : null;
-        }
-
-        double? FieldNumber(object? item, string member)
-        {
-            if (item is null) return null;
-            object? found = TemplateValues.Member(item, member, out bool has);
-            // A value that is not a number gives null rather than an error, and the decimal is
-            // narrowed to double.
-            return has && found is not null && TemplateValues.TryDecimal(found, out decimal number) ? (double)number : null;
-        }
     }
 
     /// <summary>A theme of the template or the library, by name.</summary>
@@ -378,14 +349,14 @@ internal sealed partial class Renderer
         // drawing over.
         if (fitted is not null)
             c.Add(!limits.NeedsColumn
-                ? fitted(fitWidth, fitHeight, svg.Width, svg.Height, null)
+                ? fitted(fitWidth, fitHeight, svg.Width, svg.Height, svg.Draw)
                 : new ColumnSizedPicture(cw => PictureLimit(limits.Width, limits.MaxWidth, cw) is not { } want ? SvgContent.CappedSvg(svg)
                     : PictureSizesMore(limits.MaxHeight, limits.AspectHeight,
                         want, svg.Width, svg.Height) is var (pw, pph) && pph is { } ppH && ppH > limits.MaxHeight + 0.01
                         ? SvgContent.RunningSvgDraws(svg, pw, ppH)
                         : fitted(want, limits.MaxHeight is { } mh && (pph is null || pph > mh) ? mh
                             : limits.AspectHeight is { } ah && pph is { } psH ? psH * (want / pw) : null,
-                            svg.Width, svg.Height, null)));
+                            svg.Width, svg.Height, svg.Draw)));
         else if (limits.NeedsColumn)
             c.Add(new SvgElement(svg, null, null, align, cw => PictureSize(limits, svg.Width, svg.Height, cw)));
         else

@@ -183,8 +183,8 @@ internal sealed partial class Renderer
         var position = Value(e, "position", s) is ValueTuple<double, double> p ? p : (0.5, 0.5);
         return (targetWidth, targetHeight, naturalWidth, naturalHeight, draw) =>
         {
-            return new PaintedResourceContent(naturalWidth, naturalHeight, targetWidth, targetHeight,
-                fit, position, crop, p => align ?? CssAlignment.HorizontalAlignment(p.Orientation), draw);
+            return new FittedPicture(naturalWidth, naturalHeight, draw, targetWidth, targetHeight,
+                fit, crop, position, align);
         };
     }
 
@@ -233,7 +233,7 @@ internal sealed partial class Renderer
     /// <summary>The two sizing passes' shared arithmetic: resolve a percent measure against the laid
     /// column, keep proportion only on a free size, and floor after ceiling.</summary>
     private static (double? Width, double? Height) PictureSize(
-        PictureLimits limits, double naturalWidth, double naturalHeight, double column)
+        PictureLimits limits, double naturalWidth, double naturalHeight, double column = double.NaN)
     {
         // A percent resolves only against a finite, positive column. Given NaN or 0, it stays
         // null.

@@ -99,7 +99,7 @@ internal sealed partial class Renderer
 						if (item.BlockContent)
 							steps.Add(inner => Blocks(inner, content, scope), picture);
 						else
-							steps.Add(inner => inner.Text(Build(Pieces(item, scope, flatten: true))), picture);
+							steps.Add(inner => inner.Text(Build(Pieces(item, scope))), picture);
 					}));
 				}
 			}

@@ -55,7 +55,7 @@ internal sealed partial class Renderer
     /// <summary>The element's resolved <c>min-height:</c> - value, else class/style block.</summary>
     private Length? MinHeightOf(CElement e, Scope s, CssFrame? frame) => RelativeLength(e, "min-height", s)
         ?? (frame != null && ReferenceEquals(frame.Element, e) && frame.MinHeight is double mh
-            ? Length.FromPoints(mh) : (Length?)null);
+            ? Garrarix.Pdf.Layout.Length.FromPoints(mh) : (Length?)null);
 
     /// <summary>Renders a table row's cells, handling repeats expansion for each item, records the row
     /// in the source map and returns the row builder.</summary>
@@ -203,7 +203,7 @@ internal sealed partial class Renderer
             return;
         }
 
-        List<Piece> content = Pieces(cell, s, isParagraph: true);
+        List<Piece> content = Pieces(cell, s);
 
         // An empty, unstyled cell is a blank filler.
         if (content.Count == 0 && fill == null && classes == null && border == null
@@ -234,7 +234,7 @@ internal sealed partial class Renderer
         }
         if (frame.Width is double w)
         {
-            return Length.FromPoints(w);
+            return Garrarix.Pdf.Layout.Length.FromPoints(w);
         }
         // A point width wins over a percent. For example, WidthPercent 25 with no Width gives a
         // 25% length.
@@ -322,7 +322,7 @@ internal sealed partial class Renderer
                     Blocks(c, cell.Children, s, null);
                     return;
                 }
-                List<Piece> content = Pieces(cell, s, isParagraph: true);
+                List<Piece> content = Pieces(cell, s);
                 // A text cell with no pieces emits nothing.
                 if (content.Count > 0)
                 {
@@ -377,7 +377,7 @@ internal sealed partial class Renderer
                 }
                 else
                 {
-                    List<Piece> content = Pieces(cell, s, isParagraph: true);
+                    List<Piece> content = Pieces(cell, s);
                     if (content.Count == 0)
                     {
                         // An empty cell is still drawn for its fill; the cell adds no content.
@@ -468,7 +468,7 @@ internal sealed partial class Renderer
                         Blocks(inner, item.Children, s, null);
                         return;
                     }
-                    inner.Text(Build(Pieces(item, s, isParagraph: true)), size,
+                    inner.Text(Build(Pieces(item, s)), size,
                         (Value(item, "align", s) ?? Value(list, "align", scope)) as Align?,
                         Bool(item, "bold", s) ?? Bool(list, "bold", scope),
                         Bool(item, "italic", s) ?? Bool(list, "italic", scope),

@@ -299,8 +299,8 @@ internal sealed partial class Renderer
                         var own = el.Kind switch
                         {
                             ElementKind.Span or ElementKind.Font or ElementKind.Styled => Style(el, s),
-                            ElementKind.InlineLink => new SpanStyle(Url: InlineLink(el, s)),
-                            ElementKind.AttachmentLink => new SpanStyle(Url: AttachmentLink(el, s)),
+                            ElementKind.InlineLink => new SpanStyle(null, null, null, null, null, null, null, Link: InlineLink(el, s)),
+                            ElementKind.AttachmentLink => new SpanStyle(null, null, null, null, null, null, null, Link: AttachmentLink(el, s)),
                             _ => null,
                         };
                         // The parent's style is combined with the element's own through Then. With

@@ -135,7 +135,7 @@ sealed partial class Renderer
         {
             var output = Output(template, options, data, state.Culture, invoice, variableData);
 
-            document.VisibilityStandard = template.Accessibility.VisibilityStandards(template.Conformance);
+            document.VisibilityStandard = DocumentConformanceExtensions.VisibilityStandards(template.Accessibility, template.Conformance);
 
             if (state.Texts is { } texts && template.Conformance is { } level)
             {

@@ -11,7 +11,7 @@ internal sealed partial class Renderer
 {
     /// <summary>The <c>::before</c> or <c>::after</c> content of an element: text, counters, attribute values,
     /// and, when fields are allowed, cross-references and strings from the page margin.</summary>
-    private void Generated(List<Piece> pieces, CssFrame? frame, CssContent? content, string classes, SpanStyle? style, bool fields)
+    private void Generated(List<Piece> pieces, CssFrame? frame, CssContent? content, string classes, SpanStyle? style, bool fields = true)
     {
         if (content == null || content.None || content.Mapped || _css == null) return;
         var (transform, spacing) = TextCss();
@@ -189,17 +189,15 @@ internal sealed partial class Renderer
         // Each step wraps the action built so far, so the box is innermost, the float wraps the
         // box, and span-all wraps the float.
         var columns = render;
-        // An element that is not a box is put into one (FillBox when FillSpecs is true) so the
-        // float or span acts on a single block.
+        // An element that is not a box is put into one so the float or span acts on a single
+        // block.
         if (frame.Element.Kind != ElementKind.Box)
         {
             // The local copy is needed because a lambda captures the variable, not its value;
             // capturing columns itself would make the reassigned delegate call itself without end.
             // The same holds for floated and spanned below.
             var fill = columns;
-            columns = frame.Element.FillSpecs == true
-                ? content => content.FillBox(fill)
-                : content => content.Box(fill);
+            columns = content => content.Box(fill);
         }
         if (frame.Float is Side side)
         {

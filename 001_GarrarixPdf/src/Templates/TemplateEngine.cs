@@ -532,7 +532,7 @@ public sealed class TemplateEngine
                 // template it is written in.
                 var documentStyle = child.Pos.Template ?? resources.DocumentName;
                 await FetchFontsAsync( text, documentStyle, resources, sync, cancellationToken ).ConfigureAwait( false );
-                await FetchPicturesAsync( CssCompiler.PictureSources( text ), documentStyle, resources,
+                await FetchPicturesAsync( CssCompiler.PictureSources( text, false ), documentStyle, resources,
                     sync, cancellationToken ).ConfigureAwait( false );
             }
 
@@ -589,7 +589,7 @@ public sealed class TemplateEngine
                 sync, cancellationToken ).ConfigureAwait( false );
         }
         await FetchFontsAsync( stylesheet, href, resources, sync, cancellationToken ).ConfigureAwait( false );
-        await FetchPicturesAsync( CssCompiler.PictureSources( stylesheet ), href, resources, sync,
+        await FetchPicturesAsync( CssCompiler.PictureSources( stylesheet, false ), href, resources, sync,
             cancellationToken ).ConfigureAwait( false );
     }
 

@@ -609,7 +609,7 @@ public static class TemplateSchema
             // Elements whose text a translation may replace.
             var translatable = group.Any(d => d.Kind is ElementKind.Cell or ElementKind.GridCell or ElementKind.MathRow or ElementKind.MathColumn or ElementKind.MathScripts or ElementKind.MathFraction or ElementKind.MathRoot);
             var shared = local.Contains(group.First());
-            elements.Add(new(key(group.First()), group.First().Name, description, mixed, translatable, new ConstrainedList<string>(children.ToArray()), attributes, false, blocks, shared ? group.Key : null, shared));
+            elements.Add(new(key(group.First()), group.First().Name, description, mixed, translatable, Array.AsReadOnly(children.ToArray()), attributes, false, blocks, shared ? group.Key : null, shared));
         }
         return elements;
     }

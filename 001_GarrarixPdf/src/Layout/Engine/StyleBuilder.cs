@@ -3,7 +3,7 @@ namespace Garrarix.Pdf.Layout.Engine;
 using Garrarix.Pdf.Graphics;
 
 /// <summary>The builder behind a live <see cref="IStyle"/>; it keeps only the sets that were made.</summary>
-internal sealed class StyleBuilder : IStyle
+internal sealed partial class StyleBuilder : IStyle
 {
     /// <summary>The sets that were made so far.</summary>
     public StyleProps Props { get; private set; } = StyleProps.None;

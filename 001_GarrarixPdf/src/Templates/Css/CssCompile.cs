@@ -68,7 +68,7 @@ internal sealed class CssPictures
             return (null, "AXT0122", $"{char.ToUpperInvariant(_source[0]) + _source[1..]} has no resource '{shown}'.");
 
         _mediaTypes.TryGetValue(href, out var mediaType);
-        var decoded = Compiler.DecodePicture(data.Value, mediaType, fetching: false, href);
+        var decoded = Compiler.DecodePicture(data.Value, mediaType, svgElement: false, href);
         if (decoded.Error is not null)
             return (null, "AXT0121", decoded.Error);
         // A picture that decodes as SVG wins over any raster in the same result. It carries no

@@ -138,7 +138,7 @@ internal sealed class CssCompiler
     /// custom properties in a sheet, including the rules nested in <c>@media</c>
     /// blocks, which a print layout can apply.
     /// </summary>
-    public static List<string> PictureSources(string text, bool inline)
+    public static List<string> PictureSources(string text, bool inline = false)
     {
         List<string> result = new();
         // Text that names no url( at all is not parsed.

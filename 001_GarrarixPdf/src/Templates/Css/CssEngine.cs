@@ -58,6 +58,9 @@ internal sealed class CssPageRule
 
     /// <summary>Margins of facing pages, if set.</summary>
     public (double Odd, double Top, double Even, double Bottom)? Facing { get; set; }
+
+    /// <summary>Whether the rule sets any of the four margins.</summary>
+    public bool HasMargins => Top is not null || Right is not null || Bottom is not null || Left is not null;
 }
 
 internal sealed record CssFontFace(string Family, OpenTypeFont Font, string Source);

@@ -847,7 +847,7 @@ internal static partial class CssProperties
                 context.Add(
                     name,
                     null,
-                    Keyword(value, "slice", "clone") == "clone" ? Layout.BoxSplit.Clone : Layout.BoxSplit.Slice);
+                    Keyword(value, "slice", "clone") == "clone" ? Layout.BoxSplit.Closed : Layout.BoxSplit.Open);
                 return;
 
             case "break-inside" or "page-break-inside":
@@ -887,7 +887,7 @@ internal static partial class CssProperties
                 }
 
                 // A null from SideStyle is stored as none.
-                context.Add("column-rule-style", null, SideStyle(parts[0].Token.Value.ToLowerInvariant(), context) ?? "none");
+                context.Add("column-rule-style", null, (object?)SideStyle(parts[0].Token.Value.ToLowerInvariant(), context) ?? "none");
                 return;
             }
 

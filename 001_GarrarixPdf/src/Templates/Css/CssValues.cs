@@ -197,6 +197,10 @@ internal static class CssValues
     public static double Length(CssComponent component, CssLengthBase relative) =>
         Quantity(component, relative).Size;
 
+    /// <summary>A number of points: a plain number, or a length in points without a percentage base.</summary>
+    public static double Number(CssComponent component, CssLengthBase relative) =>
+        Quantity(component, relative with { Percent = null }).Size;
+
     /// <summary>
     /// A single length, or a single <c>calc()</c> expression over lengths and
     /// plain numbers.
