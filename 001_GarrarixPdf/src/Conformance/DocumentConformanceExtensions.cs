@@ -257,7 +257,7 @@ public static class DocumentConformanceExtensions
                 failures.Add(new ValidationFailure(standard, clause, "standard-font-fallback", reason, null, null));
             }
         }
-        throw new PdfConformanceException(new ValidationReport([.. standards.Select(s => s.Standard)], failures));
+        throw new PdfConformanceException(new ValidationReport([.. standards.Select(s => s.Standard)], failures, false));
     }
 
     /// <summary>

@@ -160,7 +160,7 @@ internal static partial class PdfAConverter
     {
         var catalog = run.Catalog;
         // A PDF/A output intent that already has a profile is kept, and nothing is added.
-        if (run.OutputIntents.PdfA.Any(e => e.Profile is not null && e.Dictionary.Get(Cos.S) is PdfName name
+        if (run.OutputIntents.PdfA.Any(e => e.Profile is not null && e.Dict.Get(Cos.S) is PdfName name
                                             && name.Equals(Cos.GtsPdfa1)))
             return;
 
@@ -307,7 +307,7 @@ internal static partial class PdfAConverter
 
         // Outlines, link and widget actions: whatever target does not allow goes.
         var forbidden = PdfARules.FindActions(run).Where(a => !IsAllowed(target, a.Item1)).Select(a => a.Item1)
-                         .ToHashSet(ReferenceEqualityComparer.Instance); // distinct references, no value hashing
+                         .ToHashSet<PdfDictionary>(ReferenceEqualityComparer.Instance); // distinct references, no value hashing
         if (forbidden.Count == 0) return;
         int removed = 0;
         // The reachable set is copied first because Unlink removes entries from the dictionaries

@@ -559,7 +559,7 @@ static partial class PdfARules
     {
         // Fonts other than Type0 are never counted, whatever their descendant holds.
         if (Cos.Text(font.Get(PdfName.Subtype)) != "Type0" ||
-            FontDecoding.TextFont.AdobeOrdering(EmbeddedFontProgram.Descendant(font)) is null)
+            Extract.FontDecoding.TextFont.AdobeOrdering(EmbeddedFontProgram.Descendant(font)) is null)
         {
             return false;
         }

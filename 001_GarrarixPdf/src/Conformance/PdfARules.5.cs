@@ -467,7 +467,7 @@ internal static partial class PdfARules
         }
     }
 
-    private static string? MapsToStandard(string type, PdfDictionary? roleMap, HashSet<string> standard, Dictionary<string, string?> known)
+    internal static string? MapsToStandard(string type, PdfDictionary? roleMap, HashSet<string> standard, Dictionary<string, string?> known)
     {
         var visited = new List<string>();
         var seen = new HashSet<string>(StringComparer.Ordinal) { type };

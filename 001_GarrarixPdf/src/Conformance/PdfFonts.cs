@@ -207,15 +207,15 @@ public static class PdfFonts
             _ => null,
         };
         return new(
-            Name: baseName,
-            Subtype: subtype,
-            Format: format,
-            IsSymbolic: EmbeddedFontProgram.IsSymbolicFlag(descriptor) || baseName is "Symbol" or "ZapfDingbats",
-            HasUnicodeMapping: font.ContainsKey(Cos.ToUnicode),
-            Encoding: encoding,
-            Pages: [.. use.Pages.Order()],
-            File: use.Id,
-            CodeCount: use.Codes.Count);
+            baseFont: baseName,
+            subtype: subtype,
+            program: format,
+            symbolic: EmbeddedFontProgram.IsSymbolicFlag(descriptor) || baseName is "Symbol" or "ZapfDingbats",
+            hasToUnicode: font.ContainsKey(Cos.ToUnicode),
+            encoding: encoding!,
+            pages: [.. use.Pages.Order()],
+            objectRef: use.Id,
+            usedCodes: use.Codes.Count);
     }
 
     /// <summary>How the embedder's resolver is asked about one of this document's fonts.</summary>
@@ -244,12 +244,12 @@ public static class PdfFonts
         // Only composite fonts have a descendant; for simple fonts the collection is null.
         var collection = system?.Get(Cos.Ordering) is PdfString ordering ? ordering.ToText() : null;
         return new(
-            BaseFont: name,
-            Bold: bold,
-            Italic: italic,
-            Serif: serif,
-            FixedPitch: fixedPitch,
-            Symbolic: info.IsSymbolic)
+            Name: name,
+            IsBold: bold,
+            IsItalic: italic,
+            IsSerif: serif,
+            IsFixedPitch: fixedPitch,
+            IsSymbolic: info.IsSymbolic)
         {
             CharacterCollection = collection,
         };
@@ -268,7 +268,7 @@ public static class PdfFonts
         FontGlyphChoice? choice)
     {
         var subset = options.Subset;
-        var cff = replacement.OutlineFormat != OpenTypeOutlineFormat.TrueType;
+        var cff = replacement.OutlineFormat != FontOutlineFormat.TrueType;
         var font = use.Font;
         var decoder = PdfFontDecoder.Load(font);
 
@@ -462,7 +462,7 @@ public static class PdfFonts
         FontGlyphChoice? choice)
     {
         var font = use.Font;
-        var cff = replacement.OutlineFormat != OpenTypeOutlineFormat.TrueType;
+        var cff = replacement.OutlineFormat != FontOutlineFormat.TrueType;
         // CID-keyed CFF output is always built through the subsetter, so CFF forces subsetting.
         var subset = options.Subset || cff;
 
@@ -634,7 +634,7 @@ public static class PdfFonts
         // equal.
         if (!identity)
         {
-            var cmap = CidCMap(ranges, texts.Select(t => (t.Code, decoder.CodeLength(t.Code), t.Cid)), vertical);
+            var cmapData = CidCMap(ranges, texts.Select(t => (t.Code, decoder.CodeLength(t.Code), t.Cid)), vertical);
             font[Cos.Encoding] = file.Objects.Add(new PdfStream(new()
             {
                 [PdfName.Type] = Cos.CMap,
@@ -642,7 +642,7 @@ public static class PdfFonts
                 [Cos.CIDSystemInfo] = IdentitySystemInfo(),
                 [Cos.WMode] = PdfInteger.Of(vertical ? 1 : 0),
                 [PdfName.Filter] = Cos.FlateDecode,
-            }, Deflate(cmap)));
+            }, Deflate(cmapData)));
         }
         font[PdfName.Type] = PdfName.Font;
         font[PdfName.Subtype] = Cos.Type0;

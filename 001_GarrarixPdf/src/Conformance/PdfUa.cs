@@ -60,7 +60,7 @@ public static class PdfUa
     {
         ArgumentNullException.ThrowIfNull(file);
 
-        var part = new ValidationRun(file, 100, includeWarnings: false)
+        var part = new ValidationRun(file, 100, false)
             .Xmp?
             .Get("http://www.aiim.org/pdfua/ns/id/", "part")?
             .Trim();

@@ -41,7 +41,7 @@ internal static class PdfUaConverter
             return changes;
         }
 
-        var run = new ValidationRun(file, 100, inspectStreams: false);
+        var run = new ValidationRun(file, 100, false);
 
         // Fonts are replaced first, so the ToUnicode pass works on the fonts that remain.
         FixFonts(run, options, changes);
@@ -86,11 +86,11 @@ internal static class PdfUaConverter
     {
         // Despite its name, labelSide is true for every element that is not a Lbl, as well as for
         // a Lbl under LI, TOCI or BibEntry. Only the remaining Lbl elements are retyped.
-        bool labelSide = Text(element.Get(S)) != "Lbl";
+        bool labelSide = Cos.Text(element.Get(S)) != "Lbl";
         if (!labelSide)
         {
             var parent = SafeResolve(element.Get(P)) as PdfDictionary;
-            labelSide = parent != null && Text(parent.Get(S)) is "LI" or "TOCI" or "BibEntry";
+            labelSide = parent != null && Cos.Text(parent.Get(S)) is "LI" or "TOCI" or "BibEntry";
         }
 
         if (labelSide)
@@ -194,7 +194,7 @@ internal static class PdfUaConverter
                     // A PDF 2.0 type that the standard PDF 1.7 set lacks becomes the nearest one
                     // there. A note without an /ID is given one after the whole walk, where every
                     // id that already exists is known.
-                    if (Text(element.Get(S)) is { } type && Pdf17Types.TryGetValue(type, out string? folded))
+                    if (Cos.Text(element.Get(S)) is { } type && Pdf17Types.TryGetValue(type, out string? folded))
                     {
                         element[S] = PdfName.Of(folded);
                         retagged++;
@@ -346,7 +346,7 @@ internal static class PdfUaConverter
         // folded here too, so one entry can count twice.
         foreach (var (name, value) in rootMap.ToList())
         {
-            if (Text(SafeResolve(value)) is string type && Pdf17Types.TryGetValue(type, out string? folded))
+            if (Cos.Text(SafeResolve(value)) is string type && Pdf17Types.TryGetValue(type, out string? folded))
             {
                 rootMap[name] = PdfName.Of(folded);
                 changed++;
@@ -392,7 +392,7 @@ internal static class PdfUaConverter
         foreach (var attribute in attributes)
         {
             if (SafeResolve(attribute) is PdfDictionary d &&
-                Text(d.Get(ListNumbering)) is { } numbering &&
+                Cos.Text(d.Get(ListNumbering)) is { } numbering &&
                 Pdf17Numbering.TryGetValue(numbering, out string? folded))
             {
                 d[ListNumbering] = PdfName.Of(folded);
@@ -433,7 +433,7 @@ internal static class PdfUaConverter
         // Only the action directly under /A is examined. An action chained through /Next keeps its
         // /SD.
         if (SafeResolve(owner.Get(A)) is not PdfDictionary action ||
-            Text(action.Get(S)) != "GoTo")
+            Cos.Text(action.Get(S)) != "GoTo")
         {
             return 0;
         }
@@ -538,7 +538,7 @@ internal static class PdfUaConverter
             bool hasAnnotations = page.Dictionary.GetArray(Annots)?.Count > 0;
             // A /Tabs of S, A or W is kept. Any other value, including none, is replaced, but only
             // on pages that have annotations.
-            bool ordered = Text(page.Dictionary.Get(Tabs)) is "S" or "A" or "W";
+            bool ordered = Cos.Text(page.Dictionary.Get(Tabs)) is "S" or "A" or "W";
             if (hasAnnotations && !ordered)
             {
                 // The /S name constant doubles as the tab-order value here.

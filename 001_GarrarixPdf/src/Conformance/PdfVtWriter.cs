@@ -176,7 +176,7 @@ internal static class PdfVtWriter {
     // The packet is built as a new stream and put in place of the old one, or
     // added to the catalogue where there was none.
     internal static void WriteIdentification(PdfFile file, PdfVtConformance target, DateTimeOffset? modified, TimeProvider? clock) {
-        var run = new ValidationRun(file, 100, withSync: false);
+        var run = new ValidationRun(file, 100, false);
         var prior = run.Xmp;
         var info = ValidationRun.SafeResolve(file.Trailer[Cos.Info]) as PdfDictionary;
 

@@ -54,7 +54,7 @@ public static class PdfX {
     public static PdfXConformance? Detect(PdfFile file) {
         System.ArgumentNullException.ThrowIfNull(file);
 
-        var run = new ValidationRun(file, 100, withSync: false);
+        var run = new ValidationRun(file, 100, false);
         var xmp = run.Xmp;
 
         // The packet's claim wins, and the information dictionary is read only when there is no

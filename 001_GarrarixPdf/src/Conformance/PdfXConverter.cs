@@ -25,7 +25,7 @@ internal static class PdfXConverter
         // An encrypted file is never rewritten.
         if (file.IsEncrypted) return changes;
 
-        var run = new ValidationRun(file, limit: 100, warnings: false);
+        var run = new ValidationRun(file, 100, false);
         // The fonts are embedded before the output intent is written.
         if (options.FontResolver != null || options.FontReplacements is { Count: > 0 })
         {
@@ -59,7 +59,7 @@ internal static class PdfXConverter
         // An encrypted file is never rewritten.
         if (file.IsEncrypted) return changes;
 
-        var run = new ValidationRun(file, limit: 100, warnings: false);
+        var run = new ValidationRun(file, 100, false);
         if (options.FontResolver != null || options.FontReplacements is { Count: > 0 })
         {
             PdfFontFixResult fonts = PdfFonts.Fix(run, options.FontResolver, options.FontReplacements,
@@ -85,7 +85,7 @@ internal static class PdfXConverter
     public static List<string> ApplyDocument(PdfFile file, PdfXConformance target, PdfXConversionOptions options)
     {
         var changes = new List<string>();
-        var run = new ValidationRun(file, limit: 100, warnings: false);
+        var run = new ValidationRun(file, 100, false);
         FixOutputIntent(run, options, changes);
         FixMetadata(run, target, options, changes);
         return changes;

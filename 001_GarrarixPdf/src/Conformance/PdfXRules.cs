@@ -455,7 +455,7 @@ internal static class PdfXRules
             fail("stream-unreadable", $"A stream cannot be decoded, so its content was not checked: {reason}", objectRef: run.IdOf(stream));
         foreach (PdfObjectId? id in run.TooDeep)
             fail("nesting-depth", string.Create(CultureInfo.InvariantCulture,
-                $"An object is nested more than {PdfReader.MaxDepth} levels deep; what lies below was not checked."), objectRef: id);
+                $"An object is nested more than {ValidationRun.MaxDepth} levels deep; what lies below was not checked."), objectRef: id);
         if (run.Content.RescanBudgetSpent)
             fail("content-budget", PdfARules.ContentBudgetMessage);
     }

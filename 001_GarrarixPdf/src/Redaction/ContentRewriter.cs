@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Globalization;
 using System.Text;
+using Garrarix.Pdf.Content;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Extract.ContentStreams;
 using Garrarix.Pdf.Extract.FontDecoding;

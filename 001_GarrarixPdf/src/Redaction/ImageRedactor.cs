@@ -98,7 +98,7 @@ internal static class ImageRedactor
         var height = dictionary.GetInt(HeightKey, 0);
         var isMask = dictionary.Get(ImageMaskKey) is PdfBoolean mask && mask.Value;
         var bits = isMask ? 1 : dictionary.GetInt(PdfName.BitsPerComponent, 0);
-        var components = isMask ? 1 : ColorSpaceInfo.Resolve(dictionary.Get(ColorSpaceKey)).Components;
+        var components = isMask ? 1 : ColorSpaceInfo.Resolve(dictionary.Get(ColorSpaceKey), null).Components;
 
         if (width <= 0 || height <= 0 || components <= 0
             || bits is not (1 or 2 or 4 or 8 or 16))

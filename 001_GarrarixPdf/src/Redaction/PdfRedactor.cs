@@ -11,7 +11,7 @@ using System.Text;
 namespace Garrarix.Pdf.Redaction;
 
 /// <summary>Applies redaction areas and redaction marks to a document.</summary>
-internal static class PdfRedactor
+internal static partial class PdfRedactor
 {
     /// <summary>
     /// The zoom factor the viewer may apply: 400% (NoZoom).
@@ -317,7 +317,7 @@ internal static class PdfRedactor
         {
             FieldTree.Remove(page.Document, field);
         }
-        return page.Annotations.RemoveAll(doomed, deletePopups: true, protect: null);
+        return page.Annotations.RemoveAll(doomed);
     }
 
     /// <summary>The page areas an annotation may be drawn over.</summary>
@@ -384,7 +384,7 @@ internal static class PdfRedactor
             }
             if (doomed.Count > 0)
             {
-                page.Annotations.RemoveAll(doomed, deletePopups: true, protect: null);
+                page.Annotations.RemoveAll(doomed);
             }
         }
     }

@@ -2,6 +2,7 @@ using Garrarix.Pdf.Conformance;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Objects;
+using Cos = Garrarix.Pdf.Conformance.Cos;
 
 namespace Garrarix.Pdf.Redaction;
 

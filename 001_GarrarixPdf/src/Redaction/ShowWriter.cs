@@ -1,3 +1,4 @@
+using Garrarix.Pdf.Content;
 using Garrarix.Pdf.Graphics;
 using System.Buffers;
 

@@ -9,6 +9,7 @@ using Garrarix.Pdf.Fonts.Cff;
 using Garrarix.Pdf.Fonts.TrueType;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Objects;
+using Cos = Garrarix.Pdf.Conformance.Cos;
 using InstanceBudget = Garrarix.Pdf.Fonts.TrueType.TrueTypeOutlines.InstanceBudget;
 
 namespace Garrarix.Pdf.Redaction;
@@ -199,7 +200,7 @@ internal sealed class SubsetExtender
         if(_run == null)
         {
             // The content scan runs once, on first use, and is shared by every font.
-            _run = new ValidationRun(_document.File, Conformance.Profile.PdfA2b, dryRun: false);
+            _run = new ValidationRun(_document.File, 100, false);
         }
         // Vertical fonts and fonts the scan found in no content are not extended.
         if(font.IsVertical || !_run.Content.Fonts.TryGetValue(dictionary, out var use))
@@ -546,7 +547,7 @@ internal sealed class SubsetExtender
             _cidKeyed = cff?.IsCidKeyed == true;
             if(_cidKeyed)
             {
-                var cids = cff!.ReadCids();
+                int[] cids = [.. cff!.ReadCids()];
                 _glyphByCid = new Dictionary<int, int>(cids.Length);
                 for(var i = 0; i < cids.Length; i++)
                 {
@@ -663,12 +664,11 @@ internal sealed class SubsetExtender
         /// <summary>Fingerprint of a CFF glyph's charstring outline.</summary>
         private static long Fingerprint(CffFont cff, int glyph)
         {
-            var hash = new OutlineHash();
             if(glyph < cff.GlyphCount)
             {
-                hash = OutlineHash.Of(new CharStringInterpreter(cff).Outline(glyph));
+                return OutlineHash.Of(new CharStringInterpreter(cff).Outline(glyph));
             }
-            return hash.Value;
+            return new OutlineHash().Value;
         }
 
         private static long Fingerprint(OpenTypeFont font, int glyph, InstanceBudget budget)

@@ -45,7 +45,7 @@ namespace Garrarix.Pdf.Redaction
                     Overlay = overlay
                 };
                 rules.Targets.AddRange(byPage);
-                ContentRewriter.RewritePage(page, rules, new RewriteStats(visibleBytes: 0));
+                ContentRewriter.RewritePage(page, rules, new RewriteStats(0));
                 foreach (ReplaceTarget target in byPage)
                 {
                     if (target.Outcome == PdfReplaceOutcome.Skipped)
