@@ -462,7 +462,7 @@ public static class BarcodeContent
         // Nothing is reported when the settings are null or carry no warning.
         if (print?.PrinterWarning is string warning)
         {
-            LayoutReports.Set(print, LayoutDiagnosticKind.BarcodePrinterFit, "Barcode", warning, escalated: false);
+            LayoutReports.Set(print, LayoutDiagnosticKind.BarcodePrinterFit, "Barcode", warning, error: false);
         }
     }
 }
@@ -604,7 +604,7 @@ internal sealed class MatrixElement(
             : $"The {name} code is outside its dimensions. {string.Join(" ", violations)} Scanners may fail to read it; give it the module size of its table, or a wider column.";
         // Under Error the report is escalated instead of thrown, because this runs during
         // measuring.
-        LayoutReports.Set(this, LayoutDiagnosticKind.BarcodeOutOfSpecification, name, message, escalated: check == BarcodeSizeCheck.Error);
+        LayoutReports.Set(this, LayoutDiagnosticKind.BarcodeOutOfSpecification, name, message, error: check == BarcodeSizeCheck.Error);
     }
 
     public override SpacePlan MeasureShrunk(Size available)

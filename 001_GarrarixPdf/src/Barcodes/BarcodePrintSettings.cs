@@ -65,7 +65,7 @@ public sealed record BarcodePrintSettings
     /// The module width to actually use: the nearest whole number of dots, or, when that does not fit
     /// the <paramref name="dimensions"/>, the next dot up, else the next dot down, if either fits.
     /// </summary>
-    internal double Snap(double moduleWidth, BarcodeDimensions? dimensions)
+    internal double Snap(double moduleWidth, BarcodeDimensions? dimensions = null)
     {
         if (DotSize is not { } dot) return moduleWidth;
         // Math.Round sends halves to the even neighbour, and at least one dot is kept. At 300 dpi

@@ -111,7 +111,7 @@ internal sealed class LinearElement(LinearBarcode barcode, double height, double
             DrawBearers(context.Canvas, left, top - bearers, width, bars + 2 * bearers, bearers);
         if (_showText)
             BarcodeCanvas.CenteredText(context.Canvas, _barcode.Text, left + width / 2,
-                top - bearers - 2 - TextSize * 0.75, TextSize, Color, profile: null);
+                top - bearers - 2 - TextSize * 0.75, TextSize, Color);
     }
 
     /// <summary>
@@ -129,7 +129,7 @@ internal sealed class LinearElement(LinearBarcode barcode, double height, double
         double baseline = bottom - 2 - TextSize * 0.75;
         double guardTop = bottom - 2 - TextSize * 0.5;
         BarcodeCanvas.DrawBars(canvas, _barcode, first, bottom, module, bars, Color, reduction, shift,
-            mainFrom: 0, mainTo: retail.MainWidth);
+            from: 0, to: retail.MainWidth);
         // Each guard is drawn only from guardTop up to the bars' bottom, so it lengthens the main
         // bars downward.
         foreach ((int from, int to) in retail.Guards)
@@ -142,20 +142,19 @@ internal sealed class LinearElement(LinearBarcode barcode, double height, double
                 ? TextSize * 0.8
                 : TextSize;
             BarcodeCanvas.CenteredText(canvas, group.Text, first + group.Centre * module, baseline, size,
-                Color, profile: null);
+                Color);
         }
         if (retail.AddOn is { } addOn)
         {
             // The supplement stands to the right of the main symbol; its bars stop short of the top
             // to leave room for its digits above them.
             double addOnTop = top - 2 - TextSize;
-            // A mainTo of int.MaxValue runs the supplement's bars to the symbol's last module.
+            // A to of int.MaxValue runs the supplement's bars to the symbol's last module.
             BarcodeCanvas.DrawBars(canvas, _barcode, first, guardTop, module, addOnTop - guardTop, Color,
-                reduction, shift, mainFrom: retail.AddOnStart, mainTo: int.MaxValue);
+                reduction, shift, from: retail.AddOnStart, to: int.MaxValue);
             // The supplement digits are centred between its first module and the end of the bars.
             double addOnCentre = first + (retail.AddOnStart + _barcode.Width) / 2.0 * module;
-            BarcodeCanvas.CenteredText(canvas, addOn, addOnCentre, top - TextSize * 0.75, TextSize, Color,
-                profile: null);
+            BarcodeCanvas.CenteredText(canvas, addOn, addOnCentre, top - TextSize * 0.75, TextSize, Color);
         }
     }
 
@@ -197,6 +196,6 @@ internal sealed class LinearElement(LinearBarcode barcode, double height, double
             $"{string.Join(" ", problems)} Scanners may fail to read it; give it the sizes of its table, or a wider column.";
         // When there are no problems, the message passed is null.
         LayoutReports.Set(this, LayoutDiagnosticKind.BarcodeOutOfSpecification, "Barcode", message,
-            isError: _print.SizeCheck == BarcodeSizeCheck.Error);
+            error: _print.SizeCheck == BarcodeSizeCheck.Error);
     }
 }

@@ -62,7 +62,7 @@ internal sealed class MaxiCodeElement : BarcodeElement
         BarcodeCanvas.DrawMaxiCode(context.Canvas, _modules, left + quiet, top + quiet, _module, Color);
         if (!string.IsNullOrEmpty(_caption))
             BarcodeCanvas.CenteredText(context.Canvas, _caption, left + Width / 2, top - 2 - 8,
-                8, Color, profile: null);
+                8, Color);
         PlacedBarcodeSpec spec = new("MaxiCode", TwoDimensional: true, _module, _module, 1)
         {
             Caption = _caption, Data = _data

@@ -6,6 +6,7 @@ using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Objects;
 using Garrarix.Pdf.Imaging;
 using Garrarix.Pdf.Imaging.Codecs;
+using ImageConverter = Garrarix.Pdf.Extract.Images.ImageConverter;
 
 namespace Garrarix.Pdf.Barcodes;
 

@@ -150,7 +150,7 @@ public sealed class SwissQrBill : IElement
         // The first section heading starts 7 mm below the title baseline.
         double y = top - 7 * Mm;
 
-        y = Section(canvas, x, y, labels.Account, [Bill.FormattedAccount()]
+        y = Section(canvas, x, y, labels.Account, new[] { Bill.FormattedAccount() }
                 .Concat(Bill.Creditor.DisplayLines()).ToArray(), 6, 8, ReceiptColumn);
         if (Bill.FormattedReference() is { } reference)
             y = Section(canvas, x, y, labels.Reference, [reference], 6, 8, ReceiptColumn);
@@ -204,7 +204,7 @@ public sealed class SwissQrBill : IElement
 
         double right = 118 * Mm;                                           // information column
         y = Height - Margin - 8;
-        y = Section(canvas, right, y, labels.Account, [Bill.FormattedAccount()]
+        y = Section(canvas, right, y, labels.Account, new[] { Bill.FormattedAccount() }
                 .Concat(Bill.Creditor.DisplayLines()).ToArray(), 8, 10, PaymentColumn);
         if (Bill.FormattedReference() is { } reference)
             y = Section(canvas, right, y, labels.Reference, [reference], 8, 10, PaymentColumn);

@@ -112,7 +112,7 @@ public static class EInvoicePdf
                 "A Peppol BIS Billing 3 invoice is sent as plain UBL XML and has no PDF form; use Peppol.Write.",
                 nameof(profile));
         }
-        if (invoice.Edition != InvoiceEdition.En16931_2017)
+        if (invoice.Edition != En16931Edition.V2017)
         {
             throw new ArgumentException(
                 "ZUGFeRD, Factur-X and XRechnung have no profile for EN 16931-1:2026 yet; write a "
@@ -160,9 +160,9 @@ public static class EInvoicePdf
         }
 
         var xml = definition is null
-            ? EInvoiceXml.Write(invoice, profile, EInvoiceSyntax.Cii, callerSuppliedBySystemId: false)
+            ? EInvoiceXml.Write(invoice, profile, EInvoiceSyntax.Cii, validate: false)
             : EInvoiceXml.Write(
-                invoice, PdfFormOf(definition), EInvoiceSyntax.Cii, callerSuppliedBySystemId: false);
+                invoice, PdfFormOf(definition), EInvoiceSyntax.Cii, validate: false);
         // The schemas check the XML bytes that are actually embedded, so a problem the rule packs
         // miss still reaches the result.
         var schemaProblems = EInvoiceSchemas.Validate(xml);

@@ -328,6 +328,17 @@ internal static class InvoiceViewText
         => Entries.TryGetValue(key, out var entry) ? entry[Index(language)] : null;
 
     /// <summary>
+    /// The culture a language's numbers and dates are written in, built once a language and shared;
+    /// English when the language is out of range.
+    /// </summary>
+    public static CultureInfo Culture(InvoiceViewLanguage language)
+    {
+        int index = Index(language);
+        // Two threads may both build one; the cultures are read-only and alike, so either serves.
+        return Cultures[index] ??= Create(index);
+    }
+
+    /// <summary>
     /// An enum value outside 0 to LanguageCount - 1 falls back to position 0, English, instead of
     /// throwing. For example, (InvoiceViewLanguage)7 or (InvoiceViewLanguage)(-1) both read the
     /// English string. Only the language is guarded this way; an unknown key still throws in Get.

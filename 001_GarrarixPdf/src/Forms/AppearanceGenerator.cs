@@ -971,7 +971,10 @@ internal static class AppearanceGenerator
         if (replacing is not null && field.Form.GeneratedAppearances.Contains(replacing.Id.Number)
             && document.File.Objects.Contains(replacing.Id.Number)
             && document.File.Objects[replacing.Id.Number] is PdfStream)
-            return document.File.Objects.Set(replacing.Id.Number, created);
+        {
+            document.File.Objects.Set(replacing.Id.Number, created);
+            return replacing;
+        }
 
         var reference = document.File.Objects.Add(created);
         // The new object number is recorded so that the next Store for this widget can overwrite

@@ -81,7 +81,7 @@ internal static class FormCos
     }
 
     /// <summary>Returns a finite number or the supplied fallback.</summary>
-    public static double Number(PdfObject? value, double fallback)
+    public static double Number(PdfObject? value, double fallback = 0)
         => TryNumber(value, out double number) ? number : fallback;
 
     /// <summary>Normalizes an exact four-number PDF rectangle.</summary>

@@ -27,7 +27,7 @@ public sealed partial class PdfForm
             // Any XFA form without a single widget, even one with no fields at all, counts as
             // dynamic.
             bool needsRendering = Document.File.Catalog.Get(FormNames.NeedsRendering) is PdfBoolean { Value: true };
-            return !needsRendering && Fields.Any(field => field.Widgets.Count > 0)
+            return !needsRendering && Fields.Any(@field => @field.Widgets.Count > 0)
                 ? PdfXfaKind.Static
                 : PdfXfaKind.Dynamic;
         }

@@ -53,12 +53,12 @@ public sealed partial class PdfForm
             // Widget dictionaries map to their field too, so a /CO entry pointing at a widget
             // still finds the field. TryAdd keeps the first mapping when a merged field is its own
             // widget.
-            foreach (PdfFormField field in Fields)
+            foreach (PdfFormField @field in Fields)
             {
-                byDictionary.TryAdd(field.Dictionary, field);
-                foreach (PdfFormWidget widget in field.Widgets)
+                byDictionary.TryAdd(@field.Dictionary, @field);
+                foreach (PdfFormWidget widget in @field.Widgets)
                 {
-                    byDictionary.TryAdd(widget.Dictionary, field);
+                    byDictionary.TryAdd(widget.Dictionary, @field);
                 }
             }
 
@@ -699,7 +699,7 @@ public sealed partial class PdfForm
         }
 
         // /Q is left out for left alignment.
-        if (style.Alignment != TextAlignment.Left)
+        if (style.Alignment != PdfTextAlignment.Left)
         {
             terminal[FormNames.Q] = PdfInteger.Of((int)style.Alignment);
         }

@@ -14,6 +14,7 @@ using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Forms;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Licensing;
+using License = Garrarix.Pdf.Licensing.License;
 using Garrarix.Pdf.Objects;
 using Garrarix.Pdf.Security;
 using Garrarix.Pdf.Writing;
@@ -405,7 +406,7 @@ public static class PdfSigner
         List<SignatureEntry> existingSignatures = SignatureCos.Enumerate(document.File);
         // Even without certification, any earlier signature whose own lock forbids all changes
         // blocks signing.
-        SignatureEntry? locked = existingSignatures.FirstOrDefault(e => WorkflowCos.AppliedLock(e.Signature).Permissions == DocMdp.NoChanges);
+        SignatureEntry? locked = existingSignatures.FirstOrDefault(e => WorkflowCos.AppliedLock(e.Signature).Document == DocMdp.NoChanges);
         if (locked != null)
         {
             throw new InvalidOperationException(
@@ -437,7 +438,7 @@ public static class PdfSigner
                     seedLock = DocMdp.NoChanges;
                 }
                 else if (seedValue.LockDocument == PdfSeedValueDocumentLock.DoNotLock
-                         && WorkflowCos.RequestedLock(field.Dictionary).Permissions == DocMdp.NoChanges)
+                         && WorkflowCos.RequestedLock(field.Dictionary).Document == DocMdp.NoChanges)
                 {
                     unmet.Add("the seed value forbids locking the document, but the field's /Lock asks for it");
                 }
@@ -569,7 +570,7 @@ public static class PdfSigner
             // marks the last signed revision, and only changes after it are compared with the
             // locks.
             signed = Math.Max(signed, byteRange[2] + byteRange[3]);
-            if (WorkflowCos.AppliedLock(entry.Signature).Lock is { } appliedLock)
+            if (WorkflowCos.AppliedLock(entry.Signature).Fields is { } appliedLock)
             {
                 locks.Add((appliedLock, entry.FieldName));
             }
@@ -769,7 +770,13 @@ public static class PdfSigner
         }
     }
 
-    internal static void RequireUnlocked(PdfFile file, bool addsField = false)
+    /// <param name="file">The file to be changed.</param>
+    /// <param name="addsField">Whether the change adds a field, which needs the Annotate permission.</param>
+    /// <param name="throwIfDecryptedWithoutPassword">
+    /// Whether a file decrypted without its owner password is held to its permissions; false for a
+    /// change that touches no field or annotation, such as adding validation data.
+    /// </param>
+    internal static void RequireUnlocked(PdfFile file, bool addsField = false, bool throwIfDecryptedWithoutPassword = true)
     {
         // Unencrypted files pass every check here.
         if (!file.IsEncrypted)
@@ -782,6 +789,10 @@ public static class PdfSigner
                 PdfEncryptionError.Locked);
         }
         var security = file.Security;
+        if (!throwIfDecryptedWithoutPassword)
+        {
+            return;
+        }
         // Without owner access, signing an existing field needs either Annotate or FillForms.
         if (security != null && !security.HasOwnerAccess
             && (security.Permissions & (PdfPermissions.Annotate | PdfPermissions.FillForms)) == 0)

@@ -270,6 +270,33 @@ internal static partial class SeedValueCos
         return failures;
     }
 
+    /// <summary>
+    /// Checks the signer's certificate against the constraints of the certificate seed value that
+    /// its Ff entry makes mandatory (ISO 32000-2 12.8.3.3.2); an advisory constraint never fails.
+    /// </summary>
+    [UnsupportedOSPlatform("browser")]
+    private static void CheckCertificate(PdfCertificateSeedValue seed, ISigner signer, List<string> failures)
+    {
+        var required = seed.Required;
+        var certificate = signer.Certificate;
+        if (required.HasFlag(PdfCertificateSeedValueRequirements.Subject) && seed.Subjects.Count > 0
+            && !seed.Subjects.Any(s => s.Span.SequenceEqual(certificate.RawData)))
+            failures.Add("the signing certificate is not one of the certificates the field accepts");
+        if (required.HasFlag(PdfCertificateSeedValueRequirements.Issuer) && seed.Issuers.Count > 0
+            && !IssuedByAny(certificate, signer.Chain, seed.Issuers))
+            failures.Add("the signing certificate was not issued by an issuer the field accepts");
+        // The policies apply only together with issuers.
+        if (required.HasFlag(PdfCertificateSeedValueRequirements.Oid) && seed.Policies.Count > 0 && seed.Issuers.Count > 0
+            && !PdfCertificatePolicyInfo.Read(certificate).Policies.Any(seed.Policies.Contains))
+            failures.Add($"the signing certificate carries none of the policies {string.Join(", ", seed.Policies)}");
+        if (required.HasFlag(PdfCertificateSeedValueRequirements.SubjectDN) && seed.SubjectNames.Count > 0
+            && !seed.SubjectNames.Any(name => MatchesSubject(certificate.SubjectName, name)))
+            failures.Add("the signing certificate's subject is not one of the names the field accepts");
+        if (required.HasFlag(PdfCertificateSeedValueRequirements.KeyUsage) && seed.KeyUsage is { Length: > 0 } pattern
+            && !MatchesKeyUsage(certificate, pattern))
+            failures.Add($"the signing certificate's key usage does not match \"{pattern}\"");
+    }
+
     /// <summary>True if every named attribute appears in the subject DN.</summary>
     private static bool MatchesSubject(X500DistinguishedName subject, IReadOnlyDictionary<string, string> name)
     {
