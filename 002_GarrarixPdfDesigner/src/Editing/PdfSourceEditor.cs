@@ -81,4 +81,7 @@ public sealed record PageSection(
 {
     /// <summary>True for a fixed `page`, false for a flowing `page-sequence`.</summary>
     public bool IsFixedPage => Kind == PageSectionKind.Page;
+
+    /// <summary>True when the section opens with a section break rather than with its unit.</summary>
+    public bool StartsWithBreak => Break is not null;
 }

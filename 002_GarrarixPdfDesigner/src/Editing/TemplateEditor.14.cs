@@ -497,7 +497,3 @@ public sealed partial class TemplateEditor
     }
 }
 
-/// <summary>
-/// Width stays a string, so it is kept exactly as written.
-/// </summary>
-public sealed record TableColumn(string Width, string Header, string Value);

@@ -134,9 +134,13 @@ public sealed partial class CanvasViewModel : ObservableObject
     [ObservableProperty]
     public partial bool SnapToGuides { get; set; } = true;
 
-    /// <summary>Whether a dragged block snaps to the edges and centres of the others.</summary>
-    [ObservableProperty]
-    public partial bool SnapSmart { get; set; } = true;
+    /// <summary>Snaps a box being placed or resized on a page to the guides (while
+    /// <see cref="SnapToGuides"/> is on), the page's centres and the edges and centres of the other
+    /// blocks, within <see cref="Snapping.Distance"/> screen pixels; returns the lines to draw.</summary>
+    public (PageBox Box, IReadOnlyList<SmartGuideLine> Lines) SnapSmart(PageBox box, int handle,
+        IReadOnlyList<PageBox> neighbours, double pageWidth, double pageHeight) =>
+        SmartGuides.Snap(box, handle, SnapToGuides ? Guides : [], neighbours, pageWidth, pageHeight,
+            Snapping.Distance / Math.Max(Scale, double.Epsilon));
 
     [ObservableProperty]
     public partial bool ShowMargins { get; set; } = true;
@@ -589,6 +593,15 @@ public sealed partial class CanvasViewModel : ObservableObject
                 ? [new TableAddButton(cell, IsRow: true), new TableAddButton(cell, IsRow: false)]
                 : [];
             page.MasterOverlay = masterOverlay?.Invoke(page.Scene);
+        }
+    }
+
+    /// <summary>Hands the text edit to the page its box stands on, and takes it from the others.</summary>
+    partial void OnTextEditChanged(InlineTextEdit? value)
+    {
+        foreach (PageViewModel page in Pages)
+        {
+            page.TextEdit = value is not null && page.Scene.Number == value.Box.PageNumber ? value : null;
         }
     }
 

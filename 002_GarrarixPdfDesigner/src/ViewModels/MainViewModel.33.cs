@@ -121,7 +121,7 @@ public sealed partial class MainViewModel
     /// Applies sample data typed into the data field. Empty text clears the data; text that is
     /// not valid data only sets the problem message.
     /// </summary>
-    private async Task ApplySampleData(string text)
+    public async Task SetSampleDataTextAsync(string text)
     {
         ArgumentNullException.ThrowIfNull(text);
         // The text is stored before it is checked, so text that is not valid data stays in the

@@ -727,12 +727,12 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>The text of the sample data.</summary>
     [ObservableProperty]
-    public partial string SampleDataText { get; private set; }
+    public partial string SampleDataText { get; private set; } = string.Empty;
 
     /// <summary>What is wrong with the sample data, or empty.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasSampleDataProblem))]
-    public partial string SampleDataProblem { get; private set; }
+    public partial string SampleDataProblem { get; private set; } = string.Empty;
 
     /// <summary>
     /// Empty means the sample data has no problem.

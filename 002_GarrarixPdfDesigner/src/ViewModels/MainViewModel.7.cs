@@ -199,7 +199,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // Undo and redo skip the automatic sync. ApplyUndoAsync follows the embedded data
             // instead, once this returns.
-            await AutoSyncAfterEditAsync().ConfigureAwait(true);
+            await MirrorSampleDataAsync().ConfigureAwait(true);
         }
     }
 

@@ -421,7 +421,7 @@ public sealed partial class MainViewModel : ObservableObject
         try
         {
             using var parsed = System.Text.Json.JsonDocument.Parse(SampleDataText, new System.Text.Json.JsonDocumentOptions { CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true });
-            await ApplySampleData(System.Text.Json.JsonSerializer.Serialize(parsed.RootElement, new System.Text.Json.JsonSerializerOptions { WriteIndented = true })).ConfigureAwait(true);
+            await SetSampleDataTextAsync(System.Text.Json.JsonSerializer.Serialize(parsed.RootElement, new System.Text.Json.JsonSerializerOptions { WriteIndented = true })).ConfigureAwait(true);
         }
         catch (System.Text.Json.JsonException ex)
         {
@@ -477,7 +477,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (pendingSync is { } filled)
         {
             pendingSync = null;
-            await ApplySampleData(filled).ConfigureAwait(true);
+            await SetSampleDataTextAsync(filled).ConfigureAwait(true);
             StatusText = "Added the fields to the sample data.";
         }
     }

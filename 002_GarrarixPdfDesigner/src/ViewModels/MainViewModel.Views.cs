@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Garrarix.Pdf.Designer.Editing;
+using Garrarix.Pdf.Designer.Services;
 
 namespace Garrarix.Pdf.Designer.ViewModels;
 
@@ -12,6 +13,36 @@ namespace Garrarix.Pdf.Designer.ViewModels;
 /// </summary>
 public sealed partial class MainViewModel : ObservableObject
 {
+    /// <summary>The clipboard of the window the designer runs in, which the app hands in; one in memory until then.</summary>
+    public IClipboardService Clipboard { get; init; } = new MemoryClipboard();
+
+    /// <summary>Puts a theme on the app's look; the app hands it in, and a change of
+    /// <see cref="Theme"/> calls it.</summary>
+    public Action<ThemeChoice>? ApplyTheme { get; init; }
+
+    /// <summary>Whether a layout is running, so the empty canvas says it is on its way.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanvasEmptyTitle), nameof(CanvasEmptyText))]
+    public partial bool IsBusy { get; private set; }
+
+    /// <summary>The window's size, place and panels as last kept.</summary>
+    public WindowLayout Layout => settings.Layout;
+
+    /// <summary>Keeps the window's size, place and panels for the next run.</summary>
+    public void SaveLayout(WindowLayout layout)
+    {
+        ArgumentNullException.ThrowIfNull(layout);
+        settings.Layout = layout;
+    }
+
+    /// <summary>What Undo would take back; typing not yet written counts as a step.</summary>
+    public string UndoTip => HasUnsavedWriting ? "Undo typing (Ctrl+Z)"
+        : editor?.UndoLabel is { } label ? $"Undo: {label} (Ctrl+Z)" : "Nothing to undo";
+
+    /// <summary>What Redo would do again.</summary>
+    public string RedoTip => !HasUnsavedWriting && editor?.RedoLabel is { } label
+        ? $"Redo: {label} (Ctrl+Y)" : "Nothing to redo";
+
     /// <summary>The toasts on screen, oldest first; at most <see cref="MaxToasts"/>.</summary>
     public ObservableCollection<ToastItem> Toasts { get; } = [];
 

@@ -1,0 +1,129 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using Garrarix.Pdf.Designer.Editing;
+using Garrarix.Pdf.Designer.Services;
+
+namespace Garrarix.Pdf.Designer.ViewModels;
+
+/// <summary>
+/// The sample data the template keeps in its data instruction: reading it when a template opens
+/// or a step is undone, writing the pane's data back, and the pane's text.
+/// </summary>
+public sealed partial class MainViewModel : ObservableObject
+{
+    /// <summary>The name the pane's text is read under: the loaded JSON file's, else <c>data.json</c>
+    /// (the pane holds JSON, also for data that came from a CSV file).</summary>
+    private string DataFileName() =>
+        data?.Set.Name is { } name && !name.EndsWith(".csv", StringComparison.OrdinalIgnoreCase) ? name : "data.json";
+
+    /// <summary>
+    /// Reads the sample data the template keeps, if any, into the pane and the records. Returns
+    /// what is wrong with it, or null.
+    /// </summary>
+    private string? LoadEmbeddedData()
+    {
+        string? json = editor?.EmbeddedData ?? TemplateEditor.ReadEmbeddedData(SourceText);
+        loadingEmbeddedData = true;
+        try
+        {
+            KeepDataInTemplate = json is not null;
+            if (json is null)
+            {
+                return null;
+            }
+
+            SampleDataText = json;
+            try
+            {
+                data = new DataFile(DataSet.Parse("data.json", System.Text.Encoding.UTF8.GetBytes(json)), null!, null);
+                SampleDataProblem = string.Empty;
+                return null;
+            }
+            catch (FormatException exception)
+            {
+                data = null;
+                SampleDataProblem = exception.Message;
+                return exception.Message;
+            }
+        }
+        finally
+        {
+            loadingEmbeddedData = false;
+        }
+    }
+
+    /// <summary>Says that the sample data the template keeps cannot be read; nothing when it can.</summary>
+    private void ShowEmbeddedDataProblem(string? problem)
+    {
+        if (problem is not null)
+        {
+            Notify(ToastKind.Error, "The sample data in the template cannot be read: " + problem);
+        }
+    }
+
+    /// <summary>
+    /// Writes the pane's data into the template's data instruction while the template keeps its
+    /// data; with keeping off, the instruction comes out.
+    /// </summary>
+    private void WriteEmbeddedData()
+    {
+        if (editor is null || loadingEmbeddedData)
+        {
+            return;
+        }
+
+        string json = KeepDataInTemplate ? SampleDataText : string.Empty;
+        _ = EditAsync(() => editor.SetEmbeddedData(json));
+    }
+
+    /// <summary>After undo or redo, shows the sample data the template now keeps, when it changed.</summary>
+    private async Task FollowEmbeddedDataAsync()
+    {
+        if (editor is null || document is null)
+        {
+            return;
+        }
+
+        string kept = editor.EmbeddedData ?? string.Empty;
+        string shown = KeepDataInTemplate ? SampleDataText : string.Empty;
+        if (string.Equals(kept, shown, StringComparison.Ordinal))
+        {
+            return;
+        }
+
+        data = null;
+        string? problem = LoadEmbeddedData();
+        if (kept.Length == 0)
+        {
+            SampleDataText = string.Empty;
+        }
+
+        ShowRecords(data is null ? -1 : 0);
+        ShowEmbeddedDataProblem(problem);
+        await RenderAsync(CancellationToken.None, keepPagesOnErrors: true).ConfigureAwait(true);
+    }
+
+    /// <summary>Shows the loaded data's text in the pane, unless the pane is where it came from.</summary>
+    private void RefreshSampleDataText()
+    {
+        if (!applyingDataText && data is not null)
+        {
+            SampleDataText = data.Set.Text;
+        }
+    }
+
+    /// <summary>Shows the pages with the selected record or with the placeholders, and says which.</summary>
+    private async void ShowSampleDataChangedAsync(bool value)
+    {
+        string suffix = await RenderAsync(CancellationToken.None, keepPagesOnErrors: true).ConfigureAwait(true);
+        StatusText = (value ? "Showing the sample data" : "Showing the placeholders") + suffix;
+    }
+
+    /// <summary>Forgets the schema read from the last template, so the next one is read afresh and
+    /// auto sync first only notes its fields.</summary>
+    private void ForgetSchema()
+    {
+        schema = new DataSchema();
+        schemaSource = null;
+        schemaPaths = null!;
+    }
+}
