@@ -56,6 +56,98 @@ public static class PdfCanvasFontExtensions
         return canvas.ShowShapedText(shaped);
     }
 
+    /// <summary>
+    /// Shows <paramref name="shaped"/>, text shaped with the current font's font program,
+    /// at the current text position: each glyph goes out with the source text of its cluster, and
+    /// its offsets and the shaper's advances become text rise and <c>TJ</c> adjustments.
+    /// </summary>
+    public static PdfCanvas ShowShapedText(this PdfCanvas canvas, ShapedText shaped)
+    {
+        ArgumentNullException.ThrowIfNull(canvas);
+        ArgumentNullException.ThrowIfNull(shaped);
+
+        PdfEmbeddedFont font = CurrentFont(canvas);
+        if (shaped.Count == 0)
+        {
+            return canvas;
+        }
+
+        // A run that mixes directions reads back wrongly from its glyphs in drawing order, so its
+        // source text travels along as the span's ActualText.
+        var marked = MixesDirections(shaped.Text);
+        if (marked)
+        {
+            canvas.BeginMarkedContent("Span", new PdfDictionary { [ActualText] = new PdfString(shaped.Text) });
+        }
+
+        // Only the first glyph of a cluster carries the cluster's text; the others stand for none.
+        var texts = PdfEmbeddedFont.ClusterTexts(shaped);
+        var seen = new HashSet<int>();
+        var scale = 1000.0 / shaped.Font.UnitsPerEm;
+        if (shaped.IsVertical && font.IsVertical)
+        {
+            ShowVertical(canvas, font, shaped, texts, seen, scale);
+        }
+        else
+        {
+            var writer = new GlyphWriter(canvas, font, shaped);
+            // The pen runs in thousandths of text space from the start of the run.
+            double pen = 0;
+            for (var i = 0; i < shaped.Count; i++)
+            {
+                var glyph = shaped[i];
+                var text = seen.Add(glyph.Cluster) ? ClusterText(shaped, glyph.Cluster, texts, i) : string.Empty;
+                writer.Show(glyph, pen, text, glyph.YOffset);
+                pen += glyph.XAdvance * scale;
+            }
+
+            writer.Flush();
+            if (writer.Rise != 0)
+            {
+                canvas.SetTextRise(0);
+            }
+        }
+
+        if (marked)
+        {
+            canvas.EndMarkedContent();
+        }
+
+        return canvas;
+    }
+
+    // Vertical runs advance down the page: a TJ number there moves the pen down, and a glyph's
+    // horizontal offset is the shift of its code's vertical origin.
+    private static void ShowVertical(PdfCanvas canvas, PdfEmbeddedFont font, ShapedText shaped, string[] texts, HashSet<int> seen, double scale)
+    {
+        var codes = new List<byte>(2 * shaped.Count);
+        var adjustments = new List<PdfCodeAdjustment>();
+        // Both run downwards in thousandths of text space: where the shaper puts the next glyph,
+        // and where the font's own displacement leaves the pen.
+        double pen = 0;
+        double expected = 0;
+        for (var i = 0; i < shaped.Count; i++)
+        {
+            var glyph = shaped[i];
+            var text = seen.Add(glyph.Cluster) ? ClusterText(shaped, glyph.Cluster, texts, i) : string.Empty;
+            var target = pen - (glyph.YOffset * scale);
+            var adjustment = Math.Round(target - expected, 3);
+            if (adjustment != 0)
+            {
+                adjustments.Add(new PdfCodeAdjustment(codes.Count, adjustment));
+            }
+
+            var code = font.GetCode(glyph.GlyphId, text, glyph.XOffset);
+            codes.Add((byte)(code >> 8));
+            codes.Add((byte)code);
+            expected = target + font.CodeHeight(glyph.GlyphId);
+            // Vertical advances are negative downwards.
+            pen -= glyph.YAdvance * scale;
+        }
+
+        Flush(canvas, codes, adjustments);
+    }
+
     // One logical line, reordered for display when it needs it.
     // Reading order and draw order are the same for an unbroken left-to-right line.
     private static string LineText(string text)

@@ -32,7 +32,7 @@ internal sealed class SharedFonts
     public int Count => _all.Count;
 
     /// <summary>The shared font a document whose text is handled this way uses.</summary>
-    public PdfEmbeddedFont Font(OpenTypeFont font, ITextShaper shaper, bool vertical)
+    public PdfEmbeddedFont Font(OpenTypeFont font, ITextShaper shaper, bool vertical = false)
     {
         var key = (font, shaper, vertical);
         // A full font is only replaced as the current one; it stays in _all, and its number still

@@ -71,6 +71,12 @@ public sealed partial class PdfCanvas
     /// <summary>The content written so far.</summary>
     public ReadOnlyMemory<byte> Content => _buffer.WrittenMemory;
 
+    /// <summary>The font <see cref="SetFont"/> set (<c>Tf</c>), or <see langword="null"/> before any.</summary>
+    public PdfFont? Font => _state.Font;
+
+    /// <summary>The font size <see cref="SetFont"/> set (<c>Tf</c>), in text space units.</summary>
+    public double FontSize => _state.FontSize;
+
     /// <summary>How many graphics states are saved and not yet restored.</summary>
     public int SavedStateDepth => _saved?.Count ?? 0;
 

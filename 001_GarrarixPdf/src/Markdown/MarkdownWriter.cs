@@ -580,7 +580,7 @@ internal sealed class MarkdownWriter(
          // decoded.
          if (data is null
              || data.Data.Length > budget
-             || PdfImages.DetectFormat(data.Data.Span) == PdfImageFormat.Unknown)
+             || PdfImages.DetectFormat(data.Data.Span) == ImageFormat.Unknown)
          {
             return null;
          }

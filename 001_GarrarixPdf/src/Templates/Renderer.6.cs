@@ -120,21 +120,10 @@ internal sealed partial class Renderer
                 ? e.XObject ??= PdfImages.ToXObject(frame, null)
                 : PdfImages.ToXObject(frame, null);
             var orientation = frame.Orientation;
-            IElement fittedPicture = fitted(target.Width, target.Height, natural.Width, natural.Height, (page, x, y, w, hh) =>
-            {
-                PdfCanvas.UsePoints(page.Target.Value.Output.Value, page.Target.Value.Options, context =>
-                {
-                    // Save and Restore keep the translate and the orientation matrix from leaking
-                    // into later drawing on the page.
-                    context.Save();
-                    // Drawing starts from the box centre so the orientation matrix can rotate or
-                    // flip the image about its middle.
-                    context.Translate(x + w / 2, y + hh / 2);
-                    context.Concat(orientation.Matrix((w, hh, natural.Width, natural.Height)));
-                    context.DrawImage(xobject);
-                    context.Restore();
-                });
-            });
+            // The image is drawn upright in the fitted box, turned by its orientation about the
+            // box's middle; the canvas state is restored after it.
+            IElement fittedPicture = fitted(target.Width, target.Height, natural.Width, natural.Height,
+                (page, x, y, w, hh) => PdfImages.DrawImage(page, xobject, orientation, x, y, w, hh));
             c.Add(limits.NeedsColumn
                 ? new ColumnSizedPicture(_ => fittedPicture)
                 : fittedPicture);
@@ -368,7 +357,7 @@ internal sealed partial class Renderer
         {
             var fit = Value(e, "fit", s) is Fit paint2 ? paint2 : Fit.Fill;
             var align = Value(e, "align", s) is Anchor anchor2 ? anchor2 : Anchor.Center;
-            var dpi = Number(e, "dpi", s) ?? Units.PtPerInch;
+            var dpi = Number(e, "dpi", s) ?? Units.PointsPerInch;
             // A LayerBuilder takes the element-cached XObject. Any other layer receives the raw
             // frame.
             if (l is LayerBuilder concrete)

@@ -43,7 +43,7 @@ internal sealed partial class Vp8Decoder
     private readonly int[] _refDelta = new int[4];
     private readonly int[] _modeDelta = new int[4];
     private readonly (int Limit, int InnerLimit, int HevThreshold)[,] _filterStrengths = new (int, int, int)[4, 2];
-    private (int Level, int SegmentTypeMask, int SubblockMask, bool IsI4x4)[] _mbFilter = Array.Empty<(int, int, int, bool)>();
+    private (int Level, int InnerLimit, int HevThreshold, bool IsI4x4)[] _mbFilter = Array.Empty<(int, int, int, bool)>();
     private int _width;
     private int _height;
     private int _mbWidth;

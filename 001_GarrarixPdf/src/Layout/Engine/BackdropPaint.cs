@@ -32,7 +32,10 @@ internal sealed class BackdropPaint(Rect bounds, BackdropNode node, Group conten
         Collect(_content.Items, _content.Dx, _content.Dy, lines);
         // The first run of the first line stands for the whole text's colour. With no text, black
         // is assumed.
-        var luminance = Backdrops.Luminance(lines.Count > 0 && lines[0].Runs.Count > 0 ? lines[0].Runs[0].Color : DeviceGray.Black);
+        var textColor = lines.Count > 0 && lines[0].Runs.Count > 0 ? lines[0].Runs[0].Color : DeviceGray.Black;
+        Span<double> components = stackalloc double[textColor.ComponentCount];
+        textColor.CopyTo(components);
+        var luminance = Backdrops.Luminance(components);
         var area = TextArea(lines);
         // Only Auto measures the ground. Any other kind the node sets is drawn as it stands, even
         // over a ground it suits poorly.

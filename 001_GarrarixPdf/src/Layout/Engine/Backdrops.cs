@@ -112,7 +112,7 @@ internal static class Backdrops
     }
 
     /// <summary>The luminance the top-most picture whose unit square covers a page point paints there, or null.</summary>
-    private static double? At(RenderContext context, List<(PdfImageXObject Image, PdfMatrix Matrix)> painted, (PdfMatrix Inverse, bool Ok)[] inverses, PdfPoint page)
+    private static double? At(RenderContext context, List<PdfCanvas.PaintedImage> painted, (PdfMatrix Inverse, bool Ok)[] inverses, PdfPoint page)
     {
         // The last picture painted lies on top, so it is checked first.
         for (var i = painted.Count - 1; i >= 0; i--)
