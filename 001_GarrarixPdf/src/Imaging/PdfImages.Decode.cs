@@ -12,7 +12,7 @@ public static partial class PdfImages
     /// <returns>The frames, at least one.</returns>
     /// <exception cref="NotSupportedException">No codec reads the data.</exception>
     /// <exception cref="InvalidDataException">The data is damaged or the file holds no image.</exception>
-    public static IReadOnlyList<ImageFrame> Decode(ReadOnlyMemory<byte> data, bool all, PdfImageOptions? options)
+    public static IReadOnlyList<ImageFrame> Decode(ReadOnlyMemory<byte> data, bool all = false, PdfImageOptions? options = null)
     {
         options ??= PdfImageOptions.Default;
         var codec = FindCodec(data.Span, options);
