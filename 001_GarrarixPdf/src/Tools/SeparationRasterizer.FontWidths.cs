@@ -9,7 +9,7 @@ using Garrarix.Pdf.Objects;
 
 internal sealed partial class SeparationRasterizer {
     /// <summary>Decoded samples for one image, with everything needed to read a sample by its indices.</summary>
-    private sealed class ImageSamples {
+    private sealed partial class ImageSamples {
         private ImageSamples(ReadOnlyMemory<byte> data, int width, int height, int bits, int components,
             InkColorSpace space) {
             Data = data;

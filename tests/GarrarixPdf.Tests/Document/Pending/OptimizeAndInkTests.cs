@@ -1,0 +1,45 @@
+using Garrarix.Pdf.Document;
+using Garrarix.Pdf.Graphics;
+using Garrarix.Pdf.Imaging;
+using Garrarix.Pdf.Tools;
+
+namespace Garrarix.Pdf.Tests.Document;
+
+public sealed class OptimizeAndInkTests
+{
+    [Fact]
+    public void Optimize_WritesNoLargerFileWithTheSamePages_AndToSizeMeetsAReachableTarget()
+    {
+        using var document = PdfDocument.Create();
+        for (var i = 0; i < 3; i++)
+            document.Pages.Add(PdfPageSize.A4).Overlay(canvas => canvas.Rectangle(50, 50, 200, 200).Fill());
+
+        var result = PdfOptimize.Optimize(document);
+        var shrunk = PdfOptimize.ToSize(document, result.Size + 1000);
+
+        Assert.True(result.Size <= result.OriginalSize);
+        using var reopened = PdfDocument.Open(result.Data);
+        Assert.Equal(3, reopened.Pages.Count);
+        Assert.True(shrunk.TargetReached);
+    }
+
+    [Fact]
+    public void Ink_MeasuresTheBlackOfAFillAndOfAnImage()
+    {
+        using var document = PdfDocument.Create();
+        var page = document.Pages.Add(PdfPageSize.A4);
+        double width = page.MediaBox.Width, height = page.MediaBox.Height;
+        // Left half: solid process black. Right half: a two-pixel grey image, black and white.
+        var image = PdfImages.ToXObject(new ImageFrame(2, 1, ImagePixelFormat.Gray, 8, new byte[] { 0, 255 }));
+        page.Overlay(canvas => canvas
+            .SetFillColor(DeviceCmyk.Of(0, 0, 0, 1)).Rectangle(0, 0, width / 2, height).Fill()
+            .DrawImage(image, width / 2, 0, width / 2, height));
+
+        var ink = PdfInk.Measure(document, new PdfInkOptions { Resolution = 36 });
+
+        var black = Assert.Single(ink.Pages).Separations.Single(s => s.Name == "Black");
+        // Half the page from the fill, a quarter from the image's black pixel.
+        Assert.InRange(black.AverageCoverage, 70, 80);
+        Assert.Equal(100, black.MaximumCoverage, 0);
+    }
+}
