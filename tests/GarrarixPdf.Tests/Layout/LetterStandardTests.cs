@@ -6,7 +6,7 @@ namespace GarrarixPdf.Tests.Layout;
 public class LetterStandardTests
 {
     // The measures of DIN 5008 form B, in millimetres.
-    private const string FormB = """
+    internal const string FormB = """
         {
           "id": "din-5008-b", "name": "DIN 5008 form B", "country": "DE",
           "page": { "size": "A4" },
