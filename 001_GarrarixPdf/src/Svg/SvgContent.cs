@@ -28,13 +28,6 @@ public static class SvgContent
     public static IContent Svg(this IContent content, string markup, double? width = null,
         double? height = null, Align? align = null) => content.Svg(SvgDocument.Parse(markup), width, height, align);
 
-    // A drawing at its intrinsic size, capped to the width of the column it is measured in.
-    internal static IElement CappedSvg(SvgDocument svg) => new SvgElement(svg, null, null, null);
-
-    // A drawing kept at the given size, taller than the maximum height that would have fitted it.
-    internal static IElement RunningSvgDraws(SvgDocument svg, double width, double height) =>
-        new SvgElement(svg, width, height, null);
-
     // A page background.
     public static ILayer Svg(this ILayer layer, SvgDocument svg, Fit fit = Fit.Cover,
         Anchor align = Anchor.Center, BackgroundArea area = BackgroundArea.Sheet, double bleed = 0,
