@@ -296,7 +296,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <remarks>
     /// The document shapes are told apart by what they are and handled through the
     /// matching path: <see cref="OpenFileAsync"/> for a template, and
-    /// <see cref="LoadDataFileAsync"/> for sample data. Anything else is named rather
+    /// <see cref="OpenDataAsync(OpenedFile, CancellationToken)"/> for sample data. Anything else is named rather
     /// than swallowed.
     /// </remarks>
     /// <param name="files">The dropped files, in the order the system listed them.</param>
@@ -341,14 +341,14 @@ public sealed partial class MainViewModel : ObservableObject
                 StatusText = "Open or create a template first, then drop its sample data.";
                 return true;
             }
-            await LoadDataFileAsync(data).ConfigureAwait(true);
+            await OpenDataAsync(data, CancellationToken.None).ConfigureAwait(true);
             return true;
         }
 
         // Everything here is neither a picture, a template nor a dataset: a refusal
         // shown rather than dropped on the floor.
         var dropped = files.Select(f => f.Name).ToList();
-        var message = DropRefusal(dropped);
+        var message = DropRefusal(dropped, hasPicture: false);
         Notify(ToastKind.Info, message);
         StatusText = message;
         return true;

@@ -483,7 +483,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
         // Moving earlier places the unit before the previous unit; moving later places it after
         // the next one.
-        return EditAsync(() => editor.MoveUnit(section.Unit, units[other], last: !earlier));
+        return EditAsync(() => editor.MoveUnit(section.Unit, units[other], after: !earlier));
     }
 
     private PageStripItem? ItemOf(int number) => number < 1 || number > PageItems.Count ? null : PageItems[number - 1];
@@ -557,7 +557,7 @@ public sealed partial class MainViewModel : ObservableObject
             var element = ElementCatalog.Elements.FirstOrDefault(candidate => candidate.Name == name);
             if (element is not null)
                 items.Add(new QuickInsertItem(element.Title, element.Description, [element.Markup],
-                    new Garrarix.Pdf.Designer.ToolboxItem(element).IconKey, caption + " " + element.Name));
+                    new ToolboxItem(element).IconKey, caption + " " + element.Name));
         }
         // Building blocks inserting into headers and footers belong to those pages, not the flow.
         foreach (var item in Toolbox.AllItems.Where(i => i.Block is { } block && block.Target != BlockTarget.Master))

@@ -348,7 +348,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Bytes already carried by the choice are used whatever its origin.
         if (choice.Content is { } bytes)
         {
-            return new PictureBytes(bytes, TooLarge: false);
+            return new PictureBytes(bytes, IsTooLarge: false);
         }
 
         // Only a folder picture can be read from the store. Any other origin without bytes reads
@@ -356,14 +356,14 @@ public sealed partial class MainViewModel : ObservableObject
         if (choice.Origin != PictureOrigin.AssetsFolder || Assets is not { } store ||
             CurrentFile?.Folder is not { } folder)
         {
-            return new PictureBytes(null, TooLarge: false);
+            return new PictureBytes(null, IsTooLarge: false);
         }
 
         // A picture already used is served from memory; the folder guards against the cache of
         // another document.
         if (folder == assetsFolder && assets.TryGetValue(choice.Source, out var cached))
         {
-            return new PictureBytes(cached, TooLarge: false);
+            return new PictureBytes(cached, IsTooLarge: false);
         }
 
         try
@@ -372,7 +372,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (await store.SizeAsync(folder, choice.Source, cancellationToken).ConfigureAwait(true)
                     is > 16L * 1024 * 1024)
             {
-                return new PictureBytes(null, TooLarge: true);
+                return new PictureBytes(null, IsTooLarge: true);
             }
 
             var content = await store.ReadAsync(folder, choice.Source, cancellationToken)
@@ -380,14 +380,14 @@ public sealed partial class MainViewModel : ObservableObject
             // The length is checked again after reading, since the size check may have passed
             // without a size. The limit is 16 MiB, 16,777,216 bytes.
             return content is not null && content.Length > 16 * 1024 * 1024
-                ? new PictureBytes(null, TooLarge: true)
-                : new PictureBytes(content, TooLarge: false);
+                ? new PictureBytes(null, IsTooLarge: true)
+                : new PictureBytes(content, IsTooLarge: false);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // A file that cannot be read gives the same empty result as a missing one.
             // Cancellation still propagates.
-            return new PictureBytes(null, TooLarge: false);
+            return new PictureBytes(null, IsTooLarge: false);
         }
     }
 

@@ -14,14 +14,15 @@ namespace Garrarix.Pdf.Designer.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-   /// <summary>A toolbox item that inserts the value at <paramref name="path"/> in the data.</summary>
-   public static ToolboxItem FieldItem(string path)
+   /// <summary>A toolbox item that inserts the value at <paramref name="path"/> in the data;
+   /// <paramref name="detail"/> says more about it where the caller knows more.</summary>
+   public static ToolboxItem FieldItem(string path, string? detail = null)
    {
       ArgumentException.ThrowIfNullOrWhiteSpace(path);
       // The braces make the path a binding. Escape keeps characters such as < and & in the path
       // from breaking the markup, so "a<b" becomes "{a&lt;b}".
       string markup = "<text>" + SecurityElement.Escape("{" + path + "}") + "</text>";
-      return new ToolboxItem("Field " + path, "The value of " + path + " in the data.", [markup]);
+      return new ToolboxItem("Field " + path, detail is { Length: > 0 } ? detail : "The value of " + path + " in the data.", [markup]);
    }
 
    /// <summary>The About window's view model.</summary>

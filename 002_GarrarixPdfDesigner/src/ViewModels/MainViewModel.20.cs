@@ -228,7 +228,7 @@ public sealed partial class MainViewModel : ObservableObject
                 StatusText = string.Format(CultureInfo.InvariantCulture, status, page);
             }
             // Writing starts even when no page is found for the position.
-            BeginWriting(position, selectAll: false, firstKeystroke: 0, key: 0, character: null);
+            BeginWriting(position, typeName: false, 0, 0);
         }
         return Task.CompletedTask;
     }
@@ -424,7 +424,7 @@ public sealed partial class MainViewModel : ObservableObject
             // directly, without the property notifications.
             if (primary == SelectedOutlineNode)
             {
-                OnSelectionSetChanged(includeProperties: false);
+                OnSelectionSetChanged(scroll: false);
             }
             else
             {

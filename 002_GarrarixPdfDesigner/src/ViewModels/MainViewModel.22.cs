@@ -15,10 +15,10 @@ namespace Garrarix.Pdf.Designer.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-    private List<(SourcePosition, PageBox)> MovableSelection(out int leftOut)
+    private List<(SourcePosition Position, PageBox Box)> MovableSelection(out int leftOut)
     {
         leftOut = 0;
-        List<(SourcePosition, PageBox)> movable = [];
+        List<(SourcePosition Position, PageBox Box)> movable = [];
         if (editor is null || sourceMap is not { } map)
         {
             return movable;
@@ -336,7 +336,7 @@ public sealed partial class MainViewModel : ObservableObject
     public string SelectedStyleNote
         => SelectedStyleItem?.Info is not { } info ? ""
             : info.ReadOnlyReason ?? (info.BuiltIn is { } builtIn
-            ? info.Origin == StyleOrigin.Inline
+            ? info.Origin == StyleOrigin.None
                 ? builtIn.Description
                     + " The template uses the built-in look; a change writes a rule into its styles."
                 : builtIn.Description

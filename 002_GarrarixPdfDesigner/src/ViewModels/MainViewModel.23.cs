@@ -512,7 +512,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (!stylePreviewShown) return;
 
         stylePreviewShown = false;
-        await RenderAsync(CancellationToken.None, autoScrollZoom: true).ConfigureAwait(true);
+        await RenderAsync(CancellationToken.None).ConfigureAwait(true);
     }
 
     /// <summary>
@@ -543,7 +543,7 @@ public sealed partial class MainViewModel : ObservableObject
         // changed and keeps its own render.
         if (!stylePreviewShown && editor?.Source == before)
         {
-            await RenderAsync(CancellationToken.None, autoScrollZoom: true).ConfigureAwait(true);
+            await RenderAsync(CancellationToken.None).ConfigureAwait(true);
         }
     }
 

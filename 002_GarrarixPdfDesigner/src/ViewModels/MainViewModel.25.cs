@@ -853,7 +853,7 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(DocumentTitle));
         SaveSession();
         var name = document?.Name ?? tab.Title;
-        StatusText = "Showing " + name + await RenderAsync().ConfigureAwait(true);
+        StatusText = "Showing " + name + await RenderAsync(CancellationToken.None).ConfigureAwait(true);
         // The user may have switched tabs while rendering. The old scroll position would then
         // belong to the wrong page.
         if (ReferenceEquals(ActiveTab, tab))

@@ -253,7 +253,7 @@ public sealed partial class MainViewModel : ObservableObject
                 }
                 // Checked before WriteAsync so the box is not closed for a join that cannot
                 // happen. Returning true swallows the key.
-                if (!editor!.CanJoin(position, below: false))
+                if (!editor!.CanJoin(position, forward: false))
                 {
                     // Backspace at the head of a paragraph that has nothing above it keeps doing
                     // nothing: the box does not close onto a silent refusal.
@@ -267,7 +267,7 @@ public sealed partial class MainViewModel : ObservableObject
                 {
                     return false;
                 }
-                if (!editor!.CanJoin(position, below: true))
+                if (!editor!.CanJoin(position, forward: true))
                 {
                     return true;
                 }

@@ -142,7 +142,7 @@ public sealed partial class MainViewModel : ObservableObject
     ];
 
     /// <summary>The line rules the draw-lines mode offers: value and the label of its option.</summary>
-    public static readonly IReadOnlyList<(string Value, string Label)> TableLineParts =
+    public static readonly IReadOnlyList<(string Part, string Label)> TableLineParts =
     [
         ("outer", "Outer frame"),
         ("head", "Line under the header"),
@@ -151,7 +151,7 @@ public sealed partial class MainViewModel : ObservableObject
     ];
 
     /// <summary>The column width presets the Table tab offers.</summary>
-    public static readonly IReadOnlyList<(string Width, string Label)> ColumnWidthPresets =
+    public static readonly IReadOnlyList<(string Preset, string Label)> ColumnWidthPresets =
     [
         ("even", "Even columns"),
         ("first-wide", "First column wide"),
@@ -297,7 +297,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>The edit under another label for the undo history; nothing when there is no edit.</summary>
     internal static EditResult? Relabel(EditResult? result, string label)
-        => result is null ? null : result.Value with { Label = label };
+        => result is null ? null : result with { Label = label };
 
     /// <summary>Collects the fields of a JSON value by their dotted paths, up to the most fields and five levels deep.</summary>
     private static void CollectDataFields(JsonElement value, string path, int depth, List<DataField> fields)

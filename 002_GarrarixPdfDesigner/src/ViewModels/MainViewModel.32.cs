@@ -43,10 +43,10 @@ public sealed partial class MainViewModel : ObservableObject
 	/// were left out and why.
 	/// </summary>
 	private async Task InsertPicturesAsync(
+		IReadOnlyList<OpenedFile> files,
 		SourcePosition? target,
 		DropPlacement placement,
 		PagePoint? free,
-		IReadOnlyList<OpenedFile> files,
 		double maxWidth,
 		string verb)
 	{

@@ -537,7 +537,7 @@ public sealed partial class MainViewModel : ObservableObject
             // The old position is gone: clear the selection and the properties.
             otherSelected.Clear();
             UpdateProperties(null);
-            OnSelectionSetChanged(fromTree: false);
+            OnSelectionSetChanged(scroll: false);
         }
         RefreshDocumentSettings();
         OnPropertyChanged(nameof(DocumentTitle));

@@ -120,7 +120,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (SelectedOutlineNode is not { } selected)
             return Task.CompletedTask;
-        return EditAsync(() => editor?.MoveStep(selected.Position, forward: false));
+        return EditAsync(() => editor?.MoveStep(selected.Position, down: false));
     }
 
     [RelayCommand(CanExecute = nameof(CanMoveSelectionDown))]
@@ -128,7 +128,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (SelectedOutlineNode is not { } selected)
             return Task.CompletedTask;
-        return EditAsync(() => editor?.MoveStep(selected.Position, forward: true));
+        return EditAsync(() => editor?.MoveStep(selected.Position, down: true));
     }
 
     /// <summary>
@@ -566,7 +566,7 @@ public sealed partial class MainViewModel : ObservableObject
         ArgumentNullException.ThrowIfNull(node);
         if (editor?.ElementAt(node.Position) is not { } element)
             return null;
-        return Resolve(node.Position, element, ratio, names);
+        return Resolve(node.Position, element, ratio, names, default);
     }
 
     /// <summary>What the markup a drag carries is made of.</summary>

@@ -47,30 +47,30 @@ public sealed partial class MainViewModel
         try
         {
             var info = SelectedStyleItem?.Info;
-            string inherited(string property) => info?.Inherited.GetValueOrDefault(property) ?? string.Empty;
+            string ownValue(StyleProperty property) => info?.Own.GetValueOrDefault(property) ?? string.Empty;
             foreach (var field in StyleFields)
             {
-                var own = inherited(field.Property) ?? string.Empty;
+                var own = ownValue(field.Property) ?? string.Empty;
                 // A pending edit keeps the value the user is typing when a
                 // rebuild comes; the original and placeholder are still reset.
                 if (!keepPending || !field.IsPending || field.Value.Trim() == own)
                     field.Value = own;
                 field.Original = own;
-                field.Placeholder = info?.EffectiveValues.GetValueOrDefault(field.Property);
+                field.Placeholder = info?.Effective.GetValueOrDefault(field.Property);
             }
             foreach (var flag in StyleFlags)
             {
-                var own = inherited(flag.Property);
+                var own = ownValue(flag.Property);
                 // A flag with no own value shows the effective value and is marked inherited. Only
                 // "true" counts as on, and a missing effective value reads as off.
                 flag.IsInherited = own.Length == 0;
-                flag.Value = (own.Length > 0 ? own : info?.EffectiveValues.GetValueOrDefault(flag.Property)) == "true";
+                flag.Value = (own.Length > 0 ? own : info?.Effective.GetValueOrDefault(flag.Property)) == "true";
             }
-            var align = inherited(StyleProperty.Align);
+            var align = ownValue(StyleProperty.Align);
             // An own alignment outside the offered choices shows as no choice. The placeholder
             // then shows the effective alignment, or "left" when there is none.
             StyleAlign = align is { Length: > 0 } && StyleAlignChoices.Contains(align) ? align : null;
-            var effectiveAlign = info?.EffectiveValues.GetValueOrDefault(StyleProperty.Align);
+            var effectiveAlign = info?.Effective.GetValueOrDefault(StyleProperty.Align);
             StyleAlignPlaceholder = effectiveAlign is { Length: > 0 } ? effectiveAlign : "left";
             StyleNameText = info is { IsCustom: true } ? info.Key : string.Empty;
             BasedOnChoices.Clear();

@@ -153,7 +153,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private readonly Dictionary<(int, PageDropTarget), PageMoveCheck> triedDrops = new();
     private IReadOnlyList<PageSection>? sections;
-    private List<(int, int)>? sectionPages;
+    private List<(int First, int Last)>? sectionPages;
     private bool updatingCurrentPage;
     private bool followingView;
     private bool pageStripTooNarrow;

@@ -84,6 +84,28 @@ public sealed partial class ToolboxItem : ObservableObject
         Category = ToolboxCategory.Blocks;
     }
 
+    /// <summary>A tool for one element of the catalog, in the category its element belongs to;
+    /// its Id is the element's name.</summary>
+    public ToolboxItem(CatalogElement element)
+        : this(element.Title, element.Description, [element.Markup])
+    {
+        Element = element;
+        Group = element.Group;
+        Id = element.Name;
+        Category = ToolboxCatalog.CategoryOf(element);
+        Keywords = ToolboxCatalog.KeywordsOf(element.Name);
+    }
+
+    /// <summary>A tool for a building block, in the category the block belongs to; its Id is the block's.</summary>
+    public ToolboxItem(BuildingBlock block)
+        : this(block.Title, block.Description, block.Markup)
+    {
+        Block = block;
+        Id = block.Id;
+        Category = ToolboxCatalog.CategoryOf(block);
+        Keywords = ToolboxCatalog.KeywordsOf(block.Id);
+    }
+
     /// <summary>Stable across sessions: the recently used toolbox keeps the user's list by this.</summary>
     public string Id { get; init; }
 
