@@ -203,7 +203,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 var isError = items.Any(i => !i.IsWarning);
                 var message = string.Join(Environment.NewLine, items.Select(i => i.Problem.Message));
-                badges.AddRange(map.Locate(position).Take(MaxBadgesPerElement).Select(box => new ProblemBadge(box, position, isError, message)));
+                badges.AddRange(map.Locate(position).Take(MaxBadgesPerElement).Select(box => new ProblemBadge(box, isError, message, position)));
             }
         }
 
@@ -445,7 +445,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         var fields = new List<DataField>();
-        DataFile.Describe(bound, string.Empty, 0, fields);
+        CollectDataFields(bound, string.Empty, 0, fields);
         return fields;
     }
 

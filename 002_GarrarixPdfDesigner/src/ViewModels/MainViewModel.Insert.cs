@@ -69,6 +69,6 @@ public sealed partial class MainViewModel : ObservableObject
     };
 
     /// <summary>Sets or removes several attributes of one element as one undo step; an empty value removes its attribute.</summary>
-    private Task SetPropertiesAsync(SourcePosition position, string label, IReadOnlyList<KeyValuePair<string, string?>> values) =>
+    public Task SetPropertiesAsync(SourcePosition position, string label, IReadOnlyList<KeyValuePair<string, string?>> values) =>
         EditAsync(() => editor!.SetAttributes(position, label, values)!);
 }

@@ -18,5 +18,7 @@ namespace Garrarix.Pdf.Designer.ViewModels {
         DecreaseIndent,
         Undo,
         Redo,
+        Superscript,
+        Subscript,
     }
 }

@@ -225,7 +225,7 @@ public sealed partial class DocumentCanvas : UserControl
     /// is indexed by the enum's numeric value, so the two must stay in the same order.
     /// </summary>
     static string Length(double points, MeasureUnit unit) =>
-        CanvasViewModel.FromPoints(points, unit).ToString(unit is MeasureUnit.Centimetres or MeasureUnit.Inches ? "F2" : "F1",
+        CanvasViewModel.FromPoints(points, unit).ToString(unit is MeasureUnit.Centimetre or MeasureUnit.Inch ? "F2" : "F1",
             CultureInfo.InvariantCulture) + " " + CanvasViewModel.UnitChoices[(int)unit];
 
     Avalonia.Controls.ContextMenu BuildRulerMenu()

@@ -22,6 +22,21 @@ public sealed partial class MainView : UserControl
         // Loads MainView.axaml and takes its named controls into their fields.
         InitializeComponent();
         ToastList.ItemTemplate = new FuncDataTemplate<ToastItem>((_, _) => CreateToast());
+        // Each part of the view wires its own controls; the model is taken in as the data context
+        // arrives, and the keys are seen before the focused control takes them.
+        InitializeRibbon();
+        InitializeTabs();
+        InitializeStyles();
+        InitializePalette();
+        InitializeChapters();
+        InitializePages();
+        InitializeDrag();
+        InitializeFileDrop();
+        InitializeTyping();
+        InitializeZoomSlider();
+        InitializeToolboxPlace();
+        DataContextChanged += OnDataContextChanged;
+        AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
     }
 
     #endregion

@@ -179,7 +179,7 @@ public sealed partial class MainView : UserControl
             // "Automatic" is always the first entry and stands for an empty value; picking it
             // sends string.Empty.
             var choices = new[] { "Automatic" }
-                .Concat(field.Property == Garrarix.Pdf.Designer.Editing.StyleProperty.FontFamily
+                .Concat(field.Property == Garrarix.Pdf.Designer.Editing.StyleProperty.Font
                     ? m.FontFamilyChoices.Skip(1)
                     : field.Choices)
                 .Select(choice => (object)new MenuItem

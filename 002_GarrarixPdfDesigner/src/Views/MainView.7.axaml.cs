@@ -95,25 +95,25 @@ public sealed partial class MainView : UserControl
         public List<(SourcePosition Element, PageBox Start)> Moving { get; init; } = new();
 
         /// <summary>The neighbouring rectangles on the page.</summary>
-        public IReadOnlyList<PageBox> Neighbours { get; init; } = Array.Empty<PageBox>();
+        public IReadOnlyList<PageBox> Neighbours { get; set; } = Array.Empty<PageBox>();
 
         /// <summary>Letter areas on the page a block can be dropped into.</summary>
-        public IReadOnlyList<LetterZoneBox> Zones { get; init; } = Array.Empty<LetterZoneBox>();
+        public IReadOnlyList<LetterZoneBox> Zones { get; set; } = Array.Empty<LetterZoneBox>();
 
         /// <summary>The marquee rectangle while selecting by dragging.</summary>
         public PageBox? Marquee { get; set; }
 
         /// <summary>The pointer's position in page units when the gesture began.</summary>
-        public double StartX { get; init; }
+        public double StartX { get; set; }
 
         /// <summary>Paired with <see cref="StartX"/>.</summary>
-        public double StartY { get; init; }
+        public double StartY { get; set; }
 
         /// <summary>Which edge or corner moved, or -1 for none.</summary>
-        public int Handle { get; init; } = -1;
+        public int Handle { get; set; } = -1;
 
         /// <summary>Whether the resize keeps the proportions.</summary>
-        public bool KeepsAspect { get; init; }
+        public bool KeepsAspect { get; set; }
 
         /// <summary>Whether the resize no longer keeps the proportions.</summary>
         public bool FreeAspect { get; set; }

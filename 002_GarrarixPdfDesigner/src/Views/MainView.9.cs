@@ -16,6 +16,7 @@ public sealed partial class MainView : UserControl
         Resize = 3,
         Marquee = 4,
         ColumnBorder = 5,
+        InsertAndDrop = 6,
     }
 
     /// <summary>
