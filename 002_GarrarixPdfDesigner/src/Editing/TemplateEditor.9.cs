@@ -97,7 +97,7 @@ public sealed partial class TemplateEditor
     /// Sets the columns of the enclosing table — one width per column.
     /// </summary>
     public EditResult? SetColumnWidths(SourcePosition position, IReadOnlyList<string> tracks,
-        string label = "Set the column widths")
+        string label = "Set the column widths", SourcePosition? selection = null)
     {
         ArgumentNullException.ThrowIfNull(tracks);
         AxtElement table = TableOf(position)
@@ -110,9 +110,9 @@ public sealed partial class TemplateEditor
         }
         EditResult? result = SetAttributes(PositionOf(table), label,
             new KeyValuePair<string, string?>("columns", string.Join(' ', tracks)));
-        // The selection is put back at the caller's position, so it stays in the cell rather than
-        // moving to the table.
-        return result is null ? null : result with { Selection = position };
+        // The selection is put back where the caller asks, else at its position, so it stays in
+        // the cell rather than moving to the table.
+        return result is null ? null : result with { Selection = selection ?? position };
     }
 
     /// <summary>Makes every column of the enclosing table the same width (<c>1fr</c>).</summary>

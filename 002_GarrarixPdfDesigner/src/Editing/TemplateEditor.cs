@@ -134,7 +134,7 @@ public sealed partial class TemplateEditor
     public EditResult? SetAttributes(
         SourcePosition position,
         string label,
-        IReadOnlyList<KeyValuePair<string, string?>> values)
+        params IReadOnlyList<KeyValuePair<string, string?>> values)
     {
         ArgumentNullException.ThrowIfNull(values);
         AxtElement? element = ElementAt(position);

@@ -38,6 +38,9 @@ public sealed class DesignerFonts
 
     public DesignerFonts(IUserFontStore store) : this(store, InterFonts) { }
 
+    /// <summary>Fonts with no user fonts kept anywhere: the bundled faces alone, until the app hands in its own.</summary>
+    public static DesignerFonts Empty => new(new InMemoryUserFontStore());
+
     /// <param name="bundled">The bundled faces, in order.</param>
     public DesignerFonts(IUserFontStore store, Func<IEnumerable<BundledFont>> bundled)
     {

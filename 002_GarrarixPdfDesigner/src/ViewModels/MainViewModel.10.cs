@@ -357,7 +357,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>True when the bytes are a picture the decoders recognise by magic.</summary>
     /// <param name="file">The file being inspected.</param>
     private static bool IsPicture(OpenedFile file) =>
-        file.Content.Length > 0 && PdfImages.DetectFormat(file.Content) != AssetFormat.Unknown;
+        file.Content.Length > 0 && PdfImages.DetectFormat(file.Content) != ImageFormat.Unknown;
 
     /// <summary>Where a chosen picture's source should point, keeping it beside the template.</summary>
     /// <remarks>The picture is embedded as a data URI when pictures are not kept in the

@@ -74,7 +74,7 @@ public sealed partial class MainViewModel : ObservableObject
             foreach (ToolboxItem item in Toolbox.AllItems)
             {
                 // Items without a block are listed as elements.
-                PaletteCategory category = item.Block == null ? PaletteCategory.Element : PaletteCategory.Block;
+                PaletteCategory category = item.Block == null ? PaletteCategory.Element : PaletteCategory.BuildingBlock;
                 // The foreach variable is fresh on each pass, so every entry inserts its own item.
                 entries.Add(new PaletteEntry(category, item.Title, () => InsertItemCommand.ExecuteAsync(item), () => editable)
                 {

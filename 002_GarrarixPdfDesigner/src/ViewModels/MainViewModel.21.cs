@@ -140,11 +140,11 @@ public sealed partial class MainViewModel : ObservableObject
         var moves = movable.Select(item => (Position: item.Position, dx: (edge is AlignEdge.Left or AlignEdge.Right
                 ? (edge is AlignEdge.Right ? right : left2) - item.Box.X
                     - (edge is AlignEdge.Right ? item.Box.Width : 0)
-                : edge is AlignEdge.CenterX ? (left2 + right) / 2 - item.Box.X - item.Box.Width / 2 : 0),
+                : edge is AlignEdge.Center ? (left2 + right) / 2 - item.Box.X - item.Box.Width / 2 : 0),
             dy: (edge is AlignEdge.Top or AlignEdge.Bottom
                 ? (edge is AlignEdge.Bottom ? bottom : top) - item.Box.Y
                     - (edge is AlignEdge.Bottom ? item.Box.Height : 0)
-                : edge is AlignEdge.CenterY ? (top + bottom) / 2 - item.Box.Y - item.Box.Height / 2 : 0))).ToList();
+                : edge is AlignEdge.Middle ? (top + bottom) / 2 - item.Box.Y - item.Box.Height / 2 : 0))).ToList();
 
         var label = "Align " + AlignName(edge);
         // The note lists selected elements that were left out as not movable.

@@ -63,7 +63,7 @@ public sealed partial class MainViewModel : ObservableObject
                 var result = editor.SetAttributes(
                     TemplateEditor.PositionOf(table),
                     "Set the lines: " + choice.Name.ToLower(System.Globalization.CultureInfo.CurrentCulture),
-                    new("lines", choice.Value));
+                    [new("lines", choice.Value)]);
                 // Keeps the cell selected, not the table whose attributes were rewritten.
                 return result is null ? null : result with { Selection = position };
             }, "Select a cell of a table first.");
@@ -87,7 +87,7 @@ public sealed partial class MainViewModel : ObservableObject
                 var result = editor.SetAttributes(
                     TemplateEditor.PositionOf(place.Cell),
                     choice.Color.Length == 0 ? "Remove the shading" : "Shade the cell",
-                    new("fill", choice.Color));
+                    [new("fill", choice.Color)]);
                 // Keeps the selected cell selected after its attributes are rewritten.
                 return result is null ? null : result with { Selection = position };
             }, "Select a cell of a table first.");

@@ -60,7 +60,7 @@ public sealed partial class MainViewModel : ObservableObject
 			var kind = ImageImport.KindOf(file.Name);
 			// A file counts as a picture by its name, by IsPicture, or by SVG content. A template
 			// or data file dropped among pictures is reported and skipped, not opened.
-			if (kind != DroppedFileKind.Picture && !IsPicture(file) && !ImageImport.LooksLikeSvg(file.Content))
+			if (kind != DroppedFileKind.Image && !IsPicture(file) && !ImageImport.LooksLikeSvg(file.Content))
 			{
 				problems.Add(kind == DroppedFileKind.Other
 					? $"Cannot use {file.Name}: it is not a picture. Use PNG, JPEG, GIF, BMP, WebP, TIFF or SVG."

@@ -218,11 +218,11 @@ public sealed partial class MainViewModel
                     {
                         // Enum.TryParse also accepts a numeric string such as "7", so IsDefined
                         // rejects numbers with no named mode; these and unknown names fall back to
-                        // Preview.
+                        // Design.
                         created.ViewMode = Enum.TryParse(tab.ViewMode, out DocumentViewMode mode)
                                                && Enum.IsDefined(mode)
                                                    ? mode
-                                                   : DocumentViewMode.Preview;
+                                                   : DocumentViewMode.Design;
                         created.IsSplitVertical = tab.SplitVertical;
                         OnViewModeChanged();
                         // If several saved tabs are marked active, the last one opened wins.

@@ -494,9 +494,9 @@ public sealed partial class MainViewModel : ObservableObject
         {
             SelectedOutlineNode = null;
             Outline.Clear();
-            foreach (OutlineNode node in OutlineNode.Build(SourceText))
+            foreach (OutlineNode built in OutlineNode.Build(SourceText))
             {
-                Outline.Add(node);
+                Outline.Add(built);
             }
             RestoreExpanded(expandBefore);
             ApplyOutlineFilter();

@@ -76,7 +76,7 @@ public sealed partial class MainViewModel : ObservableObject
     private Task RedoAsync()
     {
         InlineTextEdit? text = Canvas.TextEdit;
-        return text is { HasEnded: false, Element.HasValue: true }
+        return text is { HasEnded: false, Element: not null }
             ? LastWriting = RedoWhileWritingAsync(text)
             : UndoOrRedoAsync(undo: false);
     }

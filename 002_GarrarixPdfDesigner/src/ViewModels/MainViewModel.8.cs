@@ -69,7 +69,7 @@ public sealed partial class MainViewModel : ObservableObject
         var items = ItemFields();
         // List-kind fields are left out of "This item". The group appears only when at least one
         // other field remains.
-        var list = items.Where(field => field.Kind != DataFieldKind.List).ToList();
+        var list = items.Where(field => !field.IsList).ToList();
         if (list.Count > 0)
         {
             var item = new FieldTreeNode("This item", "", "The fields of the item that the repeat around the selection shows", DataFieldKind.Group);

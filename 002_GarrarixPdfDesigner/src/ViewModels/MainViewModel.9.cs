@@ -445,7 +445,7 @@ public sealed partial class MainViewModel : ObservableObject
                 return;
             }
 
-            settings.ImageStorage = value ? ImageStorage.AssetsFolder : ImageStorage.Embedded;
+            settings.ImageStorage = value ? ImageStorage.AssetsFolder : ImageStorage.Embed;
             OnPropertyChanged(nameof(KeepImagesInFolder));
             StatusText = value
                 ? "New pictures go into the folder \"assets\" next to the template"

@@ -126,4 +126,74 @@ public sealed partial class MainViewModel : ObservableObject
         schemaSource = null;
         schemaPaths = null!;
     }
+
+    /// <summary>The schema node at a dotted path, such as <c>invoice.lines</c>, walking the named
+    /// fields from <paramref name="root"/>; null when a step is missing.</summary>
+    private static DataSchemaNode? FindByPath(DataSchemaNode root, string path)
+    {
+        DataSchemaNode? node = root;
+        foreach (string step in path.Split('.'))
+        {
+            if (node is null || !node.Fields.TryGetValue(step, out node))
+            {
+                return null;
+            }
+        }
+
+        return node;
+    }
+
+    /// <summary>Whether two field trees show the same: the same rows in the same order, down to the leaves.</summary>
+    private static bool FieldTreeEquals(IReadOnlyList<FieldTreeNode> shown, IReadOnlyList<FieldTreeNode> fresh)
+    {
+        if (shown.Count != fresh.Count)
+        {
+            return false;
+        }
+
+        for (int i = 0; i < shown.Count; i++)
+        {
+            FieldTreeNode a = shown[i], b = fresh[i];
+            if (a.Name != b.Name || a.Path != b.Path || a.Detail != b.Detail || a.Kind != b.Kind
+                || a.CanInsert != b.CanInsert || !FieldTreeEquals(a.Children, b.Children))
+            {
+                return false;
+            }
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// Adds the fields the template names, as its schema holds them, under <paramref name="into"/>:
+    /// groups with their fields, lists with the fields of their items. A field the sample data
+    /// holds as well shows its sample value and leaves <paramref name="remaining"/>.
+    /// </summary>
+    private static void AppendSchemaFields(List<FieldTreeNode> into, DataSchemaNode node, string prefix, bool top,
+        ref Dictionary<string, DataField> remaining)
+    {
+        foreach (var (name, child) in node.Fields)
+        {
+            string path = prefix.Length == 0 ? name : prefix + "." + name;
+            string detail = remaining.Remove(path, out DataField? sample) && sample.Sample.Length > 0
+                ? "Sample: " + sample.Sample
+                : top ? "Named in the template" : "A field of " + prefix;
+            var row = new FieldTreeNode(name, path, detail, child.Kind) { CanInsert = true };
+            var children = new List<FieldTreeNode>();
+            AppendSchemaFields(children, child.Item ?? child, path, false, ref remaining);
+            foreach (FieldTreeNode inner in children)
+            {
+                row.Children.Add(inner);
+            }
+
+            into.Add(row);
+        }
+    }
+
+    /// <summary>Adds a field the sample data holds and the template does not name yet.</summary>
+    private static void AddSampleField(List<FieldTreeNode> into, string path, DataField field)
+    {
+        string detail = field.Sample.Length > 0 ? "Sample: " + field.Sample : "In the sample data";
+        into.Add(new FieldTreeNode(path, path, detail, field.IsList ? DataFieldKind.List : DataFieldKind.Value) { CanInsert = true });
+    }
 }

@@ -93,4 +93,22 @@ public sealed partial class MainViewModel : ObservableObject
             selectingFromCanvas = before;
         }
     }
+
+    /// <summary>
+    /// Opens the dialog of a table of contents or a list of figures, tables, equations or
+    /// listings: on the selected one of that kind to change it, else to insert a new one.
+    /// </summary>
+    private void OpenContentsDialog(ContentsKind kind)
+    {
+        contentsTarget = null;
+        if (SelectedOutlineNode is { } selected && editor?.ElementAt(selected.Position) is { } element
+            && ContentsOptions.From(element) is { } existing && existing.Kind == kind)
+        {
+            contentsTarget = selected.Position;
+            ContentsDialog.Open(existing, editing: true);
+            return;
+        }
+
+        ContentsDialog.Open(new ContentsOptions(kind), editing: false);
+    }
 }

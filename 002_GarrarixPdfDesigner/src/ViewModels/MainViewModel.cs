@@ -90,12 +90,12 @@ public sealed partial class MainViewModel : ObservableObject
     private const double FixedDropHeight = 28.34645669291339d;
 
     /// <summary>
-    /// Lookups ignore letter case, so a tag spelled in another case still matches TableTag. The
-    /// set's comparer decides this, not the casing of TableTag itself.
+    /// The parts a document has once, such as its table of contents. Lookups ignore letter case,
+    /// so a tag spelled in another case still matches; the set's comparer decides this.
     /// </summary>
     private static readonly HashSet<string> SingleParts = new(StringComparer.OrdinalIgnoreCase)
     {
-        SourcePosition.TableTag,
+        "toc",
     };
 
     /// <summary>

@@ -75,7 +75,7 @@ public static class RulerScale
             if (index % divisions == 0)
                 ticks.Add(new(position, RulerTickKind.Major, Format(index / divisions * major)));
             else if (divisions % 2 == 0 && index % (divisions / 2) == 0)
-                ticks.Add(new(position, RulerTickKind.Half, null));
+                ticks.Add(new(position, RulerTickKind.Middle, null));
             else
                 ticks.Add(new(position, RulerTickKind.Minor, null));
         }
