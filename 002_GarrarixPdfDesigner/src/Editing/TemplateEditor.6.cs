@@ -332,6 +332,9 @@ public sealed partial class TemplateEditor
         return ((-counterclockwise % 360) + 360) % 360;
     }
 
+    /// <summary>Whether the block around <paramref name="position"/> can be positioned: fixed, floated or in line.</summary>
+    public bool CanSetPosition(SourcePosition position) => PositionModeOf(position) is not null;
+
     /// <summary>
     /// How the block around <paramref name="position"/> sits on its page, or <see langword="null"/>
     /// where it is not a block that can be positioned: a place is fixed, a float floats to its side,

@@ -197,7 +197,7 @@ public sealed partial class CanvasViewModel : ObservableObject
     public event EventHandler<PageIndexEventArgs>? ScrollToPageRequested;
 
     /// <summary>The zoom changed around a place that should stay put.</summary>
-    public event EventHandler? ZoomFocusRequested;
+    public event EventHandler<PageIndexEventArgs>? ZoomFocusRequested;
 
     /// <summary>The zero point, the guides or the indent markers moved: the rulers draw again.</summary>
     public event EventHandler? RulerMarksChanged;
@@ -347,9 +347,10 @@ public sealed partial class CanvasViewModel : ObservableObject
         }
         var box = highlights[0];
         double fit = Math.Min(Viewport.Width / Math.Max(1, box.Width), Viewport.Height / Math.Max(1, box.Height)) / PixelsPerPoint * 0.8;
+        // The view hears of the box first, so the zoom that follows keeps it in view.
+        ZoomFocusRequested?.Invoke(this, new PageIndexEventArgs(box.PageNumber - 1) { Box = box });
         Zoom = fit;
         GoToPage(box.PageNumber);
-        ZoomFocusRequested?.Invoke(this, EventArgs.Empty);
     }
 
     partial void OnModeChanged(ZoomMode value) => Fit();

@@ -216,7 +216,7 @@ public sealed partial class MainViewModel : ObservableObject
             StatusText = check.Why ?? "The page stays where it is.";
             return;
         }
-        await FollowSectionMoveAsync(check.Plan.Move);
+        await FollowSectionMoveAsync(check.Plan.Edit);
     }
 
     /// <summary>
@@ -254,9 +254,9 @@ public sealed partial class MainViewModel : ObservableObject
         var wasDocument = Canvas.IsDocument;
         var fitWidth = Canvas.FitWidth;
         var zoom = Canvas.Zoom;
-        await ApplyEditAsync(move);
+        await EditAsync(move);
         // When the whole document was shown, it is drawn again from the edited text.
-        if (wasDocument) await Canvas.ApplyAsync(EditResult.Created(editor!.Text), status: false);
+        if (wasDocument) await RenderAsync(CancellationToken.None);
         Canvas.FitWidth = fitWidth;
         Canvas.Zoom = zoom;
     }

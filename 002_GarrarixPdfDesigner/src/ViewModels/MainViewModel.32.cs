@@ -203,7 +203,7 @@ public sealed partial class MainViewModel : ObservableObject
 		var changesFirstPage = plan.ChangesFirstPage;
 
 		EditResult? moved = null;
-		await EditAsync(() => moved = ApplyPageMove(plan)).ConfigureAwait(true);
+		await EditAsync(() => moved = plan.Edit()).ConfigureAwait(true);
 
 		if (moved?.Selection is not { } selection)
 			return;

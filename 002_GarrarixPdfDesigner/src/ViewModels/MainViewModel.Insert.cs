@@ -71,4 +71,33 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Sets or removes several attributes of one element as one undo step; an empty value removes its attribute.</summary>
     public Task SetPropertiesAsync(SourcePosition position, string label, IReadOnlyList<KeyValuePair<string, string?>> values) =>
         EditAsync(() => editor!.SetAttributes(position, label, values)!);
+
+    /// <summary>Takes a block out of the letter zone it was snapped to, so it stands where the
+    /// geometry puts it.</summary>
+    private Task PlaceFreelyAsync(SourcePosition position, PlacementGeometry geometry, string name, LetterZoneBox zone) =>
+        EditAsync(() => Relabel(editor!.PlaceFreely(position, geometry), $"Place <{name}> freely, out of {zone.StandardName}")!);
+
+    /// <summary>
+    /// The one edit that puts pictures in: at the target, or, with a point on a page, each fixed
+    /// on that page in a <c>place</c> of its width, each further one a little below and to the
+    /// right of the one before, so none hides another.
+    /// </summary>
+    private EditResult InsertPictureMarkup(SourcePosition? target, DropPlacement placement, PagePoint? free,
+        IReadOnlyList<string> markup, IReadOnlyList<double> widths, string label)
+    {
+        if (free is not { } point)
+        {
+            return editor!.Insert(label, markup, target, placement);
+        }
+
+        var placed = new List<string>(markup.Count);
+        const double Cascade = 12;
+        for (int i = 0; i < markup.Count; i++)
+        {
+            PlacementGeometry geometry = GeometryOn(new PageBox(point.Page, point.X + i * Cascade, point.Y + i * Cascade, widths[i], 0));
+            placed.Add($"<place x=\"{Lengths.ToMillimetres(geometry.X)}\" y=\"{Lengths.ToMillimetres(geometry.Y)}\" width=\"{Lengths.ToMillimetres(geometry.Width)}\">{markup[i]}</place>");
+        }
+
+        return editor!.Insert(label, placed, null, DropPlacement.Inside);
+    }
 }

@@ -196,7 +196,7 @@ public sealed partial class DocumentCanvas : UserControl
 			Name = "QuickInsertList",
 			MaxHeight = 320d,
 			Focusable = false,
-			ItemTemplate = new FuncDataTemplate<QuickInsertItem>((_, _) => CreateQuickInsertItemView()),
+			ItemTemplate = new FuncDataTemplate<QuickInsertItem>((_, _) => BuildElementRow()),
 		};
 		nameScope.Register("QuickInsertList", quickInsertList);
 		quickInsertList.Classes.Add("quickInsert");
@@ -295,7 +295,7 @@ public sealed partial class DocumentCanvas : UserControl
 			Name = "FieldCompletionList",
 			MaxHeight = 320d,
 			Focusable = false,
-			ItemTemplate = new FuncDataTemplate<FieldChoice>((_, _) => CreateFieldChoiceView()),
+			ItemTemplate = new FuncDataTemplate<FieldChoice>((_, _) => BuildFieldRow()),
 		};
 		nameScope.Register("FieldCompletionList", fieldCompletionList);
 		fieldCompletionList.Classes.Add("quickInsert");

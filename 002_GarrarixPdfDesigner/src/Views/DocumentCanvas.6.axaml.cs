@@ -41,7 +41,7 @@ public sealed partial class DocumentCanvas : UserControl
             // rebuilding the row.
             icon.Bind(PathIcon.ForegroundProperty, icon.GetResourceObservable("AccentTextBrush"));
             // An unknown key converts to null and leaves the icon blank.
-            icon.Bind(PathIcon.DataProperty, new Binding("IconKey") { Converter = IconKey.Instance });
+            icon.Bind(PathIcon.DataProperty, new Binding("Icon") { Converter = IconKey.Instance });
 
             var label = new TextBlock
             {
@@ -52,7 +52,7 @@ public sealed partial class DocumentCanvas : UserControl
             // The star column takes the remaining width, which is what lets the name trim with an
             // ellipsis.
             Grid.SetColumn(label, 1);
-            label.Bind(TextBlock.TextProperty, new Binding("Name"));
+            label.Bind(TextBlock.TextProperty, new Binding("Title"));
 
             return row;
         }
@@ -65,7 +65,7 @@ public sealed partial class DocumentCanvas : UserControl
                 ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
                 Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
             };
-            row.Bind(ToolTip.TipProperty, new Binding("Path"));
+            row.Bind(ToolTip.TipProperty, new Binding("Detail"));
 
             var icon = new PathIcon
             {
@@ -90,7 +90,7 @@ public sealed partial class DocumentCanvas : UserControl
             };
             row.Children.Add(name);
             Grid.SetColumn(name, 1);
-            name.Bind(TextBlock.TextProperty, new Binding("Name"));
+            name.Bind(TextBlock.TextProperty, new Binding("Path"));
 
             // Capped at 120 so the Auto path column cannot crowd out the name.
             var path = new TextBlock
@@ -104,7 +104,7 @@ public sealed partial class DocumentCanvas : UserControl
             path.Classes.Add("small");
             row.Children.Add(path);
             Grid.SetColumn(path, 2);
-            path.Bind(TextBlock.TextProperty, new Binding("Path"));
+            path.Bind(TextBlock.TextProperty, new Binding("Placeholder"));
 
             return row;
         }

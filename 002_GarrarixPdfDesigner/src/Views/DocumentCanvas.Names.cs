@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 
@@ -22,6 +23,10 @@ public sealed partial class DocumentCanvas
     private TextBlock FieldCompletionEmpty = null!;
     private TextBlock FieldCompletionAnnouncer = null!;
     private ListBox FieldCompletionList = null!;
+
+    /// <summary>The page scroller's vertical offset, as a property a scroll can be animated on.</summary>
+    public static readonly StyledProperty<double> ScrollTopProperty =
+        AvaloniaProperty.Register<DocumentCanvas, double>(nameof(ScrollTop));
 
     /// <summary>Builds the surface (the canvas is laid out in code, in <see cref="BuildLayout"/>) and
     /// takes its named parts out of the name scope it registers them in.</summary>

@@ -131,7 +131,7 @@ public sealed class PageView : Control
             if (Handles != 0)
             {
                 var r = ToScreen(box);
-                foreach (var corner in new[] { r.TopLeft, r.TopRight, r.BottomLeft, r.BottomRight })
+                foreach (var corner in HandlePoints(r))
                 {
                     context.FillRectangle(new SolidColorBrush(SelectionColor), new Rect(corner.X - 3, corner.Y - 3, 6, 6));
                 }
@@ -161,6 +161,48 @@ public sealed class PageView : Control
             context.DrawEllipse(new SolidColorBrush(SelectionColor), null, ButtonCentre(button), ButtonRadius, ButtonRadius);
         }
     }
+
+    /// <summary>The page's size on screen, in view pixels; empty without a scene.</summary>
+    public Size PageSize => Scene is { } scene ? new Size(scene.Width * Scale, scene.Height * Scale) : default;
+
+    /// <summary>
+    /// The resize handle of the first highlighted box at a point of this control, in view pixels:
+    /// 0, 1 and 2 along the top, 3 and 4 at the sides, 5, 6 and 7 along the bottom (the numbering
+    /// <see cref="Snapping.Resize"/> reads); -1 for none or while the boxes show no handles.
+    /// </summary>
+    public int HandleAt(Point point)
+    {
+        if (Handles == 0 || Highlights.Count == 0)
+        {
+            return -1;
+        }
+
+        Point[] handles = HandlePoints(ToScreen(Highlights[0]));
+        for (int i = 0; i < handles.Length; i++)
+        {
+            if (Math.Abs(handles[i].X - point.X) <= HandleReach && Math.Abs(handles[i].Y - point.Y) <= HandleReach)
+            {
+                return i;
+            }
+        }
+
+        return -1;
+    }
+
+    /// <summary>The guide whose line passes within reach of a point of this control, in view pixels; null for none.</summary>
+    public Guide? GuideAt(Point point) => Guides.FirstOrDefault(guide =>
+        Math.Abs((guide.Axis == GuideAxis.Vertical ? point.X : point.Y) - guide.Position * Scale) <= HandleReach);
+
+    /// <summary>The eight handles of a box on screen, in the order <see cref="HandleAt"/> numbers them.</summary>
+    private static Point[] HandlePoints(Rect r) =>
+    [
+        r.TopLeft, new Point(r.Center.X, r.Top), r.TopRight,
+        new Point(r.Left, r.Center.Y), new Point(r.Right, r.Center.Y),
+        r.BottomLeft, new Point(r.Center.X, r.Bottom), r.BottomRight,
+    ];
+
+    /// <summary>How far from a handle or a guide a press still takes it, in view pixels.</summary>
+    private const double HandleReach = 5;
 
     /// <summary>The table + button at a point of this control, or null.</summary>
     public TableAddButton? TableAddButtonAt(Point point)
