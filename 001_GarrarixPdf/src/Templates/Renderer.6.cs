@@ -144,7 +144,7 @@ internal sealed partial class Renderer
             var xobject = ReferenceEquals(frame, e.Image)
                 ? e.XObject ??= PdfImages.ToXObject(frame, null)
                 : PdfImages.ToXObject(frame, null);
-            c.Add(new ColumnSizedPicture(_ => ImageContent.Image(xobject, frame, limits.Width, limits.Height)));
+            c.Add(new ColumnSizedPicture(_ => new ImageElement(frame, limits.Width, limits.Height, null, () => xobject)));
         }
         else
             ImageContent.Image(c, frame, target.Width, target.Height);
@@ -377,7 +377,7 @@ internal sealed partial class Renderer
                     ? e.XObject ??= PdfImages.ToXObject(frame)
                     : PdfImages.ToXObject(frame);
                 concrete.Image(xobject, frame.Orientation, fit, align, dpi, area, bleed,
-                    opacity: opacity);
+                    opacity: opacity, blend: null, when: null, visibility: Visibility.Always, artifact: null, layer: null);
             }
             else
                 l.Image(frame, fit, align, dpi, area, bleed, opacity: opacity);

@@ -474,7 +474,7 @@ internal sealed partial class Renderer
                         Bool(item, "italic", s) ?? Bool(list, "italic", scope),
                         color: color,
                         lineHeight: lineHeight,
-                        classes: classes);
+                        cls: classes);
                 }, indent, size, lineHeight, markerColor, first, classes: classes);
             }));
 
