@@ -1,0 +1,101 @@
+using Garrarix.Pdf;
+using Garrarix.Pdf.Extract;
+using Garrarix.Pdf.Licensing;
+using Garrarix.Pdf.Templates;
+
+namespace GarrarixPdf.Tests.Templates;
+
+public class TemplateEngineTests
+{
+    private const string Letter = """
+        <document xmlns="urn:garrarix:pdf:template:1" title="Order {order.number}">
+          <master size="A4" margin="20mm"/>
+          <flow>
+            <text>Dear {customer.name},</text>
+            <for each="line in lines">
+              <text>{loop.number}. {line.item}: {line.price | number:'0.00'}</text>
+            </for>
+            <if test="lines.count > 1"><text>Several lines</text></if>
+            <else><text>One line</text></else>
+          </flow>
+        </document>
+        """;
+
+    private static string TextOf(byte[] pdf) => PdfExtractor.ExtractText(PdfFile.Open(pdf));
+
+    [Fact]
+    public void RendersAnAxtTemplateWithJsonDataToAPdf()
+    {
+        var template = new TemplateEngine().Parse(Letter);
+        Assert.False(template.HasErrors, string.Join("\n", template.Diagnostics));
+
+        var data = TemplateData.FromJson("""
+            { "order": { "number": "A-17" }, "customer": { "name": "Ada Lovelace" },
+              "lines": [ { "item": "Gears", "price": 12.5 }, { "item": "Cards", "price": 3 } ] }
+            """);
+        var text = TextOf(template.Render(data, "en-GB").ToArray());
+
+        Assert.Contains("Dear Ada Lovelace,", text);
+        Assert.Contains("2. Cards: 3.00", text);
+        Assert.Contains("Several lines", text);
+    }
+
+    [Fact]
+    public void ABadExpressionIsReportedWithItsPosition()
+    {
+        var template = new TemplateEngine().Parse("""
+            <document xmlns="urn:garrarix:pdf:template:1">
+              <flow>
+                <text>{total +}</text>
+              </flow>
+            </document>
+            """);
+
+        Assert.True(template.HasErrors);
+        var error = Assert.Single(template.Diagnostics, d => d.Severity == TemplateSeverity.Error);
+        Assert.Equal(3, error.Line);
+        Assert.Throws<TemplateException>(() => template.Render(TemplateData.FromJson("{}")));
+    }
+
+    [Fact]
+    public async Task TheFileResolverReadsUnderItsRootOnly()
+    {
+        var root = Directory.CreateTempSubdirectory();
+        try
+        {
+            File.WriteAllText(Path.Combine(root.FullName, "part.axt"), "<fragment/>");
+            File.WriteAllText(Path.Combine(root.Parent!.FullName, root.Name + "-outside.axt"), "<fragment/>");
+            var resolver = new FileTemplateResolver(root.FullName);
+
+            Assert.Equal("<fragment/>", await resolver.GetTemplateAsync("part", null, CancellationToken.None));
+            Assert.Null(await resolver.GetTemplateAsync("../" + root.Name + "-outside", null, CancellationToken.None));
+        }
+        finally
+        {
+            File.Delete(Path.Combine(root.Parent!.FullName, root.Name + "-outside.axt"));
+            root.Delete(true);
+        }
+    }
+
+    [Fact]
+    public void TheSchemaDeclaresTheTemplateElements()
+    {
+        var xsd = TemplateSchema.GenerateXsd();
+
+        Assert.Contains(TemplateSchema.Namespace, xsd);
+        Assert.Contains("name=\"document\"", xsd);
+        Assert.Contains("name=\"barcode\"", xsd);
+    }
+
+    [Fact]
+    public void AnEInvoiceTargetRefusesWithoutALicence()
+    {
+        var template = new TemplateEngine().Parse("""
+            <document xmlns="urn:garrarix:pdf:template:1" einvoice="zugferd:en16931">
+              <flow><text>Invoice</text></flow>
+            </document>
+            """);
+
+        Assert.Throws<LicenseRequiredException>(() => template.Render(TemplateData.FromJson("{}")));
+    }
+}
