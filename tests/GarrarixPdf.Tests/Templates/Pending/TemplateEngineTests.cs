@@ -98,4 +98,30 @@ public class TemplateEngineTests
 
         Assert.Throws<LicenseRequiredException>(() => template.Render(TemplateData.FromJson("{}")));
     }
+
+    [Fact]
+    public void AStyleSheetSetsThePageAndHidesWhatItSelects()
+    {
+        var template = new TemplateEngine().Parse("""
+            <document xmlns="urn:garrarix:pdf:template:1">
+              <style>
+                @page { size: A5 landscape; margin: 10mm }
+                .draft { display: none }
+              </style>
+              <flow>
+                <text>Kept</text>
+                <text class="draft">Dropped</text>
+              </flow>
+            </document>
+            """);
+        Assert.False(template.HasErrors, string.Join("\n", template.Diagnostics));
+
+        var pdf = template.Render(TemplateData.FromJson("{}")).ToArray();
+        var text = TextOf(pdf);
+
+        Assert.Contains("Kept", text);
+        Assert.DoesNotContain("Dropped", text);
+        using var document = Garrarix.Pdf.Document.PdfDocument.Open(pdf);
+        Assert.Equal(595.3, document.Pages[0].Width, 0);
+    }
 }
