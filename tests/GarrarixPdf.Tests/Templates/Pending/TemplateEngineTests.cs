@@ -124,4 +124,15 @@ public class TemplateEngineTests
         using var document = Garrarix.Pdf.Document.PdfDocument.Open(pdf);
         Assert.Equal(595.3, document.Pages[0].Width, 0);
     }
+
+    [Fact]
+    public void AnInvoiceViewRefusesWithoutALicence()
+    {
+        var template = new TemplateEngine().Parse("""
+            <document xmlns="urn:garrarix:pdf:template:1"><flow><text>View</text></flow></document>
+            """);
+
+        Assert.Throws<LicenseRequiredException>(() => InvoiceViewTemplates.Compose(
+            "<Invoice/>"u8.ToArray(), template, new Garrarix.Pdf.EInvoice.InvoiceViewOptions()));
+    }
 }
