@@ -166,12 +166,12 @@ internal sealed class FontProgramRules(ValidationRun run, string standard, FontR
             }
             return;
         }
-        if (EmbeddedFontProgram.Load(use.Font, run) is not { } program)
+        if (PdfAConverter.ProgramCids(use.Font, descriptor) is not { } cids)
         {
             return;
         }
         byte[] bits = run.Decode(set);
-        var missing = program.CidsWithGlyphs()
+        var missing = cids
             .Where(cid => cid / 8 >= bits.Length || (bits[cid / 8] & (0x80 >> (cid % 8))) == 0).ToList();
         if (missing.Count > 0)
         {
@@ -256,8 +256,10 @@ internal sealed class FontProgramRules(ValidationRun run, string standard, FontR
         }
         PdfDictionary font = use.Font;
         bool composite = subtype == "Type0";
-        // Only Identity CMaps give a code's CID without reading the CMap.
-        if (composite && Cos.Text(font.Get(Cos.Encoding)) is not ("Identity-H" or "Identity-V"))
+        // Only Identity CMaps give a code's CID without reading the CMap, and only a CIDFontType2
+        // maps CIDs to glyphs through a CIDToGIDMap.
+        if (composite && (Cos.Text(font.Get(Cos.Encoding)) is not ("Identity-H" or "Identity-V")
+            || Cos.Text(EmbeddedFontProgram.Descendant(font)?.Get(PdfName.Subtype)) != "CIDFontType2"))
         {
             return;
         }
@@ -278,7 +280,8 @@ internal sealed class FontProgramRules(ValidationRun run, string standard, FontR
                 missing.Add(code);
                 continue;
             }
-            if (glyph == 0)
+            // PDF/A-1 has no rule against drawing .notdef.
+            if (glyph == 0 && profile != FontRuleProfile.PdfA1)
             {
                 notdef.Add(code);
                 continue;

@@ -134,7 +134,9 @@ internal static partial class PdfARules
 
     private static readonly HashSet<string> Pdf14Types = new(StringComparer.Ordinal)
     {
-        "Pdf14Image", "Pdf14Shading", "Pdf14PatternImage", "Pdf14PatternShading",
+        "Document", "Part", "Art", "Sect", "Div", "BlockQuote", "Caption", "TOC", "TOCI", "Index", "NonStruct", "Private",
+        "P", "H", "H1", "H2", "H3", "H4", "H5", "H6", "L", "LI", "Lbl", "LBody", "Table", "TR", "TH", "TD",
+        "Span", "Quote", "Note", "Reference", "BibEntry", "Code", "Link", "Figure", "Formula", "Form",
     };
 
     /// <summary>Runs every PDF/A rule against the file of the given validation run.</summary>

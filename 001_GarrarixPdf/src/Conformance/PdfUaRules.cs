@@ -348,7 +348,8 @@ internal static partial class PdfUaRules
                         "A link annotation has no /Contents describing its target.", page.Number, id);
                 }
             }
-            if (counted && Cos.Text(page.Dictionary.Get(Cos.Tabs)) != "S")
+            // The structure order, or the annotation and widget orders PDF 2.0 adds.
+            if (counted && Cos.Text(page.Dictionary.Get(Cos.Tabs)) is not ("S" or "A" or "W"))
             {
                 fail("tab-order", standard.Clause("7.18.3", "8.9.3"),
                     "A page with annotations does not set the tab order to the structure order (/Tabs /S).", page.Number, page.Id);

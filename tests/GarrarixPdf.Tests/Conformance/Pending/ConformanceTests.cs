@@ -1,0 +1,107 @@
+using Garrarix.Pdf;
+using Garrarix.Pdf.Conformance;
+using Garrarix.Pdf.Licensing;
+using GarrarixPdf.Tests.Core;
+using GarrarixPdf.Tests.Licensing;
+
+namespace GarrarixPdf.Tests.Conformance;
+
+[Collection(nameof(LicenceCollection))]
+public sealed class ConformanceTests
+{
+    private static readonly byte[] RedLine = SamplePdf.OnePage("1 0 0 RG 0 0 m 100 100 l S");
+
+    private static HashSet<string> Rules(ValidationReport report) => [.. report.Failures.Select(f => f.Rule)];
+
+    [Fact]
+    public void PdfUa_AcceptsATaggedFile_AndListsWhatAnUntaggedOneLacks()
+    {
+        using (var tagged = PdfFile.Open(TaggedSample.Build()))
+        {
+            var report = PdfValidator.Validate(tagged, PdfUa.Ua1);
+            Assert.True(report.IsValid, report.ToString());
+        }
+
+        using var plain = PdfFile.Open(RedLine);
+        var rules = Rules(PdfValidator.Validate(plain, PdfUa.Ua1));
+        Assert.Superset(new HashSet<string> { "identification", "title", "display-doc-title", "mark-info", "structure-tree", "untagged-content" }, rules);
+    }
+
+    [Fact]
+    public void PdfUa_ReportsUnclaimedContent_AndAFigureWithoutAlternateText()
+    {
+        using (var unclaimed = PdfFile.Open(TaggedSample.Build(claimedMcid: 1)))
+        {
+            Assert.Contains("content-mcid", Rules(PdfValidator.Validate(unclaimed, PdfUa.Ua1)));
+        }
+        using var figure = PdfFile.Open(TaggedSample.Build(type: "Figure"));
+        var failure = Assert.Single(PdfValidator.Validate(figure, PdfUa.Ua1).Failures);
+        Assert.Equal("figure-alt", failure.Rule);
+    }
+
+    [Fact]
+    public void PdfUa_ConvertSetsTitleLanguageAndIdentification()
+    {
+        var result = PdfUa.Convert(TaggedSample.Build(declared: false), PdfUa.Ua1,
+            new PdfUaConversionOptions { Title = "Sample", Language = "en" });
+
+        Assert.True(result.IsConformant, result.Report.ToString());
+        using var converted = PdfFile.Open(result.Data);
+        Assert.Equal(PdfUa.Ua1, PdfUa.Detect(converted));
+    }
+
+    [Fact]
+    public void PdfA_ValidationRefusesWithoutLicence()
+    {
+        using var file = PdfFile.Open(RedLine);
+        Assert.Throws<LicenseRequiredException>(() => PdfValidator.Validate(file, PdfA.A2b));
+    }
+
+    [Fact]
+    public void PdfA_ChecksBehindTheLicence_FindDeviceColourWithoutOutputIntent()
+    {
+        using var file = PdfFile.Open(RedLine);
+        var report = PdfValidator.Run(file, new ValidationProfile { Standards = [PdfA.A2b] });
+
+        Assert.False(report.IsValid);
+        Assert.Contains("device-rgb", Rules(report));
+    }
+
+    [Fact]
+    public void PdfA_ConvertAddsTheOutputIntentAndMetadata()
+    {
+        var result = PdfA.Convert(RedLine, PdfA.A2b);
+
+        Assert.True(result.IsConformant, result.Report.ToString());
+        using var converted = PdfFile.Open(result.Data);
+        Assert.Equal(PdfA.A2b, PdfA.Detect(converted));
+    }
+
+    [Fact]
+    public void PdfX_ConvertAndValidate()
+    {
+        var result = PdfX.Convert(RedLine, PdfX.X4);
+
+        Assert.True(result.IsConformant, result.Report.ToString());
+        using var converted = PdfFile.Open(result.Data);
+        Assert.True(PdfValidator.Validate(converted, PdfX.X4).IsValid);
+    }
+
+    [Fact]
+    public void PdfFonts_AnalyzeListsAFontThatIsNotEmbedded()
+    {
+        byte[] pdf = SamplePdf.Build(
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+            "<< /Length 35 >>\nstream\nBT /F1 12 Tf 10 10 Td (Hello) Tj ET\nendstream",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
+        using var file = PdfFile.Open(pdf);
+
+        var font = Assert.Single(PdfFonts.Analyze(file));
+
+        Assert.Equal("Helvetica", font.Name);
+        Assert.False(font.IsEmbedded);
+        Assert.Equal(new[] { 1 }, font.Pages);
+    }
+}
