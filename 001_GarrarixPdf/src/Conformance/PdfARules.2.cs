@@ -373,8 +373,9 @@ static partial class PdfARules
             || descriptor.ContainsKey(Cos.FontFile2) || descriptor.ContainsKey(Cos.FontFile3));
     }
 
-    /// <summary>The drawn codes that no derivation — the font's /ToUnicode CMap, or the
-    /// standard Unicode table of its symbolic encoding — maps to a character.</summary>
+    /// <summary>The drawn codes that no derivation — the font's /ToUnicode CMap, the
+    /// standard Unicode table of its symbolic encoding, or its Adobe character collection —
+    /// maps to a character.</summary>
     internal static List<int> UnmappedCodes(FontUse use)
     {
         // Returns before loading a decoder when nothing was drawn.
@@ -383,6 +384,12 @@ static partial class PdfARules
             return [];
         }
         PdfDictionary font = use.Font;
+        // A composite font keyed by an Adobe CJK collection maps to Unicode through that
+        // collection's published table, with or without a /ToUnicode CMap of its own.
+        if (font.Get(Cos.ToUnicode) is not PdfStream && UsesAdobeCharacterCollection(font))
+        {
+            return CodesOutsideCollection(use);
+        }
         bool derivable = font.Get(Cos.ToUnicode) is PdfStream
             || HasStandardUnicode(font);
         PdfFontDecoder decoder = PdfFontDecoder.Load(font);
