@@ -48,18 +48,23 @@ internal sealed class FieldFont : IFieldFont
     public double Descent { get; }
 
     /// <summary>
-    /// The standard font under <paramref name="name"/> in the resources: the font already there
+    /// The standard font under <paramref name="name"/> in the resources, as the entry stands there
+    /// (a reference stays a reference): the font already there
     /// when it is that standard font in its own encoding, else the font added under the name, or
     /// under the first free name after it ("Helv1", "Helv2", …) when another font holds it.
     /// </summary>
     public static FieldFont Standard(PdfDocument document, PdfDictionary resources, PdfStandardFont font, string name)
     {
-        PdfDictionary fonts = resources.GetDictionary(PdfName.Font) ?? new PdfDictionary();
-        resources[PdfName.Font] = fonts;
+        PdfDictionary? fonts = resources.GetDictionary(PdfName.Font);
+        if (fonts is null)
+        {
+            fonts = new PdfDictionary();
+            resources[PdfName.Font] = fonts;
+        }
         PdfStandardFontMetrics metrics = PdfStandardFontMetrics.For(font);
 
         string key = name;
-        for (int n = 1; fonts.Get(FormCos.NameOf(key)) is { } entry; n++)
+        for (int n = 1; fonts[FormCos.NameOf(key)] is { } entry; n++)
         {
             if (IsStandard(entry.Resolve() as PdfDictionary, font))
                 return new FieldFont(key, entry, font, metrics, null, 0, 0, metrics.Ascent, metrics.Descent);
@@ -80,7 +85,7 @@ internal sealed class FieldFont : IFieldFont
         Dictionary<PdfDictionary, CompositeFieldFont> composites, PdfDocument document)
     {
         if (resources is null || string.IsNullOrEmpty(name)
-            || resources.GetDictionary(PdfName.Font)?.Get(FormCos.NameOf(name)) is not { } entry
+            || resources.GetDictionary(PdfName.Font)?[FormCos.NameOf(name)] is not { } entry
             || entry.Resolve() is not PdfDictionary font)
             return null;
 
