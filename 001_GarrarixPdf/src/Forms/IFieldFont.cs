@@ -17,7 +17,7 @@ internal interface IFieldFont
     /// </summary>
     double Ascent { get; }
     double Descent { get; }
-    /// <summary>Index of the first character the font cannot show, or <see langword="null"/> when all the text is shown.</summary>
+    /// <summary>The code point of the first character the font cannot show, or <see langword="null"/> when all the text is shown.</summary>
     int? FirstMissing(ReadOnlySpan<char> text);
     /// <summary>The advance of the text at that size.</summary>
     double Measure(ReadOnlySpan<char> text, double size);
