@@ -56,4 +56,14 @@ public sealed class EInvoiceJobTests
 
         Assert.NotEmpty(EInvoiceSchemas.Validate(document));
     }
+
+    [Fact]
+    public void View_ShowsTheInvoiceInTheNumbersOfItsLanguage()
+    {
+        string german = InvoiceView.ToHtml(Sample(), new InvoiceViewOptions { Language = InvoiceViewLanguage.German });
+        string english = InvoiceView.ToHtml(Sample(), new InvoiceViewOptions { Language = InvoiceViewLanguage.English });
+
+        Assert.Contains("1.190,00", german);
+        Assert.Contains("1,190.00", english);
+    }
 }
