@@ -30,7 +30,7 @@ public sealed class ToolsTests
         Assert.Equal(5, merged.Pages.Count);
         Assert.Equal(2, extracted.Pages.Count);
         Assert.Equal([2, 2, 1], parts.Select(p => p.PageCount).ToArray());
-        Assert.Equal([1, 3, 5], parts.Select(p => p.FirstPage).ToArray());
+        Assert.Equal([0, 2, 4], parts.Select(p => p.FirstPage).ToArray());   // 0-based, as PdfSplitPart.Index
         foreach (var part in parts) part.Document.Dispose();
     }
 

@@ -8,16 +8,23 @@ namespace Garrarix.Pdf.Tests.Document;
 public sealed class OptimizeAndInkTests
 {
     [Fact]
-    public void Optimize_WritesNoLargerFileWithTheSamePages_AndToSizeMeetsAReachableTarget()
+    public void Optimize_DropsRepeatedStreams_AndToSizeMeetsAReachableTarget()
     {
-        using var document = PdfDocument.Create();
-        for (var i = 0; i < 3; i++)
-            document.Pages.Add(PdfPageSize.A4).Overlay(canvas => canvas.Rectangle(50, 50, 200, 200).Fill());
+        byte[] saved;
+        using (var created = PdfDocument.Create())
+        {
+            // Three pages drawing the very same content stream, each stored on its own.
+            for (var i = 0; i < 3; i++)
+                created.Pages.Add(PdfPageSize.A4).Overlay(canvas => canvas.Rectangle(50, 50, 200, 200).Fill());
+            saved = created.ToArray();
+        }
+        using var document = PdfDocument.Open(saved);
 
         var result = PdfOptimize.Optimize(document);
         var shrunk = PdfOptimize.ToSize(document, result.Size + 1000);
 
-        Assert.True(result.Size <= result.OriginalSize);
+        Assert.Equal(2, result.DuplicatesRemoved);
+        Assert.True(result.Size < result.OriginalSize);
         using var reopened = PdfDocument.Open(result.Data);
         Assert.Equal(3, reopened.Pages.Count);
         Assert.True(shrunk.TargetReached);
