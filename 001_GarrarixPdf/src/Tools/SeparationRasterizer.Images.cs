@@ -158,8 +158,10 @@ internal sealed partial class SeparationRasterizer {
                         continue;
                     }
 
-                    var sampleKey = matte == null ? samples.Key(row, column) : -1;
-                    if (sampleKey < 0 || !inks.TryGetValue(sampleKey, out var ink)) {
+                    // A forced ink (an uncoloured pattern's cell) replaces the samples' colour.
+                    var sampleKey = matte == null && _forceInk == null ? samples.Key(row, column) : -1;
+                    var ink = _forceInk;
+                    if (ink == null && (sampleKey < 0 || !inks.TryGetValue(sampleKey, out ink))) {
                         samples.Components01(row, column, decode, values);
                         if (matte != null) {
                             // Premultiplied colour c' = m + a(c − m) is taken back to c.
