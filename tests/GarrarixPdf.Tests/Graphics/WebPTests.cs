@@ -62,6 +62,19 @@ public class WebPTests
         }
     }
 
+    [Fact]
+    public void DataNoCodecReadsOrADamagedWebPIsRefused()
+    {
+        Assert.Equal(ImageFormat.Unknown, PdfImages.DetectFormat("GIF7"u8));
+        Assert.Throws<NotSupportedException>(() => PdfImages.Load(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12 }));
+
+        // A RIFF/WEBP header with a VP8 chunk whose key frame start code is wrong.
+        byte[] vp8 = [0, 0, 0, 0x9D, 0x01, 0x2B, 16, 0, 16, 0];
+        byte[] file = [.. "RIFF"u8, 30, 0, 0, 0, .. "WEBP"u8, .. "VP8 "u8, 10, 0, 0, 0, .. vp8];
+        Assert.Equal(ImageFormat.WebP, PdfImages.DetectFormat(file));
+        Assert.Throws<InvalidDataException>(() => PdfImages.Load(file));
+    }
+
     private static byte[] Picture(int width, int height, bool alpha)
     {
         var channels = alpha ? 4 : 3;
