@@ -13,12 +13,6 @@ public static class ImageContent
         // A null width or height is derived from the image's upright size in ImageElement.Box.
         return content.Add(new ImageElement(image, width, height, align));
     }
-
-    /// <summary>The image as an element drawn from an <paramref name="xobject"/> already converted, so every
-    /// appearance shares it.</summary>
-    internal static IElement Image(Garrarix.Pdf.Graphics.PdfImageXObject xobject, ImageFrame image,
-                                   double? width = null, double? height = null) =>
-        new ImageElement(image, width, height, null, () => xobject);
 }
 
 /// <summary>An image drawn upright at its natural size (scaled to fit width), aligned per <see cref="Align"/>.</summary>

@@ -28,6 +28,13 @@ public static class SvgContent
     public static IContent Svg(this IContent content, string markup, double? width = null,
         double? height = null, Align? align = null) => content.Svg(SvgDocument.Parse(markup), width, height, align);
 
+    // A drawing at its intrinsic size, capped to the width of the column it is measured in.
+    internal static IElement CappedSvg(SvgDocument svg) => new SvgElement(svg, null, null, null);
+
+    // A drawing kept at the given size, taller than the maximum height that would have fitted it.
+    internal static IElement RunningSvgDraws(SvgDocument svg, double width, double height) =>
+        new SvgElement(svg, width, height, null);
+
     // A page background.
     public static ILayer Svg(this ILayer layer, SvgDocument svg, Fit fit = Fit.Cover,
         Anchor align = Anchor.Center, BackgroundArea area = BackgroundArea.Sheet, double bleed = 0,
@@ -47,14 +54,6 @@ public static class SvgContent
         return builder.Drawing(nameof(Svg), svg.Draw, svg.Width, svg.Height, fit, align, area,
             bleed, opacity, blend, when, visibility, artifact, contentLayer);
     }
-
-    // A drawing at its intrinsic size, scaled down to the width of the column it is laid in.
-    internal static IElement CappedSvg(SvgDocument svg) => new SvgElement(svg, null, null, null);
-
-    // A drawing at the size given, kept even where it passes a height limit; it is scaled down
-    // only to the space left on the page.
-    internal static IElement RunningSvgDraws(SvgDocument svg, double width, double height) =>
-        new SvgElement(svg, width, height, null);
 
     // A direct canvas draw, outside any document, into the point rectangle (x, y)..(width, height).
     public static PdfCanvas DrawSvg(this PdfCanvas canvas, SvgDocument svg, double x, double y,
