@@ -34,15 +34,15 @@ internal static partial class PdfARules
     };
 
     /// <summary>The document information entries and the XMP properties they must agree with.</summary>
-    internal static readonly (string Expected, string Standard, string Clause)[] InfoMapping =
+    internal static readonly (string Key, string Namespace, string Property)[] InfoMapping =
     [
-        ("Title", "dc:title", "6.7.3"),
-        ("Author", "dc:creator", "6.7.3"),
-        ("Subject", "dc:description", "6.7.3"),
-        ("Keywords", "pdf:Keywords", "6.7.3"),
-        ("Producer", "pdf:Producer", "6.7.3"),
-        ("CreationDate", "xmp:CreateDate", "6.7.3"),
-        ("ModDate", "xmp:ModifyDate", "6.7.3"),
+        ("Title", "http://purl.org/dc/elements/1.1/", "title"),
+        ("Author", "http://purl.org/dc/elements/1.1/", "creator"),
+        ("Subject", "http://purl.org/dc/elements/1.1/", "description"),
+        ("Keywords", "http://ns.adobe.com/pdf/1.3/", "Keywords"),
+        ("Producer", "http://ns.adobe.com/pdf/1.3/", "Producer"),
+        ("CreationDate", "http://ns.adobe.com/xap/1.0/", "CreateDate"),
+        ("ModDate", "http://ns.adobe.com/xap/1.0/", "ModifyDate"),
     ];
 
     /// <summary>The fourteen standard fonts (§9.6.2.2).</summary>

@@ -77,10 +77,27 @@ public sealed class ConformanceTests
         Assert.Equal(PdfA.A2b, PdfA.Detect(converted));
     }
 
+    /// <summary>The header of a CMYK printer profile: all that the PDF/X output intent rules read of it.</summary>
+    private static byte[] PrinterProfileHeader()
+    {
+        var profile = new byte[132];
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(profile, (uint)profile.Length);
+        profile[8] = 2;
+        profile[9] = 0x40;
+        "prtrCMYKLab "u8.CopyTo(profile.AsSpan(12));
+        "acsp"u8.CopyTo(profile.AsSpan(36));
+        return profile;
+    }
+
     [Fact]
     public void PdfX_ConvertAndValidate()
     {
-        var result = PdfX.Convert(RedLine, PdfX.X4);
+        var result = PdfX.Convert(RedLine, PdfX.X4, new PdfXConversionOptions
+        {
+            OutputIntentProfile = PrinterProfileHeader(),
+            OutputConditionIdentifier = "Custom",
+            Title = "Sample",
+        });
 
         Assert.True(result.IsConformant, result.Report.ToString());
         using var converted = PdfFile.Open(result.Data);
