@@ -68,6 +68,16 @@ public sealed class ConformanceTests
     }
 
     [Fact]
+    public void PdfA1a_RoleMap_TakesThePdf14TypesAsStandard()
+    {
+        using var standard = PdfFile.Open(TaggedSample.Build());
+        using var custom = PdfFile.Open(TaggedSample.Build(type: "Custom"));
+
+        Assert.DoesNotContain("role-map", Rules(PdfValidator.Run(standard, new ValidationProfile { Standards = [PdfA.A1a] })));
+        Assert.Contains("role-map", Rules(PdfValidator.Run(custom, new ValidationProfile { Standards = [PdfA.A1a] })));
+    }
+
+    [Fact]
     public void PdfA_ConvertAddsTheOutputIntentAndMetadata()
     {
         var result = PdfA.Convert(RedLine, PdfA.A2b);
