@@ -578,6 +578,10 @@ public sealed partial class CanvasViewModel : ObservableObject
     /// <summary>Says what a drag on the page does; null when the drag ends.</summary>
     public void ShowDragStatus(string? status) => DragStatus = status;
 
+    /// <summary>Reports where a dragged box stands and how big it is, from the zero point, in the ruler unit.</summary>
+    public void ShowDragStatus(PageBox box) => DragStatus = string.Create(System.Globalization.CultureInfo.CurrentCulture,
+        $"{FromPoints(box.X - OriginX, Unit):0.#} × {FromPoints(box.Y - OriginY, Unit):0.#}, {FromPoints(box.Width, Unit):0.#} × {FromPoints(box.Height, Unit):0.#} {UnitText}");
+
     /// <summary>Says what a drag on a ruler does; null when the drag ends.</summary>
     public void ShowRulerStatus(string? status) => DragStatus = status;
 

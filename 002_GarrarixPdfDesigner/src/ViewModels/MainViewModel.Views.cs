@@ -152,4 +152,28 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Switches the toolbox between icons with names and icons alone.</summary>
     [RelayCommand]
     private void ToggleToolboxViewSize() => Toolbox.ToggleViewSizeCommand.Execute(null);
+
+    /// <summary>The widths typed into the Table tab's box and not applied yet.</summary>
+    private string typedColumnWidths = string.Empty;
+
+    /// <summary>The Table tab's column widths box: it opens on the table's own widths, and takes
+    /// what is typed for <see cref="SetTableColumnWidthsCommand"/> to apply.</summary>
+    public string TableColumnWidthsText
+    {
+        get => ColumnWidthsText;
+        set
+        {
+            typedColumnWidths = value ?? string.Empty;
+            SetTableColumnWidthsCommand.NotifyCanExecuteChanged();
+        }
+    }
+
+    /// <summary>Applies the typed widths to the selected table.</summary>
+    [RelayCommand(CanExecute = nameof(CanSetTableColumnWidths))]
+    private Task SetTableColumnWidthsAsync() => SetColumnWidthsAsync(typedColumnWidths);
+
+    /// <summary>Whether the typed widths give one width per column of the selected table.</summary>
+    private bool CanSetTableColumnWidths() =>
+        SelectedOutlineNode is { } node && editor?.TableOf(node.Position) is { } table
+        && TemplateEditor.Tracks(typedColumnWidths).Count == TemplateEditor.ColumnCount(table);
 }

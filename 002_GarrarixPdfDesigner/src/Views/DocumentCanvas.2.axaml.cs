@@ -49,7 +49,7 @@ public sealed partial class DocumentCanvas : UserControl
                     return false;
                 }
 
-                completion.Choose();
+                completion.Choose(completion.SelectedItem);
                 break;
             case Key.Escape:
                 completion.Dismiss();
@@ -493,7 +493,7 @@ public sealed partial class DocumentCanvas : UserControl
 
         // A drag that ends without a mouse-up has the same states to clear as
         // one that finishes the way it meant to.
-        AddHandler(PointerCaptureLostEvent, (_, _) => ClearRulerDrag(commit: false), RoutingStrategies.Bubble, handledEventsToo: true);
+        AddHandler(PointerCaptureLostEvent, (_, _) => CancelRulerDrag(), RoutingStrategies.Bubble, handledEventsToo: true);
 
         // The panel lays its containers out, after which the pages have moved
         // under their rulers and the guides need to follow.

@@ -189,7 +189,7 @@ public sealed partial class DocumentCanvas : UserControl
     PageScroller.Offset = new Vector(Math.Clamp(offset.X, 0, maxX), Math.Clamp(offset.Y, 0, maxY));
   }
 
-  public static (PageView View, int PageNumber, double X, double Y)? PagePointOf(Visual source, Point position, Visual relativeTo)
+  public static (PageView View, int Page, double X, double Y)? PagePointOf(Visual source, Point position, Visual relativeTo)
   {
     ArgumentNullException.ThrowIfNull(relativeTo);
     if (source is not PageView view)
@@ -219,7 +219,7 @@ public sealed partial class DocumentCanvas : UserControl
     return (view, scene.Number, pagePosition.X / view.Scale, pagePosition.Y / view.Scale);
   }
 
-  public (PageView View, int PageNumber, double X, double Y)? NearestPagePoint(Point position, Visual relativeTo)
+  public (PageView View, int Page, double X, double Y)? NearestPagePoint(Point position, Visual relativeTo)
   {
     ArgumentNullException.ThrowIfNull(relativeTo);
     (PageView View, int PageNumber, double X, double Y)? nearest = null;

@@ -229,7 +229,7 @@ public sealed partial class MainView : UserControl
             anchor,
             field.Label,
             field.Value,
-            allowAutomatic: true,
+            showAutomatic: true,
             value => m.PickStyleFieldValueAsync(field, value));
 
     static void RunOnEnter(KeyEventArgs e, System.Windows.Input.ICommand? command)
@@ -258,7 +258,7 @@ public sealed partial class MainView : UserControl
         m.StyleFocusRequested -= OnStyleFocusRequested;
         m.StylesChanged -= OnStylesChanged;
         // Detaching restores any live style preview so it does not stay on the document.
-        StopStylePreview(restore: true);
+        StopStylePreview(render: true);
     }
 
     /// <summary>Style sets: rebrand every built-in style, one undoable move.</summary>

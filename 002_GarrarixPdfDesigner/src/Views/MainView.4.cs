@@ -368,7 +368,7 @@ public sealed partial class MainView : UserControl
             return;
         }
 
-        TrackDrop(drag, point, sameName: (e.KeyModifiers & KeyModifiers.Alt) != 0);
+        TrackDrop(drag, point, alt: (e.KeyModifiers & KeyModifiers.Alt) != 0);
     }
 
     /// <summary>
@@ -380,7 +380,7 @@ public sealed partial class MainView : UserControl
         if (dragging is { Kind: DragKind.Move, LastPoint: { } last } && e.Key is Key.LeftAlt or Key.RightAlt)
         {
             // Key down asks for a same-name target, key up returns to the geometric one.
-            TrackDrop(dragging, last, sameName: e.RoutedEvent == KeyDownEvent);
+            TrackDrop(dragging, last, alt: e.RoutedEvent == KeyDownEvent);
         }
     }
 

@@ -395,7 +395,7 @@ public sealed partial class MainView : UserControl
                 GroupName = "Position",
                 Icon = IconOf(c.Icon),
             };
-            ToolTip.SetTip(item, c.Tip);
+            ToolTip.SetTip(item, c.Description);
             return item;
         })];
 
@@ -418,7 +418,7 @@ public sealed partial class MainView : UserControl
                 GroupName = "TextWrap",
                 Icon = IconOf(c.Icon),
             };
-            ToolTip.SetTip(item, c.Tip);
+            ToolTip.SetTip(item, c.Description);
             return item;
         })];
 

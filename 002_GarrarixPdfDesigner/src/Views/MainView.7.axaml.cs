@@ -92,7 +92,7 @@ public sealed partial class MainView : UserControl
         public IReadOnlyList<PageBox> StartHighlights { get; init; } = Array.Empty<PageBox>();
 
         /// <summary>The elements being moved, each with its rectangle at the start.</summary>
-        public List<(SourcePosition Element, PageBox Start)> Moving { get; init; } = new();
+        public IReadOnlyList<(SourcePosition Element, PageBox Box)> Moving { get; init; } = [];
 
         /// <summary>The neighbouring rectangles on the page.</summary>
         public IReadOnlyList<PageBox> Neighbours { get; set; } = Array.Empty<PageBox>();

@@ -75,7 +75,7 @@ public sealed partial class MainView
                 IsChecked = item.Key == m.SelectionStyleKey,
             }),
             new Separator(),
-            Entry("_Styles panel", m.ShowStyleListCommand, iconKey: "IconStyles"),
+            Entry("_Styles panel", m.ShowStyleListCommand, icon: "IconStyles"),
         ]);
         return button;
     }
@@ -105,8 +105,8 @@ public sealed partial class MainView
         var custom = DocumentStyles.BuiltInOf(key) is null;
         var items = new List<object?>
         {
-            Entry("_Modify…", m.ModifyStyleCommand, iconKey: "IconEdit", parameter: key),
-            Entry("_Update to match selection", m.UpdateStyleFromSelectionCommand, iconKey: "IconSync"),
+            Entry("_Modify…", m.ModifyStyleCommand, icon: "IconEdit", parameter: key),
+            Entry("_Update to match selection", m.UpdateStyleFromSelectionCommand, icon: "IconSync"),
         };
         if (custom)
         {
@@ -287,7 +287,7 @@ public sealed partial class MainView
         var parts = MainViewModel.LineParts(current);
         foreach (var (key, name) in MainViewModel.TableLineParts)
         {
-            var part = Entry(name, m.ToggleTableLinePartCommand, parameter: key, description: "Switches this part of the lines on or off; the other parts stay.");
+            var part = Entry(name, m.ToggleTableLinePartCommand, parameter: key, tip: "Switches this part of the lines on or off; the other parts stay.");
             part.ToggleType = MenuItemToggleType.CheckBox;
             part.IsChecked = parts.Contains(key);
             items.Add(part);

@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 using Garrarix.Pdf.Designer.Services;
 
 namespace Garrarix.Pdf.Designer.Views;
@@ -67,4 +68,13 @@ public sealed partial class MainView
             PropertiesWidth = propertiesWidth,
         };
     }
+
+    /// <summary>A short muted note under a flyout's fields.</summary>
+    private static TextBlock Hint(string text) => new()
+    {
+        Classes = { "muted", "small" },
+        Text = text,
+        TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+        MaxWidth = 220,
+    };
 }

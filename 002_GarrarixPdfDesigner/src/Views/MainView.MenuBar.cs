@@ -102,7 +102,7 @@ public sealed partial class MainView : UserControl
         {
             // First throws when TextAlignments has no entry with this Value. Each of the four
             // values here, such as "center" under the label "_Centre", must exist there.
-            string value = MainViewModel.TextAlignments.First(t => t.Value == a.Value).Alignment;
+            string value = MainViewModel.TextAlignments.First(t => t.Value == a.Value).Key;
             MenuItem item = Entry(a.Label, m.SetTextAlignmentCommand, value, a.Glyph, a.Value);
             item.ToggleType = MenuItemToggleType.Radio;
             item.GroupName = "MenuAlign";
@@ -118,7 +118,7 @@ public sealed partial class MainView : UserControl
 
         List<MenuItem> markerItems = TemplateEditor.ListMarkers.Select(choice =>
         {
-            MenuItem item = Entry(choice.Label, m.SetListMarkerCommand, null, null, choice.Value);
+            MenuItem item = Entry(choice.Description, m.SetListMarkerCommand, null, null, choice.Marker);
             item.ToggleType = MenuItemToggleType.Radio;
             item.GroupName = "MenuListMarker";
             return item;
@@ -161,7 +161,7 @@ public sealed partial class MainView : UserControl
             // Both sequences come from ListMarkers in the same order, so Zip pairs each item with
             // its own choice. An item is ticked when its value equals the current marker.
             foreach (var pair in markerItems.Zip(TemplateEditor.ListMarkers))
-                pair.First.IsChecked = m.ListMarker == pair.Second.Value;
+                pair.First.IsChecked = m.ListMarker == pair.Second.Marker;
             // These ticks go by position, so the alignments array must keep the order left,
             // centre, right, justify. Reordering it would tick the wrong item.
             alignItems[0].IsChecked = m.IsAlignLeft;

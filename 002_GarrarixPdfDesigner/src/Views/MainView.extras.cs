@@ -102,7 +102,7 @@ public sealed partial class MainView
             }
             // The fraction is measured on the row's hint border, falling back to the whole row. A
             // zero height counts as the middle.
-            Control hint = row.GetVisualDescendants().OfType<Border>()
+            Control hint = (Control?)row.GetVisualDescendants().OfType<Border>()
                 .FirstOrDefault(b => b.Classes.Contains("dropHint")) ?? row;
             double top = hint.TranslatePoint(new Point(), this)?.Y ?? 0;
             double fraction = hint.Bounds.Height <= 0 ? 0.5 : (point.Y - top) / hint.Bounds.Height;

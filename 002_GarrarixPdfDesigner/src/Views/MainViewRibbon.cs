@@ -94,7 +94,7 @@ public sealed partial class MainView
 		AttachTables(m);
 
 		// Insert element's gallery is grouped by category.
-		InsertElementButton.Flyout = Flyout(() => ElementGroups(m, m.InsertItemCommand));
+		InsertElementButton.Flyout = Flyout(() => ElementGroups(m, m.InsertItemCommand, null));
 		PageSizeButton.Flyout = Flyout(() => PageSizeItems(m));
 		OrientationButton.Flyout = Flyout(() => OrientationItems(m));
 		MarginsButton.Flyout = Flyout(() => MarginItems(m));
