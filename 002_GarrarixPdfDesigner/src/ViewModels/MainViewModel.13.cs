@@ -430,7 +430,7 @@ public sealed partial class MainViewModel : ObservableObject
         var id = "page-" + Guid.NewGuid().ToString("N")[..8];
         // A placement is given only when adding next to a current page-of-its-own section. Adding
         // at the end, or next to running text, passes none.
-        var placement = atEnd || CurrentSection is not { Kind: PageSectionKind.Page } ? null : CurrentSection.Unit;
+        var placement = atEnd || CurrentSection is not { Kind: PageSectionKind.Page } ? (SourcePosition?)null : CurrentSection.Unit;
         await EditAsync(() => editor.InsertPage(page, id, placement)).ConfigureAwait(true);
 
         // Focus sits on the last unit of the new page: its heading, or what precedes it.

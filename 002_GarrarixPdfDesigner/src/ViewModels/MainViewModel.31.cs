@@ -140,12 +140,12 @@ public sealed partial class MainViewModel : ObservableObject
             List<(SourcePosition Anchor, IReadOnlyList<KeyValuePair<string, string>> Changes)> changes = root.Descendants()
                 .Where(e => e.LocalName is "image" or "svg" && e.GetAttribute("src") is { } src && moved.ContainsKey(src))
                 .Select(e =>
-                    (new SourcePosition(0, 0, e.Position, e.End),
+                    (TemplateEditor.PositionOf(e),
                      (IReadOnlyList<KeyValuePair<string, string>>)new[] { KeyValuePair.Create("src", moved[e.GetAttribute("src")!]) }))
                 .ToList();
             // Elements are found by their source positions, so the rewrite has to run against the
             // same document the positions came from.
-            await EditAsync(() => document!.Rewrite(changes)).ConfigureAwait(true);
+            await EditAsync(() => editor!.SetAttributesOf("Point the copied pictures at their new names", changes)!).ConfigureAwait(true);
             message += ". The folder had other pictures with the same names, so the copies got new names: save again to keep them";
         }
         if (lost.Count > 0)
