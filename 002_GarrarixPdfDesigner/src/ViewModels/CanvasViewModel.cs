@@ -197,7 +197,7 @@ public sealed partial class CanvasViewModel : ObservableObject
     public event EventHandler<PageIndexEventArgs>? ScrollToPageRequested;
 
     /// <summary>The zoom changed around a place that should stay put.</summary>
-    public event EventHandler? ZoomFocusRequested;
+    public event EventHandler<PageIndexEventArgs>? ZoomFocusRequested;
 
     /// <summary>The zero point, the guides or the indent markers moved: the rulers draw again.</summary>
     public event EventHandler? RulerMarksChanged;
@@ -347,9 +347,10 @@ public sealed partial class CanvasViewModel : ObservableObject
         }
         var box = highlights[0];
         double fit = Math.Min(Viewport.Width / Math.Max(1, box.Width), Viewport.Height / Math.Max(1, box.Height)) / PixelsPerPoint * 0.8;
+        // The view hears of the box first, so the zoom that follows keeps it in view.
+        ZoomFocusRequested?.Invoke(this, new PageIndexEventArgs(box.PageNumber - 1) { Box = box });
         Zoom = fit;
         GoToPage(box.PageNumber);
-        ZoomFocusRequested?.Invoke(this, EventArgs.Empty);
     }
 
     partial void OnModeChanged(ZoomMode value) => Fit();
@@ -576,6 +577,10 @@ public sealed partial class CanvasViewModel : ObservableObject
 
     /// <summary>Says what a drag on the page does; null when the drag ends.</summary>
     public void ShowDragStatus(string? status) => DragStatus = status;
+
+    /// <summary>Reports where a dragged box stands and how big it is, from the zero point, in the ruler unit.</summary>
+    public void ShowDragStatus(PageBox box) => DragStatus = string.Create(System.Globalization.CultureInfo.CurrentCulture,
+        $"{FromPoints(box.X - OriginX, Unit):0.#} × {FromPoints(box.Y - OriginY, Unit):0.#}, {FromPoints(box.Width, Unit):0.#} × {FromPoints(box.Height, Unit):0.#} {UnitText}");
 
     /// <summary>Says what a drag on a ruler does; null when the drag ends.</summary>
     public void ShowRulerStatus(string? status) => DragStatus = status;

@@ -43,10 +43,10 @@ public sealed partial class MainViewModel : ObservableObject
 	/// were left out and why.
 	/// </summary>
 	private async Task InsertPicturesAsync(
+		IReadOnlyList<OpenedFile> files,
 		SourcePosition? target,
 		DropPlacement placement,
 		PagePoint? free,
-		IReadOnlyList<OpenedFile> files,
 		double maxWidth,
 		string verb)
 	{
@@ -60,7 +60,7 @@ public sealed partial class MainViewModel : ObservableObject
 			var kind = ImageImport.KindOf(file.Name);
 			// A file counts as a picture by its name, by IsPicture, or by SVG content. A template
 			// or data file dropped among pictures is reported and skipped, not opened.
-			if (kind != DroppedFileKind.Picture && !IsPicture(file) && !ImageImport.LooksLikeSvg(file.Content))
+			if (kind != DroppedFileKind.Image && !IsPicture(file) && !ImageImport.LooksLikeSvg(file.Content))
 			{
 				problems.Add(kind == DroppedFileKind.Other
 					? $"Cannot use {file.Name}: it is not a picture. Use PNG, JPEG, GIF, BMP, WebP, TIFF or SVG."
@@ -203,7 +203,7 @@ public sealed partial class MainViewModel : ObservableObject
 		var changesFirstPage = plan.ChangesFirstPage;
 
 		EditResult? moved = null;
-		await EditAsync(() => moved = ApplyPageMove(plan)).ConfigureAwait(true);
+		await EditAsync(() => moved = plan.Edit()).ConfigureAwait(true);
 
 		if (moved?.Selection is not { } selection)
 			return;

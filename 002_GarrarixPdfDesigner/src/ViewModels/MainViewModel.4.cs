@@ -494,9 +494,9 @@ public sealed partial class MainViewModel : ObservableObject
         {
             SelectedOutlineNode = null;
             Outline.Clear();
-            foreach (OutlineNode node in OutlineNode.Build(SourceText))
+            foreach (OutlineNode built in OutlineNode.Build(SourceText))
             {
-                Outline.Add(node);
+                Outline.Add(built);
             }
             RestoreExpanded(expandBefore);
             ApplyOutlineFilter();
@@ -537,7 +537,7 @@ public sealed partial class MainViewModel : ObservableObject
             // The old position is gone: clear the selection and the properties.
             otherSelected.Clear();
             UpdateProperties(null);
-            OnSelectionSetChanged(fromTree: false);
+            OnSelectionSetChanged(scroll: false);
         }
         RefreshDocumentSettings();
         OnPropertyChanged(nameof(DocumentTitle));

@@ -179,7 +179,7 @@ public sealed partial class MainView : UserControl
             // "Automatic" is always the first entry and stands for an empty value; picking it
             // sends string.Empty.
             var choices = new[] { "Automatic" }
-                .Concat(field.Property == Garrarix.Pdf.Designer.Editing.StyleProperty.FontFamily
+                .Concat(field.Property == Garrarix.Pdf.Designer.Editing.StyleProperty.Font
                     ? m.FontFamilyChoices.Skip(1)
                     : field.Choices)
                 .Select(choice => (object)new MenuItem
@@ -229,7 +229,7 @@ public sealed partial class MainView : UserControl
             anchor,
             field.Label,
             field.Value,
-            allowAutomatic: true,
+            showAutomatic: true,
             value => m.PickStyleFieldValueAsync(field, value));
 
     static void RunOnEnter(KeyEventArgs e, System.Windows.Input.ICommand? command)
@@ -258,7 +258,7 @@ public sealed partial class MainView : UserControl
         m.StyleFocusRequested -= OnStyleFocusRequested;
         m.StylesChanged -= OnStylesChanged;
         // Detaching restores any live style preview so it does not stay on the document.
-        StopStylePreview(restore: true);
+        StopStylePreview(render: true);
     }
 
     /// <summary>Style sets: rebrand every built-in style, one undoable move.</summary>
