@@ -31,6 +31,30 @@ public sealed class OptimizeAndInkTests
     }
 
     [Fact]
+    public void Optimize_ResamplesAnImageShownFarDenserThanItsTarget()
+    {
+        // 600 × 600 pixels of noise shown one inch wide: 600 dpi.
+        var noise = new byte[600 * 600];
+        new Random(7).NextBytes(noise);
+        byte[] saved;
+        using (var created = PdfDocument.Create())
+        {
+            var picture = PdfImages.ToXObject(new ImageFrame(600, 600, ImagePixelFormat.Gray, 8, noise));
+            created.Pages.Add(PdfPageSize.A4).Overlay(canvas => canvas.DrawImage(picture, 100, 100, 72, 72));
+            saved = created.ToArray();
+        }
+        using var document = PdfDocument.Open(saved);
+
+        var result = PdfOptimize.Optimize(document, new PdfOptimizeOptions { JpegImages = false });
+
+        Assert.Equal(1, result.ImagesResampled);
+        using var reopened = PdfDocument.Open(result.Data);
+        var image = Assert.Single(reopened.FindImages());
+        Assert.True(image.Width < 600 && image.Width == image.Height);
+        Assert.True(result.Size < result.OriginalSize / 4);
+    }
+
+    [Fact]
     public void Ink_MeasuresTheBlackOfAFillAndOfAnImage()
     {
         using var document = PdfDocument.Create();
