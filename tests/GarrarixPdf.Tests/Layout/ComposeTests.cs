@@ -35,7 +35,7 @@ public class ComposeTests
     }
 
     [Fact]
-    public void AComposedDocumentHoldsItsTextOnTheRightPages()
+    public async Task AComposedDocumentHoldsItsTextOnTheRightPages()
     {
         var document = Pdf.Compose(d => d
             .Info(title: "Report")
@@ -64,6 +64,10 @@ public class ComposeTests
         Assert.DoesNotContain("Row 119", pages[0]);
         Assert.Contains("Row 119", pages[^2]);
         Assert.Contains($"Page {pages.Count} of {pages.Count}", pages[^1]);
+        // Streamed, the same document has the same pages.
+        using var stream = new MemoryStream();
+        await document.StreamAsync(stream);
+        Assert.Equal(pages, PageTexts(stream.ToArray()));
     }
 
     [Fact]
