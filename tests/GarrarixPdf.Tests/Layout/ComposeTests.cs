@@ -176,14 +176,22 @@ public class ComposeTests
     {
         byte[] source = Pdf.Compose(d => d.Flow(f => f.Text("Imported text"))).ToArray();
 
-        List<string> pages = PageTexts(Pdf.Compose(d => d
+        byte[] pdf = Pdf.Compose(d => d
             .Import(source)
-            .Flow(f => f.Text("After the import"))).ToArray());
+            .Flow(f => f.Text("After the import")))
+            .WithOverlay(l => l.Place(Anchor.TopRight, c => c.Text("Stamped"), width: 100))
+            .ToArray();
 
+        List<string> pages = PageTexts(pdf);
         Assert.Equal(2, pages.Count);
-        Assert.Contains("After the import", pages[1]);
-        var file = PdfFile.Open(Pdf.Compose(d => d.Import(source)).ToArray());
-        Assert.NotNull(file.Catalog.GetDictionary(PdfName.Pages));
+        Assert.Contains("(Imported text)", pages[0]);
+        Assert.Contains("(After the import)", pages[1]);
+        // The overlay is drawn over the imported page as a form of its own.
+        var file = PdfFile.Open(pdf);
+        var first = (PdfDictionary)file.Catalog.GetDictionary(PdfName.Pages)!.GetArray(PdfName.Kids)!.Get(0)!;
+        var forms = first.GetDictionary(PdfName.Resources)!.GetDictionary(PdfName.Of("XObject"))!;
+        Assert.Contains(forms.Keys, name => forms.GetStream(name) is { } form
+            && Encoding.Latin1.GetString(form.ReadDecoded()).Contains("(Stamped)"));
     }
 
     [Fact]
