@@ -55,14 +55,6 @@ public static class SvgContent
             bleed, opacity, blend, when, visibility, artifact, contentLayer);
     }
 
-    // A drawing at its intrinsic size, scaled down to the width of the column it is laid in.
-    internal static IElement CappedSvg(SvgDocument svg) => new SvgElement(svg, null, null, null);
-
-    // A drawing at the size given, kept even where it passes a height limit; it is scaled down
-    // only to the space left on the page.
-    internal static IElement RunningSvgDraws(SvgDocument svg, double width, double height) =>
-        new SvgElement(svg, width, height, null);
-
     // A direct canvas draw, outside any document, into the point rectangle (x, y)..(width, height).
     public static PdfCanvas DrawSvg(this PdfCanvas canvas, SvgDocument svg, double x, double y,
         double width, double height)

@@ -201,7 +201,7 @@ internal static partial class BuiltInElements
         place.AddRange(LayerItemAttributes());
         place.AddRange(RelativeAttributes());
         elements.Add(E("place", "Content at a fixed position: on a layer, a fixed page, or the current page of a flow; or, with relative-to, next to another element.", ElementKind.Place, L | B, B, true, place.ToArray()));
-        elements.Add(E("connect", "A connector line from one named element to another, with arrowheads.", ElementKind.Connector, L | B, 0, false,
+        elements.Add(E("connect", "A connector line from one named element to another, with arrowheads.", ElementKind.Connect, L | B, 0, false,
             A("from", TemplateAttributeKind.Text, "The id of the element the connector starts at, or zone:name for a zone of the master.") with { Required = true },
             A("to", TemplateAttributeKind.Text, "The id of the element it ends at, or zone:name for a zone of the master.") with { Required = true },
             Point("from-anchor", "Where it leaves the first element; by default the edge that faces the other. A box anchor, a baseline (first-baseline 0.5) or fractions of the box (at(0.25 1))."),
@@ -262,7 +262,7 @@ internal static partial class BuiltInElements
         };
         page.AddRange(FixedPageAttributes());
         page.AddRange(FoldAttributes());
-        elements.Add(E("page", "A fixed page with placed content; any size per page.", ElementKind.FixedPage, D, B, true, page.ToArray()));
+        elements.Add(E("page", "A fixed page with placed content; any size per page.", ElementKind.Page, D, B, true, page.ToArray()));
         var spread = new List<TemplateAttributeDefinition>
         {
             A("size", TemplateAttributeKind.PageSize, "The size of one page; the spread is twice as wide. Without it, the size of the master, or A4."),
@@ -271,7 +271,7 @@ internal static partial class BuiltInElements
         };
         spread.AddRange(FixedPageAttributes());
         elements.Add(E("spread", "Two facing pages laid out as one sheet twice as wide, such as a double-page picture in a picture book: the content runs across the spine, and the spread adds a left and a right page, each showing its half. Takes the same content as a fixed <page>.", ElementKind.Spread, D, B, true, spread.ToArray()));
-        elements.Add(E("fold-panel", "The content of one panel of a folded fixed page (fold on the page or its master), from the top margin down.", ElementKind.FoldPanel, B, B, true,
+        elements.Add(E("fold-panel", "The content of one panel of a folded fixed page (fold on the page or its master), from the top margin down.", ElementKind.Panel, B, B, true,
             Fixed("n", TemplateAttributeKind.WholeNumber, "The panel, from 1, counted from the left as the page is seen.") with { Required = true }));
         // Starts a new page from here with another master (and its margins and header and footer), or up to the
         // next right-hand (odd) or left-hand (even) page, with a blank page in between when one is needed.
@@ -375,7 +375,7 @@ internal static partial class BuiltInElements
         elements.Add(E("tally", "Adds an amount to a total under a key on the page the text lands on, and shows nothing: {page-sum('key')} shows the subtotal of the page, {carried-sum('key')} the total of the pages before, {running-sum('key')} the total up to the end of the page and {sum('key')} the total of the document.", ElementKind.Tally, I, 0, false,
             A("key", TemplateAttributeKind.Text, "The key, such as amount.") with { Required = true },
             A("value", TemplateAttributeKind.Number, "The amount, such as {line.amount}.") with { Required = true }));
-        elements.Add(E("field", "A field by name: any built-in field written as inside braces, such as page.count, doc.words or sum('amount'), or a field registered in TemplateOptions.Fields. It also takes a reserve text, which the brace form does not, and the format as an attribute.", ElementKind.Field, I, 0, false,
+        elements.Add(E("field", "A field by name: any built-in field written as inside braces, such as page.count, doc.words or sum('amount'), or a field registered in TemplateOptions.Fields. It also takes a reserve text, which the brace form does not, and the format as an attribute.", ElementKind.FieldElement, I, 0, false,
             Fixed("name", TemplateAttributeKind.Text, "The field, such as page.count, section.pages, doc.words, sum('amount') or ref('fig-1'), or the name of a registered field; a registered field wins over a built-in one of the same name.") with { Required = true, Verbatim = true },
             A("format", TemplateAttributeKind.Text, "A .NET format string for the value, such as N0, N2 or yyyy-MM-dd, in the render culture.") with { Invariant = true },
             A("reserve", TemplateAttributeKind.Text, "Text shown, and room taken, while the value is not known yet, such as 99 for a page count.")));
@@ -422,7 +422,7 @@ internal static partial class BuiltInElements
         elements.Add(E("keep-together", "Content that stays on one page; content taller than a page breaks.", ElementKind.KeepTogether, B, B, true));
         // Columns: content that runs down several columns side by side, falling to the next page when the page is full.
         // A <span-columns> inside runs across all the columns, as a headline does.
-        elements.Add(E("columns", "Content that runs down several columns side by side and continues on the next page, as in a newspaper. <span-columns> inside runs across all columns.", ElementKind.Columns, B, B, true,
+        elements.Add(E("columns", "Content that runs down several columns side by side and continues on the next page, as in a newspaper. <span-columns> inside runs across all columns.", ElementKind.MultiColumns, B, B, true,
             A("count", TemplateAttributeKind.WholeNumber, "The number of columns, 1 to 12.") with { Required = true },
             R("gap", "The space between two columns; em is of the font size, % of the width the columns have together.") with { Default = "12" },
             A("balance", TemplateAttributeKind.Boolean, "Whether the columns of the last page are made equally long; false fills them one after the other.") with { Default = "true" },
@@ -528,14 +528,14 @@ internal static partial class BuiltInElements
             A("row-headers", TemplateAttributeKind.WholeNumber, "How many columns, from the left, head their rows; in a tagged document their body and foot cells are TH with row scope.") with { Default = "0" },
             R("space-before", "Space above the table; em is of the font size, % of the width it has."),
             R("space-after", "Space below the table; em is of the font size, % of the width it has.")));
-        elements.Add(E("head", "A head row; repeats on every page.", ElementKind.HeadRows, T, Row, false,
+        elements.Add(E("head", "A head row; repeats on every page.", ElementKind.Head, T, Row, false,
             A("min-height", TemplateAttributeKind.Length, "The least height of the row, padding included; taller content still grows it. em is of the table's font size; a percentage is refused.", v => AxtValues.MinHeight(v))));
-        elements.Add(E("row", "A body row of a table.", ElementKind.Row, T, Row, false,
+        elements.Add(E("row", "A body row of a table.", ElementKind.TableRow, T, Row, false,
             A("keep-together", TemplateAttributeKind.Boolean, "Never split this row across pages."),
             A("keep-with-next", TemplateAttributeKind.Boolean, "Move this row to the next page together with the body row after it."),
             A("fill", TemplateAttributeKind.Color, "Fill of the row."),
             A("min-height", TemplateAttributeKind.Length, "The least height of the row, padding included; taller content still grows it. em is of the table's font size; a percentage is refused.", v => AxtValues.MinHeight(v))));
-        elements.Add(E("foot", "A foot row, after the last body row.", ElementKind.FootRows, T, Row, false,
+        elements.Add(E("foot", "A foot row, after the last body row.", ElementKind.Foot, T, Row, false,
             A("min-height", TemplateAttributeKind.Length, "The least height of the row, padding included; taller content still grows it. em is of the table's font size; a percentage is refused.", v => AxtValues.MinHeight(v))));
         // Running values of a table. A <running> declares a named value of the table: the numbers of one column, or a
         // value per row; any cell shows it with {running.sum('hours')} or {running.count('name')}.
@@ -594,7 +594,7 @@ internal static partial class BuiltInElements
         };
         image.AddRange(PictureFitAttributes());
         image.Add(A("alt", TemplateAttributeKind.Text, "Alternative text: what the image shows, for assistive technology in a tagged document. An empty or white-space-only value marks the image as decoration (an artifact)."));
-        elements.Add(E("image", "A raster image (PNG, JPEG, GIF, TIFF, WebP) from the resolver.", ElementKind.Picture, B, 0, false, image.ToArray()));
+        elements.Add(E("image", "A raster image (PNG, JPEG, GIF, TIFF, WebP) from the resolver.", ElementKind.Image, B, 0, false, image.ToArray()));
         var svg = new List<TemplateAttributeDefinition>
         {
             A("src", TemplateAttributeKind.Resource, "Resource address of the SVG file: a path, a data URI such as data:image/svg+xml;base64,…, or a URL when URL loading is on. Takes bindings, as the src of <image> does.") with { Required = true },

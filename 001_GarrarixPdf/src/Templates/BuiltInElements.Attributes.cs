@@ -26,6 +26,7 @@ internal static partial class BuiltInElements
 			case ElementKind.Table:
 			case ElementKind.Grid:
 			case ElementKind.Columns:
+			case ElementKind.MultiColumns:
 			case ElementKind.Image:
 			case ElementKind.AddressWindow:
 			case ElementKind.Caption:
@@ -124,6 +125,7 @@ internal static partial class BuiltInElements
 			case ElementKind.Grid:
 			case ElementKind.List:
 			case ElementKind.Columns:
+			case ElementKind.MultiColumns:
 			case ElementKind.Image:
 			case ElementKind.Svg:
 			case ElementKind.QrCode:

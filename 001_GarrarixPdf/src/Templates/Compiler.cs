@@ -1219,8 +1219,8 @@ internal sealed class Compiler
 			{
 				if (attribute.Name != "key")
 					Error(attribute.Pos, "AXT0104", $"The localization namespace has only t:key; t:{attribute.Name} is not known.");
-				else if (definition.Kind is not (ElementKind.Paragraph or ElementKind.Heading or ElementKind.Span or
-						ElementKind.Strong or ElementKind.Emphasis or ElementKind.Cell or ElementKind.GridCell))
+				else if (definition.Kind is not (ElementKind.Text or ElementKind.Heading or ElementKind.Span or
+						ElementKind.Strong or ElementKind.Em or ElementKind.Cell or ElementKind.GridCell))
 					Error(attribute.Pos, "AXT0104", $"t:key replaces the text of an element; <{x.Name}> has no text to translate. Use it on <text>, <span>, <strong>, <em>, headings and cells.");
 				else if (attribute.Value.Trim().Length == 0)
 					Error(attribute.ValuePos, "AXT0106", "t:key needs a key such as time:invoice.total.");
@@ -1646,7 +1646,7 @@ internal sealed class Compiler
 
 	private void CheckReferences(CElement element)
 	{
-		if (element.Kind is ElementKind.InlineMark or ElementKind.Break or ElementKind.Newspaper or ElementKind.Merge or ElementKind.Spread)
+		if (element.Kind is ElementKind.InlineMark or ElementKind.Br or ElementKind.Newspaper or ElementKind.Merge or ElementKind.Spread)
 		{
 			foreach (var name in MasterAttributes)
 				if (element[name] is { } master && master.Parsed is string masterName && !_masters.Contains(masterName))
@@ -1940,7 +1940,7 @@ internal sealed class Compiler
 	/// text and headings do, a box takes <c>inline-block</c>, and an element that is no block
 	/// is inline anyway.</summary>
 	internal static bool InlineDisplayApplies(CElement element, string display) =>
-		element.Kind is ElementKind.Paragraph or ElementKind.Heading
+		element.Kind is ElementKind.Text or ElementKind.Heading
 		|| display == "inline-block" && element.Kind == ElementKind.Box
 		|| (element.Definition.Contexts & Ctx.Blocks) == 0;
 

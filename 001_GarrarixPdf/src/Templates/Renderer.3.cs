@@ -235,7 +235,7 @@ internal sealed partial class Renderer
             LeaveCss(frame);
             if (frame?.Hidden == true) continue;
             // Inline headings and paragraphs flow in the same run as the surrounding text.
-            if (frame?.IsInline == true && (el.Kind is ElementKind.Heading or ElementKind.Paragraph))
+            if (frame?.IsInline == true && (el.Kind is ElementKind.Heading or ElementKind.Text))
             {
                 FlushBoxRun();
                 run.Add((n, s));

@@ -325,12 +325,13 @@ internal sealed partial class Renderer
             // 1fr" whatever the render culture is.
             c.ColumnsGrid(string.Create(CultureInfo.InvariantCulture, $"{window}pt 1fr"), grid =>
             {
-                grid.Cell(1, r => r.Text(string.Join('\n', sender), p => p.FontSize(senderSize)
-                        .Underline(underline).KeepClear()));
-                grid.Cell(2, 1, r => r.Text(recipient).KeepClear().ExpandHeight());
+                // Each row holds its text in the window's column and leaves the rest of the line
+                // empty: the sender strip, the recipient, then the remarks.
+                grid.Cell(r => r.Text(new TextSpan(string.Join('\n', sender)).Underline(underline), senderSize)).Empty();
+                grid.Cell(r => r.Text(recipient)).Empty();
                 // The remarks row is added only when the remarks have text.
                 if (remark.Length > 0)
-                    grid.Cell(3, 1, r => r.Text(remark, p => p.FontSize(8)));
+                    grid.Cell(r => r.Text(remark, 8)).Empty();
             });
         }
         else RecipientBox(c, string.Join('\n', sender), recipient, remark, senderSize, underline);
