@@ -203,7 +203,7 @@ public static class QuickFixes
                     return editor.SetAttributes(
                         first,
                         "Move the flow below the " + element.Name,
-                        new("space-before", Lengths.ToMillimetres(base_ + offset)));
+                        [new("space-before", Lengths.ToMillimetres(base_ + offset))]);
                 }));
         }
 
@@ -220,7 +220,7 @@ public static class QuickFixes
                     editor => editor.SetAttributes(
                         position,
                         "Put the address window in the flow",
-                        new("standard", null))));
+                        [new("standard", null)])));
             }
         }
     }

@@ -307,8 +307,8 @@ public sealed partial class TemplateEditor
         }
 
         var markup = $"<page{attributes}>\n  <text></text>\n</page>";
-        var result = anchor is null ? Insert("Add a page", markup, PositionOf(root), DropPlacement.Inside)
-            : Insert("Add a page", markup, PositionOf(anchor), DropPlacement.After);
+        var result = anchor is null ? Insert("Add a page", [markup], PositionOf(root), DropPlacement.Inside)
+            : Insert("Add a page", [markup], PositionOf(anchor), DropPlacement.After);
         // The selection moves to the new page's first child, its empty text.
         var selected = result.Selection is { } at ? ElementAt(at)?.Elements().FirstOrDefault() : null;
         return result with { Selection = selected is not null ? PositionOf(selected) : result.Selection };
@@ -332,7 +332,7 @@ public sealed partial class TemplateEditor
             given.RemoveAttribute("id");
         }
 
-        return Insert(element.LocalName == "page" ? "Duplicate the page" : "Duplicate the section", copy.ToString(), unit, DropPlacement.After);
+        return Insert(element.LocalName == "page" ? "Duplicate the page" : "Duplicate the section", [copy.ToString()], unit, DropPlacement.After);
     }
 
     /// <summary>Deletes the page or section at <paramref name="unit"/>, keeping at least one page in the document.</summary>
@@ -459,7 +459,7 @@ public sealed partial class TemplateEditor
         EditResult inserted;
         try
         {
-            inserted = Insert("Insert a page break", "<page-break/>", head, DropPlacement.Before);
+            inserted = Insert("Insert a page break", ["<page-break/>"], head, DropPlacement.Before);
         }
         catch (InvalidOperationException)
         {

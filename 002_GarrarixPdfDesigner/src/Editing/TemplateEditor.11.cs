@@ -277,7 +277,7 @@ public sealed partial class TemplateEditor
                 if (ClassModel.XmlNoteOf(element) is { Item1: var comment, Item2: var note } && RenamedNote(note, ofRenamed: element.GetAttribute("name")?.Trim() == newName, name, newName) is { } renamed)
                 {
                     comment.AddBeforeSelf(new AxtComment(" " + renamed.Format() + " "));
-                    comment.Remove(removeWhitespace: true);
+                    comment.Remove(keepWhitespace: false);
                 }
             }
 
@@ -302,7 +302,7 @@ public sealed partial class TemplateEditor
                     // The replacement is inserted before the old instruction so it keeps its
                     // place. PiData drops attributes with empty values.
                     instruction.AddBeforeSelf(new AxtProcessingInstruction("garrarix-style", PiData(values)));
-                    instruction.Remove(removeWhitespace: true);
+                    instruction.Remove(keepWhitespace: false);
                 }
             }
         }

@@ -437,7 +437,7 @@ public sealed partial class TemplateEditor {
             SourcePosition position = PositionOf(unit);
             PageSectionKind kind = KindOf(unit);
             result.Add(new(position, kind, null, NameOrNull(unit.GetAttribute("master"))));
-            if (kind == PageSectionKind.FixedPage) continue;   // exactly one page, no own section breaks
+            if (kind == PageSectionKind.Page) continue;   // exactly one page, no own section breaks
             foreach (AxtElement child in unit.Elements()) {
                 if (IsSectionBreak(child))
                     result.Add(new(position, kind, PositionOf(child), NameOrNull(child.GetAttribute("master"))));

@@ -544,9 +544,9 @@ public sealed partial class TemplateEditor
                 if (current.PreviousSibling is AxtText { IsWhitespace: true } empty
                     && empty.RawText.Contains('\n', StringComparison.Ordinal))
                 {
-                    empty.Remove(mergeAdjacent: true);
+                    empty.Remove(keepWhitespace: false);
                 }
-                current.Remove(mergeAdjacent: true);
+                current.Remove(keepWhitespace: false);
                 return null;
             });
         }
@@ -562,7 +562,7 @@ public sealed partial class TemplateEditor
                 // The index is taken before the removal so the new instruction goes back into the
                 // same place.
                 var position = current.Index;
-                current.Remove(mergeAdjacent: true);
+                current.Remove(keepWhitespace: false);
                 Document.Insert(position, instruction);
                 return null;
             });

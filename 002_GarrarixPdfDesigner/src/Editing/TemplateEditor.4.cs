@@ -16,7 +16,7 @@ public sealed partial class TemplateEditor {
 	/// filled with the given markup (an empty text for a header or footer
 	/// when none is given), at its place in schema order.
 	/// </summary>
-	AxtElement AddArea(AxtElement master, MasterArea area, MasterPages pages, IReadOnlyList<string>? markup) {
+	AxtElement AddArea(AxtElement master, MasterArea area, MasterPages pages, IReadOnlyList<string>? markup = null) {
 		// Without markup, a header or footer gets one empty text element, while a background or
 		// foreground stays empty.
 		string newline = NewlineOf();

@@ -278,7 +278,7 @@ public sealed partial class TemplateEditor
 
         // The entry and the result get the same label, so the undo list and the report agree.
         undo[undo.Count - 1] = undo[undo.Count - 1] with { Label = label };
-        return result.Value with { Label = label };
+        return result with { Label = label };
     }
 
     /// <summary>Sets an attribute, or removes it when the value is null or empty.</summary>

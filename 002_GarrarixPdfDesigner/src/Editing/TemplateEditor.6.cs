@@ -375,7 +375,7 @@ public sealed partial class TemplateEditor
                 ? TextWrapMode.InFront
                 : wrapped.GetAttribute("side") == "center" ? TextWrapMode.BothSides
                 : wrapped.GetAttribute("shape") == "ellipse" ? TextWrapMode.Tight
-                : TextWrapMode.DownToDeepest;
+                : TextWrapMode.Square;
         }
 
         // Without a wrapper, only such a standard address window reports in front, and every other
@@ -523,7 +523,7 @@ public sealed partial class TemplateEditor
         {
             // This mode only clears the shape, so a centred float would otherwise stay wrapped on
             // both sides. The side goes back to right instead.
-            if (mode == TextWrapMode.DownToDeepest && wrapper.GetAttribute("side") == "center")
+            if (mode == TextWrapMode.Square && wrapper.GetAttribute("side") == "center")
             {
                 values = [new("side", "right"), new("shape", null)];
             }

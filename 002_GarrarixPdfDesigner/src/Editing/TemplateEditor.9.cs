@@ -592,7 +592,7 @@ public sealed partial class TemplateEditor
         // An empty last item with nothing after its text, in a list that itself sits inside an
         // element, is outdented instead of split.
         if (element.LocalName == "item" && content.Length == 0 && adoptedTail is null
-            && Sibling(element, after: true) is null && parent.Parent is AxtElement)
+            && Sibling(element, forward: true) is null && parent.Parent is AxtElement)
         {
             return Outdent(position, content);
         }
@@ -604,7 +604,7 @@ public sealed partial class TemplateEditor
         string indent = IndentOf(element);
         string newline = NewlineOf();
         var created = AxtElement.Parse(
-            Reindent(StartTag(element, element.Name, emptyElement: false, null, null)
+            Reindent(StartTag(element, element.Name, keepId: false, null, null)
                 + after.ToMarkup() + "</" + element.Name + ">", indent, newline),
             Limits);
         EditResult result = Apply("New paragraph", position, () =>
@@ -639,12 +639,12 @@ public sealed partial class TemplateEditor
         {
             return null;
         }
-        if (element.LocalName == "item" && Sibling(element, after: false) is null)
+        if (element.LocalName == "item" && Sibling(element, forward: false) is null)
         {
             // A first item has no element before it to join with; it is outdented instead.
             return Outdent(position, content);
         }
-        AxtElement? sibling = Sibling(element, after: false);
+        AxtElement? sibling = Sibling(element, forward: false);
         AxtElement? target = sibling is null ? null : LastWritable(sibling);
         if (target is null || !ParagraphNames.Contains(target.LocalName))
         {

@@ -427,7 +427,7 @@ public sealed partial class TemplateEditor
         if (result is null) return null;
         // Only the returned result carries the column label and the table selection; the cell edit
         // itself comes from SetText.
-        return result.Value with { Label = label, Selection = PositionOf(table) };
+        return result with { Label = label, Selection = PositionOf(table) };
     }
 
     /// <summary>
@@ -451,7 +451,7 @@ public sealed partial class TemplateEditor
         EditResult? result = SetColumnWidths(PositionOf(table), widths,
             "Set the width of column " + (column + 1).ToString(CultureInfo.InvariantCulture));
         if (result is null) return null;
-        return result.Value with { Selection = PositionOf(table) };
+        return result with { Selection = PositionOf(table) };
     }
 
     /// <summary>

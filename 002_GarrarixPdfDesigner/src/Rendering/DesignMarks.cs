@@ -149,7 +149,7 @@ public static class DesignMarks
             }
 
             // Label is non-null only for for and if, so this splits exactly those two.
-            var kind = element.LocalName == "for" ? DesignMarkKind.Repeats : DesignMarkKind.Conditional;
+            var kind = element.LocalName == "for" ? DesignMarkKind.Repeat : DesignMarkKind.Condition;
             onPage.Add(new DesignMark(
                 kind,
                 new Rect(place.X, place.Y, place.Width, place.Height),

@@ -252,6 +252,76 @@ public static partial class PagePainter
     public Geometry? EvenOdd;
   }
 
+  /// <summary>
+  /// The geometry of a path for a fill rule, built once and kept on the path for the next paint.
+  /// </summary>
+  private static Geometry Geometry(ScenePath path, bool evenOdd)
+  {
+    var cache = path.Cache as GeometryCache ?? new GeometryCache();
+    path.Cache = cache;
+    if ((evenOdd ? cache.EvenOdd : cache.NonZero) is { } built)
+    {
+      return built;
+    }
+
+    var geometry = new StreamGeometry();
+    using (var sink = geometry.Open())
+    {
+      sink.SetFillRule(evenOdd ? FillRule.EvenOdd : FillRule.NonZero);
+      var points = path.Points;
+      int at = 0;
+      bool open = false;
+      foreach (var verb in path.Verbs)
+      {
+        switch (verb)
+        {
+          case ScenePathVerb.MoveTo:
+            if (open)
+            {
+              sink.EndFigure(false);
+            }
+
+            sink.BeginFigure(points[at++], true);
+            open = true;
+            break;
+          case ScenePathVerb.LineTo when open:
+            sink.LineTo(points[at++]);
+            break;
+          case ScenePathVerb.CubicTo when open:
+            sink.CubicBezierTo(points[at], points[at + 1], points[at + 2]);
+            at += 3;
+            break;
+          case ScenePathVerb.Close when open:
+            sink.EndFigure(true);
+            open = false;
+            break;
+          case ScenePathVerb.LineTo:
+            at++;
+            break;
+          case ScenePathVerb.CubicTo:
+            at += 3;
+            break;
+        }
+      }
+
+      if (open)
+      {
+        sink.EndFigure(false);
+      }
+    }
+
+    if (evenOdd)
+    {
+      cache.EvenOdd = geometry;
+    }
+    else
+    {
+      cache.NonZero = geometry;
+    }
+
+    return geometry;
+  }
+
   internal static IImmutableBrush Brush(SceneBrush brush)
   {
     // The first conversion is stored on the scene brush and reused, so later changes to the scene

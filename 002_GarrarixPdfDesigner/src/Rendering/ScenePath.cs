@@ -37,7 +37,7 @@ public sealed class ScenePath
 
     public void CubicTo(Point control1, Point control2, Point end)
     {
-        verbs.Add(ScenePathVerb.CurveTo);
+        verbs.Add(ScenePathVerb.CubicTo);
         points.Add(control1);
         points.Add(control2);
         points.Add(end);

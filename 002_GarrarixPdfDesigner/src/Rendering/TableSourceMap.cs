@@ -649,7 +649,7 @@ public sealed class TableSourceMap : IPreviewSourceMap
 
     private static List<(double Top, double Bottom, List<Rect> Glyphs)> TextLines(IEnumerable<Rect> glyphs)
     {
-        var result = new List<(double, double, List<Rect>)>();
+        var result = new List<(double Top, double Bottom, List<Rect> Glyphs)>();
         // Glyphs are taken top first. A glyph joins the current line when its top lies at or above
         // the line's vertical middle.
         foreach (var rect in glyphs.OrderBy(r => r.Top))
