@@ -332,6 +332,9 @@ public sealed partial class TemplateEditor
         return ((-counterclockwise % 360) + 360) % 360;
     }
 
+    /// <summary>Whether the block around <paramref name="position"/> can be positioned: fixed, floated or in line.</summary>
+    public bool CanSetPosition(SourcePosition position) => PositionModeOf(position) is not null;
+
     /// <summary>
     /// How the block around <paramref name="position"/> sits on its page, or <see langword="null"/>
     /// where it is not a block that can be positioned: a place is fixed, a float floats to its side,
@@ -372,7 +375,7 @@ public sealed partial class TemplateEditor
                 ? TextWrapMode.InFront
                 : wrapped.GetAttribute("side") == "center" ? TextWrapMode.BothSides
                 : wrapped.GetAttribute("shape") == "ellipse" ? TextWrapMode.Tight
-                : TextWrapMode.DownToDeepest;
+                : TextWrapMode.Square;
         }
 
         // Without a wrapper, only such a standard address window reports in front, and every other
@@ -520,7 +523,7 @@ public sealed partial class TemplateEditor
         {
             // This mode only clears the shape, so a centred float would otherwise stay wrapped on
             // both sides. The side goes back to right instead.
-            if (mode == TextWrapMode.DownToDeepest && wrapper.GetAttribute("side") == "center")
+            if (mode == TextWrapMode.Square && wrapper.GetAttribute("side") == "center")
             {
                 values = [new("side", "right"), new("shape", null)];
             }
