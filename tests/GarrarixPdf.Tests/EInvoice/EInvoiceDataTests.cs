@@ -14,9 +14,9 @@ public sealed class EInvoiceDataTests
         foreach (string family in new[] { "en16931", "en16931-2026", "peppol", "peppol-selfbilling", "xrechnung", "france", "ro-cius" })
             Assert.NotNull(registry.Select(family, new DateOnly(2025, 6, 1)));
 
-        Assert.True(EInvoiceCodeLists.UnitCodes.Contains("C62"));
-        Assert.True(EInvoiceCodeLists.ExemptionReasons.Contains("VATEX-EU-AE"));
-        Assert.False(EInvoiceCodeLists.Currencies.Contains("XXY"));
+        Assert.Contains("C62", (IReadOnlySet<string>)EInvoiceCodeLists.UnitCodes);
+        Assert.Contains("VATEX-EU-AE", (IReadOnlySet<string>)EInvoiceCodeLists.ExemptionReasons);
+        Assert.DoesNotContain("XXY", (IReadOnlySet<string>)EInvoiceCodeLists.Currencies);
         // BT-8 is UNTDID 2475 in CII and UNTDID 2005 in UBL.
         Assert.True(EInvoiceCodeLists.IsTaxPointDateCode("29", cii: true));
         Assert.False(EInvoiceCodeLists.IsTaxPointDateCode("29", cii: false));
