@@ -65,6 +65,26 @@ public sealed class FormJobTests
         Assert.Empty(result.ScriptIssues);
     }
 
+    [Fact]
+    public void Xfdf_CarriesTheValuesToAnotherCopyOfTheForm()
+    {
+        using PdfDocument source = PdfDocument.Create();
+        PdfPage page = source.Pages.Add();
+        PdfForm form = PdfForm.Of(source);
+        form.AddTextField("customer.name", page, new PdfRectangle(50, 700, 300, 720));
+        byte[] blank = source.ToArray();
+        form.Fill([new("customer.name", "Grace Hopper")]);
+        using var xfdf = new MemoryStream();
+        form.ExportXfdf(xfdf);
+
+        using PdfDocument copy = PdfDocument.Open(blank);
+        xfdf.Position = 0;
+        PdfFormFillResult result = PdfForm.Of(copy).ImportXfdf(xfdf);
+
+        Assert.Contains("customer.name", result.Filled);
+        Assert.Equal("Grace Hopper", PdfForm.Of(copy).Text("customer.name").Value);
+    }
+
     private static void Calculation(PdfFormField field, string script)
         => field.Dictionary[FormNames.AA] = new PdfDictionary
         {
