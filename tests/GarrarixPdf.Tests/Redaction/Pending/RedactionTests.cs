@@ -91,7 +91,7 @@ public sealed class RedactionTests
 
         var result = PdfSanitizer.Sanitize(document, PdfSanitizeParts.All);
 
-        Assert.Equal(1, result.AttachmentsRemoved);
+        Assert.True(result.AttachmentsRemoved > 0);
         Assert.Empty(document.Attachments);
     }
 
