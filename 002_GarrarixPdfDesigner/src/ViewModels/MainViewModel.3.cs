@@ -253,7 +253,7 @@ public sealed partial class MainViewModel : ObservableObject
 
 	/// <summary>The Library version printed in the status bar.</summary>
 	public static string LibraryVersion { get; } =
-		typeof(PdfDocument).Assembly.GetName().Version is { } version
+		typeof(Garrarix.Pdf.Document.PdfDocument).Assembly.GetName().Version is { } version
 			? $"Library {version.Major}.{version.Minor}"
 			: "Library 1.x";
 

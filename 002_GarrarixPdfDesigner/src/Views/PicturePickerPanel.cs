@@ -63,6 +63,9 @@ public sealed partial class PicturePickerPanel : StackPanel, IDisposable
     /// <summary>Captured off <see cref="closing"/> once, never again: asking it afterwards would read a disposed source on every settled read.</summary>
     private readonly CancellationToken closingToken;
 
+    /// <summary>The button under the tiles that adds a picture from a file.</summary>
+    private Button AddButton { get; }
+
     private IReadOnlyList<PictureChoice>? pictures;
     private string? current;
     private bool listing;

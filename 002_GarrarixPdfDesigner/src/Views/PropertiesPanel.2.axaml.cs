@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
@@ -24,7 +25,7 @@ public sealed partial class PropertiesPanel : UserControl
             var textBox = new TextBox { Text = item.Value };
             // The observable emits the current text on subscribe, so Value is first rewritten with
             // itself, then updated on every edit.
-            textBox.GetObservable(TextBox.TextProperty).Subscribe(value => item.Value = value);
+            textBox.GetObservable(TextBox.TextProperty).Subscribe(new AnonymousObserver<string?>(value => item.Value = value));
         }
     }
 }

@@ -369,7 +369,7 @@ namespace Garrarix.Pdf.Designer.Views
         {
             // A span font resolves through the same substitution the canvas uses.
             FontFamily family = format.Font is { } spanFont
-                ? PagePainter.Typeface(Rendering.SceneFont.SubstituteFor(spanFont)).FontFamily
+                ? PagePainter.Typeface(Rendering.SceneFont.SubstituteFor(spanFont, null)).FontFamily
                 : FontFamily;
             var faces = new Typeface(family, format.Italic == true ? FontStyle.Italic : FontStyle,
                 format.Bold == true ? FontWeight.Bold : FontWeight, FontStretch);
