@@ -115,6 +115,18 @@ public sealed class ConformanceTests
     }
 
     [Fact]
+    public void PdfVt_ConvertWritesThePartsAndValidates()
+    {
+        var result = PdfVt.Convert(RedLine, [new PdfVtPart(1, 1) { Metadata = new Dictionary<string, string> { ["Recipient"] = "A" } }],
+            new PdfXConversionOptions { OutputIntentProfile = PrinterProfileHeader(), OutputConditionIdentifier = "Custom", Title = "Sample" });
+
+        Assert.True(result.IsConformant, result.Report.ToString());
+        using var converted = PdfFile.Open(result.Data);
+        Assert.Equal(PdfVt.Vt1, PdfVt.Detect(converted));
+        Assert.True(PdfValidator.Validate(converted, PdfVt.Vt1).IsValid);
+    }
+
+    [Fact]
     public void PdfFonts_AnalyzeListsAFontThatIsNotEmbedded()
     {
         byte[] pdf = SamplePdf.Build(
