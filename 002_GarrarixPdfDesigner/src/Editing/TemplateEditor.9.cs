@@ -424,7 +424,7 @@ public sealed partial class TemplateEditor
         AxtElement tr = grid.Rows[index];
         // The indent step is taken from the first cell, or from the row itself when it has no
         // cells.
-        string inner = IndentStep(Cells(tr).FirstOrDefault() ?? (AxtNode)tr);
+        string inner = IndentStep(Cells(tr).FirstOrDefault() ?? tr);
         var markup = new StringBuilder("<").Append(name);
         foreach (var attribute in tr.Attributes)
         {
@@ -483,7 +483,7 @@ public sealed partial class TemplateEditor
             element.Remove();
             // The wrapper's first element is the copy of the wrapped element.
             return selectInner ? (AxtNode?)(wrapper.Elements().FirstOrDefault() ?? wrapper) : wrapper;
-        }, () => EngineRefusal(wrapper));
+        }, () => EngineRefusal([wrapper]));
     }
 
     // ---------------------------------------------------------------- text
