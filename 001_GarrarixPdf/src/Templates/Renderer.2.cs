@@ -39,6 +39,9 @@ internal sealed partial class Renderer
         TimeProvider? clock = _state.Options.Clock;
         if (clock is not null)
             d.Clock(clock);
+        // A PDF/UA target reads the structure of the content, so the document is tagged.
+        if (_template.Accessibility is not null)
+            d.Tagged();
 
         // 'word-breaks' switches the dictionaries on or off; otherwise the host's word breaker
         // applies. It is set before any text is measured, because a word broken differently

@@ -135,4 +135,25 @@ public class TemplateEngineTests
         Assert.Throws<LicenseRequiredException>(() => InvoiceViewTemplates.Compose(
             "<Invoice/>"u8.ToArray(), template, new Garrarix.Pdf.EInvoice.InvoiceViewOptions()));
     }
+
+    [Theory]
+    [InlineData("PDF/A-2b", "pdfaid:part")]
+    [InlineData("PDF/UA-1", "pdfuaid:part")]
+    public void AConformanceTargetConvertsTheOutput(string target, string marker)
+    {
+        // The text needs an embedded font to conform (fonts-dejavu-core).
+        var options = new TemplateOptions { Fonts = f => f.Add("DejaVu Sans", "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf") };
+        var template = new TemplateEngine(options).Parse($"""
+            <document xmlns="urn:garrarix:pdf:template:1" conformance="{target}" title="Report" lang="en">
+              <styles><base font="DejaVu Sans"/></styles>
+              <flow><text>Hello</text></flow>
+            </document>
+            """);
+        Assert.False(template.HasErrors, string.Join("\n", template.Diagnostics));
+
+        var pdf = template.Render(TemplateData.FromJson("{}")).ToArray();
+
+        Assert.Contains(marker, System.Text.Encoding.Latin1.GetString(pdf));
+        Assert.Contains("Hello", TextOf(pdf));
+    }
 }
