@@ -22,5 +22,11 @@ namespace Garrarix.Pdf.Designer.Services {
         /// Nullable, so callers must handle a missing modification time.
         /// </summary>
         Task<DateTimeOffset?> GetModifiedAsync(string bookmark, CancellationToken cancellationToken = default);
+
+        /// <summary>
+        /// Writes a file the template refers to, at <paramref name="path"/> inside the template's
+        /// <paramref name="folder"/>. A folder that cannot be written to throws <see cref="System.IO.IOException"/>.
+        /// </summary>
+        Task WriteAssetAsync(string folder, string path, ReadOnlyMemory<byte> content, CancellationToken cancellationToken = default);
     }
 }

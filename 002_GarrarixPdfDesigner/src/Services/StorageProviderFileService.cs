@@ -135,6 +135,22 @@ public sealed class StorageProviderFileService : IFileService
             return (await file.GetBasicPropertiesAsync().ConfigureAwait(true)).DateModified;
     }
 
+    /// <inheritdoc />
+    public async Task WriteAssetAsync(string folder, string path, ReadOnlyMemory<byte> content, CancellationToken cancellationToken = default)
+    {
+        ArgumentException.ThrowIfNullOrEmpty(folder);
+        ArgumentException.ThrowIfNullOrEmpty(path);
+
+        // Only a folder known by its full path can be written to; a folder known only by its
+        // name gives no place to write.
+        if (!Path.IsPathRooted(folder))
+            throw new IOException("The template's folder '" + folder + "' cannot be written to.");
+
+        var target = Path.GetFullPath(Path.Combine(folder, path));
+        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+        await File.WriteAllBytesAsync(target, content, cancellationToken).ConfigureAwait(true);
+    }
+
     private async Task<IStorageFile?> FindAsync(string bookmark)
     {
         var provider = StorageProvider();

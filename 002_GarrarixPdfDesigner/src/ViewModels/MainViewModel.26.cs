@@ -371,7 +371,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 result = change();
             }
-            catch (Exceptions.TemplateStructureException exception)
+            catch (AxtSyntaxException exception)
             {
                 refusal = exception.Message;
             }

@@ -14,4 +14,9 @@ public readonly record struct AxtSpan(int Start, int Length, int StartLine, int 
 {
 	/// <summary>The offset of the character just after the piece.</summary>
 	public int End => Start + Length;
+
+	/// <summary>Whether the character at <paramref name="line"/> and <paramref name="column"/>, both counted from one, lies in the piece.</summary>
+	public bool Contains(int line, int column) =>
+		(line > StartLine || line == StartLine && column >= StartColumn)
+		&& (line < EndLine || line == EndLine && column < EndColumn);
 }
