@@ -63,4 +63,20 @@ public sealed class EInvoiceConversionTests
         Assert.Equal("RE-2025-001", read.Invoice.Number);
         Assert.Equal(1220m, read.Invoice.Totals.TaxInclusive);
     }
+
+    [Fact]
+    public void Ksef_IsWrittenAndReadBackByTheNationalReader()
+    {
+        Invoice invoice = Sample("PL", "PL5260250274") with
+        {
+            Currency = "PLN",
+            Lines = [new InvoiceLine("Doradztwo", 10m, "HUR", 100m, VatCategory.Standard(23m)) { Id = "1" }],
+        };
+        var document = KsefFa3Writer.Write(invoice, new KsefWriteOptions { CreatedAt = new DateTimeOffset(2025, 3, 1, 0, 0, 0, TimeSpan.Zero) });
+
+        KsefInvoiceDocument read = KsefFa3Reader.Read(document);
+
+        Assert.Equal("RE-2025-001", read.Invoice.Number);
+        Assert.Equal(1230m, read.Invoice.Totals.TaxInclusive);
+    }
 }
