@@ -263,14 +263,10 @@ public sealed partial class MainView : UserControl
         // The disabled placeholder gives the item a submenu, so SubmenuOpened can fire. The real
         // items replace it on opening.
         MenuItem wrapIf = new() { Header = "Show only if (if)", Icon = IconOf("IconData"), ItemsSource = new object[] { new MenuItem { Header = "…", IsEnabled = false } } };
-        // Locations is read at each opening, so data paths that appear later are listed.
-        wrapIf.SubmenuOpened += (_, _) => wrapIf.ItemsSource = m.Locations.Select(l => Wrapper(new Editing.WrapContainer(
-            Garrarix.Pdf.Designer.Ui.UiText.Menu.formatWrapIf(l),
-            Editing.ContainerKind.If, Path: l))).ToList();
+        // The fields are read at each opening, so data paths that appear later are listed.
+        wrapIf.SubmenuOpened += (_, _) => wrapIf.ItemsSource = ConditionItems(m);
         MenuItem wrapFor = new() { Header = "Repeat for each (for)", Icon = IconOf("IconRepeat"), ItemsSource = new object[] { new MenuItem { Header = "…", IsEnabled = false } } };
-        wrapFor.SubmenuOpened += (_, _) => wrapFor.ItemsSource = m.Locations.Select(l => Wrapper(new Editing.WrapContainer(
-            Garrarix.Pdf.Designer.Ui.UiText.Menu.formatWrapFor(l),
-            Editing.ContainerKind.For, Path: l, Variable: MainViewModel.LoopVariableFor(l)))).ToList();
+        wrapFor.SubmenuOpened += (_, _) => wrapFor.ItemsSource = RepeatItems(m);
         // The wrappers list holds MenuItems, so the cast relies on covariance. The copy appends
         // the separator and the if and for items.
         wrap.ItemsSource = new List<object>((IEnumerable<object>)wrap.ItemsSource!) { new Separator(), wrapIf, wrapFor };
@@ -297,7 +293,7 @@ public sealed partial class MainView : UserControl
 
         MenuItem quickInsert = Item("Quick insert", null, m.QuickInsertCommand, "IconAdd");
         MenuItem field = new() { Header = "Field", Icon = IconOf("IconField"), ItemsSource = new object[] { new MenuItem { Header = "…", IsEnabled = false } } };
-        field.SubmenuOpened += (_, _) => field.ItemsSource = FieldMenuItems(m);
+        field.SubmenuOpened += (_, _) => field.ItemsSource = FieldItems(m);
         ToolTip.SetTip(field, "Puts a page or document field, or a field of the data, at the text cursor or at the end of the selected text.");
         MenuItem hide = Item("Hide", "Ctrl+Shift+H", m.ToggleHideSelectionCommand, "IconHidden");
         ToolTip.SetTip(hide, "Hides the element on the page while you design. The file and the PDF keep it.");
@@ -359,6 +355,104 @@ public sealed partial class MainView : UserControl
             refreshTable();
         };
         return menu;
+
+        // One wrapper entry: the container goes to the wrap command as its parameter.
+        MenuItem Wrapper(Editing.WrapContainer container) => new()
+        {
+            Header = container.Title,
+            Command = m.WrapSelectionCommand,
+            CommandParameter = container,
+        };
+    }
+
+    /// <summary>
+    /// The arrangement menu: the six align commands and the two distribute commands,
+    /// enabled as the selection allows when the menu opens.
+    /// </summary>
+    internal static (MenuItem, System.Action) ArrangeMenu(MainViewModel m)
+    {
+        List<MenuItem> align = MainViewModel.AlignCommands
+            .Select(a => new MenuItem
+            {
+                Header = a.Label,
+                Command = m.AlignSelectionCommand,
+                CommandParameter = a.Edge,
+                InputGesture = PlatformGesture(a.Key),
+                Icon = IconOf(a.Icon),
+            })
+            .ToList();
+        MenuItem across = new() { Header = "Distribute across", Command = m.DistributeSelectionCommand, CommandParameter = false, InputGesture = PlatformGesture("Alt+Shift+H"), Icon = IconOf("IconDistributeAcross") };
+        MenuItem down = new() { Header = "Distribute down", Command = m.DistributeSelectionCommand, CommandParameter = true, InputGesture = PlatformGesture("Alt+Shift+V"), Icon = IconOf("IconDistributeDown") };
+        MenuItem menu = new()
+        {
+            Header = "Arrange",
+            Icon = IconOf("IconAlignLeft"),
+            ItemsSource = align.Cast<object>().Append(new Separator()).Append(across).Append(down).ToList(),
+        };
+        ToolTip.SetTip(menu, "Lines up placed elements, or spaces three or more of them evenly.");
+
+        void Refresh()
+        {
+            menu.IsEnabled = m.CanAlignSelection;
+            across.IsEnabled = down.IsEnabled = m.CanDistributeSelection;
+        }
+
+        Refresh();
+        return (menu, Refresh);
+    }
+
+    /// <summary>
+    /// The arrangement keys: Alt with a letter aligns the placed selection, Alt+Shift+H and
+    /// Alt+Shift+V distribute it, and the arrow keys nudge it (ten times as far with Shift)
+    /// while placed content that moves is selected and no text is being edited.
+    /// </summary>
+    private bool HandleArrangeKey(KeyEventArgs e, MainViewModel m, bool ctrlShift)
+    {
+        KeyModifiers mods = e.KeyModifiers;
+        if (mods == KeyModifiers.Alt)
+        {
+            foreach (var (_, key, _, edge) in MainViewModel.AlignCommands)
+            {
+                if (KeyGesture.Parse(key).Key == e.Key)
+                {
+                    return Run(m.AlignSelectionCommand, edge);
+                }
+            }
+        }
+
+        if (mods == (KeyModifiers.Alt | KeyModifiers.Shift) && e.Key is Key.H or Key.V)
+        {
+            return Run(m.DistributeSelectionCommand, e.Key == Key.V);
+        }
+
+        if ((mods is KeyModifiers.None or KeyModifiers.Shift || ctrlShift) && m.CanAlignSelection && m.Canvas.TextEdit is not { HasEnded: false })
+        {
+            double step = (mods == KeyModifiers.None ? MainViewModel.NudgeMillimetres : MainViewModel.LargeNudgeMillimetres) * Editing.Lengths.PointsPerMillimetre;
+            (double dx, double dy)? move = e.Key switch
+            {
+                Key.Left => (-step, 0),
+                Key.Right => (step, 0),
+                Key.Up => (0, -step),
+                Key.Down => (0, step),
+                _ => null,
+            };
+            if (move is { } d)
+            {
+                _ = m.NudgeSelectionAsync(d.dx, d.dy);
+                e.Handled = true;
+                return true;
+            }
+        }
+
+        return false;
+
+        bool Run(System.Windows.Input.ICommand command, object parameter)
+        {
+            // A shortcut that cannot run now is swallowed, like the other command shortcuts.
+            if (command.CanExecute(parameter)) command.Execute(parameter);
+            e.Handled = true;
+            return true;
+        }
     }
 
     /// <summary>
@@ -465,7 +559,8 @@ public sealed partial class MainView : UserControl
         // Focus the wanted field after the layout settles.
         Dispatcher.UIThread.Post(() =>
         {
-            Garrarix.Pdf.Designer.Views.Dialogs.PropertiesDialog.ShowIfClosed(this);
+            // The properties are a docked panel; it is opened when it is closed.
+            if (model is { ShowProperties: false } shown) shown.ShowProperties = true;
             (PropertiesPanel.Child as PropertiesPanel)?.FocusAttribute(wanted);
         }, DispatcherPriority.Background);
     }

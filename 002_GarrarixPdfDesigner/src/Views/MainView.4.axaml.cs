@@ -86,6 +86,29 @@ public sealed partial class MainView : UserControl
         return (menu, Refresh);
     }
 
+    /// <summary>Fills the repeat submenu with the lists the selection can be repeated for.</summary>
+    private static void FillRepeatMenu(MainViewModel m, MenuItem repeat) => repeat.ItemsSource = RepeatItems(m);
+
+    /// <summary>
+    /// Shows the Table menu only inside a table, enables the row and cell entries where they
+    /// apply and re-reads the header-row check.
+    /// </summary>
+    private static void RefreshTableMenu(MainViewModel m, MenuItem menu, MenuItem header, MenuItem repeat,
+        List<MenuItem> rowEntries, List<MenuItem> cellEntries)
+    {
+        menu.IsVisible = m.IsInTable;
+        foreach (var entry in rowEntries)
+        {
+            entry.IsEnabled = m.IsInTableRow;
+        }
+        foreach (var entry in cellEntries)
+        {
+            entry.IsEnabled = m.IsInTableCell;
+        }
+        header.IsChecked = m.IsHeaderRow;
+        repeat.IsEnabled = m.IsInTableRow && m.CanRepeatSelection;
+    }
+
     // ---- Tabs -----------------------------------------------------------------------
 
     private void InitializeTabs()

@@ -64,6 +64,12 @@ public sealed partial class MainView
 		Dispatcher.UIThread.Post(AttachRibbonScroll, DispatcherPriority.Loaded);
 	}
 
+	/// <summary>Fills the menu bar with its top menus.</summary>
+	private void AttachMenus(MainViewModel m)
+	{
+		MainMenu.ItemsSource = new object[] { InsertTopMenu(m), FormatMenu(m), DocumentMenu(m), HelpMenu(m) };
+	}
+
 	private void AttachRibbon(MainViewModel m)
 	{
 		AttachMenus(m);

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Garrarix.Pdf.Designer.Editing;
 using Garrarix.Pdf.Designer.ViewModels;
 
@@ -32,6 +33,24 @@ public sealed partial class PropertiesPanel : UserControl
     /// The picture picker most recently opened from a source button.
     /// </summary>
     internal PicturePickerPanel? LastPicturePicker { get; private set; }
+
+    /// <summary>
+    /// Focuses the editor of the attribute <paramref name="name"/>: the first focusable control
+    /// of the row whose <see cref="PropertyItem"/> has that name. An empty name does nothing.
+    /// </summary>
+    internal void FocusAttribute(string name)
+    {
+        if (name.Length == 0) return;
+        foreach (var control in this.GetVisualDescendants().OfType<InputElement>())
+        {
+            if (control.Focusable && control.IsEffectivelyVisible && control.IsEffectivelyEnabled
+                && control is StyledElement { DataContext: PropertyItem item } && item.Name == name)
+            {
+                control.Focus();
+                return;
+            }
+        }
+    }
 
     public PropertiesPanel()
     {

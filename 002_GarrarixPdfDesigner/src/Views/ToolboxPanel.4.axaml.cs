@@ -7,6 +7,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 
 using Garrarix.Pdf.Designer.ViewModels;
@@ -115,6 +116,13 @@ namespace Garrarix.Pdf.Designer.Views
                 emptyText.Bind(Visual.IsVisibleProperty, new Binding("IsEmpty"));
 
                 return root;
+            }
+
+            /// <summary>Builds one toolbox entry tile for the panel that owns the template.</summary>
+            public static object Build_2(IServiceProvider serviceProvider)
+            {
+                var owner = (ToolboxPanel)((IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!).RootObject;
+                return owner.BlockEntry();
             }
         }
     }

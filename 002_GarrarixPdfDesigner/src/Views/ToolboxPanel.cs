@@ -20,25 +20,25 @@ public sealed partial class ToolboxPanel : UserControl
         border.Classes.Add("toolboxItem");
         // The "!" prefix negates the bound value, so the tile gets the "disabled" class exactly
         // when Enabled is false.
-        border.BindClass("disabled", new Avalonia.Data.Binding("!" + nameof(BlockMeta.Enabled)), null);
-        border.BindClass("action", new Avalonia.Data.Binding(nameof(BlockMeta.IsAction)), null);
+        border.BindClass("disabled", new Avalonia.Data.Binding("!" + nameof(ToolboxItem.IsEnabled)), null);
+        border.BindClass("action", new Avalonia.Data.Binding(nameof(ToolboxItem.IsAction)), null);
         border.Focusable = true;
         // The focusable border is the entry — expose its name and description
         // so assistive technology announces the whole tile.
-        border.Bind(AutomationProperties.NameProperty, new Avalonia.Data.Binding(nameof(BlockMeta.Name)));
-        border.Bind(AutomationProperties.HelpTextProperty, new Avalonia.Data.Binding(nameof(BlockMeta.Description)));
+        border.Bind(AutomationProperties.NameProperty, new Avalonia.Data.Binding(nameof(ToolboxItem.Title)));
+        border.Bind(AutomationProperties.HelpTextProperty, new Avalonia.Data.Binding(nameof(ToolboxItem.Description)));
 
         var tipTitle = new TextBlock();
-        tipTitle.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(nameof(BlockMeta.Name)));
+        tipTitle.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(nameof(ToolboxItem.Title)));
         tipTitle.FontWeight = FontWeight.SemiBold;
 
         var tipText = new TextBlock();
-        tipText.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(nameof(BlockMeta.Description)));
+        tipText.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(nameof(ToolboxItem.Description)));
         tipText.TextWrapping = TextWrapping.Wrap;
 
         var tipThumb = new PageThumbnail();
-        tipThumb.Bind(PageThumbnail.SceneProperty, new Avalonia.Data.Binding(nameof(BlockMeta.Scene)));
-        tipThumb.Bind(PageThumbnail.CropProperty, new Avalonia.Data.Binding(nameof(BlockMeta.Crop)));
+        tipThumb.Bind(PageThumbnail.SceneProperty, new Avalonia.Data.Binding(nameof(ToolboxItem.Preview)));
+        tipThumb.Bind(PageThumbnail.CropProperty, new Avalonia.Data.Binding(nameof(ToolboxItem.PreviewCrop)));
         // The 210-pixel preview fits inside the tooltip panel's 280-pixel MaxWidth.
         tipThumb.Width = 210;
         tipThumb.Height = 120;
@@ -70,8 +70,8 @@ public sealed partial class ToolboxPanel : UserControl
 
         var badge = new TextBlock();
         badge.Classes.Add("entryBadge");
-        badge.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(nameof(BlockMeta.Badge)));
-        badge.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding(nameof(BlockMeta.BadgeVisible)));
+        badge.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(nameof(ToolboxItem.Badge)));
+        badge.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding(nameof(ToolboxItem.HasBadge)));
 
         var iconBox = new Panel
         {
@@ -83,12 +83,12 @@ public sealed partial class ToolboxPanel : UserControl
 
         var name = new TextBlock();
         name.Classes.Add("entryName");
-        name.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(nameof(BlockMeta.Name)));
+        name.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(nameof(ToolboxItem.Title)));
         name.TextTrimming = TextTrimming.CharacterEllipsis;
 
         var detail = new TextBlock();
         detail.Classes.Add("entryDetail");
-        detail.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(nameof(BlockMeta.Detail)));
+        detail.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(nameof(ToolboxItem.DetailText)));
         detail.TextWrapping = TextWrapping.Wrap;
         // The detail wraps to at most two lines, and longer text ends in an ellipsis.
         detail.MaxLines = 2;
@@ -96,13 +96,13 @@ public sealed partial class ToolboxPanel : UserControl
 
         var thumb = new PageThumbnail();
         thumb.Classes.Add("blockThumbnail");
-        thumb.Bind(PageThumbnail.SceneProperty, new Avalonia.Data.Binding(nameof(BlockMeta.Scene)));
-        thumb.Bind(PageThumbnail.CropProperty, new Avalonia.Data.Binding(nameof(BlockMeta.Crop)));
+        thumb.Bind(PageThumbnail.SceneProperty, new Avalonia.Data.Binding(nameof(ToolboxItem.Preview)));
+        thumb.Bind(PageThumbnail.CropProperty, new Avalonia.Data.Binding(nameof(ToolboxItem.PreviewCrop)));
         thumb.Width = 120;
         thumb.Height = 52;
         thumb.Margin = new Thickness(0, 4, 0, 2);
         thumb.HorizontalAlignment = HorizontalAlignment.Left;
-        thumb.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding("ShowInlinePreview"));
+        thumb.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding("ShowsThumbnail"));
         thumb.AttachedToVisualTree += OnThumbnailAttached;
 
         var body = new StackPanel
@@ -116,20 +116,20 @@ public sealed partial class ToolboxPanel : UserControl
 
         var star = new Button();
         star.Classes.Add("favouriteStar");
-        star.BindClass("on", new Avalonia.Data.Binding("IsFavorite"), null);
+        star.BindClass("on", new Avalonia.Data.Binding("IsFavourite"), null);
         // Keeping the star out of the tab order leaves keyboard focus on the entry tile itself.
         star.Focusable = false;
         star.HorizontalAlignment = HorizontalAlignment.Right;
         star.AddHandler(Button.ClickEvent, OnStarClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        star.Bind(ToolTip.TipProperty, new Avalonia.Data.Binding("FavoriteTip"));
-        star.Bind(AutomationProperties.NameProperty, new Avalonia.Data.Binding("FavoriteTip"));
+        star.Bind(ToolTip.TipProperty, new Avalonia.Data.Binding("FavouriteTip"));
+        star.Bind(AutomationProperties.NameProperty, new Avalonia.Data.Binding("FavouriteTip"));
 
         var starIcon = new PathIcon();
         starIcon.Classes.Add("tool");
         starIcon.Classes.Add("favourite");
         starIcon.Width = 12;
         starIcon.Height = 12;
-        starIcon.Bind(PathIcon.DataProperty, new Avalonia.Data.Binding("FavoriteIcon") { Converter = ToolboxIcons.Instance });
+        starIcon.Bind(PathIcon.DataProperty, new Avalonia.Data.Binding("FavouriteIconKey") { Converter = ToolboxIcons.Instance });
         star.Content = starIcon;
 
         // The fixed width keeps the star column the same size on every entry.
