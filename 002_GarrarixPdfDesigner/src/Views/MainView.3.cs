@@ -275,7 +275,7 @@ public sealed partial class MainView : UserControl
         List<MenuItem> styles = MainViewModel.ParagraphStyles
             .Select((_, i) => new MenuItem
             {
-                Header = m.StyleNames[i],
+                Header = MainViewModel.ParagraphStyles[i],
                 Command = m.SetParagraphStyleCommand,
                 CommandParameter = i,
             })

@@ -240,8 +240,8 @@ namespace Garrarix.Pdf.Designer.Views
             {
                 // When the check mark already agrees with the model, nothing is done. Otherwise
                 // the model is changed at background priority, after the click has been handled.
-                if (m.KeepExternalImages == (bool)keep.IsChecked) return;
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => m.SetKeepExternalImages((bool)keep.IsChecked),
+                if (m.KeepImagesInFolder == (bool)keep.IsChecked) return;
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => m.KeepImagesInFolder = (bool)keep.IsChecked,
                     Avalonia.Threading.DispatcherPriority.Background);
             };
             var menu = new Avalonia.Controls.MenuItem
@@ -268,7 +268,7 @@ namespace Garrarix.Pdf.Designer.Views
             Avalonia.Controls.ToolTip.SetTip(menu, "Rotate, caption, alternative text, and choose or replace the selected picture.");
             // The entry shows checked when new pictures are kept outside or when the selected
             // picture already is, so it can be checked while the setting is off.
-            var update = new System.Action(() => keep.IsChecked = m.KeepExternalImages || m.IsPictureExternal);
+            var update = new System.Action(() => keep.IsChecked = m.KeepImagesInFolder || m.IsPictureExternal);
             // Brings the check mark up to date once now; later updates are up to whoever holds the
             // returned action.
             update();

@@ -291,7 +291,7 @@ public sealed partial class MainView : UserControl
     {
         var m = model!;
         // Built on every opening from the current template list.
-        NewMenu.ItemsSource = System.Linq.Enumerable.Select(m.Templates.Templates, t =>
+        NewMenu.ItemsSource = System.Linq.Enumerable.Select(System.Linq.Enumerable.Concat(MainViewModel.Blanks, MainViewModel.Starters), t =>
             new Avalonia.Controls.MenuItem
             {
                 Header = t.Title,
