@@ -172,10 +172,10 @@ public static class ParagraphSpacing
     {
         var (value, digits, suffix) = unit switch
         {
-            MeasureUnit.Centimetre => (points / AxtMeasure.PointsPerMillimetre / 10, 2, "cm"),
-            MeasureUnit.Inch => (points / AxtMeasure.PointsPerInch, 3, "in"),
+            MeasureUnit.Centimetre => (points / Garrarix.Pdf.Layout.Units.PointsPerMillimetre / 10, 2, "cm"),
+            MeasureUnit.Inch => (points / Garrarix.Pdf.Layout.Units.PointsPerInch, 3, "in"),
             MeasureUnit.Point => (points, 1, "pt"),
-            _ => (points / AxtMeasure.PointsPerMillimetre, 1, "mm")
+            _ => (points / Garrarix.Pdf.Layout.Units.PointsPerMillimetre, 1, "mm")
         };
         var rounded = Math.Round(value, digits);
         // Rounding a small negative gives negative zero, which would print as "-0". Assigning 0
@@ -207,10 +207,10 @@ public static class ParagraphSpacing
             // converted to points.
             points = unit switch
             {
-                MeasureUnit.Centimetre => typed * 10 * AxtMeasure.PointsPerMillimetre,
-                MeasureUnit.Inch => typed * AxtMeasure.PointsPerInch,
+                MeasureUnit.Centimetre => typed * 10 * Garrarix.Pdf.Layout.Units.PointsPerMillimetre,
+                MeasureUnit.Inch => typed * Garrarix.Pdf.Layout.Units.PointsPerInch,
                 MeasureUnit.Point => typed,
-                _ => typed * AxtMeasure.PointsPerMillimetre
+                _ => typed * Garrarix.Pdf.Layout.Units.PointsPerMillimetre
             };
             return true;
         }

@@ -189,7 +189,7 @@ public sealed partial class TemplateEditor
             // A style that lives in CSS, or a new one where the template has no
             // XML class for it, is written as a CSS rule; the body's rule goes to
             // the base selectors.
-            if (origin == StyleOrigin.Css || (origin == StyleOrigin.None && (styles.Form == DocumentStyles.DocumentForm.V5_0 || builtIn.XmlClass is null)))
+            if (origin == StyleOrigin.Css || (origin == StyleOrigin.None && (styles.Form == StyleForm.Css || builtIn.XmlClass is null)))
             {
                 SetCssRule(builtIn.Key == "@normal" ? DocumentStyles.BaseSelectors : [builtIn.Selector], builtIn.Selector, changes);
                 return;

@@ -261,7 +261,7 @@ public sealed partial class TemplateEditor
                 var target = Target();
                 // The new rule is placed after the last rule that has a class selector or a
                 // multi-component selector. With no such rule, anchor stays null.
-                var anchor = target.Sheet.Rules.LastOrDefault(r => r.Selectors.Any(s => s.StartsWith(ClassModel.RuleFormatter.ClassSelectorPrefix, StringComparison.Ordinal) || ClassModel.RuleFormatter.FaComponents(s) is { Count: > 1 }));
+                var anchor = target.Sheet.Rules.LastOrDefault(r => r.Selectors.Any(s => s.StartsWith('.') || s.Split([' ', '>', '+', '~'], StringSplitOptions.RemoveEmptyEntries).Length > 1));
                 var declarations = DocumentStyles.ToCss(null, declared, wanted)
                     .Where(d => d.Value is not null).Select(d => new KeyValuePair<string, string>(d.Key, target.Escape(d.Value!))).ToList();
                 target.Set(target.Sheet.AddRule(target.Escape(selector), declarations, target.Layout(editor), anchor));
@@ -269,9 +269,9 @@ public sealed partial class TemplateEditor
             }
             WriteCssChanges(() => OwningHosts(), changes.ToList(), wanted);
             // A rule left with no declarations and nothing but whitespace between its braces is removed.
-            foreach (var host in OwningHosts())
+            foreach (var (host, owned) in OwningHosts())
             {
-                var rule = host.Sheet.Rules.FirstOrDefault(r => r.Start == host.Rule.Start);
+                var rule = host.Sheet.Rules.FirstOrDefault(r => r.Start == owned.Start);
                 // Only a rule with nothing but whitespace between its braces is removed. An empty
                 // rule that still holds a comment is kept.
                 if (rule is { Declarations.Count: 0 } && host.Sheet.Text[(rule.Open + 1)..rule.Close].Trim().Length == 0)
@@ -282,6 +282,13 @@ public sealed partial class TemplateEditor
                     break;
                 }
             }
+
+            // The rules that are the style's own: a single selector that is one of selectors, as
+            // DocumentStyles reads them. Read anew on each call, since a write replaces the sheets.
+            List<(TemplateEditor.Host Host, CssRule Rule)> OwningHosts() =>
+                [.. hosts.SelectMany(h => h.Sheet.Rules
+                    .Where(r => r.Selectors.Count == 1 && selectors.Contains(r.Selectors[0], StringComparer.Ordinal))
+                    .Select(r => (h, r)))];
         }
     }
 }

@@ -554,7 +554,7 @@ public sealed partial class TemplateEditor
                 // otherwise.
                 var origin = style.BasedOn is { } basedOn && working.Classes.TryGetValue(basedOn, out var base_)
                     ? base_.Origin
-                    : current.Form == StyleForm.Xml ? StyleOrigin.Settings : StyleOrigin.Inline;
+                    : current.Form == StyleForm.Xml ? StyleOrigin.Xml : StyleOrigin.Css;
                 working.Add(new ClassDefinition(style.Name, style.BasedOn, origin, new Dictionary<StyleProperty, string>(style.Settings), null));
             }
 

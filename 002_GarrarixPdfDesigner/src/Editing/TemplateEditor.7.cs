@@ -128,11 +128,60 @@ public sealed partial class TemplateEditor
     }
 
     /// <summary>
+    /// Copies a section's master page as the first of two steps that give the section its own
+    /// header and footer: the copy is remembered as connected to the section, and
+    /// <see cref="PromoteConnectedCopyToMaster"/> then points the section at it.
+    /// </summary>
+    public EditResult? DuplicateMaster(string? name, PageSection section)
+    {
+        ArgumentNullException.ThrowIfNull(section);
+        connectedCopy = null;
+        if (MasterNamed(name) is not { } model)
+        {
+            return null;
+        }
+
+        var copy = UniqueMasterName();
+        var result = Apply("Duplicate the master page " + (name ?? "Default"), PositionOf(model), () => NewMaster(copy, model));
+        connectedCopy = (section.Unit, copy);
+        return result;
+    }
+
+    /// <summary>
+    /// Makes the copy that <see cref="DuplicateMaster(string?, PageSection)"/> made for
+    /// <paramref name="section"/> its master page. Null when there is no such copy left.
+    /// </summary>
+    public EditResult? PromoteConnectedCopyToMaster(PageSection section)
+    {
+        ArgumentNullException.ThrowIfNull(section);
+        if (connectedCopy is not { } connected || connected.Unit != section.Unit || MasterNamed(connected.Copy) is null)
+        {
+            return null;
+        }
+
+        connectedCopy = null;
+        // A section without a break takes its master from the unit's attribute.
+        if ((section.Break is { } position ? ElementAt(position) : ElementAt(section.Unit)) is not { } holder)
+        {
+            return null;
+        }
+
+        return Apply("Give the section its own header and footer", section.Break ?? section.Unit, () =>
+        {
+            holder.SetAttribute("master", connected.Copy);
+            return holder;
+        });
+    }
+
+    /// <summary>The master copy the last two-step duplicate made, and the section it is for.</summary>
+    private (SourcePosition Unit, string Copy)? connectedCopy;
+
+    /// <summary>
     /// Removes a section's header or footer, every band of it that has that name. Other sections may
     /// keep using the same header; they still point at whatever is left of the master, which is why
     /// the master element stays: it is where the header lived, not necessarily what it contained.
     /// </summary>
-    public EditResult? RemoveArea(string name, MasterArea area)
+    public EditResult? RemoveMasterArea(string? name, MasterArea area)
     {
         if (area is not (MasterArea.Header or MasterArea.Footer))
         {

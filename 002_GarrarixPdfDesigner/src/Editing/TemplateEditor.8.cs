@@ -267,7 +267,7 @@ public sealed partial class TemplateEditor
         // A new style takes the origin of the style it is based on. Without one, the origin
         // follows the template's style form.
         var origin = basedOn is not null ? existing.Classes[basedOn].Origin
-            : styles.Form == StyleForm.Xml ? StyleOrigin.Xml : StyleOrigin.CoreTail;
+            : styles.Form == StyleForm.Xml ? StyleOrigin.Xml : StyleOrigin.Css;
 
         // The elements are resolved before the edit, while the positions still describe the
         // current text. Positions that resolve to no element are left out.
@@ -305,7 +305,7 @@ public sealed partial class TemplateEditor
         // The adjustment is read before Apply, since it is cleared inside the edit.
         var settings = OwnFormatting(element);
         var origin = basedOn is not null ? existing.Classes[basedOn].Origin
-            : styles.Form == StyleForm.Xml ? StyleOrigin.Xml : StyleOrigin.CoreTail;
+            : styles.Form == StyleForm.Xml ? StyleOrigin.Xml : StyleOrigin.Css;
 
         return Apply($"New style {name} from the selection", position, () =>
         {

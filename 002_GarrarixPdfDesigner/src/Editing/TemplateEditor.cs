@@ -128,6 +128,23 @@ public sealed partial class TemplateEditor
     }
 
     /// <summary>
+    /// Renames an attribute of one element, keeping its value: the quick fix for a misspelt
+    /// attribute name. Null when the element or the attribute is not there.
+    /// </summary>
+    public EditResult? RenameAttribute(SourcePosition position, string name, string newName)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(newName);
+        AxtElement? element = ElementAt(position);
+        if (element?.GetAttribute(name) is not { } value || name == newName) return null;
+        return Apply("Rename " + name + " to " + newName, position, () =>
+        {
+            element.RemoveAttribute(name);
+            element.SetAttribute(newName, value);
+            return element;
+        }, null);
+    }
+
+    /// <summary>
     /// Sets or removes several attributes of one element as one edit under the caller's label:
     /// an empty value removes its attribute. Null when every value is already the value.
     /// </summary>
