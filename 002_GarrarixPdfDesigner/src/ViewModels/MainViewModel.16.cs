@@ -410,6 +410,10 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(IsImageSelected))]
     private void ChoosePicture() => PicturePickerRequested?.Invoke(this, EventArgs.Empty);
 
+    /// <summary>Whether the selected picture's source is a file beside the template, in the assets folder.</summary>
+    public bool IsPictureExternal => SelectedOutlineNode is { } node
+        && editor?.ElementAt(node.Position)?.GetAttribute("src") is { Length: > 0 } src && IsRelativePath(src);
+
     /// <summary>Replaces the selected image's picture with a chosen one: its "src" becomes the
     /// picture's source. A picture of the folder is kept in memory with its bytes.</summary>
     [RelayCommand(CanExecute = nameof(IsImageSelected))]

@@ -271,6 +271,26 @@ public sealed partial class MainViewModel : ObservableObject
 
 	public ObservableCollection<OutlineNode> Outline { get; } = [];
 
+	/// <summary>Moves the outline's selection one step among the shown nodes; false when it cannot move.</summary>
+	public bool WalkTree(TreeStep step)
+	{
+		OutlineNode? node = SelectedOutlineNode;
+		var siblings = (node?.Parent?.Children ?? Outline).Where(n => n.IsShown).ToList();
+		int index = node is null ? -1 : siblings.IndexOf(node);
+		OutlineNode? target = step switch
+		{
+			_ when node is null => step is TreeStep.Next or TreeStep.FirstChild ? siblings.FirstOrDefault() : null,
+			TreeStep.Previous => index > 0 ? siblings[index - 1] : null,
+			TreeStep.Next => index >= 0 && index < siblings.Count - 1 ? siblings[index + 1] : null,
+			TreeStep.Parent => node.Parent,
+			_ => node.Children.FirstOrDefault(n => n.IsShown),
+		};
+		if (target is null) return false;
+		if (step == TreeStep.FirstChild && node is not null) node.IsExpanded = true;
+		SelectedOutlineNode = target;
+		return true;
+	}
+
 	/// <summary>What the user has typed into the layer tree's filter box.</summary>
 	[ObservableProperty]
 	public partial string OutlineFilter { get; set; } = string.Empty;

@@ -587,6 +587,17 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(DataName));
     }
 
+    /// <summary>Reads the data file again when it changed on disk, and lays the pages out with it.</summary>
+    public async Task CheckForChangesAsync()
+    {
+        if (data is not { Bookmark: { } bookmark } current) return;
+        var (newer, modified, unseen) = await ReadIfChangedAsync(bookmark, current.Modified, CancellationToken.None).ConfigureAwait(true);
+        if (newer is not null) await OpenDataAsync(newer, CancellationToken.None).ConfigureAwait(true);
+        if (unseen is not null) StatusText = unseen;
+        // The time is kept even when the read failed to parse, so the same change is not read again.
+        if (modified is not null && data is { } now && now.Bookmark == bookmark) data = now with { Modified = modified };
+    }
+
     private async Task<(OpenedFile? newer, DateTimeOffset? modified, string? unseen)> ReadIfChangedAsync(
         string? bookmark, DateTimeOffset? known, CancellationToken cancellationToken)
     {
