@@ -156,9 +156,9 @@ public static class PdfSigner
     /// <summary>Everything a file needs once a CMS signature has been produced for its hash: the prepared revision without its
     /// signature, the placeholder of its Contents and its signed attributes. SignAsync and SignBatchAsync both prepare files through this, so the
     /// result of each file of a batch is the prepared document a single SignAsync call would create for it.</summary>
-    private sealed record PendingSignature(byte[] Prepared, SignaturePlaceholder Placeholder, byte[] Attributes, byte[] Hash);
+    internal sealed record PendingSignature(byte[] Prepared, SignaturePlaceholder Placeholder, byte[] Attributes, byte[] Hash);
 
-    private static PendingSignature PrepareSignature(ReadOnlyMemory<byte> pdf, PdfSignatureRequest request, int? batchIndex = null)
+    internal static PendingSignature PrepareSignature(ReadOnlyMemory<byte> pdf, PdfSignatureRequest request, int? batchIndex = null)
     {
         ISigner signer = request.Signer;
         // A timestamp client adds room for its token even at level B-B, since the estimate looks
@@ -203,7 +203,7 @@ public static class PdfSigner
     /// <summary>Completes a prepared signature: requests its timestamp (level B-T), assembles the CMS into the placeholder, applies
     /// validation data (level B-LT) and a closing document time-stamp (level B-LTA). This is the tail every signing entry point shares, so a batch signs
     /// each of its files exactly as SignAsync signs one.</summary>
-    private static async Task<byte[]> CompleteAsync(
+    internal static async Task<byte[]> CompleteAsync(
         PendingSignature pending, PdfSignatureRequest request, byte[] signature, CancellationToken cancellationToken)
     {
         ISigner signer = request.Signer;
