@@ -67,6 +67,8 @@ internal static class EInvoiceReportPdf
                 d.Styles(s => s.Base(t => t.Size(9).LineHeight(1.3)));
             }
 
+            // A PDF/UA target reads the structure of the content, so the report is tagged.
+            d.Tagged();
             d.Conformance(PdfUa.Ua1, options.Conformance, conformance);
             d.Flow(f => Content(f, report));
         });

@@ -129,6 +129,8 @@ internal static class InvoiceViewPdf
                 d.OnSave(file => Attach(file, model.Attachments, model.IssueDate), AttachStep);
             }
 
+            // A PDF/UA target reads the structure of the content, so the view is tagged.
+            d.Tagged();
             d.Conformance(PdfUa.Ua1, options.Conformance, conformance);
             d.Flow(f => Content(f, model, options.ShowTermIds));
         });
