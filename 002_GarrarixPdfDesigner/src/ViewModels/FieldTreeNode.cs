@@ -21,6 +21,12 @@ public sealed record FieldTreeNode(
     /// <summary>True when the field is a list.</summary>
     public bool IsList => Kind == DataFieldKind.List;
 
+    /// <summary>True when the field is a single value.</summary>
+    public bool IsLeaf => Kind == DataFieldKind.Value;
+
+    /// <summary>True when the field holds others: a group or a list.</summary>
+    public bool IsBranch => !IsLeaf;
+
     /// <summary>Why it cannot be inserted, or what it binds.</summary>
     public string Tip => !CanInsert ? Detail
         : Kind switch

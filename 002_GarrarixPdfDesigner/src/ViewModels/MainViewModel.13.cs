@@ -424,26 +424,27 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (editor is null)
             return;
-        // The blank page is built and encoded once, then reused for every insertion.
-        var page = blankPage ??= Convert.ToBase64String(PdfBuilder.Blank().Save());
-        // The id uses the first 8 hex digits of a new GUID.
-        var id = "page-" + Guid.NewGuid().ToString("N")[..8];
         // A placement is given only when adding next to a current page-of-its-own section. Adding
         // at the end, or next to running text, passes none.
         var placement = atEnd || CurrentSection is not { Kind: PageSectionKind.Page } ? (SourcePosition?)null : CurrentSection.Unit;
-        await EditAsync(() => editor.InsertPage(page, id, placement)).ConfigureAwait(true);
+        var like = CurrentSection is { } section ? editor.ReadSetup(section) : null;
+        SourcePosition? added = null;
+        await EditAsync(() =>
+        {
+            var result = editor.AddPage(placement, like);
+            added = result.Selection;
+            return result;
+        }).ConfigureAwait(true);
 
         // Focus sits on the last unit of the new page: its heading, or what precedes it.
-        if (!atEnd && editor.SelectedPosition is { } position)
+        if (!atEnd && added is { } position)
         {
             SelectEditorPosition(position, followPreview: false);
             // An empty paragraph carries no selectable text: begin editing it at once,
             // so the page is immediately ready to fill in.
-            if (editor.RichTextOf(position) is { HasTextElements: false } && editor.DescribeText(position) is { } at)
+            if (editor.RichTextOf(position) is { Length: 0 })
             {
                 EditText();
-                SelectedOutlineNode = FindOutlineNode(position) ?? SelectedOutlineNode;
-                Canvas.TextEdit.Begin(at.Text, at.Position, at.Role, at.Spec, at.EditableKind, editor);
                 StatusText = "Page inserted - type the text for it";
             }
         }
