@@ -36,7 +36,7 @@ public sealed partial class MainView : UserControl
         // can serve as ItemsSource.
         List<object> headingLevels = Enumerable.Range(1, 6).Select<int, object>(level =>
         {
-            MenuItem item = Entry($"Heading level _{level}", m.InsertHeadingCommand, $"Heading {level}", null, level, null);
+            MenuItem item = Entry($"Heading level _{level}", m.InsertHeadingCommand, null, null, level, $"Heading {level}");
             item.Icon = IconOf($"IconHeading{level}");
             return item;
         }).ToList();
