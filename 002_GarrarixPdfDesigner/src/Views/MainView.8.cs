@@ -309,7 +309,7 @@ public sealed partial class MainView
     // The flyout attached to the text colour button, which holds the colour picker.
     private PopupFlyoutBase? MoreColorsFlyout => FlyoutBase.GetAttachedFlyout(TextColorButton) as PopupFlyoutBase;
 
-    internal ColorPickerPanel TextColorPicker { get; }
+    internal ColorPickerPanel TextColorPicker { get; } = new("Text colour", showAutomatic: true);
 
     // The text colour button: its drop-down lists the colours, and its attached flyout holds the colour
     // picker, which the model asks for through MoreTextColorsRequested.

@@ -19,10 +19,10 @@ public sealed partial class MainView : UserControl
     private readonly DispatcherTimer reloadTimer;
     // Panes slide rather than pop. Instant resizes were the clearest
     // "this app does not feel finished" signal left.
-    private readonly MotionSlot outlineMotion;
-    private readonly MotionSlot sourceMotion;
-    private readonly MotionSlot propertiesMotion;
-    private readonly MotionSlot pageMotion;
+    private readonly MotionSlot outlineMotion = new();
+    private readonly MotionSlot sourceMotion = new();
+    private readonly MotionSlot propertiesMotion = new();
+    private readonly MotionSlot pageMotion = new();
 
     /// <summary>
     /// These index the same grid as SourceColumn, with the splitter at 3 between source and
@@ -43,7 +43,7 @@ public sealed partial class MainView : UserControl
     private double shownSourceWidth;
     private IInputElement focusBeforeError;
     public const double DragThreshold = 5d;
-    private readonly MotionSlot leftRowsMotion;
+    private readonly MotionSlot leftRowsMotion = new();
 
     private DragState pending;
     private DragState dragging;
@@ -139,7 +139,7 @@ public sealed partial class MainView : UserControl
     private DateTime hoveredTabSince;
     private IInputElement focusBeforePrompt;
     private string arrangedShape;
-    private readonly MotionSlot toolboxMotion;
+    private readonly MotionSlot toolboxMotion = new();
     private (Point, double, double)? toolboxResize;
     /// <summary>
     /// Keys are held weakly, so a menu lives only as long as its box, and no entry has to be
