@@ -173,6 +173,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             case nameof(InlineTextEdit.Text):
                 StartListFromTyping(editing);
+                FollowQuickInsert(editing);
                 return;
             case nameof(InlineTextEdit.HasUnsavedChanges):
                 NotifyUndoState();
@@ -188,6 +189,20 @@ public sealed partial class MainViewModel : ObservableObject
                 }
                 return;
         }
+    }
+
+    /// <summary>
+    /// Opens the quick-insert list when the box holds only a typed "/", remembering the paragraph
+    /// it would replace, and filters it by what follows the slash.
+    /// </summary>
+    private void FollowQuickInsert(InlineTextEdit edit)
+    {
+        if (edit.Text == "/" && edit.Element is { } position)
+        {
+            Canvas.QuickInsert.Begin(edit.OriginalContent.Text);
+            quickInsertTarget = new QuickInsertTarget(edit, position, edit.OriginalContent);
+        }
+        Canvas.QuickInsert.Update(edit.Text);
     }
 
     /// <summary>

@@ -1,0 +1,90 @@
+using Avalonia.Headless.XUnit;
+
+namespace GarrarixPdf.Tests.Designer;
+
+/// <summary>Job 11: writing on the canvas — the box that opens over a paragraph, character and paragraph
+/// formatting, and links — each written into the template's source.</summary>
+public sealed class TextEditingTests
+{
+    [AvaloniaFact]
+    public async Task Text_typed_in_the_box_on_the_page_is_written_into_the_paragraph()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+
+        model.EditTextCommand.Execute(null);
+        var box = model.Canvas.TextEdit!;
+        Assert.Equal("Start here.", box.Text);
+        box.Text = "Dear Ms Doe,";
+        box.CommitCommand.Execute(null);
+        await model.LastEdit;
+
+        Assert.Null(model.Canvas.TextEdit);
+        Assert.Contains("<text>Dear Ms Doe,</text>", model.SourceText);
+        Assert.Equal("Edit text, 1 page", model.StatusText);
+        Assert.True(model.IsModified);
+    }
+
+    [AvaloniaFact]
+    public async Task Bold_and_a_link_apply_to_the_selected_words_only()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+        model.EditTextCommand.Execute(null);
+        var box = model.Canvas.TextEdit!;
+
+        box.Select(0, 5);
+        model.ToggleBoldCommand.Execute(null);
+        box.Select(6, 10);
+        await model.SetLinkCommand.ExecuteAsync("https://example.org");
+        Assert.Equal("https://example.org", model.LinkAddress);
+        box.CommitCommand.Execute(null);
+        await model.LastEdit;
+
+        Assert.Contains("<text><strong>Start</strong> <link href=\"https://example.org\">here</link>.</text>", model.SourceText);
+    }
+
+    [AvaloniaFact]
+    public async Task A_link_needs_selected_words()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+        model.EditTextCommand.Execute(null);
+        model.Canvas.TextEdit!.Select(3, 3);
+
+        await model.SetLinkCommand.ExecuteAsync("https://example.org");
+
+        Assert.Equal("Select the text of the link first.", model.StatusText);
+        Assert.False(model.Canvas.TextEdit.HasUnsavedChanges);
+    }
+
+    [AvaloniaFact]
+    public async Task Paragraph_alignment_is_set_on_the_selected_paragraph()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+
+        await model.SetTextAlignmentCommand.ExecuteAsync("center");
+
+        Assert.Contains("<text align=\"center\">Start here.</text>", model.SourceText);
+        Assert.Equal("Align center, 1 page", model.StatusText);
+    }
+
+    [AvaloniaFact]
+    public async Task Typing_into_a_paragraph_that_changed_meanwhile_keeps_the_change_and_shows_the_typing()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+        model.EditTextCommand.Execute(null);
+        var box = model.Canvas.TextEdit!;
+        box.Text = "Typed";
+
+        // The properties panel writes the paragraph's text while the box is still open.
+        model.Properties.Text = "Changed elsewhere";
+        await model.LastEdit;
+        box.CommitCommand.Execute(null);
+
+        Assert.Contains("<text>Changed elsewhere</text>", model.SourceText);
+        Assert.Equal("Cannot write the text: the element changed while you typed. Your text is: Typed", model.StatusText);
+    }
+}
