@@ -10,6 +10,8 @@ internal static class EditingSteps
     {
         var model = DesignerHost.Create(files ?? new TestFiles());
         await model.NewTemplateCommand.ExecuteAsync(null);
+        // The installed fonts load beside the new template and lay its pages out again once they are in.
+        await model.InstalledFontsLoaded;
         return model;
     }
 

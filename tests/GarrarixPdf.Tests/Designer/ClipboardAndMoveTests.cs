@@ -1,0 +1,75 @@
+using Avalonia.Headless.XUnit;
+using Garrarix.Pdf.Designer.Editing;
+
+namespace GarrarixPdf.Tests.Designer;
+
+/// <summary>Job 13: cut, paste, duplicate, delete, move up and down, wrap and unwrap, on the selection.</summary>
+public sealed class ClipboardAndMoveTests
+{
+    [AvaloniaFact]
+    public async Task Move_up_duplicate_and_delete_rearrange_the_flow()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+        await model.InsertHeadingCommand.ExecuteAsync(1);
+
+        await model.MoveSelectionUpCommand.ExecuteAsync(null);
+        Assert.Matches(@"<flow>\s*<h1>Heading</h1>\s*<text>Start here\.</text>", model.Flow());
+        Assert.Equal("Move h1, 1 page", model.StatusText);
+
+        await model.DuplicateSelectionCommand.ExecuteAsync(null);
+        Assert.Matches(@"<flow>\s*<h1>Heading</h1>\s*<h1>Heading</h1>\s*<text>Start here\.</text>", model.Flow());
+
+        await model.DeleteSelectionCommand.ExecuteAsync(null);
+        Assert.Matches(@"<flow>\s*<h1>Heading</h1>\s*<text>Start here\.</text>\s*</flow>", model.Flow());
+    }
+
+    [AvaloniaFact]
+    public async Task Wrapping_puts_the_element_in_a_container_and_unwrapping_takes_it_out_again()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+        var box = ElementCatalog.Wrappers.First(w => w.Name == "box");
+
+        await model.WrapSelectionCommand.ExecuteAsync(box);
+        Assert.Matches(@"<flow>\s*<box>\s*<text>Start here\.</text>\s*</box>", model.Flow());
+        Assert.Equal("box", model.SelectedOutlineNode?.Name);
+
+        await model.UnwrapSelectionCommand.ExecuteAsync(null);
+        Assert.Matches(@"<flow>\s*<text>Start here\.</text>\s*</flow>", model.Flow());
+    }
+
+    [AvaloniaFact]
+    public async Task Cut_removes_the_element_and_paste_says_when_the_clipboard_holds_nothing()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+        await model.InsertHeadingCommand.ExecuteAsync(1);
+
+        await model.CutSelectionCommand.ExecuteAsync(null);
+        Assert.DoesNotContain("<h1>", model.SourceText);
+
+        // The headless host has no window, so its clipboard keeps nothing.
+        await model.PasteCommand.ExecuteAsync(null);
+        Assert.Equal("The clipboard holds nothing to paste: no AXT element, picture or file.", model.StatusText);
+        Assert.DoesNotContain("<h1>", model.SourceText);
+    }
+
+    [AvaloniaFact]
+    public async Task The_root_stays_the_ends_of_a_flow_do_not_move_out_and_a_contents_list_is_not_duplicated()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("document");
+        Assert.False(model.DeleteSelectionCommand.CanExecute(null));
+        Assert.False(model.DuplicateSelectionCommand.CanExecute(null));
+
+        model.Select("text");
+        Assert.False(model.MoveSelectionUpCommand.CanExecute(null));
+        Assert.False(model.MoveSelectionDownCommand.CanExecute(null));
+
+        await model.InsertItemCommand.ExecuteAsync(model.Toolbox.AllItems.First(i => i.Id == "toc"));
+        Assert.Equal("toc", model.SelectedOutlineNode?.Name);
+        Assert.False(model.DuplicateSelectionCommand.CanExecute(null));
+        Assert.True(model.MoveSelectionUpCommand.CanExecute(null));
+    }
+}

@@ -1,0 +1,77 @@
+using Avalonia.Headless.XUnit;
+using Garrarix.Pdf.Designer.Services;
+
+namespace GarrarixPdf.Tests.Designer;
+
+/// <summary>Job 12: inserting elements from the menus, the toolbox and quick insert; the built-in building
+/// blocks and the user's own.</summary>
+public sealed class InsertTests
+{
+    [AvaloniaFact]
+    public async Task A_heading_from_the_menu_goes_after_the_selected_paragraph_and_is_selected()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+
+        await model.InsertHeadingCommand.ExecuteAsync(2);
+
+        Assert.Matches(@"<text>Start here\.</text>\s*<h2>Heading</h2>\s*</flow>", model.Flow());
+        Assert.Equal("h2", model.SelectedOutlineNode?.Name);
+        Assert.Equal("Insert heading 2, 1 page", model.StatusText);
+    }
+
+    [AvaloniaFact]
+    public async Task A_block_goes_inside_a_selected_container_and_a_header_block_into_the_master_header()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("flow");
+        await model.InsertItemCommand.ExecuteAsync(model.Toolbox.AllItems.First(i => i.Id == "heading-paragraph"));
+
+        Assert.Matches(@"<text>Start here\.</text>\s*<h2>Heading</h2>\s*<text>A paragraph of text below the heading\.</text>\s*</flow>", model.Flow());
+
+        model.Select("text");
+        await model.InsertItemCommand.ExecuteAsync(model.Toolbox.AllItems.First(i => i.Id == "letterhead"));
+
+        Assert.Matches(@"<master size=""A4"" margin=""20mm"">\s*<header>\s*<text align=""right"" bold=""true"" size=""14"">Sender Ltd</text>", model.SourceText);
+        Assert.Equal("Insert letterhead, 1 page", model.StatusText);
+    }
+
+    [AvaloniaFact]
+    public async Task A_slash_typed_in_a_paragraph_opens_quick_insert_and_the_choice_replaces_the_paragraph()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+
+        model.QuickInsertCommand.Execute(null);
+        var quick = model.Canvas.QuickInsert;
+        Assert.True(quick.IsOpen);
+        Assert.True(quick.ReplacesText);
+        model.Canvas.TextEdit!.Text = "/tab";
+        Assert.Equal(["Table", "Table of contents", "Item table"], quick.Results.Select(r => r.Title));
+        await quick.ChooseCommand.ExecuteAsync(null);
+        await model.LastEdit;
+
+        Assert.DoesNotContain("Start here.", model.SourceText);
+        Assert.Matches(@"<flow>\s*<table ", model.Flow());
+        Assert.False(quick.IsOpen);
+    }
+
+    [AvaloniaFact]
+    public async Task A_block_the_user_saved_is_in_the_toolbox_after_a_restart_and_inserts_its_markup()
+    {
+        var settings = new InMemorySettingsStore();
+        var first = DesignerHost.Create(new TestFiles(), platform => platform with { Settings = settings });
+        await first.NewTemplateCommand.ExecuteAsync(null);
+        first.Select("text");
+        first.SaveSelectionAsBlockCommand.Execute(null);
+        Assert.Equal("Saved the building block My text Start here.. It is in the toolbox under My blocks.", first.StatusText);
+
+        var model = DesignerHost.Create(new TestFiles(), platform => platform with { Settings = settings });
+        await model.NewTemplateCommand.ExecuteAsync(null);
+        var saved = Assert.Single(model.Toolbox.AllItems, i => i.Block is { IsUserBlock: true });
+        model.Select("text");
+        await model.InsertItemCommand.ExecuteAsync(saved);
+
+        Assert.Matches(@"<flow>\s*<text>Start here\.</text>\s*<text>Start here\.</text>\s*</flow>", model.Flow());
+    }
+}
