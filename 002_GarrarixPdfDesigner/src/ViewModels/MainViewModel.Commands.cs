@@ -38,6 +38,22 @@ public sealed partial class MainViewModel : ObservableObject
         ProblemItems = [];
         StyleItems = [];
         LinkedSheets = [];
+        // The style properties the styles panel edits as text; the four flags and the alignment have forms of their own.
+        StyleFields =
+        [
+            new StyleField(StyleProperty.Font, "Font", "The font family, such as Helvetica"),
+            new StyleField(StyleProperty.Size, "Size", "The font size, such as 11pt"),
+            new StyleField(StyleProperty.Color, "Colour", "The text colour, such as #1f2937"),
+            new StyleField(StyleProperty.LineHeight, "Line height", "The line height, such as 1.4"),
+            new StyleField(StyleProperty.SpaceBefore, "Space before", "The space above, such as 6pt"),
+            new StyleField(StyleProperty.SpaceAfter, "Space after", "The space below, such as 6pt"),
+            new StyleField(StyleProperty.Indent, "First line", "The indent of the first line, such as 12pt"),
+            new StyleField(StyleProperty.LeftIndent, "Left indent", "The indent on the left, such as 12pt"),
+            new StyleField(StyleProperty.RightIndent, "Right indent", "The indent on the right, such as 12pt"),
+            new StyleField(StyleProperty.Fill, "Fill", "The background colour"),
+            new StyleField(StyleProperty.Border, "Border", "The border, such as 0.5pt solid #999999"),
+            new StyleField(StyleProperty.Padding, "Padding", "The space inside the border, such as 4pt"),
+        ];
         FontFamilyChoices = [];
         FontCatalog = new FontCatalog();
         PageSetupDialog = new PageSetupDialogViewModel();
