@@ -394,7 +394,8 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 refusal = exception.Message;
             }
-            return typedStep;
+            // The change is what is shown; the typed text alone when the change was refused.
+            return result is { } changed ? new EditResult(changed.Label, changed.Selection) : typedStep;
         });
         if (refusal != null)
         {

@@ -558,7 +558,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>Inserts a toolbox item at the selection, or at the end of the flow when nothing is selected.</summary>
     [RelayCommand(CanExecute = nameof(CanEdit))]
-    private Task InsertItemAsync(ToolboxItem? item) => InsertAtSelectionAsync(item,
+    private Task InsertItemAsync(ToolboxItem? item) => item is not null && SelectedOutlineNode is null
+        ? DropItemAsync(item, null, DropPlacement.Inside)
+        : InsertAtSelectionAsync(item,
         SelectedOutlineNode is { } selected && editor?.ElementAt(selected.Position) is { } here && ElementCatalog.AcceptsBlocks(here.LocalName)
             ? DropPlacement.Inside
             : DropPlacement.After);

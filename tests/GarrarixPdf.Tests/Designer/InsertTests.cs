@@ -21,6 +21,18 @@ public sealed class InsertTests
     }
 
     [AvaloniaFact]
+    public async Task With_nothing_selected_an_element_goes_at_the_end_of_the_flow()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        Assert.Null(model.SelectedOutlineNode);
+
+        await model.InsertItemCommand.ExecuteAsync(model.Toolbox.AllItems.First(i => i.Id == "h3"));
+
+        Assert.Matches(@"<text>Start here\.</text>\s*<h3>Heading</h3>\s*</flow>", model.Flow());
+        Assert.Equal("Insert heading 3, 1 page", model.StatusText);
+    }
+
+    [AvaloniaFact]
     public async Task A_block_goes_inside_a_selected_container_and_a_header_block_into_the_master_header()
     {
         var model = await EditingSteps.NewBlankAsync();

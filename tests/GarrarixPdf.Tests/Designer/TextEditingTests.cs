@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using Garrarix.Pdf.Designer.ViewModels;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -86,5 +87,49 @@ public sealed class TextEditingTests
 
         Assert.Contains("<text>Changed elsewhere</text>", model.SourceText);
         Assert.Equal("Cannot write the text: the element changed while you typed. Your text is: Typed", model.StatusText);
+    }
+
+    [AvaloniaFact]
+    public async Task Enter_splits_the_paragraph_at_the_caret_and_writing_goes_on_in_the_new_one()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+        model.EditTextCommand.Execute(null);
+        var box = model.Canvas.TextEdit!;
+        box.Select(6, 6);
+
+        Assert.True(box.Act(TextEditAction.NewParagraph));
+        await model.LastEdit;
+        Assert.Equal("New paragraph, 1 page", model.StatusText);
+
+        Assert.Matches(@"<flow>\s*<text>Start </text>\s*<text>here\.</text>\s*</flow>", model.Flow());
+        Assert.Equal("here.", model.Canvas.TextEdit?.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task A_dash_typed_at_the_start_of_a_paragraph_turns_it_into_a_list()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+        model.EditTextCommand.Execute(null);
+
+        model.Canvas.TextEdit!.Text = "- Start here.";
+        await model.LastEdit;
+
+        Assert.Matches(@"<flow>\s*<list marker=""disc"">\s*<item>Start here\.</item>\s*</list>\s*</flow>", model.Flow());
+        Assert.Equal("Start a bulleted list, 1 page", model.StatusText);
+    }
+
+    [AvaloniaFact]
+    public async Task Bold_without_the_box_open_makes_the_whole_selected_paragraph_bold()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+
+        model.ToggleBoldCommand.Execute(null);
+        await model.LastEdit;
+
+        Assert.Contains("<text bold=\"true\">Start here.</text>", model.Flow());
+        Assert.True(model.IsBold);
     }
 }
