@@ -23,7 +23,7 @@ public static class Program
 
     /// <summary>The desktop platform: settings kept in a file between runs (the recent files and
     /// the open tabs come back from them), the computer's fonts, and the document named at launch.
-    /// Crash reports go into a folder beside the settings. The app adds the storage-provider file service and the designer licence over these settings.</summary>
+    /// Crash reports go into a folder beside the settings; pictures and fonts kept apart from a template, into folders beside it. The app adds the storage-provider file service and the designer licence over these settings.</summary>
     public static DesignerPlatform Desktop(DesignerStartup startup)
     {
         var settings = new FallbackSettingsStore(
@@ -33,6 +33,7 @@ public static class Program
             {
                 Startup = startup,
                 CrashLog = new FileCrashLog(FileCrashLog.DefaultFolder),
+                Assets = new FileAssetStore(),
             };
     }
 }

@@ -94,4 +94,29 @@ public sealed class PictureTests
         Assert.Contains("alt=\"A red bar\"", model.Flow());
         Assert.Equal("Set alt, 1 page", model.StatusText);
     }
+
+    [AvaloniaFact]
+    public async Task In_a_template_with_a_folder_a_picture_can_be_kept_in_the_assets_folder_beside_it()
+    {
+        var folder = Directory.CreateTempSubdirectory("designer-pictures").FullName;
+        try
+        {
+            var files = new TestFiles();
+            var model = DesignerHost.Create(files, platform => platform with { Assets = new FileAssetStore() });
+            files.ToOpen.Enqueue(new OpenedFile("letter.axt", System.Text.Encoding.UTF8.GetBytes(TemplateLibrary.BlankSource("A4"))) { Folder = folder });
+            await model.OpenCommand.ExecuteAsync(null);
+            model.KeepImagesInFolder = true;
+            model.Select("text");
+
+            files.ToOpen.Enqueue(new OpenedFile("red.png", Convert.FromBase64String(Red)));
+            await model.InsertPictureCommand.ExecuteAsync(null);
+
+            Assert.Matches(@"<image src=""assets/red\.png"" width=""[0-9.]+mm"" alt=""Red""/>", model.Flow());
+            Assert.Equal(Convert.FromBase64String(Red), File.ReadAllBytes(Path.Combine(folder, "assets", "red.png")));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
 }
