@@ -301,7 +301,22 @@ public sealed partial class MainViewModel : ObservableObject
 
     public bool HasLinkedSheets => LinkedSheets.Count != 0;
 
-    public IReadOnlyList<StyleField> StyleFields { get; }
+    /// <summary>The style settings the panel edits as text; the four flags and the alignment have controls of their own.</summary>
+    public IReadOnlyList<StyleField> StyleFields { get; } =
+    [
+        new(StyleProperty.Font, "Font", "The font family."),
+        new(StyleProperty.Size, "Size", "The font size, in points."),
+        new(StyleProperty.Color, "Colour", "The colour of the text."),
+        new(StyleProperty.LineHeight, "Line height", "The line height, as a multiple of the size."),
+        new(StyleProperty.SpaceBefore, "Space before", "The space above the paragraph."),
+        new(StyleProperty.SpaceAfter, "Space after", "The space below the paragraph."),
+        new(StyleProperty.Indent, "First line", "The indent of the first line."),
+        new(StyleProperty.LeftIndent, "Left indent", "The indent from the left."),
+        new(StyleProperty.RightIndent, "Right indent", "The indent from the right."),
+        new(StyleProperty.Fill, "Fill", "The background colour."),
+        new(StyleProperty.Border, "Border", "The border around the paragraph."),
+        new(StyleProperty.Padding, "Padding", "The space inside the border."),
+    ];
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowElementTree))]

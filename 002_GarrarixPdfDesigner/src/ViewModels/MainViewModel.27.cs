@@ -55,9 +55,15 @@ public sealed partial class MainViewModel : ObservableObject
         // guidesFollowSave applies to one file change only. When it is set, the current guides are
         // kept under the new key instead of being reloaded.
         guidesFollowSave = false;
+        // The tab shows the file it now holds: its name, folder and path.
+        SyncActiveTab();
     }
 
-    partial void OnIsModifiedChanged(bool value) => OnPropertyChanged(nameof(SaveStateText));
+    partial void OnIsModifiedChanged(bool value)
+    {
+        OnPropertyChanged(nameof(SaveStateText));
+        SyncActiveTab();
+    }
 
     partial void OnSourceTextChanged(string value)
     {

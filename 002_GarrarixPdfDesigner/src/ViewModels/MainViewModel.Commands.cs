@@ -301,6 +301,8 @@ public sealed partial class MainViewModel : ObservableObject
     private async Task WriteTemplateAsync(bool choose, CancellationToken cancellationToken)
     {
         CommitWriting();
+        // Source typed a moment ago is laid out first, so the file holds it.
+        await ApplyPendingEditAsync().ConfigureAwait(true);
         if (document is not { } doc)
         {
             return;
