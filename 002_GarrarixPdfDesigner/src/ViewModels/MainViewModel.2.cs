@@ -118,6 +118,9 @@ public sealed partial class MainViewModel : ObservableObject
         "Subsection",
         "A subsubsection",
         "A subsubsubsection",
+        "Heading 6",
+        "Quote",
+        "Caption",
     ];
 
     public static IReadOnlyList<string> BookmarkDepthChoices => ContentsDialogViewModel.DepthChoices;

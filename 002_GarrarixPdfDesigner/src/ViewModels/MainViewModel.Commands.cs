@@ -535,8 +535,9 @@ public sealed partial class MainViewModel : ObservableObject
         {
             return;
         }
+        // The status returned describes the file; License follows the licence in force through StatusChanged,
+        // so a rejected file leaves the last valid licence showing.
         DesignerLicenseStatus status = license.Load(file.Content);
-        License = status;
         StatusText = status.IsUsable
             ? "Loaded the licence" + (status.Licensee is { } who ? " of " + who : string.Empty) + "."
             : "The licence was not loaded: " + (status.Problem ?? "it is not valid") + ".";
