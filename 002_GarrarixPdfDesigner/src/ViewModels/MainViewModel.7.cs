@@ -492,8 +492,8 @@ public sealed partial class MainViewModel : ObservableObject
 
         var allowed = new List<ToolboxItem>();
 
-        // Items that name no elements are never offered.
-        foreach (var item in from item in Toolbox.AllItems where NamesOf(item) is { Count: > 0 } select item)
+        // Only the catalogue's elements are offered, by their group; items that name no elements never are.
+        foreach (var item in from item in Toolbox.AllItems where item.Group is not null && NamesOf(item) is { Count: > 0 } select item)
         {
             var names = NamesOf(item);
 

@@ -1,4 +1,11 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.VisualTree;
+using Garrarix.Pdf.Designer.Views;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
 
@@ -37,6 +44,43 @@ public sealed class PreferencesTests
 
         Assert.True(model.Palette.IsOpen);
         Assert.Equal("Undo is not available now. There is nothing to undo.", model.Palette.Message);
+    }
+
+    [AvaloniaFact]
+    public async Task The_window_keys_open_the_palette_step_the_tabs_and_toggle_focus_mode()
+    {
+        var model = Run();
+        await model.NewTemplateCommand.ExecuteAsync(MainViewModel.Blanks[0]);
+        await model.NewTemplateCommand.ExecuteAsync(MainViewModel.Blanks[2]);
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        var view = window.GetVisualDescendants().OfType<MainView>().Single();
+        // A key reaches the designer's shortcuts from what has the focus inside its view.
+        void Press(PhysicalKey key, RawInputModifiers modifiers)
+        {
+            if (window.FocusManager?.GetFocusedElement() is not Visual focused || !view.IsVisualAncestorOf(focused))
+            {
+                view.GetVisualDescendants().OfType<InputElement>().First(e => e.Focusable && e.IsEffectivelyVisible && e.IsEffectivelyEnabled).Focus();
+            }
+            window.KeyPressQwerty(key, modifiers);
+        }
+
+        Press(PhysicalKey.K, RawInputModifiers.Control);
+        Assert.True(model.Palette.IsOpen);
+        Press(PhysicalKey.K, RawInputModifiers.Control);
+        Assert.False(model.Palette.IsOpen);
+
+        Press(PhysicalKey.Tab, RawInputModifiers.Control);
+        for (int i = 0; i < 200 && model.ActiveTab != model.Tabs[0]; i++)
+        {
+            await Task.Delay(10);
+        }
+        Assert.Same(model.Tabs[0], model.ActiveTab);
+
+        Press(PhysicalKey.F, RawInputModifiers.Control | RawInputModifiers.Shift);
+        Assert.True(model.IsFocusMode);
+        Press(PhysicalKey.Escape, RawInputModifiers.None);
+        Assert.False(model.IsFocusMode);
     }
 
     [AvaloniaFact]
