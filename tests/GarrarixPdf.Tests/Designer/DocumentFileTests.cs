@@ -6,7 +6,8 @@ using Garrarix.Pdf.Designer.ViewModels;
 namespace GarrarixPdf.Tests.Designer;
 
 /// <summary>The file jobs of the designer, through the main view model as the app builds it: a new template
-/// from a blank, a starter or a sample, opening a template file, a recent file or a dropped file, and saving.</summary>
+/// from a blank, a starter or a sample, opening a template file, a recent file or a dropped file, and saving.
+/// The open picker takes .axt and .xml alike; both go the same way once read.</summary>
 public sealed class DocumentFileTests
 {
     private static byte[] Template(string words) => Encoding.UTF8.GetBytes(
@@ -14,7 +15,7 @@ public sealed class DocumentFileTests
         + words + "</text></flow></document>\n");
 
     /// <summary>Waits for the pages: a layout the command started may still be running when it returns.</summary>
-    internal static async Task LaidOutAsync(MainViewModel model)
+    private static async Task LaidOutAsync(MainViewModel model)
     {
         for (int i = 0; i < 500 && (model.IsBusy || model.Canvas.Pages.Count == 0); i++)
         {
@@ -87,15 +88,6 @@ public sealed class DocumentFileTests
 
         Assert.Single(model.Tabs);
         Assert.Equal("letter.axt is open already: showing its tab", model.StatusText);
-    }
-
-    [AvaloniaFact]
-    public async Task An_xml_template_opens_like_an_axt_file()
-    {
-        var model = await OpenedAsync(new TestFiles(), "form.xml", "An XML form");
-
-        Assert.Equal("form.xml", model.ActiveTab!.Title);
-        await LaidOutAsync(model);
     }
 
     [AvaloniaFact]

@@ -193,7 +193,7 @@ public sealed class TabsAndSessionTests
         var first = Run();
         await first.NewTemplateCommand.ExecuteAsync(MainViewModel.Starters.First(s => s.Id == "invoice"));
         Type(first, "</flow>", "<text>Kept as a draft</text></flow>");
-        for (int i = 0; i < 300 && Run().PendingDraft is null; i++)
+        for (int i = 0; i < 300 && store.GetValue(DraftStore.DraftKey) is null; i++)
         {
             await Task.Delay(10);
         }
