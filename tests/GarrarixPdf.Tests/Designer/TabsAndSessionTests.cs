@@ -165,6 +165,34 @@ public sealed class TabsAndSessionTests
     }
 
     [AvaloniaFact]
+    public async Task A_file_named_on_the_command_line_opens_once_and_a_missing_one_is_reported()
+    {
+        var folder = Directory.CreateTempSubdirectory("garrarix-start-");
+        try
+        {
+            var path = Path.Combine(folder.FullName, "letter.axt");
+            File.WriteAllBytes(path, Template("From the command line"));
+            var model = Run();
+
+            await model.StartAsync(DesignerStartup.FromArguments([path]));
+            await model.StartAsync(DesignerStartup.FromArguments([path]));
+
+            Assert.Equal("letter.axt", Assert.Single(model.Tabs).Title);
+            Assert.Contains("From the command line", model.SourceText);
+
+            var missing = Path.Combine(folder.FullName, "gone.axt");
+            await model.StartAsync(DesignerStartup.FromArguments([missing]));
+
+            Assert.StartsWith("Cannot open " + missing + ": ", model.StatusText);
+            Assert.Single(model.Tabs);
+        }
+        finally
+        {
+            folder.Delete(recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task On_exit_each_unsaved_tab_is_asked_about_and_a_discarded_one_is_not_reopened()
     {
         var first = Run();
