@@ -301,7 +301,21 @@ public sealed partial class MainViewModel : ObservableObject
 
     public bool HasLinkedSheets => LinkedSheets.Count != 0;
 
-    public IReadOnlyList<StyleField> StyleFields { get; }
+    public IReadOnlyList<StyleField> StyleFields { get; } =
+    [
+        new(StyleProperty.Font, "Font", "The font family, such as Helvetica"),
+        new(StyleProperty.Size, "Size", "The font size, such as 11pt"),
+        new(StyleProperty.Color, "Colour", "The text colour, such as #333333"),
+        new(StyleProperty.LineHeight, "Line height", "The line height, such as 1.4"),
+        new(StyleProperty.SpaceBefore, "Space before", "The space above, such as 6pt"),
+        new(StyleProperty.SpaceAfter, "Space after", "The space below, such as 6pt"),
+        new(StyleProperty.Indent, "First line", "The first line's indent, such as 1em"),
+        new(StyleProperty.LeftIndent, "Left indent", "The indent from the left, such as 10mm"),
+        new(StyleProperty.RightIndent, "Right indent", "The indent from the right, such as 10mm"),
+        new(StyleProperty.Fill, "Fill", "The background colour, such as #F0F0F0"),
+        new(StyleProperty.Border, "Border", "The border, such as 0.5pt solid #000000"),
+        new(StyleProperty.Padding, "Padding", "The space inside the border, such as 4pt"),
+    ];
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowElementTree))]
