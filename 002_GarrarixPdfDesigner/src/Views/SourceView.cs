@@ -9,13 +9,15 @@ namespace Garrarix.Pdf.Designer.Views;
 /// <summary>
 /// The source view: the template's text in an editor. What is typed goes to the model, which
 /// renders the preview again; a text the model loads (another document, an edit on the canvas)
-/// replaces the editor's text.
+/// replaces the editor's text. The element the model selects is shown selected here, and the caret
+/// moved here selects the element around it.
 /// </summary>
 public sealed class SourceView : UserControl
 {
     private readonly TextEditor editor;
     private MainViewModel? model;
     private bool loading;
+    private bool navigating;
 
     public SourceView()
     {
@@ -30,6 +32,13 @@ public sealed class SourceView : UserControl
             if (!loading)
             {
                 model?.EditSource(editor.Text);
+            }
+        };
+        editor.TextArea.Caret.PositionChanged += (_, _) =>
+        {
+            if (!loading && !navigating)
+            {
+                model?.SelectFromSource(editor.CaretOffset);
             }
         };
         Content = editor;
@@ -48,12 +57,14 @@ public sealed class SourceView : UserControl
         if (model is not null)
         {
             model.PropertyChanged -= OnModelChanged;
+            model.SourceNavigationRequested -= OnNavigationRequested;
         }
 
         model = next;
         if (model is not null)
         {
             model.PropertyChanged += OnModelChanged;
+            model.SourceNavigationRequested += OnNavigationRequested;
         }
 
         Load();
@@ -64,6 +75,29 @@ public sealed class SourceView : UserControl
         if (e.PropertyName == nameof(MainViewModel.SourceText))
         {
             Load();
+        }
+    }
+
+    /// <summary>Selects the range the model asks for and scrolls it into view.</summary>
+    private void OnNavigationRequested(object? sender, SourceNavigationEventArgs e)
+    {
+        var document = editor.Document;
+        if (e.Position.Line < 1 || e.Position.Line > document.LineCount)
+        {
+            return;
+        }
+
+        var line = document.GetLineByNumber(e.Position.Line);
+        var offset = line.Offset + Math.Clamp(e.Position.Column - 1, 0, line.Length);
+        navigating = true;
+        try
+        {
+            editor.Select(offset, Math.Min(e.Length, document.TextLength - offset));
+            editor.ScrollTo(e.Position.Line, e.Position.Column);
+        }
+        finally
+        {
+            navigating = false;
         }
     }
 
