@@ -45,9 +45,11 @@ public sealed class SourceView : UserControl
         DataContextChanged += (_, _) => Follow(DataContext as MainViewModel);
     }
 
-    /// <summary>Opens the editor's search box.</summary>
+    /// <summary>Opens the editor's search box; the editor builds it with its template, which a source
+    /// panel that is still opening has not applied yet.</summary>
     public void OpenSearch()
     {
+        editor.ApplyTemplate();
         editor.Focus();
         editor.SearchPanel.Open();
     }

@@ -1,0 +1,92 @@
+using Avalonia.Headless.XUnit;
+using Garrarix.Pdf.Designer.ViewModels;
+using static GarrarixPdf.Tests.Designer.PreviewAndExportTests;
+
+namespace GarrarixPdf.Tests.Designer;
+
+/// <summary>Selecting and inspecting: the outline, select parent, select all, the properties of the
+/// selection and of the document.</summary>
+public sealed class SelectionTests
+{
+    private static IEnumerable<OutlineNode> All(IEnumerable<OutlineNode> nodes) => nodes.SelectMany(n => All(n.Children).Prepend(n));
+
+    private static OutlineNode Flow(MainViewModel model) => All(model.Outline).Single(n => n.Name == "flow");
+
+    [AvaloniaFact]
+    public async Task An_element_picked_in_the_outline_shows_its_properties_and_select_parent_climbs()
+    {
+        var model = await LetterAsync(new TestFiles());
+        var flow = Flow(model);
+        Assert.Equal(10, flow.Children.Count);
+
+        model.SelectedOutlineNode = flow.Children[7];
+        model.ShowSelectionPropertiesCommand.Execute(null);
+
+        Assert.True(model.ShowProperties);
+        Assert.Equal("text", model.Properties.ElementName);
+        Assert.Equal("Write your letter here.", model.Properties.Text);
+        Assert.Equal("4mm", model.Properties.Items.Single(i => i.Name == "space-after").Value);
+
+        model.SelectParentCommand.Execute(null);
+        Assert.Same(flow, model.SelectedOutlineNode);
+        Assert.Equal("flow", model.Properties.ElementName);
+    }
+
+    [AvaloniaFact]
+    public async Task A_change_in_the_properties_is_written_to_the_source_and_the_pages()
+    {
+        var model = await LetterAsync(new TestFiles());
+        model.SelectedOutlineNode = Flow(model).Children[7];
+
+        model.Properties.Text = "Thank you for the parcel.";
+        await Until(() => PageText(model).Contains("Thank you for the parcel.", StringComparison.Ordinal));
+        model.Properties.Items.Single(i => i.Name == "align").Value = "right";
+        await Until(() => model.SourceText.Contains("align=\"right\" space-after=\"4mm\">Thank you", StringComparison.Ordinal)
+            || model.SourceText.Contains("space-after=\"4mm\" align=\"right\">Thank you", StringComparison.Ordinal));
+
+        Assert.DoesNotContain("Write your letter here.", model.SourceText);
+        Assert.True(model.IsModified);
+    }
+
+    [AvaloniaFact]
+    public async Task Select_all_takes_the_siblings_of_the_selection_or_else_the_flow()
+    {
+        var model = await LetterAsync(new TestFiles());
+        var flow = Flow(model);
+
+        model.SelectAllCommand.Execute(null);
+        Assert.Equal(10, model.SelectionCount);
+        Assert.Equal("Selected 10 elements.", model.StatusText);
+
+        model.SelectedOutlineNode = flow;
+        model.SelectAllCommand.Execute(null);
+        Assert.Equal(flow.Parent!.Children.Count, model.SelectionCount);
+        Assert.Contains(flow, model.SelectedPositions.Select(p => OutlineNode.Find(model.Outline, p)));
+    }
+
+    [AvaloniaFact]
+    public async Task Document_properties_show_the_documents_metadata()
+    {
+        var model = await LetterAsync(new TestFiles());
+
+        model.ShowDocumentPropertiesCommand.Execute(null);
+
+        Assert.True(model.ShowProperties);
+        Assert.Equal("document", model.Properties.ElementName);
+        Assert.Equal("Letter", model.Properties.Items.Single(i => i.Name == "title").Value);
+    }
+
+    [AvaloniaFact]
+    public async Task The_outline_filter_keeps_the_matching_elements_and_counts_them()
+    {
+        var model = await LetterAsync(new TestFiles());
+
+        model.OutlineFilter = "master";
+        Assert.Equal("1 element matches.", model.OutlineFilterStatus);
+        Assert.False(Flow(model).IsShown);
+
+        model.ClearOutlineFilterCommand.Execute(null);
+        Assert.Equal("", model.OutlineFilterStatus);
+        Assert.All(All(model.Outline), n => Assert.True(n.IsShown));
+    }
+}
