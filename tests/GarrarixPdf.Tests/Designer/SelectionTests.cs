@@ -33,6 +33,20 @@ public sealed class SelectionTests
     }
 
     [AvaloniaFact]
+    public async Task A_click_on_a_line_of_a_page_selects_its_element()
+    {
+        var model = await LetterAsync(new TestFiles());
+        var glyphs = model.Canvas.Pages[0].Scene.Glyphs;
+        int at = string.Concat(glyphs.Select(g => g.Text)).IndexOf("Dear Ms Doe,", StringComparison.Ordinal);
+        var box = glyphs[at].Bounds;
+
+        model.Canvas.SelectPoint(1, box.Center.X, box.Center.Y);
+
+        Assert.Same(Flow(model).Children[6], model.SelectedOutlineNode);
+        Assert.Equal("Dear Ms Doe,", model.Properties.Text);
+    }
+
+    [AvaloniaFact]
     public async Task A_change_in_the_properties_is_written_to_the_source_and_the_pages()
     {
         var model = await LetterAsync(new TestFiles());
