@@ -103,13 +103,20 @@ public sealed class PreviewAndExportTests
     [AvaloniaFact]
     public async Task Without_a_licence_the_licensed_export_options_stay_off_and_say_why()
     {
-        var model = await LetterAsync(new TestFiles());
+        var files = new TestFiles();
+        var model = await LetterAsync(files);
+        model.OpenCommandPaletteCommand.Execute(null);
 
-        Assert.False(model.IsLicenseFull);
-        foreach (var option in MainViewModel.LicensedOptions)
+        foreach (var (query, reason) in new[] { ("zugferd", "Needs a licence with e-invoicing."), ("signature workflow", "Needs a licence with signature workflows.") })
         {
-            Assert.False(model.UseLicensedOptionCommand.CanExecute(option));
-            Assert.StartsWith("Needs a licence with ", model.LicensedOptionReason(option));
+            model.Palette.Query = query;
+            var entry = model.Palette.Results.Single(e => MainViewModel.LicensedOptions.Any(o => o.Title.TrimEnd('…') == e.Title));
+            Assert.False(entry.IsEnabled);
+            Assert.Equal(reason, entry.UnavailableReason);
+            await entry.RunAsync();
         }
+
+        Assert.Empty(files.Saved);
+        Assert.False(model.IsLicenseFull);
     }
 }
