@@ -9,13 +9,15 @@ namespace Garrarix.Pdf.Designer.Views;
 /// <summary>
 /// The source view: the template's text in an editor. What is typed goes to the model, which
 /// renders the preview again; a text the model loads (another document, an edit on the canvas)
-/// replaces the editor's text.
+/// replaces the editor's text. The element the model selects is shown selected here, and the caret
+/// moved here selects the element around it.
 /// </summary>
 public sealed class SourceView : UserControl
 {
     private readonly TextEditor editor;
     private MainViewModel? model;
     private bool loading;
+    private bool navigating;
 
     public SourceView()
     {
@@ -32,13 +34,22 @@ public sealed class SourceView : UserControl
                 model?.EditSource(editor.Text);
             }
         };
+        editor.TextArea.Caret.PositionChanged += (_, _) =>
+        {
+            if (!loading && !navigating)
+            {
+                model?.SelectFromSource(editor.CaretOffset);
+            }
+        };
         Content = editor;
         DataContextChanged += (_, _) => Follow(DataContext as MainViewModel);
     }
 
-    /// <summary>Opens the editor's search box.</summary>
+    /// <summary>Opens the editor's search box; the editor builds it with its template, which a source
+    /// panel that is still opening has not applied yet.</summary>
     public void OpenSearch()
     {
+        editor.ApplyTemplate();
         editor.Focus();
         editor.SearchPanel.Open();
     }
@@ -48,12 +59,14 @@ public sealed class SourceView : UserControl
         if (model is not null)
         {
             model.PropertyChanged -= OnModelChanged;
+            model.SourceNavigationRequested -= OnNavigationRequested;
         }
 
         model = next;
         if (model is not null)
         {
             model.PropertyChanged += OnModelChanged;
+            model.SourceNavigationRequested += OnNavigationRequested;
         }
 
         Load();
@@ -64,6 +77,29 @@ public sealed class SourceView : UserControl
         if (e.PropertyName == nameof(MainViewModel.SourceText))
         {
             Load();
+        }
+    }
+
+    /// <summary>Selects the range the model asks for and scrolls it into view.</summary>
+    private void OnNavigationRequested(object? sender, SourceNavigationEventArgs e)
+    {
+        var document = editor.Document;
+        if (e.Position.Line < 1 || e.Position.Line > document.LineCount)
+        {
+            return;
+        }
+
+        var line = document.GetLineByNumber(e.Position.Line);
+        var offset = line.Offset + Math.Clamp(e.Position.Column - 1, 0, line.Length);
+        navigating = true;
+        try
+        {
+            editor.Select(offset, Math.Min(e.Length, document.TextLength - offset));
+            editor.ScrollTo(e.Position.Line, e.Position.Column);
+        }
+        finally
+        {
+            navigating = false;
         }
     }
 
