@@ -301,7 +301,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public bool HasLinkedSheets => LinkedSheets.Count != 0;
 
-    public IReadOnlyList<StyleField> StyleFields { get; }
+    public IReadOnlyList<StyleField> StyleFields { get; } = MakeStyleFields();
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowElementTree))]

@@ -327,6 +327,8 @@ public sealed partial class MainViewModel : ObservableObject
         document = doc with { Name = saved.Name, Source = content, Bookmark = saved.Bookmark, IsUntitled = false, IsSample = false };
         savedSource = content;
         IsModified = false;
+        // The guides drawn on the template go with it to the name it is saved under.
+        guidesFollowSave = true;
         CurrentFile = new OpenedFile(saved.Name, content) { Folder = saved.Folder, Bookmark = saved.Bookmark };
         drafts.Clear();
         PendingDraft = null;
@@ -542,7 +544,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>Inserts a toolbox item at the selection, or at the end of the flow when nothing is selected.</summary>
     [RelayCommand(CanExecute = nameof(CanEdit))]
-    private Task InsertItemAsync(ToolboxItem? item) => InsertAtSelectionAsync(item,
+    private Task InsertItemAsync(ToolboxItem? item) => item is not null && SelectedOutlineNode is null
+        ? DropItemAsync(item, null, DropPlacement.Inside)
+        : InsertAtSelectionAsync(item,
         SelectedOutlineNode is { } selected && editor?.ElementAt(selected.Position) is { } here && ElementCatalog.AcceptsBlocks(here.LocalName)
             ? DropPlacement.Inside
             : DropPlacement.After);

@@ -24,6 +24,24 @@ public sealed partial class MainViewModel
         OnPropertyChanged(nameof(HasLinkedSheets));
     }
 
+    /// <summary>The settings a named style takes as typed values; the on/off ones are the flags, and the
+    /// alignment has its own choice.</summary>
+    private static StyleField[] MakeStyleFields() =>
+    [
+        new StyleField(StyleProperty.Font, "Font", "The font family"),
+        new StyleField(StyleProperty.Size, "Size", "The type size, in points or with mm, cm or in"),
+        new StyleField(StyleProperty.Color, "Colour", "The colour of the text"),
+        new StyleField(StyleProperty.LineHeight, "Line height", "The line height, as a factor of the size or a length"),
+        new StyleField(StyleProperty.SpaceBefore, "Space before", "The space above the paragraph"),
+        new StyleField(StyleProperty.SpaceAfter, "Space after", "The space below the paragraph"),
+        new StyleField(StyleProperty.Indent, "First line", "The indent of the first line"),
+        new StyleField(StyleProperty.LeftIndent, "Left indent", "The indent from the left"),
+        new StyleField(StyleProperty.RightIndent, "Right indent", "The indent from the right"),
+        new StyleField(StyleProperty.Fill, "Shading", "The colour behind the paragraph"),
+        new StyleField(StyleProperty.Border, "Border", "The line around the paragraph, such as 0.5pt solid #999999"),
+        new StyleField(StyleProperty.Padding, "Padding", "The space between the border and the text"),
+    ];
+
     private StyleFlag[] MakeStyleFlags()
     {
         StyleFlag[] flags =

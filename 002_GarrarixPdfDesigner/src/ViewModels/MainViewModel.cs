@@ -152,7 +152,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// and the PageDropTarget are equal under their own equality.
     /// </summary>
     private readonly Dictionary<(int, PageDropTarget), PageMoveCheck> triedDrops = new();
-    private IReadOnlyList<PageSection>? sections;
+    private IReadOnlyList<PageSection> sections = [];
     private List<(int First, int Last)>? sectionPages;
     private bool updatingCurrentPage;
     private bool followingView;

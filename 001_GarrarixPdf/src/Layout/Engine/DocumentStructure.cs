@@ -348,7 +348,7 @@ internal sealed class DocumentStructure
             // a toc lists the headings it reaches; a chapter-scoped toc, those
             // after it in its chapter
             foreach ((Node node, TocSpec toc, int headingIndex, int chapter) in _tocs)
-                structure._lists[node] = toc.Kind == TocKind.Headings
+                structure._lists[node] = toc.Kind == TocKind.Contents
                     ? toc.Scope == TocScope.Chapter
                         ? [.. structure.Headings.Where(h => h.Index > headingIndex &&
                                                             h.Chapter == chapter && chapter >= 0 &&

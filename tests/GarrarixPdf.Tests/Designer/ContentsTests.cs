@@ -1,0 +1,88 @@
+using System.Text.RegularExpressions;
+using Avalonia.Headless.XUnit;
+using Garrarix.Pdf;
+using Garrarix.Pdf.Designer.Services;
+using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Document;
+using Garrarix.Pdf.Extract;
+
+namespace GarrarixPdf.Tests.Designer;
+
+/// <summary>The table of contents, the lists of figures and tables, the chapters and the bookmarks, through the
+/// main view model's own commands and read back from the exported PDF.</summary>
+public sealed class ContentsTests
+{
+    private static IEnumerable<OutlineNode> Nodes(IEnumerable<OutlineNode> roots)
+        => roots.SelectMany(n => Nodes(n.Children).Prepend(n));
+
+    private static async Task<MainViewModel> NewReportAsync(TestFiles files)
+    {
+        var vm = DesignerHost.Create(files);
+        await vm.InstalledFontsLoaded;
+        await vm.NewTemplateCommand.ExecuteAsync(TemplateLibrary.Find("report"));
+        return vm;
+    }
+
+    private static async Task<byte[]> ExportAsync(MainViewModel vm, TestFiles files)
+    {
+        files.Saved.Clear();
+        await vm.ExportPdfCommand.ExecuteAsync(null);
+        return files.Saved["report.pdf"];
+    }
+
+    [AvaloniaFact]
+    public async Task A_table_of_contents_lists_the_headings_with_their_pages()
+    {
+        var files = new TestFiles();
+        var vm = await NewReportAsync(files);
+        vm.SelectElements([Nodes(vm.Outline).First(n => n.Name == "h1").Position]);
+
+        vm.OpenTableOfContentsDialogCommand.Execute(null);
+        await vm.ConfirmContentsDialogCommand.ExecuteAsync(null);
+
+        Assert.Equal("Insert table of contents, 1 page", vm.StatusText);
+        Assert.Contains("<h1>Report</h1>\n    <toc/>", vm.SourceText);
+        using var pdf = PdfFile.Open(await ExportAsync(vm, files));
+        var text = PdfExtractor.ExtractText(pdf).ReplaceLineEndings("\n");
+        Assert.Contains("Report\nContents\nReport . . ", text);
+        foreach (var heading in new[] { "Report", "Figures", "Notes" })
+        {
+            Assert.Matches(new Regex("^" + heading + "( \\.)+ 1$", RegexOptions.Multiline), text);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_chapters_follow_the_headings_and_lead_to_them()
+    {
+        var vm = await NewReportAsync(new TestFiles());
+
+        Assert.Equal(["Report"], vm.Chapters.Select(c => c.Title));
+        Assert.Equal(["Figures", "Notes"], vm.Chapters[0].Children.Select(c => c.Title));
+        var notes = vm.Chapters[0].Children[1];
+        Assert.Equal(1, notes.PageNumber);
+
+        vm.GoToChapter(notes);
+
+        Assert.Equal(notes.Position, vm.SelectedOutlineNode?.Position);
+        Assert.Same(notes, vm.SelectedChapter);
+    }
+
+    [AvaloniaFact]
+    public async Task The_bookmark_depth_decides_which_headings_the_pdf_bookmarks()
+    {
+        var files = new TestFiles();
+        var vm = await NewReportAsync(files);
+        using (var all = PdfDocument.Open(await ExportAsync(vm, files)))
+        {
+            Assert.Equal(["Report", "Figures", "Notes"], all.Outline.All().Select(i => i.Title));
+        }
+
+        vm.BookmarkDepthIndex = 0;
+        await vm.LastEdit;
+
+        Assert.Equal("Set the bookmarks, 1 page", vm.StatusText);
+        Assert.Contains("bookmarks=\"1\"", vm.SourceText);
+        using var top = PdfDocument.Open(await ExportAsync(vm, files));
+        Assert.Equal(["Report"], top.Outline.All().Select(i => i.Title));
+    }
+}

@@ -1,0 +1,122 @@
+using System.Text;
+using Avalonia.Headless.XUnit;
+using Garrarix.Pdf;
+using Garrarix.Pdf.Designer.Services;
+using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Extract;
+
+namespace GarrarixPdf.Tests.Designer;
+
+/// <summary>Sample data: opening and editing it, switching records, inserting data and page fields, repeating
+/// and showing only if; each read back from the exported PDF.</summary>
+public sealed class DataTests
+{
+    private static IEnumerable<OutlineNode> Nodes(IEnumerable<OutlineNode> roots)
+        => roots.SelectMany(n => Nodes(n.Children).Prepend(n));
+
+    private static async Task<MainViewModel> NewAsync(TestFiles files)
+    {
+        var vm = DesignerHost.Create(files);
+        await vm.InstalledFontsLoaded;
+        await vm.NewTemplateCommand.ExecuteAsync(null);
+        return vm;
+    }
+
+    private static async Task<string> ExportedTextAsync(MainViewModel vm, TestFiles files)
+    {
+        files.Saved.Clear();
+        await vm.ExportPdfCommand.ExecuteAsync(null);
+        using var pdf = PdfFile.Open(files.Saved["Untitled.pdf"]);
+        return PdfExtractor.ExtractText(pdf);
+    }
+
+    private void SelectFirstText(MainViewModel vm) => vm.SelectElements([Nodes(vm.Outline).First(n => n.Name == "text").Position]);
+
+    [AvaloniaFact]
+    public async Task A_field_filled_from_a_csv_file_shows_the_record_chosen()
+    {
+        var files = new TestFiles();
+        var vm = await NewAsync(files);
+        SelectFirstText(vm);
+        await vm.InsertFieldCommand.ExecuteAsync("name");
+        files.ToOpen.Enqueue(new OpenedFile("people.csv", Encoding.UTF8.GetBytes("name,city\nAnn Archer,Leeds\nBob Baker,York\n")));
+
+        await vm.OpenDataCommand.ExecuteAsync(null);
+        Assert.Equal("Opened people.csv (2 records), 1 page", vm.StatusText);
+        vm.ShowSampleData = true;
+        var first = await ExportedTextAsync(vm, files);
+        vm.SelectedRecordIndex = 1;
+        var second = await ExportedTextAsync(vm, files);
+
+        Assert.Contains("<text>Start here. {name}</text>", vm.SourceText);
+        Assert.Equal(["1: Ann Archer", "2: Bob Baker"], vm.Records);
+        Assert.Equal("Start here. Ann Archer", first.Trim());
+        Assert.Equal("Start here. Bob Baker", second.Trim());
+    }
+
+    [AvaloniaFact]
+    public async Task Sample_data_typed_in_the_editor_fills_the_fields_and_bad_json_is_only_reported()
+    {
+        var files = new TestFiles();
+        var vm = await NewAsync(files);
+        SelectFirstText(vm);
+        await vm.InsertFieldCommand.ExecuteAsync("name");
+        vm.ShowSampleData = true;
+
+        await vm.SetSampleDataTextAsync("""{ "name": "Cy Carter" }""");
+        Assert.Equal("Start here. Cy Carter", (await ExportedTextAsync(vm, files)).Trim());
+        await vm.SetSampleDataTextAsync("""{ "name": "Di""");
+
+        Assert.StartsWith("Line 1: ", vm.SampleDataProblem);
+        Assert.Equal("Start here. Cy Carter", (await ExportedTextAsync(vm, files)).Trim());
+    }
+
+    [AvaloniaFact]
+    public async Task Every_page_field_is_one_the_library_renders()
+    {
+        var files = new TestFiles();
+        var vm = await NewAsync(files);
+
+        foreach (var field in MainViewModel.PageFields)
+        {
+            await vm.InsertPageFieldCommand.ExecuteAsync(field.Key);
+        }
+
+        Assert.Contains("<text>" + string.Join(" ", MainViewModel.PageFields.Select(f => f.Token)) + "</text>", vm.SourceText);
+        Assert.Equal("Start here.\n" + string.Join(" ", MainViewModel.PageFields.Select(_ => "1")), (await ExportedTextAsync(vm, files)).Trim().ReplaceLineEndings("\n"));
+    }
+
+    [AvaloniaFact]
+    public async Task A_paragraph_repeated_for_a_list_shows_once_an_item()
+    {
+        var files = new TestFiles();
+        var vm = await NewAsync(files);
+        await vm.SetSampleDataTextAsync("""{ "items": [ { "n": "one" }, { "n": "two" } ] }""");
+        vm.ShowSampleData = true;
+        SelectFirstText(vm);
+
+        await vm.RepeatSelectionCommand.ExecuteAsync("items");
+
+        Assert.Equal("Repeat for each item of items, 1 page", vm.StatusText);
+        Assert.Contains("<for each=\"item in items\">\n      <text>Start here.</text>\n    </for>", vm.SourceText);
+        Assert.Equal("Start here.\nStart here.", (await ExportedTextAsync(vm, files)).Trim().ReplaceLineEndings("\n"));
+    }
+
+    [AvaloniaFact]
+    public async Task A_paragraph_shown_only_if_shows_as_the_test_decides()
+    {
+        var files = new TestFiles();
+        var vm = await NewAsync(files);
+        await vm.SetSampleDataTextAsync("""{ "vip": false }""");
+        vm.ShowSampleData = true;
+        SelectFirstText(vm);
+
+        await vm.ShowOnlyIfCommand.ExecuteAsync("vip");
+        var hidden = await ExportedTextAsync(vm, files);
+        await vm.SetSampleDataTextAsync("""{ "vip": true }""");
+
+        Assert.Contains("<if test=\"vip\">\n      <text>Start here.</text>\n    </if>", vm.SourceText);
+        Assert.Equal(string.Empty, hidden.Trim());
+        Assert.Equal("Start here.", (await ExportedTextAsync(vm, files)).Trim());
+    }
+}

@@ -1,0 +1,145 @@
+using System.Text;
+using Avalonia.Headless.XUnit;
+using Garrarix.Pdf.Designer.Services;
+using Garrarix.Pdf.Designer.ViewModels;
+
+namespace GarrarixPdf.Tests.Designer;
+
+/// <summary>Placement, alignment and distribution, the letter standards, guides, rulers and zoom: each job
+/// through the main view model's own commands, as a user drives them.</summary>
+public sealed class LayoutToolsTests
+{
+    private static string Template(string flow) => $"""
+        <?xml version="1.0" encoding="utf-8"?>
+        <document xmlns="urn:garrarix:pdf:template:1" lang="en" title="Test">
+          <master size="A4" margin="20mm"/>
+          <flow>
+        {flow}
+          </flow>
+        </document>
+        """;
+
+    private static async Task<MainViewModel> OpenAsync(TestFiles files, string name, string source)
+    {
+        var vm = DesignerHost.Create(files);
+        await vm.InstalledFontsLoaded;
+        files.ToOpen.Enqueue(new OpenedFile(name, Encoding.UTF8.GetBytes(source)) { Bookmark = name });
+        await vm.OpenCommand.ExecuteAsync(null);
+        return vm;
+    }
+
+    private static IEnumerable<OutlineNode> Nodes(IEnumerable<OutlineNode> roots)
+        => roots.SelectMany(n => Nodes(n.Children).Prepend(n));
+
+    [AvaloniaFact]
+    public async Task Distributing_three_places_spaces_them_evenly_between_the_outer_two()
+    {
+        var vm = await OpenAsync(new TestFiles(), "places.axt", Template("""
+            <place x="0mm" y="0mm" width="10mm"><text>A</text></place>
+            <place x="30mm" y="0mm" width="10mm"><text>B</text></place>
+            <place x="100mm" y="0mm" width="20mm"><text>C</text></place>
+            """));
+        vm.SelectElements([.. Nodes(vm.Outline).Where(n => n.Name == "place").Select(n => n.Position)]);
+
+        await vm.DistributeSelectionCommand.ExecuteAsync(false);
+
+        Assert.Equal("Distribute across, 1 page", vm.StatusText);
+        Assert.Contains("<place x=\"0mm\" y=\"0mm\" width=\"10mm\"><text>A</text>", vm.SourceText);
+        Assert.Contains("<place x=\"50mm\" y=\"0mm\" width=\"10mm\"><text>B</text>", vm.SourceText);
+        Assert.Contains("<place x=\"100mm\" y=\"0mm\" width=\"20mm\"><text>C</text>", vm.SourceText);
+    }
+
+    [AvaloniaFact]
+    public async Task Aligning_lines_up_several_places_with_each_other_and_one_place_with_the_page()
+    {
+        var vm = await OpenAsync(new TestFiles(), "places.axt", Template("""
+            <place x="10mm" y="0mm" width="10mm"><text>A</text></place>
+            <place x="40mm" y="20mm" width="30mm"><text>B</text></place>
+            """));
+        var places = Nodes(vm.Outline).Where(n => n.Name == "place").Select(n => n.Position).ToList();
+
+        vm.SelectElements(places);
+        await vm.AlignSelectionCommand.ExecuteAsync(AlignEdge.Right);
+        string several = vm.SourceText;
+        vm.SelectElements([places[0]]);
+        await vm.AlignSelectionCommand.ExecuteAsync(AlignEdge.Right);
+
+        Assert.Contains("<place x=\"60mm\" y=\"0mm\" width=\"10mm\"><text>A</text>", several);
+        Assert.Contains("<place x=\"40mm\" y=\"20mm\" width=\"30mm\"><text>B</text>", several);
+        // Alone, the place lines up with the right edge of the content area: 210mm less two 20mm margins.
+        Assert.Equal("Align right, 1 page", vm.StatusText);
+        Assert.Contains("<place x=\"160mm\" y=\"0mm\" width=\"10mm\"><text>A</text>", vm.SourceText);
+    }
+
+    [AvaloniaFact]
+    public async Task A_locked_place_is_left_out_of_an_alignment()
+    {
+        var vm = await OpenAsync(new TestFiles(), "places.axt", Template("""
+            <place x="10mm" y="0mm" width="10mm"><text>A</text></place>
+            <place x="40mm" y="20mm" width="30mm"><text>B</text></place>
+            """));
+        var places = Nodes(vm.Outline).Where(n => n.Name == "place").Select(n => n.Position).ToList();
+        vm.SelectElements([places[1]]);
+        vm.ToggleLockSelectionCommand.Execute(null);
+
+        vm.SelectElements(places);
+        await vm.AlignSelectionCommand.ExecuteAsync(AlignEdge.Left);
+
+        // Only A moves, and alone it goes to the content area's left edge; B keeps its place.
+        Assert.Contains("<place x=\"0mm\" y=\"0mm\" width=\"10mm\"><text>A</text>", vm.SourceText);
+        Assert.Contains("<place x=\"40mm\" y=\"20mm\" width=\"30mm\"><text>B</text>", vm.SourceText);
+    }
+
+    [AvaloniaFact]
+    public async Task Snapping_to_another_standard_moves_a_place_into_that_standards_zone()
+    {
+        var vm = await OpenAsync(new TestFiles(), "letter.axt", Template("""
+            <place zone="din5008-a:address-window"><text>Jane Doe</text></place>
+            <text>Body</text>
+            """));
+        vm.SelectElements([Nodes(vm.Outline).First(n => n.Name == "place").Position]);
+
+        Assert.Equal(("20", "27"), (vm.Placement.X, vm.Placement.Y));
+
+        await vm.SnapToStandardCommand.ExecuteAsync("din5008-b");
+
+        Assert.Equal("Snap place to DIN 5008 form B, 1 page", vm.StatusText);
+        Assert.Contains("<place zone=\"din5008-b:address-window\">", vm.SourceText);
+        // Form B's address field starts 45mm from the top of the sheet.
+        Assert.Equal(("20", "45"), (vm.Placement.X, vm.Placement.Y));
+    }
+
+    [AvaloniaFact]
+    public async Task Guides_stay_with_a_template_through_saving_and_come_back_when_it_opens_again()
+    {
+        var files = new TestFiles();
+        var vm = DesignerHost.Create(files);
+        await vm.InstalledFontsLoaded;
+        await vm.NewTemplateCommand.ExecuteAsync(null);
+        var guide = new Guide(GuideAxis.Vertical, 100);
+        vm.Canvas.AddGuide(guide);
+
+        await vm.SaveAsCommand.ExecuteAsync(null);
+        Assert.Equal([guide], vm.Canvas.Guides);
+
+        await vm.NewTemplateCommand.ExecuteAsync(null);
+        Assert.Empty(vm.Canvas.Guides);
+        files.ToOpen.Enqueue(new OpenedFile("Untitled.axt", files.Saved["Untitled.axt"]) { Bookmark = "Untitled.axt" });
+        await vm.OpenCommand.ExecuteAsync(null);
+        Assert.Equal([guide], vm.Canvas.Guides);
+    }
+
+    [AvaloniaFact]
+    public void Zooming_steps_through_the_zoom_steps_and_stops_at_the_ends()
+    {
+        var vm = DesignerHost.Create(new TestFiles());
+
+        vm.Canvas.ActualSizeCommand.Execute(null);
+        vm.Canvas.ZoomInCommand.Execute(null);
+        Assert.Equal(110, vm.Canvas.ZoomPercent, 6);
+        Assert.Equal(ZoomMode.Percent, vm.Canvas.Mode);
+        vm.Canvas.Zoom = 0.25;
+        vm.Canvas.ZoomOutCommand.Execute(null);
+        Assert.Equal(25, vm.Canvas.ZoomPercent, 6);
+    }
+}

@@ -1,0 +1,112 @@
+using Avalonia.Headless.XUnit;
+using Garrarix.Pdf;
+using Garrarix.Pdf.Designer.Services;
+using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Extract;
+
+namespace GarrarixPdf.Tests.Designer;
+
+/// <summary>Pages, sections, page setup, page breaks, and master pages with their headers and footers, through
+/// the main view model's own commands.</summary>
+public sealed class PagesAndMastersTests
+{
+    private static IEnumerable<OutlineNode> Nodes(IEnumerable<OutlineNode> roots)
+        => roots.SelectMany(n => Nodes(n.Children).Prepend(n));
+
+    private static async Task<MainViewModel> NewAsync(TestFiles files, string? starter = null)
+    {
+        var vm = DesignerHost.Create(files);
+        await vm.InstalledFontsLoaded;
+        await vm.NewTemplateCommand.ExecuteAsync(starter is null ? null : TemplateLibrary.Find(starter));
+        return vm;
+    }
+
+    [AvaloniaFact]
+    public async Task Adding_a_page_at_the_end_adds_a_page_of_the_same_setup()
+    {
+        var vm = await NewAsync(new TestFiles());
+        Assert.Equal(1, vm.Canvas.PageCount);
+
+        await vm.AddPageAtEndCommand.ExecuteAsync(null);
+
+        Assert.Equal("Add a page, 2 pages", vm.StatusText);
+        Assert.Equal(2, vm.PageItems.Count);
+        Assert.Contains("</flow>\n  <page size=\"A4\" margin=\"20mm\">\n    <text></text>\n  </page>\n</document>", vm.SourceText);
+    }
+
+    [AvaloniaFact]
+    public async Task Adding_a_page_next_to_the_current_one_puts_it_after_that_page_ready_to_type_in()
+    {
+        var vm = await NewAsync(new TestFiles());
+        await vm.AddPageAtEndCommand.ExecuteAsync(null);
+        vm.SelectPageCommand.Execute(vm.PageItems[^1]);
+
+        await vm.AddPageCommand.ExecuteAsync(null);
+
+        Assert.Equal("Page inserted - type the text for it", vm.StatusText);
+        Assert.Equal(3, vm.Canvas.PageCount);
+        var pages = Nodes(vm.Outline).Where(n => n.Name == "page").ToList();
+        Assert.Equal(2, pages.Count);
+        Assert.Same(pages[1].Children.Single(), vm.SelectedOutlineNode);
+    }
+
+    [AvaloniaFact]
+    public async Task A_page_break_after_a_block_moves_what_follows_to_a_new_page()
+    {
+        var vm = await NewAsync(new TestFiles(), "report");
+        vm.SelectElements([Nodes(vm.Outline).First(n => n.Name == "table").Position]);
+
+        await vm.InsertPageBreakCommand.ExecuteAsync(null);
+
+        Assert.Equal("Insert a page break, 2 pages", vm.StatusText);
+        Assert.Contains("</table>\n    <page-break/>\n    <h2>Notes</h2>", vm.SourceText);
+    }
+
+    [AvaloniaFact]
+    public async Task A_page_break_right_after_another_becomes_a_blank_page()
+    {
+        var vm = await NewAsync(new TestFiles(), "report");
+        vm.SelectElements([Nodes(vm.Outline).First(n => n.Name == "table").Position]);
+        await vm.InsertPageBreakCommand.ExecuteAsync(null);
+        vm.SelectElements([Nodes(vm.Outline).Single(n => n.Name == "page-break").Position]);
+
+        await vm.InsertPageBreakCommand.ExecuteAsync(null);
+
+        Assert.Equal("Insert a blank page: the page was still empty, so a page break would add no page.", vm.StatusText);
+        Assert.Contains("</table>\n    <page-break/>\n    <blank-page/>\n    <h2>Notes</h2>", vm.SourceText);
+        Assert.Equal(3, vm.Canvas.PageCount);
+    }
+
+    [AvaloniaFact]
+    public async Task Landscape_orientation_turns_the_pages()
+    {
+        var vm = await NewAsync(new TestFiles());
+
+        await vm.SetOrientationCommand.ExecuteAsync("landscape");
+
+        Assert.Equal("Set the page size to A4 landscape, 1 page", vm.StatusText);
+        var page = vm.Canvas.Pages.Single().Scene;
+        Assert.True(page.Width > page.Height, $"{page.Width} x {page.Height}");
+        Assert.Equal(842, page.Width, 0);
+    }
+
+    [AvaloniaFact]
+    public async Task A_header_made_on_the_master_page_repeats_with_its_page_number_on_every_page()
+    {
+        var files = new TestFiles();
+        var vm = await NewAsync(files, "report");
+        vm.SelectElements([Nodes(vm.Outline).First(n => n.Name == "table").Position]);
+        await vm.InsertPageBreakCommand.ExecuteAsync(null);
+
+        await vm.EditPageMasterAreaCommand.ExecuteAsync("header");
+        await vm.InsertPageFieldCommand.ExecuteAsync(PageField.NumberKey);
+
+        Assert.Contains("<master size=\"A4\" margin=\"20mm\">\n    <header>\n      <text>{page.number}</text>\n    </header>", vm.SourceText);
+        await vm.ExportPdfCommand.ExecuteAsync(null);
+        using var pdf = PdfFile.Open(files.Saved["report.pdf"]);
+        var pages = new PdfExtractor(pdf);
+        Assert.Equal(2, pages.PageCount);
+        Assert.StartsWith("1\nReport\n", pages.GetPage(0).GetText().ReplaceLineEndings("\n"));
+        Assert.StartsWith("2\nNotes\n", pages.GetPage(1).GetText().ReplaceLineEndings("\n"));
+    }
+}
