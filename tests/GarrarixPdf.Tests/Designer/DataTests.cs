@@ -119,4 +119,37 @@ public sealed class DataTests
         Assert.Equal(string.Empty, hidden.Trim());
         Assert.Equal("Start here.", (await ExportedTextAsync(vm, files)).Trim());
     }
+
+    [AvaloniaFact]
+    public async Task Syncing_adds_the_fields_the_template_uses_to_the_sample_data_after_asking()
+    {
+        var files = new TestFiles();
+        var vm = await NewAsync(files);
+        SelectFirstText(vm);
+        await vm.InsertFieldCommand.ExecuteAsync("customer.name");
+        await vm.SetSampleDataTextAsync("""{ "other": 1 }""");
+
+        vm.SyncDataCommand.Execute(null);
+        Assert.True(vm.IsSyncPreviewOpen);
+        Assert.Equal("Add 1 field to the sample data?", vm.SyncPreviewTitle);
+        await vm.ApplySyncCommand.ExecuteAsync(null);
+
+        Assert.Equal("Added the fields to the sample data.", vm.StatusText);
+        Assert.False(vm.IsSyncPreviewOpen);
+        Assert.Contains("\"other\": 1", vm.SampleDataText);
+        Assert.Contains("\"customer\": {\n    \"name\": \"{customer.name}\"\n  }", vm.SampleDataText.ReplaceLineEndings("\n"));
+    }
+
+    [AvaloniaFact]
+    public async Task The_sample_data_is_saved_as_json_beside_the_template()
+    {
+        var files = new TestFiles();
+        var vm = await NewAsync(files);
+        await vm.SetSampleDataTextAsync("""{ "name": "Cy" }""");
+
+        await vm.SaveDataCommand.ExecuteAsync(null);
+
+        Assert.Equal("Saved the sample data to Untitled.json", vm.StatusText);
+        Assert.Equal("""{ "name": "Cy" }""", Encoding.UTF8.GetString(files.Saved["Untitled.json"]));
+    }
 }

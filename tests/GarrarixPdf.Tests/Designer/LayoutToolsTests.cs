@@ -130,6 +130,46 @@ public sealed class LayoutToolsTests
     }
 
     [AvaloniaFact]
+    public async Task Fixing_a_paragraph_on_the_page_places_it_where_it_was_dropped()
+    {
+        var vm = await OpenAsync(new TestFiles(), "fix.axt", Template("""
+            <text>Stays</text>
+            <text>Moves</text>
+            """));
+        var moves = Nodes(vm.Outline).Last(n => n.Name == "text").Position;
+
+        await vm.PlaceAtAsync(moves, 1, 200, 300);
+
+        // 200pt and 300pt from the sheet's corner, less the 20mm margins, at the width it had in the flow.
+        Assert.Equal("Fix text on the page, 1 page", vm.StatusText);
+        Assert.Contains("<text>Stays</text>\n<place x=\"50.6mm\" y=\"85.8mm\" width=\"170mm\">\n  <text>Moves</text>\n</place>", vm.SourceText);
+    }
+
+    [AvaloniaFact]
+    public async Task Dragging_a_margin_on_the_ruler_sets_it_on_the_master_page()
+    {
+        var vm = await OpenAsync(new TestFiles(), "margins.axt", Template("<text>Body</text>"));
+
+        vm.Canvas.RequestMarginChange(1, MarginSide.Left, 30 * 72 / 25.4);
+        await vm.LastEdit;
+
+        Assert.Equal("Set the left margin, 1 page", vm.StatusText);
+        Assert.Contains("<master size=\"A4\" margin=\"20mm 20mm 20mm 30mm\"/>", vm.SourceText);
+    }
+
+    [AvaloniaFact]
+    public async Task A_margin_given_by_a_binding_is_not_overwritten_from_the_ruler()
+    {
+        var vm = await OpenAsync(new TestFiles(), "margins.axt", Template("<text>Body</text>").Replace("margin=\"20mm\"", "margin=\"{doc.margin}\""));
+
+        vm.Canvas.RequestMarginChange(1, MarginSide.Left, 30 * 72 / 25.4);
+        await vm.LastEdit;
+
+        Assert.Equal("Cannot change the margin: it is a binding ({doc.margin}). Change it in the properties.", vm.StatusText);
+        Assert.Contains("<master size=\"A4\" margin=\"{doc.margin}\"/>", vm.SourceText);
+    }
+
+    [AvaloniaFact]
     public void Zooming_steps_through_the_zoom_steps_and_stops_at_the_ends()
     {
         var vm = DesignerHost.Create(new TestFiles());

@@ -109,4 +109,61 @@ public sealed class PagesAndMastersTests
         Assert.StartsWith("1\nReport\n", pages.GetPage(0).GetText().ReplaceLineEndings("\n"));
         Assert.StartsWith("2\nNotes\n", pages.GetPage(1).GetText().ReplaceLineEndings("\n"));
     }
+
+    [AvaloniaFact]
+    public async Task A_landscape_section_break_turns_only_the_pages_after_it()
+    {
+        var vm = await NewAsync(new TestFiles(), "report");
+        vm.SelectElements([Nodes(vm.Outline).First(n => n.Name == "table").Position]);
+
+        await vm.InsertSectionBreakCommand.ExecuteAsync("landscape");
+
+        Assert.Equal("Insert a section break, 2 pages", vm.StatusText);
+        Assert.Contains("<master size=\"A4 landscape\" margin=\"20mm\" name=\"section-2\">", vm.SourceText);
+        Assert.Contains("</table>\n    <page-break master=\"section-2\"/>\n    <h2>Notes</h2>", vm.SourceText);
+        Assert.Equal([false, true], vm.Canvas.Pages.Select(p => p.Scene.Width > p.Scene.Height));
+    }
+
+    [AvaloniaFact]
+    public async Task The_page_setup_dialog_applies_its_margins_and_columns_and_refuses_what_is_not_a_length()
+    {
+        var vm = await NewAsync(new TestFiles());
+        vm.OpenPageSetupDialogCommand.Execute(null);
+        var dialog = vm.PageSetupDialog;
+        Assert.True(dialog.IsOpen);
+        Assert.Equal("20mm", dialog.MarginLeft);
+
+        dialog.MarginLeft = "wide";
+        await vm.ConfirmPageSetupDialogCommand.ExecuteAsync(null);
+        Assert.True(dialog.IsOpen);
+        Assert.Equal("The left margin is not a length. Write a length such as 20mm, 2cm, 1in or 36pt.", dialog.Error);
+
+        dialog.MarginLeft = "30mm";
+        dialog.ColumnIndex = 1;
+        await vm.ConfirmPageSetupDialogCommand.ExecuteAsync(null);
+
+        Assert.False(dialog.IsOpen);
+        Assert.Equal("Set up the section, 1 page", vm.StatusText);
+        Assert.Contains("<master size=\"A4\" margin=\"20mm 20mm 20mm 30mm\"/>", vm.SourceText);
+        Assert.Contains("<flow>\n    <columns count=\"2\">\n      <text>Start here.</text>\n    </columns>\n  </flow>", vm.SourceText);
+    }
+
+    [AvaloniaFact]
+    public async Task A_new_master_page_renamed_and_given_to_the_pages_replaces_the_old_footer()
+    {
+        var files = new TestFiles();
+        var vm = await NewAsync(files, "report");
+
+        await vm.AddMasterCommand.ExecuteAsync(null);
+        vm.MasterNameText = "plain";
+        await vm.RenameMasterCommand.ExecuteAsync(null);
+        await vm.UseMasterForSectionCommand.ExecuteAsync(null);
+
+        Assert.Equal([null, "plain"], vm.MasterItems.Select(m => m.Name));
+        Assert.Contains("<master name=\"plain\" size=\"A4\" margin=\"20mm\">", vm.SourceText);
+        Assert.Contains("<flow master=\"plain\">", vm.SourceText);
+        await vm.ExportPdfCommand.ExecuteAsync(null);
+        using var pdf = PdfFile.Open(files.Saved["report.pdf"]);
+        Assert.DoesNotContain("Page 1 of 1", PdfExtractor.ExtractText(pdf));
+    }
 }

@@ -78,4 +78,48 @@ public sealed class StylesTests
         Assert.Equal("The template has the style set Modern already.", vm.StatusText);
         Assert.Equal(applied, vm.SourceText);
     }
+
+    [AvaloniaFact]
+    public async Task A_style_of_a_css_sheet_is_changed_in_its_sheet()
+    {
+        var files = new TestFiles();
+        var vm = DesignerHost.Create(files);
+        await vm.InstalledFontsLoaded;
+        files.ToOpen.Enqueue(new OpenedFile("css.axt", System.Text.Encoding.UTF8.GetBytes("""
+            <?xml version="1.0" encoding="utf-8"?>
+            <document xmlns="urn:garrarix:pdf:template:1" lang="en">
+              <style>.note { font-size: 9pt; color: #555555; }</style>
+              <master size="A4" margin="20mm"/>
+              <flow>
+                <text class="note">A note</text>
+              </flow>
+            </document>
+            """)));
+        await vm.OpenCommand.ExecuteAsync(null);
+        vm.SelectedStyleItem = vm.StyleItems.Single(s => s.Key == "note");
+        var size = vm.StyleFields.Single(f => f.Property == StyleProperty.Size);
+
+        await vm.PickStyleFieldValueAsync(size, "12pt");
+
+        Assert.Equal("Modify style note, 1 page", vm.StatusText);
+        Assert.Contains("<style>.note { font-size: 12pt; color: #555555; }</style>", vm.SourceText);
+    }
+
+    [AvaloniaFact]
+    public async Task Deleting_a_style_in_use_asks_first_and_gives_its_paragraphs_the_style_chosen()
+    {
+        var vm = await NewAsync("report");
+        vm.SelectedStyleItem = vm.StyleItems.Single(s => s.Key == "small");
+
+        await vm.DeleteStyleCommand.ExecuteAsync(null);
+        Assert.True(vm.IsDeleteStylePending);
+        Assert.Equal(["(none)", "muted"], vm.DeleteReplacementChoices);
+        vm.DeleteReplacement = "muted";
+        await vm.ConfirmDeleteStyleCommand.ExecuteAsync(null);
+
+        Assert.False(vm.IsDeleteStylePending);
+        Assert.Equal("Delete style small, 1 page", vm.StatusText);
+        Assert.DoesNotContain("name=\"small\"", vm.SourceText);
+        Assert.Contains("<text align=\"center\" class=\"muted\">Page {page.number} of {page.count}</text>", vm.SourceText);
+    }
 }
