@@ -499,7 +499,7 @@ public sealed class DataSchema
                 case "define":
                     return;
 
-                case "for" when ParseEach(element.GetAttribute("each")) is ({ } variable, { } source):
+                case "for" or "merge" when ParseEach(element.GetAttribute("each")) is ({ } variable, { } source):
                 {
                     var record = Resolve(source, scope);
                     var next = new Dictionary<string, DataSchemaNode?>(scope, StringComparer.Ordinal);

@@ -152,4 +152,19 @@ public sealed class DataTests
         Assert.Equal("Saved the sample data to Untitled.json", vm.StatusText);
         Assert.Equal("""{ "name": "Cy" }""", Encoding.UTF8.GetString(files.Saved["Untitled.json"]));
     }
+
+    [AvaloniaFact]
+    public async Task The_records_of_a_serial_letter_are_a_list_that_placeholders_and_a_sync_fill()
+    {
+        var vm = DesignerHost.Create(new TestFiles());
+        await vm.InstalledFontsLoaded;
+
+        await vm.NewTemplateCommand.ExecuteAsync(TemplateLibrary.Find("serial-letter"));
+        // The merge repeats for each recipient: with the sample data off, one stands in.
+        Assert.Equal("New template: Serial letter, 1 page", vm.StatusText);
+        await vm.SetSampleDataTextAsync("{}");
+        vm.SyncDataCommand.Execute(null);
+
+        Assert.Contains("recipients", vm.SyncPreviewChanges);
+    }
 }
