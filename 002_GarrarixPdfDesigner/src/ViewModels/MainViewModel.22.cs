@@ -301,7 +301,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public bool HasLinkedSheets => LinkedSheets.Count != 0;
 
-    public IReadOnlyList<StyleField> StyleFields { get; } = MakeStyleFields();
+    public IReadOnlyList<StyleField> StyleFields { get; }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowElementTree))]
