@@ -52,6 +52,24 @@ public sealed class ContentsTests
     }
 
     [AvaloniaFact]
+    public async Task The_dialog_opened_on_a_table_of_contents_changes_it_in_place()
+    {
+        var vm = await NewReportAsync(new TestFiles());
+        vm.OpenTableOfContentsDialogCommand.Execute(null);
+        await vm.ConfirmContentsDialogCommand.ExecuteAsync(null);
+        vm.SelectElements([Nodes(vm.Outline).Single(n => n.Name == "toc").Position]);
+
+        vm.OpenTableOfContentsDialogCommand.Execute(null);
+        Assert.True(vm.ContentsDialog.IsEditing);
+        vm.ContentsDialog.DepthIndex = 0;
+        await vm.ConfirmContentsDialogCommand.ExecuteAsync(null);
+
+        Assert.Equal("Change the table of contents, 1 page", vm.StatusText);
+        Assert.Contains("<toc depth=\"1\"/>", vm.SourceText);
+        Assert.Single(Nodes(vm.Outline), n => n.Name == "toc");
+    }
+
+    [AvaloniaFact]
     public async Task The_chapters_follow_the_headings_and_lead_to_them()
     {
         var vm = await NewReportAsync(new TestFiles());

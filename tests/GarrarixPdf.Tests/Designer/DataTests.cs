@@ -167,4 +167,28 @@ public sealed class DataTests
 
         Assert.Contains("recipients", vm.SyncPreviewChanges);
     }
+
+    [AvaloniaFact]
+    public async Task Sample_data_kept_in_the_template_comes_back_when_it_opens_again()
+    {
+        var files = new TestFiles();
+        var vm = await NewAsync(files);
+        SelectFirstText(vm);
+        await vm.InsertFieldCommand.ExecuteAsync("name");
+        await vm.SetSampleDataTextAsync("""{ "name": "Eve Ellis" }""");
+        vm.KeepDataInTemplate = true;
+        await vm.LastEdit;
+        await vm.SaveAsCommand.ExecuteAsync(null);
+        Assert.Contains("<?garrarix-data\n{ \"name\": \"Eve Ellis\" }\n?>", Encoding.UTF8.GetString(files.Saved["Untitled.axt"]).ReplaceLineEndings("\n"));
+
+        var again = DesignerHost.Create(files);
+        await again.InstalledFontsLoaded;
+        files.ToOpen.Enqueue(new OpenedFile("Untitled.axt", files.Saved["Untitled.axt"]));
+        await again.OpenCommand.ExecuteAsync(null);
+        again.ShowSampleData = true;
+
+        Assert.True(again.KeepDataInTemplate);
+        Assert.Equal("""{ "name": "Eve Ellis" }""", again.SampleDataText);
+        Assert.Equal("Start here. Eve Ellis", (await ExportedTextAsync(again, files)).Trim());
+    }
 }

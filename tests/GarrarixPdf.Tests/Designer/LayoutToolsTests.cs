@@ -130,6 +130,22 @@ public sealed class LayoutToolsTests
     }
 
     [AvaloniaFact]
+    public async Task Nudges_in_a_row_are_one_step_to_undo()
+    {
+        var vm = await OpenAsync(new TestFiles(), "nudge.axt", Template("""<place x="10mm" y="10mm" width="20mm"><text>A</text></place>"""));
+        vm.SelectElements([Nodes(vm.Outline).Single(n => n.Name == "place").Position]);
+        var millimetre = 72 / 25.4;
+
+        await vm.NudgeSelectionAsync(millimetre, 0);
+        await vm.NudgeSelectionAsync(millimetre, millimetre);
+        Assert.Contains("<place x=\"12mm\" y=\"11mm\" width=\"20mm\">", vm.SourceText);
+        await vm.UndoCommand.ExecuteAsync(null);
+
+        Assert.Equal("Undid nudge, 1 page", vm.StatusText);
+        Assert.Contains("<place x=\"10mm\" y=\"10mm\" width=\"20mm\">", vm.SourceText);
+    }
+
+    [AvaloniaFact]
     public async Task Fixing_a_paragraph_on_the_page_places_it_where_it_was_dropped()
     {
         var vm = await OpenAsync(new TestFiles(), "fix.axt", Template("""
