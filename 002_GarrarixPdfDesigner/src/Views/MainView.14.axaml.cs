@@ -61,14 +61,14 @@ public sealed partial class MainView : UserControl
     {
         var header = new DocumentTabHeader();
         header.Classes.Add("docTab");
-        header.BindClass("active", new Binding("IsSelected"), null);
-        header.BindClass("modified", new Binding("IsDirty"), null);
-        header.Bind(DocumentTabHeader.IsSelectedProperty, new Binding("IsSelected"));
+        header.BindClass("active", new Binding("IsActive"), null);
+        header.BindClass("modified", new Binding("IsModified"), null);
+        header.Bind(DocumentTabHeader.IsSelectedProperty, new Binding("IsActive"));
         // Only the selected tab's header is a tab stop, so keyboard Tab enters the strip at a
         // single header.
-        header.Bind(InputElement.IsTabStopProperty, new Binding("IsSelected"));
-        header.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
-        header.Bind(AutomationProperties.NameProperty, new Binding("DisplayName"));
+        header.Bind(InputElement.IsTabStopProperty, new Binding("IsActive"));
+        header.Bind(ToolTip.TipProperty, new Binding("Tip"));
+        header.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
 
         var content = new StackPanel
         {
@@ -84,7 +84,7 @@ public sealed partial class MainView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         title.Classes.Add("docTabTitle");
-        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
         content.Children.Add(title);
 
         var hint = new TextBlock
@@ -95,7 +95,7 @@ public sealed partial class MainView : UserControl
         };
         hint.Classes.Add("docTabHint");
         hint.Bind(TextBlock.TextProperty, new Binding("Hint"));
-        hint.Bind(Visual.IsVisibleProperty, new Binding("HintVisible"));
+        hint.Bind(Visual.IsVisibleProperty, new Binding("HasHint"));
         content.Children.Add(hint);
 
         // The dot and the close button share this one 18×18 cell. The button is added last, so it
@@ -117,7 +117,7 @@ public sealed partial class MainView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         dirtyDot.Classes.Add("dirtyDot");
-        dirtyDot.Bind(Visual.IsVisibleProperty, new Binding("IsDirty"));
+        dirtyDot.Bind(Visual.IsVisibleProperty, new Binding("IsModified"));
         markerPanel.Children.Add(dirtyDot);
 
         var closeTabButton = new Button

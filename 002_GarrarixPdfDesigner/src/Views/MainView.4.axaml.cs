@@ -113,6 +113,8 @@ public sealed partial class MainView : UserControl
 
     private void InitializeTabs()
     {
+        // Each tab shows through its header, built in BuildDocumentTab.
+        DocumentTabList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<DocumentTab>(BuildDocumentTab);
         // Tunnel sees the press before the tab's own controls can mark it handled, so
         // middle-close, right-click and drag start always get a look.
         DocumentTabList.AddHandler(PointerPressedEvent, OnTabPointerPressed, RoutingStrategies.Tunnel);

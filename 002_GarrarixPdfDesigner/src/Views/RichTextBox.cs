@@ -95,7 +95,7 @@ namespace Garrarix.Pdf.Designer.Views
         protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
         {
             base.OnApplyTemplate(e);
-            presenter = e.NameScope.Find<RichTextPresenter>("PART_TextPresenter");
+            presenter = e.NameScope.Find("PART_TextPresenter") as RichTextPresenter;
             if (presenter is not null)
             {
                 // The presenter reads the edit's content through its owner.
