@@ -37,7 +37,7 @@ public sealed partial class TemplateEditor
                 && TableOf(PositionOf(cellRow)) is { } cellTable
                 && GridOf(cellTable).Cells.TryGetValue(current, out var cell))
             {
-                return new TablePlace(cellTable, cellRow, current, cell.Column, cell.Row) { RowSpan = cell.RowSpan };
+                return new TablePlace(cellTable, cellRow, current, cell.Column, cell.Span) { RowSpan = cell.RowSpan };
             }
 
             // Reaching a table first means the position is in the table but not in a cell; outer

@@ -52,7 +52,9 @@ public sealed class TableTests
     public async Task A_row_below_and_a_column_right_grow_the_table_around_the_selected_cell()
     {
         var model = await WithTableAsync();
-        model.Canvas.TextEdit?.CancelCommand.Execute(null);
+        model.Canvas.TextEdit!.Text = "Item";
+        model.Canvas.TextEdit.CommitCommand.Execute(null);
+        await model.LastEdit;
 
         model.Select("cell", 3);
         await model.InsertRowBelowCommand.ExecuteAsync(null);
@@ -62,7 +64,23 @@ public sealed class TableTests
         await model.InsertColumnRightCommand.ExecuteAsync(null);
         Assert.Contains("<table columns=\"1fr 1fr 1fr 1fr\"", model.Flow());
         Assert.Equal(12, Count(model.Flow(), "<cell"));
+        Assert.Matches(@"<head>\s*<cell bold=""true"" fill=""#e8edf3"">Item</cell>\s*<cell bold=""true"" fill=""#e8edf3""></cell>", model.Flow());
         Assert.Equal("Insert a column right, 1 page", model.StatusText);
+    }
+
+    [AvaloniaFact]
+    public async Task Merged_cells_split_back_into_the_cells_they_were()
+    {
+        var model = await WithTableAsync();
+        model.Canvas.TextEdit?.CancelCommand.Execute(null);
+        model.Select("cell", 3);
+
+        await model.MergeCellRightCommand.ExecuteAsync(null);
+        Assert.Matches(@"<row>\s*<cell span=""2""></cell>\s*<cell></cell>\s*</row>", model.Flow());
+        Assert.True(model.SplitCellCommand.CanExecute(null));
+
+        await model.SplitCellCommand.ExecuteAsync(null);
+        Assert.Matches(@"<row>(\s*<cell></cell>){3}\s*</row>", model.Flow());
     }
 
     [AvaloniaFact]
