@@ -100,6 +100,8 @@ public sealed partial class MainViewModel : ObservableObject
         if (ReferenceEquals(Canvas.TextEdit, edit))
         {
             Canvas.TextEdit = null;
+            // A quick-insert list opened from the box goes with it.
+            Canvas.QuickInsert.Reset();
         }
 
         RefreshFormatState();

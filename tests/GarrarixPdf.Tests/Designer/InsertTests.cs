@@ -69,6 +69,20 @@ public sealed class InsertTests
     }
 
     [AvaloniaFact]
+    public async Task Leaving_the_box_closes_its_quick_insert_list_and_leaves_the_paragraph()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+        model.QuickInsertCommand.Execute(null);
+        Assert.True(model.Canvas.QuickInsert.IsOpen);
+
+        model.Canvas.TextEdit!.CancelCommand.Execute(null);
+
+        Assert.False(model.Canvas.QuickInsert.IsOpen);
+        Assert.Contains("<text>Start here.</text>", model.SourceText);
+    }
+
+    [AvaloniaFact]
     public async Task A_block_the_user_saved_is_in_the_toolbox_after_a_restart_and_inserts_its_markup()
     {
         var settings = new InMemorySettingsStore();
