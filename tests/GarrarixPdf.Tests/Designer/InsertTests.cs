@@ -100,4 +100,23 @@ public sealed class InsertTests
 
         Assert.Matches(@"<flow>\s*<text>Start here\.</text>\s*<text>Start here\.</text>\s*</flow>", model.Flow());
     }
+
+    [AvaloniaFact]
+    public async Task A_deleted_block_of_the_user_comes_back_in_its_place_from_the_notice()
+    {
+        var model = await EditingSteps.NewBlankAsync();
+        model.Select("text");
+        model.SaveSelectionAsBlockCommand.Execute(null);
+        model.SaveSelectionAsBlockCommand.Execute(null);
+        var first = model.Toolbox.AllItems.First(i => i.Block is { IsUserBlock: true });
+
+        model.DeleteUserBlockCommand.Execute(first);
+        Assert.Equal(["My text Start here. 2"], model.Toolbox.AllItems.Where(i => i.Block is { IsUserBlock: true }).Select(i => i.Title));
+        var notice = model.Toasts.Last();
+        Assert.Equal("Undo", notice.ActionText);
+        notice.Action!.Execute(null);
+
+        Assert.Equal(["My text Start here.", "My text Start here. 2"], model.Toolbox.AllItems.Where(i => i.Block is { IsUserBlock: true }).Select(i => i.Title));
+        Assert.Equal("Restored the building block My text Start here.", model.StatusText);
+    }
 }
