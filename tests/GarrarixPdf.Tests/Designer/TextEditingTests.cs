@@ -1,4 +1,9 @@
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Garrarix.Pdf.Designer.Views;
 using Garrarix.Pdf.Designer.ViewModels;
 
 namespace GarrarixPdf.Tests.Designer;
@@ -131,5 +136,33 @@ public sealed class TextEditingTests
 
         Assert.Contains("<text bold=\"true\">Start here.</text>", model.Flow());
         Assert.True(model.IsBold);
+    }
+
+    [AvaloniaFact]
+    public async Task The_box_on_the_page_shows_the_paragraph_and_what_is_typed_there_reaches_the_template()
+    {
+        var model = DesignerHost.Create(new TestFiles());
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        await model.NewTemplateCommand.ExecuteAsync(null);
+        await model.InstalledFontsLoaded;
+        Dispatcher.UIThread.RunJobs();
+        RichTextBox? Shown() => window.GetVisualDescendants().OfType<RichTextBox>().SingleOrDefault(b => b.IsEffectivelyVisible);
+        Assert.Null(Shown());
+
+        model.Select("text");
+        model.EditTextCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        var box = Shown()!;
+        Assert.Equal("Start here.", box.Text);
+        Assert.True(box.IsFocused);
+
+        window.KeyTextInput("Hello");
+        window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        await model.LastEdit;
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Contains("<text>Hello</text>", model.SourceText);
+        Assert.Null(Shown());
     }
 }
