@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using AvaloniaEdit;
 using Garrarix.Pdf.Designer.ViewModels;
@@ -11,11 +12,12 @@ namespace GarrarixPdf.Tests.Designer;
 public sealed class SourceViewTests
 {
     /// <summary>The source view over <paramref name="model"/>, shown in a window, and its editor.</summary>
-    private static TextEditor ShowSource(MainViewModel model)
+    private static (Window, TextEditor) ShowSource(MainViewModel model)
     {
         var view = new SourceView { DataContext = model };
-        new Window { Content = view }.Show();
-        return Assert.IsType<TextEditor>(view.Content);
+        var window = new Window { Content = view };
+        window.Show();
+        return (window, Assert.IsType<TextEditor>(view.Content));
     }
 
     [AvaloniaFact]
@@ -44,11 +46,12 @@ public sealed class SourceViewTests
     public async Task Typing_in_the_source_view_lays_the_pages_out_again()
     {
         var model = await LetterAsync(new TestFiles());
-        var editor = ShowSource(model);
+        var (window, editor) = ShowSource(model);
         Assert.Equal(model.SourceText, editor.Text);
 
-        int at = editor.Text.IndexOf("Write your letter here.", StringComparison.Ordinal);
-        editor.Document.Replace(at, "Write your letter here.".Length, "Thank you for the parcel.");
+        editor.TextArea.Focus();
+        editor.Select(editor.Text.IndexOf("Write your letter here.", StringComparison.Ordinal), "Write your letter here.".Length);
+        window.KeyTextInput("Thank you for the parcel.");
 
         await Until(() => PageText(model).Contains("Thank you for the parcel.", StringComparison.Ordinal));
         Assert.Equal(editor.Text, model.SourceText);
@@ -59,7 +62,7 @@ public sealed class SourceViewTests
     public async Task The_selection_shows_in_the_source_and_the_caret_in_the_source_selects()
     {
         var model = await LetterAsync(new TestFiles());
-        var editor = ShowSource(model);
+        var (_, editor) = ShowSource(model);
         var flow = Flow(model);
         var greeting = flow.Children[6];
 
