@@ -71,6 +71,8 @@ public sealed class SelectionTests
         model.SelectAllCommand.Execute(null);
         Assert.Equal(10, model.SelectionCount);
         Assert.Equal("Selected 10 elements.", model.StatusText);
+        Assert.True(model.Properties.IsMultiple);
+        Assert.True(model.Properties.Items.Single(i => i.Name == "space-after").IsMixed);
 
         model.SelectedOutlineNode = flow;
         model.SelectAllCommand.Execute(null);
