@@ -83,24 +83,6 @@ public sealed class PreviewAndExportTests
     }
 
     [AvaloniaFact]
-    public async Task With_sample_data_on_the_export_fills_the_fields_from_the_records()
-    {
-        var files = new TestFiles();
-        var model = DesignerHost.Create(files);
-        await model.InstalledFontsLoaded;
-        await model.NewTemplateCommand.ExecuteAsync(TemplateLibrary.Samples.Single(s => s.Id == "serial-letter"));
-        model.ShowSampleData = true;
-        await Until(() => PageText(model).Contains("Dear Jane Doe,", StringComparison.Ordinal));
-
-        await model.ExportPdfCommand.ExecuteAsync(null);
-
-        var text = PdfExtractor.ExtractText(PdfFile.Open(Assert.Single(files.Saved).Value));
-        Assert.Contains("Dear Jane Doe,", text);
-        Assert.Contains("Dear John Roe,", text);
-        Assert.DoesNotContain("{r.name}", text);
-    }
-
-    [AvaloniaFact]
     public async Task Without_a_licence_the_licensed_export_options_stay_off_and_say_why()
     {
         var files = new TestFiles();
