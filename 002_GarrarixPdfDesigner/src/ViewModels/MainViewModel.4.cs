@@ -151,6 +151,8 @@ public sealed partial class MainViewModel : ObservableObject
         IsModified = true;
         // Selects the first record, or -1 when the kit brought no data.
         ShowRecords(0);
+        // The offer is answered; the stored draft stays until the template is saved or discarded.
+        PendingDraft = null;
         string report = await RenderAsync(cancellationToken).ConfigureAwait(true);
         StatusText = "Restored the draft of " + found.Name + report;
     }

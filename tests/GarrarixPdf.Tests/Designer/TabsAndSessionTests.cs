@@ -216,7 +216,7 @@ public sealed class TabsAndSessionTests
     }
 
     [AvaloniaFact]
-    public async Task Edits_never_saved_come_back_as_a_draft_in_the_next_run_until_discarded()
+    public async Task Edits_never_saved_are_offered_as_a_draft_in_each_next_run_until_discarded()
     {
         var first = Run();
         await first.NewTemplateCommand.ExecuteAsync(MainViewModel.Starters.First(s => s.Id == "invoice"));
@@ -235,8 +235,11 @@ public sealed class TabsAndSessionTests
         Assert.Contains("Kept as a draft", next.SourceText);
         Assert.True(next.IsModified);
         Assert.NotEmpty(next.SampleDataText);
+        Assert.False(next.HasDraft);
 
-        next.DiscardDraftCommand.Execute(null);
+        var third = Run();
+        Assert.True(third.HasDraft);
+        third.DiscardDraftCommand.Execute(null);
         Assert.False(Run().HasDraft);
     }
 }
