@@ -253,6 +253,9 @@ public sealed partial class MainViewModel : ObservableObject
             case nameof(CanvasViewModel.SnapToGuides) when settings.SnapToGuides != Canvas.SnapToGuides:
                settings.SnapToGuides = Canvas.SnapToGuides;
                break;
+            case nameof(CanvasViewModel.Unit) when settings.MeasureUnit != Canvas.Unit:
+               settings.MeasureUnit = Canvas.Unit;
+               break;
          }
       };
       Canvas.GuidesChanged += (_, _) => KeepGuides();

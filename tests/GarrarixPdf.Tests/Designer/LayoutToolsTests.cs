@@ -186,6 +186,20 @@ public sealed class LayoutToolsTests
     }
 
     [AvaloniaFact]
+    public void The_rulers_unit_and_whether_they_show_are_kept_for_the_next_start()
+    {
+        var store = new InMemorySettingsStore();
+        var vm = DesignerHost.Create(new TestFiles(), platform => platform with { Settings = store });
+
+        vm.Canvas.SetUnitCommand.Execute("in");
+        vm.Canvas.ToggleRulersCommand.Execute(null);
+
+        var next = DesignerHost.Create(new TestFiles(), platform => platform with { Settings = store });
+        Assert.Equal(MeasureUnit.Inch, next.Canvas.Unit);
+        Assert.False(next.Canvas.ShowRulers);
+    }
+
+    [AvaloniaFact]
     public void Zooming_steps_through_the_zoom_steps_and_stops_at_the_ends()
     {
         var vm = DesignerHost.Create(new TestFiles());
