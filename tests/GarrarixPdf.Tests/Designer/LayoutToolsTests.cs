@@ -110,6 +110,21 @@ public sealed class LayoutToolsTests
     }
 
     [AvaloniaFact]
+    public async Task Taking_a_place_off_its_letter_zone_keeps_it_where_it_stands()
+    {
+        var vm = await OpenAsync(new TestFiles(), "letter.axt", Template("""<place zone="din5008-a:address-window"><text>Jane Doe</text></place>"""));
+        vm.SelectElements([Nodes(vm.Outline).Single(n => n.Name == "place").Position]);
+        Assert.Equal(["margin", "din5008-a", "din5008-b"], vm.Placement.Anchors.Select(a => a.Value));
+
+        await vm.SetAnchorAsync("margin");
+
+        Assert.Equal("Place <place> freely, out of DIN 5008 form A, 1 page", vm.StatusText);
+        // The zone's corner, 20mm and 27mm from the sheet's, is 0mm and 7mm inside the 20mm margins.
+        Assert.Contains("<place x=\"0mm\" y=\"7mm\" width=\"85mm\"><text>Jane Doe</text></place>", vm.SourceText);
+        Assert.Equal(("20", "27"), (vm.Placement.X, vm.Placement.Y));
+    }
+
+    [AvaloniaFact]
     public async Task Guides_stay_with_a_template_through_saving_and_come_back_when_it_opens_again()
     {
         var files = new TestFiles();
