@@ -201,6 +201,21 @@ public sealed class LayoutToolsTests
     }
 
     [AvaloniaFact]
+    public void A_box_dragged_near_a_guide_snaps_to_it_only_while_snapping_is_on()
+    {
+        var vm = DesignerHost.Create(new TestFiles());
+        vm.Canvas.AddGuide(new Guide(GuideAxis.Vertical, 100));
+        var dragged = new PageBox(1, 98, 100, 40, 20);
+
+        var (snapped, _) = vm.Canvas.SnapSmart(dragged, -1, [], 595, 842);
+        vm.Canvas.SnapToGuides = false;
+        var (free, _) = vm.Canvas.SnapSmart(dragged, -1, [], 595, 842);
+
+        Assert.Equal(100, snapped.X, 6);
+        Assert.Equal(98, free.X, 6);
+    }
+
+    [AvaloniaFact]
     public void The_rulers_unit_and_whether_they_show_are_kept_for_the_next_start()
     {
         var store = new InMemorySettingsStore();
