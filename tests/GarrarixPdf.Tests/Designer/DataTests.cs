@@ -154,7 +154,7 @@ public sealed class DataTests
     }
 
     [AvaloniaFact]
-    public async Task The_records_of_a_serial_letter_are_a_list_that_placeholders_and_a_sync_fill()
+    public async Task A_serial_letters_merge_is_a_list_of_records_to_the_placeholders_and_the_sync()
     {
         var vm = DesignerHost.Create(new TestFiles());
         await vm.InstalledFontsLoaded;
