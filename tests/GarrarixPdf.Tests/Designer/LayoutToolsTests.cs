@@ -110,6 +110,21 @@ public sealed class LayoutToolsTests
     }
 
     [AvaloniaFact]
+    public async Task Taking_a_place_off_its_letter_zone_keeps_it_where_it_stands()
+    {
+        var vm = await OpenAsync(new TestFiles(), "letter.axt", Template("""<place zone="din5008-a:address-window"><text>Jane Doe</text></place>"""));
+        vm.SelectElements([Nodes(vm.Outline).Single(n => n.Name == "place").Position]);
+        Assert.Equal(["margin", "din5008-a", "din5008-b"], vm.Placement.Anchors.Select(a => a.Value));
+
+        await vm.SetAnchorAsync("margin");
+
+        Assert.Equal("Place <place> freely, out of DIN 5008 form A, 1 page", vm.StatusText);
+        // The zone's corner, 20mm and 27mm from the sheet's, is 0mm and 7mm inside the 20mm margins.
+        Assert.Contains("<place x=\"0mm\" y=\"7mm\" width=\"85mm\"><text>Jane Doe</text></place>", vm.SourceText);
+        Assert.Equal(("20", "27"), (vm.Placement.X, vm.Placement.Y));
+    }
+
+    [AvaloniaFact]
     public async Task Guides_stay_with_a_template_through_saving_and_come_back_when_it_opens_again()
     {
         var files = new TestFiles();
@@ -183,6 +198,35 @@ public sealed class LayoutToolsTests
 
         Assert.Equal("Cannot change the margin: it is a binding ({doc.margin}). Change it in the properties.", vm.StatusText);
         Assert.Contains("<master size=\"A4\" margin=\"{doc.margin}\"/>", vm.SourceText);
+    }
+
+    [AvaloniaFact]
+    public void A_box_dragged_near_a_guide_snaps_to_it_only_while_snapping_is_on()
+    {
+        var vm = DesignerHost.Create(new TestFiles());
+        vm.Canvas.AddGuide(new Guide(GuideAxis.Vertical, 100));
+        var dragged = new PageBox(1, 98, 100, 40, 20);
+
+        var (snapped, _) = vm.Canvas.SnapSmart(dragged, -1, [], 595, 842);
+        vm.Canvas.SnapToGuides = false;
+        var (free, _) = vm.Canvas.SnapSmart(dragged, -1, [], 595, 842);
+
+        Assert.Equal(100, snapped.X, 6);
+        Assert.Equal(98, free.X, 6);
+    }
+
+    [AvaloniaFact]
+    public void The_rulers_unit_and_whether_they_show_are_kept_for_the_next_start()
+    {
+        var store = new InMemorySettingsStore();
+        var vm = DesignerHost.Create(new TestFiles(), platform => platform with { Settings = store });
+
+        vm.Canvas.SetUnitCommand.Execute("in");
+        vm.Canvas.ToggleRulersCommand.Execute(null);
+
+        var next = DesignerHost.Create(new TestFiles(), platform => platform with { Settings = store });
+        Assert.Equal(MeasureUnit.Inch, next.Canvas.Unit);
+        Assert.False(next.Canvas.ShowRulers);
     }
 
     [AvaloniaFact]
