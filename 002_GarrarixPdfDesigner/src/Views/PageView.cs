@@ -89,7 +89,11 @@ public sealed class PageView : Control
         }
         double scale = Scale;
         context.FillRectangle(Brushes.White, new Rect(0, 0, scene.Width * scale, scene.Height * scale));
-        PagePainter.Paint(context, scene, scale);
+        // The scene is in points; the painter draws it in the scaled space, as the thumbnails do.
+        using (context.PushTransform(Matrix.CreateScale(scale, scale)))
+        {
+            PagePainter.Paint(context, scene, scale);
+        }
 
         if (ShowMargins && scene.ContentArea is { } body)
         {
