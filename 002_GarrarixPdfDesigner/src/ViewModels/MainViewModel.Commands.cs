@@ -317,6 +317,8 @@ public sealed partial class MainViewModel : ObservableObject
     private async Task WriteTemplateAsync(bool choose, CancellationToken cancellationToken)
     {
         CommitWriting();
+        // Source typed a moment ago is laid out first, so the file holds it.
+        await ApplyPendingEditAsync().ConfigureAwait(true);
         if (document is not { } doc)
         {
             return;
@@ -343,6 +345,8 @@ public sealed partial class MainViewModel : ObservableObject
         document = doc with { Name = saved.Name, Source = content, Bookmark = saved.Bookmark, IsUntitled = false, IsSample = false };
         savedSource = content;
         IsModified = false;
+        // The guides drawn on the template go with it to the name it is saved under.
+        guidesFollowSave = true;
         CurrentFile = new OpenedFile(saved.Name, content) { Folder = saved.Folder, Bookmark = saved.Bookmark };
         drafts.Clear();
         PendingDraft = null;
@@ -549,8 +553,9 @@ public sealed partial class MainViewModel : ObservableObject
         {
             return;
         }
+        // The status returned describes the file; License follows the licence in force through StatusChanged,
+        // so a rejected file leaves the last valid licence showing.
         DesignerLicenseStatus status = license.Load(file.Content);
-        License = status;
         StatusText = status.IsUsable
             ? "Loaded the licence" + (status.Licensee is { } who ? " of " + who : string.Empty) + "."
             : "The licence was not loaded: " + (status.Problem ?? "it is not valid") + ".";
@@ -558,7 +563,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>Inserts a toolbox item at the selection, or at the end of the flow when nothing is selected.</summary>
     [RelayCommand(CanExecute = nameof(CanEdit))]
-    private Task InsertItemAsync(ToolboxItem? item) => InsertAtSelectionAsync(item,
+    private Task InsertItemAsync(ToolboxItem? item) => item is not null && SelectedOutlineNode is null
+        ? DropItemAsync(item, null, DropPlacement.Inside)
+        : InsertAtSelectionAsync(item,
         SelectedOutlineNode is { } selected && editor?.ElementAt(selected.Position) is { } here && ElementCatalog.AcceptsBlocks(here.LocalName)
             ? DropPlacement.Inside
             : DropPlacement.After);
