@@ -65,7 +65,7 @@ public sealed partial class DocumentCanvas : UserControl
         var editLayer = new Canvas();
         pageHost.Children.Add(editLayer);
         // The whole edit layer, editor included, is shown only while IsEditing is true.
-        editLayer.Bind(Visual.IsVisibleProperty, new Binding("IsEditing"));
+        editLayer.Bind(Visual.IsVisibleProperty, new Binding("IsEditingText"));
 
         var editor = new RichTextBox { Name = "InlineEditor" };
         editLayer.Children.Add(editor);
@@ -75,9 +75,9 @@ public sealed partial class DocumentCanvas : UserControl
         editor.Classes.Add("inlineEdit");
         editor.Bind(Canvas.LeftProperty, new Binding("EditLeft"));
         editor.Bind(Canvas.TopProperty, new Binding("EditTop"));
-        editor.Bind(RichTextBox.EditProperty, new Binding("Edit"));
+        editor.Bind(RichTextBox.EditProperty, new Binding("TextEdit"));
         editor.Bind(Layoutable.WidthProperty, new Binding("EditWidth"));
-        editor.Bind(Layoutable.MinHeightProperty, new Binding("EditMinHeight"));
+        editor.Bind(Layoutable.MinHeightProperty, new Binding("EditHeight"));
         editor.TextWrapping = TextWrapping.Wrap;
         editor.AcceptsReturn = true;
         // Tab is left to move focus out of the editor instead of inserting a tab character.
@@ -87,10 +87,10 @@ public sealed partial class DocumentCanvas : UserControl
         editor.Bind(TemplatedControl.FontWeightProperty, new Binding("EditFontWeight"));
         editor.Bind(TemplatedControl.FontStyleProperty, new Binding("EditFontStyle"));
         editor.Bind(TemplatedControl.ForegroundProperty, new Binding("EditForeground"));
-        editor.Bind(TextBox.TextAlignmentProperty, new Binding("EditTextAlignment"));
-        // When Edit is null the path cannot resolve, and the fallback shows an empty box instead
+        editor.Bind(TextBox.TextAlignmentProperty, new Binding("EditAlignment"));
+        // When TextEdit is null the path cannot resolve, and the fallback shows an empty box instead
         // of leaving the binding without a value.
-        editor.Bind(TextBox.TextProperty, new Binding("Edit.Text") { FallbackValue = "" });
+        editor.Bind(TextBox.TextProperty, new Binding("TextEdit.Text") { FallbackValue = "" });
         editor.Watermark = "Type text, or / to insert an element";
         ToolTip.SetTip(editor, "Type like in a word processor: Enter starts a new paragraph, Shift+Enter a new line, Ctrl+B, Ctrl+I and Ctrl+Shift+U format the selected text. Escape or a click elsewhere ends typing. Type / in the empty box to insert an element in its place.");
         AutomationProperties.SetName(editor, "Edit the text");
@@ -98,7 +98,7 @@ public sealed partial class DocumentCanvas : UserControl
 
         var pageLabel = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center };
         item.Children.Add(pageLabel);
-        pageLabel.Bind(TextBlock.TextProperty, new Binding("PageLabel"));
+        pageLabel.Bind(TextBlock.TextProperty, new Binding("Label"));
         pageLabel.Classes.Add("pageLabel");
 
         var sectionNote = new StackPanel
