@@ -98,7 +98,7 @@ public sealed partial class DocumentCanvas : UserControl
 
         var pageLabel = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center };
         item.Children.Add(pageLabel);
-        pageLabel.Bind(TextBlock.TextProperty, new Binding("PageLabel"));
+        pageLabel.Bind(TextBlock.TextProperty, new Binding("Label"));
         pageLabel.Classes.Add("pageLabel");
 
         var sectionNote = new StackPanel
