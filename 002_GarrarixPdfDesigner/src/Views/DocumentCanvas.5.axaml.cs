@@ -64,7 +64,7 @@ public sealed partial class DocumentCanvas : UserControl
 
         var editLayer = new Canvas();
         pageHost.Children.Add(editLayer);
-        // The whole edit layer, editor included, is shown only while IsEditing is true.
+        // The whole edit layer, editor included, is shown only while IsEditingText is true.
         editLayer.Bind(Visual.IsVisibleProperty, new Binding("IsEditingText"));
 
         var editor = new RichTextBox { Name = "InlineEditor" };
