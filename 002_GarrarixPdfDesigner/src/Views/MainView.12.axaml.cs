@@ -22,6 +22,10 @@ public sealed partial class MainView : UserControl
         // Loads MainView.axaml and takes its named controls into their fields.
         InitializeComponent();
         ToastList.ItemTemplate = new FuncDataTemplate<ToastItem>((_, _) => CreateToast());
+        // Each field of the style form shows through its row, built in BuildStyleFieldRow.
+        StyleFieldList.ItemTemplate = new FuncDataTemplate<StyleField>((_, _) => BuildStyleFieldRow());
+        // The live reload looks at the data file once every ReloadInterval.
+        reloadTimer = new DispatcherTimer(ReloadInterval, DispatcherPriority.Background, OnReloadTimer);
         // Each part of the view wires its own controls; the model is taken in as the data context
         // arrives, and the keys are seen before the focused control takes them.
         InitializeRibbon();

@@ -60,9 +60,9 @@ public sealed partial class MainView : UserControl
         valueBox.Classes.Add("property");
         valueBox.Classes.Add("styleField");
         valueBox.BindClass("error", new Binding("HasError"), null);
-        valueBox.Bind(TextBox.TextProperty, new Binding("Text"));
+        valueBox.Bind(TextBox.TextProperty, new Binding("Value"));
         valueBox.Bind(TextBox.WatermarkProperty, new Binding("Placeholder"));
-        valueBox.Bind(ToolTip.TipProperty, new Binding("Description"));
+        valueBox.Bind(ToolTip.TipProperty, new Binding("Hint"));
         valueBox.Bind(AutomationProperties.NameProperty, new Binding("Label"));
         // Screen readers announce the current error as help text.
         valueBox.Bind(AutomationProperties.HelpTextProperty, new Binding("Error"));
