@@ -43,9 +43,9 @@ public sealed partial class MainView : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
             Background = Brushes.Transparent
         };
-        row.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+        row.Bind(ToolTip.TipProperty, new Binding("Description"));
         // The accessible name uses the same text as the tooltip.
-        row.Bind(AutomationProperties.NameProperty, new Binding("Tooltip"));
+        row.Bind(AutomationProperties.NameProperty, new Binding("Description"));
 
         var texts = new StackPanel { Spacing = 1 };
         row.Children.Add(texts);
@@ -60,19 +60,19 @@ public sealed partial class MainView : UserControl
             CornerRadius = new CornerRadius(4),
             VerticalAlignment = VerticalAlignment.Center
         };
-        swatch.Bind(Border.BackgroundProperty, new Binding("Color") { Converter = ColorText.ToBrush });
+        swatch.Bind(Border.BackgroundProperty, new Binding("PreviewColor") { Converter = ColorText.ToBrush });
         // The dot is hidden when Color is null or empty.
-        swatch.Bind(Visual.IsVisibleProperty, new Binding("Color") { Converter = StringConverters.IsNotNullOrEmpty });
+        swatch.Bind(Visual.IsVisibleProperty, new Binding("PreviewColor") { Converter = StringConverters.IsNotNullOrEmpty });
         header.Children.Add(swatch);
 
         var preview = new TextBlock();
         preview.Classes.Add("stylePreview");
-        preview.BindClass("bold", new Binding("IsBold"), null);
-        preview.BindClass("italic", new Binding("IsItalic"), null);
+        preview.BindClass("bold", new Binding("PreviewBold"), null);
+        preview.BindClass("italic", new Binding("PreviewItalic"), null);
         preview.Bind(TextBlock.TextProperty, new Binding("Name"));
-        preview.Bind(TextBlock.FontSizeProperty, new Binding("FontSize"));
-        preview.Bind(TextBlock.FontFamilyProperty, new Binding("FontFamily"));
-        preview.Bind(TextBlock.ForegroundProperty, new Binding("Color") { Converter = ColorText.ToReadableInk });
+        preview.Bind(TextBlock.FontSizeProperty, new Binding("PreviewSize"));
+        preview.Bind(TextBlock.FontFamilyProperty, new Binding("PreviewFamily"));
+        preview.Bind(TextBlock.ForegroundProperty, new Binding("PreviewColor") { Converter = ColorText.ToReadableInk });
         preview.TextTrimming = TextTrimming.CharacterEllipsis;
         header.Children.Add(preview);
 
@@ -87,7 +87,7 @@ public sealed partial class MainView : UserControl
         var summary = new TextBlock();
         summary.Classes.Add("muted");
         summary.Classes.Add("small");
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("Detail"));
         summary.TextTrimming = TextTrimming.CharacterEllipsis;
         texts.Children.Add(summary);
 
@@ -100,7 +100,7 @@ public sealed partial class MainView : UserControl
         // A resource observable resolves once the icon joins the visual tree and follows later
         // resource changes. A one-off lookup here would run before the control has any parent.
         current.Bind(PathIcon.DataProperty, current.GetResourceObservable("IconSuccess"));
-        current.Bind(Visual.IsVisibleProperty, new Binding("IsCurrent"));
+        current.Bind(Visual.IsVisibleProperty, new Binding("IsSelectionStyle"));
         ToolTip.SetTip(current, "The style of the selection");
         AutomationProperties.SetName(current, "The style of the selection");
         row.Children.Add(current);

@@ -59,11 +59,11 @@ public sealed partial class MainView : UserControl
         // The inherited class follows IsInherited, added while true and removed when false, for
         // styles to target.
         checkBox.BindClass("inherited", new Binding("IsInherited"), null);
-        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked"));
+        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("Value"));
         checkBox.Bind(ContentControl.ContentProperty, new Binding("Label"));
-        checkBox.Bind(ToolTip.TipProperty, new Binding("Description"));
+        checkBox.Bind(ToolTip.TipProperty, new Binding("Hint"));
         checkBox.Bind(AutomationProperties.NameProperty, new Binding("Label"));
-        checkBox.Bind(AutomationProperties.HelpTextProperty, new Binding("Description"));
+        checkBox.Bind(AutomationProperties.HelpTextProperty, new Binding("Hint"));
         return checkBox;
     }
 

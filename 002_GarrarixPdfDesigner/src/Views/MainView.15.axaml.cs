@@ -25,7 +25,7 @@ public sealed partial class MainView : UserControl
             // Section header shown above the first page of a section.
             var header = new DockPanel { Background = Brushes.Transparent };
             header.Classes.Add("sectionHeader");
-            header.Bind(Visual.IsVisibleProperty, new Binding("IsSectionStart"));
+            header.Bind(Visual.IsVisibleProperty, new Binding("StartsSection"));
             body.Children.Add(header);
 
             var menuButton = new Button();
@@ -36,7 +36,7 @@ public sealed partial class MainView : UserControl
             menuButton.Classes.Add("icon");
             menuButton.Classes.Add("sectionMenu");
             ToolTip.SetTip(menuButton, "Section actions (right-click the header)");
-            menuButton.Bind(AutomationProperties.NameProperty, new Binding("SectionMenuLabel"));
+            menuButton.Bind(AutomationProperties.NameProperty, new Binding("SectionActionsName"));
             var menuIcon = new PathIcon();
             menuIcon.Classes.Add("tool");
             menuIcon.Data = (Geometry)new StaticResourceExtension("IconMore").ProvideValue(serviceProvider);
@@ -48,8 +48,8 @@ public sealed partial class MainView : UserControl
             addPageButton.Classes.Add("tool");
             addPageButton.Classes.Add("icon");
             addPageButton.Classes.Add("sectionAddPage");
-            addPageButton.Bind(ToolTip.TipProperty, new Binding("AddPageToolTip"));
-            addPageButton.Bind(AutomationProperties.NameProperty, new Binding("AddPageLabel"));
+            addPageButton.Bind(ToolTip.TipProperty, new Binding("AddPageTip"));
+            addPageButton.Bind(AutomationProperties.NameProperty, new Binding("AddPageName"));
             var addPageIcon = new PathIcon();
             addPageIcon.Classes.Add("tool");
             addPageIcon.Data = (Geometry)new StaticResourceExtension("IconAddPage").ProvideValue(serviceProvider);
@@ -63,7 +63,7 @@ public sealed partial class MainView : UserControl
                 Orientation = Orientation.Horizontal,
                 Background = Brushes.Transparent
             };
-            sectionTitle.Bind(ToolTip.TipProperty, new Binding("SectionToolTip"));
+            sectionTitle.Bind(ToolTip.TipProperty, new Binding("SectionHeaderTip"));
             header.Children.Add(sectionTitle);
 
             var grip = new PathIcon();
@@ -82,7 +82,7 @@ public sealed partial class MainView : UserControl
             sectionName.Classes.Add("muted");
             sectionName.Classes.Add("small");
             sectionName.Classes.Add("pageSection");
-            sectionName.Bind(TextBlock.TextProperty, new Binding("SectionName"));
+            sectionName.Bind(TextBlock.TextProperty, new Binding("SectionText"));
             sectionTitle.Children.Add(sectionName);
 
             // Page entry: rail on the left, thumbnail and captions on the right.
@@ -91,8 +91,8 @@ public sealed partial class MainView : UserControl
                 ColumnDefinitions = new ColumnDefinitions("Auto,*"),
                 Background = Brushes.Transparent
             };
-            page.Bind(ToolTip.TipProperty, new Binding("PageToolTip"));
-            page.Bind(AutomationProperties.NameProperty, new Binding("PageLabel"));
+            page.Bind(ToolTip.TipProperty, new Binding("Tip"));
+            page.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
             body.Children.Add(page);
 
             var rail = new Border();
@@ -130,7 +130,7 @@ public sealed partial class MainView : UserControl
 
             var pageNumber = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center };
             pageNumber.Classes.Add("small");
-            pageNumber.Bind(TextBlock.TextProperty, new Binding("PageNumberText"));
+            pageNumber.Bind(TextBlock.TextProperty, new Binding("Label"));
             pageContent.Children.Add(pageNumber);
 
             var masterName = new TextBlock
@@ -141,9 +141,9 @@ public sealed partial class MainView : UserControl
             masterName.Classes.Add("muted");
             masterName.Classes.Add("small");
             masterName.Classes.Add("pageMaster");
-            masterName.Bind(TextBlock.TextProperty, new Binding("MasterName"));
+            masterName.Bind(TextBlock.TextProperty, new Binding("MasterText"));
             // Hidden when there is no master page, so no empty caption line is shown.
-            masterName.Bind(Visual.IsVisibleProperty, new Binding("HasMaster"));
+            masterName.Bind(Visual.IsVisibleProperty, new Binding("ShowsMaster"));
             pageContent.Children.Add(masterName);
 
             // Drop indicators for reordering pages.

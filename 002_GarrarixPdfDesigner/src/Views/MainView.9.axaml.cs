@@ -65,8 +65,8 @@ public sealed partial class MainView : UserControl
         row.Child = grid;
 
         var title = new TextBlock { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
-        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
-        title.BindClass("outlineMatch", new Binding("IsSearchMatch"), null);
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
+        title.BindClass("outlineMatch", new Binding("IsMatch"), null);
         grid.Children.Add(title);
 
         var detail = new TextBlock { Margin = new Thickness(6, 0, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
@@ -105,14 +105,14 @@ public sealed partial class MainView : UserControl
             return mark;
         }
 
-        marks.Children.Add(ProblemMark("ErrorMark", "problemError", "IconError", "HasError"));
-        marks.Children.Add(ProblemMark("WarningMark", "problemWarning", "IconProblems", "HasWarning"));
+        marks.Children.Add(ProblemMark("ErrorMark", "problemError", "IconError", "HasErrorMark"));
+        marks.Children.Add(ProblemMark("WarningMark", "problemWarning", "IconProblems", "HasWarningMark"));
 
         var nestedProblemMark = new Ellipse { Name = "NestedProblemMark", Width = 6, Height = 6 };
         scope.Register("NestedProblemMark", nestedProblemMark);
         // A dynamic resource lets the dot follow theme changes after the row is built.
         nestedProblemMark.Bind(Shape.FillProperty, new DynamicResourceExtension("WarningTextBrush"));
-        nestedProblemMark.Bind(Visual.IsVisibleProperty, new Binding("HasNestedProblem"));
+        nestedProblemMark.Bind(Visual.IsVisibleProperty, new Binding("HasNestedMark"));
         ToolTip.SetTip(nestedProblemMark, "An element inside has a problem");
         AutomationProperties.SetName(nestedProblemMark, "An element inside has a problem");
         marks.Children.Add(nestedProblemMark);
