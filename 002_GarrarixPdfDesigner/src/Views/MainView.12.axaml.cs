@@ -36,6 +36,8 @@ public sealed partial class MainView : UserControl
         InitializeZoomSlider();
         InitializeToolboxPlace();
         DataContextChanged += OnDataContextChanged;
+        // The window the view sits in, whose focus the key handlers read.
+        AttachedToVisualTree += (_, _) => topLevel = TopLevel.GetTopLevel(this)!;
         AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
     }
 

@@ -165,4 +165,23 @@ public sealed class TextEditingTests
         Assert.Contains("<text>Hello</text>", model.SourceText);
         Assert.Null(Shown());
     }
+
+    [AvaloniaFact]
+    public async Task Enter_in_the_box_on_the_page_splits_the_paragraph()
+    {
+        var model = DesignerHost.Create(new TestFiles());
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        await model.NewTemplateCommand.ExecuteAsync(null);
+        await model.InstalledFontsLoaded;
+        model.Select("text");
+        model.EditTextCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        window.GetVisualDescendants().OfType<RichTextBox>().Single(b => b.IsEffectivelyVisible).CaretIndex = 6;
+
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        await model.LastEdit;
+
+        Assert.Matches(@"<flow>\s*<text>Start </text>\s*<text>here\.</text>\s*</flow>", model.Flow());
+    }
 }
