@@ -1,5 +1,6 @@
 using Avalonia.Headless.XUnit;
 using Garrarix.Pdf.Designer.Editing;
+using Garrarix.Pdf.Designer.ViewModels;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -71,5 +72,29 @@ public sealed class ClipboardAndMoveTests
         Assert.Equal("toc", model.SelectedOutlineNode?.Name);
         Assert.False(model.DuplicateSelectionCommand.CanExecute(null));
         Assert.True(model.MoveSelectionUpCommand.CanExecute(null));
+    }
+
+    [AvaloniaFact]
+    public async Task A_copied_paragraph_is_pasted_after_the_selection_and_a_cut_one_moves()
+    {
+        var window = DesignerHost.CreateWindow(new TestFiles());
+        window.Show();
+        var model = (MainViewModel)window.DataContext!;
+        await model.NewTemplateCommand.ExecuteAsync(null);
+        await model.InstalledFontsLoaded;
+        model.Select("text");
+        await model.InsertHeadingCommand.ExecuteAsync(1);
+
+        model.Select("text");
+        await model.CopyElementCommand.ExecuteAsync(null);
+        model.Select("h1");
+        await model.PasteCommand.ExecuteAsync(null);
+        Assert.Matches(@"<flow>\s*<text>Start here\.</text>\s*<h1>Heading</h1>\s*<text>Start here\.</text>\s*</flow>", model.Flow());
+
+        model.Select("h1");
+        await model.CutSelectionCommand.ExecuteAsync(null);
+        model.Select("text", 1);
+        await model.PasteCommand.ExecuteAsync(null);
+        Assert.Matches(@"<flow>\s*<text>Start here\.</text>\s*<text>Start here\.</text>\s*<h1>Heading</h1>\s*</flow>", model.Flow());
     }
 }

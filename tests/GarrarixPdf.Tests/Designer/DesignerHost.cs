@@ -1,8 +1,10 @@
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Garrarix.Pdf.Designer;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Designer.Views;
 
 [assembly: AvaloniaTestApplication(typeof(GarrarixPdf.Tests.Designer.DesignerHost))]
 
@@ -22,6 +24,15 @@ public static class DesignerHost
     {
         var platform = DesignerPlatform.InMemory() with { Files = files };
         return new App(adapt is null ? platform : adapt(platform)).CreateMainViewModel();
+    }
+
+    /// <summary>The main window as App's desktop start builds it, over <paramref name="files"/>: its model
+    /// (the DataContext) reaches the window's clipboard.</summary>
+    public static MainWindow CreateWindow(TestFiles files)
+    {
+        var desktop = new ClassicDesktopStyleApplicationLifetime();
+        new App(DesignerPlatform.InMemory() with { Files = files }) { ApplicationLifetime = desktop }.OnFrameworkInitializationCompleted();
+        return (MainWindow)desktop.MainWindow!;
     }
 }
 
