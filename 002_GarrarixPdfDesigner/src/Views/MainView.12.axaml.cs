@@ -22,6 +22,10 @@ public sealed partial class MainView : UserControl
         // Loads MainView.axaml and takes its named controls into their fields.
         InitializeComponent();
         ToastList.ItemTemplate = new FuncDataTemplate<ToastItem>((_, _) => CreateToast());
+        // Each field of the style form shows through its row, built in BuildStyleFieldRow.
+        StyleFieldList.ItemTemplate = new FuncDataTemplate<StyleField>((_, _) => BuildStyleFieldRow());
+        // The live reload looks at the data file once every ReloadInterval.
+        reloadTimer = new DispatcherTimer(ReloadInterval, DispatcherPriority.Background, OnReloadTimer);
         // Each part of the view wires its own controls; the model is taken in as the data context
         // arrives, and the keys are seen before the focused control takes them.
         InitializeRibbon();
@@ -57,11 +61,11 @@ public sealed partial class MainView : UserControl
         // The inherited class follows IsInherited, added while true and removed when false, for
         // styles to target.
         checkBox.BindClass("inherited", new Binding("IsInherited"), null);
-        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked"));
+        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("Value"));
         checkBox.Bind(ContentControl.ContentProperty, new Binding("Label"));
-        checkBox.Bind(ToolTip.TipProperty, new Binding("Description"));
+        checkBox.Bind(ToolTip.TipProperty, new Binding("Hint"));
         checkBox.Bind(AutomationProperties.NameProperty, new Binding("Label"));
-        checkBox.Bind(AutomationProperties.HelpTextProperty, new Binding("Description"));
+        checkBox.Bind(AutomationProperties.HelpTextProperty, new Binding("Hint"));
         return checkBox;
     }
 
