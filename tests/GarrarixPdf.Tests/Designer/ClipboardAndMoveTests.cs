@@ -10,7 +10,7 @@ public sealed class ClipboardAndMoveTests
     [AvaloniaFact]
     public async Task Move_up_duplicate_and_delete_rearrange_the_flow()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
         await model.InsertHeadingCommand.ExecuteAsync(1);
 
@@ -28,7 +28,7 @@ public sealed class ClipboardAndMoveTests
     [AvaloniaFact]
     public async Task Wrapping_puts_the_element_in_a_container_and_unwrapping_takes_it_out_again()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
         var box = ElementCatalog.Wrappers.First(w => w.Name == "box");
 
@@ -43,7 +43,7 @@ public sealed class ClipboardAndMoveTests
     [AvaloniaFact]
     public async Task Cut_removes_the_element_and_paste_says_when_the_clipboard_holds_nothing()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
         await model.InsertHeadingCommand.ExecuteAsync(1);
 
@@ -59,7 +59,7 @@ public sealed class ClipboardAndMoveTests
     [AvaloniaFact]
     public async Task The_root_stays_the_ends_of_a_flow_do_not_move_out_and_a_contents_list_is_not_duplicated()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("document");
         Assert.False(model.DeleteSelectionCommand.CanExecute(null));
         Assert.False(model.DuplicateSelectionCommand.CanExecute(null));

@@ -5,6 +5,7 @@ using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Extract;
+using static GarrarixPdf.Tests.Designer.EditingSteps;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -12,17 +13,6 @@ namespace GarrarixPdf.Tests.Designer;
 /// main view model's own commands and read back from the exported PDF.</summary>
 public sealed class ContentsTests
 {
-    private static IEnumerable<OutlineNode> Nodes(IEnumerable<OutlineNode> roots)
-        => roots.SelectMany(n => Nodes(n.Children).Prepend(n));
-
-    private static async Task<MainViewModel> NewReportAsync(TestFiles files)
-    {
-        var vm = DesignerHost.Create(files);
-        await vm.InstalledFontsLoaded;
-        await vm.NewTemplateCommand.ExecuteAsync(TemplateLibrary.Find("report"));
-        return vm;
-    }
-
     private static async Task<byte[]> ExportAsync(MainViewModel vm, TestFiles files)
     {
         files.Saved.Clear();
@@ -34,7 +24,7 @@ public sealed class ContentsTests
     public async Task A_table_of_contents_lists_the_headings_with_their_pages()
     {
         var files = new TestFiles();
-        var vm = await NewReportAsync(files);
+        var vm = await NewAsync(files, "report");
         vm.SelectElements([Nodes(vm.Outline).First(n => n.Name == "h1").Position]);
 
         vm.OpenTableOfContentsDialogCommand.Execute(null);
@@ -54,7 +44,7 @@ public sealed class ContentsTests
     [AvaloniaFact]
     public async Task The_dialog_opened_on_a_table_of_contents_changes_it_in_place()
     {
-        var vm = await NewReportAsync(new TestFiles());
+        var vm = await NewAsync(new TestFiles(), "report");
         vm.OpenTableOfContentsDialogCommand.Execute(null);
         await vm.ConfirmContentsDialogCommand.ExecuteAsync(null);
         vm.SelectElements([Nodes(vm.Outline).Single(n => n.Name == "toc").Position]);
@@ -72,7 +62,7 @@ public sealed class ContentsTests
     [AvaloniaFact]
     public async Task The_chapters_follow_the_headings_and_lead_to_them()
     {
-        var vm = await NewReportAsync(new TestFiles());
+        var vm = await NewAsync(new TestFiles(), "report");
 
         Assert.Equal(["Report"], vm.Chapters.Select(c => c.Title));
         Assert.Equal(["Figures", "Notes"], vm.Chapters[0].Children.Select(c => c.Title));
@@ -89,7 +79,7 @@ public sealed class ContentsTests
     public async Task The_bookmark_depth_decides_which_headings_the_pdf_bookmarks()
     {
         var files = new TestFiles();
-        var vm = await NewReportAsync(files);
+        var vm = await NewAsync(files, "report");
         using (var all = PdfDocument.Open(await ExportAsync(vm, files)))
         {
             Assert.Equal(["Report", "Figures", "Notes"], all.Outline.All().Select(i => i.Title));

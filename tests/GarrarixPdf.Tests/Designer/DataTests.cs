@@ -4,6 +4,7 @@ using Garrarix.Pdf;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
 using Garrarix.Pdf.Extract;
+using static GarrarixPdf.Tests.Designer.EditingSteps;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -11,17 +12,6 @@ namespace GarrarixPdf.Tests.Designer;
 /// and showing only if; each read back from the exported PDF.</summary>
 public sealed class DataTests
 {
-    private static IEnumerable<OutlineNode> Nodes(IEnumerable<OutlineNode> roots)
-        => roots.SelectMany(n => Nodes(n.Children).Prepend(n));
-
-    private static async Task<MainViewModel> NewAsync(TestFiles files)
-    {
-        var vm = DesignerHost.Create(files);
-        await vm.InstalledFontsLoaded;
-        await vm.NewTemplateCommand.ExecuteAsync(null);
-        return vm;
-    }
-
     private static async Task<string> ExportedTextAsync(MainViewModel vm, TestFiles files)
     {
         files.Saved.Clear();

@@ -1,17 +1,18 @@
+using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
 
 namespace GarrarixPdf.Tests.Designer;
 
-/// <summary>The steps the editing tests share: a new blank template, and the outline's elements by name.</summary>
+/// <summary>The steps the designer tests share: a new template, and the outline's elements.</summary>
 internal static class EditingSteps
 {
-    /// <summary>The designer as App builds it, with a new blank A4 template open: one paragraph, "Start here.", in the flow.</summary>
-    public static async Task<MainViewModel> NewBlankAsync(TestFiles? files = null)
+    /// <summary>The designer as App builds it, once the installed fonts are in, with a new template open: the
+    /// starter or sample of that id, or a blank A4 page with one paragraph, "Start here.", in its flow.</summary>
+    public static async Task<MainViewModel> NewAsync(TestFiles? files = null, string? starter = null)
     {
         var model = DesignerHost.Create(files ?? new TestFiles());
-        await model.NewTemplateCommand.ExecuteAsync(null);
-        // The installed fonts load beside the new template and lay its pages out again once they are in.
         await model.InstalledFontsLoaded;
+        await model.NewTemplateCommand.ExecuteAsync(starter is null ? null : TemplateLibrary.Find(starter));
         return model;
     }
 
@@ -23,6 +24,7 @@ internal static class EditingSteps
     public static string Flow(this MainViewModel model)
         => model.SourceText[model.SourceText.IndexOf("<flow>", StringComparison.Ordinal)..];
 
-    private static IEnumerable<OutlineNode> Nodes(IEnumerable<OutlineNode> nodes)
+    /// <summary>Every node of the outline, each before its children.</summary>
+    public static IEnumerable<OutlineNode> Nodes(IEnumerable<OutlineNode> nodes)
         => nodes.SelectMany(n => Nodes(n.Children).Prepend(n));
 }

@@ -10,7 +10,7 @@ public sealed class InsertTests
     [AvaloniaFact]
     public async Task A_heading_from_the_menu_goes_after_the_selected_paragraph_and_is_selected()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
 
         await model.InsertHeadingCommand.ExecuteAsync(2);
@@ -23,7 +23,7 @@ public sealed class InsertTests
     [AvaloniaFact]
     public async Task With_nothing_selected_an_element_goes_at_the_end_of_the_flow()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         Assert.Null(model.SelectedOutlineNode);
 
         await model.InsertItemCommand.ExecuteAsync(model.Toolbox.AllItems.First(i => i.Id == "h3"));
@@ -35,7 +35,7 @@ public sealed class InsertTests
     [AvaloniaFact]
     public async Task A_block_goes_inside_a_selected_container_and_a_header_block_into_the_master_header()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("flow");
         await model.InsertItemCommand.ExecuteAsync(model.Toolbox.AllItems.First(i => i.Id == "heading-paragraph"));
 
@@ -51,7 +51,7 @@ public sealed class InsertTests
     [AvaloniaFact]
     public async Task A_slash_typed_in_a_paragraph_opens_quick_insert_and_the_choice_replaces_the_paragraph()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
 
         model.QuickInsertCommand.Execute(null);
@@ -71,7 +71,7 @@ public sealed class InsertTests
     [AvaloniaFact]
     public async Task Leaving_the_box_closes_its_quick_insert_list_and_leaves_the_paragraph()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
         model.QuickInsertCommand.Execute(null);
         Assert.True(model.Canvas.QuickInsert.IsOpen);
@@ -104,7 +104,7 @@ public sealed class InsertTests
     [AvaloniaFact]
     public async Task A_deleted_block_of_the_user_comes_back_in_its_place_from_the_notice()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
         model.SaveSelectionAsBlockCommand.Execute(null);
         model.SaveSelectionAsBlockCommand.Execute(null);

@@ -2,6 +2,7 @@ using System.Text;
 using Avalonia.Headless.XUnit;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
+using static GarrarixPdf.Tests.Designer.EditingSteps;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -27,9 +28,6 @@ public sealed class LayoutToolsTests
         await vm.OpenCommand.ExecuteAsync(null);
         return vm;
     }
-
-    private static IEnumerable<OutlineNode> Nodes(IEnumerable<OutlineNode> roots)
-        => roots.SelectMany(n => Nodes(n.Children).Prepend(n));
 
     [AvaloniaFact]
     public async Task Distributing_three_places_spaces_them_evenly_between_the_outer_two()

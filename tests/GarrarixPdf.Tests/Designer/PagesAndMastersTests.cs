@@ -3,6 +3,7 @@ using Garrarix.Pdf;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
 using Garrarix.Pdf.Extract;
+using static GarrarixPdf.Tests.Designer.EditingSteps;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -10,17 +11,6 @@ namespace GarrarixPdf.Tests.Designer;
 /// the main view model's own commands.</summary>
 public sealed class PagesAndMastersTests
 {
-    private static IEnumerable<OutlineNode> Nodes(IEnumerable<OutlineNode> roots)
-        => roots.SelectMany(n => Nodes(n.Children).Prepend(n));
-
-    private static async Task<MainViewModel> NewAsync(TestFiles files, string? starter = null)
-    {
-        var vm = DesignerHost.Create(files);
-        await vm.InstalledFontsLoaded;
-        await vm.NewTemplateCommand.ExecuteAsync(starter is null ? null : TemplateLibrary.Find(starter));
-        return vm;
-    }
-
     [AvaloniaFact]
     public async Task Adding_a_page_at_the_end_adds_a_page_of_the_same_setup()
     {

@@ -16,7 +16,7 @@ public sealed class PictureTests
     private static async Task<(MainViewModel Model, TestFiles Files)> WithPictureAsync()
     {
         var files = new TestFiles();
-        var model = await EditingSteps.NewBlankAsync(files);
+        var model = await EditingSteps.NewAsync(files);
         model.Select("text");
         files.ToOpen.Enqueue(new OpenedFile("red.png", Convert.FromBase64String(Red)));
         await model.InsertPictureCommand.ExecuteAsync(null);

@@ -1,6 +1,7 @@
 using Avalonia.Headless.XUnit;
 using Garrarix.Pdf.Designer.ViewModels;
 using static GarrarixPdf.Tests.Designer.PreviewAndExportTests;
+using static GarrarixPdf.Tests.Designer.EditingSteps;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -8,9 +9,7 @@ namespace GarrarixPdf.Tests.Designer;
 /// selection and of the document.</summary>
 public sealed class SelectionTests
 {
-    private static IEnumerable<OutlineNode> All(IEnumerable<OutlineNode> nodes) => nodes.SelectMany(n => All(n.Children).Prepend(n));
-
-    private static OutlineNode Flow(MainViewModel model) => All(model.Outline).Single(n => n.Name == "flow");
+    private static OutlineNode Flow(MainViewModel model) => Nodes(model.Outline).Single(n => n.Name == "flow");
 
     [AvaloniaFact]
     public async Task An_element_picked_in_the_outline_shows_its_properties_and_select_parent_climbs()
@@ -103,6 +102,6 @@ public sealed class SelectionTests
 
         model.ClearOutlineFilterCommand.Execute(null);
         Assert.Equal("", model.OutlineFilterStatus);
-        Assert.All(All(model.Outline), n => Assert.True(n.IsShown));
+        Assert.All(Nodes(model.Outline), n => Assert.True(n.IsShown));
     }
 }

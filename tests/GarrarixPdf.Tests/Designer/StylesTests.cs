@@ -2,6 +2,7 @@ using Avalonia.Headless.XUnit;
 using Garrarix.Pdf.Designer.Editing;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
+using static GarrarixPdf.Tests.Designer.EditingSteps;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -9,17 +10,6 @@ namespace GarrarixPdf.Tests.Designer;
 /// model's own commands.</summary>
 public sealed class StylesTests
 {
-    private static IEnumerable<OutlineNode> Nodes(IEnumerable<OutlineNode> roots)
-        => roots.SelectMany(n => Nodes(n.Children).Prepend(n));
-
-    private static async Task<MainViewModel> NewAsync(string? starter = null)
-    {
-        var vm = DesignerHost.Create(new TestFiles());
-        await vm.InstalledFontsLoaded;
-        await vm.NewTemplateCommand.ExecuteAsync(starter is null ? null : TemplateLibrary.Find(starter));
-        return vm;
-    }
-
     [AvaloniaFact]
     public async Task A_paragraph_given_the_heading_style_becomes_a_chapter()
     {
@@ -36,7 +26,7 @@ public sealed class StylesTests
     [AvaloniaFact]
     public async Task A_new_style_takes_the_look_of_the_selection_and_is_given_to_another_paragraph()
     {
-        var vm = await NewAsync("letter");
+        var vm = await NewAsync(starter: "letter");
         vm.SelectElements([Nodes(vm.Outline).Single(n => n.Name == "text" && n.Detail.Contains("Subject")).Position]);
         vm.NewStyleNameText = "subject";
 
@@ -54,7 +44,7 @@ public sealed class StylesTests
     [AvaloniaFact]
     public async Task A_style_of_the_list_shows_its_settings_and_writes_a_changed_one()
     {
-        var vm = await NewAsync("letter");
+        var vm = await NewAsync(starter: "letter");
         vm.SelectedStyleItem = vm.StyleItems.Single(s => s.Key == "small");
         var size = vm.StyleFields.Single(f => f.Property == StyleProperty.Size);
         Assert.Equal("8", size.Value);
@@ -108,7 +98,7 @@ public sealed class StylesTests
     [AvaloniaFact]
     public async Task Deleting_a_style_in_use_asks_first_and_gives_its_paragraphs_the_style_chosen()
     {
-        var vm = await NewAsync("report");
+        var vm = await NewAsync(starter: "report");
         vm.SelectedStyleItem = vm.StyleItems.Single(s => s.Key == "small");
 
         await vm.DeleteStyleCommand.ExecuteAsync(null);

@@ -9,7 +9,7 @@ public sealed class TableTests
 {
     private static async Task<MainViewModel> WithTableAsync(string size = "2x3")
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
         await model.InsertTableCommand.ExecuteAsync(size);
         return model;
@@ -39,7 +39,7 @@ public sealed class TableTests
     [AvaloniaFact]
     public async Task A_size_out_of_the_grid_inserts_nothing()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         var before = model.SourceText;
 
         await model.InsertTableCommand.ExecuteAsync("0x3");

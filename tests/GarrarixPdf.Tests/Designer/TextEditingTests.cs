@@ -15,7 +15,7 @@ public sealed class TextEditingTests
     [AvaloniaFact]
     public async Task Text_typed_in_the_box_on_the_page_is_written_into_the_paragraph()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
 
         model.EditTextCommand.Execute(null);
@@ -34,7 +34,7 @@ public sealed class TextEditingTests
     [AvaloniaFact]
     public async Task Bold_and_a_link_apply_to_the_selected_words_only()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
         model.EditTextCommand.Execute(null);
         var box = model.Canvas.TextEdit!;
@@ -53,7 +53,7 @@ public sealed class TextEditingTests
     [AvaloniaFact]
     public async Task A_link_needs_selected_words()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
         model.EditTextCommand.Execute(null);
         model.Canvas.TextEdit!.Select(3, 3);
@@ -67,7 +67,7 @@ public sealed class TextEditingTests
     [AvaloniaFact]
     public async Task Paragraph_alignment_is_set_on_the_selected_paragraph()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
 
         await model.SetTextAlignmentCommand.ExecuteAsync("center");
@@ -79,7 +79,7 @@ public sealed class TextEditingTests
     [AvaloniaFact]
     public async Task Typing_into_a_paragraph_that_changed_meanwhile_keeps_the_change_and_shows_the_typing()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
         model.EditTextCommand.Execute(null);
         var box = model.Canvas.TextEdit!;
@@ -97,7 +97,7 @@ public sealed class TextEditingTests
     [AvaloniaFact]
     public async Task Enter_splits_the_paragraph_at_the_caret_and_writing_goes_on_in_the_new_one()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
         model.EditTextCommand.Execute(null);
         var box = model.Canvas.TextEdit!;
@@ -114,7 +114,7 @@ public sealed class TextEditingTests
     [AvaloniaFact]
     public async Task A_dash_typed_at_the_start_of_a_paragraph_turns_it_into_a_list()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
         model.EditTextCommand.Execute(null);
 
@@ -128,7 +128,7 @@ public sealed class TextEditingTests
     [AvaloniaFact]
     public async Task Bold_without_the_box_open_makes_the_whole_selected_paragraph_bold()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
 
         model.ToggleBoldCommand.Execute(null);

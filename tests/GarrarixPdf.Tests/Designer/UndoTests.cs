@@ -8,7 +8,7 @@ public sealed class UndoTests
     [AvaloniaFact]
     public async Task Undo_takes_an_edit_back_to_the_saved_template_and_redo_makes_it_again()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         var before = model.SourceText;
         model.Select("text");
         await model.InsertHeadingCommand.ExecuteAsync(1);
@@ -29,7 +29,7 @@ public sealed class UndoTests
     [AvaloniaFact]
     public async Task Undo_while_writing_takes_back_the_typing_and_keeps_the_box_open_over_the_old_text()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
         model.EditTextCommand.Execute(null);
         model.Canvas.TextEdit!.Text = "Typed";
@@ -49,7 +49,7 @@ public sealed class UndoTests
     [AvaloniaFact]
     public async Task New_typing_after_an_undo_takes_the_place_of_the_redo()
     {
-        var model = await EditingSteps.NewBlankAsync();
+        var model = await EditingSteps.NewAsync();
         model.Select("text");
         model.EditTextCommand.Execute(null);
         model.Canvas.TextEdit!.Text = "Typed";
