@@ -26,7 +26,7 @@ public sealed partial class MainView : UserControl
         // open.
         MenuItem Kind(string header, string kind, string glyph)
         {
-            MenuItem item = Entry(header, m.InsertItemCommand, null, glyph, kind, null);
+            MenuItem item = Entry(header, m.InsertItemCommand, null, glyph, ToolboxItemOf(m, kind), null);
             elements.Add(item);
             return item;
         }

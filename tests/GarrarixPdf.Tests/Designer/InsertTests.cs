@@ -1,5 +1,10 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Garrarix.Pdf.Designer.Services;
+using Garrarix.Pdf.Designer.Views;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -18,6 +23,25 @@ public sealed class InsertTests
         Assert.Matches(@"<text>Start here\.</text>\s*<h2>Heading</h2>\s*</flow>", model.Flow());
         Assert.Equal("h2", model.SelectedOutlineNode?.Name);
         Assert.Equal("Insert heading 2, 1 page", model.StatusText);
+    }
+
+    [AvaloniaFact]
+    public async Task The_Insert_menu_opens_and_its_paragraph_image_and_list_go_in()
+    {
+        var model = await EditingSteps.NewAsync();
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        var insert = (MenuItem)window.GetVisualDescendants().OfType<MainView>().Single().FindControl<Menu>("MainMenu")!.Items[0]!;
+
+        insert.Open();
+        Dispatcher.UIThread.RunJobs();
+        foreach (var header in new[] { "_Paragraph", "_Image", "_List" })
+        {
+            insert.Items.OfType<MenuItem>().Single(i => (string?)i.Header == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            await model.LastEdit;
+        }
+
+        Assert.Matches(@"<text>Start here\.</text>\s*<text>New paragraph</text>\s*<image [^>]*/>\s*<list>", model.Flow());
     }
 
     [AvaloniaFact]
