@@ -21,6 +21,8 @@ public sealed partial class MainView : UserControl
     {
         // Loads MainView.axaml and takes its named controls into their fields.
         InitializeComponent();
+        // The keys of MainView.axaml, with the platform's command key where they say Ctrl.
+        foreach (var binding in KeyBindings) binding.Gesture = PlatformGesture(binding.Gesture.ToString());
         ToastList.ItemTemplate = new FuncDataTemplate<ToastItem>((_, _) => CreateToast());
         // Each field of the style form shows through its row, built in BuildStyleFieldRow.
         StyleFieldList.ItemTemplate = new FuncDataTemplate<StyleField>((_, _) => BuildStyleFieldRow());

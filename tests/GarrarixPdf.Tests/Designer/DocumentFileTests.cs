@@ -1,7 +1,16 @@
 using System.Text;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Designer.Views;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -161,5 +170,27 @@ public sealed class DocumentFileTests
         Assert.Single(files.Saved);
         Assert.Equal("Untitled.axt", model.ActiveTab!.Title);
         Assert.Equal("Untitled.axt", model.ActiveTab.Path);
+    }
+
+    [AvaloniaFact]
+    public async Task The_file_keys_open_save_save_as_export_and_close_the_template()
+    {
+        var files = new TestFiles();
+        var model = await OpenedAsync(files, "letter.axt", "Dear reader");
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        window.GetVisualDescendants().OfType<MainView>().Single().FindControl<Slider>("ZoomSlider")!.Focus();
+        async Task Press(PhysicalKey key, RawInputModifiers modifiers, Func<bool> done)
+        {
+            window.KeyPressQwerty(key, modifiers);
+            await PreviewAndExportTests.Until(done);
+        }
+
+        files.ToOpen.Enqueue(new OpenedFile("memo.axt", Template("A memo")) { Folder = "/docs", Bookmark = "/docs/memo.axt" });
+        await Press(PhysicalKey.O, RawInputModifiers.Control, () => model.Tabs.Count == 2);
+        await Press(PhysicalKey.S, RawInputModifiers.Control, () => files.Saved.ContainsKey("/docs/memo.axt"));
+        await Press(PhysicalKey.S, RawInputModifiers.Control | RawInputModifiers.Shift, () => files.Saved.ContainsKey("memo.axt"));
+        await Press(PhysicalKey.E, RawInputModifiers.Control | RawInputModifiers.Shift, () => files.Saved.Keys.Any(k => k.EndsWith(".pdf")));
+        await Press(PhysicalKey.W, RawInputModifiers.Control, () => model.Tabs.Count == 1);
     }
 }
