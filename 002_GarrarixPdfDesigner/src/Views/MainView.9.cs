@@ -20,8 +20,8 @@ public sealed partial class MainView : UserControl
     }
 
     /// <summary>
-    /// Builds one palette row: the title over an optional description, then the key cap, then the
-    /// category, each bound to the row's data context.
+    /// Builds one palette row: the title over the reason a disabled entry gives, then the key cap,
+    /// then the category, each bound to the row's <see cref="ViewModels.PaletteEntry"/>.
     /// </summary>
     private static Control BuildPaletteEntry()
     {
@@ -31,11 +31,10 @@ public sealed partial class MainView : UserControl
         };
         entry.Classes.Add("paletteEntry");
         // Rows whose command is not available get the unavailable class for styling.
-        entry.BindClass("unavailable", new Binding("!IsAvailable"), null);
+        entry.BindClass("unavailable", new Binding("!IsEnabled"), null);
         // A transparent brush, unlike no brush, makes the empty parts of the row respond to
         // pointer hover and clicks.
         entry.Background = Brushes.Transparent;
-        entry.Bind(ToolTip.TipProperty, new Binding("Description"));
 
         TextBlock title = new() { TextTrimming = TextTrimming.CharacterEllipsis };
         title.Bind(TextBlock.TextProperty, new Binding("Title"));
@@ -43,8 +42,8 @@ public sealed partial class MainView : UserControl
         TextBlock description = new() { TextTrimming = TextTrimming.CharacterEllipsis };
         description.Classes.Add("muted");
         description.Classes.Add("small");
-        description.Bind(TextBlock.TextProperty, new Binding("Description"));
-        description.Bind(Visual.IsVisibleProperty, new Binding("HasDescription"));
+        description.Bind(TextBlock.TextProperty, new Binding("UnavailableReason"));
+        description.Bind(Visual.IsVisibleProperty, new Binding("!IsEnabled"));
 
         entry.Children.Add(new StackPanel
         {
@@ -73,7 +72,7 @@ public sealed partial class MainView : UserControl
         Grid.SetColumn(category, 2);
         category.Classes.Add("muted");
         category.Classes.Add("small");
-        category.Bind(TextBlock.TextProperty, new Binding("Category"));
+        category.Bind(TextBlock.TextProperty, new Binding("CategoryText"));
         entry.Children.Add(category);
 
         return entry;

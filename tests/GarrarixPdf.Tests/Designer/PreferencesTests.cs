@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Raw;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Garrarix.Pdf.Designer.Views;
 using Garrarix.Pdf.Designer.Services;
@@ -44,6 +45,27 @@ public sealed class PreferencesTests
 
         Assert.True(model.Palette.IsOpen);
         Assert.Equal("Undo is not available now. There is nothing to undo.", model.Palette.Message);
+    }
+
+    [AvaloniaFact]
+    public async Task A_palette_row_shows_the_title_the_key_and_why_a_disabled_entry_cannot_run()
+    {
+        var model = Run();
+        await model.NewTemplateCommand.ExecuteAsync(MainViewModel.Blanks[0]);
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        var list = window.GetVisualDescendants().OfType<MainView>().Single().FindControl<ListBox>("PaletteList")!;
+        model.OpenCommandPaletteCommand.Execute(null);
+        // The texts a row shows, in order.
+        string?[] Row(string query, string title)
+        {
+            var entry = Find(model, query, title);
+            Dispatcher.UIThread.RunJobs();
+            return list.ContainerFromItem(entry)!.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToArray();
+        }
+
+        Assert.Equal(["Save", "Ctrl+S", "Command"], Row("save", "Save"));
+        Assert.Equal(["Undo", "There is nothing to undo.", "Ctrl+Z", "Command"], Row("undo", "Undo"));
     }
 
     [AvaloniaFact]
