@@ -301,6 +301,11 @@ public sealed partial class MainView : UserControl
             });
     }
 
+    /// <summary>A left click on New asks for its menu as a right click does, so
+    /// <see cref="OnNewMenuOpening"/> fills it.</summary>
+    private void OnNewClick(object? sender, RoutedEventArgs e)
+        => ((Control)sender!).RaiseEvent(new ContextRequestedEventArgs());
+
     /// <summary>Returns focus to <paramref name="previous"/> on the next
     /// dispatcher pass.</summary>
     private void RestoreFocusLater(IInputElement? previous)

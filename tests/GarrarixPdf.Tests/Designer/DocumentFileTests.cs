@@ -193,4 +193,22 @@ public sealed class DocumentFileTests
         await Press(PhysicalKey.E, RawInputModifiers.Control | RawInputModifiers.Shift, () => files.Saved.Keys.Any(k => k.EndsWith(".pdf")));
         await Press(PhysicalKey.W, RawInputModifiers.Control, () => model.Tabs.Count == 1);
     }
+
+    [AvaloniaFact]
+    public async Task A_click_on_New_opens_the_blanks_and_starters_and_the_one_chosen_opens_in_a_tab()
+    {
+        var model = DesignerHost.Create(new TestFiles());
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        var view = window.GetVisualDescendants().OfType<MainView>().Single();
+        var menu = view.FindControl<ContextMenu>("NewMenu")!;
+
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(view.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "New"))).Invoke();
+
+        Assert.True(menu.IsOpen);
+        var starter = MainViewModel.Starters[0];
+        menu.Items.OfType<MenuItem>().Single(i => (string?)i.Header == starter.Title).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await PreviewAndExportTests.Until(() => model.Tabs.Count == 1);
+        Assert.StartsWith("New template: " + starter.Title, model.StatusText);
+    }
 }
