@@ -91,7 +91,7 @@ public sealed class PdfColorFont:PdfFont
 	protected internal override bool UsesHexStrings=>true;
 
 	/// <summary>True when the painter has a colour rendering for the glyph.</summary>
-	public bool HasColorGlyph(int glyphId)=>_painter.GetKind(glyphId)!=ColorGlyphKind.None;
+	public bool HasColorGlyph(int glyphId)=>_painter.GetKind(glyphId)!=ColorGlyphKind.Outline;
 
 	/// <summary>Shapes text with the font, using the colour font's own shaper and options by default.</summary>
 	public ShapedText Shape(string text,TextShapingOptions? options=null)

@@ -12,6 +12,14 @@ namespace GarrarixPdf.Tests.Graphics;
 public class ColorFontTests
 {
     private const string NotoColorEmoji = "/usr/share/fonts/truetype/noto/NotoColorEmoji.ttf";
+    private const string DejaVuSans = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
+
+    [Fact]
+    public void APlainOutlineGlyphIsNoColourGlyph()
+    {
+        var font = new PdfColorFont(OpenTypeFont.Load(DejaVuSans));
+        Assert.False(font.HasColorGlyph(font.Font.GetGlyphId('A')));
+    }
 
     [Fact]
     public void ColourGlyphsBecomeType3ProceduresThatPaintTheirBitmaps()
