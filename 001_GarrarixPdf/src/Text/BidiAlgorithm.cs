@@ -182,7 +182,7 @@ public static class BidiAlgorithm
     /// <summary>
     /// The per-code-point form of <see cref="ResolveLevels(ReadOnlySpan{char}, Span{byte}, TextDirection)"/>:
     /// the code points are split after each paragraph separator and every
-    /// paragraph is resolved on its own.
+    /// paragraph is resolved on its own, then rule L1 is applied to it.
     /// </summary>
     internal static int ResolveCodePointLevels(ReadOnlySpan<int> codePoints, Span<byte> levels, TextDirection direction)
     {
@@ -198,6 +198,15 @@ public static class BidiAlgorithm
                 continue;
             var start = chunkStart;
             var resolved = new BidiParagraph(codePoints[start..(i + 1)], direction).Resolve(levels[start..(i + 1)]);
+            // Rule L1, as ApplyLineRules gives it: separators, and the whitespace and formatting
+            // characters before one or at the paragraph's end, take the paragraph level.
+            for (int j = i, reset = 1; j >= start; j--)
+            {
+                var type = UnicodeProperties.GetBidiClass(codePoints[j]);
+                if (type is BidiClass.B or BidiClass.S) reset = 1;
+                else if (type is not (BidiClass.BN or BidiClass.WS or >= BidiClass.LRE)) reset = 0;
+                if (reset == 1) levels[j] = (byte)resolved;
+            }
             // Only the first paragraph's level is returned.
             if (overallLevel < 0)
                 overallLevel = resolved;

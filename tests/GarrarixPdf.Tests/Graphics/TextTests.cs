@@ -40,6 +40,16 @@ public class TextTests
     }
 
     [Fact]
+    public void BidiLevelsResetATabToTheParagraphLevel()
+    {
+        // BidiCharacterTest.txt: 0661 0009 0028 0662 0029, auto direction, gives levels 2 0 1 2 1 (rule L1).
+        var levels = new byte[5];
+
+        Assert.Equal(0, BidiAlgorithm.ResolveLevels("\u0661\t(\u0662)", levels, TextDirection.Auto));
+        Assert.Equal(new byte[] { 2, 0, 1, 2, 1 }, levels);
+    }
+
+    [Fact]
     public void ParagraphBreakerFindsTheTotalFit()
     {
         // Six words of width 10 with spaces of 4 (stretch 6, shrink 1), on lines 30 wide.
