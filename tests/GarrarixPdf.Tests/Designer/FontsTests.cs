@@ -1,9 +1,13 @@
 using System.Text;
+using Avalonia.Automation;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Garrarix.Pdf;
 using Garrarix.Pdf.Extract;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Designer.Views;
 using static GarrarixPdf.Tests.Designer.PreviewAndExportTests;
 
 namespace GarrarixPdf.Tests.Designer;
@@ -89,5 +93,24 @@ public sealed class FontsTests
 
         Assert.Equal(before, model.DesignerFontFamilies.Count);
         Assert.Contains(bundled, model.DesignerFontFamilies);
+    }
+
+    [AvaloniaFact]
+    public async Task The_start_page_lists_an_added_font_and_its_Remove_button_removes_it()
+    {
+        var files = new TestFiles();
+        var window = DesignerHost.CreateWindow(files);
+        window.Show();
+        var model = (MainViewModel)window.DataContext!;
+        files.ToOpen.Enqueue(FontFile());
+        await model.AddFontCommand.ExecuteAsync(null);
+        var list = window.GetVisualDescendants().OfType<StartPage>().Single().FindControl<ItemsControl>("FontList")!;
+        list.UpdateLayout();
+
+        var remove = list.GetVisualDescendants().OfType<Button>().Single(b => AutomationProperties.GetName(b) == "Remove the font DejaVu Sans");
+        remove.Command!.Execute(remove.CommandParameter);
+
+        await Until(() => !Offers(model, "DejaVu Sans"));
+        Assert.DoesNotContain(list.Items, f => ((DesignerFontFamily)f!).Name == "DejaVu Sans");
     }
 }
