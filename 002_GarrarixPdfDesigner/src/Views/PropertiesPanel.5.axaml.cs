@@ -24,7 +24,7 @@ public sealed partial class PropertiesPanel : UserControl
         };
         row.Classes.Add("propertyRow");
         row.Bind(ToolTip.TipProperty, new Binding("Description"));
-        row.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
+        row.Bind(Visual.IsVisibleProperty, new Binding("IsShown"));
 
         var label = new TextBlock
         {
@@ -45,17 +45,17 @@ public sealed partial class PropertiesPanel : UserControl
         };
         choices.Classes.Add("property");
         choices.Classes.Add("propertyValue");
-        // The choice list and the text editor are both built; HasChoices and HasTextEditor decide
+        // The choice list and the text editor are both built; IsChoice and IsFreeText decide
         // which one shows.
-        choices.Bind(Visual.IsVisibleProperty, new Binding("HasChoices"));
-        choices.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
-        choices.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedChoice"));
-        choices.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
+        choices.Bind(Visual.IsVisibleProperty, new Binding("IsChoice"));
+        choices.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
+        choices.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedOption"));
+        choices.Bind(AutomationProperties.NameProperty, new Binding("Name"));
         row.Children.Add(choices);
 
         var editor = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
         editor.Classes.Add("propertyValue");
-        editor.Bind(Visual.IsVisibleProperty, new Binding("HasTextEditor"));
+        editor.Bind(Visual.IsVisibleProperty, new Binding("IsFreeText"));
         row.Children.Add(editor);
 
         var swatchButton = new Button();
@@ -64,7 +64,7 @@ public sealed partial class PropertiesPanel : UserControl
         swatchButton.AddHandler(Button.ClickEvent, OnColorSwatchClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         ToolTip.SetTip(swatchButton, "Pick a colour");
         // Gives the swatch a distinct spoken name, e.g. "Pick a colour for Fill".
-        swatchButton.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName") { StringFormat = "Pick a colour for {0}" });
+        swatchButton.Bind(AutomationProperties.NameProperty, new Binding("Name") { StringFormat = "Pick a colour for {0}" });
 
         var swatch = new Border { Margin = new Thickness(0, 0, 0, 0) };
         swatch.Classes.Add("swatch");
@@ -80,8 +80,8 @@ public sealed partial class PropertiesPanel : UserControl
         valueBox.BindClass("error", new Binding("HasError"), null);
         // Writes back only on losing focus, so half-typed text is not pushed on every keystroke.
         valueBox.Bind(TextBox.TextProperty, new Binding("Value") { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
-        valueBox.Bind(TextBox.WatermarkProperty, new Binding("Placeholder"));
-        valueBox.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
+        valueBox.Bind(TextBox.WatermarkProperty, new Binding("Watermark"));
+        valueBox.Bind(AutomationProperties.NameProperty, new Binding("Name"));
         // Screen readers announce the current error as help text for the field.
         valueBox.Bind(AutomationProperties.HelpTextProperty, new Binding("Error"));
         editor.Children.Add(valueBox);
@@ -89,7 +89,7 @@ public sealed partial class PropertiesPanel : UserControl
         var pickButton = new Button();
         Grid.SetColumn(pickButton, 2);
         pickButton.Classes.Add("pickButton");
-        pickButton.Bind(Visual.IsVisibleProperty, new Binding("IsPicture"));
+        pickButton.Bind(Visual.IsVisibleProperty, new Binding("IsPictureSource"));
         pickButton.AddHandler(Button.ClickEvent, OnPictureSourceClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         ToolTip.SetTip(pickButton, "Choose one of the template's pictures, or a picture from the folder \"assets\" next to it (Ctrl+Alt+P)");
         AutomationProperties.SetName(pickButton, "Pick a picture");

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -57,6 +58,9 @@ public sealed partial class PropertiesPanel : UserControl
         // This must run first, because PropertiesRoot and the field controls used below are set up
         // by it.
         InitializeComponent();
+        // Each attribute of the selection shows through its row, built in BuildPropertyRow.
+        PropertyRows.ItemsPanel = PropertyItemsPanel;
+        PropertyRows.ItemTemplate = new FuncDataTemplate<PropertyItem>((_, _) => BuildPropertyRow());
         // One KeyDown route serves all text fields (Escape + Enter; either discards or
         // accepts a typed value).
         AddHandler(

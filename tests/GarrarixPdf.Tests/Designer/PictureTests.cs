@@ -8,7 +8,7 @@ namespace GarrarixPdf.Tests.Designer;
 public sealed class PictureTests
 {
     /// <summary>A red picture, 4 by 2 pixels.</summary>
-    private const string Red = "iVBORw0KGgoAAAANSUhEUgAAAAQAAAACCAIAAADwyuo0AAAAEUlEQVR4nGP4z8AARwxI7P8AZ7IH+SY4448AAAAASUVORK5CYII=";
+    internal const string Red = "iVBORw0KGgoAAAANSUhEUgAAAAQAAAACCAIAAADwyuo0AAAAEUlEQVR4nGP4z8AARwxI7P8AZ7IH+SY4448AAAAASUVORK5CYII=";
 
     /// <summary>A blue picture, 2 by 2 pixels.</summary>
     private const string Blue = "iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAIAAAD91JpzAAAAD0lEQVR4nGNgYPgPRmAKABf2A/1+6zfzAAAAAElFTkSuQmCC";

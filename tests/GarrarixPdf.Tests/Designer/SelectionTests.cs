@@ -1,5 +1,12 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Designer.Views;
 using static GarrarixPdf.Tests.Designer.PreviewAndExportTests;
 using static GarrarixPdf.Tests.Designer.EditingSteps;
 
@@ -89,6 +96,35 @@ public sealed class SelectionTests
         Assert.True(model.ShowProperties);
         Assert.Equal("document", model.Properties.ElementName);
         Assert.Equal("Letter", model.Properties.Items.Single(i => i.Name == "title").Value);
+    }
+
+    [AvaloniaFact]
+    public async Task The_properties_panel_shows_the_attribute_rows_and_an_edited_row_reaches_the_template()
+    {
+        var files = new TestFiles();
+        var model = DesignerHost.Create(files);
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        await model.InstalledFontsLoaded;
+        await model.NewTemplateCommand.ExecuteAsync(TemplateLibrary.Starters.Single(s => s.Id == "letter"));
+        TextBox Row(string name) => window.GetVisualDescendants().OfType<PropertiesPanel>().Single().GetVisualDescendants()
+            .OfType<TextBox>().Single(b => b.DataContext is PropertyItem item && item.Name == name);
+
+        model.ShowDocumentPropertiesCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Letter", Row("title").Text);
+        Row("author").Focus();
+        window.KeyTextInput("Ann Lee");
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        await model.LastEdit;
+        Assert.Contains("author=\"Ann Lee\"", model.SourceText);
+
+        model.Select("text");
+        files.ToOpen.Enqueue(new OpenedFile("red.png", Convert.FromBase64String(PictureTests.Red)));
+        await model.InsertPictureCommand.ExecuteAsync(null);
+        model.EditAltTextCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(Row("alt"), window.FocusManager?.GetFocusedElement());
     }
 
     [AvaloniaFact]
