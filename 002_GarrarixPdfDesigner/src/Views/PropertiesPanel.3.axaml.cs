@@ -38,7 +38,7 @@ public sealed partial class PropertiesPanel : UserControl
         removeButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
         ToolTip.SetTip(removeButton, "Remove the column with its cells in every row");
         // The button shows only an icon, so its accessible name has to come from the binding.
-        removeButton.Bind(AutomationProperties.NameProperty, new Binding("RemoveLabel"));
+        removeButton.Bind(AutomationProperties.NameProperty, new Binding("RemoveName"));
 
         var title = new TextBlock
         {
@@ -68,7 +68,7 @@ public sealed partial class PropertiesPanel : UserControl
         };
         valueBox.Bind(InputElement.IsEnabledProperty, new Binding("CanEditValue"));
         valueBox.Bind(AutoCompleteBox.WatermarkProperty, new Binding("ValueWatermark"));
-        valueBox.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("ValueSuggestions"));
+        valueBox.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("ItemFields"));
         valueBox.Bind(AutoCompleteBox.TextProperty, new Binding("Value") { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
 
         var widthBox = new TextBox

@@ -61,6 +61,9 @@ public sealed partial class PropertiesPanel : UserControl
         // Each attribute of the selection shows through its row, built in BuildPropertyRow.
         PropertyRows.ItemsPanel = PropertyItemsPanel;
         PropertyRows.ItemTemplate = new FuncDataTemplate<PropertyItem>((_, _) => BuildPropertyRow());
+        // Each column of the selected table shows through its card, built in BuildColumnCard.
+        ColumnCards.ItemsPanel = PropertyItemsPanel;
+        ColumnCards.ItemTemplate = new FuncDataTemplate<TableColumnItem>((_, _) => BuildColumnCard());
         // One KeyDown route serves all text fields (Escape + Enter; either discards or
         // accepts a typed value).
         AddHandler(

@@ -1,7 +1,13 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Garrarix.Pdf;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Designer.Views;
 using Garrarix.Pdf.Extract;
 using static GarrarixPdf.Tests.Designer.EditingSteps;
 
@@ -155,5 +161,26 @@ public sealed class PagesAndMastersTests
         await vm.ExportPdfCommand.ExecuteAsync(null);
         using var pdf = PdfFile.Open(files.Saved["report.pdf"]);
         Assert.DoesNotContain("Page 1 of 1", PdfExtractor.ExtractText(pdf));
+    }
+
+    [AvaloniaFact]
+    public async Task With_nothing_selected_the_properties_panel_sets_the_section_s_margins()
+    {
+        var vm = await NewAsync(new TestFiles());
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        vm.SelectedOutlineNode = null;
+        Dispatcher.UIThread.RunJobs();
+        var left = window.GetVisualDescendants().OfType<PropertiesPanel>().Single().GetVisualDescendants()
+            .OfType<TextBox>().Single(b => b.Name == "SectionMarginLeft");
+        Assert.Equal("20mm", left.Text);
+
+        left.Focus();
+        left.SelectAll();
+        window.KeyTextInput("30mm");
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        await vm.SectionProperties.LastChange;
+
+        Assert.Contains("<master size=\"A4\" margin=\"20mm 20mm 20mm 30mm\"/>", vm.SourceText);
     }
 }

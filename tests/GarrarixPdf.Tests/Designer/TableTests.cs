@@ -1,5 +1,12 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Designer.Views;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -114,5 +121,28 @@ public sealed class TableTests
 
         await model.SetCellShadingCommand.ExecuteAsync(MainViewModel.ShadingChoices.Single(c => c.Name == "No shading"));
         Assert.Matches(@"<row>(\s*<cell></cell>){3}\s*</row>", model.Flow());
+    }
+
+    [AvaloniaFact]
+    public async Task A_column_card_in_the_properties_panel_offers_the_item_fields_and_sets_the_width()
+    {
+        var model = await EditingSteps.NewAsync(starter: "invoice");
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        model.Select("table");
+        Dispatcher.UIThread.RunJobs();
+        var card = window.GetVisualDescendants().OfType<PropertiesPanel>().Single().GetVisualDescendants()
+            .OfType<Border>().Single(b => b.Classes.Contains("columnCard") && b.DataContext is TableColumnItem { Index: 0 });
+        Assert.Equal("Remove column 1", AutomationProperties.GetName(card.GetVisualDescendants().OfType<Button>().First()));
+        Assert.Contains("{line.item}", card.GetVisualDescendants().OfType<AutoCompleteBox>().Single().ItemsSource!.Cast<string>());
+
+        var width = card.GetVisualDescendants().OfType<TextBox>().Single(b => AutomationProperties.GetName(b) == "Width");
+        width.Focus();
+        width.SelectAll();
+        window.KeyTextInput("40mm");
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        await model.LastEdit;
+
+        Assert.Contains("<table columns=\"40mm auto auto\"", model.SourceText);
     }
 }
