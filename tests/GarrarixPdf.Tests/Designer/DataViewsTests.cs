@@ -1,0 +1,61 @@
+using System.Text;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Garrarix.Pdf;
+using Garrarix.Pdf.Designer.Services;
+using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Designer.Views;
+using Garrarix.Pdf.Extract;
+using static GarrarixPdf.Tests.Designer.EditingSteps;
+
+namespace GarrarixPdf.Tests.Designer;
+
+/// <summary>The main view over the data and the ribbon: the data editor and its buttons, the record chooser, the
+/// data field menus, and the ribbon reduced to its tabs.</summary>
+public sealed class DataViewsTests
+{
+    /// <summary>A new template with a {name} field in its paragraph, shown in the main window.</summary>
+    private static async Task<(MainViewModel Model, MainView View)> ShownAsync(TestFiles files)
+    {
+        var model = await NewAsync(files);
+        model.Select("text");
+        await model.InsertFieldCommand.ExecuteAsync("name");
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return (model, window.GetVisualDescendants().OfType<MainView>().Single());
+    }
+
+    private static void Click(Control control) => ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(control)).Invoke();
+
+    [AvaloniaFact]
+    public async Task Edit_the_data_shows_the_data_editor_whose_buttons_work()
+    {
+        var files = new TestFiles();
+        var (model, view) = await ShownAsync(files);
+        await model.SetSampleDataTextAsync("""{ "other": 1 }""");
+        // Without the animation the source panel opens at once.
+        model.ReduceMotion = true;
+
+        model.EditSampleDataCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        var editor = view.GetVisualDescendants().OfType<DataEditorView>().Single();
+        Assert.True(editor.IsEffectivelyVisible);
+        Click(editor.FindControl<Button>("PrettyPrintButton")!);
+        await model.PrettyPrintDataCommand.ExecutionTask!;
+        Click(editor.FindControl<Button>("SyncTemplateButton")!);
+        Click(editor.FindControl<Button>("SaveDataFileButton")!);
+        await model.SaveDataCommand.ExecutionTask!;
+        ((IToggleProvider)ControlAutomationPeer.CreatePeerForElement(editor.FindControl<ToggleButton>("DataAutoSyncCheck")!)).Toggle();
+
+        Assert.Equal("{\n  \"other\": 1\n}", model.SampleDataText.ReplaceLineEndings("\n"));
+        Assert.Equal("Add 1 field to the sample data?", model.SyncPreviewTitle);
+        Assert.Equal(model.SampleDataText, Encoding.UTF8.GetString(files.Saved["Untitled.json"]));
+        Assert.True(model.AutoSyncData);
+    }
+}
