@@ -58,4 +58,24 @@ public sealed class DataViewsTests
         Assert.Equal(model.SampleDataText, Encoding.UTF8.GetString(files.Saved["Untitled.json"]));
         Assert.True(model.AutoSyncData);
     }
+
+    [AvaloniaFact]
+    public async Task The_record_chosen_in_the_view_is_the_one_the_pages_show()
+    {
+        var files = new TestFiles();
+        var (model, view) = await ShownAsync(files);
+        var picker = view.FindControl<ComboBox>("RecordPicker")!;
+        Assert.False(picker.IsVisible);
+        files.ToOpen.Enqueue(new OpenedFile("people.csv", Encoding.UTF8.GetBytes("name\nAnn Archer\nBob Baker\n")));
+        await model.OpenDataCommand.ExecuteAsync(null);
+        model.ShowSampleData = true;
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(picker.IsVisible);
+        picker.SelectedIndex = 1;
+        await model.ExportPdfCommand.ExecuteAsync(null);
+
+        using var pdf = PdfFile.Open(files.Saved["Untitled.pdf"]);
+        Assert.Equal("Start here. Bob Baker", PdfExtractor.ExtractText(pdf).Trim());
+    }
 }
