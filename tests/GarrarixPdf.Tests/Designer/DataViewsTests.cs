@@ -78,4 +78,20 @@ public sealed class DataViewsTests
         using var pdf = PdfFile.Open(files.Saved["Untitled.pdf"]);
         Assert.Equal("Start here. Bob Baker", PdfExtractor.ExtractText(pdf).Trim());
     }
+
+    [AvaloniaFact]
+    public async Task The_ribbon_collapsed_to_its_tabs_hides_its_commands()
+    {
+        var (model, view) = await ShownAsync(new TestFiles());
+        var ribbon = view.FindControl<TabControl>("Ribbon")!;
+        var commands = (Control)ribbon.SelectedContent!;
+
+        model.IsRibbonCollapsed = true;
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(ribbon.IsEffectivelyVisible);
+        Assert.False(commands.IsEffectivelyVisible);
+        model.IsRibbonCollapsed = false;
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(commands.IsEffectivelyVisible);
+    }
 }
