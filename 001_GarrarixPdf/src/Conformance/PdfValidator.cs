@@ -83,6 +83,8 @@ public static class PdfValidator
         if (RequireLicence(profile.Standards))
             RequireEmbeddedInvoice(document.File);
 
+        // The pages' changes are gathered into the file first, so the rules see the document as it stands.
+        document.Commit();
         return Run(document.File, profile);
     }
 

@@ -130,7 +130,7 @@ public static class PdfPreflightRules
 
         private Inspection Run(PdfFile file)
         {
-            using var document = PdfDocument.Open(file.Data, new PdfOpenOptions { Limits = file.Limits });
+            using var document = PdfDocument.Open(file.ToArray(), new PdfOpenOptions { Limits = file.Limits });
 
             // A locked file yields no findings. It is reported as an error, so the checks fail
             // instead of passing a file that was never measured.

@@ -1,3 +1,4 @@
+using Garrarix.Pdf.Conformance;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Imaging;
@@ -72,5 +73,19 @@ public sealed class OptimizeAndInkTests
         // Half the page from the fill, a quarter from the image's black pixel.
         Assert.InRange(black.AverageCoverage, 70, 80);
         Assert.Equal(100, black.MaximumCoverage, 0);
+    }
+
+    [Fact]
+    public void Preflight_OfADocumentBuiltInMemory_FindsTheInkOverTheLimit()
+    {
+        using var document = PdfDocument.Create();
+        var page = document.Pages.Add(PdfPageSize.A4);
+        page.Overlay(canvas => canvas
+            .SetFillColor(DeviceCmyk.Of(1, 1, 1, 1)).Rectangle(0, 0, page.MediaBox.Width, page.MediaBox.Height).Fill());
+
+        var report = PdfValidator.Validate(document,
+            PdfPreflightRules.Profile(PdfX.X4, new PdfPreflightLimits { MaximumTotalAreaCoverage = 300, InkResolution = 36 }));
+
+        Assert.Contains(report.Failures, f => f.Rule == PdfPreflightRules.TotalInk);
     }
 }
