@@ -699,7 +699,7 @@ internal static class CommentAppearance
         // lands under the top border.
         var leading = size * 1.15;
         // Ascent is in 1000-unit glyph space, hence the /1000 * size.
-        var baseline = rect.Top - inset - metrics.Ascent / 1000 * size;
+        var baseline = rect.Top - inset - metrics.Ascent / 1000.0 * size;
         // The clip stays inside SaveState and RestoreState so it does not outlive the text.
         // EndPath sets the clip without painting. Lines below the box are emitted but clipped.
         canvas.SaveState().Rectangle(rect.Left, rect.Bottom, rect.Width, rect.Height).Clip().EndPath();

@@ -69,4 +69,17 @@ public sealed class ExtractSearchAndCommentsTests
         Assert.Equal("notes.txt", attached!.Name);
         Assert.Equal("hello"u8.ToArray(), attached.ReadAllBytes());
     }
+
+    [Fact]
+    public void FreeTextComment_DrawsItsFirstLineInsideItsBox()
+    {
+        using var document = PdfDocument.Create();
+        document.Pages.Add(PdfPageSize.A4).Comments.AddFreeText(new Graphics.PdfRectangle(100, 100, 300, 130), "Hello");
+        document.Comments.Flatten();
+
+        using var file = PdfFile.Open(document.ToArray());
+        var bounds = new PdfExtractor(file).GetPage(0).Glyphs[0].Bounds;
+        Assert.InRange(bounds.Bottom, 100, 130);
+        Assert.InRange(bounds.Top, 100, 130);
+    }
 }
