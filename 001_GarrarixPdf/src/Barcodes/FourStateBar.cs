@@ -6,11 +6,11 @@ public enum FourStateBar
     /// <summary>A full bar, from the ascender to the descender.</summary>
     Full = 0,
 
-    /// <summary>The tracker with the descender below it.</summary>
-    Descender = 1,
-
     /// <summary>The tracker with the ascender above it.</summary>
-    Ascender = 2,
+    Ascender = 1,
+
+    /// <summary>The tracker with the descender below it.</summary>
+    Descender = 2,
 
     /// <summary>The short centre bar only.</summary>
     Tracker = 3,

@@ -172,4 +172,12 @@ public sealed class PremiumBarcodeTests
         // Intelligent Mail: 65 bars.
         Assert.Equal(65, IntelligentMail.Build("01234567094987654321", "01234567891").Bars.Count);
     }
+
+    [Fact]
+    public void PostalBarcodes_DrawTheAscenderAboveAndTheDescenderBelow()
+    {
+        // The bars as zint gives them (-b 90 KIX, -b 70 RM4SCC): F full, A ascender, D descender, T tracker.
+        Assert.Equal("TDFADDAATTFFTTFFDAFTDAFTDTAFTTFFTDFADDAATTFF", PostalBarcodes.KixBars("2500GG30250").ToString());
+        Assert.Equal("ADADAADDATTFFDDAADFTADFTAAFDTF", PostalBarcodes.RoyalMailBars("AK05BB").ToString());
+    }
 }
