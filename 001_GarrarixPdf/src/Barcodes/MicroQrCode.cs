@@ -164,14 +164,14 @@ public sealed class MicroQrCode
         var function = new bool[size, size];
         DrawFunctionPatterns(dark, function, size);
 
-        // The zigzag from the bottom right, column pairs right to left; column 0 holds the timing pattern.
+        // The zigzag from the bottom right, column pairs right to left, the first upward; column 0 holds the timing pattern.
         int bit = 0;
         for (int right = size - 1; right >= 1; right -= 2)
             for (int vertical = 0; vertical < size; vertical++)
                 for (int j = 0; j < 2; j++)
                 {
                     int x = right - j;
-                    int y = ((right + 1) & 2) == 0 ? size - 1 - vertical : vertical;
+                    int y = ((size - 1 - right) & 2) == 0 ? size - 1 - vertical : vertical;
                     if (function[y, x] || bit >= total) continue;
                     dark[y, x] = (all[bit >> 3] >> (7 - (bit & 7)) & 1) != 0;
                     bit++;

@@ -71,6 +71,17 @@ public sealed class BarcodeSymbologyTests
     }
 
     [Fact]
+    public void MicroQrCode_LaysItsModulesAsZintDoes()
+    {
+        // zint -b 97 --vers=1 and --vers=3 --dump, row by row: the zigzag runs upward first at every side.
+        Assert.Equal("11111110101 10000010110 10111010100 10111010000 10111010111 10000010011 11111110100 00000000011 11001110011 "
+            + "01010001100 11110000011", Barcode.MicroQrCode("12345").Matrix.ToString().TrimEnd().Replace('\n', ' '));
+        Assert.Equal("111111101010101 100000100000001 101110100110010 101110100000110 101110101110000 100000101110100 111111101111001 "
+            + "000000001101110 111101100010100 011010111010001 111100010011001 011100111001110 100110100101001 010010010001001 111101111111101",
+            Barcode.MicroQrCode("GARRARIX 2026").Matrix.ToString().TrimEnd().Replace('\n', ' '));
+    }
+
+    [Fact]
     public void DataMatrix_ReadsBackInEveryEncodation()
     {
         // Upper case runs go in C40, lower case in Text, X12 and EDIFACT for their sets, bytes past 127 in Base256.
