@@ -166,7 +166,7 @@ public sealed class QrCode
         bits.Append(0, (8 - bits.Length % 8) % 8);
         for (int pad = 0xEC; bits.Length < capacity; pad ^= 0xEC ^ 0x11) bits.Append(pad, 8);
 
-        byte[] codewords = AddErrorCorrection(bits.ToBytes(), version, level);
+        byte[] codewords = AddErrorCorrection(bits.ToBytes(), Blocks(version, level), EccPerBlock(version, level), RawDataModules(version) / 8);
         var matrix = new QrMatrix(version);
         matrix.DrawFunctionPatterns();
         matrix.PlaceData(codewords);
@@ -177,11 +177,9 @@ public sealed class QrCode
             sequence?.Index ?? -1, sequence?.Count ?? 0);
     }
 
-    /// <summary>Splits the data into the version's blocks, adds each block's check codewords and interleaves them.</summary>
-    private static byte[] AddErrorCorrection(byte[] data, int version, QrErrorCorrection level)
+    /// <summary>Splits the data into <paramref name="blocks"/> blocks of <paramref name="raw"/> codewords in all, adds each block's check codewords and interleaves them.</summary>
+    internal static byte[] AddErrorCorrection(byte[] data, int blocks, int eccLength, int raw)
     {
-        int blocks = Blocks(version, level), eccLength = EccPerBlock(version, level);
-        int raw = RawDataModules(version) / 8;
         int shortBlocks = blocks - raw % blocks, shortLength = raw / blocks;
         var all = new List<byte[]>(blocks);
         for (int i = 0, k = 0; i < blocks; i++)
