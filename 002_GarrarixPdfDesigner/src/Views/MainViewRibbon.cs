@@ -162,16 +162,18 @@ public sealed partial class MainView
 	{
 		var flyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedLeft };
 
-		// Items that fail to build leave the flyout empty.
-		try { flyout.ItemsSource = items(); }
-		catch (Exception ex) when (ex is not OutOfMemoryException) { flyout.Items.Clear(); }
+		// The items go into the flyout's own collection, which its menu shows: a new ItemsSource set
+		// once the menu is made would not reach it. Items that fail to build leave the flyout empty.
+		void Fill()
+		{
+			flyout.Items.Clear();
+			try { foreach (var item in items()) flyout.Items.Add(item); }
+			catch (Exception ex) when (ex is not OutOfMemoryException) { flyout.Items.Clear(); }
+		}
 		// Built once up front so the flyout has items before its first opening, then rebuilt on
 		// each opening so they follow the model's current state.
-		flyout.Opening += (_, _) =>
-		{
-			try { flyout.ItemsSource = items(); }
-			catch (Exception ex) when (ex is not OutOfMemoryException) { flyout.Items.Clear(); }
-		};
+		Fill();
+		flyout.Opening += (_, _) => Fill();
 		return flyout;
 	}
 

@@ -80,6 +80,22 @@ public sealed class DataViewsTests
     }
 
     [AvaloniaFact]
+    public async Task The_data_field_menu_lists_the_fields_of_the_sample_data()
+    {
+        var (model, view) = await ShownAsync(new TestFiles());
+        await model.SetSampleDataTextAsync("""{ "name": "Ann", "city": "Leeds" }""");
+        var button = view.FindControl<Button>("DataFieldButton")!;
+
+        button.Flyout!.ShowAt(button);
+        Dispatcher.UIThread.RunJobs();
+        // What the open menu shows: its entries in the popup.
+        var headers = ((MenuFlyout)button.Flyout).Items.OfType<MenuItem>().Where(i => i.GetVisualRoot() is not null).Select(i => i.Header as string).ToList();
+
+        Assert.Contains("name", headers);
+        Assert.Contains("city", headers);
+    }
+
+    [AvaloniaFact]
     public async Task The_ribbon_collapsed_to_its_tabs_hides_its_commands()
     {
         var (model, view) = await ShownAsync(new TestFiles());
