@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia;
 using Garrarix.Pdf.Designer.Services;
 
@@ -23,7 +24,8 @@ public static class Program
 
     /// <summary>The desktop platform: settings kept in a file between runs (the recent files and
     /// the open tabs come back from them), the computer's fonts, and the document named at launch.
-    /// Crash reports go into a folder beside the settings; pictures and fonts kept apart from a template, into folders beside it. The app adds the storage-provider file service and the designer licence over these settings.</summary>
+    /// Crash reports go into a folder beside the settings; pictures and fonts kept apart from a template, into folders beside it.
+    /// A saved file is revealed by opening its folder with the system's opener. The app adds the storage-provider file service and the designer licence over these settings.</summary>
     public static DesignerPlatform Desktop(DesignerStartup startup)
     {
         var settings = new FallbackSettingsStore(
@@ -34,6 +36,12 @@ public static class Program
                 Startup = startup,
                 CrashLog = new FileCrashLog(FileCrashLog.DefaultFolder),
                 Assets = new FileAssetStore(),
+                RevealFile = RevealFolder,
             };
     }
+
+    /// <summary>Opens the folder of <paramref name="path"/> in the file manager: explorer on Windows, open on macOS, xdg-open elsewhere.</summary>
+    private static void RevealFolder(string path)
+        => Process.Start(OperatingSystem.IsWindows() ? "explorer" : OperatingSystem.IsMacOS() ? "open" : "xdg-open",
+            [Path.GetDirectoryName(path)!])?.Dispose();
 }

@@ -1,7 +1,14 @@
 using System.Text;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Garrarix.Pdf.Designer;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Designer.Views;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -126,6 +133,24 @@ public sealed class TabsAndSessionTests
 
         Assert.Equal("Copied the path " + Path.Combine("/docs", "letter.axt"), model.StatusText);
         Assert.Equal([Path.Combine("/docs", "letter.axt")], revealed);
+    }
+
+    [AvaloniaFact]
+    public async Task The_desktop_start_can_reveal_a_file_and_the_tab_menu_offers_it()
+    {
+        // The desktop's opener is handed in, not run: the menu only looks whether there is one.
+        var model = Run(Program.Desktop(DesignerStartup.None).RevealFile);
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        await OpenAsync(model, "letter.axt");
+        Dispatcher.UIThread.RunJobs();
+
+        window.GetVisualDescendants().OfType<DocumentTabHeader>().Single().Focus();
+        window.KeyPressQwerty(PhysicalKey.F10, RawInputModifiers.Shift);
+
+        var reveal = window.GetVisualDescendants().OfType<MainView>().Single().TabMenu!.Items.OfType<MenuItem>()
+            .Single(i => i.Header is "_Reveal in the file manager");
+        Assert.True(reveal.IsEnabled);
     }
 
     [AvaloniaFact]
