@@ -214,7 +214,9 @@ public sealed partial class MainViewModel : ObservableObject
             }
             else
             {
+                // Its draft goes too, as when the tab is closed with Don't save: it is the active tab here.
                 discardedOnExit.Add(tab);
+                DropDraftOfActive();
             }
         }
         // Written once all answers are in, so the tabs discarded here are left out of the session.

@@ -218,13 +218,17 @@ public sealed class TabsAndSessionTests
     }
 
     [AvaloniaFact]
-    public async Task On_exit_each_unsaved_tab_is_asked_about_and_a_discarded_one_is_not_reopened()
+    public async Task On_exit_each_unsaved_tab_is_asked_about_and_a_discarded_one_is_not_reopened_nor_its_draft_offered()
     {
         var first = Run();
         await OpenAsync(first, "letter.axt");
         await first.NewTemplateCommand.ExecuteAsync(MainViewModel.Blanks[0]);
         Type(first, "Start here.", "Thrown away");
         Assert.True(first.HasUnsavedTabs);
+        for (int i = 0; i < 300 && store.GetValue(DraftStore.DraftKey) is null; i++)
+        {
+            await Task.Delay(10);
+        }
 
         var exit = first.ConfirmExitAsync();
         Assert.Equal("Save the changes to Untitled.axt?", first.SavePromptText);
@@ -238,6 +242,7 @@ public sealed class TabsAndSessionTests
         var next = Run();
         await next.RestoreSessionAsync();
         Assert.Equal("/docs/letter.axt", Assert.Single(next.Tabs).Title);
+        Assert.False(next.HasDraft);
     }
 
     [AvaloniaFact]
