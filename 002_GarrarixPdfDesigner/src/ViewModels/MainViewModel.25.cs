@@ -503,10 +503,13 @@ public sealed partial class MainViewModel : ObservableObject
                 continue;
             }
             if (fetched is not null ? string.Equals(open.TemplateId, fetched, StringComparison.Ordinal)
-                // The same URL, or a file of that name that has no other identity.
+                // The same URL, a file of that name that has no other identity, or the file at that path
+                // (one reopened under its bookmark).
                 : opened is not null && (string.Equals(open.SourceUrl, opened, StringComparison.Ordinal)
                     || open.SourceUrl is null && open.TemplateId is null && open.Bookmark is null
-                        && !open.IsUntitled && !open.IsSample && string.Equals(open.Name, name, StringComparison.Ordinal)))
+                        && !open.IsUntitled && !open.IsSample && string.Equals(open.Name, name, StringComparison.Ordinal)
+                    || startup.TemplateUrl is { IsFile: true } file && tab.Folder is { Length: > 0 } folder
+                        && string.Equals(Path.Combine(folder, tab.Title), file.LocalPath, StringComparison.Ordinal)))
             {
                 return tab;
             }

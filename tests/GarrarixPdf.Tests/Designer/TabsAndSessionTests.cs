@@ -218,6 +218,29 @@ public sealed class TabsAndSessionTests
     }
 
     [AvaloniaFact]
+    public async Task A_file_reopened_under_its_bookmark_and_named_on_the_command_line_is_not_opened_twice()
+    {
+        var folder = Directory.CreateTempSubdirectory("garrarix-start-");
+        try
+        {
+            var path = Path.Combine(folder.FullName, "letter.axt");
+            File.WriteAllBytes(path, Template("Reopened"));
+            var model = Run();
+            // As the desktop's file service reads a file back by its bookmark: with its folder.
+            files.ToOpen.Enqueue(new OpenedFile("letter.axt", File.ReadAllBytes(path)) { Folder = folder.FullName, Bookmark = "bookmark:letter" });
+            await model.OpenCommand.ExecuteAsync(null);
+
+            await model.StartAsync(DesignerStartup.FromArguments([path]));
+
+            Assert.Equal("letter.axt", Assert.Single(model.Tabs).Title);
+        }
+        finally
+        {
+            folder.Delete(recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task On_exit_each_unsaved_tab_is_asked_about_and_a_discarded_one_is_not_reopened_nor_its_draft_offered()
     {
         var first = Run();
