@@ -63,7 +63,7 @@ public sealed partial class MainView : UserControl
             Header = "Chapter list",
             Command = m.ShowChapterListCommand,
             Icon = IconOf("IconBookmark"),
-            InputGesture = PlatformGesture("Ctrl+Shift+4"),
+            InputGesture = PlatformGesture("Ctrl+Shift+D4"),
         };
         ToolTip.SetTip(chapters, "Shows the headings of the document. A click jumps to the heading.");
         var styleList = new MenuItem
@@ -71,7 +71,7 @@ public sealed partial class MainView : UserControl
             Header = "Styles panel",
             Command = m.ShowStyleListCommand,
             Icon = IconOf("IconStyles"),
-            InputGesture = PlatformGesture("Ctrl+Shift+9"),
+            InputGesture = PlatformGesture("Ctrl+Shift+D9"),
         };
         ToolTip.SetTip(styleList, "Change a built-in style such as Heading 2 for the whole document, or make your own.");
         var newStyle = new MenuItem

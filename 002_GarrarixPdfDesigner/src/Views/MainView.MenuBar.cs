@@ -228,7 +228,7 @@ public sealed partial class MainView : UserControl
                 Icon = IconOf("IconStyles"),
                 ItemsSource = new object[]
                 {
-                    Entry("_Styles panel", m.ToggleStylesCommand, "Ctrl+Shift+9", "IconStyles", null,
+                    Entry("_Styles panel", m.ToggleStylesCommand, "Ctrl+Shift+D9", "IconStyles", null,
                         "The styles of the document: change a built-in style such as Heading 2, or make your own."),
                     Entry("_Modify the style of the selection…", m.ModifyStyleCommand, null, "IconEdit", null,
                         "Opens the style of the selection in the styles panel. A change reaches every element with the style."),
@@ -314,7 +314,7 @@ public sealed partial class MainView : UserControl
             new Separator(),
             Entry("Document _properties", m.ShowDocumentPropertiesCommand, null, "IconProperties", null,
                 "The title, the author and the other metadata of the PDF."),
-            Entry("_Bookmarks and chapters", m.ShowChapterListCommand, "Ctrl+Shift+4", "IconBookmark", null),
+            Entry("_Bookmarks and chapters", m.ShowChapterListCommand, "Ctrl+Shift+D4", "IconBookmark", null),
             new Separator(),
             Entry("Pro_blems", m.ShowProblemsListCommand, "F8", "IconProblems", null),
             Entry("Re_load", m.ReloadCommand, "F5", "IconReload", null)
@@ -336,7 +336,7 @@ public sealed partial class MainView : UserControl
             Icon = IconOf("IconMasterPage"),
             ItemsSource = new object[]
             {
-                Entry("_Show the master pages", m.ShowMasterListCommand, "Ctrl+Shift+6", "IconMasterPage", null),
+                Entry("_Show the master pages", m.ShowMasterListCommand, "Ctrl+Shift+D6", "IconMasterPage", null),
                 Entry("Edit the _header of this page", m.EditPageMasterAreaCommand, null,
                     "IconBlockHeader", "header", "Opens the header of the master of the current page; adds one when it has none."),
                 Entry("Edit the _footer of this page", m.EditPageMasterAreaCommand, null,

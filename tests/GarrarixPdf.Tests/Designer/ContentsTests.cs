@@ -1,8 +1,11 @@
 using System.Text.RegularExpressions;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Garrarix.Pdf;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Designer.Views;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Extract;
 using static GarrarixPdf.Tests.Designer.EditingSteps;
@@ -92,5 +95,18 @@ public sealed class ContentsTests
         Assert.Contains("bookmarks=\"1\"", vm.SourceText);
         using var top = PdfDocument.Open(await ExportAsync(vm, files));
         Assert.Equal(["Report"], top.Outline.All().Select(i => i.Title));
+    }
+
+    [AvaloniaFact]
+    public void The_Document_menu_shows_the_key_of_Bookmarks_and_chapters()
+    {
+        var window = new MainWindow { DataContext = DesignerHost.Create(new TestFiles()) };
+        window.Show();
+        var menu = window.GetVisualDescendants().OfType<MainView>().Single().FindControl<Menu>("MainMenu")!;
+
+        var document = menu.Items.OfType<MenuItem>().Single(i => i.Header is "_Document");
+        var chapters = document.Items.OfType<MenuItem>().Single(i => i.Header is "_Bookmarks and chapters");
+
+        Assert.Equal("Ctrl+Shift+4", chapters.InputGesture!.ToString("p", null));
     }
 }
