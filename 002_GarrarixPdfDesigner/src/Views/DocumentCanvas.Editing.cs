@@ -14,7 +14,8 @@ public sealed partial class DocumentCanvas
     /// <summary>One cursor per kind a ruler takes, made when first needed; null where the platform has none.</summary>
     private static readonly Dictionary<StandardCursorType, Cursor?> RulerCursors = [];
 
-    /// <summary>Puts the keyboard in the inline editor that has just opened, once its page has laid it out.</summary>
+    /// <summary>Puts the keyboard in the inline editor that has just opened, once its page has laid it out;
+    /// the quick-insert and field lists open under it.</summary>
     private void FocusNewTextEdit() => Dispatcher.UIThread.Post(() =>
     {
         if (canvas?.TextEdit is not { } edit)
@@ -26,6 +27,7 @@ public sealed partial class DocumentCanvas
             .FirstOrDefault(candidate => candidate.Name == "InlineEditor"
                 && candidate.DataContext is PageViewModel { TextEdit: { } shown } && ReferenceEquals(shown, edit));
         box?.Focus();
+        QuickInsertPopup.PlacementTarget = FieldCompletionPopup.PlacementTarget = box;
     }, DispatcherPriority.Loaded);
 
     /// <summary>

@@ -1,3 +1,5 @@
+using Avalonia;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -183,5 +185,30 @@ public sealed class TextEditingTests
         await model.LastEdit;
 
         Assert.Matches(@"<flow>\s*<text>Start </text>\s*<text>here\.</text>\s*</flow>", model.Flow());
+    }
+
+    [AvaloniaFact]
+    public async Task The_quick_insert_list_opens_under_the_box_on_the_page()
+    {
+        var model = DesignerHost.Create(new TestFiles());
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        await model.NewTemplateCommand.ExecuteAsync(null);
+        await model.InstalledFontsLoaded;
+        model.Select("text");
+        model.EditTextCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        var box = window.GetVisualDescendants().OfType<RichTextBox>().Single(b => b.IsEffectivelyVisible);
+        box.Text = "";
+
+        window.KeyTextInput("/");
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(model.Canvas.QuickInsert.IsOpen);
+        var list = window.GetVisualDescendants().OfType<Popup>().Single(p => p.Name == "QuickInsertPopup").Child!;
+        var under = box.PointToScreen(new Point(0, box.Bounds.Height));
+        var at = list.PointToScreen(default);
+        Assert.Equal(under.X, at.X);
+        Assert.InRange(at.Y - under.Y, 0, 8);
     }
 }
