@@ -190,7 +190,7 @@ public sealed class TabsAndSessionTests
     }
 
     [AvaloniaFact]
-    public async Task A_file_named_on_the_command_line_opens_once_and_a_missing_one_is_reported()
+    public async Task A_file_named_on_the_command_line_opens_once_even_beside_its_tab_reopened_by_bookmark_and_a_missing_one_is_reported()
     {
         var folder = Directory.CreateTempSubdirectory("garrarix-start-");
         try
@@ -210,29 +210,14 @@ public sealed class TabsAndSessionTests
 
             Assert.StartsWith("Cannot open " + missing + ": ", model.StatusText);
             Assert.Single(model.Tabs);
-        }
-        finally
-        {
-            folder.Delete(recursive: true);
-        }
-    }
 
-    [AvaloniaFact]
-    public async Task A_file_reopened_under_its_bookmark_and_named_on_the_command_line_is_not_opened_twice()
-    {
-        var folder = Directory.CreateTempSubdirectory("garrarix-start-");
-        try
-        {
-            var path = Path.Combine(folder.FullName, "letter.axt");
-            File.WriteAllBytes(path, Template("Reopened"));
-            var model = Run();
-            // As the desktop's file service reads a file back by its bookmark: with its folder.
+            // As the desktop's file service reads a file of the last session back by its bookmark: with its folder.
+            var next = Run();
             files.ToOpen.Enqueue(new OpenedFile("letter.axt", File.ReadAllBytes(path)) { Folder = folder.FullName, Bookmark = "bookmark:letter" });
-            await model.OpenCommand.ExecuteAsync(null);
+            await next.OpenCommand.ExecuteAsync(null);
+            await next.StartAsync(DesignerStartup.FromArguments([path]));
 
-            await model.StartAsync(DesignerStartup.FromArguments([path]));
-
-            Assert.Equal("letter.axt", Assert.Single(model.Tabs).Title);
+            Assert.Single(next.Tabs);
         }
         finally
         {

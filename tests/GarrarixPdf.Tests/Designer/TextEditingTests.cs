@@ -168,8 +168,8 @@ public sealed class TextEditingTests
         Assert.Null(Shown());
     }
 
-    [AvaloniaFact]
-    public async Task Enter_in_the_box_on_the_page_splits_the_paragraph()
+    /// <summary>The main window over a new template, with the box open on its paragraph.</summary>
+    private static async Task<(MainViewModel Model, MainWindow Window, RichTextBox Box)> OpenBoxAsync()
     {
         var model = DesignerHost.Create(new TestFiles());
         var window = new MainWindow { DataContext = model };
@@ -179,7 +179,14 @@ public sealed class TextEditingTests
         model.Select("text");
         model.EditTextCommand.Execute(null);
         Dispatcher.UIThread.RunJobs();
-        window.GetVisualDescendants().OfType<RichTextBox>().Single(b => b.IsEffectivelyVisible).CaretIndex = 6;
+        return (model, window, window.GetVisualDescendants().OfType<RichTextBox>().Single(b => b.IsEffectivelyVisible));
+    }
+
+    [AvaloniaFact]
+    public async Task Enter_in_the_box_on_the_page_splits_the_paragraph()
+    {
+        var (model, window, box) = await OpenBoxAsync();
+        box.CaretIndex = 6;
 
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         await model.LastEdit;
@@ -190,15 +197,7 @@ public sealed class TextEditingTests
     [AvaloniaFact]
     public async Task The_quick_insert_list_opens_under_the_box_on_the_page()
     {
-        var model = DesignerHost.Create(new TestFiles());
-        var window = new MainWindow { DataContext = model };
-        window.Show();
-        await model.NewTemplateCommand.ExecuteAsync(null);
-        await model.InstalledFontsLoaded;
-        model.Select("text");
-        model.EditTextCommand.Execute(null);
-        Dispatcher.UIThread.RunJobs();
-        var box = window.GetVisualDescendants().OfType<RichTextBox>().Single(b => b.IsEffectivelyVisible);
+        var (model, window, box) = await OpenBoxAsync();
         box.Text = "";
 
         window.KeyTextInput("/");
