@@ -1,7 +1,14 @@
 using System.Text;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Garrarix.Pdf.Designer;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Designer.Views;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -129,6 +136,24 @@ public sealed class TabsAndSessionTests
     }
 
     [AvaloniaFact]
+    public async Task The_desktop_start_can_reveal_a_file_and_the_tab_menu_offers_it()
+    {
+        // The desktop's opener is handed in, not run: the menu only looks whether there is one.
+        var model = Run(Program.Desktop(DesignerStartup.None).RevealFile);
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        await OpenAsync(model, "letter.axt");
+        Dispatcher.UIThread.RunJobs();
+
+        window.GetVisualDescendants().OfType<DocumentTabHeader>().Single().Focus();
+        window.KeyPressQwerty(PhysicalKey.F10, RawInputModifiers.Shift);
+
+        var reveal = window.GetVisualDescendants().OfType<MainView>().Single().TabMenu!.Items.OfType<MenuItem>()
+            .Single(i => i.Header is "_Reveal in the file manager");
+        Assert.True(reveal.IsEnabled);
+    }
+
+    [AvaloniaFact]
     public async Task The_next_run_reopens_the_tabs_of_the_last_with_unsaved_work_and_the_active_tab()
     {
         var first = Run();
@@ -165,7 +190,7 @@ public sealed class TabsAndSessionTests
     }
 
     [AvaloniaFact]
-    public async Task A_file_named_on_the_command_line_opens_once_and_a_missing_one_is_reported()
+    public async Task A_file_named_on_the_command_line_opens_once_even_beside_its_tab_reopened_by_bookmark_and_a_missing_one_is_reported()
     {
         var folder = Directory.CreateTempSubdirectory("garrarix-start-");
         try
@@ -185,6 +210,14 @@ public sealed class TabsAndSessionTests
 
             Assert.StartsWith("Cannot open " + missing + ": ", model.StatusText);
             Assert.Single(model.Tabs);
+
+            // As the desktop's file service reads a file of the last session back by its bookmark: with its folder.
+            var next = Run();
+            files.ToOpen.Enqueue(new OpenedFile("letter.axt", File.ReadAllBytes(path)) { Folder = folder.FullName, Bookmark = "bookmark:letter" });
+            await next.OpenCommand.ExecuteAsync(null);
+            await next.StartAsync(DesignerStartup.FromArguments([path]));
+
+            Assert.Single(next.Tabs);
         }
         finally
         {
@@ -193,13 +226,17 @@ public sealed class TabsAndSessionTests
     }
 
     [AvaloniaFact]
-    public async Task On_exit_each_unsaved_tab_is_asked_about_and_a_discarded_one_is_not_reopened()
+    public async Task On_exit_each_unsaved_tab_is_asked_about_and_a_discarded_one_is_not_reopened_nor_its_draft_offered()
     {
         var first = Run();
         await OpenAsync(first, "letter.axt");
         await first.NewTemplateCommand.ExecuteAsync(MainViewModel.Blanks[0]);
         Type(first, "Start here.", "Thrown away");
         Assert.True(first.HasUnsavedTabs);
+        for (int i = 0; i < 300 && store.GetValue(DraftStore.DraftKey) is null; i++)
+        {
+            await Task.Delay(10);
+        }
 
         var exit = first.ConfirmExitAsync();
         Assert.Equal("Save the changes to Untitled.axt?", first.SavePromptText);
@@ -213,6 +250,7 @@ public sealed class TabsAndSessionTests
         var next = Run();
         await next.RestoreSessionAsync();
         Assert.Equal("/docs/letter.axt", Assert.Single(next.Tabs).Title);
+        Assert.False(next.HasDraft);
     }
 
     [AvaloniaFact]

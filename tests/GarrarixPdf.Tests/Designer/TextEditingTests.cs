@@ -1,3 +1,5 @@
+using Avalonia;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -166,8 +168,8 @@ public sealed class TextEditingTests
         Assert.Null(Shown());
     }
 
-    [AvaloniaFact]
-    public async Task Enter_in_the_box_on_the_page_splits_the_paragraph()
+    /// <summary>The main window over a new template, with the box open on its paragraph.</summary>
+    private static async Task<(MainViewModel Model, MainWindow Window, RichTextBox Box)> OpenBoxAsync()
     {
         var model = DesignerHost.Create(new TestFiles());
         var window = new MainWindow { DataContext = model };
@@ -177,11 +179,35 @@ public sealed class TextEditingTests
         model.Select("text");
         model.EditTextCommand.Execute(null);
         Dispatcher.UIThread.RunJobs();
-        window.GetVisualDescendants().OfType<RichTextBox>().Single(b => b.IsEffectivelyVisible).CaretIndex = 6;
+        return (model, window, window.GetVisualDescendants().OfType<RichTextBox>().Single(b => b.IsEffectivelyVisible));
+    }
+
+    [AvaloniaFact]
+    public async Task Enter_in_the_box_on_the_page_splits_the_paragraph()
+    {
+        var (model, window, box) = await OpenBoxAsync();
+        box.CaretIndex = 6;
 
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         await model.LastEdit;
 
         Assert.Matches(@"<flow>\s*<text>Start </text>\s*<text>here\.</text>\s*</flow>", model.Flow());
+    }
+
+    [AvaloniaFact]
+    public async Task The_quick_insert_list_opens_under_the_box_on_the_page()
+    {
+        var (model, window, box) = await OpenBoxAsync();
+        box.Text = "";
+
+        window.KeyTextInput("/");
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(model.Canvas.QuickInsert.IsOpen);
+        var list = window.GetVisualDescendants().OfType<Popup>().Single(p => p.Name == "QuickInsertPopup").Child!;
+        var under = box.PointToScreen(new Point(0, box.Bounds.Height));
+        var at = list.PointToScreen(default);
+        Assert.Equal(under.X, at.X);
+        Assert.InRange(at.Y - under.Y, 0, 8);
     }
 }
