@@ -1,5 +1,6 @@
 using System.Text;
 using Garrarix.Pdf;
+using Garrarix.Pdf.Extract;
 using Garrarix.Pdf.Layout;
 using Garrarix.Pdf.Layout.Letters;
 using Garrarix.Pdf.Objects;
@@ -244,5 +245,34 @@ public class ComposeTests
         Assert.Contains("The note of line 55", noted[0]);
         Assert.DoesNotContain("(Line 56)", noted[0]);
         Assert.Contains("(Line 56)", noted[1]);
+    }
+
+    // A run of three letters, the second of two pages, read back page by page.
+    private static List<ExtractedPage> LetterRun(LetterMasterOptions? options = null)
+    {
+        var standard = LetterStandard.FromJson(LetterStandardTests.FormB);
+        var extractor = new PdfExtractor(PdfFile.Open(Pdf.Compose(d => d
+            .Master("letter", m => m.Letter(standard, h => h.Text("Sender GmbH"), options))
+            .Letters("letter", [1, 2, 3], (c, n) =>
+            {
+                c.Text("Letter " + n);
+                if (n == 2)
+                {
+                    c.PageBreak();
+                    c.Text("Letter 2 goes on");
+                }
+            })).ToArray()), new() { IncludePaths = true });
+        return [.. Enumerable.Range(0, extractor.PageCount).Select(extractor.GetPage)];
+    }
+
+    [Fact]
+    public void ALetterRunHasTheLetterheadAndMarksOnEachLettersFirstPageOnly()
+    {
+        List<ExtractedPage> pages = LetterRun();
+        bool[] first = [true, true, false, true];
+
+        Assert.Equal(first, pages.Select(p => p.GetText().Contains("Sender GmbH")));
+        Assert.Equal(first, pages.Select(p => p.Paths.Any(x => x.IsStroked)));
+        Assert.All(LetterRun(new() { MarksOnEveryPage = true }), p => Assert.Contains(p.Paths, x => x.IsStroked));
     }
 }

@@ -76,14 +76,14 @@ public static class LetterLayout
 
         // Without the engine, the header reserves the space down to the first page's body.
         double spacer = standard.FirstPageBodyTop - m.Top - 6;
-        master.Header(h =>
+        master.Header(first: h =>
         {
             // An empty canvas of this height draws nothing and only pushes the header down to
             // where the body starts.
             if (engine == null) h.Canvas(Math.Max(spacer, 0), static (_, _) => { });
             if (letterhead != null)
                 h.OnThisPage(l => l.Place(standard.Letterhead, letterhead));
-            // Marks go either into the header of the current page or onto the background of every
+            // Marks go either into the header of the first page or onto the background of every
             // page, never both, so they are never stroked twice.
             if (marks != LetterMarks.None && !options.MarksOnEveryPage)
                 h.OnThisPage(l => l.FoldMarks(standard, marks, options.MarkStyle, visibility: options.MarksVisibility));
