@@ -275,4 +275,10 @@ public class ComposeTests
         Assert.Equal(first, pages.Select(p => p.Paths.Any(x => x.IsStroked)));
         Assert.All(LetterRun(new() { MarksOnEveryPage = true }), p => Assert.Contains(p.Paths, x => x.IsStroked));
     }
+
+    [Fact]
+    public void ALetterRunNumbersEachLettersOwnPages()
+    {
+        Assert.Contains("2 / 2", LetterRun()[2].GetText());
+    }
 }

@@ -110,7 +110,7 @@ public static class LetterLayout
 
         // The same footer serves both later parameters of Footer; the first gets an empty one.
         static void Number(IContent f) =>
-            f.Text($"{Rich.Page.Number} / {Rich.Page.Count}", size: 8, align: Align.Right);
+            f.Text($"{Field.SectionPageNumber()} / {Field.SectionPageCount()}", size: 8, align: Align.Right);
 
         if (options.PageNumbers)
             master.Footer(_ => { }, Number, Number);
