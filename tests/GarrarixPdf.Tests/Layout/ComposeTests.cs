@@ -281,4 +281,21 @@ public class ComposeTests
     {
         Assert.Contains("2 / 2", LetterRun()[2].GetText());
     }
+    [Fact]
+    public void ChapterEndnotesAreListedAtTheEndOfEachChapter()
+    {
+        string text = PdfExtractor.ExtractText(PdfFile.Open(Pdf.Compose(d => d
+            .Flow(f =>
+            {
+                f.Heading(1, "Chapter one");
+                f.Text($"Noted{Rich.Endnote("The note of chapter one")}");
+                f.Heading(1, "Chapter two");
+                f.Text($"Noted{Rich.Endnote("The note of chapter two")}");
+            })
+            .Endnotes(EndnotePlacement.Chapter)).ToArray()));
+
+        int second = text.IndexOf("Chapter two", StringComparison.Ordinal);
+        Assert.InRange(text.IndexOf("The note of chapter one", StringComparison.Ordinal), 0, second);
+        Assert.InRange(text.IndexOf("The note of chapter two", StringComparison.Ordinal), second, text.Length);
+    }
 }

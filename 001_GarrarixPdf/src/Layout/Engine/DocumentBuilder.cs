@@ -79,7 +79,11 @@ internal sealed class DocumentBuilder : IDocumentBuilder
         var lang = _info?.Lang;
         var text = new TextContext(_styles, lang, _hyphenators, _fonts, _wordBreaker);
         var info = _info ?? new DocumentInfoSpec(null!, null!, null!, null!, null!, null!);
-        return new DocumentSpec(_defaultMaster, _masters, _parts, info, text)
+        // Endnotes collected per chapter close each chapter and each flow, wherever Endnotes was called.
+        IReadOnlyList<PartSpec> parts = _endnotes is { Placement: EndnotePlacement.Chapter } endnotes
+            ? [.. _parts.Select(p => p is SectionSpec s ? WithChapterNotes(s, endnotes.Title, endnotes.Level) : p)]
+            : _parts;
+        return new DocumentSpec(_defaultMaster, _masters, parts, info, text)
         {
             BookmarkDepth = _bookmarkDepth,
             ShowBookmarksPanel = _showBookmarks,
@@ -105,6 +109,25 @@ internal sealed class DocumentBuilder : IDocumentBuilder
             VisibilityStandard = _visibilityStandard!,
             Extensions = Extensions,
         };
+    }
+
+    /// <summary>The section with its endnotes listed before each level-1 heading that follows one and at its end.</summary>
+    private static SectionSpec WithChapterNotes(SectionSpec section, string? title, int level)
+    {
+        List<Node> nodes = [];
+        bool chapter = false;
+        foreach (var node in section.Content)
+        {
+            if (node is TextNode { HeadingLevel: 1 })
+            {
+                if (chapter)
+                    nodes.AddRange(ContentBuilder.Build(c => c.Endnotes(title, level)));
+                chapter = true;
+            }
+            nodes.Add(node);
+        }
+        nodes.AddRange(ContentBuilder.Build(c => c.Endnotes(title, level)));
+        return new SectionSpec(section.Master, nodes, section.Background, section.Rules) { Numbering = section.Numbering };
     }
 
     public IDocumentBuilder Info(string? title = null, string? author = null, string? subject = null,
@@ -321,9 +344,6 @@ internal sealed class DocumentBuilder : IDocumentBuilder
     {
         ArgumentNullException.ThrowIfNull(content);
         var nodes = ContentBuilder.Build(content);
-        // Endnotes collected per chapter close each flow.
-        if (_endnotes is { Placement: EndnotePlacement.Chapter } endnotes)
-            nodes = [.. nodes, .. ContentBuilder.Build(c => c.Endnotes(endnotes.Title, endnotes.Level))];
         var layers = background is null ? null : LayerBuilder.Build(background);
         return AddPart(new SectionSpec(master!, nodes, layers, rules));
     }
