@@ -126,7 +126,7 @@ public static class InvoiceViewTemplates
         }
     }
 
-    private static ComposedDocument Render(
+    internal static ComposedDocument Render(
         Template axtTemplate, InvoiceViewModel model, InvoiceViewOptions options)
     {
         // The culture follows the model's language, so numbers and dates in the template match the

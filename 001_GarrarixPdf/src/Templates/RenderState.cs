@@ -26,6 +26,9 @@ internal sealed class RenderState(TemplateOptions options, CultureInfo culture)
     /// <summary>When set, the render only collects the references bound sources ask for into this set.</summary>
     public HashSet<string>? Wanted { get; init; }
 
+    /// <summary>Whether the render is an invoice's view copy, which is converted to PDF/UA-1 and PDF/A-3a.</summary>
+    public bool ViewCopy { get; init; }
+
     /// <summary>The texts drawn, each with its source position, or null when no text is recorded.</summary>
     public List<(SourcePos Pos, string Text)>? Texts { get; set; }
 

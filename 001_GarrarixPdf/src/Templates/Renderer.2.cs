@@ -39,8 +39,9 @@ internal sealed partial class Renderer
         TimeProvider? clock = _state.Options.Clock;
         if (clock is not null)
             d.Clock(clock);
-        // A PDF/UA target reads the structure of the content, so the document is tagged.
-        if (_template.Accessibility is not null)
+        // A PDF/UA target reads the structure of the content, so the document is tagged; so is a view
+        // copy, which is always converted to PDF/UA-1.
+        if (_template.Accessibility is not null || _state.ViewCopy)
             d.Tagged();
 
         // 'word-breaks' switches the dictionaries on or off; otherwise the host's word breaker

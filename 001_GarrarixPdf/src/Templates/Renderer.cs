@@ -65,7 +65,7 @@ sealed partial class Renderer
         // an explicit positional culture wins over a template-requested one.
         var state = new RenderState(options, culture ?? CultureInfo.InvariantCulture)
         {
-            SourceMap = sourceMap, Fetched = fetched, Wanted = wanted
+            SourceMap = sourceMap, Fetched = fetched, Wanted = wanted, ViewCopy = viewCopy
         };
 
         // Positions are recorded for the fallback report: for a view copy, and for a conformant document

@@ -136,6 +136,18 @@ public class TemplateEngineTests
             "<Invoice/>"u8.ToArray(), template, new Garrarix.Pdf.EInvoice.InvoiceViewOptions()));
     }
 
+    [Fact]
+    public void AnInvoiceViewTemplateWithoutAUaTargetIsTaggedForItsView()
+    {
+        var template = new TemplateEngine().Parse("""
+            <document xmlns="urn:garrarix:pdf:template:1" title="Invoice"><flow><text>View</text></flow></document>
+            """);
+        var options = GarrarixPdf.Tests.EInvoice.InvoiceSample.View;
+        var model = Garrarix.Pdf.EInvoice.InvoiceView.Describe(GarrarixPdf.Tests.EInvoice.InvoiceSample.Create(), options);
+
+        Assert.Contains("View", TextOf(InvoiceViewTemplates.Render(template, model, options).ToArray()));
+    }
+
     [Theory]
     [InlineData("PDF/A-2b", "pdfaid:part")]
     [InlineData("PDF/UA-1", "pdfuaid:part")]
