@@ -1,5 +1,8 @@
 using System.Text.Json;
 using System.Xml.Linq;
+using Garrarix.Pdf;
+using Garrarix.Pdf.Extract;
+using Garrarix.Pdf.Templates;
 using Garrarix.Pdf.Templates.Conversion;
 
 namespace GarrarixPdf.Tests.Templates;
@@ -69,6 +72,17 @@ public class RdlConverterTests
         // The query and the data source are not converted, and say so.
         Assert.Contains(result.Notes, n => n.Kind == RdlConversionNoteKind.NotConverted && n.Message.Contains("query", StringComparison.OrdinalIgnoreCase));
         Assert.Contains("not converted", result.ToMarkdown());
+    }
+
+    [Fact]
+    public void AReportOnA4RendersWithTheGridOfItsPage()
+    {
+        // 8.27in is 595.44 pt, which the template's A4 (595.28 pt) stands for.
+        var result = RdlConverter.Convert(Rdl.Replace("<PageHeight>11in</PageHeight><PageWidth>8.5in</PageWidth>",
+            "<PageHeight>11.69in</PageHeight><PageWidth>8.27in</PageWidth>"));
+
+        byte[] pdf = new TemplateEngine().Parse(result.Template).Render(TemplateData.FromJson(result.SampleData!)).ToArray();
+        Assert.Contains("Order report", PdfExtractor.ExtractText(PdfFile.Open(pdf)));
     }
 
     [Fact]

@@ -6,6 +6,7 @@ using System.Xml.Linq;
 
 namespace Garrarix.Pdf.Templates.Conversion;
 
+using PageSizes = Garrarix.Pdf.Layout.PageSizes;
 using XElement = System.Xml.Linq.XElement;
 
 /// <summary>The conversion of one SSRS report <b>definition</b> (RDL) into a template and its sample data. Expressions
@@ -117,7 +118,7 @@ internal sealed class RdlConversion {
         var document = new AxtOut("document").Attr("xmlns", TemplateNamespace);
         var language = _options.Language ?? FixedText(report.Element(_ns + "Language"));
         if (!string.IsNullOrEmpty(language)) document.Attr("lang", language);
-        var master = document.Add(new AxtOut("master")).Attr("size", PageSizeText(pageWidth, pageHeight))
+        var master = document.Add(new AxtOut("master")).Attr("size", PageSizeText(ref pageWidth, ref pageHeight))
             .Attr("margin", $"{Pt(top)} {Pt(right)} {Pt(bottom)} {Pt(left)}");
         // The content width between the side margins; every flowing layout shares it out.
         var width = pageWidth - left - right;
@@ -316,8 +317,9 @@ internal sealed class RdlConversion {
                     // The maximum keeps a narrower overlapping item from pulling the edge back.
                     previousRight = Math.Max(previousRight, item.Left + item.Width);
                 }
-                // The rest of the width is an empty column, so the items keep their shares of the page.
-                if (width - previousRight > 1) { tracks.Add(Share(width - previousRight)); grid.Add(new AxtOut("cell")); }
+                // The rest of the width is an empty column, so the items keep their shares of the page. Its share is
+                // rounded down, so the shares never add up to more than the page and no item gets less than its width.
+                if (width - previousRight > 1) { tracks.Add(Share(Math.Floor((width - previousRight) * 100) / 100)); grid.Add(new AxtOut("cell")); }
                 grid.Attr("columns", string.Join(' ', tracks));
             }
         }
@@ -491,12 +493,14 @@ internal sealed class RdlConversion {
     /// </summary>
     private static string Share(double points) => Math.Round(Math.Max(points, 0.01), 2).ToString("0.##", CultureInfo.InvariantCulture) + "fr";
 
-    private static string PageSizeText(double width, double height) {
-        foreach (var (name, w, h) in new[] { ("A4", 595.28, 841.89), ("A5", 419.53, 595.28), ("A3", 841.89, 1190.55), ("Letter", 612, 792), ("Legal", 612, 1008) }) {
-            // Matches within 1.5pt in both orientations: 842 × 595 gives "A4 landscape". A size
+    private static string PageSizeText(ref double width, ref double height) {
+        foreach (var (name, size) in new[] { ("A4", PageSizes.A4), ("A5", PageSizes.A5), ("A3", PageSizes.A3), ("Letter", PageSizes.Letter), ("Legal", PageSizes.Legal) }) {
+            double w = size.Width, h = size.Height;
+            // Matches within 1.5pt in both orientations: 842 × 595 gives "A4 landscape", and the size
+            // becomes the named one, so the layout is measured from the page it is written on. A size
             // that matches nothing is written as "500pt 700pt".
-            if (Math.Abs(width - w) < 1.5 && Math.Abs(height - h) < 1.5) return name;
-            if (Math.Abs(width - h) < 1.5 && Math.Abs(height - w) < 1.5) return name + " landscape";
+            if (Math.Abs(width - w) < 1.5 && Math.Abs(height - h) < 1.5) { (width, height) = (w, h); return name; }
+            if (Math.Abs(width - h) < 1.5 && Math.Abs(height - w) < 1.5) { (width, height) = (h, w); return name + " landscape"; }
         }
         return Pt(width) + " " + Pt(height);
     }
