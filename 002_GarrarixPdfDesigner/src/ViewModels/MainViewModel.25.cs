@@ -508,8 +508,8 @@ public sealed partial class MainViewModel : ObservableObject
                 : opened is not null && (string.Equals(open.SourceUrl, opened, StringComparison.Ordinal)
                     || open.SourceUrl is null && open.TemplateId is null && open.Bookmark is null
                         && !open.IsUntitled && !open.IsSample && string.Equals(open.Name, name, StringComparison.Ordinal)
-                    || startup.TemplateUrl is { IsFile: true } file && tab.Folder is { Length: > 0 } folder
-                        && string.Equals(Path.Combine(folder, tab.Title), file.LocalPath, StringComparison.Ordinal)))
+                    || startup.TemplateUrl is { IsFile: true } file && tab.Folder is { Length: > 0 }
+                        && DocumentTab.KeyOf(null, tab.Folder, tab.Title) == DocumentTab.KeyOf(null, Path.GetDirectoryName(file.LocalPath), name!)))
             {
                 return tab;
             }
