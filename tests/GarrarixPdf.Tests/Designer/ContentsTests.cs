@@ -1,11 +1,9 @@
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.VisualTree;
 using Garrarix.Pdf;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
-using Garrarix.Pdf.Designer.Views;
 using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Extract;
 using static GarrarixPdf.Tests.Designer.EditingSteps;
@@ -100,9 +98,7 @@ public sealed class ContentsTests
     [AvaloniaFact]
     public void The_Document_menu_shows_the_key_of_Bookmarks_and_chapters()
     {
-        var window = new MainWindow { DataContext = DesignerHost.Create(new TestFiles()) };
-        window.Show();
-        var menu = window.GetVisualDescendants().OfType<MainView>().Single().FindControl<Menu>("MainMenu")!;
+        var menu = EditingSteps.Show(DesignerHost.Create(new TestFiles())).View.FindControl<Menu>("MainMenu")!;
 
         var document = menu.Items.OfType<MenuItem>().Single(i => i.Header is "_Document");
         var chapters = document.Items.OfType<MenuItem>().Single(i => i.Header is "_Bookmarks and chapters");

@@ -25,13 +25,10 @@ public sealed class DataViewsTests
         var model = await NewAsync(files);
         model.Select("text");
         await model.InsertFieldCommand.ExecuteAsync("name");
-        var window = new MainWindow { DataContext = model };
-        window.Show();
+        var view = Show(model).View;
         Dispatcher.UIThread.RunJobs();
-        return (model, window.GetVisualDescendants().OfType<MainView>().Single());
+        return (model, view);
     }
-
-    private static void Click(Control control) => ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(control)).Invoke();
 
     [AvaloniaFact]
     public async Task Edit_the_data_shows_the_data_editor_whose_buttons_work()

@@ -1,6 +1,4 @@
 using System.Text;
-using Avalonia.Automation.Peers;
-using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -177,9 +175,8 @@ public sealed class DocumentFileTests
     {
         var files = new TestFiles();
         var model = await OpenedAsync(files, "letter.axt", "Dear reader");
-        var window = new MainWindow { DataContext = model };
-        window.Show();
-        window.GetVisualDescendants().OfType<MainView>().Single().FindControl<Slider>("ZoomSlider")!.Focus();
+        var (window, view) = EditingSteps.Show(model);
+        view.FindControl<Slider>("ZoomSlider")!.Focus();
         async Task Press(PhysicalKey key, RawInputModifiers modifiers, Func<bool> done)
         {
             window.KeyPressQwerty(key, modifiers);
@@ -198,12 +195,10 @@ public sealed class DocumentFileTests
     public async Task A_click_on_New_opens_the_blanks_and_starters_and_the_one_chosen_opens_in_a_tab()
     {
         var model = DesignerHost.Create(new TestFiles());
-        var window = new MainWindow { DataContext = model };
-        window.Show();
-        var view = window.GetVisualDescendants().OfType<MainView>().Single();
+        var view = EditingSteps.Show(model).View;
         var menu = view.FindControl<ContextMenu>("NewMenu")!;
 
-        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(view.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "New"))).Invoke();
+        EditingSteps.Click(view.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "New"));
 
         Assert.True(menu.IsOpen);
         var starter = MainViewModel.Starters[0];

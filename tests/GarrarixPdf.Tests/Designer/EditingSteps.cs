@@ -1,9 +1,14 @@
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
+using Avalonia.VisualTree;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Designer.Views;
 
 namespace GarrarixPdf.Tests.Designer;
 
-/// <summary>The steps the designer tests share: a new template, and the outline's elements.</summary>
+/// <summary>The steps the designer tests share: a new template, the outline's elements, the main window shown, and a click.</summary>
 internal static class EditingSteps
 {
     /// <summary>The designer as App builds it, once the installed fonts are in, with a new template open: the
@@ -27,4 +32,15 @@ internal static class EditingSteps
     /// <summary>Every node of the outline, each before its children.</summary>
     public static IEnumerable<OutlineNode> Nodes(IEnumerable<OutlineNode> nodes)
         => nodes.SelectMany(n => Nodes(n.Children).Prepend(n));
+
+    /// <summary>The main window over <paramref name="model"/>, shown, and the main view in it.</summary>
+    public static (MainWindow Window, MainView View) Show(MainViewModel model)
+    {
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        return (window, window.GetVisualDescendants().OfType<MainView>().Single());
+    }
+
+    /// <summary>Clicks <paramref name="control"/> through its automation peer, as a user's click invokes it.</summary>
+    public static void Click(Control control) => ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(control)).Invoke();
 }

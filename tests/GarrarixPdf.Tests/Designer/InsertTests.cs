@@ -2,9 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using Avalonia.VisualTree;
 using Garrarix.Pdf.Designer.Services;
-using Garrarix.Pdf.Designer.Views;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -29,9 +27,7 @@ public sealed class InsertTests
     public async Task The_Insert_menu_opens_and_its_paragraph_image_and_list_go_in()
     {
         var model = await EditingSteps.NewAsync();
-        var window = new MainWindow { DataContext = model };
-        window.Show();
-        var insert = (MenuItem)window.GetVisualDescendants().OfType<MainView>().Single().FindControl<Menu>("MainMenu")!.Items[0]!;
+        var insert = (MenuItem)EditingSteps.Show(model).View.FindControl<Menu>("MainMenu")!.Items[0]!;
 
         insert.Open();
         Dispatcher.UIThread.RunJobs();

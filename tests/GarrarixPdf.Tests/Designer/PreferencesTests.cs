@@ -52,9 +52,7 @@ public sealed class PreferencesTests
     {
         var model = Run();
         await model.NewTemplateCommand.ExecuteAsync(MainViewModel.Blanks[0]);
-        var window = new MainWindow { DataContext = model };
-        window.Show();
-        var list = window.GetVisualDescendants().OfType<MainView>().Single().FindControl<ListBox>("PaletteList")!;
+        var list = EditingSteps.Show(model).View.FindControl<ListBox>("PaletteList")!;
         model.OpenCommandPaletteCommand.Execute(null);
         // The texts a row shows, in order.
         string?[] Row(string query, string title)
