@@ -4,7 +4,7 @@ namespace Garrarix.Pdf.Barcodes;
 /// A rectangular Micro QR Code symbol (rMQR, ISO/IEC 23941): a finder at the top left, a sub-finder at the bottom right,
 /// timing along the edges and down the alignment columns, 32 sizes from R7x43 to R17x139, levels M and H, and one mask.
 /// </summary>
-public sealed class RectangularMicroQrCode
+internal sealed class RectangularMicroQrCode
 {
     private RectangularMicroQrCode(ModuleMatrix modules) => Modules = modules;
 
