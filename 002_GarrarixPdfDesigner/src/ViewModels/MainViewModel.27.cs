@@ -153,6 +153,8 @@ public sealed partial class MainViewModel : ObservableObject
         FollowShowSource(value);
     }
 
+    partial void OnShowDataEditorChanged(bool value) => RefreshFieldTree();
+
     partial void OnStatusTextChanged(string value)
     {
         if (ToastFor(value) is { } kind)

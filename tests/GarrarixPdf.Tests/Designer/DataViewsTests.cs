@@ -77,6 +77,27 @@ public sealed class DataViewsTests
     }
 
     [AvaloniaFact]
+    public async Task The_data_editor_lists_the_fields_of_the_template_and_the_data_when_it_opens()
+    {
+        var (model, view) = await ShownAsync(new TestFiles());
+        await model.SetSampleDataTextAsync("""{ "other": 1 }""");
+        model.ReduceMotion = true;
+
+        model.EditSampleDataCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        var editor = view.GetVisualDescendants().OfType<DataEditorView>().Single();
+        var fields = editor.FindControl<TreeView>("FieldTreeView")!;
+        Assert.False(editor.FindControl<TextBlock>("FieldTreeEmptyHint")!.IsVisible);
+        Assert.Equal(["name", "other"], fields.Items.OfType<FieldTreeNode>().Select(n => n.Name).Order());
+        model.AutoSyncData = true;
+        model.Select("text");
+        await model.InsertFieldCommand.ExecuteAsync("city");
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(["city", "name", "other"], fields.Items.OfType<FieldTreeNode>().Select(n => n.Name).Order());
+    }
+
+    [AvaloniaFact]
     public async Task The_data_field_menu_lists_the_fields_of_the_sample_data()
     {
         var (model, view) = await ShownAsync(new TestFiles());
