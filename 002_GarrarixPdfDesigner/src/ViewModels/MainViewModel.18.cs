@@ -39,6 +39,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (item is null)
             return;
 
+        OpenProblems();
         // Keeps Next and Previous stepping on from the item picked here. An item not in the list
         // gives -1, which StepProblem treats as having no position.
         problemCursor = ProblemItems.IndexOf(item);

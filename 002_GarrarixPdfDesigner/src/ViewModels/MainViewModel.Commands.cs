@@ -376,6 +376,7 @@ public sealed partial class MainViewModel : ObservableObject
     private void ShowProblemsList()
     {
         ShowOutline = true;
+        OpenProblems();
         if (ProblemItems.Count > 0)
         {
             GoToProblemItem(ProblemItems[0]);

@@ -43,6 +43,18 @@ public sealed class ProblemsAndFindTests
     }
 
     [AvaloniaFact]
+    public async Task Show_the_problems_brings_the_source_back_in_place_of_the_data_editor()
+    {
+        var model = await WithProblemAsync("align=\"right\"", "align=\"rigth\"");
+        model.EditSampleDataCommand.Execute(null);
+
+        model.ShowProblemsListCommand.Execute(null);
+
+        Assert.False(model.ShowDataEditor);
+        Assert.True(model.ShowSource);
+    }
+
+    [AvaloniaFact]
     public async Task A_template_that_is_not_well_formed_clears_the_pages_and_points_at_the_line()
     {
         var model = await WithProblemAsync("</flow>", "");
