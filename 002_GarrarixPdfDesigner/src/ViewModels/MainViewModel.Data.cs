@@ -102,12 +102,13 @@ public sealed partial class MainViewModel : ObservableObject
         await RenderAsync(CancellationToken.None, keepPagesOnErrors: true).ConfigureAwait(true);
     }
 
-    /// <summary>Shows the loaded data's text in the pane, unless the pane is where it came from.</summary>
+    /// <summary>Shows the loaded data's text in the pane, unless the pane is where it came from; without
+    /// loaded data, the data the template keeps (also when it cannot be read), else nothing.</summary>
     private void RefreshSampleDataText()
     {
-        if (!applyingDataText && data is not null)
+        if (!applyingDataText)
         {
-            SampleDataText = data.Set.Text;
+            SampleDataText = data?.Set.Text ?? TemplateEditor.ReadEmbeddedData(SourceText) ?? string.Empty;
         }
     }
 

@@ -98,6 +98,20 @@ public sealed class DataViewsTests
     }
 
     [AvaloniaFact]
+    public async Task The_data_editor_shows_the_data_of_the_active_template_and_none_for_one_without()
+    {
+        var model = await NewAsync(starter: "invoice");
+        string invoice = model.SampleDataText;
+
+        await model.NewTemplateCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, model.SampleDataText);
+        await model.ActivateTabAsync(model.Tabs[0]);
+        Assert.Equal(invoice, model.SampleDataText);
+        await model.ActivateTabAsync(model.Tabs[1]);
+        Assert.Equal(string.Empty, model.SampleDataText);
+    }
+
+    [AvaloniaFact]
     public async Task The_data_field_menu_lists_the_fields_of_the_sample_data()
     {
         var (model, view) = await ShownAsync(new TestFiles());
