@@ -570,6 +570,9 @@ public sealed partial class MainViewModel : ObservableObject
         updatingRecords = true;
         try
         {
+            // Passing through -1 tells the chooser of the index even when it stays the same: its
+            // binding passes on only a changed value, and the refilled list left it without one.
+            SelectedRecordIndex = -1;
             // No data gives -1. A negative request is raised to 0, the first record.
             SelectedRecordIndex = data is null ? -1 : Math.Max(0, selected);
         }

@@ -112,6 +112,26 @@ public sealed class DataViewsTests
     }
 
     [AvaloniaFact]
+    public async Task The_record_chooser_names_the_record_shown_from_the_start()
+    {
+        var files = new TestFiles();
+        var model = DesignerHost.Create(files);
+        await model.InstalledFontsLoaded;
+        var view = Show(model).View;
+        files.ToOpen.Enqueue(new OpenedFile("people.axt", Encoding.UTF8.GetBytes("""
+            <document xmlns="urn:garrarix:pdf:template:1"><master size="A4"/><flow><text>{name}</text></flow></document>
+            <?garrarix-data
+            [ { "name": "Ann" }, { "name": "Bob" }, { "name": "Cy" } ]
+            ?>
+            """)));
+
+        await model.OpenCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("1: Ann", view.FindControl<ComboBox>("RecordPicker")!.SelectionBoxItem);
+    }
+
+    [AvaloniaFact]
     public async Task The_data_field_menu_lists_the_fields_of_the_sample_data()
     {
         var (model, view) = await ShownAsync(new TestFiles());
