@@ -77,6 +77,61 @@ public sealed class DataViewsTests
     }
 
     [AvaloniaFact]
+    public async Task The_data_editor_lists_the_fields_of_the_template_and_the_data_when_it_opens()
+    {
+        var (model, view) = await ShownAsync(new TestFiles());
+        await model.SetSampleDataTextAsync("""{ "other": 1 }""");
+        model.ReduceMotion = true;
+
+        model.EditSampleDataCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        var editor = view.GetVisualDescendants().OfType<DataEditorView>().Single();
+        var fields = editor.FindControl<TreeView>("FieldTreeView")!;
+        Assert.False(editor.FindControl<TextBlock>("FieldTreeEmptyHint")!.IsVisible);
+        Assert.Equal(["name", "other"], fields.Items.OfType<FieldTreeNode>().Select(n => n.Name).Order());
+        model.AutoSyncData = true;
+        model.Select("text");
+        await model.InsertFieldCommand.ExecuteAsync("city");
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(["city", "name", "other"], fields.Items.OfType<FieldTreeNode>().Select(n => n.Name).Order());
+    }
+
+    [AvaloniaFact]
+    public async Task The_data_editor_shows_the_data_of_the_active_template_and_none_for_one_without()
+    {
+        var model = await NewAsync(starter: "invoice");
+        string invoice = model.SampleDataText;
+
+        await model.NewTemplateCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, model.SampleDataText);
+        await model.ActivateTabAsync(model.Tabs[0]);
+        Assert.Equal(invoice, model.SampleDataText);
+        await model.ActivateTabAsync(model.Tabs[1]);
+        Assert.Equal(string.Empty, model.SampleDataText);
+    }
+
+    [AvaloniaFact]
+    public async Task The_record_chooser_names_the_record_shown_from_the_start()
+    {
+        var files = new TestFiles();
+        var model = DesignerHost.Create(files);
+        await model.InstalledFontsLoaded;
+        var view = Show(model).View;
+        files.ToOpen.Enqueue(new OpenedFile("people.axt", Encoding.UTF8.GetBytes("""
+            <document xmlns="urn:garrarix:pdf:template:1"><master size="A4"/><flow><text>{name}</text></flow></document>
+            <?garrarix-data
+            [ { "name": "Ann" }, { "name": "Bob" }, { "name": "Cy" } ]
+            ?>
+            """)));
+
+        await model.OpenCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("1: Ann", view.FindControl<ComboBox>("RecordPicker")!.SelectionBoxItem);
+    }
+
+    [AvaloniaFact]
     public async Task The_data_field_menu_lists_the_fields_of_the_sample_data()
     {
         var (model, view) = await ShownAsync(new TestFiles());
