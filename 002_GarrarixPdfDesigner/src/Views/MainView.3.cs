@@ -169,7 +169,8 @@ public sealed partial class MainView : UserControl
     {
         return topLevel?.FocusManager?.GetFocusedElement() is Visual el
             && (el is TextBox || el.FindAncestorOfType<TextBox>(true) is not null
-                || el.FindAncestorOfType<SourceView>(true) is not null);
+                || el.FindAncestorOfType<SourceView>(true) is not null
+                || el.FindAncestorOfType<AvaloniaEdit.TextEditor>(true) is not null);
     }
 
     private bool IsControlFocused()

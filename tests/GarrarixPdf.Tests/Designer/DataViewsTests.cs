@@ -3,9 +3,12 @@ using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using AvaloniaEdit;
 using Garrarix.Pdf;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
@@ -54,6 +57,25 @@ public sealed class DataViewsTests
         Assert.Equal("Add 1 field to the sample data?", model.SyncPreviewTitle);
         Assert.Equal(model.SampleDataText, Encoding.UTF8.GetString(files.Saved["Untitled.json"]));
         Assert.True(model.AutoSyncData);
+    }
+
+    [AvaloniaFact]
+    public async Task Keys_typed_in_the_data_editor_edit_the_data_and_leave_the_page_alone()
+    {
+        var (model, view) = await ShownAsync(new TestFiles());
+        await model.SetSampleDataTextAsync("""{ "name": "Ann" }""");
+        model.ReduceMotion = true;
+        model.EditSampleDataCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        var editor = view.GetVisualDescendants().OfType<DataEditorView>().Single().FindControl<TextEditor>("Editor")!;
+
+        model.Select("text");
+        editor.TextArea.Focus();
+        editor.CaretOffset = 0;
+        TopLevel.GetTopLevel(view)!.KeyPressQwerty(PhysicalKey.Delete, RawInputModifiers.None);
+
+        Assert.Contains("Start here.", model.Flow());
+        Assert.Equal(""" "name": "Ann" }""", editor.Text);
     }
 
     [AvaloniaFact]
