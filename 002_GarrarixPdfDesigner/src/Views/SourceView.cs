@@ -18,6 +18,7 @@ public sealed class SourceView : UserControl
     private MainViewModel? model;
     private bool loading;
     private bool navigating;
+    private SourceNavigationEventArgs? hiddenNavigation;
 
     public SourceView()
     {
@@ -42,6 +43,15 @@ public sealed class SourceView : UserControl
             }
         };
         Content = editor;
+        // A selection made while the editor is hidden is shown once it is laid out again.
+        LayoutUpdated += (_, _) =>
+        {
+            if (hiddenNavigation is { } request && IsEffectivelyVisible)
+            {
+                hiddenNavigation = null;
+                OnNavigationRequested(this, request);
+            }
+        };
         DataContextChanged += (_, _) => Follow(DataContext as MainViewModel);
     }
 
@@ -80,9 +90,17 @@ public sealed class SourceView : UserControl
         }
     }
 
-    /// <summary>Selects the range the model asks for and scrolls it into view.</summary>
+    /// <summary>Selects the range the model asks for and scrolls it into view; while the editor is hidden (the
+    /// data editor or the design view shows), not until it shows, since a hidden editor's lines are not laid out
+    /// and its selection layer throws when it renders.</summary>
     private void OnNavigationRequested(object? sender, SourceNavigationEventArgs e)
     {
+        if (!IsEffectivelyVisible)
+        {
+            hiddenNavigation = e;
+            return;
+        }
+
         var document = editor.Document;
         if (e.Position.Line < 1 || e.Position.Line > document.LineCount)
         {

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using AvaloniaEdit;
 using Garrarix.Pdf.Designer.ViewModels;
 using Garrarix.Pdf.Designer.Views;
@@ -75,6 +76,34 @@ public sealed class SourceViewTests
 
         editor.CaretOffset = editor.Text.IndexOf("Kind regards", StringComparison.Ordinal);
         Assert.Same(flow.Children[8], model.SelectedOutlineNode);
+    }
+
+    [AvaloniaFact]
+    public async Task Selecting_on_the_page_while_the_data_editor_shows_leaves_the_window_painting()
+    {
+        var model = await EditingSteps.NewAsync(starter: "invoice");
+        model.ReduceMotion = true;
+        var editor = Assert.IsType<TextEditor>(EditingSteps.Show(model).View.FindControl<SourceView>("Source")!.Content);
+        model.SetViewModeCommand.Execute(DocumentViewMode.Split);
+        model.Select("document");
+        Render();
+        model.EditSampleDataCommand.Execute(null);
+        Render();
+
+        var total = model.Select("text", 2);
+        Render();
+        model.ShowDataEditor = false;
+        Render();
+
+        Assert.Equal("text", editor.SelectedText);
+        Assert.Equal(total.Position.Line, editor.TextArea.Caret.Line);
+    }
+
+    /// <summary>Renders a frame of the shown windows, as the render timer does.</summary>
+    private static void Render()
+    {
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
     }
 
     private static OutlineNode Flow(MainViewModel model)
