@@ -45,9 +45,9 @@ public sealed partial class MainView : UserControl
         NameScope.SetNameScope(toast, nameScope);
         toast.Classes.Add("toast");
         // Polite lets screen readers announce a new message without interrupting current speech.
-        // The name is bound to Message so it is what gets read.
+        // The name is bound to Text so it is what gets read.
         AutomationProperties.SetLiveSetting(toast, AutomationLiveSetting.Polite);
-        toast.Bind(AutomationProperties.NameProperty, new Binding("Message"));
+        toast.Bind(AutomationProperties.NameProperty, new Binding("Text"));
         toast.RenderTransform = new TranslateTransform();
 
         // DockPanel docks children in the order they are added. Dismiss goes in first so it sits
@@ -119,12 +119,12 @@ public sealed partial class MainView : UserControl
         actionButton.Classes.Add("toastAction");
         actionButton.Margin = new Thickness(10, -4, 0, -4);
         actionButton.VerticalAlignment = VerticalAlignment.Center;
-        actionButton.Bind(ContentControl.ContentProperty, new Binding("ActionLabel"));
+        actionButton.Bind(ContentControl.ContentProperty, new Binding("ActionText"));
         actionButton.Bind(Visual.IsVisibleProperty, new Binding("HasAction"));
 
         var messageText = new TextBlock();
         dock.Children.Add(messageText);
-        messageText.Bind(TextBlock.TextProperty, new Binding("Message"));
+        messageText.Bind(TextBlock.TextProperty, new Binding("Text"));
         messageText.TextWrapping = TextWrapping.Wrap;
         messageText.VerticalAlignment = VerticalAlignment.Center;
 

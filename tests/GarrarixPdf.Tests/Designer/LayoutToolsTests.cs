@@ -1,5 +1,9 @@
 using System.Text;
+using Avalonia.Automation;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
 using static GarrarixPdf.Tests.Designer.EditingSteps;
@@ -139,6 +143,26 @@ public sealed class LayoutToolsTests
         Assert.Empty(vm.Canvas.Guides);
         files.ToOpen.Enqueue(new OpenedFile("Untitled.axt", files.Saved["Untitled.axt"]) { Bookmark = "Untitled.axt" });
         await vm.OpenCommand.ExecuteAsync(null);
+        Assert.Equal([guide], vm.Canvas.Guides);
+    }
+
+    [AvaloniaFact]
+    public async Task A_guide_dragged_back_onto_its_ruler_leaves_a_toast_that_says_so_and_whose_Undo_brings_it_back()
+    {
+        var vm = await NewAsync();
+        var (_, view) = Show(vm);
+        var guide = new Guide(GuideAxis.Vertical, 100);
+        vm.Canvas.AddGuide(guide);
+        vm.Canvas.PickUpGuide(guide);
+        vm.Canvas.ReportGuideRemoved(guide);
+        Dispatcher.UIThread.RunJobs();
+
+        var toast = view.FindControl<ItemsControl>("ToastList")!.GetVisualDescendants().OfType<Border>().Single(b => b.Classes.Contains("toast"));
+        Assert.Equal("Guide removed.", AutomationProperties.GetName(toast));
+        Assert.Contains(toast.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Guide removed.");
+        var undo = toast.FindControl<Button>("ToastActionButton")!;
+        Assert.Equal("Undo", undo.Content);
+        Click(undo);
         Assert.Equal([guide], vm.Canvas.Guides);
     }
 
