@@ -174,6 +174,7 @@ public sealed partial class MainViewModel : ObservableObject
             case nameof(InlineTextEdit.Text):
                 StartListFromTyping(editing);
                 FollowQuickInsert(editing);
+                Canvas.FieldCompletion.Update(editing.Text);
                 return;
             case nameof(InlineTextEdit.HasUnsavedChanges):
                 NotifyUndoState();

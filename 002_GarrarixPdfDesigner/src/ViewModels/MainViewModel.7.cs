@@ -800,6 +800,12 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // The list beside the editor, for the text a run is given.
         Canvas.FieldCompletion.Connect(FieldChoices);
+        // The chosen field takes the place of the brace and the name typed after it.
+        Canvas.FieldCompletion.Chosen += (_, e) =>
+        {
+            Canvas.TextEdit?.Select(e.Start, e.End);
+            Canvas.TextEdit?.Insert(RichText.Plain(e.Field.Placeholder));
+        };
 
         // IsFieldTreeEmpty is computed, so any change to the collection must raise it.
         FieldTree.CollectionChanged += (_, _) => OnPropertyChanged(nameof(IsFieldTreeEmpty));

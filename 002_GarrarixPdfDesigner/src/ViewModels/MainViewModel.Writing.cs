@@ -65,6 +65,7 @@ public sealed partial class MainViewModel : ObservableObject
         edit.PropertyChanged += OnWritingChanged;
         edit.Ended += OnWritingEnded;
         Canvas.TextEdit = edit;
+        Canvas.FieldCompletion.Begin(edit.Text);
         RefreshFormatState();
         NotifyUndoState();
         edit.RequestFocus();
@@ -100,8 +101,9 @@ public sealed partial class MainViewModel : ObservableObject
         if (ReferenceEquals(Canvas.TextEdit, edit))
         {
             Canvas.TextEdit = null;
-            // A quick-insert list opened from the box goes with it.
+            // A quick-insert or field list opened from the box goes with it.
             Canvas.QuickInsert.Reset();
+            Canvas.FieldCompletion.Reset();
         }
 
         RefreshFormatState();

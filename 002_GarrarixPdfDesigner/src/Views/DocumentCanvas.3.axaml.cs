@@ -172,7 +172,7 @@ public sealed partial class DocumentCanvas : UserControl
 		};
 		nameScope.Register("QuickInsertHeader", quickInsertHeader);
 		quickInsertHeader.Classes.Add("panelTitle");
-		quickInsertHeader.Bind(TextBlock.TextProperty, new Binding("QuickInsert.Header"));
+		quickInsertHeader.Bind(TextBlock.TextProperty, new Binding("QuickInsert.HeaderText"));
 		quickInsertTop.Children.Add(quickInsertHeader);
 
 		// The announcer repeats the view model's Announcement as both text and automation name.
@@ -200,19 +200,19 @@ public sealed partial class DocumentCanvas : UserControl
 		};
 		nameScope.Register("QuickInsertList", quickInsertList);
 		quickInsertList.Classes.Add("quickInsert");
-		quickInsertList.Bind(ItemsControl.ItemsSourceProperty, new Binding("QuickInsert.Items"));
+		quickInsertList.Bind(ItemsControl.ItemsSourceProperty, new Binding("QuickInsert.Results"));
 		quickInsertList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("QuickInsert.SelectedItem"));
 		// Without horizontal scrolling, items are kept to the card's fixed width.
 		ScrollViewer.SetHorizontalScrollBarVisibility(quickInsertList, ScrollBarVisibility.Disabled);
 		AutomationProperties.SetName(quickInsertList, "Quick insert");
-		// Each item gets its Label as its automation name, so a screen reader reads the label
+		// Each item gets its Title as its automation name, so a screen reader reads the title
 		// rather than the item's type name.
 		quickInsertList.Styles.Add(new Style(x => x.OfType<ListBoxItem>())
 		{
 			Setters =
 			{
 				new Setter(InputElement.FocusableProperty, false),
-				new Setter(AutomationProperties.NameProperty, new Binding("Label")),
+				new Setter(AutomationProperties.NameProperty, new Binding("Title")),
 			},
 		});
 		quickInsertLayout.Children.Add(quickInsertList);
@@ -266,7 +266,7 @@ public sealed partial class DocumentCanvas : UserControl
 		fieldCompletionTitle.Classes.Add("panelTitle");
 		fieldCompletionTop.Children.Add(fieldCompletionTitle);
 
-		// This text sits under the title and shows only while FieldCompletion.IsEmpty is true.
+		// This text sits under the title and shows only while FieldCompletion.HasNoMatch is true.
 		var fieldCompletionEmpty = new TextBlock
 		{
 			Name = "FieldCompletionEmpty",
@@ -277,8 +277,8 @@ public sealed partial class DocumentCanvas : UserControl
 		DockPanel.SetDock(fieldCompletionEmpty, Dock.Top);
 		fieldCompletionEmpty.Classes.Add("muted");
 		fieldCompletionEmpty.Classes.Add("small");
-		fieldCompletionEmpty.Bind(TextBlock.TextProperty, new Binding("FieldCompletion.EmptyMessage"));
-		fieldCompletionEmpty.Bind(Visual.IsVisibleProperty, new Binding("FieldCompletion.IsEmpty"));
+		fieldCompletionEmpty.Bind(TextBlock.TextProperty, new Binding("FieldCompletion.NoMatchText"));
+		fieldCompletionEmpty.Bind(Visual.IsVisibleProperty, new Binding("FieldCompletion.HasNoMatch"));
 		fieldCompletionLayout.Children.Add(fieldCompletionEmpty);
 
 		var fieldCompletionAnnouncer = new TextBlock { Name = "FieldCompletionAnnouncer" };
@@ -299,7 +299,7 @@ public sealed partial class DocumentCanvas : UserControl
 		};
 		nameScope.Register("FieldCompletionList", fieldCompletionList);
 		fieldCompletionList.Classes.Add("quickInsert");
-		fieldCompletionList.Bind(ItemsControl.ItemsSourceProperty, new Binding("FieldCompletion.Items"));
+		fieldCompletionList.Bind(ItemsControl.ItemsSourceProperty, new Binding("FieldCompletion.Results"));
 		fieldCompletionList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("FieldCompletion.SelectedItem"));
 		ScrollViewer.SetHorizontalScrollBarVisibility(fieldCompletionList, ScrollBarVisibility.Disabled);
 		AutomationProperties.SetName(fieldCompletionList, "Fields");
@@ -308,7 +308,7 @@ public sealed partial class DocumentCanvas : UserControl
 			Setters =
 			{
 				new Setter(InputElement.FocusableProperty, false),
-				new Setter(AutomationProperties.NameProperty, new Binding("Label")),
+				new Setter(AutomationProperties.NameProperty, new Binding("Path")),
 			},
 		});
 		fieldCompletionLayout.Children.Add(fieldCompletionList);

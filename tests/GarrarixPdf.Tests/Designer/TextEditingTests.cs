@@ -1,10 +1,13 @@
 using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.Views;
 using Garrarix.Pdf.Designer.ViewModels;
 
@@ -169,12 +172,12 @@ public sealed class TextEditingTests
     }
 
     /// <summary>The main window over a new template, with the box open on its paragraph.</summary>
-    private static async Task<(MainViewModel Model, MainWindow Window, RichTextBox Box)> OpenBoxAsync()
+    private static async Task<(MainViewModel Model, MainWindow Window, RichTextBox Box)> OpenBoxAsync(string? starter = null)
     {
         var model = DesignerHost.Create(new TestFiles());
         var window = new MainWindow { DataContext = model };
         window.Show();
-        await model.NewTemplateCommand.ExecuteAsync(null);
+        await model.NewTemplateCommand.ExecuteAsync(starter is null ? null : TemplateLibrary.Find(starter));
         await model.InstalledFontsLoaded;
         model.Select("text");
         model.EditTextCommand.Execute(null);
@@ -209,5 +212,36 @@ public sealed class TextEditingTests
         var at = list.PointToScreen(default);
         Assert.Equal(under.X, at.X);
         Assert.InRange(at.Y - under.Y, 0, 8);
+    }
+
+    [AvaloniaFact]
+    public async Task The_field_and_quick_insert_lists_under_the_box_show_their_entries_and_Enter_puts_the_chosen_one_in()
+    {
+        var (model, window, box) = await OpenBoxAsync("invoice");
+        var canvas = window.GetVisualDescendants().OfType<DocumentCanvas>().Single();
+        string[] Shown(string list) => [.. canvas.FindControl<ListBox>(list)!.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text!)];
+        void Type(params string[] keys)
+        {
+            box.Text = "";
+            foreach (var key in keys) window.KeyTextInput(key);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Type("{", "zz");
+        Assert.True(canvas.FindControl<TextBlock>("FieldCompletionEmpty")!.IsEffectivelyVisible);
+        Assert.Equal("No field matches \"zz\". Type on: the name becomes a new field.", canvas.FindControl<TextBlock>("FieldCompletionEmpty")!.Text);
+        Type("{", "cust");
+        Assert.Equal(["customer.name", "{customer.name}", "customer.city", "{customer.city}"], Shown("FieldCompletionList"));
+        Assert.Equal("customer.name", AutomationProperties.GetName(canvas.FindControl<ListBox>("FieldCompletionList")!.ContainerFromIndex(0)!));
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Assert.Equal("{customer.name}", box.Text);
+
+        Type("/", "tab");
+        Assert.Equal("REPLACE WITH", canvas.FindControl<TextBlock>("QuickInsertHeader")!.Text);
+        Assert.Equal(["Table", "Table of contents", "Item table"], Shown("QuickInsertList"));
+        Assert.Equal("Table", AutomationProperties.GetName(canvas.FindControl<ListBox>("QuickInsertList")!.ContainerFromIndex(0)!));
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        await model.LastEdit;
+        Assert.Matches(@"<footer>\s*<table ", model.SourceText);
     }
 }
