@@ -139,4 +139,26 @@ public sealed class InsertTests
         Assert.Equal(["My text Start here.", "My text Start here. 2"], model.Toolbox.AllItems.Where(i => i.Block is { IsUserBlock: true }).Select(i => i.Title));
         Assert.Equal("Restored the building block My text Start here.", model.StatusText);
     }
+
+    [AvaloniaFact]
+    public async Task The_Insert_menus_building_block_and_field_list_a_saved_block_and_the_sample_fields_and_put_them_in()
+    {
+        var model = await EditingSteps.NewAsync(starter: "invoice");
+        model.Select("text", 1);
+        model.SaveSelectionAsBlockCommand.Execute(null);
+        var insert = (MenuItem)EditingSteps.Show(model).View.FindControl<Menu>("MainMenu")!.Items[0]!;
+        insert.Open();
+        Dispatcher.UIThread.RunJobs();
+
+        foreach (var (menu, entry) in new[] { ("_Building block", "My text {customer.name}, {customer.city}"), ("_Field", "total") })
+        {
+            var submenu = insert.Items.OfType<MenuItem>().Single(i => (string?)i.Header == menu);
+            submenu.Open();
+            Dispatcher.UIThread.RunJobs();
+            submenu.Items.OfType<MenuItem>().Single(i => (string?)i.Header == entry).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            await model.LastEdit;
+        }
+
+        Assert.Matches(@"<text[^>]*>\{customer\.name\}, \{customer\.city\}</text>\s*<text[^>]*>\{customer\.name\}, \{customer\.city\} \{total\}</text>", model.Flow());
+    }
 }
