@@ -128,6 +128,9 @@ public sealed partial class MainView : UserControl
         }
 
         command.Execute(null);
+        // An edit rebuilds the outline, and a focused row goes with it; the pages then keep the
+        // keyboard.
+        if (topLevel?.FocusManager?.GetFocusedElement() is null) Canvas.Focus();
         e.Handled = true;
         return true;
     }

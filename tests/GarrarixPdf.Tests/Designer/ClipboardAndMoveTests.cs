@@ -1,4 +1,9 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Garrarix.Pdf.Designer.Editing;
 using Garrarix.Pdf.Designer.ViewModels;
 
@@ -96,5 +101,33 @@ public sealed class ClipboardAndMoveTests
         model.Select("text", 1);
         await model.PasteCommand.ExecuteAsync(null);
         Assert.Matches(@"<flow>\s*<text>Start here\.</text>\s*<text>Start here\.</text>\s*<h1>Heading</h1>\s*</flow>", model.Flow());
+    }
+
+    [AvaloniaFact]
+    public async Task The_pages_keep_the_keyboard_after_the_page_setup_closes_and_after_a_move_made_in_the_outline()
+    {
+        var model = await EditingSteps.NewAsync();
+        model.Select("text");
+        await model.InsertHeadingCommand.ExecuteAsync(1);
+        await model.InsertHeadingCommand.ExecuteAsync(2);
+        var (window, view) = EditingSteps.Show(model);
+        model.OpenPageSetupDialogCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        model.CancelPageSetupDialogCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+
+        window.KeyPressQwerty(PhysicalKey.K, RawInputModifiers.Control);
+        Assert.True(model.Palette.IsOpen);
+        model.Palette.Close();
+
+        model.Select("text");
+        Dispatcher.UIThread.RunJobs();
+        view.FindControl<TreeView>("OutlineTree")!.GetVisualDescendants().OfType<TreeViewItem>()
+            .Single(row => row.DataContext == model.SelectedOutlineNode).Focus();
+        window.KeyPressQwerty(PhysicalKey.ArrowDown, RawInputModifiers.Alt);
+        await model.LastEdit;
+        window.KeyPressQwerty(PhysicalKey.ArrowDown, RawInputModifiers.Alt);
+        await model.LastEdit;
+        Assert.Matches(@"<flow>\s*<h1>Heading</h1>\s*<h2>Heading</h2>\s*<text>Start here\.</text>\s*</flow>", model.Flow());
     }
 }
