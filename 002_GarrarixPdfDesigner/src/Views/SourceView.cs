@@ -45,13 +45,24 @@ public sealed class SourceView : UserControl
         DataContextChanged += (_, _) => Follow(DataContext as MainViewModel);
     }
 
-    /// <summary>Opens the editor's search box; the editor builds it with its template, which a source
-    /// panel that is still opening has not applied yet.</summary>
+    /// <summary>Opens the editor's search box; the editor and its text area build it with their
+    /// templates, which a source panel that is still opening has not applied yet.</summary>
     public void OpenSearch()
     {
         editor.ApplyTemplate();
-        editor.Focus();
+        editor.TextArea.ApplyTemplate();
         editor.SearchPanel.Open();
+        // The box takes the keyboard after the next layout pass that shows it.
+        editor.SearchPanel.LayoutUpdated += FocusSearch;
+        editor.SearchPanel.InvalidateArrange();
+    }
+
+    /// <summary>Puts the keyboard in the search box once the box is shown.</summary>
+    private void FocusSearch(object? sender, EventArgs e)
+    {
+        if (!editor.SearchPanel.IsEffectivelyVisible) return;
+        editor.SearchPanel.LayoutUpdated -= FocusSearch;
+        editor.SearchPanel.Reactivate();
     }
 
     private void Follow(MainViewModel? next)

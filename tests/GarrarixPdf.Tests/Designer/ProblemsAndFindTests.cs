@@ -1,3 +1,5 @@
+using Avalonia;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -86,5 +88,41 @@ public sealed class ProblemsAndFindTests
         Assert.True(model.ShowSource);
         var editor = Assert.IsType<TextEditor>(window.GetVisualDescendants().OfType<SourceView>().Single().Content);
         Assert.True(editor.SearchPanel.IsOpened);
+    }
+
+    /// <summary>Frames a second apart, each after the work already queued, so a panel slides open after
+    /// the find that opened it has run, as on a screen.</summary>
+    private sealed class LateFrames : IMotionClock
+    {
+        private TimeSpan now;
+
+        public bool RequestFrame(Visual host, Action<TimeSpan> onFrame)
+        {
+            Dispatcher.UIThread.Post(() => onFrame(now += TimeSpan.FromSeconds(1)), DispatcherPriority.Background);
+            return true;
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_first_find_from_the_design_view_shows_the_search_box_and_the_typed_words_go_into_it()
+    {
+        var model = await LetterAsync(new TestFiles());
+        var (window, view) = EditingSteps.Show(model);
+        var editor = Assert.IsType<TextEditor>(view.GetVisualDescendants().OfType<SourceView>().Single().Content);
+        Motion.Clock = new LateFrames();
+        try
+        {
+            model.FindCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            window.KeyTextInput("Doe");
+        }
+        finally
+        {
+            Motion.Clock = null;
+        }
+
+        Assert.Same(editor.TextArea, editor.SearchPanel.GetVisualParent());
+        Assert.Equal("Doe", editor.SearchPanel.SearchPattern);
+        Assert.Contains("<text>Jane Doe</text>", model.SourceText);
     }
 }
