@@ -319,7 +319,9 @@ public sealed partial class MainView : UserControl
     private void OnAboutOverlayChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
         // on close, restore focus to whatever held it before the
-        // dialog, unless the error dialog is showing
+        // dialog, unless the error dialog is showing. Only showing or hiding the overlay counts,
+        // and not its first value, bound before the view is on screen.
+        if (e.Property != IsVisibleProperty || !IsLoaded) return;
         bool open = model?.About.ShowsInView ?? false;
         // The open state is read once when the property changes and again when the posted action
         // runs. If the overlay is showing by then, its OK button gets focus. If it was closed at
@@ -349,6 +351,8 @@ public sealed partial class MainView : UserControl
 
     private void OnErrorDialogOpenChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
+        // As for the About card: only showing or hiding the layer on screen counts.
+        if (e.Property != IsVisibleProperty || !IsLoaded) return;
         bool open = model?.IsErrorDialogOpen == true;
         // Captured at change time. Focus moves only on the next dispatcher pass, once the dialog's
         // buttons are showing.
