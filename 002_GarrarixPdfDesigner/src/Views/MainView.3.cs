@@ -555,6 +555,8 @@ public sealed partial class MainView : UserControl
         return new KeyGesture(parsed.Key, parsed.KeyModifiers & ~KeyModifiers.Control | CommandModifier);
     }
 
+    private void OnCanvasFocusRequested(object? sender, System.EventArgs e) => Canvas.Focus();
+
     private void OnPropertiesRequested(object? sender, System.EventArgs e)
     {
         // The field name is taken now, before the post, so a later change to PropertiesFocus does

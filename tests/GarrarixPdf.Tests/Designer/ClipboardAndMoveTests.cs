@@ -6,6 +6,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Garrarix.Pdf.Designer.Editing;
 using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Designer.Views;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -104,7 +105,7 @@ public sealed class ClipboardAndMoveTests
     }
 
     [AvaloniaFact]
-    public async Task The_pages_keep_the_keyboard_after_the_page_setup_closes_and_after_a_move_made_in_the_outline()
+    public async Task The_pages_keep_the_keyboard_after_the_page_setup_closes_after_a_move_made_in_the_outline_and_after_a_page_added_at_the_end()
     {
         var model = await EditingSteps.NewAsync();
         model.Select("text");
@@ -129,5 +130,11 @@ public sealed class ClipboardAndMoveTests
         window.KeyPressQwerty(PhysicalKey.ArrowDown, RawInputModifiers.Alt);
         await model.LastEdit;
         Assert.Matches(@"<flow>\s*<h1>Heading</h1>\s*<h2>Heading</h2>\s*<text>Start here\.</text>\s*</flow>", model.Flow());
+
+        var row = view.FindControl<TreeView>("OutlineTree")!.GetVisualDescendants().OfType<TreeViewItem>().First();
+        row.Focus();
+        Assert.True(row.IsFocused);
+        await model.AddPageAtEndCommand.ExecuteAsync(null);
+        Assert.True(view.FindControl<DocumentCanvas>("Canvas")!.IsFocused);
     }
 }
