@@ -297,7 +297,8 @@ public sealed partial class MainView : UserControl
 
         MenuItem quickInsert = Item("Quick insert", null, m.QuickInsertCommand, "IconAdd");
         MenuItem field = new() { Header = "Field", Icon = IconOf("IconField"), ItemsSource = new object[] { new MenuItem { Header = "…", IsEnabled = false } } };
-        field.SubmenuOpened += (_, _) => field.ItemsSource = FieldItems(m);
+        // Only the list's own opening rebuilds it; its submenus' openings arrive here too.
+        field.SubmenuOpened += (_, e) => { if (ReferenceEquals(e.Source, field)) field.ItemsSource = FieldItems(m); };
         ToolTip.SetTip(field, "Puts a page or document field, or a field of the data, at the text cursor or at the end of the selected text.");
         MenuItem hide = Item("Hide", "Ctrl+Shift+H", m.ToggleHideSelectionCommand, "IconHidden");
         ToolTip.SetTip(hide, "Hides the element on the page while you design. The file and the PDF keep it.");

@@ -3,6 +3,8 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Garrarix.Pdf.Designer.Services;
+using Garrarix.Pdf.Designer.ViewModels;
+using Garrarix.Pdf.Designer.Views;
 
 namespace GarrarixPdf.Tests.Designer;
 
@@ -160,5 +162,27 @@ public sealed class InsertTests
         }
 
         Assert.Matches(@"<text[^>]*>\{customer\.name\}, \{customer\.city\}</text>\s*<text[^>]*>\{customer\.name\}, \{customer\.city\} \{total\}</text>", model.Flow());
+    }
+
+    [AvaloniaFact]
+    public async Task The_page_menu_s_field_list_keeps_its_page_field_submenu_as_it_opens_and_the_page_number_goes_in()
+    {
+        var model = await EditingSteps.NewAsync();
+        model.Select("text");
+        var view = EditingSteps.Show(model).View;
+        var canvas = view.FindControl<DocumentCanvas>("Canvas")!;
+        var menu = canvas.ContextMenu!;
+        menu.Open(canvas);
+        var field = menu.Items.OfType<MenuItem>().Single(i => (string?)i.Header == "Field");
+        field.Open();
+        Dispatcher.UIThread.RunJobs();
+        var pageFields = field.Items.OfType<MenuItem>().Single(i => (string?)i.Header == "Page or document field");
+        pageFields.Open();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Contains(pageFields, field.Items);
+        pageFields.Items.OfType<MenuItem>().First().RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await model.LastEdit;
+        Assert.Contains(MainViewModel.PageFields[0].Token, model.Flow());
     }
 }
