@@ -264,13 +264,9 @@ public sealed partial class MainView : UserControl
         // data paths are read when their submenus open.
         MenuItem wrap = new() { Header = "Wrap in", Icon = IconOf("IconGroupLayout"), ItemsSource = Editing.ElementCatalog.Wrappers.Select(Wrapper).ToList() };
         ToolTip.SetTip(wrap, "Puts the selection into a new container, such as a box.");
-        // The disabled placeholder gives the item a submenu, so SubmenuOpened can fire. The real
-        // items replace it on opening.
-        MenuItem wrapIf = new() { Header = "Show only if (if)", Icon = IconOf("IconData"), ItemsSource = new object[] { new MenuItem { Header = "…", IsEnabled = false } } };
         // The fields are read at each opening, so data paths that appear later are listed.
-        wrapIf.SubmenuOpened += (_, _) => wrapIf.ItemsSource = ConditionItems(m);
-        MenuItem wrapFor = new() { Header = "Repeat for each (for)", Icon = IconOf("IconRepeat"), ItemsSource = new object[] { new MenuItem { Header = "…", IsEnabled = false } } };
-        wrapFor.SubmenuOpened += (_, _) => wrapFor.ItemsSource = RepeatItems(m);
+        MenuItem wrapIf = RebuiltOnOpening(new() { Header = "Show only if (if)", Icon = IconOf("IconData") }, () => ConditionItems(m));
+        MenuItem wrapFor = RebuiltOnOpening(new() { Header = "Repeat for each (for)", Icon = IconOf("IconRepeat") }, () => RepeatItems(m));
         // The wrappers list holds MenuItems, so the cast relies on covariance. The copy appends
         // the separator and the if and for items.
         wrap.ItemsSource = new List<object>((IEnumerable<object>)wrap.ItemsSource!) { new Separator(), wrapIf, wrapFor };
@@ -296,9 +292,7 @@ public sealed partial class MainView : UserControl
         picture.Header = "Picture";
 
         MenuItem quickInsert = Item("Quick insert", null, m.QuickInsertCommand, "IconAdd");
-        MenuItem field = new() { Header = "Field", Icon = IconOf("IconField"), ItemsSource = new object[] { new MenuItem { Header = "…", IsEnabled = false } } };
-        // Only the list's own opening rebuilds it; its submenus' openings arrive here too.
-        field.SubmenuOpened += (_, e) => { if (ReferenceEquals(e.Source, field)) field.ItemsSource = FieldItems(m); };
+        MenuItem field = RebuiltOnOpening(new() { Header = "Field", Icon = IconOf("IconField") }, () => FieldItems(m));
         ToolTip.SetTip(field, "Puts a page or document field, or a field of the data, at the text cursor or at the end of the selected text.");
         MenuItem hide = Item("Hide", "Ctrl+Shift+H", m.ToggleHideSelectionCommand, "IconHidden");
         ToolTip.SetTip(hide, "Hides the element on the page while you design. The file and the PDF keep it.");
@@ -473,6 +467,21 @@ public sealed partial class MainView : UserControl
             Icon = IconOf("IconToc"),
         };
         ToolTip.SetTip(item, "Inserts a list of the captions of figures or tables with their page numbers, or changes the selected one.");
+        return item;
+    }
+
+    /// <summary>
+    /// Gives <paramref name="item"/> a disabled placeholder, so it has a submenu and SubmenuOpened can fire, and
+    /// replaces it with <paramref name="items"/> at each opening, read afresh. SubmenuOpened also arrives from
+    /// the submenus inside; only the item's own opening rebuilds it, so the submenu being opened is not replaced.
+    /// </summary>
+    private static MenuItem RebuiltOnOpening(MenuItem item, Func<List<object>> items)
+    {
+        item.ItemsSource = new object[] { new MenuItem { Header = "…", IsEnabled = false } };
+        item.SubmenuOpened += (_, e) =>
+        {
+            if (ReferenceEquals(e.Source, item)) item.ItemsSource = items();
+        };
         return item;
     }
 

@@ -41,14 +41,9 @@ public sealed partial class MainView : UserControl
             return item;
         }).ToList();
 
-        // The disabled placeholders give the items a submenu, so SubmenuOpened can fire. The real
-        // items replace them on opening, read afresh each time as the page's context menu does.
-        MenuItem blocks = new MenuItem { Header = "_Building block", Icon = IconOf("IconGroupBlocks"), ItemsSource = new object[] { new MenuItem { Header = "…", IsEnabled = false } } };
-        blocks.SubmenuOpened += (_, _) => blocks.ItemsSource = BlockItems(m);
-        MenuItem field = new MenuItem { Header = "_Field", Icon = IconOf("IconField"), ItemsSource = new object[] { new MenuItem { Header = "…", IsEnabled = false } } };
-        // The field list has submenus of its own, whose openings arrive here too; only the list's
-        // own opening rebuilds it, so the submenu being opened is not replaced.
-        field.SubmenuOpened += (_, e) => { if (ReferenceEquals(e.Source, field)) field.ItemsSource = FieldItems(m); };
+        // Filled on opening, as the page's context menu is.
+        MenuItem blocks = RebuiltOnOpening(new MenuItem { Header = "_Building block", Icon = IconOf("IconGroupBlocks") }, () => BlockItems(m));
+        MenuItem field = RebuiltOnOpening(new MenuItem { Header = "_Field", Icon = IconOf("IconField") }, () => FieldItems(m));
 
         MenuItem element = InsertMenu("_Element", "Every element that may go at the selection, by group.",
             m, m.InsertItemCommand, null);
