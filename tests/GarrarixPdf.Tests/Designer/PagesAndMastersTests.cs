@@ -145,6 +145,35 @@ public sealed class PagesAndMastersTests
     }
 
     [AvaloniaFact]
+    public async Task The_page_setup_card_turns_the_invoice_to_letter_landscape_in_two_columns_and_shows_why_it_refuses_a_margin()
+    {
+        var vm = await NewAsync(new TestFiles(), "invoice");
+        var (_, view) = Show(vm);
+        vm.OpenPageSetupDialogCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        var card = view.FindControl<Panel>("PageSetupLayer")!.GetVisualDescendants().ToList();
+        var top = card.OfType<TextBox>().Single(b => b.Watermark == "Top");
+        var ok = card.OfType<Button>().Single(b => "OK".Equals(b.Content));
+        string before = vm.SourceText;
+
+        top.Text = "abc";
+        Click(ok);
+        Assert.Contains(card.OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text!.StartsWith("The top margin is not a length"));
+        Assert.Equal(before, vm.SourceText);
+
+        top.Text = "20mm";
+        view.FindControl<ComboBox>("SetupSizePicker")!.SelectedIndex = 3;
+        card.OfType<RadioButton>().Single(b => "Landscape".Equals(b.Content)).IsChecked = true;
+        card.OfType<ComboBox>().Single(c => c.ItemsSource == PageSetupDialogViewModel.ColumnChoices).SelectedIndex = 1;
+        Click(ok);
+        await vm.LastEdit;
+
+        Assert.Contains("<master size=\"Letter landscape\" margin=\"20mm\">", vm.SourceText);
+        Assert.Contains("<flow>\n    <columns count=\"2\">", vm.SourceText);
+        Assert.All(vm.Canvas.Pages, p => Assert.True(p.Scene.Width > p.Scene.Height));
+    }
+
+    [AvaloniaFact]
     public async Task A_new_master_page_renamed_and_given_to_the_pages_replaces_the_old_footer()
     {
         var files = new TestFiles();
