@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Garrarix.Pdf;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
@@ -58,6 +59,28 @@ public sealed class ContentsTests
         Assert.Equal("Change the table of contents, 1 page", vm.StatusText);
         Assert.Contains("<toc depth=\"1\"/>", vm.SourceText);
         Assert.Single(Nodes(vm.Outline), n => n.Name == "toc");
+    }
+
+    [AvaloniaFact]
+    public async Task The_contents_dialog_writes_its_levels_and_title_and_opens_on_them_again()
+    {
+        var vm = await NewAsync(new TestFiles(), "report");
+        var view = EditingSteps.Show(vm).View;
+        var dialog = view.FindControl<Panel>("ContentsDialogLayer")!.GetVisualDescendants();
+        var depth = view.FindControl<ComboBox>("TocDepthPicker")!;
+        var title = dialog.OfType<TextBox>().Single();
+
+        vm.OpenTableOfContentsDialogCommand.Execute(null);
+        depth.SelectedIndex = 1;
+        title.Text = "Inhalt";
+        Click(dialog.OfType<Button>().Single(b => b.Content is "Insert"));
+        await vm.LastEdit;
+        vm.SelectElements([Nodes(vm.Outline).Single(n => n.Name == "toc").Position]);
+        vm.OpenTableOfContentsDialogCommand.Execute(null);
+
+        Assert.Contains("<toc depth=\"2\" title=\"Inhalt\"/>", vm.SourceText);
+        Assert.Equal("Levels 1 to 2", depth.SelectionBoxItem);
+        Assert.Equal("Inhalt", title.Text);
     }
 
     [AvaloniaFact]
