@@ -24,6 +24,7 @@ public sealed partial class MainView : UserControl
         // The keys of MainView.axaml, with the platform's command key where they say Ctrl.
         foreach (var binding in KeyBindings) binding.Gesture = PlatformGesture(binding.Gesture.ToString());
         ToastList.ItemTemplate = new FuncDataTemplate<ToastItem>((_, _) => CreateToast());
+        ToolboxRailList.ItemTemplate = new FuncDataTemplate<ToolboxRailEntry>((_, _) => CreateRailEntryButton());
         PaletteList.ItemTemplate = new FuncDataTemplate<PaletteEntry>((_, _) => BuildPaletteEntry());
         // Each field of the style form shows through its row, built in BuildStyleFieldRow.
         StyleFieldList.ItemTemplate = new FuncDataTemplate<StyleField>((_, _) => BuildStyleFieldRow());

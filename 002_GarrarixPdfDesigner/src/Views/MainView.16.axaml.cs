@@ -21,17 +21,17 @@ public sealed partial class MainView : UserControl
         button.Classes.Add("railEntry");
         button.Padding = new Thickness(7);
         button.AddHandler(Button.ClickEvent, OnRailEntryClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        button.Bind(ToolTip.TipProperty, new Binding("Label"));
-        // The button shows only an icon, so Label gives it both its tooltip and its accessible
+        button.Bind(ToolTip.TipProperty, new Binding("Title"));
+        // The button shows only an icon, so Title gives it both its tooltip and its accessible
         // name.
-        button.Bind(AutomationProperties.NameProperty, new Binding("Label"));
+        button.Bind(AutomationProperties.NameProperty, new Binding("Title"));
 
         var icon = new PathIcon();
         button.Content = icon;
         icon.Classes.Add("tool");
         icon.Width = 14;
         icon.Height = 14;
-        icon.Bind(PathIcon.DataProperty, new Binding("Tool") { Converter = ToolboxIcons.Instance });
+        icon.Bind(PathIcon.DataProperty, new Binding("IconKey") { Converter = ToolboxIcons.Instance });
 
         return button;
     }

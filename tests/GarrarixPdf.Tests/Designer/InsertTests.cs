@@ -1,7 +1,12 @@
+using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Garrarix.Pdf.Designer.Services;
 using Garrarix.Pdf.Designer.ViewModels;
 using Garrarix.Pdf.Designer.Views;
@@ -184,5 +189,55 @@ public sealed class InsertTests
         pageFields.Items.OfType<MenuItem>().First().RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         await model.LastEdit;
         Assert.Contains(MainViewModel.PageFields[0].Token, model.Flow());
+    }
+
+    [AvaloniaFact]
+    public async Task The_toolbox_collapsed_to_a_strip_has_a_button_per_group_whose_flyout_inserts_the_chosen_item()
+    {
+        var (model, window, view) = await ShowToolboxAsync(ToolboxDockMode.Collapsed);
+
+        var buttons = view.FindControl<Border>("ToolboxRail")!.GetVisualDescendants().OfType<Button>().Where(b => b.IsEffectivelyVisible).ToList();
+        Assert.Equal(model.Toolbox.RailEntries.Select(e => e.Title), buttons.Select(AutomationProperties.GetName));
+        EditingSteps.Click(buttons.Single(b => AutomationProperties.GetName(b) == "Text"));
+        Dispatcher.UIThread.RunJobs();
+        var flyout = window.GetVisualDescendants().OfType<MenuFlyoutPresenter>().Single();
+        flyout.Items.OfType<MenuItem>().Single(i => (string?)i.Header == "Heading 2").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await model.LastEdit;
+
+        Assert.Matches(@"<text>Start here\.</text>\s*<h2>Heading</h2>\s*</flow>", model.Flow());
+    }
+
+    [AvaloniaFact]
+    public async Task The_floating_toolbox_moves_by_a_drag_on_its_header_and_grows_by_a_drag_on_its_grip()
+    {
+        var (_, window, view) = await ShowToolboxAsync(ToolboxDockMode.Floating);
+        var card = view.FindControl<Border>("FloatingCard")!;
+        var before = card.Bounds;
+
+        Drag(window, view.FindControl<ToolboxPanel>("ToolboxPanel")!.FindControl<Border>("ToolboxHeader")!, new Vector(40, 30));
+        Drag(window, view.FindControl<Border>("FloatingResizeGrip")!, new Vector(50, 20));
+
+        Assert.True(card.IsEffectivelyVisible);
+        Assert.Equal(new Rect(before.X + 40, before.Y + 30, before.Width + 50, before.Height + 20), card.Bounds);
+    }
+
+    /// <summary>A new template in the shown main window, with the toolbox put <paramref name="place"/>.</summary>
+    private static async Task<(MainViewModel Model, Window Window, MainView View)> ShowToolboxAsync(ToolboxDockMode place)
+    {
+        var model = await EditingSteps.NewAsync();
+        var (window, view) = EditingSteps.Show(model);
+        model.PlaceToolboxCommand.Execute(place);
+        Dispatcher.UIThread.RunJobs();
+        return (model, window, view);
+    }
+
+    /// <summary>Presses the left button on the middle of <paramref name="control"/>, moves it by <paramref name="by"/> and lets go.</summary>
+    private static void Drag(Window window, Control control, Vector by)
+    {
+        var start = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(start, MouseButton.Left);
+        window.MouseMove(start + by);
+        window.MouseUp(start + by, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
     }
 }
