@@ -102,6 +102,13 @@ public sealed partial class DocumentCanvas : UserControl
         {
             FocusNewTextEdit();
         }
+        // An editor that closes with the keyboard in it leaves it to the pages; focus
+        // that went elsewhere stays there.
+        else if (e.PropertyName == nameof(CanvasViewModel.TextEdit)
+            && TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() is null)
+        {
+            Focus();
+        }
     }
 
     // Pages are found through their rendering rather than outright: each is the

@@ -137,4 +137,25 @@ public sealed class ClipboardAndMoveTests
         await model.AddPageAtEndCommand.ExecuteAsync(null);
         Assert.True(view.FindControl<DocumentCanvas>("Canvas")!.IsFocused);
     }
+
+    [AvaloniaFact]
+    public async Task Escape_in_the_writing_box_leaves_the_keyboard_on_the_pages_so_Alt_Down_moves_the_paragraph()
+    {
+        var model = await EditingSteps.NewAsync();
+        model.Select("text");
+        await model.InsertHeadingCommand.ExecuteAsync(1);
+        var (window, view) = EditingSteps.Show(model);
+        model.Select("text");
+        view.FindControl<DocumentCanvas>("Canvas")!.Focus();
+
+        window.KeyPressQwerty(PhysicalKey.F2, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+        window.KeyTextInput("Hello");
+        window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        await model.LastEdit;
+        window.KeyPressQwerty(PhysicalKey.ArrowDown, RawInputModifiers.Alt);
+        await model.LastEdit;
+
+        Assert.Matches(@"<flow>\s*<h1>Heading</h1>\s*<text>Hello</text>\s*</flow>", model.Flow());
+    }
 }
