@@ -372,7 +372,7 @@ public static class BarcodeContent
         // An explicit caption wins. With showText off and no caption, nothing is drawn under the
         // rows.
         string? text = caption ?? (showText ? barcode.Text : null);
-        return content.Add(new MatrixElement(barcode.Symbology, barcode.Matrix, barcode.QuietZone, module * barcode.Width, text, align, color, print: print, data: barcode.Text)).Alt(Describe(barcode.Symbology + " barcode", barcode.Text ?? string.Empty));
+        return content.Add(new MatrixElement(barcode.Symbology, barcode.Matrix, barcode.QuietZone, module * (barcode.Width + (2 * barcode.QuietZone)), text, align, color, print: print, data: barcode.Text)).Alt(Describe(barcode.Symbology + " barcode", barcode.Text ?? string.Empty));
     }
 
     /// <summary>
