@@ -155,6 +155,11 @@ internal sealed class DataMatrix
     public static DataMatrix EncodeIso15434(Iso15434Message message, DataMatrixOptions? options = null)
     {
         ArgumentNullException.ThrowIfNull(message);
+        // Encoding.Latin1 replaces an unmappable character with '?', so the range is checked
+        // before converting.
+        foreach (char c in message.ToString())
+            if (c > 0xFF) throw new ArgumentException(
+                $"DataMatrix text is written as ISO 8859-1; '{c}' (U+{(int)c:X4}) is not in it.", nameof(message));
         // Only a message with exactly one format, and that format 05 or 06, gets a macro codeword
         // followed by just the format's data.
         if (message.Formats.Count == 1 && message.Formats[0].Header is "05" or "06")
