@@ -296,7 +296,7 @@ internal static class Gs1Checks
     /// <summary>
     /// The length of a base64url value without its '=' padding, or null when
     /// the padding is longer than two characters or the padded length is not
-    /// a multiple of three.
+    /// a multiple of four.
     /// </summary>
     private static int? Cset64Padding(ReadOnlySpan<char> part)
     {
@@ -304,8 +304,8 @@ internal static class Gs1Checks
         while (padding < part.Length && part[part.Length - padding - 1] == '=')
             padding++;
         // Without padding any length passes. With one or two '=' the full length must be a
-        // multiple of three, and more than two '=' fails.
-        if (padding <= 2 && (padding <= 0 || part.Length % 3 == 0))
+        // multiple of four, and more than two '=' fails.
+        if (padding <= 2 && (padding <= 0 || part.Length % 4 == 0))
             return part.Length - padding;
         return null;
     }
