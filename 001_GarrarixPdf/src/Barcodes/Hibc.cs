@@ -45,7 +45,7 @@ public static class Hibc
         ArgumentNullException.ThrowIfNull(primary);
         // Only a plain primary string can be linked. A '/' would make it concatenated, and "+$"
         // opens secondary data alone.
-        if (!IsValid(primary) || primary.Contains('/', StringComparison.Ordinal)
+        if (!IsValid(primary) || primary[..^1].Contains('/', StringComparison.Ordinal)
             || primary.StartsWith("+$", StringComparison.Ordinal))
         {
             throw new ArgumentException($"'{primary}' is not valid HIBC primary data.", nameof(primary));
