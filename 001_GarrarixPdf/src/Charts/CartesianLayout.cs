@@ -53,6 +53,11 @@ internal sealed class CartesianLayout
 
         // Each axis's range widens to take in the reference lines and bands that belong to it.
         var (minimum, maximum) = Extend(kind.ValueRange(chart.WithSeries(primary)), false);
+        if (!split)
+        {
+            // Without a second axis, secondary annotations are drawn on the primary scale.
+            (minimum, maximum) = Extend((minimum, maximum), true);
+        }
         double secondaryMinimum, secondaryMaximum;
         if (split)
         {
@@ -260,7 +265,9 @@ internal sealed class CartesianLayout
     }
 
     private double Widest(ChartScale scale, ChartAxis axis) =>
-        scale.Ticks.Select(t => Text(axis.Label(t, theme))).DefaultIfEmpty(0).Max();
+        scale.Ticks.Select(t => Text(axis.Format == null && kind.ValueFormat != null
+            ? (t + 0d).ToString(kind.ValueFormat, axis.Culture)
+            : axis.Label(t, theme))).DefaultIfEmpty(0).Max();
 
     private double Text(string text) => ChartText.Width(font, text, Size);
 
