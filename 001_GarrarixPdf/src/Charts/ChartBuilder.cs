@@ -594,6 +594,8 @@ public sealed class ChartBuilder
 					Kind = perSeriesKind ?? built.Kind,
 					SecondaryAxis = pending.SecondaryAxis || built.SecondaryAxis,
 					X = pending.X ?? built.X, Sizes = pending.Sizes ?? built.Sizes,
+					Open = built.Open, High = built.High, Low = built.Low, Boxes = built.Boxes,
+					ErrorPlus = built.ErrorPlus, ErrorMinus = built.ErrorMinus,
 					// A scatter among XY lines keeps its points unjoined.
 					LineWidth = swapMarks ? 0 : built.LineWidth,
 					Marker = swapMarks ? MarkerShape.Circle : built.Marker,
@@ -705,8 +707,9 @@ public sealed class ChartBuilder
 			var value = y(item);
 			if (double.IsInfinity(value)) throw new ArgumentException("Chart values must be finite numbers, or NaN for a gap.", nameof(y));
 			// Rows that share a category are summed, so 2 and then 5 give 7. A stored NaN is not
-			// carried into the sum: the next row's value replaces it, so NaN and then 5 give 5.
-			values[c] = values.TryGetValue(c, out var sum) && double.IsFinite(sum) ? sum + value : value;
+			// carried into the sum: the next row's value replaces it, so NaN and then 5 give 5. A NaN
+			// row adds nothing to a sum, so 5, NaN and then 3 give 8.
+			values[c] = values.TryGetValue(c, out var sum) && double.IsFinite(sum) ? (double.IsNaN(value) ? sum : sum + value) : value;
 		}
 		_series.Add(new Pending(family, name ?? string.Empty, values, null, null)
 			{ Color = color, SecondaryAxis = secondaryAxis });
