@@ -105,7 +105,7 @@ public static class ChartPalette
         }
 
         // Move towards whichever pole reads best on this background.
-        bool darken = Luminance(background) > 0.5;
+        bool darken = ContrastRatio(DeviceGray.Black, background) >= ContrastRatio(DeviceGray.White, background);
         for (int step = 1; step <= 20; step++)
         {
             double amount = step * 0.05;
