@@ -465,8 +465,18 @@ internal static partial class PdfARules
         // walked once. It keeps the id of its first visit.
         var seen = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
 
-        void visit(PdfObject? node, PdfObjectId? id, PdfName? key, int depth)
+        void visit(PdfObject? node, PdfObjectId? id, PdfName? key, int depth, bool trigger = false)
         {
+            // A /Next chain may also be an array of actions, each of them a candidate.
+            if (key?.Equals(Cos.Next) == true && depth <= MaxWalkDepth && ValidationRun.SafeResolve(node) is PdfArray chain)
+            {
+                foreach (var item in chain)
+                {
+                    visit(item, null, key, depth + 1);
+                }
+                return;
+            }
+
             // The depth test comes before seen.Add, so a dictionary cut off deep down can still be
             // walked when reached higher up.
             if (ValidationRun.SafeResolve(node) is not PdfDictionary dictionary || depth > MaxWalkDepth || !seen.Add(dictionary))
@@ -474,9 +484,9 @@ internal static partial class PdfARules
                 return;
             }
 
-            // Every root counts as a candidate, as does any value under /A or /D. A candidate
-            // without /S passes IsActionAllowed.
-            if (key is null || key.Equals(Cos.A) || key.Equals(Cos.D))
+            // Every root counts as a candidate, as does any value under /A, /D, /OpenAction or
+            // /Next, or a trigger of an /AA dictionary. A candidate without /S passes IsActionAllowed.
+            if (key is null || trigger || key.Equals(Cos.A) || key.Equals(Cos.D) || key.Equals(Cos.OpenAction) || key.Equals(Cos.Next))
             {
                 actions.Add((dictionary, id));
             }
@@ -485,7 +495,7 @@ internal static partial class PdfARules
             {
                 // Nested dictionaries get no id. An indirect one reached through a reference
                 // before its own root entry is recorded without one.
-                visit(value, null, k, depth + 1);
+                visit(value, null, k, depth + 1, key?.Equals(Cos.AA) == true);
             }
         }
 
