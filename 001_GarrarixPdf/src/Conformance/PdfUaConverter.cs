@@ -465,7 +465,7 @@ internal static class PdfUaConverter
         if (catalog.ContainsKey(StructTreeRoot))
         {
             // MarkInfo /Marked must say "tagged"; /Suspects contradicts it.
-            if (catalog.GetDictionary(MarkInfo)?.Get(Marked) is not PdfBoolean { Value: true })
+            if (catalog.GetDictionary(MarkInfo)?.Get(Marked) is not PdfBoolean { Value: true } || catalog.GetDictionary(MarkInfo)?.Get(Suspects) is PdfBoolean { Value: true })
             {
                 var markInfo = catalog.GetDictionary(MarkInfo) ?? new PdfDictionary();
                 markInfo[Marked] = PdfBoolean.True;
