@@ -35,7 +35,20 @@ internal sealed record StructuredFormFacts(PdfStream Form, int StructParents)
 internal static class MarkedContentScanner
 {
     /// <summary>The run, the facts being gathered and the form visits shared by one page scan.</summary>
-    private sealed record Context(ValidationRun Run, MarkedContentFacts Facts, StructuredFormVisits Visits);
+    private sealed record Context(ValidationRun Run, MarkedContentFacts Facts, StructuredFormVisits Visits)
+    {
+        /// <summary>State shared by the parts of a content array scanned one after another.</summary>
+        public PartState? Parts { get; set; }
+    }
+
+    /// <summary>Marked-content state carried from one part of a page's content array to the next.</summary>
+    private sealed class PartState
+    {
+        public List<Frame> Stack { get; } = new();
+        public List<int> Tags { get; } = new();
+        public List<bool> Texted { get; } = new();
+        public int OrphanEnds, Artifacts, Tagged, TextedSequences;
+    }
     private static readonly PdfName StructParents = PdfName.Of("StructParents");
     private static readonly PdfName FormSubtype = PdfName.Of("Form");
     private static readonly PdfName ExpansionKey = PdfName.Of("E");
@@ -95,6 +108,7 @@ internal static class MarkedContentScanner
         {
             // The parts, in their own order, which is the order the bytes would have occupied within
             // the joined copy: the markers each part opens and closes carry over to the next part.
+            context.Parts = new PartState();
             foreach (var part in decoded) Scan(context, part, resources, facts.Mcids, default, 0, null);
         }
         else
@@ -144,10 +158,13 @@ internal static class MarkedContentScanner
         HashSet<int> mcids, Outer outer, int formDepth, PdfStream? form)
     {
         var facts = context.Facts;
-        var stack = new List<Frame>();
+        // Parts of one page's content array share one state, so markers carry over between them.
+        var carry = form is null ? context.Parts : null;
+        var stack = carry?.Stack ?? new List<Frame>();
         // The counters start at 1 when the form is drawn inside an outer artifact or tag. Its
         // paint is then covered, and its nested sequences are judged against that context.
-        int orphanEnds = 0, artifacts = outer.Artifact ? 1 : 0, tagged = outer.Tagged ? 1 : 0;
+        int orphanEnds = carry?.OrphanEnds ?? 0, artifacts = carry?.Artifacts ?? (outer.Artifact ? 1 : 0),
+            tagged = carry?.Tagged ?? (outer.Tagged ? 1 : 0);
 
         // An operator which paints ink while nothing is marked as artifact or tagged leaves content
         // outside any marked-content sequence; the first such operator is recorded with its stream.
@@ -159,9 +176,9 @@ internal static class MarkedContentScanner
                 facts.UntaggedForm = form;
             }
         }
-        var tags = new List<int>();
-        var texted = new List<bool>();
-        int textedSequences = 0;
+        var tags = carry?.Tags ?? new List<int>();
+        var texted = carry?.Texted ?? new List<bool>();
+        int textedSequences = carry?.TextedSequences ?? 0;
         bool expectMcid = false, lang = false, text = false;
         PdfName? name = null, before = null;      // the last two names seen, in argument order
         int? value = null;
@@ -173,6 +190,9 @@ internal static class MarkedContentScanner
             switch (lexer.Next())
             {
                 case PdfTokenKind.EndOfInput:
+                    if (carry is not null)
+                        (carry.OrphanEnds, carry.Artifacts, carry.Tagged, carry.TextedSequences)
+                            = (orphanEnds, artifacts, tagged, textedSequences);
                     return;
                 case PdfTokenKind.DictionaryStart:
                     dictionaryDepth++;
