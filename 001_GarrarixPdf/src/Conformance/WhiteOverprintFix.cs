@@ -181,7 +181,7 @@ static partial class WhiteOverprintFix
         int copied = 0;
         bool changed = false;
 
-        // Where a state change can be put in: after the last operator that only sets state.
+        // Where a state change can be put in: after the last operator that only sets state or paints.
         int pending = 0;
 
         InkState current = initial;
@@ -417,6 +417,11 @@ static partial class WhiteOverprintFix
             }
             else if (advance)
             {
+                pending = lexer.Position;
+            }
+            if (used || drawnForm is not null)
+            {
+                // Later state changes go after this operator, so they cannot reach back over it.
                 pending = lexer.Position;
             }
 
