@@ -36,10 +36,10 @@ internal sealed class PredictorStream : Stream
         _png = png;
         _colors = colors;
         _bitsPerComponent = bitsPerComponent;
-        // PNG filters compare a byte with the same byte one pixel back. Sub-byte pixels round down
-        // to 0, so the floor of 1 makes them use the previous byte. Example: 3 colors × 16 bits
+        // PNG filters compare a byte with the same byte one pixel back. Partial bytes round up,
+        // so sub-byte pixels use the previous byte. Example: 3 colors × 16 bits
         // gives 6, and 1 color × 4 bits gives 1.
-        _bytesPerPixel = Math.Max(1, colors * bitsPerComponent / 8);
+        _bytesPerPixel = Math.Max(1, (colors * bitsPerComponent + 7) / 8);
         _rowBytes = rowBytes;
     }
 
