@@ -674,7 +674,9 @@ public sealed partial class PdfAttachmentCollection : IReadOnlyCollection<PdfAtt
                     continue;
                 if (policy == PdfAttachmentMergePolicy.ReplaceExisting)
                 {
-                    if (existing is not null)
+                    // A slot chosen earlier in this run holds a source file not yet imported: that
+                    // choice is dropped rather than its object deleted here.
+                    if (chosen.RemoveAll(entry => entry.Slot == clash) == 0 && existing is not null)
                         deleted.Add(existing);
                     // Nulled rather than removed: the slots of the other files were recorded by
                     // position, and removing one would move every record.
