@@ -344,6 +344,15 @@ sealed class PdfImporter
 		{
 			if (page[key] is PdfReference reference && reference.Resolve() is { } target && target is not PdfNull)
 				result = Math.Max(result, PdfEditStamp.Newest(target));
+			else if (page[key] is PdfArray parts)
+			{
+				// A direct array lists the indirect objects themselves, so each one counts.
+				foreach (var part in parts)
+				{
+					if (part is PdfReference partReference && partReference.Resolve() is { } partTarget && partTarget is not PdfNull)
+						result = Math.Max(result, PdfEditStamp.Newest(partTarget));
+				}
+			}
 		}
 		return result;
 	}
