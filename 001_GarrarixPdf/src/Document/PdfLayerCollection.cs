@@ -847,7 +847,7 @@ public sealed class PdfLayerCollection : IReadOnlyList<PdfLayer>
                 levelled.Add(item);
             }
         }
-        if (levelled.Count != order.Count)
+        if (levelled.Count != order.Count || !levelled.Zip(order).All(p => ReferenceEquals(p.First, p.Second)))
         {
             order.Clear();
             foreach (var item in levelled)
