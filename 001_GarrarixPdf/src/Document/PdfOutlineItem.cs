@@ -43,7 +43,7 @@ public sealed class PdfOutlineItem : PdfOutlineNode
             // Depth is counted as the number of Parent steps until the catalog's Outlines
             // dictionary is reached, compared by identity.
             var outlines = OutlineRoot.Document.File.Catalog.GetDictionary(AnnotationNames.Outlines);
-            var cursor = Dictionary;
+            var cursor = Dictionary.GetDictionary(PdfName.Parent);
             // The 256 cap stops the walk on a Parent chain that loops back on itself or never
             // reaches the outline root.
             while (cursor is not null && !ReferenceEquals(cursor, outlines) && level < 256)
