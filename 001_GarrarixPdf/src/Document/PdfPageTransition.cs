@@ -184,10 +184,10 @@ public sealed record PdfPageTransition(PdfTransitionStyle Style)
 		// throw. 0 and 270 pass for every style.
 		switch (Direction)
 		{
-			case null when Style == PdfTransitionStyle.Fly:
+			case null when Style == PdfTransitionStyle.Fly || !HasDirection(Style):
 			case 0 or 270:
 				break;
-			case 315 when Style == PdfTransitionStyle.Glitter:
+			case 315 when Style == PdfTransitionStyle.Glitter || !HasDirection(Style):
 				break;
 			// Styles without a direction never write Di, so 90 and 180 pass for them as well as
 			// for wipe.
