@@ -133,6 +133,9 @@ internal static class CroatiaStatusXml
         var checks = all.Select(Check).ToList();
         // The root element follows the record of the first message.
         var record = checks[0].Record;
+        if (checks.Any(c => c.Record != record))
+            throw new ArgumentException(
+                $"{Name} holds records of one kind only; the messages mix payment and rejection reports.", nameof(all));
 
         using var writer = XmlWriter.Create(output, XmlText.Settings);
 
