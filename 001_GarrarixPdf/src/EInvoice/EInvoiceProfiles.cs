@@ -202,6 +202,9 @@ public static class EInvoiceProfiles
             case "XRECHNUNG":
                 profile = EInvoiceProfile.XRechnung;
                 return true;
+            case "PEPPOL":
+                profile = EInvoiceProfile.Peppol;
+                return true;
             default:
                 profile = EInvoiceProfile.Minimum;
                 return false;
