@@ -395,7 +395,7 @@ internal static class FacturaeWriter
             var breakdown = _invoice.VatBreakdown;
             // Only converted invoices get the distributed euro amounts. When there is no rate this
             // array stays null, and Amount writes no euro element at all.
-            decimal[]? taxesInEuros = _rate is { } rate ? FacturaeWriter.TaxAmountsInEuros(breakdown, _invoice.VatTotalInTaxCurrency.GetValueOrDefault(), rate) : null;
+            decimal[]? taxesInEuros = _rate is { } rate && _invoice.VatTotalInTaxCurrency is { } vatInEuros ? FacturaeWriter.TaxAmountsInEuros(breakdown, vatInEuros, rate) : null;
 
             for (var i = 0; i < breakdown.Count; i++)
             {
