@@ -45,7 +45,7 @@ internal static class Skonto
                 (lineBreak < 0 ? terms.Length : lineBreak) - 1);
             // If the last '#' on the line is the opening marker itself or directly follows it, it
             // does not close an entry, and the search moves on to the next '#'.
-            if (closingMarker >= marker + 2)
+            if (closingMarker >= marker + 2 && StartsLine(terms, marker))
             {
                 entryStart = closingMarker + 1;
                 marker = terms.IndexOf('#', entryStart);
@@ -71,6 +71,11 @@ internal static class Skonto
             }
         }
         return false;
+    }
+    private static bool StartsLine(string terms, int index)
+    {
+        var lineStart = terms.LastIndexOf('\n', index) + 1;
+        return terms.AsSpan(lineStart, index - lineStart).IndexOfAnyExcept(' ', '\t', '\r') < 0;
     }
     /// <summary>
     /// Accepts exactly "#SKONTO#TAGE=&lt;digits&gt;#PROZENT=&lt;amount&gt;#" with an optional
