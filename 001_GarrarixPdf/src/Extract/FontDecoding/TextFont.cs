@@ -706,7 +706,7 @@ internal sealed partial class TextFont
         BaseEncoding initial = baseEncoding ?? standardEncoding ?? (subtype == "TrueType" && !symbolic ? BaseEncoding.MacRoman : BaseEncoding.Standard);
 
         //  An embedded program can supply its own built-in text for each code (PDF 32000-1 §9.6.6.2).
-        string[] builtIn = standardEncoding == null ? BuiltInText(descriptor, subtype, symbolic, warnings) : null;
+        string[] builtIn = standardEncoding == null && (subtype == "TrueType" || baseEncoding is not (BaseEncoding.WinAnsi or BaseEncoding.MacRoman)) ? BuiltInText(descriptor, subtype, symbolic, warnings) : null;
         // Every code counts as named unless the face is Symbol or ZapfDingbats or the font is a
         // symbolic TrueType. Differences entries mark further codes below.
         var symbolicProgram = standardEncoding == null && !(subtype == "TrueType" & symbolic);
