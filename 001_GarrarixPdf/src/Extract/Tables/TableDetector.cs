@@ -439,7 +439,7 @@ internal static class TableDetector
                 // Rules are sorted by position, so once a kept rule is more than Tolerance below,
                 // all earlier ones are too.
                 if (rule.Position - result[i].Position > Tolerance) break;
-                if (rule.Start <= result[i].End + Tolerance) { merged = i; break; }
+                if (rule.Start <= result[i].End + Tolerance && rule.End >= result[i].Start - Tolerance) { merged = i; break; }
             }
             // A rule at 100 spanning 0–50 and one at 101 spanning 51–90 become one rule at 100
             // spanning 0–90. The kept rule's position never moves.
