@@ -63,7 +63,7 @@ internal static class ReadingOrder
         var merged = new Dictionary<LayoutLine, LayoutLine>(ReferenceEqualityComparer.Instance);
         var consumed = new HashSet<LayoutLine>(ReferenceEqualityComparer.Instance);
         for (var first = 0; first < pairs.Count; first++)
-            if (!consumed.Contains(pairs[first].Label))
+            if (!consumed.Contains(pairs[first].Label) && !consumed.Contains(pairs[first].Value))
             {
                 var grid = new List<(LayoutLine Label, LayoutLine Value)> { pairs[first] };
                 for (var second = first + 1; second < pairs.Count; second++)
