@@ -87,6 +87,9 @@ internal sealed class TrueTypeCmap
                 return Format4(sub, code);
 
             case 6:
+                if (sub.Length < 10)
+                    return 0;
+
                 var firstCode = BinaryPrimitives.ReadUInt16BigEndian(sub[6..]);
                 var count = BinaryPrimitives.ReadUInt16BigEndian(sub[8..]);
                 var index = code - firstCode;
