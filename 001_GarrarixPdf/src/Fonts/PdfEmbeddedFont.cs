@@ -408,8 +408,8 @@ public sealed partial class PdfEmbeddedFont : PdfFont
             }
             else
             {
-                glyph = code;
-                shift = 0;
+                int extra = code - Font.GlyphCount;
+                (glyph, shift) = extra < 0 ? (code, 0) : extra < _fullFontExtras.Count ? (_fullFontExtras[extra].Glyph, _fullFontExtras[extra].Shift) : (-1, 0);
             }
             if ((uint)glyph >= (uint)Font.GlyphCount)
             {
