@@ -84,8 +84,8 @@ internal static class CffSubsetter
             privates.Add(CffDict.Encode(entries));
 
             // The rebuilt top DICT has no FontMatrix, so each font DICT carries the glyph's whole
-            // matrix. When neither source DICT has one, the 1/1000 em matrix is written.
-            double[] matrix = GlyphMatrix(cff, fd) ?? [.001, 0, 0, .001, 0, 0];
+            // matrix. When neither source DICT has one, the 1/unitsPerEm matrix is written.
+            double[] matrix = GlyphMatrix(cff, fd) ?? [1.0 / font.UnitsPerEm, 0, 0, 1.0 / font.UnitsPerEm, 0, 0];
             fontDicts.Add([new CffDictEntry(1207, matrix)]);
         }
 
