@@ -211,7 +211,7 @@ public sealed partial class PdfForm
             {
                 scopes = [node.BindsByRef ? null : context];
             }
-            while (scopes.Count < minimum)
+            while (scopes.Count < minimum && --Budget > 0)
             {
                 // Created nodes are numbered by position: with one scope and a minimum of three,
                 // nodes with indexes 1 and 2 are made.
