@@ -82,6 +82,11 @@ public sealed partial class PdfForm
             }
 
             int stepEnd = NextScriptStep(text, 0);
+            if (stepEnd == text.Length)
+            {
+                return null;
+            }
+
             string queryRoot = text[..stepEnd].Trim();
             // The calls count grows with each nested Resolve and with each resolveNode step in a
             // chain, so at most four SOM calls are followed.
