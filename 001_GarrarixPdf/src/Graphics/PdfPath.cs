@@ -202,6 +202,7 @@ public sealed partial class PdfPath
       var verbs = new List<PdfPathVerb>(_verbs.Length + 2);
       var points = new List<PdfPoint>(_points.Length);
       int verb = 0, point = 0;
+      PdfPoint subpathStart = PdfPoint.Origin;
       while (verb < _verbs.Length)
       {
          // One subpath: a start point, the segments after it, and an optional close.
@@ -210,6 +211,7 @@ public sealed partial class PdfPath
          if (_verbs[verb] == PdfPathVerb.MoveTo)
          {
             verb++;
+            subpathStart = _points[point];
             point++;
          }
          while (verb < _verbs.Length && _verbs[verb] is PdfPathVerb.LineTo or PdfPathVerb.CubicTo)
@@ -235,14 +237,14 @@ public sealed partial class PdfPath
          points.Add(_points[point - 1]);
          int last = point;
          // The loop walks the segments from last to first and skips the trailing Close.
-         for (int step = verb - (closed ? 2 : 1); step > startVerb; step--)
+         for (int step = verb - (closed ? 2 : 1); step >= startVerb && _verbs[step] != PdfPathVerb.MoveTo; step--)
          {
             if (_verbs[step] == PdfPathVerb.LineTo)
             {
                verbs.Add(PdfPathVerb.LineTo);
                // A line ending at last - 1 starts at last - 2. M A L B L C gives points A, B, C,
                // and this loop emits M C L B L A.
-               points.Add(_points[last - 2]);
+               points.Add(last - 2 < startPoint ? subpathStart : _points[last - 2]);
                last--;
             }
             else
@@ -250,7 +252,7 @@ public sealed partial class PdfPath
                verbs.Add(PdfPathVerb.CubicTo);
                points.Add(_points[last - 2]);
                points.Add(_points[last - 3]);
-               points.Add(_points[last - 4]);
+               points.Add(last - 4 < startPoint ? subpathStart : _points[last - 4]);
                last -= 3;
             }
          }
