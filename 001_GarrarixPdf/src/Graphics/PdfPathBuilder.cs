@@ -718,7 +718,7 @@ public sealed class PdfPathBuilder
         // 0, 90 or 180 degrees and sweeps +90, beginning where the previous line ended.
         MoveTo(left + rbl, bottom).LineTo(right - rbr, bottom);
         Corner(right - rbr, bottom + rbrv, rbr, rbrv, 270);
-        LineTo(right, top - rtr);
+        LineTo(right, top - rtrv);
         Corner(right - rtr, top - rtrv, rtr, rtrv, 0);
         LineTo(left + rtl, top);
         Corner(left + rtl, top - rtlv, rtl, rtlv, 90);
