@@ -57,7 +57,9 @@ partial class TiffCodec
                 if (HasFrame(stream.Span))
                     return new OldJpeg([], [], [], (offset, stream.Length));
                 // Otherwise it only holds tables; its EOI is dropped so a frame header can follow.
-                tables = stream.Span is [.. var body, 0xFF, 0xD9] ? body.ToArray() : stream.ToArray();   // minus EOI
+                // Without a length tag the slice runs to the end of the file, so it is cut at the EOI.
+                tables = length < 0 ? stream.Span[..TablesEnd(stream.Span)].ToArray()
+                    : stream.Span is [.. var body, 0xFF, 0xD9] ? body.ToArray() : stream.ToArray();   // minus EOI
                 abbreviated = true;
             }
             else
@@ -207,6 +209,21 @@ partial class TiffCodec
             stream.Write([(byte)0xFF, (byte)0xC4, (byte)(length >> 8), (byte)length, classAndId]);
             stream.Write(counts.Span);
             stream.Write(values.Span);
+        }
+
+        /// <summary>The length of the table segments after SOI, up to the first EOI or SOS.</summary>
+        private static int TablesEnd(ReadOnlySpan<byte> data)
+        {
+            int position = 2;
+            while (position + 3 < data.Length && data[position] == 0xFF)
+            {
+                byte marker = data[position + 1];
+                if (marker == 0xFF) { position++; continue; }
+                if (marker is 0xD9 or 0xDA)
+                    break;
+                position += 2 + (data[position + 2] << 8 | data[position + 3]);
+            }
+            return Math.Min(position, data.Length);
         }
 
         /// <summary>Whether the data begins with SOI and holds a frame header (an SOF marker) before any EOI or SOS.</summary>
