@@ -308,8 +308,8 @@ internal sealed class WebPCodec : IImageCodec
         uint destinationAlpha = (destination >> 24) * (256 - sourceAlpha) >> 8;
         uint alpha = sourceAlpha + destinationAlpha;
         // Alpha is at least 1 here, so the division is defined. The channel sum is at most
-        // 255·alpha, so sum·scale stays below 255·2^24 and fits in uint.
-        uint scale = 0x1000000 / alpha;
+        // 255·alpha, so sum·scale stays below 256·2^24 and fits in uint.
+        uint scale = (0x1000000 + alpha - 1) / alpha;
         uint result = alpha << 24;
 
         for (int shift = 0; shift < 24; shift += 8)
