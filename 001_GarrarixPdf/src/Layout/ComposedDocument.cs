@@ -293,7 +293,7 @@ public sealed class ComposedDocument
                 pipe.Abort();
                 // The layout's own exception is suppressed here so that the write failure is the
                 // one rethrown.
-                await layout.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
+                await ((Task)layout).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
                 throw;
             }
 
