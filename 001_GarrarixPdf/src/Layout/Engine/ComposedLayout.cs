@@ -38,7 +38,7 @@ internal sealed record TransformSpec(
             {
                 // CSS multiplies vectors on the left, so a point in the element is
                 // X-turned, then Y-turned, then Z-turned: the matrices go in that order.
-                M = PdfMatrix3D.RotationZ(Rotate) * PdfMatrix3D.RotationY(RotateY) * PdfMatrix3D.RotationX(RotateX);
+                M = PdfMatrix3D.RotationX(RotateX) * PdfMatrix3D.RotationY(RotateY) * PdfMatrix3D.RotationZ(Rotate);
 
                 // A declaration carries its own perspective in the string; the distance only
                 // applies to the rotations.
