@@ -23,6 +23,8 @@ internal sealed class DisplayInterpreter
     /// </summary>
     private readonly HashSet<object> _active = new(ReferenceEqualityComparer.Instance);
     private State _state;
+    /// <summary>The level a Q inside the running form may not restore past; null at page level.</summary>
+    private State? _floor;
     private PdfPoint _start;
     private PdfPoint _current;
     /// <summary>
@@ -185,7 +187,7 @@ internal sealed class DisplayInterpreter
                     case (byte)'q': _state = _state.Save(); return;
                     // A Q with no matching q is ignored, so the base state and its opened items
                     // can never be popped early.
-                    case (byte)'Q' when _state.Saved is not null:
+                    case (byte)'Q' when _state.Saved is not null && !ReferenceEquals(_state, _floor):
                         Restore();
                         return;
                     case (byte)'w' when o.Length >= 1: _state.LineWidth = o[0].Number; return;
@@ -751,7 +753,10 @@ internal sealed class DisplayInterpreter
         State outer = _state;
         PdfMatrix text = _textMatrix, line = _lineMatrix;
         _state = outer.Save();
+        State? floor = _floor;
+        _floor = _state;
         run();
+        _floor = floor;
         // Every level the form left open is restored here, emitting its pops before the form's own
         // clip and group close.
         while (!ReferenceEquals(_state, outer) && _state.Saved is not null)
