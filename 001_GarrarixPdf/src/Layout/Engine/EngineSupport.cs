@@ -38,7 +38,7 @@ internal readonly record struct LastPageGuess(int? Hint, int? Ceiling)
         // Between the hint and a known ceiling the hint follows the count; at or above the ceiling
         // the guess settles with the old hint kept. With hint 10 and ceiling 12, a count of 11
         // gives hint 11, unsettled, while a count of 12 settles at 10.
-        return Ceiling is { } upper && count < upper ? (this with { Hint = count }, false) : (this, true);
+        return Ceiling is not { } upper || count < upper ? (this with { Hint = count }, false) : (this, true);
     }
 }
 
