@@ -41,7 +41,7 @@ internal readonly record struct LayoutAffine(
     // are bounded.
     public LayoutBox Bounds(Rect rect)
     {
-        if (B == 0 && C == 0)
+        if (B == 0 && C == 0 && A >= 0 && D >= 0)
             return new(E + A * rect.X, F + D * rect.Y, A * rect.Width, D * rect.Height);
 
         var minX = double.PositiveInfinity;
