@@ -489,7 +489,7 @@ internal sealed class LayoutFonts : IFontSet
         {
             // The character counts as missing only when the span's own font lacks it. An emoji
             // that keeps its text glyph is not reported.
-            if (!has) Missing?.Add(codePoint);
+            if (!has) Missing?.Add(codePoint is >= 0xD800 and <= 0xDFFF ? 0xFFFD : codePoint);
             return style;
         }
 
