@@ -258,7 +258,7 @@ internal sealed partial class Layouter
       var box = new Rect(fragment.Left, fragment.Top, Math.Max(0, fragment.Right - fragment.Left), Math.Max(0, bottom - fragment.Top));
       items.Add(Transformed(content, fragment.Node, box));
    }
-   private void CloseTransforms() { if (_transforms is not null) foreach (TransformFragment fragment in _transforms) CloseTransform(fragment); }
+   private void CloseTransforms() { if (_transforms is not null) foreach (TransformFragment fragment in Enumerable.Reverse(_transforms)) CloseTransform(fragment); }
    /// <summary>
    /// Removed from the list before closing, so a later CloseTransforms does not wrap the same items
    /// twice.
