@@ -286,7 +286,7 @@ internal sealed partial class Layouter
                 NewPage();
                 freshPage = true;
                 // Continuation pages repeat the head only when the spec asks for it.
-                headPending = _table.Head.RowCount > 0 && _spec.RepeatHead;
+                headPending = _table.Head.RowCount > 0 && (headPending || _spec.RepeatHead);
             }
         }
 
