@@ -360,6 +360,8 @@ sealed class PreparedTable
                 // When the row is full it yields the column count, which the first test below
                 // refuses.
                 column = occupancy.NextFree(r, column);
+                while (column + cell.Span <= columns && !occupancy.IsFree(r, column, cell.Span))
+                    column = occupancy.NextFree(r, column + 1);
                 if (column + cell.Span > columns || !occupancy.IsFree(r, column, cell.Span))
                     throw new InvalidOperationException(
                         $"Row {offset + r + 1} of the table {part} has more cells than fit in its {columns} columns (counting spans and the cells of rows above that reach "
