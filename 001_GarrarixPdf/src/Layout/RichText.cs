@@ -315,11 +315,17 @@ public sealed class TextSpan
 
     /// <summary>Makes this span a clickable link to an address, the tooltip drawn as text.</summary>
     public TextSpan Link(string uri, RichText description) =>
-        new(Text, Classes, Field, Overrides, LinkSpec.ToUri(uri, description));
+        new(Text, Classes, Field, Overrides, LinkSpec.ToUri(uri, description))
+        {
+            Object = Object
+        };
 
     /// <summary>Makes this span a clickable link to a named element, the tooltip drawn as text.</summary>
     public TextSpan LinkTo(ElementRef target, RichText description) =>
-        new(Text, Classes, Field, Overrides, LinkSpec.ToElement(target, description));
+        new(Text, Classes, Field, Overrides, LinkSpec.ToElement(target, description))
+        {
+            Object = Object
+        };
 
     /// <summary>A font family for this span only (see <see cref="Engine.FontFamily"/>).</summary>
     public TextSpan Font(string family)
