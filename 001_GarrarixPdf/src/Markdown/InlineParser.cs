@@ -834,6 +834,13 @@ internal sealed partial class InlineParser
             while (at < _text.Length && !char.IsWhiteSpace(_text[at]))
             {
                 char c = _text[at];
+                if (c == '\\' && at + 1 < _text.Length && IsAsciiPunctuation(_text[at + 1]))
+                {
+                    url.Append(c).Append(_text[at + 1]);
+                    at += 2;
+                    continue;
+                }
+
                 if (c == '(')
                 {
                     if (++parens > MaxDestinationParens)
@@ -887,7 +894,7 @@ internal sealed partial class InlineParser
             return null;
         }
 
-        return (url.ToString(), at + 1, title);
+        return (Unescape(url.ToString()), at + 1, title);
     }
 
     private static string Unescape(ReadOnlySpan<char> text)
