@@ -130,7 +130,7 @@ internal sealed class DirectoryOutput(string path, bool manifest) : MergeOutput
 
     internal override void Finish(MergeRun run)
     {
-        System.IO.Directory.CreateDirectory(path);
+        System.IO.Directory.CreateDirectory(path.Length == 0 ? "." : path);
         if (manifest)
         {
             // File.Create replaces a manifest left by an earlier run.
