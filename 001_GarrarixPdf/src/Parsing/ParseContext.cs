@@ -53,12 +53,18 @@ internal sealed class ParseContext
     /// <summary>The number of <see cref="PdfErrorCode.InvalidFilterData"/> reports so far.
     /// As monotonic as <see cref="ReportCount"/>, for the same reason: diff against a prior
     /// read to attribute damage reported inside a filter trial.</summary>
-    public int FilterDamageCount => Volatile.Read(in _filterDamageCount);
+    public int FilterDamageCount => Volatile.Read(in _filterDamageCount) + Speculation.FilterDamageHeldFor(this, out _);
 
     /// <summary>The most recent filter-damage report (see <see cref="FilterDamageCount"/>).</summary>
     public PdfDiagnostic? LastFilterDamage
     {
-        get { lock (_lock) return _lastFilterDamage; }
+        get
+        {
+            Speculation.FilterDamageHeldFor(this, out var held);
+            if (held is not null)
+                return held;
+            lock (_lock) return _lastFilterDamage;
+        }
     }
 
     /// <summary>A context for stand-alone use, with built-in filters.</summary>
@@ -149,6 +155,33 @@ internal sealed class ParseContext
             for (var scope = _current; scope is not null; scope = scope._outer)
                 if (scope.Context == context)
                     count += (scope._held?.Count ?? 0) + (scope._settled?.Count ?? 0);
+            return count;
+        }
+
+        /// <summary>The <see cref="PdfErrorCode.InvalidFilterData"/> reports, held or settled, that the
+        /// open speculation scopes on this thread keep for <paramref name="context"/>, and the
+        /// latest of them.</summary>
+        public static int FilterDamageHeldFor(ParseContext context, out PdfDiagnostic? latest)
+        {
+            var count = 0;
+            latest = null;
+            for (var scope = _current; scope is not null; scope = scope._outer)
+            {
+                if (scope.Context != context)
+                    continue;
+                for (var i = (scope._held?.Count ?? 0) - 1; i >= 0; i--)
+                    if (scope._held![i].Code == PdfErrorCode.InvalidFilterData)
+                    {
+                        count++;
+                        latest ??= scope._held[i];
+                    }
+                for (var i = (scope._settled?.Count ?? 0) - 1; i >= 0; i--)
+                    if (scope._settled![i].Code == PdfErrorCode.InvalidFilterData)
+                    {
+                        count++;
+                        latest ??= scope._settled[i];
+                    }
+            }
             return count;
         }
 
