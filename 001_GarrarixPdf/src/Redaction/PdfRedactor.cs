@@ -487,7 +487,16 @@ internal static partial class PdfRedactor
             {
                 continue;
             }
-            ExtractedPage page = extractor.GetPage(group.Key);
+            ExtractedPage page;
+            try
+            {
+                page = extractor.GetPage(group.Key);
+            }
+            catch (Exception exception) when (exception is PdfParseException or System.InvalidOperationException || PdfValue.IsRecoverable(exception))
+            {
+                incomplete.Add($"Page {group.Key + 1}: the check could not read the page ({exception.Message}).");
+                continue;
+            }
             // An incomplete page is still searched. Whatever text is found is reported as well.
             if (page.IsIncomplete)
             {
