@@ -31,7 +31,7 @@ internal static class PdfSanitizer
     private static readonly HashSet<string> ActiveActions = new(StringComparer.Ordinal)
     {
         "Launch", "SubmitForm", "ImportData", "GoToR", "GoToE", "Rendition", "Movie", "Sound",
-        "RichMediaExecute", "GoTo3DView", "SetOCGState", "Hide", "ResetForm",
+        "RichMediaExecute", "GoTo3DView", "SetOCGState", "Hide", "ResetForm", "URI",
     };
 
     /// <summary>Markup annotation subtypes that are removed as comments.</summary>
