@@ -164,7 +164,11 @@ public sealed class PdfSearchIndex
 			}
 		}
 		// When nothing is left before the offset after trimming, the position moves to the end of
-		// the previous page, never below page zero.
+		// the previous page; on page zero it becomes the document start.
+		if (position.PageIndex <= 0)
+		{
+			return new PdfTextPosition(0, 0);
+		}
 		int page = Math.Max(0, position.PageIndex - 1);
 		return new PdfTextPosition(page, Page(page).Text.Length);
 	}
