@@ -42,11 +42,12 @@ public sealed class PdfTextRanges : PdfTextRangeSet<PdfTextRange, PdfTextRanges>
         foreach (var range in sorted)
         {
             // Ranges of different indexes are never merged, even at equal positions.
-            if (merged.Count > 0 && merged[^1].Index == range.Index && Touches(merged[^1], range))
+            var at = merged.FindLastIndex(m => m.Index == range.Index);
+            if (at >= 0 && Touches(merged[at], range))
             {
-                var last = merged[^1];
+                var last = merged[at];
                 // A range that ends inside the last merged one leaves it unchanged.
-                if (range.End > last.End) merged[^1] = last.Create(last.Start, range.End);
+                if (range.End > last.End) merged[at] = last.Create(last.Start, range.End);
             }
             else merged.Add(range);
         }
@@ -215,6 +216,8 @@ public sealed class PdfSearchHits : PdfTextRangeSet<PdfSearchHit, PdfSearchHits>
 
             // Ahead: the first range that starts at or after the end of the hit.
             var first = LowerBound(_starts, hit.End);
+            // Overlap: a range that starts before the end of the hit and ends after its start.
+            if (_byStart.Take(first).Any(r => r.End > hit.Start)) return true;
             // Looks ahead only when the hit ends on its own page, since another page's offsets
             // don't fit this page's words.
             if (first < _byStart.Length && hit.End.PageIndex == hit.PageIndex
