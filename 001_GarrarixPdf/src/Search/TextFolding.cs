@@ -247,6 +247,7 @@ internal static class TextFolding
         >= 8208 and <= 8213 or 8722 or 65112 or 65123 or 65293 => "-",
         >= 8216 and <= 8219 or 8242 or '\u00B4' or 700 => "'",
         >= 8220 and <= 8223 or 8243 or '\u00AB' or '\u00BB' or >= 8249 and <= 8250 => "\"",
+        >= 0xD800 and <= 0xDFFF => ((char)cp).ToString(),
         _ => MapText(char.ConvertFromUtf32(cp), flags),
     };
 
