@@ -15,7 +15,7 @@ static class CadesArchive
     public static SignedDataParts Read(ReadOnlyMemory<byte> data)
     {
         // Input is read as BER, so indefinite lengths are accepted. Everything written here is
-        // DER.
+        // DER, except a SignedData whose copied parts are BER.
         var reader = new AsnReader(data, AsnEncodingRules.BER);
         var outer = reader.ReadSequence();
         outer.ReadObjectIdentifier();
@@ -171,7 +171,7 @@ static class CadesArchive
         return writer.Encode();
     }
 
-    /// <summary>The SignedData with one more unsigned attribute on its first SignerInfo, writing that signer back in DER.</summary>
+    /// <summary>The SignedData with one more unsigned attribute on its first SignerInfo, writing that signer back in DER where the input parts allow it.</summary>
     public static byte[] AddUnsignedAttribute(ReadOnlyMemory<byte> contentInfo, ReadOnlySpan<byte> attribute)
     {
         var outer = new AsnReader(contentInfo, AsnEncodingRules.BER).ReadSequence();
@@ -186,7 +186,9 @@ static class CadesArchive
         var signerTail = new List<ReadOnlyMemory<byte>>();
         while (signerSet.HasData) signerTail.Add(signerSet.ReadEncodedValue());
 
-        var writer = new AsnWriter(AsnEncodingRules.DER);
+        // Parts with indefinite lengths cannot be copied into DER, so BER is written then.
+        var rules = signedParts.All(p => AsnDecoder.TryReadEncodedValue(p.Span, AsnEncodingRules.DER, out _, out _, out _, out _)) ? AsnEncodingRules.DER : AsnEncodingRules.BER;
+        var writer = new AsnWriter(rules);
         using (writer.PushSequence())
         {
             writer.WriteEncodedValue(contentType.Span);
@@ -208,7 +210,7 @@ static class CadesArchive
         return writer.Encode();
     }
 
-    /// <summary>Writes a SignerInfo back in DER, its unsigned attributes as the given values.</summary>
+    /// <summary>Writes a SignerInfo back under the writer's rules, its unsigned attributes as the given values.</summary>
     public static void WriteSigner(AsnWriter writer, SignerInfoParts signer, IReadOnlyList<byte[]> unsigned)
     {
         using (writer.PushSequence())
@@ -243,7 +245,9 @@ static class CadesArchive
         var encodings = new List<ReadOnlyMemory<byte>>();
         while (signerSet.HasData) encodings.Add(signerSet.ReadEncodedValue());
 
-        var writer = new AsnWriter(AsnEncodingRules.DER);
+        // Parts with indefinite lengths cannot be copied into DER, so BER is written then.
+        var rules = signedParts.All(p => AsnDecoder.TryReadEncodedValue(p.Span, AsnEncodingRules.DER, out _, out _, out _, out _)) ? AsnEncodingRules.DER : AsnEncodingRules.BER;
+        var writer = new AsnWriter(rules);
         using (writer.PushSequence())
         {
             writer.WriteEncodedValue(contentType.Span);
