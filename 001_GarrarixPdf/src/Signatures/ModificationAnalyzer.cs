@@ -722,7 +722,7 @@ internal sealed class ModificationAnalyzer(
 		PdfDictionary? current = field;
 		// Follows /Parent up to 32 levels. The first /V found decides.
 		for (var depth = 0; current is not null && depth < 32; depth++) {
-			if (current.Get(SignatureNames.V)?.Resolve() is PdfDictionary signature) {
+			if (Resolved(current[SignatureNames.V]) is PdfDictionary signature) {
 				return IsDocumentTimestamp(signature);
 			}
 
