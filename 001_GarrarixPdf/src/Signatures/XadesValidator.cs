@@ -494,7 +494,7 @@ public static class XadesValidator
                 level = AdesLevel.BT;
                 // B-LT also needs revocation data in the signature and complete revocation paths
                 // at the validation time; Note records the first path that is missing.
-                if (checks.HasRevocationData && !(revocation is PdfRevocationStatus.Good or PdfRevocationStatus.Revoked)
+                if (checks.HasRevocationData && !(revocation is PdfRevocationStatus.Unknown or PdfRevocationStatus.Revoked)
                     && Note(checks.HasRevocationForPaths(signer, validationTime, out var missing), missing, problems))
                 {
                     level = AdesLevel.BLT;
