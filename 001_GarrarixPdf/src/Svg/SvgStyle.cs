@@ -188,6 +188,8 @@ internal sealed record SvgStyle
             // Style and weight words only switch these flags on, never off.
             if (word is "italic" or "oblique") style = style with { Italic = true };
             else if (word is "bold" or "bolder" || int.TryParse(word, NumberStyles.Integer, CultureInfo.InvariantCulture, out int weight) && weight >= 600) style = style with { Bold = true };
+            // A lighter numeric weight ahead of the size is skipped rather than read as the size.
+            else if (int.TryParse(word, NumberStyles.Integer, CultureInfo.InvariantCulture, out _) && i + 1 < words.Length && char.IsAsciiDigit(words[i + 1][0])) continue;
             else if (style.FontSizeOf(word.Split('/')[0]) is { } size && char.IsAsciiDigit(word[0]))
             {
                 // Everything after the size is the family: "italic bold 12px/1.5 Times New Roman"
