@@ -125,7 +125,7 @@ internal static class BuiltInFilters
             DateTime v1 => v1.ToString(format, culture),
             DateTimeOffset z => z.ToString(format, culture),
             DateOnly v2 => v2.ToString(format, culture),
-            TimeOnly v3 => v3.ToString(format, culture),
+            TimeOnly v3 => v3.ToString(Arg(args, 0) is null ? "t" : format, culture),
             string text when DateOnly.TryParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) => date.ToString(format, culture),
             string text when DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var date) => date.ToString(format, culture),
             _ => throw new FormatException($"date needs a date, or a text in ISO 8601 form such as 2026-10-31, but got {UnaryExpr.Describe(value)}."),
