@@ -1793,7 +1793,7 @@ internal sealed class RdlConversion {
             case "SUM" when args is [RdlExpr.Field summed, ..]:
                 // A sum is a subtotal of the scope's group, or a total of all rows.
                 return Sum(summed.Name, scope);
-            case "COUNTDISTINCT" or "COUNT" or "COUNTROWS" when args.Count <= 2:
+            case "COUNT" or "COUNTROWS" when args.Count <= 2:
                 return Count(scope);
             case "FIRST" when args is [RdlExpr.Field field, ..]:
                 // Outside a loop, the first of a field is the field of the first record.
