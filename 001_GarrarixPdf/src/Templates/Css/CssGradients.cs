@@ -48,7 +48,7 @@ internal static class CssGradients
 
     /// <summary>7.8.2: an axial gradient along an axis given by a direction, to
     /// keywords or an angle; repeating lifts the colours' period out until the
-    /// two ends carry equal colours and paints with reflect spread.</summary>
+    /// two ends carry equal colours and paints with repeat spread.</summary>
     private static PdfLinearGradientBrush Linear(List<CssComponent>? head, List<PdfColorStop> stops, bool repeating, CssComponent whole)
     {
         var axis = (X0: 0d, Y0: 1d, X1: 0d, Y1: 0d);
@@ -76,14 +76,14 @@ internal static class CssGradients
         var dy = axis.Y1 - axis.Y0;
         var x = axis.X0 + (dx * repeat.Offset);
         var y = axis.Y0 + (dy * repeat.Offset);
-        return new PdfLinearGradientBrush(x, y, x + (dx * repeat.Scale), y + (dy * repeat.Scale), repeat.Stops) { Units = PdfGradientUnits.BoundingBox, Spread = repeating ? PdfGradientSpread.Reflect : PdfGradientSpread.Pad };
+        return new PdfLinearGradientBrush(x, y, x + (dx * repeat.Scale), y + (dy * repeat.Scale), repeat.Stops) { Units = PdfGradientUnits.BoundingBox, Spread = repeating ? PdfGradientSpread.Repeat : PdfGradientSpread.Pad };
     }
 
     /// <summary>7.8.3: a radial gradient whose shape keyword, <c>circle</c> or
     /// <c>ellipse</c>, is accepted, its centre given after a leading <c>at</c>,
     /// its extent named by a size keyword (farthest-corner when none is given);
     /// repeating places the period between a focus radius and an outer radius
-    /// and spreads with reflect.</summary>
+    /// and spreads with repeat.</summary>
     private static PdfRadialGradientBrush Radial(List<CssComponent>? head, List<PdfColorStop> stops, bool repeating, CssComponent whole)
     {
         var (cx, cy) = (0.5, 0.5);
@@ -117,7 +117,7 @@ internal static class CssGradients
         if (radius <= 0) throw new FormatException($"The centre of '{whole}' lies on the edge, so the gradient has no size; move it inwards or use a farthest size.");
 
         (List<PdfColorStop> Stops, double Offset, double Scale) repeat = repeating ? Repeat(stops) : (stops, 0, 1);
-        return new PdfRadialGradientBrush(cx, cy, radius * (repeat.Offset + repeat.Scale), repeat.Stops) { Units = PdfGradientUnits.BoundingBox, FocusRadius = radius * repeat.Offset, Spread = repeating ? PdfGradientSpread.Reflect : PdfGradientSpread.Pad };
+        return new PdfRadialGradientBrush(cx, cy, radius * (repeat.Offset + repeat.Scale), repeat.Stops) { Units = PdfGradientUnits.BoundingBox, FocusRadius = radius * repeat.Offset, Spread = repeating ? PdfGradientSpread.Repeat : PdfGradientSpread.Pad };
     }
 
     /// <summary>7.9.8: a wheel running clockwise from the north, turned by the
@@ -145,7 +145,7 @@ internal static class CssGradients
             }
         }
         var drawing = stops.Select(s => s with { Offset = 1 - s.Offset }).Reverse().ToList();
-        return new PdfConicGradientBrush(cx, cy, drawing) { Units = PdfGradientUnits.BoundingBox, StartAngle = 90 - fromAngle, Spread = repeating ? PdfGradientSpread.Reflect : PdfGradientSpread.Pad };
+        return new PdfConicGradientBrush(cx, cy, drawing) { Units = PdfGradientUnits.BoundingBox, StartAngle = 90 - fromAngle, Spread = repeating ? PdfGradientSpread.Repeat : PdfGradientSpread.Pad };
     }
 
     /// <summary>Lifts a repeating gradient's period out of its stops, so its first
