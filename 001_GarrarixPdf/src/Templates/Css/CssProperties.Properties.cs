@@ -51,10 +51,15 @@ internal static partial class CssProperties
                 // action uses the parent-relative size.
                 var size = FontSize(value, context.Lengths);
 
-                // A percentage resolves against the element's parent; everything
-                // else is already absolute.
+                // A percentage, an em size, smaller and larger resolve against the element's
+                // parent; everything else is already absolute.
                 //
-                if (RelativeToParent(value) is { } relativeSize)
+                if ((RelativeToParent(value) ?? CssValues.Keyword(value) switch
+                    {
+                        "smaller" => new Length(100 / 1.2, LengthUnit.Percent),
+                        "larger" => new Length(120, LengthUnit.Percent),
+                        _ => (Length?)null,
+                    }) is { } relativeSize)
                 {
                     context.Add(
                         "size",
