@@ -452,7 +452,7 @@ internal static partial class CssProperties
         {
             throw new FormatException($"'{CssComponent.ToCss(value)}' is not a position area; give one or two keywords, such as bottom span-left.");
         }
-        // center on its own takes both axes; with another keyword it takes the vertical axis when it comes first and no vertical keyword came before it, the horizontal one otherwise. span-all sets neither.
+        // center on its own takes both axes; with an axis keyword it takes the axis that keyword leaves free, and otherwise the vertical axis when it comes first and no vertical keyword came before it, the horizontal one otherwise. span-all sets neither.
         (double, double)? horizontal = null, vertical = null;
         // A later keyword for the same axis replaces an earlier one, so "top bottom" ends with the
         // bottom span.
@@ -488,6 +488,8 @@ internal static partial class CssProperties
                     break;
                 case "center":
                     if (words.Count == 1) { vertical = horizontal = (0.5, 0.5); }
+                    else if (words.Any(static w => w.Is(CssTokenKind.Ident) && w.Token.Value.ToLowerInvariant() is "left" or "right" or "span-left" or "span-right")) { vertical = (0.5, 0.5); }
+                    else if (words.Any(static w => w.Is(CssTokenKind.Ident) && w.Token.Value.ToLowerInvariant() is "top" or "bottom" or "span-top" or "span-bottom")) { horizontal = (0.5, 0.5); }
                     else if (!vertical.HasValue && word != words[^1]) { vertical = (0.5, 0.5); }
                     else { horizontal = (0.5, 0.5); }
                     break;
