@@ -140,7 +140,7 @@ internal sealed partial class Renderer
         string? serial = Str(e, "serial", s) is { Length: > 0 } hs ? hs : null;
         int? quantity = Int(e, "quantity", s);
         object? raw = Value(e, "expiry", s);
-        DateOnly? expiry = raw is null ? null
+        DateOnly? expiry = raw is null || string.IsNullOrWhiteSpace(TemplateValues.Text(raw, CultureInfo.InvariantCulture)) ? null
             : raw is DateOnly only ? only : raw is DateTime when ? DateOnly.FromDateTime(when) : raw is DateTimeOffset offset ? DateOnly.FromDateTime(offset.DateTime)
             : DateOnly.TryParseExact(TemplateValues.Text(raw, CultureInfo.InvariantCulture).Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateOnly parsed)
                 ? parsed
