@@ -308,11 +308,12 @@ sealed partial class Renderer
             : ProfileFromData(template, options, data);
 
         System.Action<VisibleCheckResult>? report = options.InvoiceVisibleCheckReport;
-        // Fail passes through unchanged, and Off with a report callback is raised to Report so the
-        // callback receives the results.
+        // Fail and the reporting modes pass through unchanged, and Off with a report callback is
+        // raised to Report so the callback receives the results.
         VisibleCheckMode visibleCheck = options.InvoiceVisibleCheck switch
         {
             VisibleCheckMode.Fail => VisibleCheckMode.Fail,
+            VisibleCheckMode.Report or VisibleCheckMode.Inform or VisibleCheckMode.Check => options.InvoiceVisibleCheck,
             VisibleCheckMode.Off when report is not null => VisibleCheckMode.Report,
             _ => VisibleCheckMode.Off,
         };
