@@ -181,7 +181,7 @@ internal sealed partial class Renderer
     {
         // A column count alone still renders directly here; the columns themselves are set by
         // InCssColumns.
-        if (frame == null || (frame.ColumnCount == null && frame.Float == null && !frame.SpanAll))
+        if (frame == null || (frame.Float == null && !frame.SpanAll))
         {
             render(target);
             return;
