@@ -25,6 +25,8 @@ internal static class TemplateValues
         JsonValue v => v.TryGetValue<JsonElement>(out var e) ? Normalize(e)
             : v.TryGetValue<string>(out var s) ? s
             : v.TryGetValue<bool>(out var b) ? b
+            : v.TryGetValue<int>(out var iv) ? iv
+            : v.TryGetValue<long>(out var lv) ? lv
             : v.TryGetValue<decimal>(out var d) ? d
             : v.TryGetValue<double>(out var dbl) ? dbl
             : v.ToJsonString(),
@@ -148,6 +150,7 @@ internal static class TemplateValues
         JsonElement e => e.ValueKind == JsonValueKind.Array ? e.GetArrayLength() > 0 :
             e.ValueKind == JsonValueKind.Object ? true :
             !TryNumber(e, out var d) || d != 0d,
+        JsonArray ja => ja.Count > 0,
         ICollection c => c.Count > 0,
         _ => !TryNumber(value, out var d) || d != 0d
     };
