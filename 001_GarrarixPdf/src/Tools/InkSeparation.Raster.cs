@@ -123,7 +123,7 @@ internal sealed partial class InkRaster
         {
             // Called before the fill loop, so any planes the callback adds through PlaneOf get
             // filled too.
-            var ink = backdrop(group);
+            var ink = backdrop(group) ?? InkValue.None;
             for (var i = 0; i < group._planes.Count; i++)
             {
                 var value = Source(ink, i, out var painted);
