@@ -116,10 +116,10 @@ public static partial class PdfOptimize
             var budget = new TrueTypeOutlines.InstanceBudget(64 * 1024 * 1024, "The font's glyphs expand to too many points to compare their outlines.");
             // Vertical metrics for every used CID are read before the loop so that VerticalOf can
             // look each code up.
-            if (Vertical)
-                _vertical = VerticalMetrics.Read(EmbeddedFontProgram.Descendant(Font), Codes.Select(Text.GetCid));
             try
             {
+                if (Vertical)
+                    _vertical = VerticalMetrics.Read(EmbeddedFontProgram.Descendant(Font), Codes.Select(Text.GetCid));
                 foreach (var code in Codes)
                 {
                     string? text = Text.GetText(code);
@@ -308,7 +308,7 @@ public static partial class PdfOptimize
                 => boxes.Select(b => Cos.Number(b!.Get(index))!.Value).Aggregate(pick);
             // Boxes of [-50 -200 900 800] and [-100 -150 1000 750] merge to [-100 -200 1000 800].
             // When any box is missing or does not hold four numbers, the copied first box stays.
-            if (boxes.All(b => b is { Count: 4 }))
+            if (boxes.All(b => b is { Count: 4 } && Enumerable.Range(0, 4).All(i => Cos.Number(b.Get(i)) != null)))
                 descriptor[Cos.FontBBox] = new PdfArray(new PdfObject[] {
                     Number(Corner(0, Math.Min)),
                     Number(Corner(1, Math.Min)),
