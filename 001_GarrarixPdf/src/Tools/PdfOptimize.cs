@@ -448,9 +448,9 @@ public static partial class PdfOptimize
                 var (resampled, fromJpeg) = Resample(work, scale, options.MinimumPixels, quality);
                 if (resampled == 0)
                 {
-                    // Nothing shrank at this scale, so no quality is tried and the next, smaller
-                    // scale follows.
-                    break;
+                    // Nothing shrank at this scale and quality, so the next, lower quality is
+                    // tried before the next, smaller scale.
+                    continue;
                 }
                 byte[] smaller = work.ToArray(PdfDocumentSaveOptions.Optimized);
                 // Only a smaller output replaces the result. When the target is never reached, the
