@@ -422,6 +422,11 @@ internal sealed partial class SeparationRasterizer
     private void RunPage(PdfPage page)
     {
         PdfDictionary? resources = PdfReportBuilder.Inherited(page.Dictionary, ResourcesKey) as PdfDictionary;
+        // The page content runs inside its own saved state, so annotations start from a clean one.
+        int pageDepth = _stack.Count;
+        int pageFloor = _floor;
+        Save();
+        _floor = _stack.Count;
         foreach (PdfStream contentStream in PdfReportBuilder.ContentStreams(page.Dictionary).ToList())
         {
             byte[]? data = Decode(contentStream);
@@ -430,6 +435,8 @@ internal sealed partial class SeparationRasterizer
                 Run(data, resources, 0);
             }
         }
+        RestoreTo(pageDepth);
+        _floor = pageFloor;
         // Annotation appearances are drawn after the page content.
         foreach (PdfAnnotation annotation in page.Annotations)
         {
