@@ -163,15 +163,19 @@ internal static class VectorInkScanner
                                     break;
                                 case (byte)'g':
                                     state.nonStroking = IsWhite(outer, 1);
+                                    state.nonStrokingDevice = 1;
                                     break;
                                 case (byte)'G':
                                     state.stroking = IsWhite(outer, 1);
+                                    state.strokingDevice = 1;
                                     break;
                                 case (byte)'k':
                                     state.nonStroking = IsWhite(outer, 4);
+                                    state.nonStrokingDevice = 4;
                                     break;
                                 case (byte)'K':
                                     state.stroking = IsWhite(outer, 4);
+                                    state.strokingDevice = 4;
                                     break;
                                 case (byte)'f' or (byte)'F':
                                     if (!state.nonStroking)
@@ -191,9 +195,11 @@ internal static class VectorInkScanner
 
                         case 2 when token.SequenceEqual("rg"u8):
                             state.nonStroking = IsWhite(outer, 3);
+                            state.nonStrokingDevice = 3;
                             continue;
                         case 2 when token.SequenceEqual("RG"u8):
                             state.stroking = IsWhite(outer, 3);
+                            state.strokingDevice = 3;
                             continue;
                         case 2 when token.SequenceEqual("cs"u8):
                             // After cs the colour counts as ink until sc or scn sets it. A space
