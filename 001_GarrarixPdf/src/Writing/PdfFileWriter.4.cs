@@ -279,7 +279,7 @@ internal sealed partial class PdfFileWriter {
 
         byte[] padded = new byte[reserved];
         bytes.CopyTo(padded, 0);
-        padded.AsSpan(bytes.Length).Fill((byte)MaxEmbeddedFileDepth);
+        padded.AsSpan(bytes.Length).Fill((byte)' ');
         return padded;
     }
 
