@@ -16,7 +16,7 @@ internal sealed partial class PdfFileWriter
     private byte[] XrefStreamObject(int number, int size, int firstNumber, List<(byte Type, long Value, int Extra)> rows,
         int offsetWidth, PdfDictionary extra)
     {
-        int generationWidth = BytesFor(rows.Max(static row => row.Value));
+        int generationWidth = BytesFor(rows.Max(static row => row.Extra));
         // The type field is always one byte. For example, offsetWidth 3 and generationWidth 2 give
         // 6 bytes per row, so 10 rows need 60 bytes.
         int width = 1 + offsetWidth + generationWidth;
