@@ -369,14 +369,30 @@ public static class QuickFixes
             {
                 fixes.Add(new QuickFix(
                     "Change the class '" + unknown + "' to '" + closest + "'",
-                    editor => editor.SetAttribute(
-                        position, "class", Replace(names, unknown, closest))));
+                    editor =>
+                    {
+                        // Re-resolve: an earlier fix may already have changed the class.
+                        var now = editor.ElementAt(position)?.GetAttribute("class")
+                                        ?.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        if (now is null || !now.Contains(unknown))
+                            return null;
+                        return editor.SetAttribute(
+                            position, "class", Replace(now, unknown, closest));
+                    }));
             }
 
             fixes.Add(new QuickFix(
                 "Remove the class '" + unknown + "'",
-                editor => editor.SetAttribute(
-                    position, "class", Replace(names, unknown, null))));
+                editor =>
+                {
+                    // Re-resolve: an earlier fix may already have changed the class.
+                    var now = editor.ElementAt(position)?.GetAttribute("class")
+                                    ?.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (now is null || !now.Contains(unknown))
+                        return null;
+                    return editor.SetAttribute(
+                        position, "class", Replace(now, unknown, null));
+                }));
         }
     }
 
