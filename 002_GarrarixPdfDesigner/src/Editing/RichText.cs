@@ -375,7 +375,7 @@ public sealed class RichText : IEquatable<RichText>
         switch (node)
         {
             case AxtText text:
-                collected.Add(new RichRun(text.Value, format));
+                collected.Add(new RichRun(text.Value.Replace('\n', ' '), format));
                 return true;
 
             case AxtComment comment:
