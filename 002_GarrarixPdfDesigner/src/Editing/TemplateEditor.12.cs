@@ -75,7 +75,7 @@ public sealed partial class TemplateEditor
                                 keep.Add(r.Selectors[0]);
                                 // Skip(1) shifts indexes down by one, so selector i here pairs
                                 // with names[i + 1].
-                                keep.AddRange(r.Selectors.Skip(1).Where((_, i) => !desired.Classes.ContainsKey(names[i + 1])));
+                                keep.AddRange(r.Selectors.Skip(1).Where((_, i) => desired.Classes.ContainsKey(names[i + 1])));
                             }
                             else
                             {
