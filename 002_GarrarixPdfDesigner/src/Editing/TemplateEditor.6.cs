@@ -589,12 +589,13 @@ public sealed partial class TemplateEditor
             AxtElement? around = window.Parent as AxtElement;
 
             // For a window alone in a place, the place's zone and anchor are cleared and that
-            // place is returned, and the window's standard is left as it is.
+            // place is returned, and the window takes the zone's standard.
             if (around is { LocalName: "place" } && around.Elements().Count() == 1)
             {
                 return Apply(label, position, () =>
                 {
                     SetOrRemove(around, [new("zone", null), new("anchor", null)]);
+                    SetOrRemove(window, [new("standard", zone.Standard)]);
                     return around;
                 });
             }
