@@ -122,7 +122,7 @@ public static class TextFormat
         // spacing or casing of names does not by itself produce a "style" change.
         string? oldStyle = FormatCss(css);
         string? attribute = AttributeOf(element, property);
-        bool on = value is not null;
+        bool on = value is not null && !string.Equals(value, "false", StringComparison.OrdinalIgnoreCase);
 
         switch (property)
         {
@@ -153,7 +153,20 @@ public static class TextFormat
                 bool underline = property == TextProperty.Underline;
                 bool inherited = underline ? resolved.Underline : resolved.Strike;
                 if (attribute is not null)
+                {
                     SetAttribute(changes, element, attribute, on == inherited ? null : on ? "true" : "false");
+                    // Turning the line off also drops it from any text-decoration declaration,
+                    // keeping the other lines that declaration carries.
+                    string decorationLine = underline ? "underline" : "line-through";
+                    List<string> existing = Decorations(css.LastOrDefault(d => d.Name == "text-decoration").Value);
+                    if (!on && existing.Contains(decorationLine))
+                    {
+                        List<string> rest = existing.Where(d => d != decorationLine).ToList();
+                        Remove(css, "text-decoration");
+                        if (rest.Count > 0)
+                            css.Add(("text-decoration", string.Join(' ', rest)));
+                    }
+                }
                 else
                 {
                     // Decorations don't cascade, so this element must carry the
