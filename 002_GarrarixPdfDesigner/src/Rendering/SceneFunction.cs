@@ -213,6 +213,11 @@ internal sealed class SceneFunction
         double maximum = bits == 8 ? 255.0 : 65535.0;
         double[]? decode = PdfObjects.Numbers(PdfObjects.Array(dictionary, "Decode"));
         double[] ranges = decode is { Length: > 0 } ? decode : function._range;
+        if (ranges.Length < 2 * function._outputs)
+        {
+            return false;
+        }
+
         function._samples = new double[expected];
         for (int i = 0; i < function._samples.Length; i++)
         {
