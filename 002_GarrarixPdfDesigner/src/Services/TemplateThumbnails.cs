@@ -100,7 +100,7 @@ public sealed class TemplateThumbnails
     /// </summary>
     private async Task<PageScene?> RenderAfterAsync(Task previous, TemplateChoice choice)
     {
-        await previous.ConfigureAwait(false);
+        await previous.ConfigureAwait(ConfigureAwaitOptions.ForceYielding);
         try
         {
             await Task.Yield();
