@@ -272,7 +272,7 @@ public sealed partial class MainViewModel : ObservableObject
         var selection = SelectedOutlineNode?.Position ?? columns.Table;
         // Each width is written with at most three decimals and the suffix mm, in invariant
         // culture, so 12.34567 becomes "12.346mm". All columns change in one edit.
-        return EditAsync(() => editor!.SetColumnWidths(columns.Table, widths.Select(w => w.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + "mm").ToArray(), "Resize the columns", selection));
+        return EditAsync(() => editor!.SetColumnWidths(columns.Table, widths.Select(w => (w / Lengths.PointsPerMillimetre).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + "mm").ToArray(), "Resize the columns", selection));
     }
 
     /// <summary>Reads a table size such as 3 x 4; true when both parts are whole numbers from 1 to 20.</summary>
