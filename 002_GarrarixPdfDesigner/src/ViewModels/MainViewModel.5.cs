@@ -248,8 +248,8 @@ public sealed partial class MainViewModel : ObservableObject
         {
             anchor = selected.Position;
             placement = ElementCatalog.AcceptsBlocks(selectedElement.LocalName)
-                ? DropPlacement.After
-                : DropPlacement.Inside;
+                ? DropPlacement.Inside
+                : DropPlacement.After;
         }
         else
         {
