@@ -263,6 +263,12 @@ public sealed partial class MainViewModel : ObservableObject
                     }
                 }
             }
+            catch (OperationCanceledException)
+            {
+                // A cancelled read leaves the folder to be read again on the next call.
+                fontsStale = true;
+                throw;
+            }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
                 // An unreadable folder leaves the template with the faces read so far.
