@@ -176,7 +176,7 @@ public sealed partial class MainView
         {
             // An Insert drag already carries its item. For a move, the selection is cut from its
             // tab here. If nothing can be taken, the drag carries on unchanged.
-            var held = drag.Kind == DragKind.Insert ? drag.Item : m.TakeSelectionForOtherTab();
+            var held = drag.Kind is DragKind.Insert or DragKind.InsertAndDrop ? drag.Item : m.TakeSelectionForOtherTab();
             if (held is null) return;
             ClearDragVisuals();
             // The drag is rebuilt as Insert so that a later tab switch reuses the held item and
