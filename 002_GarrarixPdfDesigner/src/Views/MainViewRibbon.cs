@@ -82,8 +82,8 @@ public sealed partial class MainView
 		if (FontPickerButton.Flyout is PopupFlyoutBase pickerFlyout)
 		{
 			// The picker refreshes its fonts as it opens, and its search box takes the focus.
-			pickerFlyout.Opening += (_, _) => m.PrepareFontPicker();
-			pickerFlyout.Opened += (_, _) => FontSearchBox!.Focus();
+			pickerFlyout.Opening += OnFontPickerOpening;
+			pickerFlyout.Opened += OnFontPickerOpened;
 		}
 
 		InsertBlockButton.Flyout = Flyout(() => BlockItems(m));
@@ -124,7 +124,18 @@ public sealed partial class MainView
 		m.PicturePickerRequested -= OnPicturePickerRequested;
 		m.LinkEditorRequested -= OnLinkEditorRequested;
 		DetachTextColors(m);
+		if (FontPickerButton.Flyout is PopupFlyoutBase pickerFlyout)
+		{
+			pickerFlyout.Opening -= OnFontPickerOpening;
+			pickerFlyout.Opened -= OnFontPickerOpened;
+		}
 	}
+
+	// The picker refreshes the current model's fonts as it opens.
+	private void OnFontPickerOpening(object? sender, EventArgs e) => model?.PrepareFontPicker();
+
+	// The picker's search box takes the focus once it is open.
+	private void OnFontPickerOpened(object? sender, EventArgs e) => FontSearchBox!.Focus();
 
 
 	// A find request opens the find bar.
