@@ -130,8 +130,13 @@ internal sealed partial class Pdf417
     {
         ArgumentNullException.ThrowIfNull(message);
 
-        // Latin-1 turns each character of the message into exactly one byte.
-        return FromBytes(Encoding.Latin1.GetBytes(message.ToString()), null, options, nameof(message));
+        // Latin-1 turns each character of the message into exactly one byte, and replaces one
+        // above U+00FF with '?', so such a character is refused first.
+        string text = message.ToString();
+        foreach (char c in text)
+            if (c > 0xFF) throw new ArgumentException(
+                $"An ISO/IEC 15434 message is written as ISO 8859-1; '{c}' (U+{(int)c:X4}) is not in it.", nameof(message));
+        return FromBytes(Encoding.Latin1.GetBytes(text), null, options, nameof(message));
     }
 
     /// <summary>
