@@ -30,6 +30,20 @@ public class StreamFilterTests
     }
 
     [Fact]
+    public void PngPredictorLooksBackAWholePixelOfTwelveBits()
+    {
+        // Three colours of four bits: a pixel of one and a half bytes, so Sub looks two bytes back.
+        var packed = new MemoryStream();
+        using (var zlib = new System.IO.Compression.ZLibStream(packed, System.IO.Compression.CompressionLevel.Optimal, leaveOpen: true))
+            zlib.Write([1, 0x12, 0x34, 0x44]);
+        Assert.Equal([0x12, 0x34, 0x56], Decode("FlateDecode", packed.ToArray(), new PdfDictionary
+        {
+            [PdfName.Predictor] = PdfInteger.Of(11), [PdfName.Colors] = PdfInteger.Of(3),
+            [PdfName.BitsPerComponent] = PdfInteger.Of(4), [PdfName.Columns] = PdfInteger.Of(2),
+        }));
+    }
+
+    [Fact]
     public void DecodesCcittFaxInOneAndTwoDimensions()
     {
         // One row of eight pixels, white 2, black 4, white 2; black is 0 unless /BlackIs1.
