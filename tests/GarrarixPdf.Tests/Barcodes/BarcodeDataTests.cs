@@ -43,6 +43,9 @@ public sealed class BarcodeDataTests
         HibcData parsed = Hibc.Parse(both);
         Assert.Equal(("A123", "B", "LOT5", new DateOnly(2027, 3, 31)), (parsed.Labeler, parsed.Product, parsed.Secondary!.Lot, parsed.Secondary.Expiry));
         Assert.False(Hibc.IsValid(both[..^1] + (both[^1] == 'A' ? 'B' : 'A')));
+        // "+A123Q0" sums to 83, and 83 mod 43 is 40, the '/': a secondary still links to it.
+        Assert.Equal("+A123Q0/", Hibc.Primary("A123", "Q"));
+        Assert.Equal('/', Hibc.Parse(Hibc.Secondary(new HibcSecondary(Lot: "LOT1"), "+A123Q0/")).LinkCharacter);
 
         // IFA: PZN 12345678 gives the PPN 11 12345678 42.
         Assert.Equal("111234567842", Ppn.FromPzn("12345678"));
