@@ -28,4 +28,14 @@ public class Iso15434Tests
         Assert.Throws<FormatException>(() => Iso15434Message.Parse("[)>\u001E06\u001D1PX"));
         Assert.Throws<InvalidOperationException>(() => Iso15434Message.Parse("[)>\u001E05\u001D0109506000134352\u001E\u0004").Formats[0].DataElements());
     }
+
+    [Fact]
+    public void BarcodesRefuseAMessageOutsideLatin1RatherThanWriteQuestionMarks()
+    {
+        var single = Iso15434Message.Of(new Iso15434Format("06", "1PΩ-1"));
+        var two = Iso15434Message.Of(new Iso15434Format("06", "1PΩ-1"), new Iso15434Format("06", "Q10"));
+        Assert.Throws<ArgumentException>(() => Barcode.DataMatrix(single));
+        Assert.Throws<ArgumentException>(() => Barcode.DataMatrix(two));
+        Assert.Throws<ArgumentException>(() => Barcode.Pdf417(two));
+    }
 }
