@@ -68,6 +68,20 @@ public sealed class ConformanceTests
     }
 
     [Fact]
+    public void PdfA_FindsForbiddenActionsWrittenInPlace()
+    {
+        // The open action and the actions a link runs next are direct dictionaries, not objects of their own.
+        using var file = PdfFile.Open(SamplePdf.Build(
+            "<< /Type /Catalog /Pages 2 0 R /OpenAction << /S /ResetForm >> >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Annots [4 0 R] >>",
+            "<< /Type /Annot /Subtype /Link /Rect [0 0 10 10] /F 4 /A << /S /URI /URI (https://example.com/) /Next [<< /S /Hide /T (x) >>] >> >>"));
+        var report = PdfValidator.Run(file, new ValidationProfile { Standards = [PdfA.A2b] });
+
+        Assert.Equal(2, report.Failures.Count(f => f.Rule == "action-type"));
+    }
+
+    [Fact]
     public void PdfA1a_RoleMap_TakesThePdf14TypesAsStandard()
     {
         using var standard = PdfFile.Open(TaggedSample.Build());
