@@ -31,6 +31,31 @@ public class ChartTests
     }
 
     [Fact]
+    public void TheBuilderKeepsEveryRowAndWhatAPrebuiltSeriesCarries()
+    {
+        // A gap among a category's rows adds nothing to their sum, and a prebuilt series given a
+        // kind keeps its prices and error bars.
+        var prices = new ChartSeries("Price", [10, 12]) { Low = [8, 9], High = [13, 14], Open = [9, 11], ErrorPlus = [1, 2] };
+        var chart = new ChartBuilder()
+            .Column(new[] { ("Q1", 5d), ("Q1", double.NaN), ("Q1", 3d), ("Q2", 4d) }, r => r.Item1, r => r.Item2)
+            .Series(prices, ChartKind.Line)
+            .Build();
+
+        Assert.Equal([8d, 4d], chart.Series[0].Values);
+        Assert.Equal([8d, 9d], chart.Series[1].Low);
+        Assert.Equal([1d, 2d], chart.Series[1].ErrorPlus);
+    }
+
+    [Fact]
+    public void ContrastTurnsToBlackOnAMidToneBackground()
+    {
+        // Grey 0.55 has a luminance of about 0.26: white cannot reach 4.5 on it, black can.
+        var background = DeviceGray.Of(0.55);
+        var color = ChartPalette.EnsureContrast(DeviceGray.Of(0.5), background, 4.5);
+        Assert.True(ChartPalette.ContrastRatio(color, background) >= 4.5);
+    }
+
+    [Fact]
     public void ASparklineStrokesItsLineAndMarksTheLastValue()
     {
         var canvas = new PdfCanvas();
