@@ -1,6 +1,7 @@
 using Garrarix.Pdf;
 using Garrarix.Pdf.Conformance;
 using Garrarix.Pdf.Licensing;
+using Garrarix.Pdf.Objects;
 using GarrarixPdf.Tests.Core;
 using GarrarixPdf.Tests.Licensing;
 
@@ -126,6 +127,33 @@ public sealed class ConformanceTests
         Assert.True(result.IsConformant, result.Report.ToString());
         using var converted = PdfFile.Open(result.Data);
         Assert.True(PdfValidator.Validate(converted, PdfX.X4).IsValid);
+    }
+
+    [Fact]
+    public void PdfX_ConvertTurnsOverprintBackOnAfterTheWhitePaint()
+    {
+        // White is filled under overprint, then a form is drawn with no state operator between.
+        const string content = "/G1 gs 1 g 0 0 5 5 re f /Fm Do";
+        const string form = "0 0 1 rg 0 0 2 2 re f";
+        var pdf = SamplePdf.Build(
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 4 0 R /Resources << /ExtGState << /G1 << /OP true /op true /OPM 1 >> >> /XObject << /Fm 5 0 R >> >> >>",
+            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
+            $"<< /Type /XObject /Subtype /Form /BBox [0 0 10 10] /Length {form.Length} >>\nstream\n{form}\nendstream");
+        var result = PdfX.Convert(pdf, PdfX.X4, new PdfXConversionOptions
+        {
+            OutputIntentProfile = PrinterProfileHeader(),
+            OutputConditionIdentifier = "Custom",
+            Title = "Sample",
+        });
+
+        using var converted = PdfFile.Open(result.Data);
+        var page = (PdfDictionary)converted.Catalog.GetDictionary(PdfName.Pages)!.GetArray(PdfName.Kids)!.Get(0)!;
+        var written = System.Text.Encoding.Latin1.GetString(page.GetStream(PdfName.Contents)!.ReadDecoded());
+        // The state that turns overprint off for the white fill goes before its path; the one that
+        // turns it back on for the form goes after the fill.
+        Assert.Matches(@"^/G1 gs 1 g /\S+ gs\s+0 0 5 5 re f /\S+ gs\s+/Fm Do", written);
     }
 
     [Fact]
