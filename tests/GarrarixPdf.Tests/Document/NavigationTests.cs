@@ -29,6 +29,16 @@ public sealed class NavigationTests
     }
 
     [Fact]
+    public void OutlineLevel_CountsFromZeroAtTheRootsChildren()
+    {
+        using var document = PdfDocument.Create();
+        document.Pages.Add();
+        document.Outline.Add("Intro", document.Pages[0], children: item => item.Add("Details", document.Pages[0]));
+
+        Assert.Equal([0, 1], document.Outline.All().Select(i => i.Level).ToArray());
+    }
+
+    [Fact]
     public void NamedDestinations_RefuseADestinationThatIsItselfNamed()
     {
         using var document = PdfDocument.Create();
