@@ -41,6 +41,23 @@ public sealed class ImagesAndLayersTests
     }
 
     [Fact]
+    public void Layer_RemovedFromAboveItsChildren_LiftsThemToItsLevel()
+    {
+        using var document = PdfDocument.Create();
+        document.Pages.Add();
+        var parent = document.Layers.Add("Parent");
+        document.Layers.Add("First", parent: parent);
+        document.Layers.Add("Second", parent: parent);
+        document.Layers.Add("Other");
+
+        Assert.True(document.Layers.Remove(parent));
+
+        using var reopened = PdfDocument.Open(document.ToArray());
+        Assert.Null(reopened.Layers.Find("First")!.Parent);
+        Assert.Null(reopened.Layers.Find("Second")!.Parent);
+    }
+
+    [Fact]
     public void Layer_RemovedWithItsContent_LeavesTheRestOfThePage()
     {
         using var document = PdfDocument.Create();
