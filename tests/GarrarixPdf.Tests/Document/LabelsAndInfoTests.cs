@@ -29,4 +29,21 @@ public sealed class LabelsAndInfoTests
         Assert.Equal(PdfDuplex.DuplexFlipLongEdge, document.ViewerPreferences.Duplex);
         Assert.Equal(PdfTransitionStyle.Dissolve, document.Pages[0].Transition!.Style);
     }
+
+    [Fact]
+    public void Transition_ReadWithADirectionItsStyleDoesNotUse_IsWrittenBack()
+    {
+        using var document = PdfDocument.Create();
+        var page = document.Pages.Add();
+        page.Dictionary[Objects.PdfName.Of("Trans")] = new Objects.PdfDictionary
+        {
+            { Objects.PdfName.Of("S"), Objects.PdfName.Of("Dissolve") },
+            { Objects.PdfName.Of("Di"), Objects.PdfInteger.Of(315) },
+        };
+
+        page.Transition = page.Transition! with { Seconds = 2 };
+
+        using var reopened = PdfDocument.Open(document.ToArray());
+        Assert.Equal((PdfTransitionStyle.Dissolve, 2.0), (reopened.Pages[0].Transition!.Style, reopened.Pages[0].Transition!.Seconds));
+    }
 }
