@@ -76,6 +76,13 @@ public sealed class EInvoiceRuleTests
     }
 
     [Fact]
+    public void SkontoLines_PassBrDe18BesideAFreeTextLineHoldingTwoHashes()
+    {
+        Assert.True(Skonto.IsValid("#SKONTO#TAGE=14#PROZENT=2.00#\nSee clause #4 and #5 of the contract\n"));
+        Assert.False(Skonto.IsValid("#SKONTO#TAGE=14#PROZENT=2.00#"));
+    }
+
+    [Fact]
     public void VisibleCheck_FindsTheInvoiceOnItsComposedPagesAndReportsAnotherNumber()
     {
         Invoice invoice = InvoiceSample.Create();
