@@ -99,6 +99,16 @@ public class CanvasTests
         Assert.Throws<FormatException>(() => PdfMatrix3D.ParseCss("skewX(90deg)", 0, 0));
     }
 
+    [Fact]
+    public void AReversedPathKeepsTheFirstSegmentOfASubpathThatFollowsAClose()
+    {
+        // After the close the line to (0, 10) starts at the subpath start (0, 0), with no move.
+        PdfPoint a = new(0, 0), b = new(10, 0), c = new(10, 10), d = new(0, 10);
+        var path = new PdfPath([PdfPathVerb.MoveTo, PdfPathVerb.LineTo, PdfPathVerb.LineTo, PdfPathVerb.Close, PdfPathVerb.LineTo], [a, b, c, d]);
+        var expected = new PdfPath([PdfPathVerb.MoveTo, PdfPathVerb.LineTo, PdfPathVerb.LineTo, PdfPathVerb.Close, PdfPathVerb.MoveTo, PdfPathVerb.LineTo], [c, b, a, d, a]);
+        Assert.Equal(expected.ToSvgData(), path.Reverse().ToSvgData());
+    }
+
     private static PdfObject First(PdfDictionary resources, string category)
     {
         var value = resources.GetDictionary(PdfName.Of(category))!.First().Value;
