@@ -63,6 +63,32 @@ public class WebPTests
     }
 
     [Fact]
+    public void AnOpaqueFrameBlendedOntoTheCanvasKeepsItsColours()
+    {
+        var dir = Directory.CreateTempSubdirectory();
+        try
+        {
+            var png = Path.Combine(dir.FullName, "in.png");
+            File.WriteAllBytes(png, PngWriter.Encode(Picture(9, 7, false), 9, 7, 3));
+            var webp = Path.Combine(dir.FullName, "out.webp");
+            Run("cwebp", $"-quiet -lossless {png} -o {webp}");
+            // The still picture's VP8L chunk becomes the one frame of an animation, blended (flag
+            // 0) over the empty canvas.
+            byte[] still = File.ReadAllBytes(webp)[12..];
+            byte[] anmf = [.. "ANMF"u8, .. BitConverter.GetBytes(16 + still.Length), 0, 0, 0, 0, 0, 0, 8, 0, 0, 6, 0, 0, 100, 0, 0, 0, .. still];
+            byte[] chunks = [.. "VP8X"u8, 10, 0, 0, 0, 2, 0, 0, 0, 8, 0, 0, 6, 0, 0, .. "ANIM"u8, 6, 0, 0, 0, 0, 0, 0, 0, 0, 0, .. anmf];
+            byte[] file = [.. "RIFF"u8, .. BitConverter.GetBytes(4 + chunks.Length), .. "WEBP"u8, .. chunks];
+
+            var frame = PdfImages.Decode(file, false, null)[0];
+            Assert.Equal(Picture(9, 7, false), frame.Samples.ToArray());
+        }
+        finally
+        {
+            dir.Delete(true);
+        }
+    }
+
+    [Fact]
     public void DataNoCodecReadsOrADamagedWebPIsRefused()
     {
         Assert.Equal(ImageFormat.Unknown, PdfImages.DetectFormat("GIF7"u8));
