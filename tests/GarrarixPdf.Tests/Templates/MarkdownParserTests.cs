@@ -29,6 +29,13 @@ public class MarkdownParserTests
     }
 
     [Fact]
+    public void ALinkDestinationTakesAnEscapedParenthesisAndEntities()
+    {
+        var link = Assert.Single(InlineParser.Parse("[a](b\\)c&amp;d) e", new Dictionary<string, (string, string?)>()), r => r.Url is not null);
+        Assert.Equal(("a", "b)c&d"), (link.Text, link.Url));
+    }
+
+    [Fact]
     public void BlocksOfADocumentAreRead()
     {
         var (blocks, references) = BlockParser.Parse("""
