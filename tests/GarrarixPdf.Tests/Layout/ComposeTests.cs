@@ -128,6 +128,21 @@ public class ComposeTests
     }
 
     [Fact]
+    public void ATableMovedWholeToTheNextPageKeepsItsHead()
+    {
+        // The kept-together row does not fit below the space, so the table starts on page two.
+        List<string> pages = PageTexts(Pdf.Compose(d => d.Flow(f =>
+        {
+            f.Text("Before").Space(300);
+            f.Table(t => t.Columns("1fr").RepeatHead(false).Head("Heading")
+                .Row(r => r.Cell(c => c.Text("Tall row").Space(450)), keepTogether: true));
+        })).ToArray());
+
+        Assert.Equal(2, pages.Count);
+        Assert.Contains("(Heading)", pages[1]);
+    }
+
+    [Fact]
     public void AStrictDocumentRefusesAReferenceToNothing()
     {
         var document = Pdf.Compose(d => d.Strict().Flow(f =>
