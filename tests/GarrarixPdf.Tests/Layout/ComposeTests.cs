@@ -143,6 +143,14 @@ public class ComposeTests
     }
 
     [Fact]
+    public void AnUnpairedSurrogateIsReportedAsAMissingCharacter()
+    {
+        LayoutResult layout = Pdf.Compose(d => d.Fonts(f => f.Add("DejaVu", "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"))
+            .Styles(s => s.Base(b => b.Font("DejaVu"))).Flow(f => f.Text("a\uD800b"))).Layout();
+        Assert.Contains(layout.Diagnostics, x => x.Kind == LayoutDiagnosticKind.MissingGlyphs);
+    }
+
+    [Fact]
     public void AStrictDocumentRefusesAReferenceToNothing()
     {
         var document = Pdf.Compose(d => d.Strict().Flow(f =>
