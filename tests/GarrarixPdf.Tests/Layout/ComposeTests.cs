@@ -151,6 +151,18 @@ public class ComposeTests
     }
 
     [Fact]
+    public async Task AStreamThatCannotBeWrittenFailsTheStreamedWrite()
+    {
+        // Enough pages that the first part of the file is written while the layout still runs.
+        var document = Pdf.Compose(d => d.StrictStreaming().Flow(f =>
+        {
+            for (int i = 0; i < 1000; i++)
+                f.Text("Page " + i).PageBreak();
+        }));
+        await Assert.ThrowsAsync<NotSupportedException>(() => document.StreamAsync(new MemoryStream([], false)));
+    }
+
+    [Fact]
     public void AStrictDocumentRefusesAReferenceToNothing()
     {
         var document = Pdf.Compose(d => d.Strict().Flow(f =>
