@@ -279,7 +279,7 @@ public sealed class PdfConicGradientBrush : PdfGradientBrush
         // the sweep starts and ends on the repeated stops.
         var spread = new List<PdfGradientStop> { new(0, ColorAt(cycles.ToArray(), space, 0, true)) };
         spread.AddRange(cycles.Where(static stop => stop.Offset > 0 && stop.Offset < 1));
-        spread.Add(new PdfGradientStop(1, ColorAt(cycles.ToArray(), space, 1, false)));
+        spread.Add(new PdfGradientStop(1, ColorAt(cycles.ToArray(), space, 1, true)));
         return [.. spread];
     }
 }
