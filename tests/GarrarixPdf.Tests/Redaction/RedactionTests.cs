@@ -106,4 +106,20 @@ public sealed class RedactionTests
         Assert.Empty(document.Search("Public"));
         Assert.Single(document.Search("Open"));
     }
+
+    [Fact]
+    public void Sanitize_Actions_RemovesAWebLink()
+    {
+        using var document = PdfDocument.Open(SamplePdf.Build(
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] /Annots [4 0 R] >>",
+            "<< /Type /Annot /Subtype /Link /Rect [10 10 50 30] /A << /S /URI /URI (https://example.com/) >> >>"));
+
+        var result = PdfSanitizer.Sanitize(document, PdfSanitizeParts.Actions);
+
+        Assert.Equal(1, result.ActionsRemoved);
+        var link = (PdfDictionary)document.Pages[0].Dictionary.GetArray(PdfName.Of("Annots"))![0].Resolve();
+        Assert.Null(link.Get(PdfName.Of("A")));
+    }
 }

@@ -168,4 +168,46 @@ public class TemplateEngineTests
         Assert.Contains(marker, System.Text.Encoding.Latin1.GetString(pdf));
         Assert.Contains("Hello", TextOf(pdf));
     }
+
+    [Fact]
+    public void SmallerAndLargerFontSizesStepFromTheParentSize()
+    {
+        var template = new TemplateEngine().Parse("""
+            <document xmlns="urn:garrarix:pdf:template:1">
+              <style>.parent { font-size: 24pt } .smaller { font-size: smaller } .larger { font-size: larger }</style>
+              <flow><box class="parent"><text class="smaller">S</text><text class="larger">L</text></box></flow>
+            </document>
+            """);
+        Assert.False(template.HasErrors, string.Join("\n", template.Diagnostics));
+
+        var page = new PdfExtractor(PdfFile.Open(template.Render(TemplateData.FromJson("{}")).ToArray())).GetPage(0);
+
+        Assert.Equal(20, page.Glyphs.Single(g => g.Text == "S").FontSize, 2);
+        Assert.Equal(28.8, page.Glyphs.Single(g => g.Text == "L").FontSize, 2);
+    }
+
+    [Fact]
+    public void ValuesGivenFromCodeKeepTheirKind()
+    {
+        var template = new TemplateEngine().Parse("""
+            <document xmlns="urn:garrarix:pdf:template:1">
+              <flow>
+                <text>At {at | date}</text>
+                <if test="zero"><text>Zero is true</text></if>
+                <if test="none"><text>An empty list is true</text></if>
+              </flow>
+            </document>
+            """);
+        var data = new Dictionary<string, object?>
+        {
+            ["at"] = new TimeOnly(14, 30),
+            ["zero"] = System.Text.Json.Nodes.JsonValue.Create(0),
+            ["none"] = new System.Text.Json.Nodes.JsonArray(),
+        };
+
+        var text = TextOf(template.Render(data, "en-GB").ToArray());
+
+        Assert.Contains("At 14:30", text);
+        Assert.DoesNotContain("true", text);
+    }
 }
