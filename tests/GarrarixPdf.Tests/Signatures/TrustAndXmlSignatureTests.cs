@@ -1,3 +1,4 @@
+using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -60,6 +61,35 @@ public sealed class TrustAndXmlSignatureTests
         Assert.Equal(PdfSignatureIntegrity.Valid, Assert.Single(CadesValidator.Validate(detached, content, options).Signatures).Integrity);
         Assert.NotEqual(PdfSignatureIntegrity.Valid,
             Assert.Single(CadesValidator.Validate(detached, Encoding.UTF8.GetBytes("another invoice"), options).Signatures).Integrity);
+    }
+
+    [Fact]
+    public async Task Cades_UnsignedAttributesAreAddedAndReplaced_OnASignatureWithIndefiniteLengths()
+    {
+        using RSA key = RSA.Create(2048);
+        using X509Certificate2 certificate = SelfSigned(key);
+        using var signer = new CertificateSigner(certificate);
+        byte[] der = await CadesBaseline(signer, Encoding.UTF8.GetBytes("an invoice"), false);
+
+        // The same signature with indefinite lengths on ContentInfo, SignedData and the encapsulated content, as BER allows.
+        static byte[] Indefinite(byte tag, params byte[][] parts) => [tag, 0x80, .. parts.SelectMany(p => p), 0, 0];
+        AsnReader outer = new AsnReader(der, AsnEncodingRules.DER).ReadSequence();
+        byte[] contentType = outer.ReadEncodedValue().ToArray();
+        AsnReader signedData = outer.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0)).ReadSequence();
+        List<byte[]> parts = [];
+        while (signedData.HasData) parts.Add(signedData.ReadEncodedValue().ToArray());
+        AsnReader encapsulated = new AsnReader(parts[2], AsnEncodingRules.DER).ReadSequence();
+        parts[2] = Indefinite(0x30, encapsulated.ReadEncodedValue().ToArray(),
+            Indefinite(0xA0, encapsulated.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0)).ReadEncodedValue().ToArray()));
+        byte[] ber = Indefinite(0x30, contentType, Indefinite(0xA0, Indefinite(0x30, [.. parts])));
+
+        byte[] attribute = CadesArchive.Attribute("1.2.3.4", [0x05, 0x00]);
+        var options = new AdesValidationOptions { TrustedRoots = [certificate] };
+        foreach (byte[] extended in new[] { CadesArchive.AddUnsignedAttribute(ber, attribute), CadesArchive.WithUnsignedAttributes(ber, 0, [attribute]) })
+        {
+            Assert.Contains(CadesArchive.ReadSigner(CadesArchive.Read(extended).Signers[0]).UnsignedAttributes, a => a.Type == "1.2.3.4");
+            Assert.Equal(PdfSignatureIntegrity.Valid, Assert.Single(CadesValidator.Validate(extended, null, options).Signatures).Integrity);
+        }
     }
 
     private const string Tl = TrustedList.Namespace;
