@@ -45,6 +45,20 @@ public class SvgTests
     }
 
     [Fact]
+    public void TheFontShorthandTakesALightNumericWeightAheadOfTheSize()
+    {
+        string Drawn(string font)
+        {
+            var canvas = new PdfCanvas();
+            SvgDocument.Parse($"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"200\" height=\"50\"><text x=\"5\" y=\"30\" {font}>Hello</text></svg>").Draw(canvas, 0, 0);
+            canvas.EnsureComplete();
+            return Encoding.Latin1.GetString(canvas.Content.Span);
+        }
+
+        Assert.Equal(Drawn("font-family=\"Helvetica\" font-size=\"20\""), Drawn("style=\"font: 400 20px Helvetica\""));
+    }
+
+    [Fact]
     public void MalformedOrOversizedDocumentsAreRefused()
     {
         Assert.Throws<SvgException>(() => SvgDocument.Parse("<svg><g></svg>"));
