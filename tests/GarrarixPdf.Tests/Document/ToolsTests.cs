@@ -64,6 +64,16 @@ public sealed class ToolsTests
     }
 
     [Fact]
+    public void BlankPages_CountABlueFillWhoseColourIsSetByScAfterRg()
+    {
+        using var document = PdfDocument.Create();
+        // rg makes the space DeviceRGB again, so "0 0 1 sc" is blue, not the white of a gray 1.
+        document.Pages.Add(PdfPageSize.A4).Overlay(canvas => canvas.Raw("/DeviceGray cs 0 0 1 rg 0 0 1 sc 0 0 100 100 re f"u8));
+
+        Assert.False(PdfBlankPages.IsBlank(document.Pages[0]));
+    }
+
+    [Fact]
     public void Csv_BecomesATableAcrossPages()
     {
         var csv = "id;name\n" + string.Join("\n", Enumerable.Range(1, 200).Select(i => $"{i};Item {i}"));
