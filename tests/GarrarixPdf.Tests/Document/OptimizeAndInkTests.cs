@@ -56,6 +56,27 @@ public sealed class OptimizeAndInkTests
     }
 
     [Fact]
+    public void ToSize_TriesALowerJpegQuality_WhenTheHighestShrinksNothing()
+    {
+        // A JPEG of noise at quality 20: at quality 100 even a smaller copy comes out larger.
+        var noise = new byte[400 * 400];
+        new Random(7).NextBytes(noise);
+        byte[] saved;
+        using (var created = PdfDocument.Create())
+        {
+            var picture = JpegEncoder.ToXObject(new ImageFrame(400, 400, ImagePixelFormat.Gray, 8, noise), 20);
+            created.Pages.Add(PdfPageSize.A4).Overlay(canvas => canvas.DrawImage(picture, 100, 100, 200, 200));
+            saved = created.ToArray();
+        }
+        using var document = PdfDocument.Open(saved);
+
+        var result = PdfOptimize.ToSize(document, 1000, new PdfShrinkOptions { Scales = [0.9], JpegQualities = [100, 20] });
+
+        Assert.Equal(1, result.ImagesResampled);
+        Assert.Equal(20, result.JpegQuality);
+    }
+
+    [Fact]
     public void Ink_MeasuresTheBlackOfAFillAndOfAnImage()
     {
         using var document = PdfDocument.Create();
