@@ -22,4 +22,19 @@ public sealed class TemplateEditorQuickFixTests
         Assert.True(editor.CanUndo);
         Assert.Null(editor.RenameAttribute(TemplateEditor.PositionOf(renamed), "algn", "align"));
     }
+
+    [Fact]
+    public void TwoClassFixesFromOneListBothStay()
+    {
+        const string source = "<document>\n  <styles><class name=\"alpha\"/><class name=\"beta\"/></styles>\n  <flow><text class=\"alphx betx\">Hello</text></flow>\n</document>";
+        var editor = new TemplateEditor(Encoding.UTF8.GetBytes(source));
+        var problem = new Garrarix.Pdf.Designer.Services.PreviewDiagnostic(
+            Garrarix.Pdf.Designer.Services.PreviewSeverity.Error, "AXT0107", "Unknown class", 3, 10);
+
+        var fixes = QuickFixes.For(editor.Document, problem);
+        fixes.Single(f => f.Title == "Change the class 'alphx' to 'alpha'").Apply(editor);
+        fixes.Single(f => f.Title == "Change the class 'betx' to 'beta'").Apply(editor);
+
+        Assert.Contains("<text class=\"alpha beta\">Hello</text>", editor.Text);
+    }
 }
