@@ -145,4 +145,17 @@ public sealed class TableTests
 
         Assert.Contains("<table columns=\"40mm auto auto\"", model.SourceText);
     }
+
+    [AvaloniaFact]
+    public async Task A_dragged_column_line_writes_the_widths_in_millimetres()
+    {
+        var model = await WithTableAsync();
+        model.Canvas.TextEdit?.CancelCommand.Execute(null);
+        model.Select("cell", 0);
+        var columns = model.TableColumnsOn(1)!;
+
+        await model.ResizeTableColumnsAsync(columns, [30 * 72 / 25.4, 30 * 72 / 25.4, 90 * 72 / 25.4]);
+
+        Assert.Contains("<table columns=\"30mm 30mm 90mm\"", model.Flow());
+    }
 }
