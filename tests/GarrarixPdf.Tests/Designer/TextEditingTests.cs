@@ -244,4 +244,29 @@ public sealed class TextEditingTests
         await model.LastEdit;
         Assert.Matches(@"<footer>\s*<table ", model.SourceText);
     }
+
+    [Fact]
+    public void Asking_for_a_flag_false_turns_it_off()
+    {
+        var editor = new Garrarix.Pdf.Designer.Editing.TemplateEditor(System.Text.Encoding.UTF8.GetBytes(
+            "<document><flow><text bold=\"true\">A</text></flow></document>"));
+        var text = editor.Document.Root!.Descendants().Single(e => e.LocalName == "text");
+
+        var changes = Garrarix.Pdf.Designer.Editing.TextFormat.Changes(text, Garrarix.Pdf.Designer.Editing.TextProperty.Bold, "false");
+
+        Assert.Equal(new KeyValuePair<string, string?>[] { new("bold", null) }, changes);
+    }
+
+    [Fact]
+    public void A_line_break_between_two_formatted_words_in_the_source_reads_as_a_space()
+    {
+        var editor = new Garrarix.Pdf.Designer.Editing.TemplateEditor(System.Text.Encoding.UTF8.GetBytes(
+            "<document><flow><text><strong>Dear</strong>\n<em>reader</em></text></flow></document>"));
+        var text = editor.Document.Root!.Descendants().Single(e => e.LocalName == "text");
+
+        var rich = Garrarix.Pdf.Designer.Editing.RichText.Parse(text)!;
+
+        Assert.Equal("Dear reader", rich.Text);
+        Assert.DoesNotContain("<br", rich.ToMarkup());
+    }
 }
