@@ -105,6 +105,36 @@ public sealed class ClipboardAndMoveTests
     }
 
     [AvaloniaFact]
+    public async Task A_paragraph_copied_with_its_style_on_another_tab_is_pasted_after_the_selected_paragraph()
+    {
+        var files = new TestFiles();
+        var window = DesignerHost.CreateWindow(files);
+        window.Show();
+        var model = (MainViewModel)window.DataContext!;
+        await model.InstalledFontsLoaded;
+        files.ToOpen.Enqueue(new Garrarix.Pdf.Designer.Services.OpenedFile("a.axt", System.Text.Encoding.UTF8.GetBytes("""
+            <?xml version="1.0" encoding="utf-8"?>
+            <document xmlns="urn:garrarix:pdf:template:1" lang="en">
+              <styles><class name="note" size="9"/></styles>
+              <master size="A4" margin="20mm"/>
+              <flow>
+                <text class="note">A note</text>
+              </flow>
+            </document>
+            """)));
+        await model.OpenCommand.ExecuteAsync(null);
+        model.Select("text");
+        await model.CopyElementCommand.ExecuteAsync(null);
+
+        await model.NewTemplateCommand.ExecuteAsync(null);
+        model.Select("text");
+        await model.PasteCommand.ExecuteAsync(null);
+
+        Assert.Matches(@"<flow>\s*<text>Start here\.</text>\s*<text class=""note"">A note</text>\s*</flow>", model.Flow());
+        Assert.Contains("<class name=\"note\" size=\"9\"/>", model.SourceText);
+    }
+
+    [AvaloniaFact]
     public async Task The_pages_keep_the_keyboard_after_the_page_setup_closes_after_a_move_made_in_the_outline_and_after_a_page_added_at_the_end()
     {
         var model = await EditingSteps.NewAsync();
