@@ -184,7 +184,7 @@ public sealed class ToolboxPreviews
     {
         try
         {
-            await before.ConfigureAwait(false);
+            await before.ConfigureAwait(ConfigureAwaitOptions.ForceYielding);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
