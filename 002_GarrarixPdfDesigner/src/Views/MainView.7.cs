@@ -204,7 +204,7 @@ public sealed partial class MainView
         InsertTableButton.Flyout = TableGridFlyout;
         ColumnWidthsButton.Flyout = BuildColumnWidths(m);
 
-        HeaderRowToggle.Click += (_, _) => ToggleSync.Resync(HeaderRowToggle, () => m.IsHeaderRow);
+        HeaderRowToggle.Click += OnHeaderRowToggleClick;
         RepeatRowButton.Flyout = Flyout(() => RepeatItems(m));
         TableLinesButton.Flyout = Flyout(() => TableLinesItems(m));
         CellShadingButton.Flyout = Flyout(() => [.. MainViewModel.ShadingChoices.Select(c =>
@@ -219,6 +219,10 @@ public sealed partial class MainView
             return (object?)item;
         })]);
     }
+
+    // The toggle shows the current model's header-row state once its click has been handled.
+    private void OnHeaderRowToggleClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        => ToggleSync.Resync(HeaderRowToggle, () => model!.IsHeaderRow);
 
     /// <summary>A grid of cells: point at a cell and the matching table is described, click and it's inserted.</summary>
     private Flyout BuildTableGrid(MainViewModel m)

@@ -129,6 +129,7 @@ public sealed partial class MainView
 			pickerFlyout.Opening -= OnFontPickerOpening;
 			pickerFlyout.Opened -= OnFontPickerOpened;
 		}
+		HeaderRowToggle.Click -= OnHeaderRowToggleClick;
 	}
 
 	// The picker refreshes the current model's fonts as it opens.
