@@ -8,237 +8,167 @@ using Garrarix.Pdf.Imaging;
 using Garrarix.Pdf.Objects;
 
 internal sealed partial class SeparationRasterizer {
-    /// <summary>Decoded samples for one image, with everything needed to read a sample by its indices.</summary>
-    private sealed partial class ImageSamples {
-        private ImageSamples(ReadOnlyMemory<byte> data, int width, int height, int bits, int components,
-            InkColorSpace space) {
-            Data = data;
-            Width = width;
-            Height = height;
-            Bits = bits;
-            Components = components;
-            Space = space;
-            // Rows are padded to whole bytes and counted in long to avoid overflow: 3 pixels of
-            // 1-bit gray take (3 + 7) / 8 = 1 byte.
-            RowBytes = (int)(((long)width * components * bits + 7) / 8);
-        }
+    /// <summary>Glyph widths, and vertical metrics, of one font.</summary>
+    private sealed class FontWidths {
+        // Widths are numbers in a document; it controls how many it supplies, so both tables stop growing here.
+        private readonly Dictionary<int, double> _widths = [];
 
-        public ReadOnlyMemory<byte> Data { get; }
-
-        public int Width { get; }
-
-        public int Height { get; }
-
-        public int Bits { get; }
-
-        public int Components { get; }
-
-        public int RowBytes { get; }
-
-        public InkColorSpace Space { get; }
-        /// <summary>
-        /// 16-bit data reports 255 because Raw returns only the high byte.
-        /// </summary>
-        public int MaxRaw => Bits == 16 ? 0xFF : (1 << Bits) - 1;
-
-        public static string? LastFilter(PdfDictionary dictionary) {
-            var filters = Filters(dictionary);
-            // The last filter in the chain is the codec that produced the samples; an array entry
-            // that is not a name reads as an empty string.
-            return filters is { Count: > 0 } ? filters[^1] : null;
-        }
-
-        private static List<string> Filters(PdfDictionary dictionary) {
-            var value = dictionary.Get(PdfName.Filter)?.Resolve();
-            return value switch {
-                PdfName name => [name.ToString()],
-                PdfArray array => [.. array.Select(f => PdfReportBuilder.Name(f) ?? string.Empty)],
-                _ => [],
-            };
-        }
-
-        /// <summary>Opacity samples split off the image data itself, if there are any.</summary>
-        public ImageSamples? Alpha { get; private init; }
-
-        /// <summary>Decodes one JPEG 2000 plane and, when its alpha is declared, its companion too.</summary>
-        private static ImageSamples? Jpx(PdfStream image, InkColorSpace space, int bits, int width, int height,
-            InkRaster raster) {
-            var decoded = image.ReadDecoded();
-            // The full decoded length is spent even when the layout below is rejected.
-            raster.Spend(decoded.Length);
-            var count = (long)width * height;
-            var dictionary = image.Dictionary;
-            var smask = dictionary.Get(PdfName.Of("SMask")) is PdfStream;
-            // A separate SMask stream takes precedence, so any SMaskInData value is then ignored.
-            var alphaInData = smask
-                ? 0
-                : (int)Number(dictionary.Get(PdfName.Of("SMaskInData")), 0);
-            var premultiplied = alphaInData is 1 or 2;
-            var colorSpace = dictionary.Get(PdfName.Of("ColorSpace")) != null;
-            if (count > 0 && dictionary.Get(PdfName.BitsPerComponent) == null) {
-                bits = JpxBits(decoded.Length, count, colorSpace ? Math.Max(1, space.Components) : 0, premultiplied);
-            }
-
-            var sample = bits / 8;
-            // The data must split evenly into whole samples per pixel: a 2 × 2 image of 8-bit
-            // samples in 16 bytes has four channels per pixel.
-            if (bits is not (8 or 16) || count <= 0 || decoded.Length == 0 || decoded.Length % (count * sample) != 0) {
-                return null;
-            }
-
-            var codestream = (int)(decoded.Length / (count * sample));
-            // Without a ColorSpace the channel count decides: a fourth channel is alpha when
-            // SMaskInData is 1 or 2, otherwise the four are CMYK.
-            var components = colorSpace
-                ? Math.Max(1, space.Components)
-                : codestream switch {
-                    1 or 2 => 1,
-                    3 => 3,
-                    4 => premultiplied ? 3 : 4,
-                    _ => 4,
-                };
-
-            var decodedSpace = colorSpace
-                ? space
-                : components switch {
-                    1 => InkColorSpace.Gray,
-                    3 => InkColorSpace.Rgb,
-                    _ => InkColorSpace.Cmyk,
-                };
-            if (codestream == components) {
-                return new ImageSamples(decoded, width, height, bits, components, decodedSpace);
-            }
-
-            // Only one extra channel is accepted, taken as alpha; it is kept as Alpha only for
-            // SMaskInData 1 or 2 and dropped otherwise.
-            if (codestream != components + 1) {
-                return null;
-            }
-
-            var colour = new byte[count * components * sample];
-            var alpha = new byte[count * sample];
-            var stride = codestream * sample;
-            for (long pixel = 0; pixel < count; pixel++) {
-                Array.Copy(decoded, pixel * stride, colour, pixel * components * sample, components * sample);
-                Array.Copy(decoded, (pixel * stride) + (components * sample), alpha, pixel * sample, sample);
-                // SMaskInData 2 means the colour was stored multiplied by this alpha.
-                if (alphaInData == 2) {
-                    Unpremultiply(System.MemoryExtensions.AsSpan(colour, (int)(pixel * components * sample),
-                            components * sample),
-                        System.MemoryExtensions.AsSpan(alpha, (int)(pixel * sample), sample), sample);
-                }
-            }
-
-            return new ImageSamples(colour, width, height, bits, components, decodedSpace) {
-                Alpha = premultiplied
-                    ? new ImageSamples(alpha, width, height, bits, 1, InkColorSpace.Gray)
-                    : null,
-            };
-        }
-
-        /// <summary>Divides premultiplied colour back out by its opacity, rounded and capped at the sample maximum.</summary>
-        private static void Unpremultiply(Span<byte> colour, ReadOnlySpan<byte> alpha, int sampleBytes) {
-            var max = sampleBytes == 2 ? 65535 : 255;
-            var opacity = sampleBytes == 2 ? (alpha[0] << 8) | alpha[1] : alpha[0];
-            // Fully transparent and fully opaque pixels stay as they are; zero opacity would
-            // otherwise divide by zero.
-            if (opacity == 0 || opacity == max) {
-                return;
-            }
-
-            for (var i = 0; i < colour.Length; i += sampleBytes) {
-                var value = sampleBytes == 2 ? (colour[i] << 8) | colour[i + 1] : colour[i];
-                // An 8-bit value of 64 at opacity 128 becomes 64 × 255 / 128 = 127.5, rounded to
-                // 128; 200 at opacity 100 gives 510 and caps at 255.
-                var scaled = Math.Min(max, (int)Math.Round(value * (double)max / opacity));
-                if (sampleBytes == 2) {
-                    colour[i] = (byte)(scaled >> 8);
-                    colour[i + 1] = (byte)scaled;
-                }
-                else {
-                    colour[i] = (byte)scaled;
-                }
-            }
-        }
-
-        /// <summary>The raw sample of one component at a pixel; 16-bit samples give their high byte.</summary>
-        public int Raw(int row, int column, int component) {
-            var data = Data.Span;
-            var index = column * Components + component;
-            // Sub-byte samples are read from the high bits first: with 4-bit data, index 3 is the
-            // low nibble of byte 1, shifted by 8 - 4 - 4 = 0.
-            return Bits switch {
-                8 => data[(row * RowBytes) + index],
-                16 => data[(row * RowBytes) + (index * 2)],
-                _ => (data[(row * RowBytes) + ((index * Bits) / 8)] >>
-                        (8 - Bits - (index * Bits) % 8)) &
-                    ((1 << Bits) - 1),
-            };
-        }
-
-        /// <summary>Whether a pixel falls inside the stream's colour key ranges (ISO 32000-2 8.9.6.4, raw sample values).</summary>
-        public bool InKeyRange(int row, int column, double[] ranges) {
-            var data = Data.Span;
-            for (var c = 0; c < Components; c++) {
-                // Keys are compared against full 16-bit values here, unlike Raw; ranges must hold
-                // two numbers per component.
-                var raw = Bits == 16
-                    ? (data[(row * RowBytes) + (((column * Components) + c) * 2)] << 8) |
-                      data[(row * RowBytes) + (((column * Components) + c) * 2) + 1]
-                    : Raw(row, column, c);
-                if (raw < ranges[2 * c] || raw > ranges[(2 * c) + 1]) {
-                    return false;
-                }
-            }
-
-            return true;
-        }
-
-        /// <summary>The raw samples packed into one integer, or -1 where that no longer fits.</summary>
-        public long Key(int row, int column) {
-            // An eighth byte would reach the sign bit and could collide with -1 or another key;
-            // each component adds one byte, and 16-bit samples add their high byte.
-            if (Components > 7) {
-                return -1;
-            }
-
-            long value = 0;
-            for (var c = 0; c < Components; c++) {
-                value = (value << 8) | (uint)Raw(row, column, c);
-            }
-
-            return value;
-        }
-
-        public void Components01(int row, int column, double[] decode, Span<double> destination) {
-            var max = Bits == 16 ? 255 : (1 << Bits) - 1;
-            // Writes stop at whichever of Components and destination is shorter.
-            for (var c = 0; c < Components && c < destination.Length; c++) {
-                var raw = Raw(row, column, c);
-                if (Space.Kind == InkSpaceKind.Indexed) {
-                    // An Indexed sample is mapped through Decode alone; without one it stays the index.
-                    destination[c] = decode.Length >= 2 ? decode[0] + (raw * (decode[1] - decode[0]) / max) : raw;
-                }
-                else {
-                    var range = decode.Length == 0 ? Space.Kind == InkSpaceKind.Lab ? LabDecode : Space.Range ?? decode :
-                        decode;
-                    // Decode maps raw samples linearly: 8-bit 128 with [0 1] gives about 0.502; a
-                    // missing pair falls back to 0 and 1.
-                    var low = 2 * c < range.Length ? range[2 * c] : 0;
-                    var high = 2 * c + 1 < range.Length ? range[(2 * c) + 1] : 1;
-                    destination[c] = low + (raw * (high - low) / max);
-                }
-            }
-        }
-
-        private static double[] LabDecode { get; } = [0, 100, -100, 100, -100, 100];
+        private readonly Dictionary<int, (double mX, double mY, double vy)> _vertical = [];
 
         /// <summary>
-        /// The byte cap is four times the pixel cap.
+        /// Stays at half an em only when the font supplies neither DW nor Widths.
         /// </summary>
-        private static PdfImageOptions JpegLimits { get; } = new() {
-            MaxPixels = 67_108_864,
-            MaxDecodedBytes = 268_435_456,
-        };
+        private double _default = 0.5;
+
+        /// <summary>
+        /// 0.88 and -1 match the DW2 fallbacks of 880 and -1000 below, so a font without DW2 gets
+        /// the same metrics.
+        /// </summary>
+        private double _defaultVy = 0.88;
+
+        private double _defaultW1 = -1;
+
+        public bool TwoByte { get; private set; }
+
+        public bool IsType3 { get; private set; }
+
+        public bool Vertical { get; private set; }
+
+        public double Width(int code) => _widths.TryGetValue(code, out var width) ? width : _default;
+
+        /// <summary>
+        /// Without a W2 entry the origin sits at half the horizontal width: a w0 of 0.6 gives (-1,
+        /// 0.3, 0.88) with the default DW2.
+        /// </summary>
+        public (double mX, double mY, double vy) VerticalMetrics(int cid, double w0) =>
+            _vertical.TryGetValue(cid, out var v) ? v : (_defaultW1, w0 / 2, _defaultVy);
+
+        public static FontWidths From(PdfDictionary font) {
+            var result = new FontWidths();
+            var subtype = PdfReportBuilder.Name(font.Get(PdfName.Subtype));
+            result.IsType3 = subtype == "Type3";
+            if (subtype == "Type0") {
+                result.TwoByte = true;
+                var descendants = font.GetArray(PdfName.Of("DescendantFonts"));
+                // Only the first descendant is read; a Type0 font without one keeps the 0.5
+                // default and no widths.
+                if (descendants is { Count: > 0 } && descendants[0].Resolve() is PdfDictionary cid) {
+                    result._default = Number(cid.Get(PdfName.Of("DW")), 1000) / 1000.0;
+                    result.ReadVertical(font, cid);
+                    var w = cid.GetArray(PdfName.Of("W"));
+                    var written = 0;
+                    // W mixes two forms: "10 [500 600]" sets codes 10 and 11 to 0.5 and 0.6, and
+                    // "20 25 700" sets codes 20 through 25 to 0.7. One shared count limits both
+                    // forms.
+                    for (var i = 0; w != null && i < w.Count && written < MaxWidthEntries;) {
+                        var start = (int)Number(w[i].Resolve(), 0);
+                        if (i + 1 < w.Count && w[i + 1].Resolve() is PdfArray individual) {
+                            for (var k = 0;
+                                 k < individual.Count && written < MaxWidthEntries;
+                                 k++, written++) {
+                                result._widths[start + k] = Number(individual[k].Resolve(), 0) / 1000.0;
+                            }
+
+                            i += 2;
+                        }
+                        else if (i + 2 < w.Count) {
+                            // A non-numeric end defaults to start, giving a single code; a range
+                            // never spans more than 65536 codes, and an end below start writes
+                            // nothing but still consumes three items.
+                            var last = (int)Math.Min(Number(w[i + 1].Resolve(), start), start + 65535);
+                            var width = Number(w[i + 2].Resolve(), 0) / 1000.0;
+                            for (var c = start; c <= last && written < MaxWidthEntries;
+                                 c++, written++) {
+                                result._widths[c] = width;
+                            }
+
+                            i += 3;
+                        }
+                        else {
+                            // A trailing entry too short for either form ends the parse.
+                            break;
+                        }
+                    }
+                }
+            }
+            else {
+                // Glyph widths are 1/1000 text space for ordinary fonts; Type 3 glyph space is whatever
+                // FontMatrix says, so the factor is taken from it.
+                var scale = 0.001;
+                if (result.IsType3) {
+                    var matrix = font.GetArray(PdfName.Of("FontMatrix"));
+                    if (matrix is { Count: 6 }) {
+                        // Only the horizontal scale is taken: FontMatrix [0.01 0 0 0.01 0 0] turns
+                        // a width of 50 into 0.5.
+                        scale = Number(matrix[0].Resolve(), 0.001);
+                    }
+                }
+
+                var first = (int)Number(font.Get(PdfName.Of("FirstChar")), 0);
+                var widths = font.GetArray(PdfName.Of("Widths"));
+                if (widths != null) {
+                    for (var i = 0; i < widths.Count && i < 65536; i++) {
+                        result._widths[first + i] = Number(widths[i].Resolve(), 0) * scale;
+                    }
+
+                    // With a Widths array, codes outside it fall back to MissingWidth, or to zero
+                    // when there is none.
+                    result._default =
+                        font.GetDictionary(PdfName.Of("FontDescriptor"))?.Get(PdfName.Of("MissingWidth")) is { } mw
+                            ? Number(mw, 0) * scale
+                            : 0;
+                }
+            }
+
+            return result;
+        }
+
+        private void ReadVertical(PdfDictionary font, PdfDictionary cid) {
+            var encoding = font.Get(PdfName.Of("Encoding"))?.Resolve();
+            // A named CMap counts as vertical by its "-V" suffix, and an embedded CMap by WMode 1;
+            // anything else is horizontal.
+            Vertical = encoding is PdfName name
+                ? name.ToString().EndsWith("-V", StringComparison.Ordinal)
+                : encoding is PdfStream stream && stream.Dictionary.GetInt(PdfName.Of("WMode"), 0) == 1;
+            var dw2 = cid.GetArray(PdfName.Of("DW2"));
+            if (dw2 is { Count: 2 }) {
+                _defaultVy = Number(dw2[0].Resolve(), 880) / 1000.0;
+                _defaultW1 = Number(dw2[1].Resolve(), -1000) / 1000.0;
+            }
+
+            var w2 = cid.GetArray(PdfName.Of("W2"));
+            var written = 0;
+            for (var i = 0; w2 != null && i < w2.Count && written < MaxWidthEntries;) {
+                var start = (int)Number(w2[i].Resolve(), 0);
+                if (i + 1 < w2.Count && w2[i + 1].Resolve() is PdfArray individual) {
+                    // Every three numbers describe one CID, so k / 3 is its offset from start; a
+                    // trailing partial triple is dropped.
+                    for (var k = 0;
+                         k + 2 < individual.Count && written < MaxWidthEntries;
+                         k += 3, written++) {
+                        _vertical[start + (k / 3)] = (
+                            Number(individual[k].Resolve(), 0) / 1000.0,
+                            Number(individual[k + 1].Resolve(), 0) / 1000.0,
+                            Number(individual[k + 2].Resolve(), 0) / 1000.0);
+                    }
+
+                    i += 2;
+                }
+                else if (i + 4 < w2.Count) {
+                    var last = (int)Math.Min(Number(w2[i + 1].Resolve(), start), start + 65535);
+                    var triple = (Number(w2[i + 2].Resolve(), 0) / 1000.0,
+                        Number(w2[i + 3].Resolve(), 0) / 1000.0,
+                        Number(w2[i + 4].Resolve(), 0) / 1000.0);
+                    for (var c = start; c <= last && written < MaxWidthEntries; c++, written++) {
+                        _vertical[c] = triple;
+                    }
+
+                    i += 5;
+                }
+                else {
+                    break;
+                }
+            }
+        }
     }
 }

@@ -1,207 +1,244 @@
 namespace Garrarix.Pdf.Tools;
 
 using System.Buffers;
+using Garrarix.Pdf.Document;
 using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Graphics;
 using Garrarix.Pdf.Imaging;
 using Garrarix.Pdf.Objects;
 
 internal sealed partial class SeparationRasterizer {
-    /// <summary>A shading evaluated as a function of position; pixels outside its geometry carry no ink.</summary>
-    private sealed class ShadingPaint {
-        /// <summary>
-        /// The parameter is quantised to 513 steps, and each step's ink is evaluated at most once.
-        /// </summary>
-        private const int Steps = 512;
-
-        private readonly int _type;
-
-        private readonly double[]? _coords;
-
-        private readonly bool _extendStart;
-
-        private readonly bool _extendEnd;
-
-        private readonly double _t0;
-
-        private readonly double _t1;
-
-        private readonly PdfMatrix _inverse;
-
-        private readonly PdfObject _function;
-
-        private readonly InkColorSpace _space;
-
-        private readonly SeparationRasterizer _owner;
-
-        private readonly InkValue?[] _inks = new InkValue?[Steps + 1];
-
-        /// <summary>
-        /// Kept apart from _inks so a step whose function failed stays null, is not evaluated
-        /// again, and warns only once.
-        /// </summary>
-        private readonly bool[] _evaluated = new bool[Steps + 1];
-
-        private ShadingPaint(int type, double[]? coords, bool extendStart, bool extendEnd, double t0, double t1,
-            PdfMatrix inverse, PdfObject function, InkColorSpace space, SeparationRasterizer owner) {
-            _type = type;
-            _coords = coords;
-            _extendStart = extendStart;
-            _extendEnd = extendEnd;
-            _t0 = t0;
-            _t1 = t1;
-            _inverse = inverse;
-            _function = function;
-            _space = space;
-            _owner = owner;
+    /// <summary>Decoded samples for one image, with everything needed to read a sample by its indices.</summary>
+    private sealed partial class ImageSamples {
+        private ImageSamples(ReadOnlyMemory<byte> data, int width, int height, int bits, int components,
+            InkColorSpace space) {
+            Data = data;
+            Width = width;
+            Height = height;
+            Bits = bits;
+            Components = components;
+            Space = space;
+            // Rows are padded to whole bytes and counted in long to avoid overflow: 3 pixels of
+            // 1-bit gray take (3 + 7) / 8 = 1 byte.
+            RowBytes = (int)(((long)width * components * bits + 7) / 8);
         }
 
+        public ReadOnlyMemory<byte> Data { get; }
+
+        public int Width { get; }
+
+        public int Height { get; }
+
+        public int Bits { get; }
+
+        public int Components { get; }
+
+        public int RowBytes { get; }
+
+        public InkColorSpace Space { get; }
         /// <summary>
-        ///     Reads an axial or radial shading; null for any other type, or when its geometry,
-        ///     its function or the device transform is unusable.
+        /// 16-bit data reports 255 because Raw returns only the high byte.
         /// </summary>
-        public static ShadingPaint? Create(SeparationRasterizer owner, PdfDictionary? shading,
-            PdfDictionary? resources, PdfMatrix toDevice) {
-            if (shading == null) {
-                return null;
-            }
+        public int MaxRaw => Bits == 16 ? 0xFF : (1 << Bits) - 1;
 
-            var type = shading.GetInt(PdfName.Of("ShadingType"), 0);
-            var coords = InkFunctions.Numbers(shading.GetArray(PdfName.Of("Coords")), []);
-            // Axial needs four coordinates and radial six; the device transform must invert
-            // because pixels are mapped back into shading space.
-            if (type is not (2 or 3) || coords.Length < (type == 2 ? 4 : 6) ||
-                coords.Any(c => !double.IsFinite(c)) ||
-                shading.Get(PdfName.Of("Function")) is not { } function ||
-                !toDevice.TryInvert(out var inverse)) {
-                return null;
-            }
-
-            var domain = InkFunctions.Numbers(shading.GetArray(PdfName.Of("Domain")), [0, 1]);
-            var extend = shading.GetArray(PdfName.Of("Extend"));
-            // Extend counts only as an array of exactly two entries, and each is true only as a
-            // boolean.
-            var extendStart = extend is { Count: 2 } && extend[0].Resolve() is PdfBoolean { Value: true };
-            var extendEnd = extend is { Count: 2 } && extend[1].Resolve() is PdfBoolean { Value: true };
-            var space = InkColorSpace.Parse(shading.Get(PdfName.Of("ColorSpace")), resources);
-            return new ShadingPaint(type, coords, extendStart, extendEnd,
-                domain.Length > 0 ? domain[0] : 0, domain.Length > 1 ? domain[1] : 1, inverse, function, space,
-                owner);
+        public static string? LastFilter(PdfDictionary dictionary) {
+            var filters = Filters(dictionary);
+            // The last filter in the chain is the codec that produced the samples; an array entry
+            // that is not a name reads as an empty string.
+            return filters is { Count: > 0 } ? filters[^1] : null;
         }
 
-        /// <summary>The ink at a device pixel's centre, or null where the shading is not defined.</summary>
-        public InkValue? At(int x, int y) {
-            var position = _inverse.Transform(new PdfPoint(x + 0.5, y + 0.5));
-            double s;
-            if (_type == 2) {
-                var dx = _coords![2] - _coords[0];
-                var dy = _coords[3] - _coords[1];
-                var length = (dx * dx) + (dy * dy);
-                if (length <= 0) {
-                    return null;
-                }
+        private static List<string> Filters(PdfDictionary dictionary) {
+            var value = dictionary.Get(PdfName.Filter)?.Resolve();
+            return value switch {
+                PdfName name => [name.ToString()],
+                PdfArray array => [.. array.Select(f => PdfReportBuilder.Name(f) ?? string.Empty)],
+                _ => [],
+            };
+        }
 
-                // s is the point's projection onto the axis: from (0,0) to (10,0), a point at x =
-                // 2.5 gives 0.25.
-                s = ((position.X - _coords[0]) * dx + (position.Y - _coords[1]) * dy) / length;
+        /// <summary>Opacity samples split off the image data itself, if there are any.</summary>
+        public ImageSamples? Alpha { get; private init; }
+
+        /// <summary>Decodes one JPEG 2000 plane and, when its alpha is declared, its companion too.</summary>
+        private static ImageSamples? Jpx(PdfStream image, InkColorSpace space, int bits, int width, int height,
+            InkRaster raster) {
+            var decoded = image.ReadDecoded();
+            // The full decoded length is spent even when the layout below is rejected.
+            raster.Spend(decoded.Length);
+            var count = (long)width * height;
+            var dictionary = image.Dictionary;
+            var smask = dictionary.Get(PdfName.Of("SMask")) is PdfStream;
+            // A separate SMask stream takes precedence, so any SMaskInData value is then ignored.
+            var alphaInData = smask
+                ? 0
+                : (int)Number(dictionary.Get(PdfName.Of("SMaskInData")), 0);
+            var premultiplied = alphaInData is 1 or 2;
+            var colorSpace = dictionary.Get(PdfName.Of("ColorSpace")) != null;
+            if (count > 0 && dictionary.Get(PdfName.BitsPerComponent) == null) {
+                bits = JpxBits(decoded.Length, count, colorSpace ? Math.Max(1, space.Components) : 0, premultiplied);
             }
-            else if (!Radial(position, out s)) {
+
+            var sample = bits / 8;
+            // The data must split evenly into whole samples per pixel: a 2 × 2 image of 8-bit
+            // samples in 16 bytes has four channels per pixel.
+            if (bits is not (8 or 16) || count <= 0 || decoded.Length == 0 || decoded.Length % (count * sample) != 0) {
                 return null;
             }
 
-            // A degenerate position can yield NaN, which none of the comparisons below would
-            // reject.
-            if (double.IsNaN(s)) {
+            var codestream = (int)(decoded.Length / (count * sample));
+            // Without a ColorSpace the channel count decides: a fourth channel is alpha when
+            // SMaskInData is 1 or 2, otherwise the four are CMYK.
+            var components = colorSpace
+                ? Math.Max(1, space.Components)
+                : codestream switch {
+                    1 or 2 => 1,
+                    3 => 3,
+                    4 => premultiplied ? 3 : 4,
+                    _ => 4,
+                };
+
+            var decodedSpace = colorSpace
+                ? space
+                : components switch {
+                    1 => InkColorSpace.Gray,
+                    3 => InkColorSpace.Rgb,
+                    _ => InkColorSpace.Cmyk,
+                };
+            if (codestream == components) {
+                return new ImageSamples(decoded, width, height, bits, components, decodedSpace);
+            }
+
+            // Only one extra channel is accepted, taken as alpha; it is kept as Alpha only for
+            // SMaskInData 1 or 2 and dropped otherwise.
+            if (codestream != components + 1) {
                 return null;
             }
 
-            if (s < 0) {
-                if (!_extendStart) {
-                    return null;
+            var colour = new byte[count * components * sample];
+            var alpha = new byte[count * sample];
+            var stride = codestream * sample;
+            for (long pixel = 0; pixel < count; pixel++) {
+                Array.Copy(decoded, pixel * stride, colour, pixel * components * sample, components * sample);
+                Array.Copy(decoded, (pixel * stride) + (components * sample), alpha, pixel * sample, sample);
+                // SMaskInData 2 means the colour was stored multiplied by this alpha.
+                if (alphaInData == 2) {
+                    Unpremultiply(System.MemoryExtensions.AsSpan(colour, (int)(pixel * components * sample),
+                            components * sample),
+                        System.MemoryExtensions.AsSpan(alpha, (int)(pixel * sample), sample), sample);
                 }
-
-                s = 0;
-            }
-            else if (s > 1) {
-                if (!_extendEnd) {
-                    return null;
-                }
-
-                s = 1;
             }
 
-            // With domain [0 1], s of 0.25 gives step 128 and t of 0.25.
-            var step = (int)Math.Round(s * Steps);
-            if (!_evaluated[step]) {
-                _evaluated[step] = true;
-                var t = _t0 + ((_t1 - _t0) * step / Steps);
-                var outputs = InkFunctions.Evaluate(_function, t, _owner.FunctionSamples);
-                if (outputs != null) {
-                    _inks[step] = _space.ToInk(outputs, _owner._raster);
+            return new ImageSamples(colour, width, height, bits, components, decodedSpace) {
+                Alpha = premultiplied
+                    ? new ImageSamples(alpha, width, height, bits, 1, InkColorSpace.Gray)
+                    : null,
+            };
+        }
+
+        /// <summary>Divides premultiplied colour back out by its opacity, rounded and capped at the sample maximum.</summary>
+        private static void Unpremultiply(Span<byte> colour, ReadOnlySpan<byte> alpha, int sampleBytes) {
+            var max = sampleBytes == 2 ? 65535 : 255;
+            var opacity = sampleBytes == 2 ? (alpha[0] << 8) | alpha[1] : alpha[0];
+            // Fully transparent and fully opaque pixels stay as they are; zero opacity would
+            // otherwise divide by zero.
+            if (opacity == 0 || opacity == max) {
+                return;
+            }
+
+            for (var i = 0; i < colour.Length; i += sampleBytes) {
+                var value = sampleBytes == 2 ? (colour[i] << 8) | colour[i + 1] : colour[i];
+                // An 8-bit value of 64 at opacity 128 becomes 64 × 255 / 128 = 127.5, rounded to
+                // 128; 200 at opacity 100 gives 510 and caps at 255.
+                var scaled = Math.Min(max, (int)Math.Round(value * (double)max / opacity));
+                if (sampleBytes == 2) {
+                    colour[i] = (byte)(scaled >> 8);
+                    colour[i + 1] = (byte)scaled;
                 }
                 else {
-                    _owner._warnings.Add(
-                        "A shading function could not be evaluated; the pixels it colours were not measured.");
+                    colour[i] = (byte)scaled;
+                }
+            }
+        }
+
+        /// <summary>The raw sample of one component at a pixel; 16-bit samples give their high byte.</summary>
+        public int Raw(int row, int column, int component) {
+            var data = Data.Span;
+            var index = column * Components + component;
+            // Sub-byte samples are read from the high bits first: with 4-bit data, index 3 is the
+            // low nibble of byte 1, shifted by 8 - 4 - 4 = 0.
+            return Bits switch {
+                8 => data[(row * RowBytes) + index],
+                16 => data[(row * RowBytes) + (index * 2)],
+                _ => (data[(row * RowBytes) + ((index * Bits) / 8)] >>
+                        (8 - Bits - (index * Bits) % 8)) &
+                    ((1 << Bits) - 1),
+            };
+        }
+
+        /// <summary>Whether a pixel falls inside the stream's colour key ranges (ISO 32000-2 8.9.6.4, raw sample values).</summary>
+        public bool InKeyRange(int row, int column, double[] ranges) {
+            var data = Data.Span;
+            for (var c = 0; c < Components; c++) {
+                // Keys are compared against full 16-bit values here, unlike Raw; ranges must hold
+                // two numbers per component.
+                var raw = Bits == 16
+                    ? (data[(row * RowBytes) + (((column * Components) + c) * 2)] << 8) |
+                      data[(row * RowBytes) + (((column * Components) + c) * 2) + 1]
+                    : Raw(row, column, c);
+                if (raw < ranges[2 * c] || raw > ranges[(2 * c) + 1]) {
+                    return false;
                 }
             }
 
-            return _inks[step];
+            return true;
         }
 
-        /// <summary>
-        ///     The larger parameter s with |p - c(s)| = r(s) and r(s) >= 0, where centre and radius run
-        ///     from (x0, y0, r0) to (x1, y1, r1).
-        /// </summary>
-        private bool Radial(PdfPoint p, out double s) {
-            var x0 = _coords![0];
-            var y0 = _coords[1];
-            var r0 = _coords[2];
-            var x1 = _coords[3];
-            var y1 = _coords[4];
-            var r1 = _coords[5];
-            var dx = x1 - x0;
-            var dy = y1 - y0;
-            var dr = r1 - r0;
-            var px = p.X - x0;
-            var py = p.Y - y0;
-            // Squaring |p - c(s)| = r0 + s·dr gives a·s² - 2b·s + c = 0, whose roots are (b ± √(b²
-            // - ac)) / a.
-            var a = (dx * dx) + (dy * dy) - (dr * dr);
-            var b = (px * dx) + (py * dy) + (r0 * dr);
-            var c = (px * px) + (py * py) - (r0 * r0);
-            if (Math.Abs(a) < 1e-12) {
-                // With a near zero the equation is linear, so s = c / 2b; with b also near zero
-                // there is no solution.
-                s = Math.Abs(b) < 1e-12 ? 0 : c / (2 * b);
-                return Math.Abs(b) >= 1e-12 && r0 + (s * dr) >= 0 && Accept(s);
+        /// <summary>The raw samples packed into one integer, or -1 where that no longer fits.</summary>
+        public long Key(int row, int column) {
+            // An eighth byte would reach the sign bit and could collide with -1 or another key;
+            // each component adds one byte, and 16-bit samples add their high byte.
+            if (Components > 7) {
+                return -1;
             }
 
-            var discriminant = (b * b) - (a * c);
-            if (discriminant < 0) {
-                s = 0;
-                return false;
+            long value = 0;
+            for (var c = 0; c < Components; c++) {
+                value = (value << 8) | (uint)Raw(row, column, c);
             }
 
-            var root = Math.Sqrt(discriminant);
-            System.Runtime.CompilerServices.InlineArray2<double> roots = default;
-            // The larger root is tried first because circles later in s paint over earlier ones; a
-            // root with a negative radius or outside an unextended end is passed over.
-            roots[0] = Math.Max((b + root) / a, (b - root) / a);
-            roots[1] = Math.Min((b + root) / a, (b - root) / a);
-            foreach (var candidate in roots) {
-                if (r0 + (candidate * dr) >= 0 && Accept(candidate)) {
-                    s = candidate;
-                    return true;
+            return value;
+        }
+
+        public void Components01(int row, int column, double[] decode, Span<double> destination) {
+            var max = Bits == 16 ? 255 : (1 << Bits) - 1;
+            // Writes stop at whichever of Components and destination is shorter.
+            for (var c = 0; c < Components && c < destination.Length; c++) {
+                var raw = Raw(row, column, c);
+                if (Space.Kind == InkSpaceKind.Indexed) {
+                    // An Indexed sample is mapped through Decode alone; without one it stays the index.
+                    destination[c] = decode.Length >= 2 ? decode[0] + (raw * (decode[1] - decode[0]) / max) : raw;
+                }
+                else {
+                    var range = decode.Length == 0 ? Space.Kind == InkSpaceKind.Lab ? LabDecode : Space.Range ?? decode :
+                        decode;
+                    // Decode maps raw samples linearly: 8-bit 128 with [0 1] gives about 0.502; a
+                    // missing pair falls back to 0 and 1.
+                    var low = 2 * c < range.Length ? range[2 * c] : 0;
+                    var high = 2 * c + 1 < range.Length ? range[(2 * c) + 1] : 1;
+                    destination[c] = low + (raw * (high - low) / max);
                 }
             }
-
-            s = 0;
-            return false;
         }
 
+        private static double[] LabDecode { get; } = [0, 100, -100, 100, -100, 100];
+
         /// <summary>
-        /// This does not clamp: it only asks whether Extend allows an s outside 0 to 1.
+        /// The byte cap is four times the pixel cap.
         /// </summary>
-        private bool Accept(double s) => (s >= 0 || _extendStart) && (s <= 1 || _extendEnd);
+        private static PdfImageOptions JpegLimits { get; } = new() {
+            MaxPixels = 67_108_864,
+            MaxDecodedBytes = 268_435_456,
+        };
     }
 }

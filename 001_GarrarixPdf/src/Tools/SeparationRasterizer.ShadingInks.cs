@@ -8,26 +8,13 @@ using Garrarix.Pdf.Imaging;
 using Garrarix.Pdf.Objects;
 
 internal sealed partial class SeparationRasterizer {
-    private sealed record TilingCell(double Coverage, IReadOnlyList<(string Plate, double Strength)> Plates) {
-        // The four process planes always count as present; each plate adds its own plane at its strongest strength.
-        public InkValue ToInk(InkRaster raster) {
-            // Indices stay in Plates order, so plates[i] and Plates[i] describe the same plate.
-            var plates = Plates.Select(p => raster.PlaneOf(p.Plate)).ToList();
-            var total = new double[raster.PlaneCount];
-            var present = new bool[raster.PlaneCount];
+    /// <summary>Ink cache for one shading fill.</summary>
+    private sealed partial class ShadingInks(InkColorSpace space, SeparationRasterizer owner) {
+        private const int MaxEntries = 65536;
 
-            for (var p = 0; p < 4 && p < present.Length; p++) {
-                present[p] = true;
-            }
-
-            for (var i = 0; i < plates.Count; i++) {
-                // A plate listed twice keeps its greater strength rather than the sum; Coverage
-                // plays no part here.
-                total[plates[i]] = Math.Max(total[plates[i]], Plates[i].Strength);
-                present[plates[i]] = true;
-            }
-
-            return new InkValue(total, present, false);
-        }
+        /// <summary>
+        /// Holds one ink per distinct key, only for the fill this instance serves.
+        /// </summary>
+        private readonly Dictionary<(long, long, long, long), InkValue> _inks = [];
     }
 }
