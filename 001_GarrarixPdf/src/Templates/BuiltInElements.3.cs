@@ -1,5 +1,0 @@
-namespace Garrarix.Pdf.Templates;
-
-internal static partial class BuiltInElements
-{
-}

@@ -1,5 +1,0 @@
-namespace Garrarix.Pdf.Templates.Css;
-
-internal static partial class CssProperties
-{
-}
