@@ -363,12 +363,12 @@ internal static partial class CssProperties
 
     private static CssPropertyInfo Box(string name, bool applied, string description, string example) => new(name, CssPropertyGroup.Box, applied, description, example);
 
-    private static CssPropertyInfo L(string name, bool applied, string description, string example) => new(name, CssPropertyGroup.Layout, applied, description, example);
+    private static CssPropertyInfo LayoutProperty(string name, bool applied, string description, string example) => new(name, CssPropertyGroup.Layout, applied, description, example);
 
-    private static CssPropertyInfo PAGE(string name, bool applied, string description, string example) => new(name, CssPropertyGroup.Paging, applied, description, example);
+    private static CssPropertyInfo Paging(string name, bool applied, string description, string example) => new(name, CssPropertyGroup.Paging, applied, description, example);
 
     /// <summary>
-    /// Transform, Anchored and Generated entries are always marked applied; only Text, Box, L and PAGE take a flag.
+    /// Transform, Anchored and Generated entries are always marked applied; only Text, Box, LayoutProperty and Paging take a flag.
     /// </summary>
     private static CssPropertyInfo Transform(string name, string description, string example) => new(name, CssPropertyGroup.Transform, true, description, example);
 
