@@ -18,13 +18,10 @@ internal static partial class CssProperties
     {
         // A property the table knows but does not apply is reported instead
         // of mapped.
-        //
         if (!ByName[name].Applied)
         {
             // font-feature-settings is recognised by CSS but has no engine
-            // surface in this phase (#125 wires OpenType features through the
-            // builder). Warn instead of NotApplied so the intended follow-up
-            // is discoverable.
+            // surface. Warn instead of NotApplied.
             if (name == "font-feature-settings")
             {
                 context.Warn("AXT0223", "OpenType features ('" + CssComponent.ToCss(value)
