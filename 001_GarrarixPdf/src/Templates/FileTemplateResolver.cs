@@ -86,8 +86,7 @@ public sealed class FileTemplateResolver : ITemplateResolver
             return null;
         }
 
-        var bytes = await ReadSharedAsync(file!, cancellationToken).ConfigureAwait(false);
-        return bytes;
+        return await ReadSharedAsync(file!, cancellationToken).ConfigureAwait(false);
     }
 
     // Reads one file under FileShare.Read, so several jobs can load the same templates at once.

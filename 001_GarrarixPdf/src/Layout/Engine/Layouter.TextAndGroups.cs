@@ -11,10 +11,9 @@ internal sealed partial class Layouter
         var resolvedStyle = Typesetter.Highlighted(_style, style);
         style = Relative(style, resolvedStyle.Size);
         var entry = _region.Page.Fields?.Structure.Entry(node);
-        IReadOnlyList<TextSpan> nodeSpans = node.Spans;
+        IReadOnlyList<TextSpan> spans = node.Spans;
         if (entry is { Prefix.Length: > 0 })
-            nodeSpans = [new TextSpan(entry.Prefix), .. node.Spans];
-        var spans = nodeSpans;
+            spans = [new TextSpan(entry.Prefix), .. node.Spans];
         var runs = Typesetter.Runs(spans, resolvedStyle, context, _region.Page, Path);
 
         if (node.Shrink is { } shrink && !resolvedStyle.IsVertical)

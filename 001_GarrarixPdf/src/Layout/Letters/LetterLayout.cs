@@ -410,8 +410,7 @@ public static class LetterLayout
         // being built now.
         if (content is not ContentBuilder builder)
             return content.OnThisPage(layer);
-        var result = builder.AddOnFirstPage(layer, what);
-        return result;
+        return builder.AddOnFirstPage(layer, what);
     }
 
     /// <summary>
