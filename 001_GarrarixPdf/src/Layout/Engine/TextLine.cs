@@ -210,7 +210,7 @@ internal sealed class TextLine(double x, double baseline, IReadOnlyList<TextRun>
                         canvas.SetStrokeColor(run.Color);
                     }
                     // This is one thirtieth of the size: a 12 pt run gets a 0.4 pt stroke.
-                    canvas.SetLineWidth(run.Size * 0.033333333333333333333333333333333);
+                    canvas.SetLineWidth(run.Size * LayoutFonts.SyntheticBoldStroke);
                     boldActive = true;
                 }
                 else if (boldActive)
@@ -357,7 +357,7 @@ internal sealed class TextLine(double x, double baseline, IReadOnlyList<TextRun>
     {
         // Only embedded runs take the synthetic skew; standard runs are always placed with an
         // unskewed matrix.
-        double slant = run.SyntheticItalic ? 0.2126 : 0; // tan(12°): the synthetic italic skew
+        double slant = run.SyntheticItalic ? LayoutFonts.SyntheticSlant : 0; // tan(12°): the synthetic italic skew
         if (run.WordSpacing == 0 || !run.Text.Contains(' ', StringComparison.Ordinal))
         {
             canvas.SetTextMatrix(1, 0, slant, 1, x, y);

@@ -93,14 +93,14 @@ internal sealed class VerticalLine : Drawn
             if (style.Object is not null) continue;
             var face = style.Embedded;
             var (synthetic, italic) = LayoutFonts.Synthetic(style, face);
-            var slant = italic ? 0.2126 : 0;
+            var slant = italic ? LayoutFonts.SyntheticSlant : 0;
             // stroked starts false on the basis that plain fill is in effect when the text object
             // begins; mode, stroke colour and width change only on a switch.
             if (synthetic != stroked)
             {
                 canvas.SetTextRenderingMode(synthetic ? PdfTextRenderingMode.FillStroke : PdfTextRenderingMode.Fill);
                 if (synthetic)
-                    canvas.SetStrokeColor(style.Color).SetLineWidth(style.Size * (1.0 / 30));
+                    canvas.SetStrokeColor(style.Color).SetLineWidth(style.Size * LayoutFonts.SyntheticBoldStroke);
                 stroked = synthetic;
             }
             // In vertical writing mode glyphs move down by a negative displacement, so runs set

@@ -136,7 +136,7 @@ public sealed record LetterZone {
     internal static double ToMm(double points) {
         // The divisor is 72 / 25.4, the points in a millimetre. Rounding to six places drops
         // binary noise, so 28.34645669291339 pt gives exactly 10 mm.
-        return Math.Round(points / 2.834645669291339, 6);
+        return Math.Round(points / Units.PointsPerMillimetre, 6);
     }
 
     private static double NonNegative(double value, string name) {
