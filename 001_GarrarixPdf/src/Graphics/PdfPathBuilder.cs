@@ -748,22 +748,22 @@ public sealed class PdfPathBuilder
         ArgumentOutOfRangeException.ThrowIfNegative(radiusX);
         ArgumentOutOfRangeException.ThrowIfNegative(radiusY);
 
-        const double magic = 0.5522847498307936; // The quarter-circle Bezier control factor.
+        const double kappa = 0.5522847498307936; // The quarter-circle Bezier control factor.
 
         // Example: radius 100 puts each control point about 55.23 units along the tangent from its
         // on-curve point.
-        var magicX = radiusX * magic;
-        var magicY = radiusY * magic;
+        var kappaX = radiusX * kappa;
+        var kappaY = radiusY * kappa;
         var (cx, cy) = (centerX, centerY);
         var (rx, ry) = (radiusX, radiusY);
 
         // MoveTo opens a separate subpath even after an open one. The outline starts at 0 degrees
         // and runs counter-clockwise; zero radii still record a degenerate closed subpath.
         return MoveTo(cx + rx, cy)
-            .CubicTo(cx + rx, cy + magicY, cx + magicX, cy + ry, cx, cy + ry)
-            .CubicTo(cx - magicX, cy + ry, cx - rx, cy + magicY, cx - rx, cy)
-            .CubicTo(cx - rx, cy - magicY, cx - magicX, cy - ry, cx, cy - ry)
-            .CubicTo(cx + magicX, cy - ry, cx + rx, cy - magicY, cx + rx, cy)
+            .CubicTo(cx + rx, cy + kappaY, cx + kappaX, cy + ry, cx, cy + ry)
+            .CubicTo(cx - kappaX, cy + ry, cx - rx, cy + kappaY, cx - rx, cy)
+            .CubicTo(cx - rx, cy - kappaY, cx - kappaX, cy - ry, cx, cy - ry)
+            .CubicTo(cx + kappaX, cy - ry, cx + rx, cy - kappaY, cx + rx, cy)
             .Close();
     }
 
