@@ -111,13 +111,13 @@ internal sealed class BarcodePlacements
                 break;
 
             case BarcodeKind.TwoTrack:
-                var short_ = height ?? 22.67716535433071;
-                var strip = new Rect(x + quiet, y, barcode.Matrix.Width * moduleWidth, short_);
+                var stripHeight = height ?? 22.67716535433071;
+                var strip = new Rect(x + quiet, y, barcode.Matrix.Width * moduleWidth, stripHeight);
                 recorder.Add(
                     canvas,
                     page,
                     new PlacedBarcodeSpec(
-                        barcode.Symbology, TwoDimensional: false, moduleWidth, short_, 0),
+                        barcode.Symbology, TwoDimensional: false, moduleWidth, stripHeight, 0),
                     strip,
                     strip,
                     text: null,
