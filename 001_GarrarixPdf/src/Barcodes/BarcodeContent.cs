@@ -402,7 +402,7 @@ public static class BarcodeContent
     {
         ModuleMatrix matrix = barcode.Matrix;
         double heightSize = Size(height, 22.67716535433071);
-        double width = Size(barWidth, 2.834645669291339);
+        double width = Size(barWidth, Units.PointsPerMillimetre);
         return content.Add(new CanvasBarcodeElement(heightSize, (context, _) =>
         {
             // Each track gets an equal share of the height. Two tracks at the default height are
@@ -420,9 +420,9 @@ public static class BarcodeContent
     private static IContent FourState(IContent content, Barcode barcode, double? height, PdfColor? color)
     {
         FourStateBarcode four = barcode.FourState;
-        // 2.834645669291339 is the factor between the millimetre values in the summaries above and
+        // Units.PointsPerMillimetre is the factor between the millimetre values in the summaries above and
         // their points. For example, 5.2 × it gives FourStateFullHeight.
-        double full = Size(height, four.Geometry.Full * 2.834645669291339);
+        double full = Size(height, four.Geometry.Full * Units.PointsPerMillimetre);
         return content.Add(new CanvasBarcodeElement(full, (context, _) =>
         {
             BarcodeCanvas.DrawFourState(context.Canvas, four, 0, 0, full, color);

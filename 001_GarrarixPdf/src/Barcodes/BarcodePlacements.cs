@@ -85,7 +85,7 @@ internal sealed class BarcodePlacements
             case BarcodeKind.FourState:
                 var shape = barcode.FourState;
                 // Without an explicit height, Geometry.Full is scaled by 72/25.4.
-                var full = height ?? shape.Geometry.Full * 2.834645669291339;
+                var full = height ?? shape.Geometry.Full * Units.PointsPerMillimetre;
                 // Pitch scales with the height, so a taller or shorter symbol keeps its
                 // proportions.
                 var pitch = shape.Geometry.Pitch * full / shape.Geometry.Full;
