@@ -8,7 +8,7 @@ public sealed class LabColorSpace : PdfColorSpace
 {
     public LabColorSpace((double X, double Y, double Z)? whitePoint = null, double aMin = -100, double aMax = 100, double bMin = -100, double bMax = 100)
     {
-        var white = whitePoint ?? (0.9642, 1.0, 0.8249);
+        var white = whitePoint ?? CieValues.D50;
         // Y must be exactly 1.0. X and Z are tested as !(> 0), so NaN is refused along with zero
         // and negative values.
         if (white.Y != 1.0 || !(white.X > 0) || !(white.Z > 0))
