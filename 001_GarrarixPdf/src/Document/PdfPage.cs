@@ -132,7 +132,7 @@ public sealed class PdfPage
     /// <inheritdoc cref="Width" />
     public double Height => Rotation is 90 or 270 ? CropBox.Width : CropBox.Height;
 
-    /// <summary>The matrix that maps the crop box onto the displayed rectangle, origin at its own corner.</summary>
+    /// <summary>The matrix that maps a point on the page as displayed, measured from its lower-left corner, to user space; its inverse turns the page upright.</summary>
     public PdfMatrix DisplayMatrix
     {
         get
