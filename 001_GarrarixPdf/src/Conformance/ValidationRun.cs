@@ -5,12 +5,12 @@ using Garrarix.Pdf.Objects;
 
 /// <summary>
 /// One validation pass: shared seams and once-only derived facts for the standards
-/// validators, which are independent consumers of these features (§9.8.1, §9.8.4).
+/// validators, which are independent consumers of these features.
 /// </summary>
 internal sealed class ValidationRun
 {
     /// <summary>The one structure-depth limit shared by reachable-graph walks and
-    /// clause traversals (§9.6; §9.8.6). Exceeding it is distinct, reportable
+    /// clause traversals. Exceeding it is distinct, reportable
     /// non-traversal, shared by every consumer rather than invented per validator.</summary>
     public const int MaxDepth = 64;
 
@@ -27,7 +27,7 @@ internal sealed class ValidationRun
     private readonly List<PdfObjectId?> _tooDeep = [];
 
     // Each standard's once-only state, by key, so a run validating several
-    // standards against one file never performs another run's work (§9.8.2).
+    // standards against one file never performs another run's work.
     private readonly HashSet<string> _checked = new(StringComparer.Ordinal);
 
     private ContentFacts? _content;
@@ -52,7 +52,7 @@ internal sealed class ValidationRun
     /// <summary>The failures in check order.</summary>
     public IReadOnlyList<ValidationFailure> Failures => _failures;
 
-    /// <summary>Whether failures were dropped by an output cap (§9.8.7).</summary>
+    /// <summary>Whether failures were dropped by an output cap.</summary>
     public bool Truncated { get; private set; }
 
     /// <summary>Whether any *requirement* was dropped — truncation limited to
@@ -60,7 +60,7 @@ internal sealed class ValidationRun
     public bool TruncatedRequirements { get; private set; }
 
     /// <summary>The page dictionaries, depth-first from the page tree (validation
-    /// input only — it governs no emitted writer layout, §9.9.13). Every leaf not
+    /// input only — it governs no emitted writer layout). Every leaf not
     /// typed {Pages} counts as a page; each page records its position in document
     /// order.</summary>
     public IReadOnlyList<PageEntry> Pages => _pages ??= CollectPages(File);
@@ -109,33 +109,32 @@ internal sealed class ValidationRun
     // it — not only the {Catalog}'s.
     private HashSet<PdfDictionary>? _associated;
 
-    /// <summary>Every dictionary carrying {EF} that a walk from the trailer reaches
-    /// (§9.6, §9.13), with its owner and the container, entry and position it was
+    /// <summary>Every dictionary carrying {EF} that a walk from the trailer reaches,
+    /// with its owner and the container, entry and position it was
     /// found under.</summary>
     public IReadOnlyList<FileSpecEntry> FileSpecifications =>
         _fileSpecs ??= CollectFileSpecs();
 
     /// <summary>The dictionaries listed under any {AF} the structure reaches
-    /// (§9.12.4) — computed once, on the same walk the file-spec collector uses.</summary>
+    /// — computed once, on the same walk the file-spec collector uses.</summary>
     public HashSet<PdfDictionary> AssociatedFileSpecs => _associated ??= CollectAssociated();
 
-    /// <summary>Stream data that would not decode, with the reason (§9.8.7).</summary>
+    /// <summary>Stream data that would not decode, with the reason.</summary>
     public IReadOnlyDictionary<PdfStream, string> UnreadableStreams => _unreadable;
 
-    /// <summary>Owners whose structure exceeds the depth limit (§9.8.6) — reported, not
+    /// <summary>Owners whose structure exceeds the depth limit — reported, not
     /// treated as proven-absent, so a deep hit never certifies what it could not see.</summary>
     public IReadOnlyList<PdfObjectId?> TooDeep => _tooDeep;
 
     /// <summary>Whether a standard's once-only work is due in this run: true the
     /// first time for a standard, so several standards validated against one file
-    /// cannot interfere by sharing both decision and records (§9.8.2).</summary>
+    /// cannot interfere by sharing both decision and records.</summary>
     public bool MarkChecked(string standard) => _checked.Add(standard);
 
     /// <summary>Records one failure under a standard and a specific clause, carrying
     /// the page and object it concerns. Identical failures are recorded once, and
     /// output is bounded by a per-rule cap for each (standard, rule, severity) group,
-    /// so requirements and recommendations do not starve one another out (§9.8.1,
-    /// §9.9.11).</summary>
+    /// so requirements and recommendations do not starve one another out.</summary>
     public void Report(
         string standard, string clause, string rule, string message,
         int? page = null, PdfObjectId? objectRef = null,
@@ -175,7 +174,7 @@ internal sealed class ValidationRun
     }
 
     /// <summary>Decodes a stream once per run; reported undecodable, the data is
-    /// treated blank so no consumer enumerates it as if readable (§9.8.7).</summary>
+    /// treated blank so no consumer enumerates it as if readable.</summary>
     public byte[] Decode(PdfStream stream)
     {
         if (_decoded.TryGetValue(stream, out var bytes))
@@ -192,7 +191,7 @@ internal sealed class ValidationRun
             // {FlateDecode} is lenient, so a corrupt stream still yields *some* bytes;
             // a {Decode} that recorded new damage it could not soundly recover is as
             // unreadable as one that threw — rendering it blank is what keeps a verdict
-            // the same whether it was judged in this pass or by a later one (§9.8.7).
+            // the same whether it was judged in this pass or by a later one.
             if (File.FilterDamageCount != damage
                 && File.LastFilterDamage is { } diagnostic && diagnostic.Offset == stream.SourceOffset)
             {
@@ -215,10 +214,10 @@ internal sealed class ValidationRun
     }
 
     /// <summary>Decodes only enough of a stream to decide a question, under a byte
-    /// cap — the content checks' reach (§9.9.7, §9.9.11) — so a huge or hostile
+    /// cap — the content checks' reach — so a huge or hostile
     /// stream can neither cost a whole-stream inflation nor exhaust memory. Returns
     /// null when the data is unreadable (its reason is recorded); at the cap the
-    /// bytes read so far are returned (§9.8.7).</summary>
+    /// bytes read so far are returned.</summary>
     public ReadOnlyMemory<byte>? DecodePrefix(PdfStream stream, PrefixLength needed, int max)
     {
         if (_decoded.TryGetValue(stream, out var cached))
@@ -267,7 +266,7 @@ internal sealed class ValidationRun
 
             // A filter that recorded new damage cannot be trusted to have decoded
             // these bytes soundly, so they stay unverified rather than render a
-            // verdict this pass would not reach on a full read (§8.6, §9.8.7).
+            // verdict this pass would not reach on a full read.
             if (File.FilterDamageCount != damage
                 && File.LastFilterDamage is { } diagnostic && diagnostic.Offset == stream.SourceOffset)
             {
@@ -304,7 +303,7 @@ internal sealed class ValidationRun
     private Dictionary<PdfObject, PdfObjectId>? _ids;
 
     /// <summary>Resolves a value, yielding null instead of throwing when resolution
-    /// fails (§9.6.3).</summary>
+    /// fails.</summary>
     public static PdfObject? SafeResolve(PdfObject? value)
     {
         try
@@ -320,7 +319,7 @@ internal sealed class ValidationRun
     /// <summary>Every dictionary reachable from the trailer, once each, with how it is
     /// owned — by which indirect object, under which container and entry, and its place
     /// in that container's array. Inline structure deeper than the limit is noted, not
-    /// walked (§9.8.6).</summary>
+    /// walked.</summary>
     internal void VisitDictionaries(
         Action<PdfDictionary, PdfObjectId?, PdfObject?, PdfName?, int> visit)
     {
@@ -455,8 +454,7 @@ internal sealed class ValidationRun
         return specs;
     }
 
-    /// <summary>The dictionaries listed in the {AF} array of any reachable dictionary
-    /// (§9.12.4).</summary>
+    /// <summary>The dictionaries listed in the {AF} array of any reachable dictionary.</summary>
     private HashSet<PdfDictionary> CollectAssociated()
     {
         var specs = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
@@ -479,7 +477,7 @@ internal sealed class ValidationRun
     }
 
     /// <summary>Walk from the trailer, collecting each distinct indirect object once.
-    /// The output is ordered by object number (§9.9.8), so which failures are reported
+    /// The output is ordered by object number, so which failures are reported
     /// first and what a cap shows never depend on the traversal's accidental order.
     /// The work queue is iterative, so an adversarial chain neither recurses nor blows
     /// the stack; inline-container depth is capped.</summary>

@@ -183,7 +183,7 @@ public static partial class EInvoiceConversion
 
     /// <summary>
     /// The terms of the invoice model that the XML cannot carry, by comparing the model with the
-    /// model read back from the XML — every leaf of the invoice JSON (OPEN-001 §5.4). A lost charge
+    /// model read back from the XML — every leaf of the invoice JSON. A lost charge
     /// or allowance breaks the fixed-point total (BR-CO-13 or -16), so an undeclared loss does not
     /// read back as valid. A value of a closed code scheme (a vatex note, a test indicator) that the
     /// format does not carry is reported on the business term of its owner, whatever the carrier —

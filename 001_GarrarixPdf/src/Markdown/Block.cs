@@ -2,7 +2,7 @@
 
 namespace Garrarix.Pdf.Markdown;
 
-/// <summary>One block of Markdown text a page holds, its style applied when it is set (§16.3.2).</summary>
+/// <summary>One block of Markdown text a page holds, its style applied when it is set.</summary>
 internal abstract record Block;
 
 /// <summary>One heading, at its level in the Markdown text, from <c>1</c>; <c>###</c> names the third.</summary>

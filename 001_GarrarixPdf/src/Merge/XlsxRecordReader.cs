@@ -4,15 +4,15 @@ using System.Xml;
 
 namespace Garrarix.Pdf.Merge;
 
-/// <summary>Reads one sheet of an XLSX workbook as records (§16.2).</summary>
+/// <summary>Reads one sheet of an XLSX workbook as records.</summary>
 /// <remarks>
 /// An XLSX workbook is a ZIP of XML parts (ECMA-376 Part 1 §18). The reader takes the worksheet as
 /// the workbook names it: the first sheet, or the sheet whose <c>name</c> attribute is <c>--sheet</c>.
 /// A cell holds one value and a value converts to text in one way, whatever the cell holds:
 /// a shared string is its text, a number or a Boolean is its written form, an inline string is its
-/// text, a number in a date format is converted as a date when dates are read (§16.2.4). A row whose
+/// text, a number in a date format is converted as a date when dates are read. A row whose
 /// cells are all empty has no record. Streams its file; the shared-string table is held in full, as it
-/// sits before the sheets in the part (§16.2.3).
+/// sits before the sheets in the part.
 /// </remarks>
 internal static class XlsxRecordReader
 {
@@ -27,7 +27,7 @@ internal static class XlsxRecordReader
 
     /// <summary>
     /// The most characters the shared-string table holds in all; a real one is at most a few megabytes.
-    /// It is held in full, as it sits before the sheets (§16.2.3), so a document of short strings repeated
+    /// It is held in full, as it sits before the sheets, so a document of short strings repeated
     /// in tens of thousands of items would hold them all at once.
     /// </summary>
     internal const long MaxSharedStringCharacters = 67_108_864L;
@@ -40,7 +40,7 @@ internal static class XlsxRecordReader
 
     /// <summary>
     /// No sheet part is larger than this. A sheet holds a million rows of at most 32,767 characters each
-    /// and its inline strings (§16.2.4), so it may exceed the shared-string limit; a real one is at most
+    /// and its inline strings, so it may exceed the shared-string limit; a real one is at most
     /// a few megabytes.
     /// </summary>
     private const long MaxSheetPartCharacters = 4_294_967_296L;

@@ -6,7 +6,7 @@ using System.Text;
 namespace Garrarix.Pdf.Extract.TextLayout;
 
 /// <summary>
-/// Reading order overlay from a tagged document's logical structure (spec-optional-enhancements-v2 §2). Unlike
+/// Reading order overlay from a tagged document's logical structure. Unlike
 /// <see cref="ReadingOrder"/> these functions never reorder a line's glyphs — they slice the line into
 /// <see cref="LinePiece"/>s at structure-block boundaries and order those, keeping the geometric order
 /// INSIDE each block.
@@ -31,7 +31,7 @@ internal static class StructureOrder
 
     /// <summary>
     /// The pieces in reading order, or <c>null</c> when no line uses structure (the overlay doesn't apply).
-    /// §2.3/2.4: slice at block boundaries (and, within a block, at consecutive runs of glyphs with
+    /// Slice at block boundaries (and, within a block, at consecutive runs of glyphs with
     /// increasing structure order), then order by <c>(blockRank, emission order)</c>. Stable sort keeps the
     /// geometric order inside a block; rank <see cref="int.MaxValue"/> (glyphs outside any tagged block,
     /// e.g. artifacts) inherits the rank of the preceding piece.
@@ -139,7 +139,7 @@ internal static class StructureOrder
             }
             if (monotone)
             {
-                // §2.3 refinement: a run of only-increasing orders is a column, not a block — the whole
+                // A run of only-increasing orders is a column, not a block — the whole
                 // monotone stretch is ONE piece of rank = its earliest order, so the geometric order
                 // survives the stream-rank sort.
                 Emit(line, start, end, rank, group++);
@@ -208,7 +208,7 @@ internal static class StructureOrder
         return piece with { End = Math.Max(piece.End, end), Parts = parts };
     }
 
-    /// <summary>The materialized sub-<see cref="TextLine"/> for a multi-range piece (the §2.3 slicer).</summary>
+    /// <summary>The materialized sub-<see cref="TextLine"/> for a multi-range piece.</summary>
     private static TextLine Slice(LinePiece piece)
     {
         var line = piece.Line;
