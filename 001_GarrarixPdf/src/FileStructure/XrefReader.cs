@@ -227,8 +227,8 @@ internal static class XrefReader
 
                 // A zero-width type field defaults to type 1 (in use).
                 var type = widths[0] == 0 ? 1L : ReadField(data.AsSpan(position, widths[0]));
-                var f2 = (long)ReadField(data.AsSpan(position + widths[0], widths[1]));
-                var f3 = (long)ReadField(data.AsSpan(position + widths[0] + widths[1], widths[2]));
+                var f2 = ReadField(data.AsSpan(position + widths[0], widths[1]));
+                var f3 = ReadField(data.AsSpan(position + widths[0] + widths[1], widths[2]));
                 position += entryWidth;
                 // CheckObjectRange keeps start + count within MaxObjects.
                 var number = (int)(start + i);

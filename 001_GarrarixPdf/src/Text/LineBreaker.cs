@@ -96,7 +96,7 @@ public static partial class LineBreaker
             var data = UnicodeData.Get(r.Value);
             // The code-point flags are ORed over the table word. The class stays in the low six
             // bits, and the flags sit at bits 16 and 17.
-            props[n] = (int)data | r.Value switch
+            props[n] = data | r.Value switch
             {
                 0x25CC => DottedCircleFlag,
                 0x2010 => HyphenFlag,
@@ -104,7 +104,7 @@ public static partial class LineBreaker
             };
             // Masking to the low six bits keeps only the class and drops every flag, so it fits a
             // byte.
-            original[n] = (byte)((int)data & 0x3F);
+            original[n] = (byte)(data & 0x3F);
             i += consumed;
             // For a surrogate pair at units 4 and 5, i becomes 6 and the rune's end is 5, its last
             // unit.

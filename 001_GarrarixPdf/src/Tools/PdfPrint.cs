@@ -616,7 +616,7 @@ public static class PdfPrint
 			}
 		}
 
-		return ((int)status, values);
+		return (status, values);
 	}
 
 	internal static PdfPrinterAttributes DecodePrinterAttributes(ReadOnlySpan<byte> response)

@@ -431,7 +431,7 @@ internal sealed class ColorGlyphPainter {
     private static int Child(ReadOnlySpan<byte> span, int at, int field) {
         // The range check comes before the zero test; a zero offset points at the paint itself and
         // returns -1, which PaintAt ignores.
-        var offset = (int)BigEndian.U24(span, at + field);
+        var offset = BigEndian.U24(span, at + field);
         var child = at + offset;
         BigEndian.Check(span, child, 1);
         return offset == 0 ? -1 : child;
@@ -579,7 +579,7 @@ internal sealed class ColorGlyphPainter {
         uint VarBase(int field) => variable ? BigEndian.U32(data.Span, at + field) : uint.MaxValue;
         switch (format) {
             case 12: case 13: {
-                var child = at + (int)BigEndian.U24(span, at + 4);
+                var child = at + BigEndian.U24(span, at + 4);
                 // The affine record is six 16.16 values, 24 bytes, plus a 4-byte variation base in
                 // the variable format.
                 BigEndian.Check(span, child, format == 13 ? 28 : 24);
@@ -735,7 +735,7 @@ internal sealed class ColorGlyphPainter {
                 var p0 = new PdfPoint(GlyphStop(0, varBase), GlyphStop(1, varBase));
                 var p1 = new PdfPoint(GlyphStop(2, varBase), GlyphStop(3, varBase));
                 var p2 = new PdfPoint(GlyphStop(4, varBase), GlyphStop(5, varBase));
-                var (extend, stops) = ReadColorLine(at + (int)BigEndian.U24(span, at + 1), variable);
+                var (extend, stops) = ReadColorLine(at + BigEndian.U24(span, at + 1), variable);
                 return Linear(extend, stops, p0, p1, p2);
             }
             case 6: case 7: {
@@ -744,7 +744,7 @@ internal sealed class ColorGlyphPainter {
                 var r0 = GlyphScale(2, varBase);
                 var c1 = new PdfPoint(GlyphStop(3, varBase), GlyphStop(4, varBase));
                 var r1 = GlyphScale(5, varBase);
-                var (extend, stops) = ReadColorLine(at + (int)BigEndian.U24(span, at + 1), variable);
+                var (extend, stops) = ReadColorLine(at + BigEndian.U24(span, at + 1), variable);
                 return Radial(extend, stops, c0, r0, c1, r1);
             }
             default: {
@@ -754,7 +754,7 @@ internal sealed class ColorGlyphPainter {
                 // gives 0 and 0.5 gives 270.
                 var start = (BigEndian.F2Dot14(span, at + 8) + _colr.Delta(varBase, 2, coords) / 16384d + 1) * 180;
                 var end = (BigEndian.F2Dot14(span, at + 10) + _colr.Delta(varBase, 3, coords) / 16384d + 1) * 180;
-                var (extend, stops) = ReadColorLine(at + (int)BigEndian.U24(span, at + 1), variable);
+                var (extend, stops) = ReadColorLine(at + BigEndian.U24(span, at + 1), variable);
                 return Sweep(extend, stops, center, start, end);
             }
         }

@@ -163,7 +163,7 @@ internal sealed partial class OtlApplier
             if (type == (_table.IsGpos ? OtlTypes.PosExtension : OtlTypes.SubstExtension))
             {
                 t = BigEndian.U16(data, sub + 2);
-                sub += (int)BigEndian.Offset32(data, sub + 4);
+                sub += BigEndian.Offset32(data, sub + 4);
             }
             int result = _table.IsGpos
                 ? ApplyGpos(t, sub, i, depth)

@@ -129,7 +129,7 @@ internal sealed class CmapTable
         // Format 14 layout: numVarSelectorRecords is at offset 6, and 11-byte records start at 10.
         // Each record holds a 24-bit selector and then the default and non-default offsets, both
         // relative to the start of this subtable.
-        var selectorCount = (int)BigEndian.Offset32(data, u + 6);
+        var selectorCount = BigEndian.Offset32(data, u + 6);
 
         var lo = 0;
         var hi = selectorCount - 1;
@@ -152,15 +152,15 @@ internal sealed class CmapTable
                 continue;
             }
 
-            var defaultOffset = (int)BigEndian.Offset32(data, record + 3);
-            var nonDefaultOffset = (int)BigEndian.Offset32(data, record + 7);
+            var defaultOffset = BigEndian.Offset32(data, record + 3);
+            var nonDefaultOffset = BigEndian.Offset32(data, record + 7);
 
             // The non-default list names an explicit glyph, so it is checked first. Its entries
             // are 5 bytes each: a 24-bit code point and a 16-bit glyph.
             if (nonDefaultOffset != 0)
             {
                 var tableOffset = u + nonDefaultOffset;
-                var mappingCount = (int)BigEndian.Offset32(data, tableOffset);
+                var mappingCount = BigEndian.Offset32(data, tableOffset);
                 var m = tableOffset + 4;
                 var l = 0;
                 var h = mappingCount - 1;
@@ -190,11 +190,11 @@ internal sealed class CmapTable
             if (defaultOffset != 0)
             {
                 var tableOffset = u + defaultOffset;
-                var rangeCount = (int)BigEndian.Offset32(data, tableOffset);
+                var rangeCount = BigEndian.Offset32(data, tableOffset);
                 var begin = tableOffset + 4;
                 for (int r = 0; r < rangeCount; r++)
                 {
-                    var start = (int)BigEndian.U24(data, begin + (4 * r));
+                    var start = BigEndian.U24(data, begin + (4 * r));
                     var extra = BigEndian.U8(data, begin + (4 * r) + 3);
                     if (codePoint >= start && codePoint <= start + extra)
                         return Map(codePoint);
@@ -257,8 +257,8 @@ internal sealed class CmapTable
                 var wide = _format == 10;
                 // Format 6 keeps firstCode at 6, the count at 8 and glyphs from 10. Format 10
                 // keeps them at 12, 16 and 20, with 32-bit fields.
-                var first = (int)(wide ? BigEndian.Offset32(data, o + 12) : BigEndian.U16(data, o + 6));
-                var count = (int)(wide ? BigEndian.Offset32(data, o + 16) : BigEndian.U16(data, o + 8));
+                var first = wide ? BigEndian.Offset32(data, o + 12) : BigEndian.U16(data, o + 6);
+                var count = wide ? BigEndian.Offset32(data, o + 16) : BigEndian.U16(data, o + 8);
                 var glyphs = o + (wide ? 20 : 10);
                 for (int i = 0; i < count; i++)
                     Visit(visit, first + i, BigEndian.U16(data, glyphs + (2 * i)));
@@ -266,7 +266,7 @@ internal sealed class CmapTable
                 return;
 
             default:
-                var groups = (int)BigEndian.Offset32(data, o + 12);
+                var groups = BigEndian.Offset32(data, o + 12);
                 long space = 0x110000;
                 for (int i = 0; i < groups && space > 0; i++)
                 {
@@ -394,7 +394,7 @@ internal sealed class CmapTable
 
     private static int MapGroups(ReadOnlySpan<byte> data, int o, int c, bool constant)
     {
-        var groups = (int)BigEndian.Offset32(data, o + 12);
+        var groups = BigEndian.Offset32(data, o + 12);
 
         // Groups are sorted, so they are searched with a binary search rather than a linear scan.
         var lo = 0;

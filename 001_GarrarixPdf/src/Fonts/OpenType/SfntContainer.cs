@@ -90,7 +90,7 @@ internal sealed class SfntContainer
                 // A collection holds one 32-bit offset per face from byte 12, each pointing to a
                 // face header in the same blob. Table offsets are counted from the blob start, so
                 // ReadSfnt receives the whole data.
-                return ReadSfnt(data, (int)BigEndian.Offset32(span, 12 + (4 * faceIndex)));
+                return ReadSfnt(data, BigEndian.Offset32(span, 12 + (4 * faceIndex)));
 
             case WoffTag:
                 CheckSingleFace(faceIndex);
