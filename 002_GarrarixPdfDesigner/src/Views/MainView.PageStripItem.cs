@@ -11,9 +11,9 @@ namespace Garrarix.Pdf.Designer.Views;
 
 public sealed partial class MainView : UserControl
 {
-    private partial class XamlClosure_6
+    private partial class TemplateBuilders
     {
-        public static object Build_16(IServiceProvider serviceProvider)
+        public static object BuildPageStripItem(IServiceProvider serviceProvider)
         {
             // The root is a Panel so that the drop lines added after the body overlay it, drawn on
             // top, without taking layout space.

@@ -11,9 +11,9 @@ namespace Garrarix.Pdf.Designer.Views;
 
 public sealed partial class MainView : UserControl
 {
-    private partial class XamlClosure_6
+    private partial class TemplateBuilders
     {
-        public static object Build_6(IServiceProvider _)
+        public static object BuildTitleBar(IServiceProvider _)
         {
             // A transparent background, unlike null, makes the empty grid area hit-testable, so
             // the tooltip shows anywhere on the bar.
@@ -45,7 +45,7 @@ public sealed partial class MainView : UserControl
             return root;
         }
 
-        public static object Build_7(IServiceProvider _)
+        public static object BuildMasterTitleBar(IServiceProvider _)
         {
             var root = new Grid
             {

@@ -16,9 +16,9 @@ namespace Garrarix.Pdf.Designer.Views
 {
     public sealed partial class ToolboxPanel : UserControl
     {
-        private partial class XamlClosure_10
+        private partial class TemplateBuilders
         {
-            public static object Build_1(IServiceProvider serviceProvider)
+            public static object BuildSection(IServiceProvider serviceProvider)
             {
                 var root = new StackPanel();
                 root.Spacing = 1;
@@ -102,7 +102,7 @@ namespace Garrarix.Pdf.Designer.Views
                 entries.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
                 // The template ignores its item argument; each row gets the item as its
                 // DataContext from the ItemsControl.
-                entries.ItemTemplate = new FuncDataTemplate<ToolboxItem>((_, _) => (Control)Build_2(serviceProvider));
+                entries.ItemTemplate = new FuncDataTemplate<ToolboxItem>((_, _) => (Control)BuildEntry(serviceProvider));
 
                 var emptyText = new TextBlock();
                 body.Children.Add(emptyText);
@@ -119,7 +119,7 @@ namespace Garrarix.Pdf.Designer.Views
             }
 
             /// <summary>Builds one toolbox entry tile for the panel that owns the template.</summary>
-            public static object Build_2(IServiceProvider serviceProvider)
+            public static object BuildEntry(IServiceProvider serviceProvider)
             {
                 var owner = (ToolboxPanel)((IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!).RootObject;
                 return owner.BlockEntry();
