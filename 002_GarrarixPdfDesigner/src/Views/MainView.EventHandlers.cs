@@ -154,7 +154,7 @@ public sealed partial class MainView : UserControl
         // accepts the source itself.
         if (model?.SelectedChapter is { } chapter
             && (e.Source as Visual)?.FindAncestorOfType<TreeViewItem>(true)?.DataContext
-                == (object)chapter)
+                == chapter)
         {
             model.GoToChapter(chapter);
         }
