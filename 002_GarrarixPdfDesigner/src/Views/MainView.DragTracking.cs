@@ -289,7 +289,7 @@ public sealed partial class MainView
         // A placed element dragged close to one of its letter zones snaps onto that zone.
         Editing.LetterZoneBox? snappedZone = null;
         if (drag.Kind == DragKind.Place && drag.Zones.Count > 0
-            && MainViewModel.ZoneAt(drag.Zones, snapped, 11.338582677165356) is { } zone)   // 4 mm
+            && MainViewModel.ZoneAt(drag.Zones, snapped, MainViewModel.ZoneMagnet) is { } zone)   // 4 mm
         {
             snappedZone = zone;
             snapped = zone.On(page.Scene.Number);
