@@ -375,7 +375,7 @@ internal sealed class ContentInterpreter
         }
         // Alpha is clamped to the range 0 to 1.
         if (PdfObjects.Number(gs, "CA") is { } ca) state.StrokeAlpha = Math.Clamp(ca, 0, 1);
-        if (PdfObjects.Number(gs, "ca") is { } ca2) state.FillAlpha = Math.Clamp(ca2, 0, 1);
+        if (PdfObjects.Number(gs, "ca") is { } fillAlpha) state.FillAlpha = Math.Clamp(fillAlpha, 0, 1);
         if (PdfObjects.Array(gs, "Font") is { Count: 2 } fontEntry && PdfObjects.Item(fontEntry, 0) is PdfDictionary font)
         {
             state.Font = LoadFont(font);

@@ -108,19 +108,19 @@ public static class PlacedOverlaps
                         continue;
                     }
 
-                    foreach (Rect where2 in BoxesOn(block, map, where.PageNumber))
+                    foreach (Rect blockBox in BoxesOn(block, map, where.PageNumber))
                     {
                         // A zero-width or zero-height intersection does not count. A glyph counts
                         // only when its centre lies inside the overlap, so a glyph that merely
                         // grazes the edge is ignored.
-                        Rect overlap = where2.Intersect(actual);
+                        Rect overlap = blockBox.Intersect(actual);
                         if (overlap.Width > 0 && overlap.Height > 0
                             // Only where something is printed in the overlap.
                             && glyphs.Any(g => overlap.Contains(g.Bounds.Center)))
                         {
                             // Over keeps the top of the flow box; the highest top later decides
                             // how far the flow must move.
-                            sides.Add((block, where2.Top));
+                            sides.Add((block, blockBox.Top));
                             // One overlapping box is enough to list a block once on this page.
                             break;
                         }

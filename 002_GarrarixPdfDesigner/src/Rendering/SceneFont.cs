@@ -400,14 +400,14 @@ internal sealed class SceneFont
             {
                 // If the end or the width is not a number, all three entries are still stepped
                 // over.
-                if (PdfObjects.Number(next) is { } end && PdfObjects.Number(PdfObjects.Item(array, i + 2)) is { } width2)
+                if (PdfObjects.Number(next) is { } end && PdfObjects.Number(PdfObjects.Item(array, i + 2)) is { } rangeWidth)
                 {
                     var last = ToCid(end);
                     // The range is cut to 0..65535. "10 12 500" sets CIDs 10, 11 and 12 to 500. If
                     // last is below start, nothing is set.
                     for (var cid = Math.Max(start, 0L); cid <= Math.Min(last, MaxCid) && budget > 0; cid++, budget--)
                     {
-                        widths[(int)cid] = width2;
+                        widths[(int)cid] = rangeWidth;
                     }
                 }
                 i += 3;
