@@ -10,7 +10,7 @@ namespace Garrarix.Pdf.Designer.Editing;
 
 public sealed partial class TemplateEditor
 {
-    private sealed partial class aek
+    private sealed partial class PageMoveEdit
     {
         internal Garrarix.Pdf.Templates.Syntax.AxtNode Move()
         {
@@ -49,7 +49,7 @@ public sealed partial class TemplateEditor
             bool newSecond = dst.Start == dst.End && dst.BreakIndex >= 0;
             // When both masters share a name, the moved blocks are fenced by plain page breaks on
             // both sides, so moving [A, B] gives [break, A, B, break].
-            bool fix = hgt.SameNamedMaster(src.Master, dst.Master);
+            bool fix = editor.SameNamedMaster(src.Master, dst.Master);
             string? assignMaster = null;
             bool assignFlowMaster = false;
             AxtElement? boundary = afterTarget;
@@ -153,10 +153,10 @@ public sealed partial class TemplateEditor
                     }
             // The flow master is set only after insertion, so it applies to the rearranged target.
             if (assignFlowMaster)
-                hgt.SetFlowMaster(target, assignMaster);
+                editor.SetFlowMaster(target, assignMaster);
             if (prevBE is not null) forced.Add(prevBE);
             if (boundary is not null) forced.Add(boundary);
-            hgt.TidyBreaks(target, forced, built, masterBefore,
+            editor.TidyBreaks(target, forced, built, masterBefore,
                 receivingBefore[target]);
             if (!sameUnit)
                 {
@@ -173,9 +173,9 @@ public sealed partial class TemplateEditor
                         // body already detached.
                         body.Remove();
                         foreach (string name in leftMasters)
-                            hgt.PruneMaster(name);
+                            editor.PruneMaster(name);
                     }
-                    else hgt.TidyBreaks(body, forced, built, masterBefore,
+                    else editor.TidyBreaks(body, forced, built, masterBefore,
                         receivingBefore[body]);
                 }
             // The moving list must not be empty, or this index throws.
@@ -196,7 +196,7 @@ public sealed partial class TemplateEditor
         /// <summary>
         /// This falls back when the section has no master of its own.
         /// </summary>
-        internal string? BreakMaster(TemplateEditor.FlowSection s) => s.Master ?? hgt.BreakMasterOfFirst(s);
+        internal string? BreakMaster(TemplateEditor.FlowSection s) => s.Master ?? editor.BreakMasterOfFirst(s);
     }
 
     private sealed class MasterNameFilter
