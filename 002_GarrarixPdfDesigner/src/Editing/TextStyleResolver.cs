@@ -408,7 +408,7 @@ public static class TextStyleResolver
         // A bare number is taken as points, whatever size was inherited.
         if (double.TryParse(text, NumberStyles.Float,
             CultureInfo.InvariantCulture, out var points)) return points;
-        return Lengths.TryParse(text, out var value2) ? value2 : null;
+        return Lengths.TryParse(text, out var length) ? length : null;
     }
 
     // A positive multiplier (the renderer's `> 0.0` line height).

@@ -195,9 +195,9 @@ internal static class FontFaceReader
         var post = default((long Offset, int Length));
         var head = default((long Offset, int Length));
 
-        for (var index2 = 0; index2 < tableCount; index2++)
+        for (var tableIndex = 0; tableIndex < tableCount; tableIndex++)
         {
-            var entry = (ReadOnlySpan<byte>)directory.AsSpan(index2 * 16, 16);
+            var entry = (ReadOnlySpan<byte>)directory.AsSpan(tableIndex * 16, 16);
             // Table offsets are used as file positions without adding the face offset, also inside
             // a collection.
             var tableOffset = BinaryPrimitives.ReadUInt32BigEndian(entry.Slice(8));

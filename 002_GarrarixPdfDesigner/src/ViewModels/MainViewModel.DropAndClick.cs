@@ -108,7 +108,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         // Below the last one belongs to the last one.
-        var (position2, box) = gaps[^1];
+        var (gapPosition, box) = gaps[^1];
         DropPlacement placement = DropPlacement.After;
         // Gaps are visited in the container's element order. The first one whose vertical middle
         // lies below the point takes a drop before it. For example, a gap at Y 100 with height 40
@@ -117,7 +117,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             if (y < gap.Box.Y + gap.Box.Height / 2)
             {
-                position2 = gap.Position;
+                gapPosition = gap.Position;
                 box = gap.Box;
                 placement = DropPlacement.Before;
                 break;
@@ -126,8 +126,8 @@ public sealed partial class MainViewModel : ObservableObject
 
         // Without names, no refusal is judged.
         string? refusal = names == null
-            ? null : editor.PlacementProblem(position2, placement, names);
-        return new DropTarget(position2, placement, box) { Refusal = refusal };
+            ? null : editor.PlacementProblem(gapPosition, placement, names);
+        return new DropTarget(gapPosition, placement, box) { Refusal = refusal };
     }
 
     /// <summary>A drop fixed on the page at the pointer: into the outermost place around the

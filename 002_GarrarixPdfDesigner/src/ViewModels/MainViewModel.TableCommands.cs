@@ -224,11 +224,11 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 fields.Add(new DataField(name, false, string.Empty));
             }
-            foreach (var (field, node2) in item.Fields)
+            foreach (var (field, fieldNode) in item.Fields)
             {
                 // Fields are named after the loop variable, such as "line.price", because that
                 // name is how they are written inside the repeat.
-                fields.Add(new DataField(name + "." + field, node2.Kind == DataFieldKind.List, string.Empty));
+                fields.Add(new DataField(name + "." + field, fieldNode.Kind == DataFieldKind.List, string.Empty));
             }
         }
         return fields;

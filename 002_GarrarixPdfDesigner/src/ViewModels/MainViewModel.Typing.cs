@@ -442,8 +442,8 @@ public sealed partial class MainViewModel : ObservableObject
             }
         }
         // No writable paragraph that way: the writing reopens where it was, at its end in that direction.
-        int length2 = editor.RichTextOf(position)?.Length ?? 0;
-        int end = forward ? length2 : 0;
+        int ownLength = editor.RichTextOf(position)?.Length ?? 0;
+        int end = forward ? ownLength : 0;
         BeginWriting(position, typeName: false, end, end);
     }
 
