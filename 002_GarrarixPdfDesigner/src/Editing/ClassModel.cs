@@ -150,12 +150,12 @@ internal sealed class ClassModel
                         basisOf[name] = underXml;
                     }
                 }
-                else if (notes.TryGetValue(name, out var note2))
+                else if (notes.TryGetValue(name, out var piNote))
                 {
                     // A processing-instruction basis is set directly. It skips the same-form
                     // check, and its class is not pruned later because it never enters basisOf.
-                    xmlBasis = note2.TryGetValue("based-on", out var basis) && basis.Length > 0 ? basis : null;
-                    if (note2.TryGetValue("own", out var kept))
+                    xmlBasis = piNote.TryGetValue("based-on", out var basis) && basis.Length > 0 ? basis : null;
+                    if (piNote.TryGetValue("own", out var kept))
                     {
                         // The note names the class's own properties; the rest are left out.
                         HashSet<string> keptSet = kept.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToHashSet(StringComparer.Ordinal);

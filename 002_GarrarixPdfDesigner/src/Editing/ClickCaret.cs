@@ -76,11 +76,11 @@ public static partial class ClickCaret
                     shown.Append(c);
                 }
             }
-            int line1 = lines.FindIndex(l => g.Bounds.Center.Y >= l.Top && g.Bounds.Center.Y <= l.Bottom);
-            int line2 = lines.IndexOf(line);
+            int glyphLine = lines.FindIndex(l => g.Bounds.Center.Y >= l.Top && g.Bounds.Center.Y <= l.Bottom);
+            int clickedLine = lines.IndexOf(line);
             // && binds tighter than ||: a glyph counts if it is on an earlier line, or on the
             // clicked line with its centre left of the click.
-            if (line1 < line2 || line1 == line2 && g.Bounds.Center.X < x)
+            if (glyphLine < clickedLine || glyphLine == clickedLine && g.Bounds.Center.X < x)
             {
                 before += letters;
             }

@@ -193,7 +193,7 @@ public sealed class DataSchema
     {
         ArgumentNullException.ThrowIfNull(json);
 
-        var added2 = new List<string>();
+        var addedPaths = new List<string>();
         JsonElement? root = null;
         if (!string.IsNullOrWhiteSpace(json))
         {
@@ -217,12 +217,12 @@ public sealed class DataSchema
             switch (root)
             {
                 case null or { ValueKind: JsonValueKind.Object } or { ValueKind: JsonValueKind.Null }:
-                    SyncObject(writer, schema, root, prefix, added2);
+                    SyncObject(writer, schema, root, prefix, addedPaths);
                     break;
 
                 case { ValueKind: JsonValueKind.Array } array when array.GetArrayLength() == 0:
                     writer.WriteStartArray();
-                    SyncObject(writer, schema, null, prefix, added2);
+                    SyncObject(writer, schema, null, prefix, addedPaths);
                     writer.WriteEndArray();
                     break;
 
@@ -231,7 +231,7 @@ public sealed class DataSchema
                     var first = true;
                     foreach (var element in array.EnumerateArray())
                     {
-                        SyncObject(writer, schema, element, prefix, first ? added2 : null);
+                        SyncObject(writer, schema, element, prefix, first ? addedPaths : null);
                         first = false;
                     }
 
@@ -244,7 +244,7 @@ public sealed class DataSchema
             }
         }
 
-        added = added2;
+        added = addedPaths;
         return DataJson.Normalize(System.Text.Encoding.UTF8.GetString(buffer.ToArray()));
     }
 

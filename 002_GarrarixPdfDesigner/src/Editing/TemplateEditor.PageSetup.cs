@@ -51,15 +51,15 @@ public sealed partial class TemplateEditor
             throw new InvalidOperationException("The content of this section cannot stand in columns.");
         }
 
-        var first1 = run[0];
+        var firstChild = run[0];
         var last = run[run.Count - 1];
         var text = Document.ToString();
         // The span runs from the start of the first child to the end of the last and takes in
         // everything between them. For example, a first child at 100 and a last child at 180 with
         // length 20 give 100 characters, from 100 to 200.
-        var markup = text.Substring(first1.Span.Start, last.Span.Start + last.Span.Length - first1.Span.Start);
-        var indent = IndentOf(first1);
-        var step = IndentStep(first1);
+        var markup = text.Substring(firstChild.Span.Start, last.Span.Start + last.Span.Length - firstChild.Span.Start);
+        var indent = IndentOf(firstChild);
+        var step = IndentStep(firstChild);
         var newline = NewlineOf();
         var opening = "<columns count=\"" + count.ToString(CultureInfo.InvariantCulture) + "\""
             + (gap.Length > 0 ? " gap=\"" + SecurityElement.Escape(gap) + "\"" : string.Empty) + ">";
@@ -72,7 +72,7 @@ public sealed partial class TemplateEditor
         // Elements and comments after the first, up to and including the last, are gathered first
         // and removed afterwards, because removing them during the walk would break NextSibling.
         // When the run has one element the loop never starts. Text between them is not collected.
-        for (var n = ReferenceEquals(first1, last) ? null : first1.NextSibling; n is not null; n = n.NextSibling)
+        for (var n = ReferenceEquals(firstChild, last) ? null : firstChild.NextSibling; n is not null; n = n.NextSibling)
         {
             if (n is AxtElement or AxtComment)
             {
@@ -92,8 +92,8 @@ public sealed partial class TemplateEditor
 
         // The wrapper goes in before the first child, and only then is the first child removed, so
         // the wrapper takes its place and keeps the whitespace that led up to it.
-        first1.AddBeforeSelf(wrapper);
-        first1.Remove();
+        firstChild.AddBeforeSelf(wrapper);
+        firstChild.Remove();
     }
 
     /// <summary>Lifts the children of an element to its position and removes it.</summary>

@@ -99,7 +99,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         // One element: the page's content area, which is what the center lines of the page mean.
-        double left2, top, right, bottom;
+        double leftEdge, top, right, bottom;
         if (movable.Count == 1)
         {
             var box = movable[0].Box;
@@ -113,14 +113,14 @@ public sealed partial class MainViewModel : ObservableObject
             var content = scene.ContentArea;
             if (content is { } area)
             {
-                left2 = area.X;
+                leftEdge = area.X;
                 top = area.Y;
                 right = area.X + area.Width;
                 bottom = area.Y + area.Height;
             }
             else
             { // A page without a content area: the page itself.
-                left2 = 0;
+                leftEdge = 0;
                 top = 0;
                 right = scene.Width;
                 bottom = scene.Height;
@@ -128,19 +128,19 @@ public sealed partial class MainViewModel : ObservableObject
         }
         else
         { // Several: the box around all of them.
-            left2 = movable.Min(item => item.Box.X);
+            leftEdge = movable.Min(item => item.Box.X);
             top = movable.Min(item => item.Box.Y);
             right = movable.Max(item => item.Box.X + item.Box.Width);
             bottom = movable.Max(item => item.Box.Y + item.Box.Height);
         }
 
-        // Each edge moves only its own axis. Left gives left2 - X, Right gives right - X - Width,
+        // Each edge moves only its own axis. Left gives leftEdge - X, Right gives right - X - Width,
         // and CenterX gives the midpoint less half the width. For example, an area from 50 to 550
         // and a box at 100 with width 80 give CenterX a dx of 300 - 100 - 40 = 160.
         var moves = movable.Select(item => (Position: item.Position, dx: (edge is AlignEdge.Left or AlignEdge.Right
-                ? (edge is AlignEdge.Right ? right : left2) - item.Box.X
+                ? (edge is AlignEdge.Right ? right : leftEdge) - item.Box.X
                     - (edge is AlignEdge.Right ? item.Box.Width : 0)
-                : edge is AlignEdge.Center ? (left2 + right) / 2 - item.Box.X - item.Box.Width / 2 : 0),
+                : edge is AlignEdge.Center ? (leftEdge + right) / 2 - item.Box.X - item.Box.Width / 2 : 0),
             dy: (edge is AlignEdge.Top or AlignEdge.Bottom
                 ? (edge is AlignEdge.Bottom ? bottom : top) - item.Box.Y
                     - (edge is AlignEdge.Bottom ? item.Box.Height : 0)
