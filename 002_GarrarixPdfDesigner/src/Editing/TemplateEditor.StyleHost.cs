@@ -10,7 +10,7 @@ public sealed partial class TemplateEditor
 		/// <summary>
 		/// The host a new <c>class</c> is added to. An existing host keeps it; a document that has no
 		/// style region gains an empty <c>style</c> element, positioned after any leading
-		/// <c>styles</c>, <c>style</c>, <c>link</c> or <c>meta</c> (SDD-003 section 6.1).
+		/// <c>styles</c>, <c>style</c>, <c>link</c> or <c>meta</c>.
 		/// </summary>
 		private Host Target()
 		{
@@ -44,7 +44,7 @@ public sealed partial class TemplateEditor
 	}
 	/// <summary>
 	/// One region that holds CSS: the <c>style</c> element's text, or a CDATA node used as the whole
-	/// stylesheet (SDD-003 section 6.1). The parsed sheet is cached and reparsed only when the text
+	/// stylesheet. The parsed sheet is cached and reparsed only when the text
 	/// changes, so a document that inspects its class on every selection change does not reparse its styles.
 	/// </summary>
 	private sealed class Host
@@ -76,7 +76,7 @@ public sealed partial class TemplateEditor
 		/// </summary>
 		public string Escape(string value) => isCData ? value.Replace("]]>", "]] >", StringComparison.Ordinal) : value.Replace("&", "&amp;", StringComparison.Ordinal).Replace("<", "&lt;", StringComparison.Ordinal);
 		/// <summary>
-		/// The blocks a host's text is written in: each declaration on its own line (SDD-004 F14), kept
+		/// The blocks a host's text is written in: each declaration on its own line, kept
 		/// in whatever single style the document already uses, and the trailing line a document's own
 		/// rule ends with.
 		/// </summary>
@@ -90,7 +90,7 @@ public sealed partial class TemplateEditor
 		}
 		/// <summary>
 		/// Writes <see cref="Text"/> back to the document, as CDATA where the region is CDATA and as
-		/// element text otherwise (SDD-003 section 6.3). The text is parsed again before it is set:
+		/// element text otherwise. The text is parsed again before it is set:
 		/// writing an escaped entity as element text would store the escape as written instead of the
 		/// character it stands for, so a stylesheet that holds an entity must be set through parsed
 		/// content. Empty element text is removed rather than left as an empty <c>style</c> element.
