@@ -16,8 +16,7 @@ public sealed partial class TemplateEditor
 		{
 			if (hosts.Count > 0)
 			{
-				var last = hosts[^1];
-				return last;
+				return hosts[^1];
 			}
 
 			var empty = AxtElement.Parse("<style></style>", Limits);
