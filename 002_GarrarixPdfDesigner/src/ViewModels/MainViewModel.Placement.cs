@@ -65,7 +65,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// lies within one point of the box's corner, or none.
     /// </summary>
     public static LetterZoneBox? ZoneAt(IEnumerable<LetterZoneBox> zones, PageBox box)
-        => ZoneAt(zones, box, 1);
+        => ZoneAt(zones, box, ZoneTolerance);
 
     /// <summary>
     /// The zone a shape released at <paramref name="box"/> lands on: the nearest one whose corner
