@@ -114,7 +114,7 @@ public sealed partial class TemplateEditor
     {
         // Points are converted at 72 per 25.4 mm, so 100 points gives "35.3 mm". The invariant
         // culture keeps the decimal point a dot on every system.
-        return (points / 2.834645669291339).ToString("0.0", CultureInfo.InvariantCulture) + " mm";
+        return (points / Lengths.PointsPerMillimetre).ToString("0.0", CultureInfo.InvariantCulture) + " mm";
     }
 
     /// <summary>
