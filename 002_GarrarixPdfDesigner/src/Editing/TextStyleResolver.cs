@@ -229,7 +229,7 @@ public static class TextStyleResolver
         return (baseClass, classes);
     }
 
-    // decisions.md:103-107 — the built-in classes named by machine in
+    // The built-in classes named by machine in
     // the formatting grammar; apply order must match axt.rs ancestor.
     static string? BuiltInClass(AxtElement element)
     {
