@@ -120,7 +120,6 @@ public sealed partial class MainViewModel : ObservableObject
     private string? fontsFolder;
     private bool fontsStale;
     private FontPickerViewModel? fontPicker;
-    public const string HighlightIssue = "garrarix/pdf#1339";
 
     private bool updatingFormat;
     public const string AutomaticChoice = "Automatic";
