@@ -191,8 +191,8 @@ internal sealed class CombinedCatalog
         }
         // Falls back to the first record's title left after clearing; a varying or bound title
         // without an explicit one leaves this null.
-        string? title2 = title ?? editor.Get(DublinCore, "title", false);
-        if (title2 is null
+        string? documentTitle = title ?? editor.Get(DublinCore, "title", false);
+        if (documentTitle is null
             && (snapshot.Conformance?.Contains("PDF/UA", StringComparison.Ordinal) ?? false))
         {
             run.Report.AddWarning(null,
@@ -204,7 +204,7 @@ internal sealed class CombinedCatalog
             { PdfName.Subtype, PdfName.Of("XML") }
         };
         byte[] xmp = editor.ToArray();
-        return (xmp, title2, metadata);
+        return (xmp, documentTitle, metadata);
     }
 
     private static string? ConformanceOf(XmpEditor? editor)

@@ -247,15 +247,15 @@ public sealed record Person
     internal static string Language(string language)
     {
         ArgumentNullException.ThrowIfNull(language);
-        var base2 = language.Trim();
+        var baseLanguage = language.Trim();
         // The cut only applies past position 0, so "-de" stays whole and is rejected. "pt_BR"
         // gives "pt" and " EN-gb " gives "en".
-        var cut = base2.IndexOfAny(['-', '_']);
-        base2 = (cut > 0 ? base2[..cut] : base2).ToLowerInvariant();
-        if (base2 is not ("de" or "en" or "es" or "fr" or "pt"))
+        var cut = baseLanguage.IndexOfAny(['-', '_']);
+        baseLanguage = (cut > 0 ? baseLanguage[..cut] : baseLanguage).ToLowerInvariant();
+        if (baseLanguage is not ("de" or "en" or "es" or "fr" or "pt"))
             throw new ArgumentException(
                 $"Salutations exist for de, en, es, fr and pt, not '{language}'.", nameof(language));
-        return base2;
+        return baseLanguage;
     }
 
     /// <summary>

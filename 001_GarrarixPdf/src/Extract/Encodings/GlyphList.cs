@@ -61,7 +61,7 @@ internal static class GlyphList
 
         if (name.Contains('_', StringComparison.Ordinal))
         {
-            var text2 = new StringBuilder();
+            var joined = new StringBuilder();
             // Every part must be known, or the whole name gives null; an empty part from a doubled
             // or leading underscore counts as unknown.
             foreach (var part in name.Split('_'))
@@ -71,10 +71,10 @@ internal static class GlyphList
                     return null;
                 }
 
-                text2.Append(partText);
+                joined.Append(partText);
             }
 
-            return text2.ToString();
+            return joined.ToString();
         }
 
         // Only names without a dot or underscore reach the uni forms.

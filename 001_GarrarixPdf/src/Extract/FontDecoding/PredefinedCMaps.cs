@@ -64,8 +64,8 @@ sealed class PredefinedCMaps
         {
             // This check runs only once all offsets are known, since a record may name one stored
             // after it.
-            int position2 = at;
-            Record record = Record.Read(p._data, ref position2, decodeEntries: false);
+            int recordPosition = at;
+            Record record = Record.Read(p._data, ref recordPosition, decodeEntries: false);
             if (record.Parent.Length > 0 && !p._offsets.ContainsKey(record.Parent) ||
                 record.Base.Length > 0 && !p._offsets.ContainsKey(record.Base))
                 throw new InvalidDataException("The predefined CMap " + record.Name +

@@ -1147,7 +1147,7 @@ internal static class LineBuilder
         // gives 5 per letter and a threshold of min(3, 1.5) = 1.5, so a gap of 2 gets a space.
         // Empty text or zero width falls back to the space width alone.
         var charWidth = previous.Glyph.Text.Length > 0 ? (previous.U1 - previous.U0) / previous.Glyph.Text.Length : space;
-        var tolerance2 = charWidth > 0 ? Math.Min(space * tolerance, charWidth * AverageCharTolerance) : space * tolerance;
-        return gap > tolerance2;
+        var threshold = charWidth > 0 ? Math.Min(space * tolerance, charWidth * AverageCharTolerance) : space * tolerance;
+        return gap > threshold;
     }
 }

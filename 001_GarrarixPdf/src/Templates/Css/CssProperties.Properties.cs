@@ -733,8 +733,8 @@ internal static partial class CssProperties
                 // Baseline needs text metrics a cell does not keep, so it is
                 // reported and the cell keeps the top.
                 //
-                var value2 = Keyword(value, "auto", "normal", "stretch", "start", "end", "center", "flex-start", "flex-end", "self-start", "self-end", "baseline");
-                if (value2 == "baseline")
+                var keyword = Keyword(value, "auto", "normal", "stretch", "start", "end", "center", "flex-start", "flex-end", "self-start", "self-end", "baseline");
+                if (keyword == "baseline")
                 {
                     context.NotApplied(name, "'baseline' is not supported; the cell keeps the top");
                     return;
@@ -742,7 +742,7 @@ internal static partial class CssProperties
 
                 // auto stores a null alignment. stretch, normal, start and the remaining
                 // start-side keywords all map to Top.
-                context.Add(name, null, value2 switch
+                context.Add(name, null, keyword switch
                 {
                     "auto" => default(Layout.VerticalAlign?),
                     "center" => Layout.VerticalAlign.Middle,
@@ -782,10 +782,10 @@ internal static partial class CssProperties
             {
                 // `auto` keeps the alignment a template gave the container.
                 //
-                var value2 = Keyword(value, "auto", "normal", "stretch", "start", "end", "center", "left", "right", "flex-start", "flex-end", "self-start", "self-end", "baseline");
+                var keyword = Keyword(value, "auto", "normal", "stretch", "start", "end", "center", "left", "right", "flex-start", "flex-end", "self-start", "self-end", "baseline");
                 // Unlike align-self, baseline is not reported here. It maps to Left along with the
                 // other start-side keywords, while auto stores a null alignment.
-                context.Add(name, null, value2 switch
+                context.Add(name, null, keyword switch
                 {
                     "auto" => default(Layout.Align?),
                     "center" => Layout.Align.Center,
