@@ -159,10 +159,10 @@ internal sealed class PdfStreamDecoder {
         // /DecodeParms is parallel to /Filter; a null entry means default parameters.
         PdfObject parms = dictionary.Get(PdfName.DecodeParms);
         // A single dictionary applies to the first filter.
-        if (parms is PdfDictionary single2) {
-            parameters.Add(single2);
-        } else if (parms is PdfArray array2) {
-            foreach (PdfObject element in array2) {
+        if (parms is PdfDictionary singleParameters) {
+            parameters.Add(singleParameters);
+        } else if (parms is PdfArray parameterArray) {
+            foreach (PdfObject element in parameterArray) {
                 // Entries that are not dictionaries are kept as null so the positions still line
                 // up with /Filter.
                 parameters.Add(element.Resolve() as PdfDictionary);
