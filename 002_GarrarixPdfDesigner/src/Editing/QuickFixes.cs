@@ -369,30 +369,12 @@ public static class QuickFixes
             {
                 fixes.Add(new QuickFix(
                     "Change the class '" + unknown + "' to '" + closest + "'",
-                    editor =>
-                    {
-                        // Re-resolve: an earlier fix may already have changed the class.
-                        var now = editor.ElementAt(position)?.GetAttribute("class")
-                                        ?.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                        if (now is null || !now.Contains(unknown))
-                            return null;
-                        return editor.SetAttribute(
-                            position, "class", Replace(now, unknown, closest));
-                    }));
+                    editor => ReplaceClass(editor, position, unknown, closest)));
             }
 
             fixes.Add(new QuickFix(
                 "Remove the class '" + unknown + "'",
-                editor =>
-                {
-                    // Re-resolve: an earlier fix may already have changed the class.
-                    var now = editor.ElementAt(position)?.GetAttribute("class")
-                                    ?.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    if (now is null || !now.Contains(unknown))
-                        return null;
-                    return editor.SetAttribute(
-                        position, "class", Replace(now, unknown, null));
-                }));
+                editor => ReplaceClass(editor, position, unknown, null)));
         }
     }
 
@@ -466,6 +448,17 @@ public static class QuickFixes
         }
 
         return names;
+    }
+
+    // Reads the class again when the fix is applied: an earlier fix may already have changed it,
+    // and then this one changes nothing.
+    private static EditResult? ReplaceClass(TemplateEditor editor, SourcePosition position, string unknown, string? replacement)
+    {
+        var now = editor.ElementAt(position)?.GetAttribute("class")
+                        ?.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (now is null || !now.Contains(unknown))
+            return null;
+        return editor.SetAttribute(position, "class", Replace(now, unknown, replacement));
     }
 
     private static string Replace(IEnumerable<string> names, string old, string? replacement)
