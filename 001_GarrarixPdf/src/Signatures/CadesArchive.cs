@@ -186,9 +186,7 @@ static class CadesArchive
         var signerTail = new List<ReadOnlyMemory<byte>>();
         while (signerSet.HasData) signerTail.Add(signerSet.ReadEncodedValue());
 
-        // Parts with indefinite lengths cannot be copied into DER, so BER is written then.
-        var rules = signedParts.All(p => AsnDecoder.TryReadEncodedValue(p.Span, AsnEncodingRules.DER, out _, out _, out _, out _)) ? AsnEncodingRules.DER : AsnEncodingRules.BER;
-        var writer = new AsnWriter(rules);
+        var writer = new AsnWriter(RulesFor(signedParts));
         using (writer.PushSequence())
         {
             writer.WriteEncodedValue(contentType.Span);
@@ -245,9 +243,7 @@ static class CadesArchive
         var encodings = new List<ReadOnlyMemory<byte>>();
         while (signerSet.HasData) encodings.Add(signerSet.ReadEncodedValue());
 
-        // Parts with indefinite lengths cannot be copied into DER, so BER is written then.
-        var rules = signedParts.All(p => AsnDecoder.TryReadEncodedValue(p.Span, AsnEncodingRules.DER, out _, out _, out _, out _)) ? AsnEncodingRules.DER : AsnEncodingRules.BER;
-        var writer = new AsnWriter(rules);
+        var writer = new AsnWriter(RulesFor(signedParts));
         using (writer.PushSequence())
         {
             writer.WriteEncodedValue(contentType.Span);
@@ -281,6 +277,10 @@ static class CadesArchive
     /// Counts values, not attributes. One attribute with three tokens counts three, and eight of
     /// either kind is still allowed.
     /// </summary>
+    // Parts with indefinite lengths cannot be copied into DER, so BER is written then.
+    private static AsnEncodingRules RulesFor(List<ReadOnlyMemory<byte>> parts) =>
+        parts.All(p => AsnDecoder.TryReadEncodedValue(p.Span, AsnEncodingRules.DER, out _, out _, out _, out _)) ? AsnEncodingRules.DER : AsnEncodingRules.BER;
+
     private static int Count(SignerInfoParts signer, string type) =>
         signer.UnsignedAttributes.Where(a => a.Type == type).Sum(a => a.Values.Count);
 
