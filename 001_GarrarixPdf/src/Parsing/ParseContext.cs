@@ -169,18 +169,13 @@ internal sealed class ParseContext
             {
                 if (scope.Context != context)
                     continue;
-                for (var i = (scope._held?.Count ?? 0) - 1; i >= 0; i--)
-                    if (scope._held![i].Code == PdfErrorCode.InvalidFilterData)
-                    {
-                        count++;
-                        latest ??= scope._held[i];
-                    }
-                for (var i = (scope._settled?.Count ?? 0) - 1; i >= 0; i--)
-                    if (scope._settled![i].Code == PdfErrorCode.InvalidFilterData)
-                    {
-                        count++;
-                        latest ??= scope._settled[i];
-                    }
+                foreach (var reports in (ReadOnlySpan<List<PdfDiagnostic>?>)[scope._held, scope._settled])
+                    for (var i = (reports?.Count ?? 0) - 1; i >= 0; i--)
+                        if (reports![i].Code == PdfErrorCode.InvalidFilterData)
+                        {
+                            count++;
+                            latest ??= reports[i];
+                        }
             }
             return count;
         }
