@@ -169,7 +169,7 @@ public sealed class PdfSearchIndex
 		{
 			return new PdfTextPosition(0, 0);
 		}
-		int page = Math.Max(0, position.PageIndex - 1);
+		int page = position.PageIndex - 1;
 		return new PdfTextPosition(page, Page(page).Text.Length);
 	}
 
