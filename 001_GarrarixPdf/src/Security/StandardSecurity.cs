@@ -143,20 +143,20 @@ internal static class StandardSecurity
                 [PdfName.Length] = PdfInteger.Of(32),
             };
             var identity = PdfName.Of("Identity");
-            var none = PdfName.Of("");
+            var stdCfName = PdfName.Of("StdCF");
             var dictionary = new PdfDictionary
             {
                 [PdfName.Filter] = PdfName.Of("Standard"),
                 [PdfName.Of("V")] = PdfInteger.Of(5),
                 [PdfName.Of("R")] = PdfInteger.Of(6),
                 [PdfName.Length] = PdfInteger.Of(256),
-                [PdfName.Of("CF")] = new PdfDictionary { [none] = stdCf },
-                [PdfName.Of("StmF")] = encryption.AttachmentsOnly ? identity : none,
-                [PdfName.Of("StrF")] = encryption.AttachmentsOnly ? identity : none,
+                [PdfName.Of("CF")] = new PdfDictionary { [stdCfName] = stdCf },
+                [PdfName.Of("StmF")] = encryption.AttachmentsOnly ? identity : stdCfName,
+                [PdfName.Of("StrF")] = encryption.AttachmentsOnly ? identity : stdCfName,
             };
             if (encryption.AttachmentsOnly)
             {
-                dictionary[PdfName.Of("EFF")] = none;
+                dictionary[PdfName.Of("EFF")] = stdCfName;
             }
             dictionary[PdfName.Of("O")] = PdfString.Wrap(o, hex: true);
             dictionary[PdfName.Of("U")] = PdfString.Wrap(u, hex: true);

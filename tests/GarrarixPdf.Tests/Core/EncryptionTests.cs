@@ -28,6 +28,10 @@ public class EncryptionTests
         Assert.DoesNotContain("Secret", Encoding.Latin1.GetString(saved));
         var locked = PdfFile.Open(saved);
         Assert.True(locked.IsLocked);
+        // The streams and strings name the standard crypt filter, which /CF declares.
+        var encrypt = locked.Trailer.GetDictionary(PdfName.Of("Encrypt"))!;
+        Assert.Equal(PdfName.Of("StdCF"), encrypt.GetName(PdfName.Of("StmF")));
+        Assert.NotNull(encrypt.GetDictionary(PdfName.Of("CF"))!.GetDictionary(PdfName.Of("StdCF")));
         foreach (var password in new[] { "user", "owner" })
         {
             var opened = PdfFile.Open(saved, new PdfOpenOptions { Password = password });
