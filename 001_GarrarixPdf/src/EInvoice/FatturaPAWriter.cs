@@ -315,12 +315,12 @@ internal static partial class FatturaPAWriter
             // A seller without a parsable VAT id is still written, with an empty IdCodice.
             var id = FatturaPAWriter.TaxId(seller.VatId) ?? ("IT", string.Empty);
 
-            // The original VAT id is kept as BT-31 when whitespace removal or upper-casing changed
-            // it.
+            // The original VAT id is kept as BT-31 when it does not parse, or when whitespace
+            // removal or upper-casing changed it.
             if (seller.VatId is { } vat
                 && FatturaPAWriter.TaxId(vat) is var parsed
-                && parsed is { } split
-                && split.Code + split.Value != vat)
+                && (parsed is not { } split
+                || split.Code + split.Value != vat))
                 Keyed("BT-31", vat);
 
             XElement? rea = null;
@@ -392,7 +392,7 @@ internal static partial class FatturaPAWriter
             // Unlike the seller, a buyer without a parsable VAT id gets no IdFiscaleIVA.
             var id = FatturaPAWriter.TaxId(buyer.VatId);
 
-            if (buyer.VatId is { } vat && id is { } parsed && parsed.Code + parsed.Value != vat)
+            if (buyer.VatId is { } vat && (id is not { } parsed || parsed.Code + parsed.Value != vat))
                 Keyed("BT-48", vat);
 
             // An electronic address that is neither a routing code nor the PEC survives only as a

@@ -65,6 +65,17 @@ public sealed class EInvoiceConversionTests
     }
 
     [Fact]
+    public void FatturaPA_KeepsVatIdsWithoutACountryPrefix()
+    {
+        Invoice invoice = Sample("IT", "01234567890") with { Buyer = Sample().Buyer with { VatId = "09876543210" } };
+
+        Invoice read = FatturaPAReader.Read(FatturaPAWriter.Write(invoice, new FatturaPAWriteOptions { RecipientCode = "0000000" }).Root!, signed: false).Invoice;
+
+        Assert.Equal("01234567890", read.Seller.VatId);
+        Assert.Equal("09876543210", read.Buyer.VatId);
+    }
+
+    [Fact]
     public void Ksef_IsWrittenAndReadBackByTheNationalReader()
     {
         Invoice invoice = Sample("PL", "PL5260250274") with
