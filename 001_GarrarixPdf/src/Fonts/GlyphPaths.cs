@@ -37,7 +37,8 @@ internal static partial class GlyphPaths
                     // is shared or reused between calls.
                     AppendTrueType(font, glyph, PdfMatrix.Identity, builder, budget ?? new TrueTypeOutlines.InstanceBudget(1_048_576, null), 0);
                     break;
-                case FontOutlineFormat.TrueTypeCollection:
+                case FontOutlineFormat.Cff:
+                case FontOutlineFormat.Cff2:
                 case FontOutlineFormat.CompactFontFormat:
                     AppendCff(font, glyph, builder);
                     break;

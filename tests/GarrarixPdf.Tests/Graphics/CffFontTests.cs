@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using Garrarix.Pdf.Fonts;
 using Garrarix.Pdf.Fonts.Cff;
 
 namespace GarrarixPdf.Tests.Graphics;
@@ -45,6 +46,15 @@ public class CffFontTests
         }
 
         Assert.Equal(2, moves);
+    }
+
+    [Fact]
+    public void OpenTypeFontWithCffOutlines_GivesTheGlyphOutline()
+    {
+        var font = OpenTypeFont.Load(NimbusSans);
+
+        Assert.Equal(FontOutlineFormat.Cff, font.OutlineFormat);
+        Assert.False(font.GetGlyphOutline(34).IsEmpty);
     }
 
     /// <summary>The CFF table of an OpenType file, found through its table directory.</summary>
