@@ -1,5 +1,7 @@
+using System.Text;
 using Garrarix.Pdf;
 using Garrarix.Pdf.Layout;
+using Garrarix.Pdf.Objects;
 
 namespace GarrarixPdf.Tests.Layout;
 
@@ -36,5 +38,23 @@ public class WritingDirectionTests
         // The line runs down the page: its block is several horizontal lines tall.
         Assert.True(vertical.Height > 3 * ltr.Bounds.Height);
         Assert.NotEmpty(document.ToArray());
+    }
+
+    [Fact]
+    public void EachSyntheticBoldRunInAVerticalLineIsStrokedInItsOwnColour()
+    {
+        var document = Pdf.Compose(d => d
+            .Fonts(f => f.Add("DejaVu", DejaVuSans))
+            .Styles(s => s
+                .Base(b => b.Font("DejaVu").WritingMode(WritingMode.VerticalRightToLeft))
+                .Class("red", r => r.Bold().Color(Color.Rgb(1, 0, 0)))
+                .Class("blue", b => b.Bold().Color(Color.Rgb(0, 0, 1))))
+            .Flow(f => f.Text($"{Rich.Styled("Red", "red")}{Rich.Styled("Blue", "blue")}")));
+
+        var file = PdfFile.Open(document.ToArray());
+        var page = (PdfDictionary)file.Catalog.GetDictionary(PdfName.Pages)!.GetArray(PdfName.Kids)!.Get(0)!;
+        var content = Encoding.Latin1.GetString(page.GetStream(PdfName.Contents)!.ReadDecoded());
+        // The blue run's outline is stroked blue, not in the red run's colour.
+        Assert.Contains("0 0 1 RG", content);
     }
 }

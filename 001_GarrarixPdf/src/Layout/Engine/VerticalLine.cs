@@ -95,14 +95,15 @@ internal sealed class VerticalLine : Drawn
             var (synthetic, italic) = LayoutFonts.Synthetic(style, face);
             var slant = italic ? LayoutFonts.SyntheticSlant : 0;
             // stroked starts false on the basis that plain fill is in effect when the text object
-            // begins; mode, stroke colour and width change only on a switch.
+            // begins; the mode changes only on a switch, while every synthetic run sets its own
+            // stroke colour and width.
             if (synthetic != stroked)
             {
                 canvas.SetTextRenderingMode(synthetic ? PdfTextRenderingMode.FillStroke : PdfTextRenderingMode.Fill);
-                if (synthetic)
-                    canvas.SetStrokeColor(style.Color).SetLineWidth(style.Size * LayoutFonts.SyntheticBoldStroke);
                 stroked = synthetic;
             }
+            if (synthetic)
+                canvas.SetStrokeColor(style.Color).SetLineWidth(style.Size * LayoutFonts.SyntheticBoldStroke);
             // In vertical writing mode glyphs move down by a negative displacement, so runs set
             // with the vertical font need the spacing negated to widen the gaps.
             var positive = piece.Orientation is not VerticalOrientation.Upright
