@@ -14,8 +14,8 @@ namespace Garrarix.Pdf.Layout.Engine
         /// <summary>
         /// Layers the <paramref name="source"/>'s sizing/repeat/position longhands over
         /// <paramref name="layers"/> (CSS-values #355): layer i takes longhand value
-        /// <c>[i mod count]</c>, last specified first. Layers with explicit shorthand
-        /// <c>repeat</c>/<c>position</c> (or sizing) keep it (closes #372).
+        /// <c>[i mod count]</c>, last specified first, in place of the layers' own values. A
+        /// shorthand's layers keep theirs in <see cref="Merge"/> unless a later declaration sets longhands.
         /// </summary>
         internal static IReadOnlyList<BackgroundLayerProps> WithLonghands(
             IReadOnlyList<BackgroundLayerProps> layers, BackgroundPictureProps source)
