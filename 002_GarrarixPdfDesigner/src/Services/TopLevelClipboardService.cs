@@ -21,8 +21,17 @@ public sealed class TopLevelClipboardService : IClipboardService
     }
 
     /// <inheritdoc />
-    public async Task<string?> GetTextAsync() =>
-        await (topLevel.TopLevel?.Clipboard?.TryGetTextAsync() ?? Task.FromResult<string?>(null)).ConfigureAwait(true);
+    public async Task<string?> GetTextAsync()
+    {
+        try
+        {
+            return await (topLevel.TopLevel?.Clipboard?.TryGetTextAsync() ?? Task.FromResult<string?>(null)).ConfigureAwait(true);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or NotSupportedException or NotImplementedException or ArgumentException or COMException)
+        {
+            return null;
+        }
+    }
 
     /// <inheritdoc />
     public async Task<string?> GetHtmlAsync()
