@@ -3,6 +3,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Garrarix.Pdf.Designer.Editing;
 using Garrarix.Pdf.Designer.Services;
+using Garrarix.Pdf.Templates.Syntax;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System;
@@ -308,7 +309,23 @@ public sealed partial class MainViewModel : ObservableObject
         PasteResult? pasted = null;
         await EditAsync(() =>
         {
-            pasted = editor.InsertWithStyles(label, [text.Trim()], target, placement, copy.Styles);
+            // A picture that will land under another name here (see BringPicturesAsync) is
+            // referred to by that name in the markup placed.
+            var markup = text.Trim();
+            var moved = copy.Pictures.ToDictionary(p => p.Key, p => PictureNameHere(p.Key, p.Value, copy.Pictures), StringComparer.Ordinal);
+            if (assetsFolder is not null && moved.Any(m => m.Key != m.Value))
+            {
+                var root = AxtElement.Parse(markup);
+                foreach (var element in root.Descendants().Prepend(root))
+                {
+                    if (element.GetAttribute("src") is { } src && moved.TryGetValue(src, out var name))
+                    {
+                        element.SetAttribute("src", name);
+                    }
+                }
+                markup = root.ToString();
+            }
+            pasted = editor.InsertWithStyles(label, [markup], target, placement, copy.Styles);
             return pasted.Result;
         }).ConfigureAwait(true);
         if (pasted is null)
@@ -367,9 +384,9 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>Makes sure every copied picture is in the template folder under the name the
-    /// template uses. A name already taken by a different picture gets an "-other" suffix
-    /// before its dot. Returns a note for the status bar, or null when nothing had to be
-    /// added.</summary>
+    /// template uses. A name already taken by a different picture gets the name
+    /// PictureNameHere gives it, which the pasted markup was pointed at. Returns a note for
+    /// the status bar, or null when nothing had to be added.</summary>
     private async Task<string?> BringPicturesAsync(IReadOnlyDictionary<string, byte[]> pictures)
     {
         if (assetsFolder is null || pictures.Count == 0)
@@ -391,9 +408,7 @@ public sealed partial class MainViewModel : ObservableObject
                     kept.Add(name);
                     continue;
                 }
-                // A clash gets the suffix before the extension. For example, "logo.png" becomes
-                // "logo-other.png", and "logo" with no extension becomes "logo-other".
-                name = name[..^Path.GetExtension(name).Length] + "-other" + Path.GetExtension(name);
+                name = PictureNameHere(name, bytes, pictures);
             }
             try
             {
@@ -427,6 +442,23 @@ public sealed partial class MainViewModel : ObservableObject
             parts.Add("could not copy " + string.Join(", ", failed));
         }
         return parts.Count > 0 ? string.Join("; ", parts) : null;
+    }
+
+    /// <summary>The name a copied picture lands under here: its own, unless the template uses
+    /// that name for a different picture. A clash gets the suffix before the extension, numbered
+    /// from 2 while that name too holds a different picture or is another copied picture's. For
+    /// example, "logo.png" becomes "logo-other.png", then "logo-other-2.png", and "logo" with no
+    /// extension becomes "logo-other".</summary>
+    private string PictureNameHere(string picture, byte[] bytes, IReadOnlyDictionary<string, byte[]> pictures)
+    {
+        var name = picture;
+        for (var n = 1; assets.GetValueOrDefault(name) is { } here && !here.AsSpan().SequenceEqual(bytes)
+            || name != picture && pictures.ContainsKey(name); n++)
+        {
+            name = picture[..^Path.GetExtension(picture).Length] + "-other"
+                + (n > 1 ? "-" + n.ToString(CultureInfo.InvariantCulture) : "") + Path.GetExtension(picture);
+        }
+        return name;
     }
 
     /// <summary>Makes a new document the active tab: the current one is set aside and the

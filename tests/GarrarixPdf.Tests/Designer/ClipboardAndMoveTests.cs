@@ -105,33 +105,56 @@ public sealed class ClipboardAndMoveTests
     }
 
     [AvaloniaFact]
-    public async Task A_paragraph_copied_with_its_style_on_another_tab_is_pasted_after_the_selected_paragraph()
+    public async Task A_paragraph_copied_with_its_style_and_picture_on_another_tab_is_pasted_after_the_selected_paragraph()
     {
         var files = new TestFiles();
         var window = DesignerHost.CreateWindow(files);
         window.Show();
         var model = (MainViewModel)window.DataContext!;
+        model.Assets = new Garrarix.Pdf.Designer.Services.FileAssetStore();
         await model.InstalledFontsLoaded;
-        files.ToOpen.Enqueue(new Garrarix.Pdf.Designer.Services.OpenedFile("a.axt", System.Text.Encoding.UTF8.GetBytes("""
-            <?xml version="1.0" encoding="utf-8"?>
-            <document xmlns="urn:garrarix:pdf:template:1" lang="en">
-              <styles><class name="note" size="9"/></styles>
-              <master size="A4" margin="20mm"/>
-              <flow>
-                <text class="note">A note</text>
-              </flow>
-            </document>
-            """)));
-        await model.OpenCommand.ExecuteAsync(null);
-        model.Select("text");
-        await model.CopyElementCommand.ExecuteAsync(null);
+        var (from, to) = (Directory.CreateTempSubdirectory("designer-paste").FullName, Directory.CreateTempSubdirectory("designer-paste").FullName);
+        var red = Convert.FromBase64String(PictureTests.Red);
+        var blue = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAIAAAD91JpzAAAAD0lEQVR4nGNgYPgPRmAKABf2A/1+6zfzAAAAAElFTkSuQmCC");
+        Directory.CreateDirectory(Path.Combine(from, "assets"));
+        Directory.CreateDirectory(Path.Combine(to, "assets"));
+        File.WriteAllBytes(Path.Combine(from, "assets", "logo.png"), red);
+        // Here logo.png and logo-other.png are both other pictures.
+        File.WriteAllBytes(Path.Combine(to, "assets", "logo.png"), blue);
+        File.WriteAllBytes(Path.Combine(to, "assets", "logo-other.png"), blue);
+        try
+        {
+            files.ToOpen.Enqueue(new Garrarix.Pdf.Designer.Services.OpenedFile("a.axt", System.Text.Encoding.UTF8.GetBytes("""
+                <?xml version="1.0" encoding="utf-8"?>
+                <document xmlns="urn:garrarix:pdf:template:1" lang="en">
+                  <styles><class name="note" size="9"/></styles>
+                  <master size="A4" margin="20mm"/>
+                  <flow>
+                    <text class="note">A note <image src="assets/logo.png"/></text>
+                  </flow>
+                </document>
+                """)) { Folder = from });
+            await model.OpenCommand.ExecuteAsync(null);
+            model.Select("text");
+            await model.CopyElementCommand.ExecuteAsync(null);
 
-        await model.NewTemplateCommand.ExecuteAsync(null);
-        model.Select("text");
-        await model.PasteCommand.ExecuteAsync(null);
+            files.ToOpen.Enqueue(new Garrarix.Pdf.Designer.Services.OpenedFile("b.axt", System.Text.Encoding.UTF8.GetBytes("""
+                <document xmlns="urn:garrarix:pdf:template:1"><styles><class name="body" size="10"/></styles><master size="A4" margin="20mm"/><flow>
+                <text>Start here.</text><image src="assets/logo.png"/><image src="assets/logo-other.png"/></flow></document>
+                """)) { Folder = to });
+            await model.OpenCommand.ExecuteAsync(null);
+            model.Select("text");
+            await model.PasteCommand.ExecuteAsync(null);
 
-        Assert.Matches(@"<flow>\s*<text>Start here\.</text>\s*<text class=""note"">A note</text>\s*</flow>", model.Flow());
-        Assert.Contains("<class name=\"note\" size=\"9\"/>", model.SourceText);
+            Assert.Matches(@"<flow>\s*<text>Start here\.</text>\s*<text class=""note"">A note <image src=""assets/logo-other-2\.png""/></text>", model.Flow());
+            Assert.Contains("<class name=\"note\" size=\"9\"/>", model.SourceText);
+            Assert.Equal(red, files.Saved[to + "/assets/logo-other-2.png"]);
+        }
+        finally
+        {
+            Directory.Delete(from, true);
+            Directory.Delete(to, true);
+        }
     }
 
     [AvaloniaFact]
