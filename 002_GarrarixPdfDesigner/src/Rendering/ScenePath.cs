@@ -6,7 +6,7 @@ namespace Garrarix.Pdf.Designer.Rendering;
 public sealed class ScenePath
 {
     /// <summary>
-    /// Verbs and points are parallel lists. MoveTo and LineTo add one point, CurveTo adds three and
+    /// Verbs and points are parallel lists. MoveTo and LineTo add one point, CubicTo adds three and
     /// Close adds none; readers walk the points by verb, so both lists must change together.
     /// </summary>
     private readonly List<ScenePathVerb> verbs = [];
