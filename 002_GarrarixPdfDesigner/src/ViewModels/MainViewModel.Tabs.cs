@@ -351,6 +351,9 @@ public sealed partial class MainViewModel : ObservableObject
         if (note is not null)
         {
             notes.Add(note);
+            // The edit's render ran before the pictures were written, so the pages are drawn again
+            // with them.
+            await RenderAsync(CancellationToken.None, true).ConfigureAwait(true);
         }
         if (notes.Count > 0)
         {

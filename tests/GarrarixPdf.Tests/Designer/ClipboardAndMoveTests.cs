@@ -149,6 +149,7 @@ public sealed class ClipboardAndMoveTests
             Assert.Matches(@"<flow>\s*<text>Start here\.</text>\s*<text class=""note"">A note <image src=""assets/logo-other-2\.png""/></text>", model.Flow());
             Assert.Contains("<class name=\"note\" size=\"9\"/>", model.SourceText);
             Assert.Equal(red, files.Saved[to + "/assets/logo-other-2.png"]);
+            Assert.Empty(model.Problems);
         }
         finally
         {
