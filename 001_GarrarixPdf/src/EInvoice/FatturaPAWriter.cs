@@ -318,9 +318,7 @@ internal static partial class FatturaPAWriter
             // The original VAT id is kept as BT-31 when it does not parse, or when whitespace
             // removal or upper-casing changed it.
             if (seller.VatId is { } vat
-                && FatturaPAWriter.TaxId(vat) is var parsed
-                && (parsed is not { } split
-                || split.Code + split.Value != vat))
+                && (FatturaPAWriter.TaxId(vat) is not { } split || split.Code + split.Value != vat))
                 Keyed("BT-31", vat);
 
             XElement? rea = null;
