@@ -165,6 +165,22 @@ public sealed partial class TemplateEditor
     }
 
     /// <summary>
+    /// <paramref name="markup"/> with every <c>src</c> that <paramref name="renamed"/> names pointed at its new name.
+    /// </summary>
+    internal static string RenameSources(string markup, IReadOnlyDictionary<string, string> renamed)
+    {
+        AxtElement element = AxtElement.Parse(markup, Limits);
+        foreach (AxtElement target in SelfAndDescendants(element))
+        {
+            if (target.GetAttribute("src") is { } src && renamed.TryGetValue(src, out string? name))
+            {
+                target.SetAttribute("src", name);
+            }
+        }
+        return element.ToString();
+    }
+
+    /// <summary>
     /// The clockwise rotation of the picture, or of the picture wrapped in the rotate element that
     /// spins it.
     /// </summary>

@@ -3,7 +3,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Garrarix.Pdf.Designer.Editing;
 using Garrarix.Pdf.Designer.Services;
-using Garrarix.Pdf.Templates.Syntax;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System;
@@ -315,15 +314,7 @@ public sealed partial class MainViewModel : ObservableObject
             var moved = copy.Pictures.ToDictionary(p => p.Key, p => PictureNameHere(p.Key, p.Value, copy.Pictures), StringComparer.Ordinal);
             if (assetsFolder is not null && moved.Any(m => m.Key != m.Value))
             {
-                var root = AxtElement.Parse(markup);
-                foreach (var element in root.Descendants().Prepend(root))
-                {
-                    if (element.GetAttribute("src") is { } src && moved.TryGetValue(src, out var name))
-                    {
-                        element.SetAttribute("src", name);
-                    }
-                }
-                markup = root.ToString();
+                markup = TemplateEditor.RenameSources(markup, moved);
             }
             pasted = editor.InsertWithStyles(label, [markup], target, placement, copy.Styles);
             return pasted.Result;
